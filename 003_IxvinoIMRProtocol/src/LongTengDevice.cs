@@ -1,0 +1,16 @@
+namespace Ixvino.IMR.Protocol
+{
+    public class LongTengDevice:Device
+    {
+        [Config("延时毫秒", ChannelTypeEnum.Modbus_Rtu)]
+        public int DelayMS { get; set; }
+
+        [Config("读取方式", ChannelTypeEnum.Modbus_Rtu)]
+        public LongTengReadFunctionCodeEnum longTengReadFunctionCode { get; set; }
+    }
+    public enum LongTengReadFunctionCodeEnum
+    {
+        主动=11,
+        被动=12
+    }
+}

@@ -1,0 +1,10 @@
+namespace Ixvino.IMR.Protocol
+{
+    public class LongTengSerialChannel: SerialChannel
+    {
+        public LongTengSerialChannel()
+        {
+
+        }
+    }
+}

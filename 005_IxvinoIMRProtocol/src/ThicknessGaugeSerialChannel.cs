@@ -1,0 +1,8 @@
+namespace Ixvino.IMR.Protocol
+{
+	public class ThicknessGaugeSerialChannel : SerialChannel
+	{
+		public ThicknessGaugeSerialChannel() {
+		}
+	}
+}

@@ -1,0 +1,14 @@
+using Ixvino.IMR.Protocol.Convention;
+using Ixvino.IMR.Protocol.Convention.Extensions;
+
+namespace Ixvino.IMR.Protocol
+{
+    public class VollmerAnalysisEthernetChannel : EthernetChannel
+    {
+        public string localIP { get; set; }
+        public int localPort { get; set; }
+
+        public int QueueLength { get; set; }
+
+    }
+}

@@ -1,0 +1,11 @@
+using Ixvino.IMR.Protocol;
+
+namespace Ixvino.IMR.Protocol
+{
+    public class AlarmLightSerialChannel : SerialChannel
+    {
+        public AlarmLightSerialChannel() : base()
+        {
+        }
+    }
+}

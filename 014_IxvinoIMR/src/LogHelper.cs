@@ -1,0 +1,103 @@
+/*
+ * Writes log messages through NLog and to the console, loading the NLog configuration lazily on
+ * the first call.
+ */
+using System;
+using System.Net;
+using System.Net.Sockets;
+using NLog;
+
+namespace Ixvino.IMR
+{
+    public class LogHelper
+    {
+        /// <summary>
+        /// True until InitLogFactory has run once; after that the configuration file is never read
+        /// again.
+        /// </summary>
+        static bool NLoginit = true;
+        static Logger Log = LogManager.GetCurrentClassLogger();
+
+        public static string processname;
+
+        public static IPEndPoint loghost;
+
+        private static void SendWithPipe(string msg, Exception ex)
+        {
+            
+        }
+
+        public static void Info(string msg, params object[] args)
+        {
+            InitLogFactory();
+            // msg is a format string here for NLog, the console and string.Format alike, so
+            // literal braces must be doubled or string.Format throws.
+            Log.Info(msg, args);
+
+            Console.WriteLine(msg, args);
+            SendWithPipe(string.Format(msg, args), null);
+        }
+        public static void Debug(string msg, params object[] args)
+        {
+            InitLogFactory();
+            Log.Debug(msg, args);
+
+            // Console output happens only when NLog has Debug enabled, the same setting that
+            // filters the NLog call itself.
+            if (Log.IsDebugEnabled)
+            {
+                Console.WriteLine(msg, args);
+                SendWithPipe(string.Format(msg, args), null);
+            }
+        }
+        public static void Error(Exception ex, string msg)
+        {
+            InitLogFactory();
+            Log.Error(ex, msg);
+           
+            Console.WriteLine(ex);
+            SendWithPipe(msg, ex);
+        }
+
+        public static void Error(Exception ex)
+        {
+            InitLogFactory();
+            // The exception's message doubles as the log message.
+            Log.Error(ex, ex.Message);
+
+            Console.WriteLine(ex);
+            SendWithPipe("", ex);
+        }
+
+        public static void Error(string msg , params object[] args)
+        {
+            InitLogFactory();
+            Log.Error(msg,args);
+
+            Console.WriteLine(msg,args);
+            SendWithPipe(string.Format(msg,args), null);
+        }
+
+        public static void Error(Exception ex, string msg, params object[] args)
+        {
+            Error(ex, string.Format(msg, args));    
+        }
+
+
+        private static void InitLogFactory()
+        {
+            if(NLoginit)
+            {
+                var configFile = System.IO.Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "NLog.xml");
+                // Without NLog.xml in the base directory, NLog keeps its default configuration,
+                // and the flag still flips so the check isn't repeated.
+                if(System.IO.File.Exists(configFile))
+                {
+                    LogManager.Configuration = new NLog.Config.XmlLoggingConfiguration(configFile);
+                }
+
+                NLoginit = false;
+            }
+        }
+    }
+}

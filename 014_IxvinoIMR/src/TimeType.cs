@@ -1,0 +1,34 @@
+namespace Ixvino.IMR
+{
+    /// <summary>
+	/// 时间枚举类
+	/// </summary>
+    public enum TimeType
+    {
+        /// <summary>
+        /// 年
+        /// </summary>
+        year,
+        /// <summary>
+        /// 月
+        /// </summary>
+        month,
+        /// <summary>
+        ///日
+        /// </summary>
+        day,
+        /// <summary>
+        /// 小时
+        /// </summary>
+        hour,
+        /// <summary>
+        /// 分钟
+        /// </summary>
+        minute,
+        /// <summary>
+        /// 年月日时分钟
+        /// </summary>
+        all
+    }
+
+}

@@ -1,0 +1,9 @@
+namespace Ixvino.IMR.Model.Message
+{
+    public enum ArchiveMethod
+    {
+        归档数据查询=1, 
+        报警记录查询=2,
+        报警记录查询按时间段=3
+    }
+}

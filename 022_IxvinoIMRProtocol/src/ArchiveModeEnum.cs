@@ -1,0 +1,9 @@
+namespace Ixvino.IMR.Protocol
+{
+    public enum ArchiveModeEnum
+    {
+        实时 = 0,
+        累计 =1
+    }
+
+}

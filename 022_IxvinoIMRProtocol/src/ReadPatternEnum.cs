@@ -1,0 +1,9 @@
+namespace Ixvino.IMR.Protocol
+{
+    public enum ReadPatternEnum
+    {
+        逐个读取 = 0,
+        批量读取 = 1
+    }
+
+}

@@ -1,0 +1,8 @@
+namespace Ixvino.IMR.Socket
+{
+    public interface ISerializeProvider
+    {
+        byte[] Serialize<T>(T message);
+        T Deserialize<T>(byte[] messageraw);
+    }
+}

@@ -1,0 +1,8 @@
+namespace Ixvino.IMR.Socket
+{
+    public enum SocketProtocolType
+    {
+        TCP,
+        UDP
+    }
+}

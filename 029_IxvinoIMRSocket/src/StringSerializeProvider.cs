@@ -1,0 +1,21 @@
+using System.Text;
+
+namespace Ixvino.IMR.Socket
+{
+    public class StringSerializeProvider : ISerializeProvider
+    {
+        public T Deserialize<T>(byte[] messageraw)
+        {
+            if (messageraw == null) messageraw = new byte[0];
+            var result = Encoding.UTF8.GetString(messageraw);
+            T re = (T)(object)result;
+            return re;
+        }
+
+        public byte[] Serialize<T>(T message)
+        {
+            var result = Encoding.UTF8.GetBytes(message.ToString());
+            return result;
+        }
+    }
+}

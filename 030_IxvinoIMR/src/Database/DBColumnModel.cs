@@ -1,0 +1,12 @@
+namespace Ixvino.IMR.Database
+{
+    public class DBColumnModel
+    {
+        public int cid { get; set; }
+        public string name { get; set; }
+        public string type { get; set; }
+        public int notnull { get; set; }
+        public string dflt_value { get; set; }
+        public int pk { get; set; }
+    }
+}

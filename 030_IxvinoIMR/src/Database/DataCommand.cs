@@ -1,0 +1,143 @@
+using Ixvino.IMR.Model;
+using Microsoft.EntityFrameworkCore;
+using System;
+using System.Collections.Generic;
+using System.Linq;
+using System.Reflection;
+
+namespace Ixvino.IMR.Database
+{
+    /// <summary>
+    /// 数据命令
+    /// </summary>
+    public class DataCommand
+    {
+        /// <summary>
+        /// 更新表数组
+        /// </summary>
+        public string[] toUpdateTables { get; set; }
+        /// <summary>
+        /// 动态程序集路径
+        /// </summary>
+        public string DirectoryName { get; set; }
+        /// <summary>
+        /// 更新数据
+        /// </summary>
+        /// <param name="newsdbfilename">新</param>
+        /// <param name="oldsdbfilename">老</param>
+        /// <returns></returns>
+        public bool ToUpdateData(string newsdbfilename, string oldsdbfilename)
+        {
+            var issaccess = false;
+            if (toUpdateTables == null) return issaccess;
+            if (toUpdateTables.Length == 0) return issaccess;
+            UpperDbContext oldcontext = null, newcontext = null;
+            //动态找到程序集
+            var asssembly = AssemblyFactory.GetAssembly(@"Ixvino.IMR.Model.dll", DirectoryName, true);
+            try
+            {
+                oldcontext = new UpperDbContext(oldsdbfilename);
+                newcontext = new UpperDbContext(newsdbfilename);
+                foreach (var item in toUpdateTables)
+                {
+                    var tableName = item.Trim();
+                    var prop = typeof(UpperDbContext).GetProperty(tableName);
+                    if (prop != null)
+                    {
+                        //删除原有
+                        var effectcount = oldcontext.Database.ExecuteSqlCommand("delete from " + tableName);
+                        //获取表中所有的列
+                        List<string> cols = new List<string>();
+                        using (var command = oldcontext.Database.GetDbConnection().CreateCommand())
+                        {
+                            command.CommandText = "PRAGMA table_info(" + tableName + ")";
+                            command.CommandType = System.Data.CommandType.Text;
+                            oldcontext.Database.OpenConnection();
+                            using (var reader = command.ExecuteReader())
+                            {
+                                while (reader.Read())
+                                {
+                                    cols.Add(reader["name"].ToString());
+                                }
+                            }
+                        }
+                        var colArray = cols.ToArray();
+                        //过滤掉新列
+                        var instance = asssembly.CreateInstance("Ixvino.IMR.Model." + tableName);
+                        if (instance != null)
+                        {
+                            var columns = instance.GetType().GetProperties();
+
+                            foreach (var col in columns)
+                            {
+                                if (!colArray.Contains(col.Name))
+                                {
+                                    if (col.PropertyType == typeof(int))
+                                    {
+                                        oldcontext.Database.ExecuteSqlCommand("ALTER TABLE " + tableName + " ADD COLUMN " + col.Name + " INTEGER; ");
+                                    }
+                                    else if (col.PropertyType == typeof(string))
+                                    {
+                                        oldcontext.Database.ExecuteSqlCommand("ALTER TABLE " + tableName + " ADD COLUMN " + col.Name + " TEXT; ");
+                                    }
+                                    else if (col.PropertyType == typeof(DateTime))
+                                    {
+                                        oldcontext.Database.ExecuteSqlCommand("ALTER TABLE " + tableName + " ADD COLUMN " + col.Name + " TEXT; ");
+                                    }
+                                    else if (col.PropertyType == typeof(double) || col.PropertyType == typeof(float))
+                                    {
+                                        oldcontext.Database.ExecuteSqlCommand("ALTER TABLE " + tableName + " ADD COLUMN " + col.Name + " NUMERIC; ");
+                                    }
+                                    else if (col.PropertyType == typeof(Guid))
+                                    {
+                                        oldcontext.Database.ExecuteSqlCommand("ALTER TABLE " + tableName + " ADD COLUMN " + col.Name + " BLOB; ");
+                                    }
+                                    else if (col.PropertyType.IsEnum) //枚举
+                                    {
+                                        oldcontext.Database.ExecuteSqlCommand("ALTER TABLE " + tableName + " ADD COLUMN " + col.Name + " INTEGER; ");
+                                    }
+                                }
+                            }
+                        }
+                        var data = prop.GetValue(newcontext, null) as System.Collections.Generic.IEnumerable<object>;
+                        var datalist = data.ToList();
+                        if (datalist != null)
+                        {
+                            var m = prop.PropertyType.GetMethod("Add");
+                            foreach (var item1 in datalist)
+                            {
+                                m.Invoke(prop.GetValue(oldcontext, null), new object[] { item1 });
+                            }
+                        }
+                    }
+                }
+
+                var effect = oldcontext.SaveChanges();
+                issaccess = effect > -1;
+                oldcontext.Dispose();
+                oldcontext = null;
+                newcontext.Dispose();
+                newcontext = null;
+                //释放程序集
+                AssemblyFactory.Unload();
+            }
+            catch
+            {
+
+            }
+            finally
+            {
+                if (newcontext != null)
+                {
+                    //释放程序集
+                    AssemblyFactory.Unload();
+                    newcontext.Dispose();
+                }
+                GC.Collect();
+                GC.WaitForPendingFinalizers();
+            }
+            return issaccess;
+
+        }
+    }
+}

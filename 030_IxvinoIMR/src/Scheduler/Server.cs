@@ -1,0 +1,412 @@
+using System;
+using System.Collections.Generic;
+using System.Linq;
+using System.Threading.Tasks;
+
+using IMR.Scheduler;
+using Ixvino.IMR.Helper;
+using Ixvino.IMR.Model;
+
+namespace Ixvino.IMR.Scheduler
+{
+    public class Server
+    {
+        private SchedulerCenter scheduler;
+        private string Dbfilepath;
+        public Server()
+        {
+            scheduler = SchedulerCenter.Instance;
+        }
+        #region 计划任务
+        public void Start(string dbfile)
+        {
+            List<KR_PROG> prog_list = new List<KR_PROG>();
+            List<KR_PROG_CODE> progcode_list = new List<KR_PROG_CODE>();
+            UpperDbContext updbContext = null;
+            Dbfilepath = dbfile;
+            LogHelper.Info("sdbfilepath：" + Dbfilepath);
+            try
+            {
+                updbContext = new UpperDbContext(Dbfilepath);
+                prog_list = updbContext.KR_PROG.Where(row => !row.DR && (row.STYPE == KR_PROG_STYPE.ITEM_TIME_TRIGGER_SCRIPT ||
+                row.STYPE == KR_PROG_STYPE.FILE_TIME_TRIGGER_SCRIPT || row.STYPE == KR_PROG_STYPE.ITEM_TRIGGER_SCRIPT || row.STYPE == KR_PROG_STYPE.FILE_TRIGGER_SCRIPT)).ToList();
+
+                progcode_list = updbContext.KR_PROG_CODE.Where(row => !row.DR).ToList();
+                foreach (KR_PROG prog in prog_list)
+                {
+
+                    var progcode = progcode_list.FirstOrDefault(row => row.PK == prog.PK);
+                    ScheduleEntity sche = new ScheduleEntity()
+                    {
+                        JobName = prog.SPROGCODE,
+                        JobGroup = "Script",
+                        IntervalSecond = prog.SWHILEDELAY == null ? null : prog.SWHILEDELAY / 1000,
+                        Cron = GetCronExpression(prog),
+                    };
+                    LogHelper.Info("Script Name: " + sche.JobName);
+                    if (prog.STYPE == KR_PROG_STYPE.FILE_TIME_TRIGGER_SCRIPT)
+                    {
+                        sche.TriggerType = TriggerTypeEnum.Cron;
+                        LogHelper.Info("CronExpression: " + sche.Cron);
+                    }
+                    string code = progcode.SCODE;
+                    RunSchedulerScriptAsync(sche, code).GetAwaiter().GetResult();
+                }
+
+
+                Server svr = new Server();
+                ScheduleEntity se = new ScheduleEntity()
+                {
+                    JobName = "归档变量",
+                    JobGroup = "Achive",
+                    IntervalSecond = 1,
+                };
+                LogHelper.Info("SchedulerJob Name: " + se.JobName);
+                svr.RunSchedulerAchiveAsync(se, global::IMR.Archive.ArchiveServer.ArchiveTimeTrigger).GetAwaiter().GetResult();
+
+                updbContext.Dispose();
+                GC.Collect();
+            }
+            catch (Exception ex)
+            {
+                Exception exception = new Exception("计划任务出错", ex);
+                throw exception;
+            }
+            finally
+            {
+                if (updbContext != null)
+                {
+                    updbContext.Dispose();
+                    GC.Collect();
+                }
+            }
+
+        }
+
+        public void ReStartScriptJob()
+        {
+            LogHelper.Info("从新加载C#脚本");
+            List<KR_PROG> prog_list = new List<KR_PROG>();
+            List<KR_PROG_CODE> progcode_list = new List<KR_PROG_CODE>();
+            UpperDbContext updbContext = null;
+            string sdbfilepath = Dbfilepath;
+            LogHelper.Info("sdbfilepath：" + sdbfilepath);
+            try
+            {
+                updbContext = new UpperDbContext(sdbfilepath);
+                prog_list = updbContext.KR_PROG.Where(row => !row.DR && (row.STYPE == KR_PROG_STYPE.ITEM_TIME_TRIGGER_SCRIPT ||
+                row.STYPE == KR_PROG_STYPE.FILE_TIME_TRIGGER_SCRIPT || row.STYPE == KR_PROG_STYPE.ITEM_TRIGGER_SCRIPT || row.STYPE == KR_PROG_STYPE.FILE_TRIGGER_SCRIPT)).ToList();
+
+                progcode_list = updbContext.KR_PROG_CODE.Where(row => !row.DR).ToList();
+                foreach (KR_PROG prog in prog_list)
+                {
+
+                    var progcode = progcode_list.FirstOrDefault(row => row.PK == prog.PK);
+                    string code = progcode.SCODE;
+
+                    ScheduleEntity sche = new ScheduleEntity()
+                    {
+                        JobName = prog.SPROGCODE,
+                        JobGroup = "Script",
+                        IntervalSecond = prog.SWHILEDELAY == null ? null : prog.SWHILEDELAY / 1000,
+                        Cron = GetCronExpression(prog)
+                    };
+                    LogHelper.Info("Script Name: " + sche.JobName);
+                    if (prog.STYPE == KR_PROG_STYPE.FILE_TIME_TRIGGER_SCRIPT)
+                    {
+                        sche.TriggerType = TriggerTypeEnum.Cron;
+                        LogHelper.Info("CronExpression: " + sche.Cron);
+                    }
+                    RunSchedulerScriptAsync(sche, code).GetAwaiter().GetResult();
+                }
+            }
+            catch (Exception ex)
+            {
+                Exception exception = new Exception("计划任务出错", ex);
+                throw exception;
+            }
+            finally
+            {
+                if (updbContext != null)
+                {
+                    updbContext.Dispose();
+                    GC.Collect();
+                }
+            }
+
+
+        }
+        #endregion
+        #region RunScheduler
+        /// <summary>
+        /// 启动
+        /// </summary>
+        /// <returns>The scheduler.</returns>
+        public async Task RunSchedulerAchiveAsync(ScheduleEntity scheduleEntity, System.Threading.TimerCallback timerCallback)
+        {
+            try
+            {
+                LogHelper.Info("Running Achive Job......");
+                await scheduler.AddScheduleAchiveJobAsync(scheduleEntity, timerCallback);
+            }
+            catch (TaskSchedulerException ex)
+            {
+                Console.WriteLine(ex);
+            }
+        }
+
+        public async Task RunSchedulerScriptAsync(ScheduleEntity scheduleEntity, string code)
+        {
+            try
+            {
+                LogHelper.Info("Running CSharpScript Job......");
+                await scheduler.AddScheduleScriptJobAsync(scheduleEntity, code);
+            }
+            catch (TaskSchedulerException ex)
+            {
+                Console.WriteLine(ex);
+            }
+        }
+        #endregion
+        /// <summary>
+        /// 生成CronExpression表达式
+        /// </summary>
+        /// <param name="prog"></param>
+        /// <returns></returns>
+        private static string GetCronExpression(KR_PROG prog)
+        {
+            string sCronExpreeion = "";
+            if (prog is null)
+                return null;
+
+            if (string.IsNullOrEmpty(prog.SPERIODTYPE.ToString()))
+                return null;
+            if (prog.SPERIODTYPE == KR_PROG_SPERIODTYPE.Min)
+            {
+
+                //Seconds
+                if (prog.SPERIODSECOND != null && !string.Empty.Equals(prog.SPERIODSECOND))
+                {
+                    sCronExpreeion += prog.SPERIODSECOND.ToString() + " ";
+                }
+                else
+                {
+                    sCronExpreeion += "0 ";
+                }
+
+                //Minutes
+                if (prog.SPERIODMINUTE != null && !string.Empty.Equals(prog.SPERIODMINUTE))
+                {
+                    sCronExpreeion += prog.SPERIODMINUTE.ToString() + " ";
+                }
+                else
+                {
+                    sCronExpreeion += "0 ";
+                }
+
+                //Hours
+                if (prog.SPERIODHOUR != null && !string.Empty.Equals(prog.SPERIODHOUR))
+                {
+                    sCronExpreeion += prog.SPERIODHOUR.Replace("|", ",").Remove(prog.SPERIODHOUR.Length - 1) + " ";
+                }
+                else
+                {
+                    sCronExpreeion += "* ";
+                }
+
+                //DayofMonth
+                sCronExpreeion += "* ";
+
+                //Month
+                sCronExpreeion += "* ";
+
+                //DayOfWeek
+                sCronExpreeion += "?";
+
+            }
+            if (prog.SPERIODTYPE == KR_PROG_SPERIODTYPE.Hour)
+            {
+                //Seconds
+                if (prog.SPERIODSECOND != null && !string.Empty.Equals(prog.SPERIODSECOND))
+                {
+                    sCronExpreeion += prog.SPERIODSECOND.ToString() + " ";
+                }
+                else
+                {
+                    sCronExpreeion += "0 ";
+                }
+
+                //Minutes
+                if (prog.SPERIODMINUTE != null && !string.Empty.Equals(prog.SPERIODMINUTE))
+                {
+                    sCronExpreeion += prog.SPERIODMINUTE.ToString() + " ";
+                }
+                else
+                {
+                    sCronExpreeion += "0 ";
+                }
+
+                //Hours
+                if (prog.SPERIODHOUR != null && !string.Empty.Equals(prog.SPERIODHOUR))
+                {
+                    sCronExpreeion += prog.SPERIODHOUR.Replace("|", ",").Remove(prog.SPERIODHOUR.Length - 1) + " ";
+                }
+                else
+                {
+                    sCronExpreeion += "* ";
+                }
+
+                //DayofMonth
+                if (prog.SPERIODDAY != null && !string.Empty.Equals(prog.SPERIODDAY))
+                {
+
+                    sCronExpreeion += prog.SPERIODDAY.Replace("|", ",").Remove(prog.SPERIODDAY.Length - 1) + " ";
+                    //最后一天
+                    if (sCronExpreeion.Contains("99"))
+                    {
+                        if (prog.SPERIODDAY.Length > 3)
+                        {
+                            LogHelper.Error(prog.SPROGCODE + "Cron错误，触发时间的每月最后一天不能和其它日期并存，计划任务不能正常运行");
+                        }
+                        sCronExpreeion = sCronExpreeion.Replace("99", "L");
+                    }
+                }
+                else
+                {
+                    sCronExpreeion += "* ";
+                }
+
+                //Month
+                sCronExpreeion += "* ";
+
+                //DayOfWeek
+                sCronExpreeion += "?";
+            }
+            if (prog.SPERIODTYPE == KR_PROG_SPERIODTYPE.Day)
+            {
+                //Seconds
+                if (prog.SPERIODSECOND != null && !string.Empty.Equals(prog.SPERIODSECOND))
+                {
+                    sCronExpreeion += prog.SPERIODSECOND.ToString() + " ";
+                }
+                else
+                {
+                    sCronExpreeion += "0 ";
+                }
+
+                //Minutes
+                if (prog.SPERIODMINUTE != null && !string.Empty.Equals(prog.SPERIODMINUTE))
+                {
+                    sCronExpreeion += prog.SPERIODMINUTE.ToString() + " ";
+                }
+                else
+                {
+                    sCronExpreeion += "0 ";
+                }
+
+                //Hours
+                if (prog.SPERIODHOUR != null && !string.Empty.Equals(prog.SPERIODHOUR))
+                {
+                    sCronExpreeion += prog.SPERIODHOUR.Replace("|", ",").Remove(prog.SPERIODHOUR.Length - 1) + " ";
+                }
+                else
+                {
+                    sCronExpreeion += "* ";
+                }
+
+                //DayofMonth
+                sCronExpreeion += "? ";
+
+                //Month
+                if (prog.SPERIODMONTH != null && !string.Empty.Equals(prog.SPERIODMONTH))
+                {
+                    sCronExpreeion += prog.SPERIODMONTH.Replace("|", ",").Remove(prog.SPERIODMONTH.Length - 1) + " ";
+                }
+                else
+                {
+                    sCronExpreeion += "* ";
+                }
+
+                //DayOfWeek
+                if (prog.SPERIODWEEK != null && !string.Empty.Equals(prog.SPERIODWEEK))
+                {
+                    sCronExpreeion += prog.SPERIODWEEK.Replace("|", ",").Remove(prog.SPERIODWEEK.Length - 1) + " ";
+                }
+                else
+                {
+                    sCronExpreeion += "*";
+                }
+            }
+            if (prog.SPERIODTYPE == KR_PROG_SPERIODTYPE.Week)
+            {
+                //Seconds
+                if (prog.SPERIODSECOND != null && !string.Empty.Equals(prog.SPERIODSECOND))
+                {
+                    sCronExpreeion += prog.SPERIODSECOND.ToString() + " ";
+                }
+                else
+                {
+                    sCronExpreeion += "0 ";
+                }
+
+                //Minutes
+                if (prog.SPERIODMINUTE != null && !string.Empty.Equals(prog.SPERIODMINUTE))
+                {
+                    sCronExpreeion += prog.SPERIODMINUTE.ToString() + " ";
+                }
+                else
+                {
+                    sCronExpreeion += "0 ";
+                }
+
+                //Hours
+                if (prog.SPERIODHOUR != null && !string.Empty.Equals(prog.SPERIODHOUR))
+                {
+                    sCronExpreeion += prog.SPERIODHOUR.Replace("|", ",").Remove(prog.SPERIODHOUR.Length - 1) + " ";
+                }
+                else
+                {
+                    sCronExpreeion += "* ";
+                }
+
+                //DayofMonth
+                if (prog.SPERIODDAY != null && !string.Empty.Equals(prog.SPERIODDAY))
+                {
+
+                    sCronExpreeion += prog.SPERIODDAY.Replace("|", ",").Remove(prog.SPERIODDAY.Length - 1) + " ";
+                    //最后一天
+                    if (sCronExpreeion.Contains("99"))
+                    {
+                        if (prog.SPERIODDAY.Length > 3)
+                        {
+                            LogHelper.Error(prog.SPROGCODE + "Cron错误，触发时间的每月最后一天不能和其它日期并存，计划任务不能正常运行");
+                        }
+                        sCronExpreeion = sCronExpreeion.Replace("99", "L");
+                    }
+                }
+                else
+                {
+                    sCronExpreeion += "* ";
+                }
+
+                //Month
+                if (prog.SPERIODMONTH != null && !string.Empty.Equals(prog.SPERIODMONTH))
+                {
+                    sCronExpreeion += prog.SPERIODMONTH.Replace("|", ",").Remove(prog.SPERIODMONTH.Length - 1) + " ";
+                }
+                else
+                {
+                    sCronExpreeion += "* ";
+                }
+
+                //DayOfWeek
+                sCronExpreeion += "?";
+            }
+            return sCronExpreeion;
+
+        }
+
+    }
+
+
+}

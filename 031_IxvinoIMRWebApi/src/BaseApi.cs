@@ -1,0 +1,114 @@
+using System;
+using System.Text;
+using System.IO;
+using Ixvino.IMR.Model;
+
+namespace Ixvino.IMR.WebApi
+{
+    public class BaseApi
+    {
+        public BaseApi()
+        {
+            if (!ModelBase.IsFinished)
+            {
+                ModelBase.Init();
+            }
+            db = new IMRDbContext();
+        }
+        /// <summary>
+        /// 设置程序运行目录
+        /// </summary>
+        /// <param name="assemblypath"></param>
+        public void SetAssemblyPath(string assemblypath)
+        {
+            this.AssemblyPath = assemblypath;
+        }
+        /// <summary>
+        /// 在非normal模式下运行中需明确操作用户信息
+        /// </summary>
+        /// <param name="lguser"></param>
+        public void TransmitLoginUser(LoginUser lguser)
+        {
+            loginuser = lguser;
+        }
+        /// <summary>
+        /// 在SiteRuntime.API中建立实例后需立刻传入LoginUser的值
+        /// </summary>
+        /// <param name="loginuserbuffer"></param>
+        /// <remarks>
+        /// 此方法建议在提交到API前在客户端SiteRuntim.API构造体里运行
+        /// </remarks>
+        public byte[] SetLoginUser(byte[] loginuserbuffer)
+        {
+            MemoryStream m = new MemoryStream(loginuserbuffer);
+            this.loginuser = ProtoBuf.Serializer.Deserialize<LoginUser>(m);
+            loginuser.LastActiveTime = DateTime.Now;
+            m.Dispose();
+            MemoryStream m2 = new MemoryStream();
+            ProtoBuf.Serializer.Serialize(m2, loginuser);
+            byte[] t = m2.ToArray();
+            m2.Dispose();
+            return t;
+        }
+        /// <summary>
+        /// 用户登录信息
+        /// </summary>
+        public LoginUser LoginUser
+        {
+            get
+            {
+                return loginuser;
+            }
+        }
+        LoginUser loginuser;
+        protected IMRDbContext db;
+        protected string AssemblyPath;
+
+        /// <summary>
+        /// 复制模型基类属性
+        /// </summary>
+        /// <param name="modelupdate"></param>
+        /// <param name="modeledited"></param>
+        public void CopyModel(ref ModelBase modelupdate, ref ModelBase modeledited)
+        {
+            Type mtype = modelupdate.GetType();
+            if (mtype != modeledited.GetType())
+                throw new Exception("CopyModel的参数类型不一致");
+        }
+        public void SendCommand(System.Net.IPEndPoint ip,MessageTypeEnum messagetype,string websocketsessionid,Guid sessionid,byte[] args)
+        {
+            System.Net.Sockets.UdpClient tempudp = new System.Net.Sockets.UdpClient();
+            byte[] head = new byte[] { ((byte)messagetype) };
+            byte[] sessionidbuffer = sessionid.ToByteArray();
+            byte[] websocketsessionidbuffer = System.Text.Encoding.ASCII.GetBytes(websocketsessionid);
+            if (args == null)
+                args = new byte[0];
+            byte[] sessionidlength = BitConverter.GetBytes(sessionidbuffer.Length);
+            byte[] websocketsessionidlength = BitConverter.GetBytes(websocketsessionidbuffer.Length);
+            byte[] arglength = BitConverter.GetBytes(args.Length);
+
+            byte[] tempbuffer = new byte[head.Length + sessionidlength.Length + websocketsessionidlength.Length + arglength.Length
+                + sessionidbuffer.Length + websocketsessionidbuffer.Length + args.Length];
+            int index = 0;
+            Buffer.BlockCopy(head, 0, tempbuffer, index, head.Length);
+            index += head.Length;
+            Buffer.BlockCopy(sessionidlength, 0, tempbuffer, index, sessionidlength.Length);
+            index += sessionidlength.Length;
+            Buffer.BlockCopy(websocketsessionidlength, 0, tempbuffer, index, websocketsessionidlength.Length);
+            index += websocketsessionidlength.Length;
+            Buffer.BlockCopy(arglength, 0, tempbuffer, index, arglength.Length);
+            index += arglength.Length;
+            Buffer.BlockCopy(sessionidbuffer, 0, tempbuffer, index, sessionidbuffer.Length);
+            index += sessionidbuffer.Length;
+            Buffer.BlockCopy(websocketsessionidbuffer, 0, tempbuffer, index, websocketsessionidbuffer.Length);
+            index += websocketsessionidbuffer.Length;
+            Buffer.BlockCopy(args, 0, tempbuffer, index, args.Length);
+
+
+            System.Threading.Tasks.Task.Run(async () =>
+            {
+                await tempudp.SendAsync(tempbuffer, tempbuffer.Length, ip);
+            });
+        }
+    }
+}

@@ -1,0 +1,73 @@
+using Microsoft.EntityFrameworkCore;
+using System.Data.Common;
+using System.IO;
+using Microsoft.Data.Sqlite;
+using Ixvino.IMR.Model;
+
+namespace Ixvino.IMR.WebApi
+{
+    public class IMRDbContext : DbContext
+    {
+        public IMRDbContext() { }
+
+        protected override void OnConfiguring(DbContextOptionsBuilder optionsBuilder)
+        {
+            SqliteConnectionStringBuilder builder = new SqliteConnectionStringBuilder();
+            builder.DataSource = Path.Combine(Directory.GetCurrentDirectory(), "data.sqlite");
+
+            SQLitePCL.Batteries_V2.Init();
+            var connection = new SqliteConnection(builder.ConnectionString);
+            optionsBuilder.UseSqlite(connection, x =>
+            {
+                x.SuppressForeignKeyEnforcement(true);
+            });
+        }
+
+
+        public IMRDbContext(DbContextOptions<IMRDbContext> options) : base(options)
+        {
+        }
+
+        public DbSet<KR_COMPANY> KR_COMPANY { get; set; }
+        public DbSet<KR_USER> KR_USER { get; set; }
+        public DbSet<KR_ROLE> KR_ROLE { get; set; }
+        public DbSet<KR_PROJECT> KR_PROJECT { get; set; }
+        public DbSet<KR_USER_PROJECT> KR_USER_PROJECT { get; set; }
+        public DbSet<KR_UPPER> KR_UPPER { get; set; }
+        public DbSet<KR_UPPER_ENTITY> KR_UPPER_ENTITY { get; set; }
+        public DbSet<KR_FOLDER> KR_FOLDER { get; set; }
+        public DbSet<KR_CHANNEL> KR_CHANNEL { get; set; }
+        public DbSet<KR_DEVICE> KR_DEVICE { get; set; }
+        public DbSet<KR_USER_ROLE> KR_USER_ROLE { get; set; }
+        public DbSet<KR_PROTOCOL> KR_PROTOCOL { get; set; }
+        public DbSet<KR_PROTOCOL_CONFIG> KR_PROTOCOL_CONFIG { get; set; }
+        public DbSet<KR_PAGE> KR_PAGE { get; set; }
+        public DbSet<KR_PAGE_CONTENT> KR_PAGE_CONTENT { get; set; }
+        public DbSet<KR_PAGE_EVENT> KR_PAGE_EVENT { get; set; }
+
+        public DbSet<KR_DB> KR_DB { get; set; }
+        public DbSet<KR_PROG> KR_PROG { get; set; }
+        public DbSet<KR_PROG_CODE> KR_PROG_CODE { get; set; }
+        public DbSet<KR_VARIABLE> KR_VARIABLE { get; set; }
+
+        public DbSet<KR_POWER> KR_POWER { get; set; }
+        public DbSet<KR_ROLE_POWER> KR_ROLE_POWER { get; set; }
+        public DbSet<KR_DEPARTMENT> KR_DEPARTMENT { get; set; }
+        public DbSet<KR_UPPER_ENTITY_LIMIT> KR_UPPER_ENTITY_LIMIT { get; set; }
+     
+
+        public DbSet<KR_DEVICE_TEMP> KR_DEVICE_TEMP { get; set; }
+
+        public DbSet<KR_DEVICE_TEMP_VARIABLE> KR_DEVICE_TEMP_VARIABLE { get; set; }
+
+        public DbSet<KR_WIDGET> KR_WIDGET { get; set; }
+        public DbSet<KR_PROTOCOL_TEMPLATE> KR_PROTOCOL_TEMPLATE { get; set; }
+
+        public DbSet<KR_PAGE_TEMPLATE> KR_PAGE_TEMPLATE { get; set; }
+        public DbSet<KR_PAGE_TEMPLATE_CONTENT> KR_PAGE_TEMPLATE_CONTENT { get; set; }
+
+        public DbSet<KR_PAGE_TEMPLATE_EVENT> KR_PAGE_TEMPLATE_EVENT { get; set; }
+
+        public DbSet<KR_SMS> KR_SMS { get; set; }
+    }
+}
