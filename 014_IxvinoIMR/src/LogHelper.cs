@@ -30,24 +30,25 @@ namespace Ixvino.IMR
         public static void Info(string msg, params object[] args)
         {
             InitLogFactory();
-            // msg is a format string here for NLog, the console and string.Format alike, so
-            // literal braces must be doubled or string.Format throws.
-            Log.Info(msg, args);
+            // msg is a format string only when args are given; without args it is taken as it is.
+            msg = Format(msg, args);
+            Log.Info(msg);
 
-            Console.WriteLine(msg, args);
-            SendWithPipe(string.Format(msg, args), null);
+            Console.WriteLine(msg);
+            SendWithPipe(msg, null);
         }
         public static void Debug(string msg, params object[] args)
         {
             InitLogFactory();
-            Log.Debug(msg, args);
+            msg = Format(msg, args);
+            Log.Debug(msg);
 
             // Console output happens only when NLog has Debug enabled, the same setting that
             // filters the NLog call itself.
             if (Log.IsDebugEnabled)
             {
-                Console.WriteLine(msg, args);
-                SendWithPipe(string.Format(msg, args), null);
+                Console.WriteLine(msg);
+                SendWithPipe(msg, null);
             }
         }
         public static void Error(Exception ex, string msg)
@@ -72,15 +73,21 @@ namespace Ixvino.IMR
         public static void Error(string msg , params object[] args)
         {
             InitLogFactory();
-            Log.Error(msg,args);
+            msg = Format(msg, args);
+            Log.Error(msg);
 
-            Console.WriteLine(msg,args);
-            SendWithPipe(string.Format(msg,args), null);
+            Console.WriteLine(msg);
+            SendWithPipe(msg, null);
         }
 
         public static void Error(Exception ex, string msg, params object[] args)
         {
-            Error(ex, string.Format(msg, args));    
+            Error(ex, Format(msg, args));    
+        }
+
+        private static string Format(string msg, object[] args)
+        {
+            return args == null || args.Length == 0 ? msg : string.Format(msg, args);
         }
 
 

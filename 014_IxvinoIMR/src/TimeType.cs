@@ -28,7 +28,11 @@ namespace Ixvino.IMR
         /// <summary>
         /// 年月日时分钟
         /// </summary>
-        all
+        all,
+        /// <summary>
+        /// 不分组，原始数据
+        /// </summary>
+        NONE
     }
 
 }

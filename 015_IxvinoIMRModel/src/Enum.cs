@@ -13,7 +13,10 @@ namespace Ixvino.IMR.Model
 
         MONGODB,
 
-        ORACLE
+        ORACLE,
+
+        // 其他文件中的写法
+        SqlServer = SQLSERVER, SQlServer = SQLSERVER, MySql = MYSQL, SQLite = SQLITE, Sqlite = SQLITE, MongoDB = MONGODB, MONGO = MONGODB, _3_ = MONGODB, Oracle = ORACLE
     }
 
 
@@ -22,7 +25,8 @@ namespace Ixvino.IMR.Model
     {
         节点=1,
         页面=2,
-        混合=3
+        混合=3,
+        按钮=4
     }
 
 
@@ -31,8 +35,8 @@ namespace Ixvino.IMR.Model
     {
         组织管理权限=1,
         项目管理权限=2,
-        自定义权限=3
-
+        自定义权限=3,
+        编辑工具=自定义权限
     }
 
 
@@ -60,6 +64,9 @@ namespace Ixvino.IMR.Model
         天,
         周,
         月,
+
+        // 调度代码中的写法：按小时、天、周、月执行
+        Min = 小时, Hour = 天, Day = 周, Week = 月
     }
 
 
@@ -75,6 +82,11 @@ namespace Ixvino.IMR.Model
         CSharpScriptCondition,
         CSharpScriptPeriod,
         CSharpScriptPolling,
+        数据页面,
+
+        // 其他文件中的写法
+        UseLib = JavaScript, FILE_TIME_TRIGGER_SCRIPT = CSharpScriptPeriod, ITEM_TIME_TRIGGER_SCRIPT = CSharpScriptPolling,
+        ITEM_TRIGGER_SCRIPT = CSharpScriptCondition, FILE_TRIGGER_SCRIPT = CSharpScriptNone
     }
 
 
@@ -88,7 +100,10 @@ namespace Ixvino.IMR.Model
         正常=2,
         异常=3,
         停用=4,
-        待延期=5
+        待延期=5,
+
+        // 其他文件中的写法
+        UNACTIVATED = 待激活, Unactivated = 待激活, LIMITEDPERIOD = 正常, Activated = 正常, Valid = 正常, EXCEPTION = 异常, DISABLED = 停用, EXPIRE = 待延期
     }
 
 
@@ -104,7 +119,9 @@ namespace Ixvino.IMR.Model
         项目开发人员=4,
         项目浏览人员=5,
 
-
+        // 其他文件中的写法
+        PTGLY = 智雨管理员, ADMIN = 智雨管理员, 系统管理员 = 智雨管理员, administrator = 智雨管理员, IMR = 智雨运维人员, ADMIN_SHADOW = 智雨运维人员, 监控 = 智雨运维人员,
+        LxUser = 公司管理员, UPPER = 项目管理员, developer = 项目开发人员, 用户 = 项目浏览人员
     }
 
     [ProtoContract]
@@ -112,7 +129,7 @@ namespace Ixvino.IMR.Model
     {
         实时,
         累计,
-
+        REAL = 实时, ACC = 累计
     }
 
     [ProtoContract]
@@ -120,7 +137,8 @@ namespace Ixvino.IMR.Model
     {
         秒 = 0,
         分钟,
-        小时
+        小时,
+        S = 秒, SECOND = 秒, SEC = 秒, M = 分钟, MINUTE = 分钟, MIN = 分钟, H = 小时, HOUR = 小时
     }
 
     [ProtoContract]
@@ -138,7 +156,12 @@ namespace Ixvino.IMR.Model
         INT,
         ULONG,
         LONG,
-        BYTE
+        BYTE,
+        错误性质 = 98,
+        NONE = 99,
+
+        // 其他文件中的写法
+        bool变量 = BOOL, String = STRING, byte变量 = BYTE, 整数 = INT, 四字节实数 = FLOAT, 时间 = DATE, CHAR = STRING
     }
 
     [ProtoContract]
@@ -147,9 +170,11 @@ namespace Ixvino.IMR.Model
         协议变量=1,
         内部变量,
 
-        报警变量
+        报警变量,
 
-
+        // 其他文件中的写法；EnumSystem、Variable 不是任何一类变量，只用来排除
+        _1_ = 协议变量, _2_ = 内部变量, _3_ = 报警变量, EnumDevice = 协议变量, EnumValueFolder = 内部变量, Alarm = 报警变量, ALARM = 报警变量, 报警 = 报警变量,
+        EnumSystem = 0, Variable = 0
     }
 
 
@@ -162,8 +187,8 @@ namespace Ixvino.IMR.Model
         数据库,
         协议变量,
         报警变量,
-        内部变量
-
+        内部变量,
+        PAGE = 页面, ALARM_VARIABLE = 报警变量, RUNNING_VARIABLE = 内部变量
     }
 
 
@@ -178,7 +203,7 @@ namespace Ixvino.IMR.Model
             NEWPAGE=3, 
          
             MOBILEPAGE,
-
+        INDEX = HTML
     }
 
     [ProtoContract]
@@ -223,7 +248,8 @@ namespace Ixvino.IMR.Model
     
              MOUSEWHEELEVENT ,
     
-             SRCOLLEVENT
+             SRCOLLEVENT,
+        ClickEvent = CLICK, LoadEvent = LOADED, ValueChangedEvent = VALUECHANGE, InputValueChangedEvent = INPUTVALUECHANGEEVENT
     }
 
     [ProtoContract]
@@ -234,7 +260,8 @@ namespace Ixvino.IMR.Model
         WIDGET_RIGHT_CLICK, 
         COMMON_RIGHT_CLICK,
         NEW_WIDGET,
-        WIDGET_SETUP
+        WIDGET_SETUP,
+        动态组件 = NEW_WIDGET
     }
 
 

@@ -3,7 +3,6 @@ using System.ComponentModel.DataAnnotations.Schema;
 using ProtoBuf;
 using ProtoBuf.Meta;
 using Ixvino.IMR.Model;
-using Ixvino.IMR.Model.Enums;
 
 namespace Ixvino.IMR.Model
 {

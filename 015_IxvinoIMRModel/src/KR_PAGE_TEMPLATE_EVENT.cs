@@ -2,7 +2,6 @@ using System;
 using ProtoBuf;
 using ProtoBuf.Meta;
 using Ixvino.IMR.Model;
-using Ixvino.IMR.Model.Enums;
 
 namespace Ixvino.IMR.Model
 {

@@ -2,7 +2,6 @@ using System;
 using ProtoBuf;
 using ProtoBuf.Meta;
 using Ixvino.IMR.Model;
-using Ixvino.IMR.Model.Enums;
 using System.Linq.Expressions;
 
 namespace Ixvino.IMR.Model

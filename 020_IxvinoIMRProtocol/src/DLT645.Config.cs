@@ -1,14 +1,6 @@
 namespace Ixvino.IMR.Protocol
 {
     /// <summary>
-    /// 以太网协议类型
-    /// </summary>
-    public enum EthernetTypeEnum
-    {
-        TCP协议
-    }
-
-    /// <summary>
     /// DLT645读取功能码
     /// </summary>
     public enum DLTReadFunctionCodeEnum

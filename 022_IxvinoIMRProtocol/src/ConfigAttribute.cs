@@ -14,10 +14,10 @@ namespace Ixvino.IMR.Protocol
         /// <summary>
         /// Arguments are stored as given, so a null label comes back unchanged from Label.
         /// </summary>
-        public ConfigAttribute(string label,ChannelTypeEnum group)
+        public ConfigAttribute(string label,ChannelTypeEnum channelType)
         {
             this.label = label;
-            this.group = group;
+            this.group = channelType;
         }
         public string Label
         {

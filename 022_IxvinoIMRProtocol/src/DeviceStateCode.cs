@@ -4,7 +4,8 @@ namespace Ixvino.IMR.Protocol
     {
         正常 = 0,
         超时 = 1,
-        通讯错误 = 2,
+        通讯异常 = 2,
+        数据异常 = 3,
         未知 = 99
     }
 

@@ -1,4 +1,3 @@
-using Ixvino.IMR.Helper;
 using System;
 using System.Threading;
 

@@ -1,4 +1,3 @@
-using Ixvino.IMR.Helper;
 using Ixvino.IMR.Protocol;
 
 namespace Ixvino.IMR.Protocol

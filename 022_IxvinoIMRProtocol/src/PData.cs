@@ -1,4 +1,4 @@
-using ProtoBuf;
+using System;
 
 namespace Ixvino.IMR.Protocol
 {
@@ -18,8 +18,12 @@ namespace Ixvino.IMR.Protocol
         ULONG = 10,
         LONG = 11,
         UINT8 = 12,
-        INT8 = 13
+        INT8 = 13,
 
+        // 其他文件中的写法
+        Bool = BOOL, Boolean = BOOL, BOOLEAN = BOOL, Bit = BOOL, TypeAlertBool = BOOL, Byte = UINT8, BYTE = UINT8, SByte = INT8, Sbyte = INT8,
+        UShort = WORD, Ushort = WORD, UInt16 = WORD, Short = SHORT, Int16 = SHORT, SmallInt = SHORT, UInt32 = DWORD, Uint = DWORD, UINT = DWORD,
+        Int = INT, Int32 = INT, ULong = ULONG, Ulong = ULONG, Long = LONG, Float = FLOAT, Floating = FLOAT, Real = FLOAT, Double = DOUBLE, Date = DATE, String = STRING, Char = STRING
     }
 
     /// <summary>
@@ -32,8 +36,28 @@ namespace Ixvino.IMR.Protocol
         报警变量 = 3
     }
 
-
-   
-
-
+    /// <summary>
+    /// 一个点位的数据：定义（由部署的变量填入）和当前值
+    /// </summary>
+    public class PData
+    {
+        public Guid PK { get; set; }
+        public string Name { get; set; }
+        public string FullName { get; set; }
+        public string Address { get; set; }
+        public ValueTypeEnum Type { get; set; }
+        public VARCATEGORY Category { get; set; }
+        public string Formular { get; set; }
+        public string AlarmMessage { get; set; }
+        public string RelieveMessage { get; set; }
+        public ArchiveModeEnum SARCHIVEMODE { get; set; }
+        public int? IUPDATEPERIOD { get; set; }
+        public object Value { get; set; }
+        public object RawValue { get; set; }
+        public object CalcValue { get; set; }
+        public ReturnQualityEnum Quality { get; set; } = ReturnQualityEnum.UNKNOWN;
+        public DateTime? Timestamp { get; set; }
+        public int ErrorCode { get; set; }
+        public string Message { get; set; }
+    }
 }

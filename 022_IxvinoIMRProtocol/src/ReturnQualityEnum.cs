@@ -1,5 +1,3 @@
-using ProtoBuf;
-
 namespace Ixvino.IMR.Protocol
 {
     /// <summary>
@@ -13,8 +11,10 @@ namespace Ixvino.IMR.Protocol
         PROTOCOLERROR,
         TYPEERROR,
         TIMEOUT,
-        UNKNOWN
+        UNKNOWN,
 
+        // 其他文件中的写法
+        CORRECT = GOOD, OK = GOOD, Good = GOOD, Sucess = GOOD, Normal = GOOD, NOVALUE = BAD, WRONG = TYPEERROR
     }
 
 }

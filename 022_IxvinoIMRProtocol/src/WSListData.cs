@@ -32,11 +32,11 @@ namespace Ixvino.IMR.Protocol
             }
         }
 
-        public static PDataMessage FromBinary(byte[] buffer)
+        public static PDataWebSocketList FromBinary(byte[] buffer)
         {
             using (var ms = new MemoryStream(buffer))
             {
-                return ProtoBuf.Serializer.Deserialize<PDataMessage>(ms);
+                return ProtoBuf.Serializer.Deserialize<PDataWebSocketList>(ms);
             }
         }
 
@@ -71,6 +71,59 @@ namespace Ixvino.IMR.Protocol
             }
         }
 
+        public static PDataWebSocket FromBinary(byte[] buffer)
+        {
+            using (var ms = new MemoryStream(buffer))
+            {
+                return ProtoBuf.Serializer.Deserialize<PDataWebSocket>(ms);
+            }
+        }
+
+    }
+
+    [ProtoContract]
+    public class PDataMessage
+    {
+        public PDataMessage()
+        {
+
+        }
+
+        public PDataMessage(PData data)
+        {
+            this.PK = data.PK;
+            this.FullName = data.FullName;
+            this.Type = data.Type;
+            this.Value = data.Value?.ToString();
+            this.CalcValue = data.CalcValue?.ToString();
+            this.Quality = data.Quality;
+            this.TimeStamp = data.Timestamp ?? DateTime.Now;
+        }
+
+        [ProtoMember(1)]
+        public Guid PK { get; set; }
+        [ProtoMember(2)]
+        public string FullName { get; set; }
+        [ProtoMember(3)]
+        public ValueTypeEnum Type { get; set; }
+        [ProtoMember(4)]
+        public string Value { get; set; }
+        [ProtoMember(5)]
+        public string CalcValue { get; set; }
+        [ProtoMember(6)]
+        public ReturnQualityEnum Quality { get; set; }
+        [ProtoMember(7)]
+        public DateTime TimeStamp { get; set; }
+
+        public byte[] ToBinary()
+        {
+            using (var ms = new MemoryStream())
+            {
+                ProtoBuf.Serializer.Serialize<PDataMessage>(ms, this);
+                return ms.ToArray();
+            }
+        }
+
         public static PDataMessage FromBinary(byte[] buffer)
         {
             using (var ms = new MemoryStream(buffer))
@@ -78,7 +131,6 @@ namespace Ixvino.IMR.Protocol
                 return ProtoBuf.Serializer.Deserialize<PDataMessage>(ms);
             }
         }
-
     }
 
 

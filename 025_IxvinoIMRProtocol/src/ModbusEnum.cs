@@ -37,9 +37,4 @@ namespace Ixvino.IMR.Protocol
         长链接,
         短链接
     }
-    public enum EthernetTypeEnum
-    {
-        UDP协议,
-        TCP协议,
-    }
 }

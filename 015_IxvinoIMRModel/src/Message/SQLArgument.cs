@@ -7,14 +7,16 @@ namespace Ixvino.IMR.Model.Message
     public enum FetchTypeEnum
     {
         整体,
-        逐行
+        逐行,
+        Once = 整体
     }
     public enum OperationTypeEnum
     {
         insert,
         delete,
         update,
-        select
+        select,
+        Insert = insert, Delete = delete, Update = update, Select = select
     }
 
     [ProtoContract]
