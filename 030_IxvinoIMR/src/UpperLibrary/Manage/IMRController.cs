@@ -860,9 +860,9 @@ namespace Ixvino.IMR.UpperLibrary.Manage
         public ActionResult ConnectorPost(string folder, string subFolder, HttpRequest request)
         {
             string skyDrivepath = SkyDrivepath;//临时映射地址，为了统一存储文件的位置
-            if (!Directory.Exists(skyDrivepath + @"\Files\" + folder))
+            if (!Directory.Exists(Path.Combine(skyDrivepath, "Files", folder)))
             {
-                Directory.CreateDirectory(skyDrivepath + @"\Files\" + folder);
+                Directory.CreateDirectory(Path.Combine(skyDrivepath, "Files", folder));
             }
             Assembly assembly = AssemblyFactory.GetAssembly("Ixvino.IMR.UpperFile.dll", Server.spath, false);
             object fileSystemDriver = assembly.CreateInstance("Ixvino.IMR.UpperFile.FileSystemDriver");
@@ -874,7 +874,7 @@ namespace Ixvino.IMR.UpperLibrary.Manage
             MethodInfo DeserlizeListMethod = o1.GetType().GetMethod("detoList");
             if (!string.IsNullOrEmpty(subFolder))
             {
-                object DeserlizeListResult = DeserlizeListMethod.Invoke(o1, new object[2] { subFolder, skyDrivepath + @"\Files\" + folder });
+                object DeserlizeListResult = DeserlizeListMethod.Invoke(o1, new object[2] { subFolder, Path.Combine(skyDrivepath, "Files", folder) });
                 fileSystemDriver.GetType().GetProperty("list1").SetValue(fileSystemDriver, DeserlizeListResult, null);
             }
             else
@@ -985,9 +985,9 @@ namespace Ixvino.IMR.UpperLibrary.Manage
         public ActionResult ConnectorGet(string folder, string subFolder, HttpRequest request)
         {
             string skyDrivepath = SkyDrivepath;//临时映射地址，为了统一存储文件的位置
-            if (!Directory.Exists(skyDrivepath + @"\Files\" + folder))
+            if (!Directory.Exists(Path.Combine(skyDrivepath, "Files", folder)))
             {
-                Directory.CreateDirectory(skyDrivepath + @"\Files\" + folder);
+                Directory.CreateDirectory(Path.Combine(skyDrivepath, "Files", folder));
             }
             Assembly assembly = AssemblyFactory.GetAssembly("Ixvino.IMR.UpperFile.dll", Server.spath, false);
             object fileSystemDriver = assembly.CreateInstance("Ixvino.IMR.UpperFile.FileSystemDriver");
@@ -999,7 +999,7 @@ namespace Ixvino.IMR.UpperLibrary.Manage
             MethodInfo DeserlizeListMethod = o1.GetType().GetMethod("detoList");
             if (!string.IsNullOrEmpty(subFolder))
             {
-                object DeserlizeListResult = DeserlizeListMethod.Invoke(o1, new object[2] { subFolder, skyDrivepath + @"\Files\" + folder });
+                object DeserlizeListResult = DeserlizeListMethod.Invoke(o1, new object[2] { subFolder, Path.Combine(skyDrivepath, "Files", folder) });
                 fileSystemDriver.GetType().GetProperty("list1").SetValue(fileSystemDriver, DeserlizeListResult, null);
             }
             else
