@@ -1,0 +1,253 @@
+using System;
+using System.IO;
+using System.Text;
+
+namespace Ixvino.IMR.DataService
+{
+    /// <summary>
+    /// How a Modbus PDU travels: Tcp = MBAP header, Rtu = station + PDU + CRC-16, Ascii = ':' hex(station + PDU + LRC) CRLF.
+    /// </summary>
+    public enum ModbusFraming { Tcp, Rtu, Ascii }
+
+    /// <summary>
+    /// Modbus requests, responses and their frames, shared by the TCP and serial clients.
+    /// Addresses are zero-based decimal; a prefix "x=N;" picks function code N for a read.
+    /// </summary>
+    public static class ModbusFrame
+    {
+        /// <summary>CRC-16/MODBUS (poly 0xA001 reflected, init 0xFFFF); sent low byte first.</summary>
+        public static ushort Crc16(byte[] data, int offset, int count)
+        {
+            ushort crc = 0xFFFF;
+            for (int i = offset; i < offset + count; i++)
+            {
+                crc ^= data[i];
+                for (int k = 0; k < 8; k++)
+                    crc = (crc & 1) != 0 ? (ushort)((crc >> 1) ^ 0xA001) : (ushort)(crc >> 1);
+            }
+            return crc;
+        }
+
+        /// <summary>LRC: two's complement of the byte sum.</summary>
+        public static byte Lrc(byte[] data, int offset, int count)
+        {
+            byte sum = 0;
+            for (int i = offset; i < offset + count; i++) sum += data[i];
+            return (byte)(-sum);
+        }
+
+        public static ushort ParseAddress(string address, ref byte function)
+        {
+            foreach (var part in address.Split(';'))
+            {
+                if (part.StartsWith("x=")) function = byte.Parse(part.Substring(2));
+                else if (part.Trim().Length > 0) return ushort.Parse(part.Trim());
+            }
+            throw new FormatException("地址为空: " + address);
+        }
+
+        public static byte[] Request(byte function, ushort address, ushort value) =>
+            new byte[] { function, (byte)(address >> 8), (byte)address, (byte)(value >> 8), (byte)value };
+
+        public static byte[] WriteRegistersRequest(ushort address, byte[] values)
+        {
+            var pdu = new byte[6 + values.Length];
+            pdu[0] = 0x10;
+            pdu[1] = (byte)(address >> 8); pdu[2] = (byte)address;
+            pdu[3] = (byte)(values.Length / 2 >> 8); pdu[4] = (byte)(values.Length / 2);
+            pdu[5] = (byte)values.Length;
+            Array.Copy(values, 0, pdu, 6, values.Length);
+            return pdu;
+        }
+
+        public static byte[] Pack(ModbusFraming framing, ushort transaction, byte station, byte[] pdu)
+        {
+            var adu = new byte[pdu.Length + 1];
+            adu[0] = station;
+            Array.Copy(pdu, 0, adu, 1, pdu.Length);
+            switch (framing)
+            {
+                case ModbusFraming.Tcp:
+                    var tcp = new byte[adu.Length + 6];
+                    tcp[0] = (byte)(transaction >> 8); tcp[1] = (byte)transaction;
+                    tcp[4] = (byte)(adu.Length >> 8); tcp[5] = (byte)adu.Length;
+                    Array.Copy(adu, 0, tcp, 6, adu.Length);
+                    return tcp;
+                case ModbusFraming.Rtu:
+                    var rtu = new byte[adu.Length + 2];
+                    Array.Copy(adu, rtu, adu.Length);
+                    var crc = Crc16(adu, 0, adu.Length);
+                    rtu[adu.Length] = (byte)crc; rtu[adu.Length + 1] = (byte)(crc >> 8);
+                    return rtu;
+                default:
+                    var text = new StringBuilder(":");
+                    foreach (var b in adu) text.Append(b.ToString("X2"));
+                    text.Append(Lrc(adu, 0, adu.Length).ToString("X2")).Append("\r\n");
+                    return Encoding.ASCII.GetBytes(text.ToString());
+            }
+        }
+
+        /// <summary>
+        /// Reads one frame and returns station + PDU (checksum checked); transaction is the MBAP id for Tcp.
+        /// request tells whether a master's request (true) or a slave's response (false) is expected, for RTU lengths.
+        /// </summary>
+        public static byte[] Receive(ModbusFraming framing, Stream stream, bool request, out ushort transaction)
+        {
+            transaction = 0;
+            switch (framing)
+            {
+                case ModbusFraming.Tcp:
+                    {
+                        var head = ReadExact(stream, 6);
+                        transaction = (ushort)(head[0] << 8 | head[1]);
+                        return ReadExact(stream, head[4] << 8 | head[5]);
+                    }
+                case ModbusFraming.Rtu:
+                    {
+                        var head = ReadExact(stream, 3);
+                        int fc = head[1], total;
+                        if (!request && (fc & 0x80) != 0) total = 5;
+                        else if (!request && fc <= 4) total = 5 + head[2];
+                        else if (request && (fc == 15 || fc == 16))
+                        {
+                            head = Concat(head, ReadExact(stream, 4));
+                            total = 9 + head[6];
+                        }
+                        else total = 8;
+                        var frame = Concat(head, ReadExact(stream, total - head.Length));
+                        var crc = Crc16(frame, 0, total - 2);
+                        if (frame[total - 2] != (byte)crc || frame[total - 1] != (byte)(crc >> 8))
+                            throw new InvalidDataException("CRC校验失败");
+                        return frame.AsSpan(0, total - 2).ToArray();
+                    }
+                default:
+                    {
+                        int c;
+                        while ((c = stream.ReadByte()) != ':')
+                            if (c < 0) throw new EndOfStreamException();
+                        var text = new StringBuilder();
+                        while ((c = stream.ReadByte()) != '\n')
+                        {
+                            if (c < 0) throw new EndOfStreamException();
+                            if (c != '\r') text.Append((char)c);
+                        }
+                        var frame = Convert.FromHexString(text.ToString());
+                        if (frame.Length < 3 || Lrc(frame, 0, frame.Length - 1) != frame[frame.Length - 1])
+                            throw new InvalidDataException("LRC校验失败");
+                        return frame.AsSpan(0, frame.Length - 1).ToArray();
+                    }
+            }
+        }
+
+        /// <summary>
+        /// Checks a response PDU against its request: an exception response (function | 0x80) becomes a failure.
+        /// </summary>
+        public static OperateResult<byte[]> Check(byte[] request, byte[] response)
+        {
+            if (response.Length >= 2 && response[0] == (request[0] | 0x80))
+                return new OperateResult<byte[]>("Modbus异常码 " + response[1]) { ErrorCode = response[1] };
+            if (response.Length < 2 || response[0] != request[0])
+                return new OperateResult<byte[]>("功能码不符");
+            return OperateResult<byte[]>.Ok(response);
+        }
+
+        private static byte[] ReadExact(Stream stream, int count)
+        {
+            var buffer = new byte[count];
+            for (int got = 0, n; got < count; got += n)
+                if ((n = stream.Read(buffer, got, count - got)) <= 0) throw new EndOfStreamException("连接已断开");
+            return buffer;
+        }
+
+        private static byte[] Concat(byte[] a, byte[] b)
+        {
+            var r = new byte[a.Length + b.Length];
+            Array.Copy(a, r, a.Length);
+            Array.Copy(b, 0, r, a.Length, b.Length);
+            return r;
+        }
+    }
+
+    /// <summary>
+    /// The Modbus master requests on top of one exchange (PDU out, PDU back), for every transport.
+    /// </summary>
+    public abstract class ModbusMasterBase
+    {
+        public byte Station { get; set; } = 1;
+
+        /// <summary>Sends one request PDU to Station and returns the response PDU; throws on a transport error.</summary>
+        protected abstract byte[] Exchange(byte[] pdu);
+
+        private OperateResult<byte[]> Send(byte[] pdu)
+        {
+            try
+            {
+                return ModbusFrame.Check(pdu, Exchange(pdu));
+            }
+            catch (Exception ex)
+            {
+                return new OperateResult<byte[]>(ex.Message);
+            }
+        }
+
+        protected OperateResult<bool[]> ReadBits(string address, ushort length, byte function)
+        {
+            try
+            {
+                var start = ModbusFrame.ParseAddress(address, ref function);
+                var r = Send(ModbusFrame.Request(function, start, length));
+                if (!r.IsSuccess) return new OperateResult<bool[]>(r.Message) { ErrorCode = r.ErrorCode };
+                var bits = new bool[length];
+                for (int i = 0; i < length; i++) bits[i] = (r.Content[2 + i / 8] & (1 << (i % 8))) != 0;
+                return OperateResult<bool[]>.Ok(bits);
+            }
+            catch (Exception ex)
+            {
+                return new OperateResult<bool[]>(ex.Message);
+            }
+        }
+
+        protected OperateResult<byte[]> ReadRegisters(string address, ushort length, byte function)
+        {
+            try
+            {
+                var start = ModbusFrame.ParseAddress(address, ref function);
+                var r = Send(ModbusFrame.Request(function, start, length));
+                if (!r.IsSuccess) return r;
+                if (r.Content[1] != length * 2 || r.Content.Length < 2 + length * 2) return new OperateResult<byte[]>("返回长度不符");
+                return OperateResult<byte[]>.Ok(r.Content.AsSpan(2, length * 2).ToArray());
+            }
+            catch (Exception ex)
+            {
+                return new OperateResult<byte[]>(ex.Message);
+            }
+        }
+
+        private OperateResult Execute(string address, Func<ushort, byte[]> request)
+        {
+            try
+            {
+                byte function = 0;
+                var r = Send(request(ModbusFrame.ParseAddress(address, ref function)));
+                return r.IsSuccess ? OperateResult.Ok() : r;
+            }
+            catch (Exception ex)
+            {
+                return new OperateResult(ex.Message);
+            }
+        }
+
+        /// <summary>FC01</summary>
+        public OperateResult<bool[]> ReadCoil(string address, ushort length) => ReadBits(address, length, 1);
+        /// <summary>FC02</summary>
+        public OperateResult<bool[]> ReadDiscrete(string address, ushort length) => ReadBits(address, length, 2);
+        /// <summary>FC03, or FC04 with the prefix "x=4;": length registers, 2 bytes each in wire order</summary>
+        public OperateResult<byte[]> Read(string address, ushort length) => ReadRegisters(address, length, 3);
+        /// <summary>FC05</summary>
+        public OperateResult WriteCoil(string address, bool value) => Execute(address, a => ModbusFrame.Request(5, a, (ushort)(value ? 0xFF00 : 0)));
+        /// <summary>FC06</summary>
+        public OperateResult WriteOneRegister(string address, byte high, byte low) => Execute(address, a => ModbusFrame.Request(6, a, (ushort)(high << 8 | low)));
+        /// <summary>FC16 with value.Length / 2 registers</summary>
+        public OperateResult Write(string address, byte[] value) => Execute(address, a => ModbusFrame.WriteRegistersRequest(a, value));
+    }
+}
