@@ -11,6 +11,7 @@
 using System;
 using System.Collections.Generic;
 using System.Linq;
+using System.Collections.Concurrent;
 using Ixvino.IMR.DataService;
 using Ixvino.IMR.DataService.Net;
 using Ixvino.IMR.DataService.Serial;
@@ -88,7 +89,7 @@ namespace Ixvino.IMR.Protocol
         /// <summary>
         /// 写入的数据队列
         /// </summary>
-        private Dictionary<string, object> WriteDic = new Dictionary<string, object>();
+        private IDictionary<string, object> WriteDic = new ConcurrentDictionary<string, object>();
 
         #region ModbusTCP
 
@@ -134,7 +135,7 @@ namespace Ixvino.IMR.Protocol
 
         /// <summary>
         /// Queues writes instead of sending them: each tag name is paired by index with its value
-        /// in WriteDic, and the serial polling pass sends them later through WriteModbus. Null
+        /// in WriteDic, and the next polling pass of the owning device sends them later through WriteModbus. Null
         /// arrays or arrays of different lengths are ignored without an error, so a mismatched call
         /// queues nothing at all.
         /// </summary>
@@ -171,7 +172,7 @@ namespace Ixvino.IMR.Protocol
         /// Current values are pushed through ValueChanged and Alived rather than pulled by callers,
         /// so this call always throws.
         /// </summary>
-        public DataService.PData[] GetValue()
+        public PData[] GetValue()
         {
             throw new NotSupportedException();
         }
@@ -261,7 +262,7 @@ namespace Ixvino.IMR.Protocol
             LogHelper.Debug("开始初始化串口对象");
             // Chooses the framing before any port is touched: Ascii selects ModbusAscii, and every
             // other serial TranMode falls back to RTU.
-            if (channel.TranMode == TranMode.Ascii)
+            if (channel.TranMode == TranMode.ASCII)
             {
                 modbusRtu = new ModbusAscii();
             }
@@ -298,44 +299,44 @@ namespace Ixvino.IMR.Protocol
                     switch (channel.SPARITY)
                     {
                         case ParityEnum.Even:
-                            modbusRtu.Parity = RJCP.IO.Ports.Parity.Even;
+                            modbusRtu.Parity = System.IO.Ports.Parity.Even;
                             break;
 
                         case ParityEnum.Mark:
-                            modbusRtu.Parity = RJCP.IO.Ports.Parity.Mark;
+                            modbusRtu.Parity = System.IO.Ports.Parity.Mark;
                             break;
 
                         case ParityEnum.None:
-                            modbusRtu.Parity = RJCP.IO.Ports.Parity.None;
+                            modbusRtu.Parity = System.IO.Ports.Parity.None;
                             break;
 
                         case ParityEnum.Odd:
-                            modbusRtu.Parity = RJCP.IO.Ports.Parity.Odd;
+                            modbusRtu.Parity = System.IO.Ports.Parity.Odd;
                             break;
 
                         case ParityEnum.Space:
-                            modbusRtu.Parity = RJCP.IO.Ports.Parity.Space;
+                            modbusRtu.Parity = System.IO.Ports.Parity.Space;
                             break;
                     }
 
                     switch (channel.NSTOPBITS)
                     {
-                        // StopBitsEnum.None is opened as one stop bit, exactly as StopBitsEnum.one
+                        // StopBitsEnum.None is opened as one stop bit, exactly as StopBitsEnum.One
                         // is.
                         case StopBitsEnum.None:
-                            modbusRtu.StopBits = RJCP.IO.Ports.StopBits.One;
+                            modbusRtu.StopBits = System.IO.Ports.StopBits.One;
                             break;
 
-                        case StopBitsEnum.one:
-                            modbusRtu.StopBits = RJCP.IO.Ports.StopBits.One;
+                        case StopBitsEnum.One:
+                            modbusRtu.StopBits = System.IO.Ports.StopBits.One;
                             break;
 
-                        case StopBitsEnum.one5:
-                            modbusRtu.StopBits = RJCP.IO.Ports.StopBits.One5;
+                        case StopBitsEnum.OnePointFive:
+                            modbusRtu.StopBits = System.IO.Ports.StopBits.OnePointFive;
                             break;
 
-                        case StopBitsEnum.two:
-                            modbusRtu.StopBits = RJCP.IO.Ports.StopBits.Two;
+                        case StopBitsEnum.Two:
+                            modbusRtu.StopBits = System.IO.Ports.StopBits.Two;
                             break;
                     }
                     modbusRtu.Open();
@@ -414,7 +415,6 @@ namespace Ixvino.IMR.Protocol
             {
                 return;
             }
-            ModbusHighLowPosition hlpostion = new ModbusHighLowPosition(mdevice);
             // Works on a copy of the write queue because WriteModbus removes each entry from
             // WriteDic after trying it, and removing from the live dictionary would break this
             // enumeration.
@@ -441,20 +441,20 @@ namespace Ixvino.IMR.Protocol
                 // true.
                 switch (funccode)
                 {
-                    case ReadFunctionCodeEnum.ReadCoils:
-                        SetTypedValue(mdevice, datas, false, ReadFunctionCodeEnum.ReadCoils, "serial");
+                    case ReadFunctionCodeEnum.读线圈状态01:
+                        SetTypedValue(mdevice, datas, false, ReadFunctionCodeEnum.读线圈状态01, "serial");
                         break;
 
-                    case ReadFunctionCodeEnum.ReadDiscreteInput:
-                        SetTypedValue(mdevice, datas, false, ReadFunctionCodeEnum.ReadDiscreteInput, "serial");
+                    case ReadFunctionCodeEnum.读离散输入状态02:
+                        SetTypedValue(mdevice, datas, false, ReadFunctionCodeEnum.读离散输入状态02, "serial");
                         break;
 
-                    case ReadFunctionCodeEnum.ReadInputRegister:
-                        SetTypedValue(mdevice, datas, true, ReadFunctionCodeEnum.ReadInputRegister, "serial");
+                    case ReadFunctionCodeEnum.读输入寄存器04:
+                        SetTypedValue(mdevice, datas, true, ReadFunctionCodeEnum.读输入寄存器04, "serial");
                         break;
 
-                    case ReadFunctionCodeEnum.ReadHoldingRegister:
-                        SetTypedValue(mdevice, datas, true, ReadFunctionCodeEnum.ReadHoldingRegister, "serial");
+                    case ReadFunctionCodeEnum.读保持寄存器03:
+                        SetTypedValue(mdevice, datas, true, ReadFunctionCodeEnum.读保持寄存器03, "serial");
                         break;
                 }
             }
@@ -499,7 +499,7 @@ namespace Ixvino.IMR.Protocol
                     modbusTcp.SetPersistentConnection();
                 }
 
-                else if (channel.TranMode == TranMode.TCP_ALIEN)
+                else if (channel.TranMode == TranMode.TCPSERVER)
                 {
                     // Alien mode inverts the roles: a listener is started on SREMOTEPORT and
                     // SREMOTEIP, and modbusTcp is bound to the incoming session by
@@ -523,7 +523,7 @@ namespace Ixvino.IMR.Protocol
                     modbusRtuTcp.SetPersistentConnection();
                 }
 
-                else if (channel.TranMode == TranMode.Ascii)
+                else if (channel.TranMode == TranMode.ASCII)
                 {
                     modbusAsciiTcp = new ModbusAsciiTcp(channel.SREMOTEIP, channel.SREMOTEPORT);
                     modbusAsciiTcp.SetPersistentConnection();
@@ -543,7 +543,7 @@ namespace Ixvino.IMR.Protocol
                     var mdevice = (ModbusDevice)device;
                     mdevice?.ChangeState(false, DeviceStateCode.通讯异常);
                 }
-                channel?.ChangeState(false, ChannelStateCode.网络错误);
+                channel?.ChangeState(false, ChannelStateCode.连接失败);
                 long num = 0;
                 bool connectionsuccess = false;
 
@@ -597,7 +597,7 @@ namespace Ixvino.IMR.Protocol
                     channel?.ChangeState(true, ChannelStateCode.正常);
                 }
 
-                else if (channel.TranMode == TranMode.TCP_ALIEN)
+                else if (channel.TranMode == TranMode.TCPSERVER)
                 {
                     networkAlien = new NetworkAlienClient();
                     networkAlien.OnClientConnected += NetworkAlien_OnClientConnected;
@@ -620,7 +620,7 @@ namespace Ixvino.IMR.Protocol
                     channel?.ChangeState(true, ChannelStateCode.正常);
                 }
 
-                else if (channel.TranMode == TranMode.Ascii)
+                else if (channel.TranMode == TranMode.ASCII)
                 {
                     modbusAsciiTcp = new ModbusAsciiTcp(channel.SREMOTEIP, channel.SREMOTEPORT);
                     modbusAsciiTcp.ConnectTimeOut = channel.RECONNECTIONTIMESLOT;
@@ -673,7 +673,7 @@ namespace Ixvino.IMR.Protocol
                 // wait RECONNECTIONTIMESLOT milliseconds; with long connections passes run back to
                 // back, paced only by each device's DelayMS pause after every group in
                 // SetTypedValue.
-                if (channel.ConnectionType == ConnectionType.Short)
+                if (channel.ConnectionType == ConnectionType.短链接)
                 {
                     modbusTcp.ConnectServer();
                 }
@@ -687,7 +687,7 @@ namespace Ixvino.IMR.Protocol
                     // TCP_ALIEN share modbusTcp.
                     switch (channel.TranMode)
                     {
-                        case TranMode.TCP_ALIEN:
+                        case TranMode.TCPSERVER:
                             modbusTcp.Station = slaveaddress;
                             break;
 
@@ -699,7 +699,7 @@ namespace Ixvino.IMR.Protocol
                             modbusRtuTcp.Station = slaveaddress;
                             break;
 
-                        case TranMode.Ascii:
+                        case TranMode.ASCII:
                             modbusAsciiTcp.Station = slaveaddress;
                             break;
                     }
@@ -710,7 +710,7 @@ namespace Ixvino.IMR.Protocol
                     ReadTcpModbus(mdevice, slaveaddress, mdevice.Datas.ToArray(), false, delayMS, channel);
                 }
 
-                if (channel.ConnectionType == ConnectionType.Short)
+                if (channel.ConnectionType == ConnectionType.短链接)
                 {
                     modbusTcp.ConnectClose();
                     Thread.Sleep(channel.RECONNECTIONTIMESLOT);
@@ -729,7 +729,6 @@ namespace Ixvino.IMR.Protocol
             {
                 return;
             }
-            ModbusHighLowPosition hlpostion = new ModbusHighLowPosition(mdevice);
 
             // RunTcpDevice passes afterwrite as false, so every poll waits on writewaiter before
             // taking the lock.
@@ -740,24 +739,33 @@ namespace Ixvino.IMR.Protocol
             // pauses between groups.
             lock (modbuslock)
             {
+                // Queued writes of this device's points are sent before its reads, as on the
+                // serial path.
+                foreach (var writeObj in new Dictionary<string, object>(WriteDic))
+                {
+                    if (mdevice.Datas.SingleOrDefault(row => row.FullName == writeObj.Key) != null)
+                    {
+                        WriteModbus(writeObj.Key, writeObj.Value);
+                    }
+                }
                 foreach (var funccode in mdevice.GroupMap.Keys)
                 {
                     switch (funccode)
                     {
-                        case ReadFunctionCodeEnum.ReadCoils:
-                            SetTypedValue(mdevice, datas, false, ReadFunctionCodeEnum.ReadCoils, "tcp", channel);
+                        case ReadFunctionCodeEnum.读线圈状态01:
+                            SetTypedValue(mdevice, datas, false, ReadFunctionCodeEnum.读线圈状态01, "tcp", channel);
                             break;
 
-                        case ReadFunctionCodeEnum.ReadDiscreteInput:
-                            SetTypedValue(mdevice, datas, false, ReadFunctionCodeEnum.ReadDiscreteInput, "tcp", channel);
+                        case ReadFunctionCodeEnum.读离散输入状态02:
+                            SetTypedValue(mdevice, datas, false, ReadFunctionCodeEnum.读离散输入状态02, "tcp", channel);
                             break;
 
-                        case ReadFunctionCodeEnum.ReadInputRegister:
-                            SetTypedValue(mdevice, datas, true, ReadFunctionCodeEnum.ReadInputRegister, "tcp", channel);
+                        case ReadFunctionCodeEnum.读输入寄存器04:
+                            SetTypedValue(mdevice, datas, true, ReadFunctionCodeEnum.读输入寄存器04, "tcp", channel);
                             break;
 
-                        case ReadFunctionCodeEnum.ReadHoldingRegister:
-                            SetTypedValue(mdevice, datas, true, ReadFunctionCodeEnum.ReadHoldingRegister, "tcp", channel);
+                        case ReadFunctionCodeEnum.读保持寄存器03:
+                            SetTypedValue(mdevice, datas, true, ReadFunctionCodeEnum.读保持寄存器03, "tcp", channel);
                             break;
                     }
                 }
@@ -785,7 +793,7 @@ namespace Ixvino.IMR.Protocol
             foreach (var device in channel.Devices)
             {
                 var mdevice = (ModbusDevice)device;
-                var highLow = new ModbusHighLowPosition(mdevice);
+                var highLow = mdevice;
                 var slaveaddress = GetSlaveAddress(mdevice);
 
                 if (channel is ModbusSerialChannel)
@@ -799,6 +807,7 @@ namespace Ixvino.IMR.Protocol
 
                     switch (ethernetchannle.TranMode)
                     {
+                        case TranMode.TCPSERVER:
                         case TranMode.TCP:
                             modbusTcp.Station = Convert.ToByte(slaveaddress);
                             break;
@@ -807,7 +816,7 @@ namespace Ixvino.IMR.Protocol
                             modbusRtuTcp.Station = Convert.ToByte(slaveaddress);
                             break;
 
-                        case TranMode.Ascii:
+                        case TranMode.ASCII:
                             modbusAsciiTcp.Station = Convert.ToByte(slaveaddress);
                             break;
                     }
@@ -815,7 +824,7 @@ namespace Ixvino.IMR.Protocol
 
                 var dtdata = device.Datas.SingleOrDefault(row => row.FullName == svarcode);
                 // A new ReverseWordTransform is made for each device; its DataFormat is set from
-                // ModbusHighLowPosition for the 16-, 32- and 64-bit and floating types and left as
+                // the device's own orders for the 16-, 32- and 64-bit and floating types and left as
                 // created for Boolean, Byte and Sbyte.
                 DataService.ByteTransform transform = new DataService.ReverseWordTransform();
                 if (dtdata != null)
@@ -847,6 +856,7 @@ namespace Ixvino.IMR.Protocol
 
                                         switch (ethernetchannle.TranMode)
                                         {
+                                            case TranMode.TCPSERVER:
                                             case TranMode.TCP:
                                                 modbusTcp.WriteCoil(address.ToString(), writedata);
                                                 break;
@@ -855,7 +865,7 @@ namespace Ixvino.IMR.Protocol
                                                 modbusRtuTcp.WriteCoil(address.ToString(), writedata);
                                                 break;
 
-                                            case TranMode.Ascii:
+                                            case TranMode.ASCII:
                                                 modbusAsciiTcp.WriteCoil(address.ToString(), writedata);
                                                 break;
                                         }
@@ -886,6 +896,7 @@ namespace Ixvino.IMR.Protocol
 
                                                 switch (ethernetchannle.TranMode)
                                                 {
+                                                    case TranMode.TCPSERVER:
                                                     case TranMode.TCP:
                                                         modbusTcp.WriteOneRegister(address.ToString(), buffer[0], buffer[1]);
                                                         break;
@@ -894,7 +905,7 @@ namespace Ixvino.IMR.Protocol
                                                         modbusRtuTcp.WriteOneRegister(address.ToString(), buffer[0], buffer[1]);
                                                         break;
 
-                                                    case TranMode.Ascii:
+                                                    case TranMode.ASCII:
                                                         modbusAsciiTcp.WriteOneRegister(address.ToString(), buffer[0], buffer[1]);
                                                         break;
                                                 }
@@ -922,6 +933,7 @@ namespace Ixvino.IMR.Protocol
 
                                                 switch (ethernetchannle.TranMode)
                                                 {
+                                                    case TranMode.TCPSERVER:
                                                     case TranMode.TCP:
                                                         modbusTcp.WriteOneRegister(address.ToString(), buffer[0], buffer[1]);
                                                         break;
@@ -930,7 +942,7 @@ namespace Ixvino.IMR.Protocol
                                                         modbusRtuTcp.WriteOneRegister(address.ToString(), buffer[0], buffer[1]);
                                                         break;
 
-                                                    case TranMode.Ascii:
+                                                    case TranMode.ASCII:
                                                         modbusAsciiTcp.WriteOneRegister(address.ToString(), buffer[0], buffer[1]);
                                                         break;
                                                 }
@@ -954,6 +966,7 @@ namespace Ixvino.IMR.Protocol
 
                                                 switch (ethernetchannle.TranMode)
                                                 {
+                                                    case TranMode.TCPSERVER:
                                                     case TranMode.TCP:
                                                         modbusTcp.WriteOneRegister(address.ToString(), buffer[0], buffer[1]);
                                                         break;
@@ -962,7 +975,7 @@ namespace Ixvino.IMR.Protocol
                                                         modbusRtuTcp.WriteOneRegister(address.ToString(), buffer[0], buffer[1]);
                                                         break;
 
-                                                    case TranMode.Ascii:
+                                                    case TranMode.ASCII:
                                                         modbusAsciiTcp.WriteOneRegister(address.ToString(), buffer[0], buffer[1]);
                                                         break;
                                                 }
@@ -991,6 +1004,7 @@ namespace Ixvino.IMR.Protocol
 
                                             switch (ethernetchannle.TranMode)
                                             {
+                                                case TranMode.TCPSERVER:
                                                 case TranMode.TCP:
                                                     // Only the TCP mode logs the device's reply for this
                                                     // type.
@@ -1003,7 +1017,7 @@ namespace Ixvino.IMR.Protocol
                                                     modbusRtuTcp.WriteOneRegister(address.ToString(), ushortbuffer[0], ushortbuffer[1]);
                                                     break;
 
-                                                case TranMode.Ascii:
+                                                case TranMode.ASCII:
                                                     modbusAsciiTcp.WriteOneRegister(address.ToString(), ushortbuffer[0], ushortbuffer[1]);
                                                     break;
                                             }
@@ -1024,6 +1038,7 @@ namespace Ixvino.IMR.Protocol
 
                                             switch (ethernetchannle.TranMode)
                                             {
+                                                case TranMode.TCPSERVER:
                                                 case TranMode.TCP:
                                                     modbusTcp.WriteOneRegister(address.ToString(), shortbuffer[0], shortbuffer[1]);
                                                     break;
@@ -1032,7 +1047,7 @@ namespace Ixvino.IMR.Protocol
                                                     modbusRtuTcp.WriteOneRegister(address.ToString(), shortbuffer[0], shortbuffer[1]);
                                                     break;
 
-                                                case TranMode.Ascii:
+                                                case TranMode.ASCII:
                                                     modbusAsciiTcp.WriteOneRegister(address.ToString(), shortbuffer[0], shortbuffer[1]);
                                                     break;
                                             }
@@ -1057,6 +1072,7 @@ namespace Ixvino.IMR.Protocol
 
                                             switch (ethernetchannle.TranMode)
                                             {
+                                                case TranMode.TCPSERVER:
                                                 case TranMode.TCP:
                                                     modbusTcp.Write(address.ToString(), uintbuffer);
                                                     break;
@@ -1065,7 +1081,7 @@ namespace Ixvino.IMR.Protocol
                                                     modbusRtuTcp.Write(address.ToString(), uintbuffer);
                                                     break;
 
-                                                case TranMode.Ascii:
+                                                case TranMode.ASCII:
                                                     modbusAsciiTcp.Write(address.ToString(), uintbuffer);
                                                     break;
                                             }
@@ -1086,6 +1102,7 @@ namespace Ixvino.IMR.Protocol
 
                                             switch (ethernetchannle.TranMode)
                                             {
+                                                case TranMode.TCPSERVER:
                                                 case TranMode.TCP:
                                                     modbusTcp.Write(address.ToString(), intbuffer);
                                                     break;
@@ -1094,7 +1111,7 @@ namespace Ixvino.IMR.Protocol
                                                     modbusRtuTcp.Write(address.ToString(), intbuffer);
                                                     break;
 
-                                                case TranMode.Ascii:
+                                                case TranMode.ASCII:
                                                     modbusAsciiTcp.Write(address.ToString(), intbuffer);
                                                     break;
                                             }
@@ -1115,6 +1132,7 @@ namespace Ixvino.IMR.Protocol
 
                                             switch (ethernetchannle.TranMode)
                                             {
+                                                case TranMode.TCPSERVER:
                                                 case TranMode.TCP:
                                                     modbusTcp.Write(address.ToString(), ulongbuffer);
                                                     break;
@@ -1123,7 +1141,7 @@ namespace Ixvino.IMR.Protocol
                                                     modbusRtuTcp.Write(address.ToString(), ulongbuffer);
                                                     break;
 
-                                                case TranMode.Ascii:
+                                                case TranMode.ASCII:
                                                     modbusAsciiTcp.Write(address.ToString(), ulongbuffer);
                                                     break;
                                             }
@@ -1144,6 +1162,7 @@ namespace Ixvino.IMR.Protocol
 
                                             switch (ethernetchannle.TranMode)
                                             {
+                                                case TranMode.TCPSERVER:
                                                 case TranMode.TCP:
                                                     modbusTcp.Write(address.ToString(), longbuffer);
                                                     break;
@@ -1152,7 +1171,7 @@ namespace Ixvino.IMR.Protocol
                                                     modbusRtuTcp.Write(address.ToString(), longbuffer);
                                                     break;
 
-                                                case TranMode.Ascii:
+                                                case TranMode.ASCII:
                                                     modbusAsciiTcp.Write(address.ToString(), longbuffer);
                                                     break;
                                             }
@@ -1176,6 +1195,7 @@ namespace Ixvino.IMR.Protocol
 
                                             switch (ethernetchannle.TranMode)
                                             {
+                                                case TranMode.TCPSERVER:
                                                 case TranMode.TCP:
                                                     modbusTcp.Write(address.ToString(), singlebuffer);
                                                     break;
@@ -1184,7 +1204,7 @@ namespace Ixvino.IMR.Protocol
                                                     modbusRtuTcp.Write(address.ToString(), singlebuffer);
                                                     break;
 
-                                                case TranMode.Ascii:
+                                                case TranMode.ASCII:
                                                     modbusAsciiTcp.Write(address.ToString(), singlebuffer);
                                                     break;
                                             }
@@ -1205,6 +1225,7 @@ namespace Ixvino.IMR.Protocol
 
                                             switch (ethernetchannle.TranMode)
                                             {
+                                                case TranMode.TCPSERVER:
                                                 case TranMode.TCP:
                                                     modbusTcp.Write(address.ToString(), doublebuffer);
                                                     break;
@@ -1213,7 +1234,7 @@ namespace Ixvino.IMR.Protocol
                                                     modbusRtuTcp.Write(address.ToString(), doublebuffer);
                                                     break;
 
-                                                case TranMode.Ascii:
+                                                case TranMode.ASCII:
                                                     modbusAsciiTcp.Write(address.ToString(), doublebuffer);
                                                     break;
                                             }
@@ -1250,8 +1271,9 @@ namespace Ixvino.IMR.Protocol
         {
             // Reads every address group of one function code for the device and decodes it into
             // the points. Each GroupMap key is a comma-separated string whose first field is the
-            // 1-based start address; the second and third fields are added to form the request
-            // count. For key 3,10,2 the request starts at 2 and asks for 12 units.
+            // 1-based start address, the second is the offset of the last point and the third its
+            // byte length, which gives its register count. For key 3,10,4 the request starts at 2
+            // and asks for 12 units.
             string beginaddress = "";
             ushort length = 0;
             ushort beforelength = 0;
@@ -1269,7 +1291,7 @@ namespace Ixvino.IMR.Protocol
                 // later, while beginaddress becomes the zero-based text sent on the wire; a key
                 // starting at 1 is requested from 0.
                 beginaddress = (Convert.ToUInt16(beginaddress) - 1).ToString();
-                beforelength = Convert.ToUInt16(itembegginaddresskey.Split(",")[2]);
+                beforelength = Convert.ToUInt16((Convert.ToUInt16(itembegginaddresskey.Split(",")[2]) + 1) / 2);
                 length = Convert.ToUInt16(itembegginaddresskey.Split(",")[1]);
                 length = Convert.ToUInt16(length + beforelength);
                 // Coil and discrete reads fill Content1 with one bool per address, register reads
@@ -1283,7 +1305,7 @@ namespace Ixvino.IMR.Protocol
                 {
                     switch (readFunctionCode)
                     {
-                        case ReadFunctionCodeEnum.ReadCoils:
+                        case ReadFunctionCodeEnum.读线圈状态01:
                             // channelType is compared with the literals tcp and serial; the
                             // channel argument is needed only for tcp, where its TranMode picks
                             // the client.
@@ -1294,13 +1316,13 @@ namespace Ixvino.IMR.Protocol
                                     case TranMode.TCP:
                                         results.Content1 = modbusTcp.ReadCoil(beginaddress, length).Content;
                                         break;
-                                    case TranMode.TCP_ALIEN:
-                                        results.Content2 = modbusTcp.Read(beginaddress, length).Content;
+                                    case TranMode.TCPSERVER:
+                                        results.Content1 = modbusTcp.ReadCoil(beginaddress, length).Content;
                                         break;
                                     case TranMode.RTU_TCP:
                                         results.Content1 = modbusRtuTcp.ReadCoil(beginaddress, length).Content;
                                         break;
-                                    case TranMode.Ascii:
+                                    case TranMode.ASCII:
                                         results.Content1 = modbusAsciiTcp.ReadCoil(beginaddress, length).Content;
                                         break;
                                 }
@@ -1311,7 +1333,7 @@ namespace Ixvino.IMR.Protocol
                             }
                             boolresults = results.Content1.ToList<bool>();
                             break;
-                        case ReadFunctionCodeEnum.ReadDiscreteInput:
+                        case ReadFunctionCodeEnum.读离散输入状态02:
                             if ("tcp".Equals(channelType))
                             {
                                 switch (channel.TranMode)
@@ -1319,13 +1341,13 @@ namespace Ixvino.IMR.Protocol
                                     case TranMode.TCP:
                                         results.Content1 = modbusTcp.ReadDiscrete(beginaddress, length).Content;
                                         break;
-                                    case TranMode.TCP_ALIEN:
-                                        results.Content2 = modbusTcp.Read(beginaddress, length).Content;
+                                    case TranMode.TCPSERVER:
+                                        results.Content1 = modbusTcp.ReadDiscrete(beginaddress, length).Content;
                                         break;
                                     case TranMode.RTU_TCP:
                                         results.Content1 = modbusRtuTcp.ReadDiscrete(beginaddress, length).Content;
                                         break;
-                                    case TranMode.Ascii:
+                                    case TranMode.ASCII:
                                         results.Content1 = modbusAsciiTcp.ReadDiscrete(beginaddress, length).Content;
                                         break;
                                 }
@@ -1336,36 +1358,35 @@ namespace Ixvino.IMR.Protocol
                             }
                             boolresults = results.Content1.ToList<bool>();
                             break;
-                        case ReadFunctionCodeEnum.ReadInputRegister:
+                        case ReadFunctionCodeEnum.读输入寄存器04:
                             if ("tcp".Equals(channelType))
                             {
                                 switch (channel.TranMode)
                                 {
                                     case TranMode.TCP:
                                         // Input registers on TCP and TCP_ALIEN go through
-                                        // ReadReadInputRegister with the literal x=4; in front of
-                                        // the address, while RTU_TCP, Ascii and serial read them
-                                        // with the same Read call used for holding registers.
+                                        // ReadReadInputRegister; RTU_TCP, Ascii and serial read them
+                                        // with Read and the x=4; prefix, which selects FC04.
                                         results.Content2 = modbusTcp.ReadReadInputRegister("x=4;" + beginaddress, length).Content;
                                         break;
-                                    case TranMode.TCP_ALIEN:
+                                    case TranMode.TCPSERVER:
                                         results.Content2 = modbusTcp.ReadReadInputRegister("x=4;" + beginaddress, length).Content;
                                         break;
                                     case TranMode.RTU_TCP:
-                                        results.Content2 = modbusRtuTcp.Read(beginaddress, length).Content;
+                                        results.Content2 = modbusRtuTcp.Read("x=4;" + beginaddress, length).Content;
                                         break;
-                                    case TranMode.Ascii:
-                                        results.Content2 = modbusAsciiTcp.Read(beginaddress, length).Content;
+                                    case TranMode.ASCII:
+                                        results.Content2 = modbusAsciiTcp.Read("x=4;" + beginaddress, length).Content;
                                         break;
                                 }
                             }
                             if ("serial".Equals(channelType))
                             {
-                                results.Content2 = modbusRtu.Read(beginaddress, length).Content;
+                                results.Content2 = modbusRtu.Read("x=4;" + beginaddress, length).Content;
                             }
                             byteresults = results.Content2.ToList<byte>();
                             break;
-                        case ReadFunctionCodeEnum.ReadHoldingRegister:
+                        case ReadFunctionCodeEnum.读保持寄存器03:
                             if ("tcp".Equals(channelType))
                             {
                                 switch (channel.TranMode)
@@ -1373,13 +1394,13 @@ namespace Ixvino.IMR.Protocol
                                     case TranMode.TCP:
                                         results.Content2 = modbusTcp.Read(beginaddress, length).Content;
                                         break;
-                                    case TranMode.TCP_ALIEN:
+                                    case TranMode.TCPSERVER:
                                         results.Content2 = modbusTcp.Read(beginaddress, length).Content;
                                         break;
                                     case TranMode.RTU_TCP:
                                         results.Content2 = modbusRtuTcp.Read(beginaddress, length).Content;
                                         break;
-                                    case TranMode.Ascii:
+                                    case TranMode.ASCII:
                                         results.Content2 = modbusAsciiTcp.Read(beginaddress, length).Content;
                                         break;
                                 }
@@ -1667,10 +1688,10 @@ namespace Ixvino.IMR.Protocol
             {
                 switch (mdevice.StationStringType)
                 {
-                    case StationStringTypeEnum.Decimal:
+                    case StationStringTypeEnum.十进制:
                         return Convert.ToByte(mdevice.StationString, 10);
 
-                    case StationStringTypeEnum.Hexadecimal:
+                    case StationStringTypeEnum.十六进制:
                         return Convert.ToByte(mdevice.StationString, 16);
 
                     default:
@@ -1679,7 +1700,7 @@ namespace Ixvino.IMR.Protocol
             }
             catch (Exception ex)
             {
-                throw new ModbusProtocolConvertException(ex, "站号 {0} 转换错误，类型：{1}，错误信息：{2}", mdevice.StationString, mdevice.StationStringType);
+                throw new ModbusProtocolConvertException(ex, "站号 {0} 转换错误，类型：{1}，错误信息：{2}", mdevice.StationString, mdevice.StationStringType, ex.Message);
             }
         }
 
@@ -1697,7 +1718,7 @@ namespace Ixvino.IMR.Protocol
                 ushort address = 0;
                 switch (mdevice.AddressType)
                 {
-                    case AddressTypeEnum.ProcessCommunication:
+                    case AddressTypeEnum.寄存器PLC地址:
                         {
                             var addressstr = data.Address.Trim();
                             if (addressstr.Length != 5)
@@ -1709,19 +1730,19 @@ namespace Ixvino.IMR.Protocol
                             switch (fucode)
                             {
                                 case "0":
-                                    mdevice.ReadFunctionCode = ReadFunctionCodeEnum.ReadCoils;
+                                    mdevice.ReadFunctionCode = ReadFunctionCodeEnum.读线圈状态01;
                                     break;
 
                                 case "1":
-                                    mdevice.ReadFunctionCode = ReadFunctionCodeEnum.ReadDiscreteInput;
+                                    mdevice.ReadFunctionCode = ReadFunctionCodeEnum.读离散输入状态02;
                                     break;
 
                                 case "3":
-                                    mdevice.ReadFunctionCode = ReadFunctionCodeEnum.ReadInputRegister;
+                                    mdevice.ReadFunctionCode = ReadFunctionCodeEnum.读输入寄存器04;
                                     break;
 
                                 case "4":
-                                    mdevice.ReadFunctionCode = ReadFunctionCodeEnum.ReadHoldingRegister;
+                                    mdevice.ReadFunctionCode = ReadFunctionCodeEnum.读保持寄存器03;
                                     break;
 
                                 default:
@@ -1738,9 +1759,9 @@ namespace Ixvino.IMR.Protocol
                         }
                         break;
 
-                    // Num16Decimal reads the whole address as hexadecimal, with no table digit and
+                    // 寄存器协议地址 reads the whole address as hexadecimal, with no table digit and
                     // no minus one, so 00FF gives 255; any other AddressType returns 0.
-                    case AddressTypeEnum.Num16Decimal:
+                    case AddressTypeEnum.寄存器协议地址:
                         address = Convert.ToUInt16(data.Address, 16);
                         break;
                 }
@@ -1755,24 +1776,6 @@ namespace Ixvino.IMR.Protocol
             }
         }
 
-        /// <summary>
-        /// Returns the register count a point occupies: String is fixed at 2, Boolean uses the byte
-        /// length for one element as it is, and other types halve their byte length, so a type
-        /// BaseUtility reports as 4 bytes takes 2 registers.
-        /// </summary>
-        private ushort GetAddressLength(DataService.PData data)
-        {
-            if (data.Type.Equals(DataService.ValueTypeEnum.String))
-                return 2;
-            else if (data.Type.Equals(ValueTypeEnum.Boolean))
-            {
-                return (ushort)(BaseUtility.ValueTypeToByteLength(data.Type, 1));
-            }
-            else
-            {
-                return (ushort)(BaseUtility.ValueTypeToByteLength(data.Type, 1) / 2);
-            }
-        }
         /// <summary>
         /// Packs byte pairs into ushort values by a raw memory copy, so the result follows the host
         /// byte order; on a little-endian machine 01 02 becomes 0x0201. An odd trailing byte is

@@ -1,7 +1,6 @@
 /*
  * Pairs one watched register address with its first and latest values.
  */
-using RJCP.IO.Ports;
 
 namespace Ixvino.IMR.Protocol
 {

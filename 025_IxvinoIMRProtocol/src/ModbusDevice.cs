@@ -11,27 +11,27 @@ namespace Ixvino.IMR.Protocol
         /// <summary>
         ///  16位整型解码顺序 
         /// </summary>
-        [Config("16位整型解码顺序", ChannelTypeEnum.通道设备)]
+        [Config("16位整型解码顺序", ChannelTypeEnum.协议)]
         public DataFormat Integer16HL { get; set; } = DataFormat.CDAB;
         /// <summary>
         ///  32位整型解码顺序 
         /// </summary>
-        [Config("32位整型解码顺序", ChannelTypeEnum.通道设备)]
+        [Config("32位整型解码顺序", ChannelTypeEnum.协议)]
         public DataFormat Integer32HL { get; set; } = DataFormat.ABCD;
         /// <summary>
         ///  64位整型解码顺序 
         /// </summary>
-        [Config("64位整型解码顺序", ChannelTypeEnum.通道设备)]
+        [Config("64位整型解码顺序", ChannelTypeEnum.协议)]
         public DataFormat Integer64HL { get; set; } = DataFormat.ABCD;
         /// <summary>
         ///  32位浮点解码顺序 
         /// </summary>
-        [Config("32位浮点解码顺序", ChannelTypeEnum.通道设备)]
+        [Config("32位浮点解码顺序", ChannelTypeEnum.协议)]
         public DataFormat Floating32HL { get; set; } = DataFormat.ABCD;
         /// <summary>
         ///  64位浮点解码顺序 
         /// </summary>
-        [Config("64位浮点解码顺序", ChannelTypeEnum.通道设备)]
+        [Config("64位浮点解码顺序", ChannelTypeEnum.协议)]
         public DataFormat Floating64HL { get; set; } = DataFormat.ABCD;
 
         public int PDU { get; set; } = 64;
@@ -43,7 +43,7 @@ namespace Ixvino.IMR.Protocol
         /// <summary>
         /// 站号
         /// </summary>
-        [ConfigAttribute("站号", ChannelTypeEnum.通道设备)]
+        [ConfigAttribute("站号", ChannelTypeEnum.协议)]
         public string StationString
         {
             get;
@@ -52,7 +52,7 @@ namespace Ixvino.IMR.Protocol
         /// <summary>
         /// 站号类型
         /// </summary>
-        [ConfigAttribute("站号类型", ChannelTypeEnum.通道设备)]
+        [ConfigAttribute("站号类型", ChannelTypeEnum.协议)]
         public StationStringTypeEnum StationStringType
         {
             get;
@@ -62,7 +62,7 @@ namespace Ixvino.IMR.Protocol
         /// <summary>
         /// 读功能码
         /// </summary>
-        [Config("读取功能码", ChannelTypeEnum.通道设备)]
+        [Config("读取功能码", ChannelTypeEnum.协议)]
         public ReadFunctionCodeEnum ReadFunctionCode
         {
             get;
@@ -71,7 +71,7 @@ namespace Ixvino.IMR.Protocol
         /// <summary>
         /// 写功能码
         /// </summary>
-        [Config("写入取功能码", ChannelTypeEnum.通道设备)]
+        [Config("写入取功能码", ChannelTypeEnum.协议)]
         public WriteFunctionCodeEnum WriteFunctionCode
         {
             get;
@@ -80,7 +80,7 @@ namespace Ixvino.IMR.Protocol
         /// <summary>
         /// PLC地址类型
         /// </summary>
-        [Config("地址类型", ChannelTypeEnum.通道设备)]
+        [Config("地址类型", ChannelTypeEnum.协议)]
         public AddressTypeEnum AddressType
         {
             get;
@@ -89,7 +89,7 @@ namespace Ixvino.IMR.Protocol
         /// <summary>
         /// 读取方式
         /// </summary>
-        [Config("读取方式", ChannelTypeEnum.通道设备)]
+        [Config("读取方式", ChannelTypeEnum.协议)]
         public ReadPatternEnum ReadPattern
         {
             get;
@@ -98,7 +98,7 @@ namespace Ixvino.IMR.Protocol
         /// <summary>
         /// 轮询间隔
         /// </summary>
-        [Config("设备变量轮询间隔", ChannelTypeEnum.通道设备)]
+        [Config("设备变量轮询间隔", ChannelTypeEnum.协议)]
         public int DelayMS
         {
             get;
@@ -155,19 +155,21 @@ namespace Ixvino.IMR.Protocol
                         case ValueTypeEnum.Boolean:
                         case ValueTypeEnum.SByte:
                         case ValueTypeEnum.Byte:
-                        case ValueTypeEnum.BCD8:
-                        case ValueTypeEnum.None:
                             Type = "1";//字节1byte
                             break;
                         case ValueTypeEnum.Int16:
                         case ValueTypeEnum.UInt16:
-                        case ValueTypeEnum.BCD16:
                             Type = "2";//单字2byte
                             break;
                         case ValueTypeEnum.Int32:
                         case ValueTypeEnum.UInt32:
                         case ValueTypeEnum.Floating:
                             Type = "4";//双字4byte
+                            break;
+                        case ValueTypeEnum.DOUBLE:
+                        case ValueTypeEnum.LONG:
+                        case ValueTypeEnum.ULONG:
+                            Type = "8";//四字8byte
                             break;
                         default:
                             Type = "1";//字节1byte

@@ -30,7 +30,8 @@ namespace Ixvino.IMR.Protocol
         ASCII,
         RTU,
         TCP,
-        TCPSERVER, 
+        TCPSERVER,
+        RTU_TCP,
     }
     public enum ConnectionType
     {

@@ -5,7 +5,7 @@ namespace Ixvino.IMR.Protocol
         /// <summary>
         /// 连接协议类型
         /// </summary>
-        [ConfigAttribute("目标协议", ChannelTypeEnum.通道以太网)]
+        [ConfigAttribute("目标协议", ChannelTypeEnum.网口)]
         public EthernetTypeEnum EthernetProtocol
         {
             get;
@@ -14,7 +14,7 @@ namespace Ixvino.IMR.Protocol
         /// <summary>
         /// 传输模式
         /// </summary>
-        [ConfigAttribute("传输模式", ChannelTypeEnum.通道以太网)]
+        [ConfigAttribute("传输模式", ChannelTypeEnum.网口)]
         public TranMode TranMode
         {
             get;
@@ -23,7 +23,7 @@ namespace Ixvino.IMR.Protocol
         /// <summary>
         /// 链接模式
         /// </summary>
-        [ConfigAttribute("链接模式", ChannelTypeEnum.通道以太网)]
+        [ConfigAttribute("链接模式", ChannelTypeEnum.网口)]
         public ConnectionType ConnectionType
         {
             get;
@@ -33,7 +33,7 @@ namespace Ixvino.IMR.Protocol
         /// <summary>
         /// DTU设备ID
         /// </summary>
-        [ConfigAttribute("DTU设备ID（用于TCPSERVER）", ChannelTypeEnum.通道以太网)]
+        [ConfigAttribute("DTU设备ID（用于TCPSERVER）", ChannelTypeEnum.网口)]
         public string DTUID
         {
             get;

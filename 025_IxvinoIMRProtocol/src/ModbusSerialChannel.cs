@@ -2,7 +2,7 @@ namespace Ixvino.IMR.Protocol
 {
     public class ModbusSerialChannel : SerialChannel
     {
-        [Config("传输模式", ChannelTypeEnum.通道串口)]
+        [Config("传输模式", ChannelTypeEnum.串口)]
         public TranMode TranMode
         {
             get;
