@@ -1,0 +1,243 @@
+using System;
+using System.Buffers.Binary;
+using System.Collections.Generic;
+using System.Diagnostics;
+using System.IO;
+using System.Linq;
+using System.Net;
+using System.Net.Sockets;
+using System.Threading;
+using Ixvino.IMR.DataService;
+using Ixvino.IMR.Protocol;
+using Ixvino.IMR.Stubs;
+using Xunit;
+
+namespace Ixvino.IMR.Tests
+{
+    public class ModbusTests
+    {
+        static int FreePort()
+        {
+            var l = new TcpListener(IPAddress.Loopback, 0);
+            l.Start();
+            var port = ((IPEndPoint)l.LocalEndpoint).Port;
+            l.Stop();
+            return port;
+        }
+
+        static PData P(string address, ValueTypeEnum type) => new PData { PK = Guid.NewGuid(), FullName = "T" + address, Name = address, Address = address, Type = type };
+
+        static ModbusDevice Dev(string station, params PData[] datas) => new ModbusDevice
+        {
+            StationString = station, StationStringType = StationStringTypeEnum.十进制, AddressType = AddressTypeEnum.寄存器PLC地址, DelayMS = 10, Datas = datas.ToList()
+        };
+
+        static ModbusEthernetChannel Eth(int port, TranMode mode, params Device[] devices) => new ModbusEthernetChannel
+        {
+            SREMOTEIP = "127.0.0.1", SREMOTEPORT = port, TranMode = mode, RECONNECTIONTIMESLOT = 500, DTUID = "DTU7", Devices = devices.ToList()
+        };
+
+        /// <summary>Runs the protocol on its own thread, as the core does; cancel the returned source to stop it.</summary>
+        static CancellationTokenSource Start(ModbusProtocol protocol, Channel channel)
+        {
+            var cts = new CancellationTokenSource();
+            new Thread(() => { try { protocol.Run(channel, cts); } catch (Exception) { } }) { IsBackground = true }.Start();
+            return cts;
+        }
+
+        static void WaitFor(Func<bool> condition)
+        {
+            var sw = Stopwatch.StartNew();
+            while (!condition())
+            {
+                Assert.True(sw.Elapsed < TimeSpan.FromSeconds(15), "timed out");
+                Thread.Sleep(20);
+            }
+        }
+
+        static int[] Words(byte[] bigEndian) => Enumerable.Range(0, bigEndian.Length / 2).Select(i => bigEndian[2 * i] << 8 | bigEndian[2 * i + 1]).ToArray();
+        static byte[] Be(float v) { var b = new byte[4]; BinaryPrimitives.WriteSingleBigEndian(b, v); return b; }
+        static byte[] Be(double v) { var b = new byte[8]; BinaryPrimitives.WriteDoubleBigEndian(b, v); return b; }
+
+        static void ReadsAll(ModbusProtocol protocol, Channel channel)
+        {
+            var cts = Start(protocol, channel);
+            try { WaitFor(() => channel.Devices.SelectMany(d => d.Datas).All(p => p.Quality == ReturnQualityEnum.GOOD)); }
+            finally { cts.Cancel(); }
+        }
+
+        [Fact]
+        public void TcpHoldingRegistersAreDecodedByTypeAndByteOrder()
+        {
+            var slave = new ModbusSlave();
+            var port = FreePort();
+            slave.Listen(port, ModbusFraming.Tcp);
+            slave.Set("40001", -1234 & 0xFFFF);
+            slave.Set("40002", Words(BitConverter.GetBytes(-100000).Reverse().ToArray()));
+            slave.Set("40004", Words(Be(12.5f)));
+            slave.Set("40006", Words(Be(-3.25e10)));
+            slave.Set("40010", 0b1000);
+            slave.Set("40020", Words(Be(7.75f)).Reverse().ToArray());
+            var d1 = Dev("1", P("40001", ValueTypeEnum.SHORT), P("40002", ValueTypeEnum.INT), P("40004", ValueTypeEnum.FLOAT), P("40006", ValueTypeEnum.DOUBLE), P("40010.3", ValueTypeEnum.BOOL), P("40010.2", ValueTypeEnum.BOOL));
+            var d2 = Dev("2", P("40020", ValueTypeEnum.FLOAT));
+            d2.Floating32HL = DataFormat.CDAB;
+            ReadsAll(new ModbusProtocol(), Eth(port, TranMode.TCP, d1, d2));
+            Assert.Equal(new object[] { (short)-1234, -100000, 12.5f, -3.25e10, true, false }, d1.Datas.Select(p => p.Value));
+            Assert.Equal(7.75f, d2.Datas[0].Value);
+            Assert.True(d1.State);
+        }
+
+        [Fact]
+        public void QueuedTcpWritesReachTheSlaveAsFc06Fc16AndFc05()
+        {
+            var slave = new ModbusSlave();
+            var port = FreePort();
+            slave.Listen(port, ModbusFraming.Tcp);
+            var dev = Dev("1", P("40001", ValueTypeEnum.SHORT), P("40003", ValueTypeEnum.FLOAT), P("00005", ValueTypeEnum.BOOL));
+            var protocol = new ModbusProtocol();
+            var done = new List<string>();
+            protocol.WriteComplete += p => { lock (done) done.Add(p.FullName); };
+            var cts = Start(protocol, Eth(port, TranMode.TCP, dev));
+            try
+            {
+                WaitFor(() => dev.Datas.All(p => p.Quality == ReturnQualityEnum.GOOD));
+                protocol.AsyncWriteValue(new[] { "T40001", "T40003", "T00005" }, new object[] { "-7", 1.5f, true }, null);
+                WaitFor(() => Equals(dev.Datas[1].Value, 1.5f) && Equals(dev.Datas[0].Value, (short)-7) && Equals(dev.Datas[2].Value, true));
+            }
+            finally { cts.Cancel(); }
+            Assert.Equal(0xFFF9, slave.Holding[0]);
+            Assert.Equal(Words(Be(1.5f)), new int[] { slave.Holding[2], slave.Holding[3] });
+            Assert.True(slave.Coils[4]);
+            Assert.Equal(3, done.Count);
+        }
+
+        [Fact]
+        public void StoppedSlaveFailsTheDeviceAndARestartedOneIsPolledAgain()
+        {
+            var slave = new ModbusSlave();
+            var port = FreePort();
+            var stop = new CancellationTokenSource();
+            slave.Listen(port, ModbusFraming.Tcp, stop.Token);
+            slave.Set("40001", 1);
+            var dev = Dev("1", P("40001", ValueTypeEnum.WORD));
+            var cts = Start(new ModbusProtocol(), Eth(port, TranMode.TCP, dev));
+            try
+            {
+                WaitFor(() => Equals(dev.Datas[0].Value, (ushort)1) && dev.State);
+                stop.Cancel();
+                WaitFor(() => !dev.State);
+                slave.Set("40001", 2);
+                slave.Listen(port, ModbusFraming.Tcp);
+                WaitFor(() => Equals(dev.Datas[0].Value, (ushort)2) && dev.State);
+            }
+            finally { cts.Cancel(); }
+        }
+
+        [Fact]
+        public void RtuOverTcpReadsCoilsAndInputRegisters()
+        {
+            var slave = new ModbusSlave();
+            var port = FreePort();
+            slave.Listen(port, ModbusFraming.Rtu);
+            slave.Set("00002", 1, 0, 1);
+            slave.Set("30001", 4321);
+            slave.Set("40001", 9999);
+            var dev = Dev("3", P("00002", ValueTypeEnum.BOOL), P("00003", ValueTypeEnum.BOOL), P("00004", ValueTypeEnum.BOOL), P("30001", ValueTypeEnum.WORD));
+            ReadsAll(new ModbusProtocol(), Eth(port, TranMode.RTU_TCP, dev));
+            Assert.Equal(new object[] { true, false, true, (ushort)4321 }, dev.Datas.Select(p => p.Value));
+        }
+
+        [Fact]
+        public void AsciiOverTcpReadsDiscretesAndRegisters()
+        {
+            var slave = new ModbusSlave();
+            var port = FreePort();
+            slave.Listen(port, ModbusFraming.Ascii);
+            slave.Set("10001", 0, 1);
+            slave.Set("40002", 0x1234);
+            var dev = Dev("4", P("10002", ValueTypeEnum.BOOL), P("40002", ValueTypeEnum.WORD));
+            ReadsAll(new ModbusProtocol(), Eth(port, TranMode.ASCII, dev));
+            Assert.Equal(new object[] { true, (ushort)0x1234 }, dev.Datas.Select(p => p.Value));
+        }
+
+        [Fact]
+        public void DialInDtuIsPolledAndWritten()
+        {
+            var slave = new ModbusSlave();
+            var port = FreePort();
+            slave.Set("00001", 1);
+            slave.Set("10003", 1);
+            slave.Set("40001", 77);
+            var dev = Dev("1", P("00001", ValueTypeEnum.BOOL), P("10003", ValueTypeEnum.BOOL), P("40001", ValueTypeEnum.WORD));
+            var protocol = new ModbusProtocol();
+            var cts = Start(protocol, Eth(port, TranMode.TCPSERVER, dev));
+            try
+            {
+                WaitFor(() => { try { using var c = new TcpClient("127.0.0.1", port); return true; } catch (SocketException) { return false; } });
+                slave.DialIn("127.0.0.1", port, "DTU7", cts.Token);
+                WaitFor(() => dev.Datas.All(p => p.Quality == ReturnQualityEnum.GOOD));
+                Assert.Equal(new object[] { true, true, (ushort)77 }, dev.Datas.Select(p => p.Value));
+                protocol.AsyncWriteValue(new[] { "T40001" }, new object[] { 300 }, null);
+                WaitFor(() => slave.Holding[0] == 300);
+            }
+            finally { cts.Cancel(); }
+        }
+
+        [Fact]
+        public void SerialRtuOverAPtyPairIsPolled()
+        {
+            var id = Guid.NewGuid().ToString("N");
+            string a = "/tmp/imr-pty-a-" + id, b = "/tmp/imr-pty-b-" + id;
+            using var socat = Process.Start("socat", $"pty,raw,echo=0,link={a} pty,raw,echo=0,link={b}");
+            try
+            {
+                WaitFor(() => File.Exists(a) && File.Exists(b));
+                var slave = new ModbusSlave();
+                using var sp = slave.OpenSerial(b, ModbusFraming.Rtu);
+                slave.Set("40001", Words(Be(-2.5f)));
+                var dev = Dev("5", P("40001", ValueTypeEnum.FLOAT));
+                var channel = new ModbusSerialChannel { SCOMMNO = a, NBAUD = 9600, NDATABITS = 8, SPARITY = ParityEnum.None, NSTOPBITS = StopBitsEnum.One, NREADTIMEOUT = 1000, RECONNECTIONTIMESLOT = 500, Devices = new List<Device> { dev } };
+                ReadsAll(new ModbusProtocol(), channel);
+                Assert.Equal(-2.5f, dev.Datas[0].Value);
+            }
+            finally { socat.Kill(); }
+        }
+
+        [Fact]
+        public void CrcAndLrcFollowTheModbusSpecification()
+        {
+            var req = new byte[] { 0x01, 0x03, 0x00, 0x00, 0x00, 0x0A };
+            Assert.Equal(0xCDC5, ModbusFrame.Crc16(req, 0, req.Length));
+            Assert.Equal(new byte[] { 0x01, 0x03, 0x00, 0x00, 0x00, 0x0A, 0xC5, 0xCD }, ModbusFrame.Pack(ModbusFraming.Rtu, 0, 1, req.Skip(1).ToArray()));
+            Assert.Equal(":010300000001FB\r\n", System.Text.Encoding.ASCII.GetString(ModbusFrame.Pack(ModbusFraming.Ascii, 0, 1, new byte[] { 3, 0, 0, 0, 1 })));
+            var bad = new MemoryStream(new byte[] { 0x01, 0x03, 0x00, 0x00, 0x00, 0x0A, 0xC5, 0xCE });
+            Assert.Throws<InvalidDataException>(() => ModbusFrame.Receive(ModbusFraming.Rtu, bad, true, out _));
+        }
+
+        [Theory]
+        [InlineData(DataFormat.ABCD, "11223344", "1122334455667788")]
+        [InlineData(DataFormat.BADC, "22114433", "2211443366558877")]
+        [InlineData(DataFormat.CDAB, "33441122", "7788556633441122")]
+        [InlineData(DataFormat.DCBA, "44332211", "8877665544332211")]
+        public void ByteOrdersPlaceTheBytesAsNamed(DataFormat format, string wire32, string wire64)
+        {
+            var t = new ByteTransformBase(format);
+            Assert.Equal(0x11223344u, t.TransUInt32(Convert.FromHexString(wire32), 0));
+            Assert.Equal(0x1122334455667788ul, t.TransUInt64(Convert.FromHexString(wire64), 0));
+            Assert.Equal(wire32, Convert.ToHexString(t.TransByte(0x11223344u)));
+            Assert.Equal(format == DataFormat.BADC || format == DataFormat.DCBA ? "2211" : "1122", Convert.ToHexString(t.TransByte((ushort)0x1122)));
+        }
+
+        [Fact]
+        public void PointsAreGroupedIntoRangesCoveringTheirWidth()
+        {
+            var dev = Dev("1", P("40001", ValueTypeEnum.SHORT), P("40003", ValueTypeEnum.DOUBLE), P("40100", ValueTypeEnum.FLOAT), P("00007", ValueTypeEnum.BOOL));
+            dev.CreateGroupMap();
+            Assert.Equal(new[] { "1,2,8", "100,0,4" }, dev.GroupMap[ReadFunctionCodeEnum.读保持寄存器03].Keys);
+            Assert.Equal(new[] { "7,0,1" }, dev.GroupMap[ReadFunctionCodeEnum.读线圈状态01].Keys);
+            byte fc = 3;
+            Assert.Equal(12, ModbusFrame.ParseAddress("x=4;12", ref fc));
+            Assert.Equal(4, fc);
+        }
+    }
+}
