@@ -7,7 +7,7 @@ namespace Ixvino.IMR.Protocol
 {
     public class CustomDevice : Device
     {
-        [Config("变量轮询间隔", ChannelTypeEnum.等于网络UDP)]
+        [Config("变量轮询间隔", ChannelTypeEnum.协议)]
         public int DelayMS { get; set; }
     }
 }

@@ -6,7 +6,7 @@ namespace Ixvino.IMR.Protocol
     }
     public class CustomEthernetChannel : EthernetChannel
     {
-        [Config("目标协议", ChannelTypeEnum.等于网络TCP)]
+        [Config("目标协议", ChannelTypeEnum.网口)]
         public EthernetProtocolEnum ETHERNETPROTOCOL { get; set; }
     }
 }

@@ -12,8 +12,6 @@ namespace Ixvino.IMR.Protocol.Connnection.Config
 
     public class ConnectionDetectionEthernetChannel : Ixvino.IMR.Protocol.EthernetChannel
     {
-        public String SREMOTEIP { get; set; }
-        public String SREMOTEPORT { get; set; }
 
         public ConnectionDetectionEthernetChannel() : base()
         { 

@@ -1,5 +1,3 @@
-using Ixvino.IMR.Protocol.Convention;
-using Ixvino.IMR.Protocol.Convention.Extensions;
 
 namespace Ixvino.IMR.Protocol
 {

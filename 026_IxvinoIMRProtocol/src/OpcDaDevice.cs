@@ -5,31 +5,31 @@ namespace Ixvino.IMR.Protocol
     /// </summary>
     public class OpcDaDevice : Device
     {
-        [ConfigAttribute("分组名称", ChannelTypeEnum.Device)]
+        [ConfigAttribute("分组名称", ChannelTypeEnum.协议)]
         public string GroupName { get; set; }
 
-        [ConfigAttribute("死区", ChannelTypeEnum.Device)]
+        [ConfigAttribute("死区", ChannelTypeEnum.协议)]
         public float PercentDeadband { get; set; }
 
-        [ConfigAttribute("更新模式", ChannelTypeEnum.Device)]
+        [ConfigAttribute("更新模式", ChannelTypeEnum.协议)]
         public OPCGroupUpdateMode UpdateMode { get; set; }
 
-        [ConfigAttribute("语言编号", ChannelTypeEnum.Device)]
+        [ConfigAttribute("语言编号", ChannelTypeEnum.协议)]
         public uint LanguageID { get; set; }
 
-        [ConfigAttribute("最多读取项", ChannelTypeEnum.Device)]
+        [ConfigAttribute("最多读取项", ChannelTypeEnum.协议)]
         public int MaxItemsPerRead { get; set; }
 
-        [ConfigAttribute("最多写入项", ChannelTypeEnum.Device)]
+        [ConfigAttribute("最多写入项", ChannelTypeEnum.协议)]
         public int MaxItemsPerWrite { get; set; }
 
-        [ConfigAttribute("读取超时", ChannelTypeEnum.Device)]
+        [ConfigAttribute("读取超时", ChannelTypeEnum.协议)]
         public int ReadTimeout { get; set; }
 
-        [ConfigAttribute("写入超时", ChannelTypeEnum.Device)]
+        [ConfigAttribute("写入超时", ChannelTypeEnum.协议)]
         public int WriteTimeout { get; set; }
 
-        [ConfigAttribute("延时毫秒", ChannelTypeEnum.Device)]
+        [ConfigAttribute("延时毫秒", ChannelTypeEnum.协议)]
         public int DelayMS { get; set; }
     }
 }

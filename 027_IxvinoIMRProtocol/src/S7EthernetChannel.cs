@@ -10,12 +10,12 @@ namespace Ixvino.IMR.Protocol
         /// <summary>
         /// 服务IP
         /// </summary>
-        [ConfigAttribute("服务IP", ChannelTypeEnum.直连设备)]
+        [ConfigAttribute("服务IP", ChannelTypeEnum.协议)]
         public string ServerIP { get; set; }
         /// <summary>
         /// CPU类型
         /// </summary>
-        [ConfigAttribute("CPU类型", ChannelTypeEnum.直连设备)]
+        [ConfigAttribute("CPU类型", ChannelTypeEnum.协议)]
         public CPUType CPUType { get; set; }
 
     }
