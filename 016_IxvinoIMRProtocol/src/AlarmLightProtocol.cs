@@ -1,7 +1,6 @@
 using System;
 using Ixvino.IMR.Helper;
-using RJCP.IO.Ports;
-using Ixvino.IMR.Protocol.AlarmLight.Config;
+using System.Threading;
 
 
 
@@ -16,6 +15,8 @@ namespace Ixvino.IMR.Protocol
 
 
         public SerialChannel Channel;
+
+        public void Run(Channel channel, CancellationTokenSource canceltoken) { Channel = channel as SerialChannel; canceltoken.Token.WaitHandle.WaitOne(); }
 
         public void AsyncReadValue()
         {
@@ -38,22 +39,22 @@ namespace Ixvino.IMR.Protocol
                 curCommand[6] = 0x03;
             }
 
-            RJCP.IO.Ports.SerialPortStream sp = new RJCP.IO.Ports.SerialPortStream();
+            System.IO.Ports.SerialPort sp = new System.IO.Ports.SerialPort();
             switch (this.Channel.SPARITY)
             {
-                case ParityEnum.None: sp.Parity = RJCP.IO.Ports.Parity.None; break;
-                case ParityEnum.Even: sp.Parity = RJCP.IO.Ports.Parity.Even; break;
-                case ParityEnum.Odd: sp.Parity = RJCP.IO.Ports.Parity.Odd; break;
-                case ParityEnum.Space: sp.Parity = RJCP.IO.Ports.Parity.Space; break;
-                case ParityEnum.Mark: sp.Parity = RJCP.IO.Ports.Parity.Mark; break;
+                case ParityEnum.None: sp.Parity = System.IO.Ports.Parity.None; break;
+                case ParityEnum.Even: sp.Parity = System.IO.Ports.Parity.Even; break;
+                case ParityEnum.Odd: sp.Parity = System.IO.Ports.Parity.Odd; break;
+                case ParityEnum.Space: sp.Parity = System.IO.Ports.Parity.Space; break;
+                case ParityEnum.Mark: sp.Parity = System.IO.Ports.Parity.Mark; break;
 
             }
             switch (this.Channel.NSTOPBITS)
             {
-                case StopBitsEnum.None: sp.StopBits = RJCP.IO.Ports.StopBits.One; break;
-                case StopBitsEnum.One: sp.StopBits = RJCP.IO.Ports.StopBits.One; break;
-                case StopBitsEnum.One5: sp.StopBits = RJCP.IO.Ports.StopBits.One5; break;
-                case StopBitsEnum.Two: sp.StopBits = RJCP.IO.Ports.StopBits.Two; break;
+                case StopBitsEnum.None: sp.StopBits = System.IO.Ports.StopBits.One; break;
+                case StopBitsEnum.One: sp.StopBits = System.IO.Ports.StopBits.One; break;
+                case StopBitsEnum.OnePointFive: sp.StopBits = System.IO.Ports.StopBits.OnePointFive; break;
+                case StopBitsEnum.Two: sp.StopBits = System.IO.Ports.StopBits.Two; break;
             }
             sp.BaudRate = this.Channel.NBAUD;
             sp.DataBits = this.Channel.NDATABITS;
@@ -61,14 +62,14 @@ namespace Ixvino.IMR.Protocol
             try
             {
                 sp.Open();
-                sp.Write(new ReadOnlySpan<byte>(curCommand));
+                sp.Write(curCommand, 0, curCommand.Length);
 
                 sp.Close();
                 LogHelper.Info("AlarmLightProtocol=================>给报警灯发送的命令" + BitConverter.ToString(curCommand));
             }
             catch (Exception ex)
             {
-                LogHelper.Info("AlarmLightProtocol=================>写入失败", ex.Message);
+                LogHelper.Info("AlarmLightProtocol=================>写入失败{0}", ex.Message);
             }
         }
 

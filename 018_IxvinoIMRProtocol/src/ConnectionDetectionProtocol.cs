@@ -36,12 +36,11 @@ namespace Ixvino.IMR.Protocol
 
         public void Dispose()
         {
-            throw new NotImplementedException();
         }
 
         public PData[] GetValue()
         {
-            throw new NotImplementedException();
+            return Datas?.ToArray();
         }
 
         public void Run(Channel channel, CancellationTokenSource canceltoken)
@@ -58,6 +57,7 @@ namespace Ixvino.IMR.Protocol
                     {
                         {
                             var mydevice = (ConncctionDetectionDevice)device;
+                            Datas.AddRange(mydevice.Datas);
                             try
                             {
                                 Task.Run(() => {
@@ -83,7 +83,7 @@ namespace Ixvino.IMR.Protocol
         private void RunDetection(ConnectionDetectionEthernetChannel ethernetchannel, ConncctionDetectionDevice detectionDevice)
         {
             string remoteip = ethernetchannel.SREMOTEIP;
-            string remoteport = ethernetchannel.SREMOTEPORT;
+            var remoteport = ethernetchannel.SREMOTEPORT;
             var ipList = new List<string>();
             if (remoteip.Contains(","))
             {
@@ -98,7 +98,7 @@ namespace Ixvino.IMR.Protocol
             var ping = new Ping();
             var pv = new PValue();
 
-            while (true)
+            while (!CancelToken.IsCancellationRequested)
             {
                 foreach (string address in ipList)
                 {

@@ -1,4 +1,4 @@
-using RJCP.IO.Ports;
+using System.IO.Ports;
 using System;
 using System.IO;
 using System.Text;
@@ -8,7 +8,7 @@ namespace Ixvino.IMR.Protocol
 {
     public class LongTengProtocol : IProtocol
     {
-        private SerialPortStream SerialPort;
+        private SerialPort SerialPort;
 
         public event PDataValueChanged ValueChanged;
         public event PDataWriteComplete WriteComplete;
@@ -61,44 +61,44 @@ namespace Ixvino.IMR.Protocol
         private void RunSerial(LongTengSerialChannel channel, CancellationTokenSource cancelToken)
         {
             LogHelper.Debug("LongTeng开始初始化串口对象");
-            string[] ArrayPortName = SerialPortStream.GetPortNames();
+            string[] ArrayPortName = SerialPort.GetPortNames();
             Console.WriteLine("Computer has " + ArrayPortName.Length + " Serial ports");
             foreach (string n in ArrayPortName)
             {
                 Console.WriteLine(n);
             }
 
-            SerialPort = new SerialPortStream();
+            SerialPort = new SerialPort();
             switch (channel.SPARITY)
             {
-                case ParityEnum.EVEN:
+                case ParityEnum.Even:
                     SerialPort.Parity = Parity.Even;
                     break;
-                case ParityEnum.MARK:
+                case ParityEnum.Mark:
                     SerialPort.Parity = Parity.Mark;
                     break;
-                case ParityEnum.NONE:
+                case ParityEnum.None:
                     SerialPort.Parity = Parity.None;
                     break;
-                case ParityEnum.ODD:
+                case ParityEnum.Odd:
                     SerialPort.Parity = Parity.Odd;
                     break;
-                case ParityEnum.SPACE:
+                case ParityEnum.Space:
                     SerialPort.Parity = Parity.Space;
                     break;
             }
             switch (channel.NSTOPBITS)
             {
-                case StopBitsEnum.NONE:
+                case StopBitsEnum.None:
                     SerialPort.StopBits = StopBits.One;
                     break;
-                case StopBitsEnum.ONE:
+                case StopBitsEnum.One:
                     SerialPort.StopBits = StopBits.One;
                     break;
-                case StopBitsEnum.ONE5:
-                    SerialPort.StopBits = StopBits.One5;
+                case StopBitsEnum.OnePointFive:
+                    SerialPort.StopBits = StopBits.OnePointFive;
                     break;
-                case StopBitsEnum.TWO:
+                case StopBitsEnum.Two:
                     SerialPort.StopBits = StopBits.Two;
                     break;
             }
@@ -125,7 +125,7 @@ namespace Ixvino.IMR.Protocol
                     foreach (var device in channel.Devices)
                     {
                         var mdevice = (LongTengDevice)device;
-                        mdevice?.ChangeState(false, DeviceStateCode.INITIALIZATIONERROR);
+                        mdevice?.ChangeState(false, DeviceStateCode.通讯异常);
                     }
                     Thread.Sleep(channel.RECONNECTIONTIMESLOT);
                     continue;
@@ -140,7 +140,7 @@ namespace Ixvino.IMR.Protocol
                             var RecordingStartTime = DateTimeOffset.Now.ToUnixTimeMilliseconds();
                             var mdevice = (LongTengDevice)device;
                             ReadSerialPort(mdevice, mdevice.Datas.ToArray(), false);
-                            mdevice?.ChangeState(true, DeviceStateCode.NORMAL);
+                            mdevice?.ChangeState(true, DeviceStateCode.正常);
                             var RecordingEndTime = DateTimeOffset.Now.ToUnixTimeMilliseconds();
                             var RunningTimeMs = RecordingEndTime - RecordingStartTime;
                             if (RunningTimeMs < mdevice.DelayMS)
@@ -176,7 +176,7 @@ namespace Ixvino.IMR.Protocol
         {
             switch (mdevice.longTengReadFunctionCode)
             {
-                case LongTengReadFunctionCodeEnum.RL_STRTUF8://按utf-8编码字符串
+                case LongTengReadFunctionCodeEnum.主动://按utf-8编码字符串
                     for (int i = 0; i < mdevice.Datas.Count; i++)
                     {
                         var ValueChange = false;
@@ -224,22 +224,13 @@ namespace Ixvino.IMR.Protocol
                             {
                                 ReadDataMemoryBlock.Dispose();
                                 LogHelper.Error(er);
+                                break;
                             }
                         }
                         var ResponsePacket = ReadDataMemoryBlock.ToArray();
                         ReadDataMemoryBlock.Dispose();
-                        if (!ResponsePacket.Equals(data.Value))
-                        {
-                            ValueChange = true;
-                        }
-                        else
-                        {
-                            if (data.Value != null)
-                            {
-                                ValueChange = true;
-                            }
-                        }
                         var valueString = Encoding.UTF8.GetString(ResponsePacket);
+                        ValueChange = !Equals(valueString, data.Value);
                         data.Value = valueString;
                         data.RawValue = ResponsePacket;
                         data.Quality = ReturnQualityEnum.GOOD;
@@ -251,7 +242,7 @@ namespace Ixvino.IMR.Protocol
                         }
                     }
                     break;
-                case LongTengReadFunctionCodeEnum.U32://按十六进制返回uint32
+                case LongTengReadFunctionCodeEnum.被动://按十六进制返回uint32
                     break;
             }
         }

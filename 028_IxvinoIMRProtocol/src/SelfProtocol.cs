@@ -1,8 +1,11 @@
 using System;
 using System.Collections.Generic;
+using System.IO;
+using System.Linq;
 using System.Net;
 using System.Net.Sockets;
 using System.Threading;
+using System.Threading.Tasks;
 
 namespace Ixvino.IMR.Protocol
 {
@@ -23,12 +26,22 @@ namespace Ixvino.IMR.Protocol
 
         public void AsyncReadValue()
         {
-            throw new NotImplementedException();
         }
 
         public void AsyncWriteValue(string[] stagnames, object[] ovalues, object serveroperationcontext)
         {
-            throw new NotImplementedException();
+            for (var i = 0; i < stagnames.Length; i++)
+            {
+                var data = datas?.Find(row => row.FullName == stagnames[i]);
+                if (data == null) continue;
+                var changed = !Equals(data.Value, ovalues[i]);
+                data.Value = data.RawValue = ovalues[i];
+                data.Quality = ReturnQualityEnum.GOOD;
+                data.Timestamp = DateTime.Now;
+                if (changed) ValueChanged?.Invoke(data);
+                Alived?.Invoke(data);
+                WriteComplete?.Invoke(data);
+            }
         }
 
         /// <summary>
@@ -40,7 +53,7 @@ namespace Ixvino.IMR.Protocol
 
         public PData[] GetValue()
         {
-            throw new NotImplementedException();
+            return datas?.ToArray();
         }
 
         /// <summary>
@@ -64,6 +77,30 @@ namespace Ixvino.IMR.Protocol
                         SelfDevice selfdevice = item as SelfDevice;
                         //创建远程节点
                         IPEndPoint point = new IPEndPoint(IPAddress.Parse(selfdevice.DestIP), selfdevice.DestPort);
+                        UdpClient udpclient = new UdpClient();
+                        udpclients.Add(udpclient);
+                        datas.AddRange(selfdevice.Datas);
+                        //每隔DelayMS把设备的数据帧发给目的机
+                        Task.Run(() =>
+                        {
+                            while (!canceltoken.IsCancellationRequested)
+                            {
+                                try
+                                {
+                                    using (var ms = new MemoryStream())
+                                    {
+                                        ProtoBuf.Serializer.Serialize(ms, selfdevice.Datas.Select(row => new PDataMessage(row)).ToList());
+                                        var buffer = BufferHelper.GetSendBuffer(ms.ToArray());
+                                        udpclient.Send(buffer, buffer.Length, point);
+                                    }
+                                }
+                                catch (Exception ex)
+                                {
+                                    LogHelper.Error(ex, "SelfProtocol发送失败");
+                                }
+                                canceltoken.Token.WaitHandle.WaitOne(selfdevice.DelayMS);
+                            }
+                        });
                     }
                 }
             }
@@ -76,6 +113,7 @@ namespace Ixvino.IMR.Protocol
 
             for (int i = 0; i < udpclients.Count; i++)
             {
+                udpclients[i].Close();
             }
 
         }
