@@ -59,6 +59,7 @@ namespace Ixvino.IMR.Self
                                 if (message.FullName != null && Core.Server.alldata.TryGetValue(message.FullName, out PData data))
                                 {
                                     data.Value = message.Value;
+                                    data.CalcValue = message.CalcValue;
                                     data.Quality = message.Quality;
                                     data.Timestamp = message.TimeStamp;
                                 }
