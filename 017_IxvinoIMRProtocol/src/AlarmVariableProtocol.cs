@@ -1,4 +1,4 @@
-using System;
+﻿using System;
 using System.Collections.Generic;
 using Ixvino.IMR;
 using System.Threading;
@@ -45,6 +45,9 @@ namespace Ixvino.IMR.Protocol
         /// <param name="stagnames">变量集变量标签名称</param>
         /// <param name="ovalues">对应值的数组 与stagnames应该对应</param>
         /// <param name="serveroperationcontext">服务请求上下文</param>        
+        public void AsyncReadValue()
+        {
+        }
         public void AsyncWriteValue(string[] stagnames, object[] ovalues, object serveroperationcontext)
         {
             if (stagnames == null)
@@ -143,6 +146,17 @@ namespace Ixvino.IMR.Protocol
         /// <param name="canceltoken"></param>
         public void Run(Channel channel,CancellationTokenSource canceltoken)
         {
+            lstdata = new List<PData>();
+            dicinterval = new Dictionary<Guid, int>();
+            foreach (var dev in channel.Devices)
+            {
+                foreach (var data in dev.Datas)
+                {
+                    lstdata.Add(data);
+                    dicinterval[data.PK] = data.IUPDATEPERIOD ?? 0;
+                }
+            }
+            RunSerial(channel, canceltoken);
         }
         /// <summary>
         /// 线程主方法
