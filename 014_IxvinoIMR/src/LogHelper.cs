@@ -22,9 +22,22 @@ namespace Ixvino.IMR
 
         public static IPEndPoint loghost;
 
+        static UdpClient logclient;
+
         private static void SendWithPipe(string msg, Exception ex)
         {
-            
+            if (loghost == null)
+                return;
+            try
+            {
+                if (logclient == null)
+                    logclient = new UdpClient();
+                var bytes = System.Text.Encoding.UTF8.GetBytes(" " + processname + " " + msg + (ex == null ? "" : " " + ex) + Environment.NewLine);
+                logclient.Send(bytes, bytes.Length, loghost);
+            }
+            catch (Exception)
+            {
+            }
         }
 
         public static void Info(string msg, params object[] args)

@@ -24,9 +24,9 @@ namespace Ixvino.IMR
         private string sfilename;
         protected override void OnConfiguring(DbContextOptionsBuilder optionsBuilder)
         {
-            var connectionStringBuilder = new SqliteConnectionStringBuilder { DataSource = sfilename };
+            var connectionStringBuilder = new SqliteConnectionStringBuilder { DataSource = sfilename, ForeignKeys = false };
             var connection = new SqliteConnection(connectionStringBuilder.ConnectionString);
-            optionsBuilder.UseSqlite(connection, x => x.SuppressForeignKeyEnforcement(true));
+            optionsBuilder.UseSqlite(connection);
         }
         #region 上位机模型
         public DbSet<KR_COMPANY> KR_COMPANY { get; set; }

@@ -167,7 +167,6 @@ namespace Ixvino.IMR.Core
             {
                 switch (pdata.Type)
                 {//根据类型决定存储方式，对于boolean单独处理，对于数字采用值
-                    case ValueTypeEnum.BINARY:
                     case ValueTypeEnum.BOOLEAN:
                     case ValueTypeEnum.BYTE:
                     case ValueTypeEnum.STRING:

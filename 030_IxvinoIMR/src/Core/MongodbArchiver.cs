@@ -53,7 +53,7 @@ namespace Ixvino.IMR.Core
         /// 变量重新整理进变量队列
         /// </summary>
         /// <param name="archiveQueenModel"></param>
-        public void ArrangeInVariableQueue(ArchiveQueenModel archiveQueenModel)
+        public void ArrangeInVariableQueue(global::IMR.Archive.FirstLevelQueueModel archiveQueenModel)
         {
             try
             {

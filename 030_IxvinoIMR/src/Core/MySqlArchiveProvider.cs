@@ -178,7 +178,7 @@ namespace Ixvino.IMR.Core
                     }
 
                     break;
-                case ValueTypeEnum.Float:
+                case ValueTypeEnum.DOUBLE:
                     double dRe7;
                     if (double.TryParse(val.ToString(), out dRe7))
                     {
@@ -215,7 +215,7 @@ namespace Ixvino.IMR.Core
                 case ValueTypeEnum.Real:
                     columnTypeString = "float";
                     break;
-                case ValueTypeEnum.Float:
+                case ValueTypeEnum.DOUBLE:
                     columnTypeString = "double";
                     break;
                 case ValueTypeEnum.Char:

@@ -45,7 +45,7 @@ namespace Ixvino.IMR.Database
                     if (prop != null)
                     {
                         //删除原有
-                        var effectcount = oldcontext.Database.ExecuteSqlCommand("delete from " + tableName);
+                        var effectcount = oldcontext.Database.ExecuteSqlRaw("delete from " + tableName);
                         //获取表中所有的列
                         List<string> cols = new List<string>();
                         using (var command = oldcontext.Database.GetDbConnection().CreateCommand())
@@ -74,27 +74,27 @@ namespace Ixvino.IMR.Database
                                 {
                                     if (col.PropertyType == typeof(int))
                                     {
-                                        oldcontext.Database.ExecuteSqlCommand("ALTER TABLE " + tableName + " ADD COLUMN " + col.Name + " INTEGER; ");
+                                        oldcontext.Database.ExecuteSqlRaw("ALTER TABLE " + tableName + " ADD COLUMN " + col.Name + " INTEGER; ");
                                     }
                                     else if (col.PropertyType == typeof(string))
                                     {
-                                        oldcontext.Database.ExecuteSqlCommand("ALTER TABLE " + tableName + " ADD COLUMN " + col.Name + " TEXT; ");
+                                        oldcontext.Database.ExecuteSqlRaw("ALTER TABLE " + tableName + " ADD COLUMN " + col.Name + " TEXT; ");
                                     }
                                     else if (col.PropertyType == typeof(DateTime))
                                     {
-                                        oldcontext.Database.ExecuteSqlCommand("ALTER TABLE " + tableName + " ADD COLUMN " + col.Name + " TEXT; ");
+                                        oldcontext.Database.ExecuteSqlRaw("ALTER TABLE " + tableName + " ADD COLUMN " + col.Name + " TEXT; ");
                                     }
                                     else if (col.PropertyType == typeof(double) || col.PropertyType == typeof(float))
                                     {
-                                        oldcontext.Database.ExecuteSqlCommand("ALTER TABLE " + tableName + " ADD COLUMN " + col.Name + " NUMERIC; ");
+                                        oldcontext.Database.ExecuteSqlRaw("ALTER TABLE " + tableName + " ADD COLUMN " + col.Name + " NUMERIC; ");
                                     }
                                     else if (col.PropertyType == typeof(Guid))
                                     {
-                                        oldcontext.Database.ExecuteSqlCommand("ALTER TABLE " + tableName + " ADD COLUMN " + col.Name + " BLOB; ");
+                                        oldcontext.Database.ExecuteSqlRaw("ALTER TABLE " + tableName + " ADD COLUMN " + col.Name + " BLOB; ");
                                     }
                                     else if (col.PropertyType.IsEnum) //枚举
                                     {
-                                        oldcontext.Database.ExecuteSqlCommand("ALTER TABLE " + tableName + " ADD COLUMN " + col.Name + " INTEGER; ");
+                                        oldcontext.Database.ExecuteSqlRaw("ALTER TABLE " + tableName + " ADD COLUMN " + col.Name + " INTEGER; ");
                                     }
                                 }
                             }

@@ -47,7 +47,7 @@ namespace Ixvino.IMR.Database
 
         public void Start(int port)
         {
-            var socket = new Socket(AddressFamily.InterNetwork, SocketType.Stream, ProtocolType.Tcp);
+            var socket = new System.Net.Sockets.Socket(AddressFamily.InterNetwork, SocketType.Stream, ProtocolType.Tcp);
             socket.Bind(new IPEndPoint(IPAddress.Parse("127.0.0.1"), port));
             socket.Listen(100);
             Task.Factory.StartNew(new Action(() =>

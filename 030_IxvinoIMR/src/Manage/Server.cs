@@ -9,7 +9,6 @@ using Microsoft.Extensions.DependencyInjection;
 using Newtonsoft.Json;
 
 using Ixvino.IMR.Helper;
-using Ixvino.IMR.Manage.Controllers;
 using System.Collections.Generic;
 using System.Linq;
 

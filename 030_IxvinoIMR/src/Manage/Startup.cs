@@ -34,10 +34,9 @@ namespace Ixvino.IMR.Manage
                 options.Cookie.IsEssential = true;
             });
 
-            services.AddApplicationInsightsTelemetry(Configuration);
+            services.AddCors(o => o.AddPolicy("AllowSameDomain", b => b.AllowAnyOrigin().AllowAnyMethod().AllowAnyHeader()));
 
-            services.AddMvc();
-            services.AddMvc().AddJsonOptions(op => op.SerializerSettings.ContractResolver = new DefaultContractResolver());
+            services.AddMvc(o => o.EnableEndpointRouting = false).AddNewtonsoftJson(op => op.SerializerSettings.ContractResolver = new DefaultContractResolver());
         }
 
         // This method gets called by the runtime. Use this method to configure the HTTP request pipeline

@@ -1,15 +1,11 @@
 namespace IMR.Archive
 {
-    using client;
     using IMR.Service;
     using Ixvino.IMR;
-    using Ixvino.IMR.Bly.Single;
     using Ixvino.IMR.Core;
     using Ixvino.IMR.Database;
-    using Ixvino.IMR.Factory;
     using Ixvino.IMR.Helper;
     using Ixvino.IMR.Model;
-    using Ixvino.IMR.Model.Bly;
     using Ixvino.IMR.Protocol;
     using Dapper;
     using System;
@@ -62,6 +58,7 @@ namespace IMR.Archive
             ArchiveDB = archiveDB;
             AllPdata = allPdata;
 
+            InitConfig();
             Init();
         }
 

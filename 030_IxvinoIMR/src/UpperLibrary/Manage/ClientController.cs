@@ -1,12 +1,10 @@
 using Microsoft.AspNetCore.Http;
 using Microsoft.AspNetCore.Mvc;
 using Microsoft.Extensions.Configuration;
-using Ixvino.IMR.Common;
 using Ixvino.IMR.Helper;
 using Ixvino.IMR.Model;
 using Microsoft.AspNetCore.StaticFiles;
 using Microsoft.AspNetCore.Cors;
-using Ixvino.IMR.Manage.Common;
 using Ixvino.IMR.Socket;
 
 namespace Ixvino.IMR.UpperLibrary.Manage

@@ -778,6 +778,7 @@ namespace Ixvino.IMR.UpperLibrary.Manage
         /// <param name="methodname"></param>
         /// <param name="jsonargs"></param>
         /// <returns></returns>
+        [NonAction]
         public ActionResult PostALLAction(Guid sessionid, string prefix, string classname, string methodname, string jsonargs)
         {
             Console.WriteLine("进入了PostALLAction");
@@ -793,6 +794,7 @@ namespace Ixvino.IMR.UpperLibrary.Manage
         /// <param name="methodname"></param>
         /// <param name="jsonargs"></param>
         /// <returns></returns>
+        [NonAction]
         public ActionResult GetDataAction(Guid sessionid, string prefix, string classname, string methodname, string jsonargs)
         {
             return Execute(sessionid, prefix, classname, methodname, jsonargs);
@@ -806,6 +808,7 @@ namespace Ixvino.IMR.UpperLibrary.Manage
         /// <param name="pk_page"></param>
         /// <param name="stype"></param>
         /// <returns></returns>
+        [NonAction]
         public ActionResult GetJSAction(Guid sessionid, string prefix, Guid? pk_page, string stype)
         {
             string classname = "Page";
@@ -832,6 +835,7 @@ namespace Ixvino.IMR.UpperLibrary.Manage
         /// <param name="sql"></param>
         /// <param name="sdbname"></param>
         /// <returns></returns>
+        [NonAction]
         public ActionResult GetDataBySQLAction(Guid sessionid, string prefix, string sql, string sdbname)
         {
             string classname = "Database";
@@ -857,6 +861,7 @@ namespace Ixvino.IMR.UpperLibrary.Manage
         /// <param name="subFolder"></param>
         /// <param name="request"></param>
         /// <returns></returns>
+        [NonAction]
         public ActionResult ConnectorPost(string folder, string subFolder, HttpRequest request)
         {
             string skyDrivepath = SkyDrivepath;//临时映射地址，为了统一存储文件的位置
@@ -982,6 +987,7 @@ namespace Ixvino.IMR.UpperLibrary.Manage
         /// <param name="subFolder"></param>
         /// <param name="request"></param>
         /// <returns></returns>
+        [NonAction]
         public ActionResult ConnectorGet(string folder, string subFolder, HttpRequest request)
         {
             string skyDrivepath = SkyDrivepath;//临时映射地址，为了统一存储文件的位置

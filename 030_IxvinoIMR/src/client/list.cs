@@ -1,6 +1,0 @@
-namespace client
-{
-    internal class list
-    {
-    }
-}
