@@ -6,6 +6,7 @@ using System.IO;
 using System.Linq;
 using System.Net;
 using System.Reflection;
+using System.Runtime.InteropServices;
 using System.Text;
 using System.Threading;
 using Ixvino.IMR.Helper;
@@ -69,8 +70,16 @@ namespace Ixvino.IMR.Core
 
         public static void Main(string[] args)
         {
-            new Server().Start(args);
-            Thread.Sleep(Timeout.Infinite);
+            var server = new Server();
+            server.Start(args);
+            //WebHost 截获 SIGTERM/SIGINT，只停止自身，这里随之退出进程
+            using (var exit = new ManualResetEventSlim())
+            using (PosixSignalRegistration.Create(PosixSignal.SIGTERM, c => exit.Set()))
+            using (PosixSignalRegistration.Create(PosixSignal.SIGINT, c => exit.Set()))
+            {
+                exit.Wait();
+            }
+            server.Stop();
         }
 
         /// <summary>
@@ -326,8 +335,19 @@ namespace Ixvino.IMR.Core
         {
             if (data == null || data.FullName == null)
                 return;
-            data.CalcValue = string.IsNullOrEmpty(data.Formular) ? data.Value
-                : CalculateHelper.Calculate(data.Formular, new List<CalParameter> { new CalParameter(data.FullName, data.Value?.ToString()) });
+            data.CalcValue = data.Value;
+            //报警变量的公式是报警条件，由归档服务计算
+            if (!string.IsNullOrEmpty(data.Formular) && data.Category != VARCATEGORY.报警变量 && data.Value != null)
+            {
+                try
+                {
+                    data.CalcValue = CalculateHelper.Calculate(data.Formular, new List<CalParameter> { new CalParameter(data.FullName, data.Value.ToString()) });
+                }
+                catch (Exception ex)
+                {
+                    LogHelper.Error(ex, "公式计算错误：" + data.Formular);
+                }
+            }
             alldata[data.FullName] = data;
             if (data.Category == VARCATEGORY.报警变量)
                 archiveRunner?.AlarmAction(data, DateTime.Now, "alarmTable");
