@@ -604,7 +604,8 @@ namespace Ixvino.IMR.Socket
                                         if (rl == pendinglength)
                                         {
                                             //6、此时消息已经聚合了，可以开始针对消息进行处理
-                                            receivedaction.BeginInvoke(receivedbytes, m_socket.RemoteEndPoint as System.Net.IPEndPoint, ReceivedEnd, receivedaction);
+                                            var remote = m_socket.RemoteEndPoint as System.Net.IPEndPoint;
+                                            System.Threading.Tasks.Task.Run(() => receivedaction(receivedbytes, remote));
                                             break;
                                         }
                                     }
@@ -627,15 +628,10 @@ namespace Ixvino.IMR.Socket
                 }
                 catch (Exception ex)
                 {
-                    Helper.LogHelper.Error(ex, "异常位置StartReceive");
+                    LogHelper.Error(ex, "异常位置StartReceive");
                 }
             });
 
-        }
-        private void ReceivedEnd(IAsyncResult ar)
-        {
-            var action = (Action<byte[], System.Net.IPEndPoint>)ar.AsyncState;
-            action.EndInvoke(ar);
         }
         /// <summary>
         /// 收到消息

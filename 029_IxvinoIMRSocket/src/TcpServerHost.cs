@@ -225,15 +225,12 @@ namespace Ixvino.IMR.Socket
                     if (rl == length)
                     {
                         //6、此时消息已经聚合了，可以开始针对消息进行处理
-                        _receivedCallback.BeginInvoke(receivedbytes,token.Socket.RemoteEndPoint as IPEndPoint, ReceivedCallbackEnd, null);
+                        var remote = token.Socket.RemoteEndPoint as IPEndPoint;
+                        System.Threading.Tasks.Task.Run(() => _receivedCallback(receivedbytes, remote));
                         break;
                     }
                 }
             }
-        }
-        private void ReceivedCallbackEnd(IAsyncResult ar)
-        {
-            _receivedCallback.EndInvoke(ar);
         }
         /// <summary>
         /// 关闭连接
