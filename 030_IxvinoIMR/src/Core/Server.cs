@@ -92,7 +92,8 @@ namespace Ixvino.IMR.Core
             LogHelper.loghost = new IPEndPoint(IPAddress.Loopback, LogPort);
             LogHelper.Info("imrcore 启动：" + string.Join(" ", args));
 
-            ModelBase.Init();
+            if (!ModelBase.IsFinished)
+                ModelBase.Init();
             UpperDbContext.InitMapper();
             LoadConfig();
             BuildData();
@@ -160,8 +161,6 @@ namespace Ixvino.IMR.Core
         public void Stop()
         {
             StopProtocols();
-            upsender?.Dispose();
-            upreceiver?.Dispose();
         }
 
         #region 配置与实时数据
@@ -373,13 +372,12 @@ namespace Ixvino.IMR.Core
         #region 命令
         private void Upper_Received(object sender, UpperMessage message, IPEndPoint host)
         {
-            if (Enum.TryParse<MessageTypeEnum>("End", out var end) && message.MessageType == end
-                && message.MessageBody != null && Encoding.Default.GetString(message.MessageBody) == "init")
+            if (message.MessageType == MessageTypeEnum.End && message.MessageBody != null && Encoding.Default.GetString(message.MessageBody) == "init")
             {
                 Reload();
                 return;
             }
-            Dispatch(message.MessageType.ToString(), message.WebSocketSessionID, type =>
+            Dispatch(message.MessageType, message.MessageType.ToString(), message.WebSocketSessionID, type =>
             {
                 if (message.MessageBody == null)
                     return null;
@@ -390,8 +388,13 @@ namespace Ixvino.IMR.Core
 
         private void WebSocket_OnMessage(object sender, WebSocketMessageEventArgs e)
         {
-            var command = e.Command ?? JsonConvert.DeserializeObject<WebSocketCommand>(e.Message);
-            Dispatch(command.Name, e.WebSocketSessionID, type =>
+            var command = e.Command;
+            if (command == null || !Enum.TryParse<MessageTypeEnum>(command.Name, out var messagetype))
+            {
+                LogHelper.Info("未知命令：" + e.Message);
+                return;
+            }
+            Dispatch(messagetype, command.Name, e.WebSocketSessionID, type =>
             {
                 var raw = command.Arguments?.FirstOrDefault();
                 if (raw == null || type.IsInstanceOfType(raw))
@@ -403,13 +406,8 @@ namespace Ixvino.IMR.Core
         /// <summary>
         /// 按消息类型分发命令，结果通过 websocket 会话返回
         /// </summary>
-        private void Dispatch(string name, string session, Func<Type, object> argument)
+        private void Dispatch(MessageTypeEnum type, string name, string session, Func<Type, object> argument)
         {
-            if (!Enum.TryParse<MessageTypeEnum>(name, out var type))
-            {
-                LogHelper.Info("未知命令：" + name);
-                return;
-            }
             try
             {
                 switch (type)

@@ -202,7 +202,7 @@ namespace Ixvino.IMR.Database
                                 {
                                     if (!Env.IsRunningOnMono())
                                     {
-                                        conn = new SqliteConnection(krdb.SCONNSTR);
+                                        conn = new SqliteConnection("Data Source=" + file);
                                     }
                                 }
                                 else return false;
