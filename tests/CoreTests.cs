@@ -31,10 +31,11 @@ namespace Ixvino.IMR.Tests
         public readonly UdpClient Upper = new UdpClient(new IPEndPoint(IPAddress.Loopback, 0));
         public readonly UdpClient Log = new UdpClient(new IPEndPoint(IPAddress.Loopback, 0));
         public readonly int WsPort = FreePort(), WebPort = FreePort();
+        public readonly string Db = Path.Combine(Path.GetTempPath(), "imrcore-" + Guid.NewGuid() + ".sqlite");
 
         public CoreFixture()
         {
-            var db = Path.Combine(Path.GetTempPath(), "imrcore-" + Guid.NewGuid() + ".sqlite");
+            var db = Db;
             using (var conn = new SqliteConnection("Data Source=" + db))
             {
                 conn.Open();
@@ -231,6 +232,28 @@ INSERT INTO KR_DB (PK, PK_COMPANY, SDBNAME, STYPE, SCONNSTR, SINPUTTIME, DR) VAL
             for (int i = 0; i < 40 && !Equals(Server.alldata["T2"].Value, 12); i++)
                 Thread.Sleep(100);
             Assert.Equal(12, Server.alldata["T2"].Value);
+        }
+
+        [Fact]
+        public async Task EndInitFromTheUpperReloadsTheConfiguration()
+        {
+            using (var conn = new SqliteConnection("Data Source=" + core.Db))
+            {
+                conn.Open();
+                var cmd = conn.CreateCommand();
+                cmd.CommandText = "INSERT INTO KR_VARIABLE (PK, PK_UPPER_ENTITY, SVARTYPE, SVARCATEGORY, SVARCODE, BISARCHIVE, SARCHIVEPERIOD_TYPE, SARCHIVEMODE, SINPUTTIME, DR) " +
+                    "VALUES ('11111111-0000-0000-0000-000000000004', '00000000-0000-0000-0000-000000000000', 9, 2, 'T4', 0, 0, 0, '2026-01-01 00:00:00', 0)";
+                cmd.ExecuteNonQuery();
+            }
+            SqliteConnection.ClearAllPools();
+            var live = await core.Upper.ReceiveAsync(new CancellationTokenSource(TimeSpan.FromSeconds(12)).Token);
+            var message = new UpperMessage { MessageType = MessageTypeEnum.End, MessageBody = Encoding.Default.GetBytes("init") }.ToBinary();
+            var packet = new UdpPacket(2, 1, 1, message, message.Length).ToArray();
+            await core.Upper.SendAsync(packet, packet.Length, live.RemoteEndPoint);
+
+            for (int i = 0; i < 50 && !(Server.alldata.TryGetValue("T4", out var t4) && t4.Quality == ReturnQualityEnum.OK); i++)
+                Thread.Sleep(100);
+            Assert.Equal(ReturnQualityEnum.OK, Server.alldata["T4"].Quality);
         }
 
         [Fact]
