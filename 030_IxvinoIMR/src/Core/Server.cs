@@ -295,7 +295,7 @@ namespace Ixvino.IMR.Core
         private void RunProtocol(IProtocol protocol, Channel channel)
         {
             protocol.ChannelPK = channel.PK;
-            protocol.ValueChanged += Protocol_Updated;
+            protocol.ValueChanged += Protocol_ValueChanged;
             protocol.Alived += Protocol_Updated;
             protocol.ReadComplete += Protocol_Updated;
             protocol.WriteComplete += Protocol_WriteComplete;
@@ -348,7 +348,12 @@ namespace Ixvino.IMR.Core
                 }
             }
             alldata[data.FullName] = data;
-            if (data.Category == VARCATEGORY.报警变量)
+        }
+
+        private void Protocol_ValueChanged(PData data)
+        {
+            Protocol_Updated(data);
+            if (data?.Category == VARCATEGORY.报警变量)
                 archiveRunner?.AlarmAction(data, DateTime.Now, "alarmTable");
         }
 
