@@ -124,6 +124,10 @@ namespace Ixvino.IMR.Core
                 int webport = (int)config.webport;
                 new Thread(() => new Manage.Server().Start(webport, sdbfile)) { IsBackground = true }.Start();
             }
+            if (config?.selfport != null)
+            {
+                new Self.SelfServer(this).Start((int)config.selfport);
+            }
 
             upsender = new Sender(new IPEndPoint(IPAddress.Loopback, UpperPort), new ProtobufSerializeProvider());
             upsender.SendForever(true);
