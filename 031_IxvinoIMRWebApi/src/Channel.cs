@@ -80,14 +80,14 @@ namespace Ixvino.IMR.WebApi
                     .Single(row => row.PK == PK_PROTOCOL && row.DR == false);
                 string fileName = protocol.SDLLFILE + ".Config.dll";
                 Assembly assembly = null;
-                assembly = AssemblyFactory.GetAssembly(fileName, AssemblyPath + "\\protocol", false);
+                assembly = AssemblyFactory.GetAssembly(fileName, System.IO.Path.Combine(AssemblyPath, "protocol"), false);
                 if (assembly != null)
                 {
                     var types = assembly.GetTypes();
                     foreach (var type in types)
                     {
                         var info = type.GetTypeInfo();
-                        if (info.IsSubclassOf(typeof(Protocol.Channel)))
+                        if (info.IsSubclassOf(typeof(Ixvino.IMR.Protocol.Channel)))
                         {
                             InitConfigModel(type, lstConfig);
                         }

@@ -3,6 +3,7 @@ using System.Collections.Generic;
 using System.Linq;
 using Ixvino.IMR.Model;
 using Ixvino.IMR.Model.Business;
+using BProject = Ixvino.IMR.Model.Business.Project;
 using Microsoft.EntityFrameworkCore;
 
 namespace Ixvino.IMR.WebApi
@@ -115,9 +116,9 @@ namespace Ixvino.IMR.WebApi
         /// 获取公司名下工程(系统管理员，商户管理员)
         /// </summary>
         /// <returns></returns>
-        public List<Project> GetProjects()
+        public List<BProject> GetProjects()
         {
-            List<Project> lstDatas = new List<Project>();
+            List<BProject> lstDatas = new List<BProject>();
             if (LoginUser == null || LoginUser.Company == null) return lstDatas;
             //查找项目信息，通过公司主键, 获取项目
             List<KR_PROJECT> lstprojectmodel = db.KR_PROJECT.Where(row => !row.DR && row.PK_COMPANY == LoginUser.Company.PK).ToList();
@@ -131,7 +132,7 @@ namespace Ixvino.IMR.WebApi
             for(int i = 0; i < lstprojectmodel.Count; i++)
             {
                 var userproj = lstuserproj.SingleOrDefault(row => row.PK_PROJECT == lstprojectmodel[i].PK && row.BISADMIN.HasValue == true && row.BISADMIN.Value == true);
-                Project project = new Project();
+                BProject project = new BProject();
                 project.ProjectModel = lstprojectmodel[i];
                 if(userproj != null)
                 {

@@ -126,7 +126,7 @@ namespace Ixvino.IMR.WebApi
             {
                 using (MemoryStream ms = new MemoryStream())
                 {
-                    using (var writer = WriterFactory.Open(ms, ArchiveType.Zip, new WriterOptions(CompressionType.BZip2) { LeaveStreamOpen = true }))
+                    using (var writer = WriterFactory.OpenWriter(ms, ArchiveType.Zip, new WriterOptions(CompressionType.BZip2) { LeaveStreamOpen = true }))
                     {
                         if (!String.IsNullOrEmpty(dbsqlite))
                         {

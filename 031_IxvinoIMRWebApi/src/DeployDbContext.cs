@@ -19,10 +19,10 @@ namespace Ixvino.IMR.WebApi
         {
             SqliteConnectionStringBuilder sqlstrbuilder = new SqliteConnectionStringBuilder();
             sqlstrbuilder.DataSource = sfilename;
+            sqlstrbuilder.ForeignKeys = false;
             SqliteConnection sqlconn = new SqliteConnection(sqlstrbuilder.ConnectionString);
             optionsBuilder.UseSqlite(sqlconn, (x) =>
             {
-                x.SuppressForeignKeyEnforcement(true);
             });
         }
 

@@ -78,7 +78,7 @@ namespace Ixvino.IMR.WebApi
 
             string sprotocolclientfile = protocol.SDLLFILE + ".Config.dll";
             Assembly assemblyclient = null;
-            assemblyclient = AssemblyFactory.GetAssembly(sprotocolclientfile, this.AssemblyPath + "\\protocol", false);
+            assemblyclient = AssemblyFactory.GetAssembly(sprotocolclientfile, System.IO.Path.Combine(this.AssemblyPath, "protocol"), false);
 
             if (assemblyclient != null)
             {
@@ -86,7 +86,7 @@ namespace Ixvino.IMR.WebApi
                 foreach (Type t in types)
                 {
                     TypeInfo tinfo = t.GetTypeInfo();
-                    if (tinfo.IsSubclassOf(typeof(Protocol.Device)))
+                    if (tinfo.IsSubclassOf(typeof(Ixvino.IMR.Protocol.Device)))
                     {
                         InitConfigModel(t, lstconfig);
                     }

@@ -340,14 +340,14 @@ namespace Ixvino.IMR.WebApi
                 KR_PROTOCOL protocol = db.KR_PROTOCOL.Single(row=> row.PK == template.PK_PROTOCOL && row.DR == false);
                 string assemblyname = protocol.SDLLFILE + ".Config.dll";
                 Assembly assembly = null;
-                assembly = AssemblyFactory.GetAssembly(assemblyname, AssemblyPath + "\\protocol",false);
+                assembly = AssemblyFactory.GetAssembly(assemblyname, System.IO.Path.Combine(AssemblyPath, "protocol"),false);
                 if (assembly != null)
                 {
                     var types = assembly.GetTypes();
                     foreach (var objectType in types)//遍历每个类
                     {
                         TypeInfo objectTypeInfo = objectType.GetTypeInfo();
-                        if (objectTypeInfo.IsSubclassOf(typeof(Device)))
+                        if (objectTypeInfo.IsSubclassOf(typeof(Ixvino.IMR.Protocol.Device)))
                         {
                             //找到了 生成配置对象
                             InitConfigModel(objectType, model);

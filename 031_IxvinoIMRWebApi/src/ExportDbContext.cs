@@ -27,10 +27,10 @@ namespace Ixvino.IMR.WebApi
         {
             SqliteConnectionStringBuilder sqlconnbuilder = new SqliteConnectionStringBuilder();
             sqlconnbuilder.DataSource = sfilename;
+            sqlconnbuilder.ForeignKeys = false;
             var Connection = new SqliteConnection(sqlconnbuilder.ConnectionString);
             optionsBuilder.UseSqlite(Connection,x=>
             {
-                x.SuppressForeignKeyEnforcement(true);
             });
         }
         public DbSet<KR_COMPANY> KR_COMPANY { get; set; }

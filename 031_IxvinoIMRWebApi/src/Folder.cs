@@ -22,7 +22,7 @@ namespace Ixvino.IMR.WebApi
             if (isArchive)
             {
                 List<KR_VARIABLE> runVarInFolders = db.KR_VARIABLE.Where(row => !row.DR
-                    && row.SVARCATEGORY == VARIABLE_SVARCATEGORY.Run
+                    && row.SVARCATEGORY == KR_VARIABLE_SVARCATEGORY.内部变量
                     && row.BISARCHIVE == true
                     && row.IARCHIVEPERIOD_VALUE != null
                     && row.PK_UPPER_ENTITY == upperEntityPK).ToList();

@@ -1,5 +1,4 @@
 using Ixvino.IMR.Model;
-using Ixvino.IMR.Helper.Utility;
 namespace Ixvino.IMR.WebApi
 {
     /// <summary>

@@ -14,12 +14,12 @@ namespace Ixvino.IMR.WebApi
         {
             SqliteConnectionStringBuilder builder = new SqliteConnectionStringBuilder();
             builder.DataSource = Path.Combine(Directory.GetCurrentDirectory(), "data.sqlite");
+            builder.ForeignKeys = false;
 
             SQLitePCL.Batteries_V2.Init();
             var connection = new SqliteConnection(builder.ConnectionString);
             optionsBuilder.UseSqlite(connection, x =>
             {
-                x.SuppressForeignKeyEnforcement(true);
             });
         }
 

@@ -459,14 +459,14 @@ namespace Ixvino.IMR.WebApi
             {
                 //如果有传项目主键，则表示渲染项目模式
                 globalfunctionlist = (from jsprog in db.KR_PROG_CODE
-                               where (from prog in db.KR_PROG where prog.PK_UPPER_ENTITY == pk_upper_entity.Value && prog.DR == false && prog.STYPE == KR_PROG_STYPE.UseLib select prog.PK).Contains(jsprog.PK_PROG) && jsprog.DR == false
+                               where (from prog in db.KR_PROG where prog.PK_UPPER_ENTITY == pk_upper_entity.Value && prog.DR == false && prog.STYPE == KR_PROG_STYPE.UseLib select prog.PK).Contains(jsprog.PK) && jsprog.DR == false
                                select jsprog).ToList();
             }
             else
             {
                 //如果没传项目主键，则表示编辑页面模式
                 globalfunctionlist = (from jsprog in db.KR_PROG_CODE
-                               where (from prog in db.KR_PROG where prog.DR == false && prog.STYPE == KR_PROG_STYPE.UseLib select prog.PK).Contains(jsprog.PK_PROG) && jsprog.DR == false
+                               where (from prog in db.KR_PROG where prog.DR == false && prog.STYPE == KR_PROG_STYPE.UseLib select prog.PK).Contains(jsprog.PK) && jsprog.DR == false
                                select jsprog).ToList();
             }
             foreach (KR_PROG_CODE item in globalfunctionlist)

@@ -195,7 +195,7 @@ namespace Ixvino.IMR.WebApi
                 var cldllfile = protocol.SDLLFILE + ".Config.dll";
                 Assembly cldll = null;
 
-                var protocolDir = AssemblyPath + "\\protocol";
+                var protocolDir = Path.Combine(AssemblyPath, "protocol");
                 if (IsInsideFolder(protocolDir, cldllfile))
                 {
                     cldll = AssemblyFactory.GetAssembly(cldllfile, protocolDir, false);
@@ -208,7 +208,7 @@ namespace Ixvino.IMR.WebApi
                     foreach (Type ctype in ctypes)
                     {
                         var clt = ctype.GetTypeInfo();
-                        if (clt.IsSubclassOf(typeof(Channel)))
+                        if (clt.IsSubclassOf(typeof(Ixvino.IMR.Protocol.Channel)))
                         {
                             InitConfigModel(ctype, lstcfg);
                         }

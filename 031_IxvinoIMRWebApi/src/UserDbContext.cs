@@ -15,8 +15,9 @@ namespace Ixvino.IMR.WebApi
         {
             SqliteConnectionStringBuilder builder = new SqliteConnectionStringBuilder();
             builder.DataSource = sfilename;
+            builder.ForeignKeys = false;
             SqliteConnection sqliteConnection = new SqliteConnection(builder.ConnectionString);
-            optionsBuilder.UseSqlite(sqliteConnection, x => x.SuppressForeignKeyEnforcement(true));
+            optionsBuilder.UseSqlite(sqliteConnection);
         }
     }
 }

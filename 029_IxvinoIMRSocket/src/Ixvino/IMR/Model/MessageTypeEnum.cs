@@ -22,6 +22,7 @@ namespace Ixvino.IMR.Model
         SIMDEVICE = 14,
         RESTART = 15,
         SYSTEMSTATUS = 16,
-        SYSTEMSTATUSCLOSE = 17
+        SYSTEMSTATUSCLOSE = 17,
+        getStatus = STATUS, Deploy = DEPLOY, CloseStatus = STATUSCLOSE, SimulatorData = SIMDATA
     }
 }
