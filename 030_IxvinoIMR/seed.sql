@@ -1,10 +1,10 @@
 -- Smallest seed that lets a person log in: company, user admin / password admin (SPASSWORD = CommonMethod.GetPasswordMD5), project,
--- a gateway model, one unit of that company and project left unactivated (no activation code, no core info), the Modbus and
--- connection-detection protocol rows, and the page-template content UpperEntity.BindCompany reads.
+-- (a company administrator), a gateway model, one unit of that company and project left unactivated (no activation code, no core info), the protocol rows
+-- of the plug-ins in run/protocol, and the page-template content UpperEntity.BindCompany reads.
 INSERT OR IGNORE INTO "KR_COMPANY" ("PK", "SCOMPANYNAME", "SSHORTNAME", "SCONTACT", "STEL", "SRTLIMIT", "SINPUTTIME", "DR") VALUES
 ('C0000000-0000-0000-0000-000000000001', '示例公司', '示例', 'admin', '10000000000', 1, '2026-01-01 00:00:00', 0);
 INSERT OR IGNORE INTO "KR_USER" ("PK", "SLOGINNAME", "SPASSWORD", "SUSERNAME", "STYPE", "BISACTIVE", "PK_COMPANY", "SINPUTTIME", "DR") VALUES
-('A0000000-0000-0000-0000-000000000001', 'admin', '19-A2-85-41-44-B6-3A-8F-76-17-A6-F2-25-01-9B-12', '管理员', 0, 1, 'C0000000-0000-0000-0000-000000000001', '2026-01-01 00:00:00', 0);
+('A0000000-0000-0000-0000-000000000001', 'admin', '19-A2-85-41-44-B6-3A-8F-76-17-A6-F2-25-01-9B-12', '管理员', 2, 1, 'C0000000-0000-0000-0000-000000000001', '2026-01-01 00:00:00', 0);
 INSERT OR IGNORE INTO "KR_PROJECT" ("PK", "PK_COMPANY", "SPROJCODE", "SPROJNAME", "SINPUTTIME", "DR") VALUES
 ('B0000000-0000-0000-0000-000000000001', 'C0000000-0000-0000-0000-000000000001', 'P001', '示例项目', '2026-01-01 00:00:00', 0);
 INSERT OR IGNORE INTO "KR_USER_PROJECT" ("PK", "PK_USER", "PK_PROJECT", "BISADMIN", "SINPUTTIME", "DR") VALUES
@@ -15,6 +15,9 @@ INSERT OR IGNORE INTO "KR_UPPER_ENTITY" ("PK", "PK_UPPER", "PK_COMPANY", "PK_PRO
 ('E0000000-0000-0000-0000-000000000001', 'D0000000-0000-0000-0000-000000000001', 'C0000000-0000-0000-0000-000000000001', 'B0000000-0000-0000-0000-000000000001', 'IMR-001-000001', 'IMR网关', '网关1', 0, '2026-01-01 00:00:00', 1, '2026-01-01 00:00:00', 0);
 INSERT OR IGNORE INTO "KR_PROTOCOL" ("PK", "SPROTOCOLNAME", "SDLLFILE", "STYPENAME", "SINPUTTIME", "DR") VALUES
 ('5A0C1E9B-2F4D-4C7A-9E61-1B7D3F20A003', 'Modbus', 'Ixvino.IMR.Protocol.Modbus', 'Ixvino.IMR.Protocol.ModbusProtocol', '2026-01-01 00:00:00', 0),
-('5A0C1E9B-2F4D-4C7A-9E61-1B7D3F20A004', '连接检测', 'Ixvino.IMR.Protocol.ConnectionDetection', 'Ixvino.IMR.Protocol.ConnectionDetectionProtocol', '2026-01-01 00:00:00', 0);
+('5A0C1E9B-2F4D-4C7A-9E61-1B7D3F20A004', '连接检测', 'Ixvino.IMR.Protocol.ConnectionDetection', 'Ixvino.IMR.Protocol.ConnectionDetectionProtocol', '2026-01-01 00:00:00', 0),
+('5A0C1E9B-2F4D-4C7A-9E61-1B7D3F20A005', '长腾仪表', 'Ixvino.IMR.Protocol.LongTeng', 'Ixvino.IMR.Protocol.LongTengProtocol', '2026-01-01 00:00:00', 0),
+('5A0C1E9B-2F4D-4C7A-9E61-1B7D3F20A006', '声光报警', 'Ixvino.IMR.Protocol.AlarmLight', 'Ixvino.IMR.Protocol.AlarmLightProtocol', '2026-01-01 00:00:00', 0),
+('5A0C1E9B-2F4D-4C7A-9E61-1B7D3F20A007', '自定义UDP', 'Ixvino.IMR.Protocol.Self', 'Ixvino.IMR.Protocol.SelfProtocol', '2026-01-01 00:00:00', 0);
 INSERT OR IGNORE INTO "KR_PAGE_TEMPLATE_CONTENT" ("PK", "PK_COMPANY", "SPAGECONTENT", "NHEIGHT", "NWIDTH", "SINPUTTIME", "DR") VALUES
 ('0A84F5BE-2F02-471E-B741-4FCDD93947C7', 'C0000000-0000-0000-0000-000000000001', '', 1080, 1920, '2026-01-01 00:00:00', 0);
