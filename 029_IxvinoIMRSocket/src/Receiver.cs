@@ -183,6 +183,10 @@ namespace Ixvino.IMR.Socket
                     //udp错误不应该算入duangimr错误，因此这里将相应消息作记录，并不发送给duangimr
                     LogHelper.Error(ioex);
                 }
+                catch (ObjectDisposedException)
+                {
+                    return;
+                }
                 catch (TimeoutException timex)
                 {
 

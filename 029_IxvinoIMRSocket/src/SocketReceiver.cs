@@ -283,7 +283,7 @@ namespace Ixvino.IMR.Socket
                 }
                 if (!willRaiseEvent)
                 {
-                    CloseClientSocket(e);
+                    ProcessReceive(e);
                 }
             }
             else if (_protocoltype ==SocketProtocolType.UDP && e.SocketError == SocketError.ConnectionReset)
@@ -294,7 +294,7 @@ namespace Ixvino.IMR.Socket
                 var willRaiseEvent = token.Socket.ReceiveMessageFromAsync(e);
                 if (!willRaiseEvent)
                 {
-                    CloseClientSocket(e);
+                    ProcessReceive(e);
                 }
             }
             else CloseClientSocket(e);

@@ -194,7 +194,7 @@ namespace Ixvino.IMR.Socket
                     var willRaiseEvent = token.Socket.ReceiveAsync(e);
                     if (!willRaiseEvent)
                     {
-                        CloseClientSocket(e);
+                        ProcessReceive(e);
                     }
                 }
                 else

@@ -1,0 +1,189 @@
+using System;
+using System.Collections.Concurrent;
+using System.Linq;
+using System.Net;
+using System.Net.Sockets;
+using System.Net.WebSockets;
+using System.Text;
+using System.Threading;
+using System.Threading.Tasks;
+using Ixvino.IMR.Model;
+using Ixvino.IMR.Socket;
+using Ixvino.IMR.Socket.DotNettyNew;
+using Newtonsoft.Json.Linq;
+using Xunit;
+
+namespace Ixvino.IMR.Tests
+{
+    public class SocketTests
+    {
+        private static readonly TimeSpan Wait = TimeSpan.FromSeconds(10);
+
+        private static int FreePort(bool udp)
+        {
+            if (udp)
+            {
+                using var u = new UdpClient(new IPEndPoint(IPAddress.Loopback, 0));
+                return ((IPEndPoint)u.Client.LocalEndPoint).Port;
+            }
+            var l = new TcpListener(IPAddress.Loopback, 0);
+            l.Start();
+            int port = ((IPEndPoint)l.LocalEndpoint).Port;
+            l.Stop();
+            return port;
+        }
+
+        private static T Take<T>(BlockingCollection<T> items)
+        {
+            Assert.True(items.TryTake(out T item, Wait), "nothing arrived");
+            return item;
+        }
+
+        [Fact]
+        public void SenderMessagesArriveWholeAtReceiverEvenWhenSplit()
+        {
+            int port = FreePort(true);
+            var got = new BlockingCollection<string>();
+            using var receiver = new Receiver<string>(port, new StringSerializeProvider());
+            receiver.Received += (s, m, h) => got.Add(m);
+            receiver.Start();
+            using var sender = new Sender(new IPEndPoint(IPAddress.Loopback, port), new StringSerializeProvider());
+
+            sender.SendOnce("short message");
+            Assert.Equal("short message", Take(got));
+
+            var big = string.Concat(Enumerable.Range(0, 30000).Select(i => i.ToString("D5")));
+            Assert.Equal(3, UdpPacketSplitter.Split(1, Encoding.UTF8.GetBytes(big), 65507 - 18).Count);
+            sender.SendOnce(big);
+            Assert.Equal(big, Take(got));
+
+            // a datagram without the packet header ("old format") is taken as it is
+            using var plain = new UdpClient();
+            plain.Send(Encoding.UTF8.GetBytes("plain log line"), new IPEndPoint(IPAddress.Loopback, port));
+            Assert.Equal("plain log line", Take(got));
+        }
+
+        [Fact]
+        public async Task DotNettyClientAndServerExchangeUpperMessagesIncludingLargeOnesThroughRedis()
+        {
+            int port = FreePort(true);
+            var heartbeats = new BlockingCollection<UpperMessage>();
+            var commands = new BlockingCollection<(UpperMessage, IPEndPoint)>();
+            var replies = new BlockingCollection<UpperMessage>();
+            var server = new DotNettyServer(port, "127.0.0.1:6379", 0);
+            server.ServerReceivedHandler.ServerHeatBeatReceived += (s, m, h) => heartbeats.Add(m);
+            server.ServerReceivedHandler.ServerCommandReceived += (s, m, h) => commands.Add((m, h));
+            await server.start();
+            var client = new DotNettyClient(new IPEndPoint(IPAddress.Loopback, port));
+            client.ClientReceivedHandler.ClientCommandReceived += (s, m, h) => replies.Add(m);
+            await client.Start();
+            try
+            {
+                var pk = Guid.NewGuid();
+                await client.SendOnce(new UpperMessage { MessageType = MessageTypeEnum.Register, UpperPK = pk });
+                Assert.Equal(pk, Take(heartbeats).UpperPK);
+
+                var body = new byte[6000];
+                new Random(3).NextBytes(body);
+                Assert.True(ZipHelper.Compress(Encoding.UTF8.GetBytes(Newtonsoft.Json.JsonConvert.SerializeObject(new UpperMessage { MessageBody = body }))).Length > 1024);
+                await client.SendOnce(new UpperMessage { MessageType = MessageTypeEnum.UpperHeartbeat, UpperPK = pk, MessageBody = body });
+                var (status, upper) = Take(commands);
+                Assert.Equal(MessageTypeEnum.STATUS, status.MessageType);
+                Assert.Equal(body, status.MessageBody);
+
+                var session = Guid.NewGuid();
+                server.SendOnce(new UpperMessage { MessageType = MessageTypeEnum.Deploy, SessionID = session }, upper);
+                var reply = Take(replies);
+                Assert.Equal(MessageTypeEnum.DEPLOY, reply.MessageType);
+                Assert.Equal(session, reply.SessionID);
+            }
+            finally
+            {
+                await client.Stop();
+            }
+        }
+
+        [Fact]
+        public async Task WebsocketClientCommandReachesServerAndSendResultComesBack()
+        {
+            int port = FreePort(false);
+            var server = new DotNettyWebsocketServer(port, false, null, null);
+            var messages = new BlockingCollection<WebSocketMessageEventArgs>();
+            var closed = new BlockingCollection<string>();
+            server.OnMessagePass += (s, e) => messages.Add(e);
+            server.OnClosePass += (s, e) => closed.Add(e.WebSocketSessionID);
+            _ = Task.Run(() => server.Start());
+
+            ClientWebSocket ws;
+            for (int i = 0; ; i++)
+            {
+                ws = new ClientWebSocket();
+                try { await ws.ConnectAsync(new Uri($"ws://127.0.0.1:{port}/"), CancellationToken.None); break; }
+                catch (WebSocketException) when (i < 50) { await Task.Delay(100); }
+            }
+            var command = "{\"Name\":\"GetValues\",\"Arguments\":[\"T1\"],\"Guid\":\"g-1\"}";
+            await ws.SendAsync(Encoding.UTF8.GetBytes(command), WebSocketMessageType.Text, true, CancellationToken.None);
+            var e = Take(messages);
+            Assert.Equal("GetValues", e.Command.Name);
+            Assert.Equal(command, e.Message);
+
+            server.SendResult("GetValues", e.WebSocketSessionID, 42);
+            var buffer = new byte[4096];
+            var r = await ws.ReceiveAsync(buffer, new CancellationTokenSource(Wait).Token);
+            var result = JObject.Parse(Encoding.UTF8.GetString(buffer, 0, r.Count));
+            Assert.Equal("GetValues", (string)result["CommandName"]);
+            Assert.Equal(42, (int)result["Value"]);
+
+            await ws.CloseAsync(WebSocketCloseStatus.NormalClosure, "", CancellationToken.None);
+            Assert.Equal(e.WebSocketSessionID, Take(closed));
+            Assert.False(DotNettyWebSocketServerHandler.ConnChannelList.ContainsKey(e.WebSocketSessionID));
+        }
+
+        [Fact]
+        public void TcpServerHostReceivesFromAClientAndAnswersIt()
+        {
+            int port = FreePort(false);
+            var host = new TcpServerHost();
+            host.Init(IPAddress.Loopback, port, new StringSerializeProvider());
+            var got = new BlockingCollection<string>();
+            host.Receive((bytes, ep) =>
+            {
+                got.Add(Encoding.UTF8.GetString(bytes));
+                host.Send(ep, Encoding.UTF8.GetBytes("ack"));
+            });
+            using var client = new TcpClient();
+            client.Connect(IPAddress.Loopback, port);
+            var stream = client.GetStream();
+            var message = "a message longer than the sixteen byte receive buffer";
+            stream.Write(Encoding.UTF8.GetBytes(message));
+            Assert.Equal(message, Take(got));
+            var buffer = new byte[16];
+            stream.ReadTimeout = (int)Wait.TotalMilliseconds;
+            Assert.Equal("ack", Encoding.UTF8.GetString(buffer, 0, stream.Read(buffer)));
+        }
+
+        [Fact]
+        public void SocketReceiverReceivesOverTcpAndUdp()
+        {
+            int tcpPort = FreePort(false), udpPort = FreePort(true);
+            var got = new BlockingCollection<string>();
+            var tcp = new SocketReceiver<string>(IPAddress.Loopback, tcpPort, SocketProtocolType.TCP, new StringSerializeProvider());
+            var udp = new SocketReceiver<string>(IPAddress.Loopback, udpPort, SocketProtocolType.UDP, new StringSerializeProvider());
+            tcp.Received += (s, m, h) => got.Add("tcp:" + m);
+            udp.Received += (s, m, h) => got.Add("udp:" + m);
+            tcp.Listen();
+            udp.Listen();
+
+            using var client = new TcpClient();
+            client.Connect(IPAddress.Loopback, tcpPort);
+            client.GetStream().Write(Encoding.UTF8.GetBytes("hello"));
+            Assert.Equal("tcp:hello", Take(got));
+
+            using var datagrams = new UdpClient();
+            datagrams.Send(Encoding.UTF8.GetBytes("first"), new IPEndPoint(IPAddress.Loopback, udpPort));
+            Assert.Equal("udp:first", Take(got));
+            datagrams.Send(Encoding.UTF8.GetBytes("second"), new IPEndPoint(IPAddress.Loopback, udpPort));
+            Assert.Equal("udp:second", Take(got));
+        }
+    }
+}
