@@ -58,6 +58,7 @@ INSERT INTO KR_DB (PK, PK_COMPANY, SDBNAME, STYPE, SCONNSTR, SINPUTTIME, DR) VAL
             var config = JObject.Parse(File.ReadAllText(configfile));
             config["webport"] = WebPort;
             config["databaseport"] = FreePort();
+            config["selfport"] = FreePort();
             File.WriteAllText(configfile, config.ToString());
 
             Server.UpperPort = ((IPEndPoint)Upper.Client.LocalEndPoint).Port;
