@@ -383,10 +383,6 @@ namespace Ixvino.IMR.Protocol
                         // updates still land on the device's points while the array being indexed
                         // cannot change size during the pass.
                         ReadSerialModbus(mdevice, slaveaddress, mdevice.Datas.ToArray(), false, delayMS, channel);
-                        // Runs after ReadSerialModbus returns, so it is the last state set for the
-                        // device in any pass that did not throw, including passes in which
-                        // SetTypedValue recorded 数据异常 for a group.
-                        mdevice?.ChangeState(true, DeviceStateCode.正常);
                     }
                     catch (Exception ex)
                     {
@@ -435,6 +431,8 @@ namespace Ixvino.IMR.Protocol
                             WriteModbus(writeObj.Key, writeObj.Value);
                         }
                     }
+                    // Sent once per pass, not again for the device's next function code.
+                    tempwritedic.Clear();
                 }
                 // Bit tables (coils and discrete inputs) are decoded as one bool per address with
                 // isTransfer false; register tables are decoded from raw bytes with isTransfer
@@ -1409,9 +1407,8 @@ namespace Ixvino.IMR.Protocol
                             {
                                 results.Content2 = modbusRtu.Read(beginaddress, length).Content;
                             }
-                            // A null holding-register reply is only logged and leaves byteresults
-                            // empty; any register point in the group then fails its index in the
-                            // decode below and the device is marked 数据异常.
+                            // A null holding-register reply (no answer) is logged and handled as a
+                            // failed read below.
                             if (results.Content2 != null)
                             {
                                 byteresults = results.Content2.ToList<byte>();
@@ -1419,6 +1416,7 @@ namespace Ixvino.IMR.Protocol
                             else
                             {
                                 LogHelper.Debug("MODBUS协议 ==========》读取数据为NULL");
+                                throw new ModbusProtocolReadException("读取数据为NULL");
                             }
                             break;
                     }
@@ -1428,10 +1426,10 @@ namespace Ixvino.IMR.Protocol
                 }
                 catch
                 {
-                    // A read that throws marks the device 数据异常 and returns from the whole method,
-                    // so the remaining groups of this function code and the DelayMS pause are
-                    // skipped in this pass.
-                    mdevice?.ChangeState(false, DeviceStateCode.数据异常);
+                    // A read that throws (no answer) marks the device 通讯异常 and returns from the
+                    // whole method, so the remaining groups of this function code and the DelayMS
+                    // pause are skipped in this pass.
+                    mdevice?.ChangeState(false, DeviceStateCode.通讯异常);
                     if (channel == null)
                     {
                         LogHelper.Debug("MODBUS协议==========》串口读取数据超时");

@@ -897,7 +897,7 @@ namespace Ixvino.IMR.UpperLibrary.Manage
 
             string resource = MapPathMethod.Invoke(startUpInstance, new string[2] { "~/Files/"+folder, null }).ToString();
             DirectoryInfo info = new DirectoryInfo(resource);
-            object[] Roots = new object[2] { info, Server.url + "/IMR/Files/"+folder }; 
+            object[] Roots = new object[2] { info, Server.url + "IMR/Files/" + folder }; 
             object root = assembly.CreateInstance("Ixvino.IMR.UpperFile.Root");
             MethodInfo rootInit = root.GetType().GetMethod("setroot");
             rootInit.Invoke(root, Roots);
@@ -1023,7 +1023,7 @@ namespace Ixvino.IMR.UpperLibrary.Manage
 
             string resource = MapPathMethod.Invoke(startUpInstance, new string[2] { "~/Files/" + folder, null }).ToString();
             DirectoryInfo info = new DirectoryInfo(resource);
-            object[] Roots = new object[2] { info, Server.url + "/IMR/Files/" + folder };
+            object[] Roots = new object[2] { info, Server.url + "IMR/Files/" + folder };
             object root = assembly.CreateInstance("Ixvino.IMR.UpperFile.Root");
             MethodInfo rootInit = root.GetType().GetMethod("setroot");
             rootInit.Invoke(root, Roots);
@@ -1059,6 +1059,19 @@ namespace Ixvino.IMR.UpperLibrary.Manage
             parm.Add("dst", request.Query["dst"]);
             parm.Add("cut", request.Query["cut"]);
             object content = contest.Invoke(connector, new object[1] { parm });
+            if (parm["cmd"] == "file")
+            {
+                dynamic obj = content;
+                if (obj.success)
+                {
+                    this.Response.Headers["Content-Disposition"] = new ContentDispositionHeaderValue("attachment")
+                    {
+                        FileName = obj.FileName
+                    }.ToString();
+                    return new PhysicalFileResult(obj.FileFullName, obj.ContentType);
+                }
+                content = obj.message;
+            }
             return new JsonResult(content);
         }
 
