@@ -126,6 +126,7 @@ namespace Ixvino.IMR.Tests
                 WaitFor(() => Equals(dev.Datas[0].Value, (ushort)1) && dev.State);
                 stop.Cancel();
                 WaitFor(() => !dev.State);
+                Assert.Equal(DeviceStateCode.通讯异常, dev.StateCode);
                 slave.Set("40001", 2);
                 slave.Listen(port, ModbusFraming.Tcp);
                 WaitFor(() => Equals(dev.Datas[0].Value, (ushort)2) && dev.State);

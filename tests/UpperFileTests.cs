@@ -5,6 +5,10 @@ using System.Linq;
 using System.Reflection;
 using System.Text;
 using Ixvino.IMR.Helper;
+using Ixvino.IMR.UpperLibrary.Manage;
+using Microsoft.AspNetCore.Http;
+using Microsoft.AspNetCore.Mvc;
+using Microsoft.Extensions.Primitives;
 using Newtonsoft.Json.Linq;
 using Xunit;
 
@@ -186,6 +190,26 @@ namespace Ixvino.IMR.Tests
             Assert.Equal(new[] { "shown" }, ((JArray)open.files).Select(f => (string)f["name"]));
             string hidden = "v1_" + Convert.ToBase64String(Encoding.UTF8.GetBytes("/hidden")).TrimEnd('=');
             Assert.Equal("errAccess", (string)Cmd(c, "cmd", "open", "target", hidden).error);
+        }
+
+        [Fact]
+        public void ControllerUploadsByPostAndServesTheFileByGet()
+        {
+            Connector();
+            Manage.Server.spath = AppContext.BaseDirectory;
+            Manage.Server.url = "http://localhost:5000/";
+            IMRController Controller(HttpContext ctx) => new IMRController { ControllerContext = new ControllerContext { HttpContext = ctx } };
+            var data = Encoding.UTF8.GetBytes("bytes\0\xff");
+            var post = new DefaultHttpContext();
+            post.Request.Form = new FormCollection(new Dictionary<string, StringValues> { { "cmd", "upload" }, { "target", "v1_Lw" } },
+                new FormFileCollection { new FormFile(new MemoryStream(data), 0, data.Length, "upload[]", "b.bin") });
+            dynamic added = JObject.FromObject(((JsonResult)Controller(post).ConnectorP(folder, null)).Value);
+            var get = new DefaultHttpContext();
+            get.Request.QueryString = new QueryString("?cmd=file&target=" + (string)added.added[0].hash);
+            var file = (PhysicalFileResult)Controller(get).ConnectorG(folder, null);
+            Assert.Equal(data, File.ReadAllBytes(file.FileName));
+            get.Request.QueryString = new QueryString("?cmd=open&init=1");
+            Assert.Equal("http://localhost:5000/IMR/Files/" + folder + "/", (string)JObject.FromObject(((JsonResult)Controller(get).ConnectorG(folder, null)).Value)["options"]["url"]);
         }
     }
 }
