@@ -100,7 +100,10 @@ namespace Ixvino.IMR
 
         private static string Format(string msg, object[] args)
         {
-            return args == null || args.Length == 0 ? msg : string.Format(msg, args);
+            if (args == null || args.Length == 0)
+                return msg;
+            // Without a placeholder the arguments are context text (Error(ex.Message, "...")): appended.
+            return msg.Contains("{0") ? string.Format(msg, args) : msg + " " + string.Join(" ", args);
         }
 
 

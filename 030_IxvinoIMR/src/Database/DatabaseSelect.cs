@@ -495,7 +495,7 @@ namespace Ixvino.IMR.Database
                 IDbConnection con = null;
                 if (_dbmodel.STYPE == KR_DB_STYPE.SQLite) //sqlite 数据库
                 {
-                    sconnstr = _dbmodel.SCONNSTR;
+                    sconnstr = "Data Source=" + _dbmodel.SCONNSTR;
                 }
                 else
                 {

@@ -98,6 +98,7 @@ namespace Ixvino.IMR.Database
                             if (client.Available <= 0)
                                 break;
                         }
+                        client.Close();
                         var str = Encoding.UTF8.GetString(ms.ToArray());
                         ms.Dispose();
                         ms = new MemoryStream();
@@ -273,7 +274,7 @@ namespace Ixvino.IMR.Database
                             case KR_DB_STYPE.SQLite:
                                 if (!Env.IsRunningOnMono())
                                 {
-                                    connection = new SqliteConnection(db.SCONNSTR);
+                                    connection = new SqliteConnection("Data Source=" + db.SCONNSTR);
                                 }
                                 break;
                             case KR_DB_STYPE.SQlServer:

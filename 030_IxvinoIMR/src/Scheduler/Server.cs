@@ -36,11 +36,13 @@ namespace Ixvino.IMR.Scheduler
                 {
 
                     var progcode = progcode_list.FirstOrDefault(row => row.PK == prog.PK);
+                    if (progcode == null)
+                        continue;
                     ScheduleEntity sche = new ScheduleEntity()
                     {
                         JobName = prog.SPROGCODE,
                         JobGroup = "Script",
-                        IntervalSecond = prog.SWHILEDELAY == null ? null : prog.SWHILEDELAY / 1000,
+                        IntervalSecond = prog.SWHILEDELAY == null ? null : Math.Max(1, prog.SWHILEDELAY.Value / 1000),
                         Cron = GetCronExpression(prog),
                     };
                     LogHelper.Info("Script Name: " + sche.JobName);
@@ -102,13 +104,15 @@ namespace Ixvino.IMR.Scheduler
                 {
 
                     var progcode = progcode_list.FirstOrDefault(row => row.PK == prog.PK);
+                    if (progcode == null)
+                        continue;
                     string code = progcode.SCODE;
 
                     ScheduleEntity sche = new ScheduleEntity()
                     {
                         JobName = prog.SPROGCODE,
                         JobGroup = "Script",
-                        IntervalSecond = prog.SWHILEDELAY == null ? null : prog.SWHILEDELAY / 1000,
+                        IntervalSecond = prog.SWHILEDELAY == null ? null : Math.Max(1, prog.SWHILEDELAY.Value / 1000),
                         Cron = GetCronExpression(prog)
                     };
                     LogHelper.Info("Script Name: " + sche.JobName);

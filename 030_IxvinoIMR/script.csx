@@ -1,0 +1,9 @@
+#r "imrcore.dll"
+#r "Ixvino.IMR.dll"
+#r "Ixvino.IMR.Protocol.dll"
+#r "Ixvino.IMR.Model.dll"
+using System;
+using System.Linq;
+using Ixvino.IMR;
+using Ixvino.IMR.Protocol;
+using Ixvino.IMR.Core;
