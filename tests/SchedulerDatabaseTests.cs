@@ -1,0 +1,215 @@
+using System;
+using System.Collections.Generic;
+using System.Collections.Specialized;
+using System.IO;
+using System.Linq;
+using System.Net;
+using System.Net.Sockets;
+using System.Text;
+using System.Threading;
+using Ixvino.IMR.Core;
+using Ixvino.IMR.Model.Message;
+using Ixvino.IMR.Protocol;
+using Microsoft.Data.Sqlite;
+using MySql.Data.MySqlClient;
+using Quartz;
+using Quartz.Impl;
+using Xunit;
+
+namespace Ixvino.IMR.Tests
+{
+    /// <summary>Core.Server.alldata and the Quartz scheduler are process-wide: these run alone, after CoreTests.</summary>
+    [CollectionDefinition("scheduler", DisableParallelization = true)]
+    public class SchedulerCollection { }
+
+    [Collection("scheduler")]
+    public class SchedulerDatabaseTests
+    {
+        const string Upper = "'00000000-0000-0000-0000-000000000000'";
+        const string MySqlConn = "Server=127.0.0.1;Database=imr11test;Uid=imr11test;Pwd=imr11test-pw";
+
+        /// <summary>data.sqlite from the checked-in schema plus the given rows.</summary>
+        static string MakeDb(string rows)
+        {
+            var file = Path.Combine(Path.GetTempPath(), "imrsched-" + Guid.NewGuid() + ".sqlite");
+            Exec(file, File.ReadAllText(Path.Combine(AppContext.BaseDirectory, "data.sqlite.sql")) + rows);
+            return file;
+        }
+
+        static void Exec(string file, string sql)
+        {
+            using (var conn = new SqliteConnection("Data Source=" + file))
+            {
+                conn.Open();
+                var cmd = conn.CreateCommand();
+                cmd.CommandText = sql;
+                cmd.ExecuteNonQuery();
+            }
+            SqliteConnection.ClearAllPools();
+        }
+
+        static string Prog(int n, string code, int stype, string period, string body) =>
+            $"INSERT INTO KR_PROG (PK, PK_UPPER_ENTITY, SPROGCODE, BENABLE, STYPE, SPERIODTYPE, SPERIODMINUTE, SPERIODSECOND, SPERIODHOUR, SPERIODDAY, SPERIODWEEK, SWHILEDELAY, SINPUTTIME, DR) " +
+            $"VALUES ('22220000-0000-0000-0000-00000000000{n}', {Upper}, '{code}', 1, {stype}, {period}, '2026-01-01', 0);" +
+            (body == null ? "" : $"INSERT INTO KR_PROG_CODE (PK, PK_UPPER_ENTITY, SCODE, SINPUTTIME, DR) VALUES ('22220000-0000-0000-0000-00000000000{n}', {Upper}, '{body}', '2026-01-01', 0);");
+
+        static bool WaitFor(Func<bool> done, int seconds = 10)
+        {
+            for (var end = DateTime.Now.AddSeconds(seconds); DateTime.Now < end; Thread.Sleep(100))
+                if (done())
+                    return true;
+            return false;
+        }
+
+        /// <summary>The scheduler SchedulerCenter made (looked up by its name, QuartzScheduler).</summary>
+        static IScheduler Quartz() => new StdSchedulerFactory(new NameValueCollection()).GetScheduler().Result;
+
+        [Fact]
+        public void ScriptsRunOnTheirTriggersAndBuildReloadsTheCode()
+        {
+            const string copy = "Server.alldata[\"S2\"].Value = Convert.ToInt32(Server.alldata[\"S1\"].Value) * {0}; return true;";
+            var db = MakeDb(
+                // polling every 500 ms (runs every second), a bad script, a program without code, an hourly script
+                Prog(1, "copyS1", 8, "NULL, NULL, NULL, NULL, NULL, NULL, 500", string.Format(copy, 10)) +
+                Prog(2, "badS", 8, "NULL, NULL, NULL, NULL, NULL, NULL, 1000", "int x = \"text\"; return true;") +
+                Prog(3, "nocodeS", 8, "NULL, NULL, NULL, NULL, NULL, NULL, 1000", null) +
+                Prog(4, "hourlyS", 7, "0, 30, 5, NULL, NULL, NULL, NULL", "LogHelper.Info(\"hourly\"); return true;"));
+            Server.alldata["S1"] = new PData { FullName = "S1", Value = 4 };
+            Server.alldata["S2"] = new PData { FullName = "S2" };
+
+            var output = new StringWriter();
+            var console = Console.Out;
+            Console.SetOut(TextWriter.Synchronized(output));
+            var scheduler = new Scheduler.Server();
+            try
+            {
+                scheduler.Start(db);
+            }
+            finally
+            {
+                Console.SetOut(console);
+            }
+
+            Assert.True(WaitFor(() => Equals(Server.alldata["S2"].Value, 40)));
+            Assert.Contains("error CS0029", output.ToString());
+            Assert.False(Quartz().CheckExists(new JobKey("badS", "Script")).Result);
+            var cron = (ICronTrigger)Quartz().GetTrigger(new TriggerKey("hourlyS", "Script")).Result;
+            Assert.Equal("5 30 * * * ?", cron.CronExpressionString);
+
+            Exec(db, "UPDATE KR_PROG_CODE SET SCODE = '" + string.Format(copy, 100) + "' WHERE PK = '22220000-0000-0000-0000-000000000001'");
+            scheduler.ReStartScriptJob();
+            Assert.True(WaitFor(() => Equals(Server.alldata["S2"].Value, 400)));
+        }
+
+        [Fact]
+        public void CronExpressionsFollowThePeriodFields()
+        {
+            // SPERIODTYPE 0 hourly, 1 daily, 2 weekly, 3 monthly (99 = last day); columns: type, minute, second, hour, day, week, delay
+            var db = MakeDb(
+                Prog(5, "cronHour", 7, "0, 15, NULL, NULL, NULL, NULL, NULL", "return true;") +
+                Prog(6, "cronDay", 7, "1, 0, 0, '8|20|', '1|', NULL, NULL", "return true;") +
+                Prog(7, "cronWeek", 7, "2, 45, 0, '6|', NULL, '2|6|', NULL", "return true;") +
+                Prog(8, "cronMonth", 7, "3, 0, 0, '1|', '99|', NULL, NULL", "return true;"));
+            new Scheduler.Server().Start(db);
+
+            string Cron(string name) => ((ICronTrigger)Quartz().GetTrigger(new TriggerKey(name, "Script")).Result).CronExpressionString;
+            Assert.Equal("0 15 * * * ?", Cron("cronHour"));
+            Assert.Equal("0 0 8,20 1 * ?", Cron("cronDay"));
+            Assert.Equal("0 45 6 ? * 2,6", Cron("cronWeek").Trim());
+            Assert.Equal("0 0 1 L * ?", Cron("cronMonth"));
+        }
+
+        [Fact]
+        public void SqlSentOverTcpLandsInMariaDbAndSqlite()
+        {
+            var table = "r" + Guid.NewGuid().ToString("N").Substring(0, 8);
+            var sqlite = Path.Combine(Path.GetTempPath(), table + ".db");
+            Exec(sqlite, $"CREATE TABLE {table} (id INTEGER PRIMARY KEY, name TEXT)");
+            MySql($"CREATE TABLE {table} (id INT AUTO_INCREMENT PRIMARY KEY, name VARCHAR(20))");
+            var db = MakeDb("INSERT INTO KR_DB (PK, PK_COMPANY, SDBNAME, STYPE, SCONNSTR, SINPUTTIME, DR) VALUES " +
+                $"('33330000-0000-0000-0000-000000000001', {Upper}, 'my', 1, '{MySqlConn}', '2026-01-01', 0), " +
+                $"('33330000-0000-0000-0000-000000000002', {Upper}, 'lite', 2, '{sqlite}', '2026-01-01', 0);");
+            var port = FreePort();
+            var server = new Database.Server();
+            server.InitDBConnection(db);
+            server.Start(port);
+
+            foreach (var line in new[] { "my|insert into " + table + " (name) values ('a')", "lite|insert into " + table + " (name) values ('a')", "lite|insert into " + table + " (name) values ('b')" })
+            {
+                using (var client = new TcpClient("127.0.0.1", port) { ReceiveTimeout = 5000 })
+                {
+                    client.GetStream().Write(Encoding.UTF8.GetBytes(line));
+                    // the service closes each connection once it has read the statement
+                    Assert.Equal(0, client.GetStream().Read(new byte[1]));
+                }
+            }
+
+            Assert.True(WaitFor(() => Convert.ToInt32(MySql($"SELECT COUNT(*) FROM {table}")) == 1));
+            Assert.True(WaitFor(() => Count(sqlite, table) == 2));
+            MySql($"DROP TABLE {table}");
+        }
+
+        [Fact]
+        public void SqlCommandSelectsInPagesInsertsUpdatesAndSoftDeletes()
+        {
+            var table = "r" + Guid.NewGuid().ToString("N").Substring(0, 8);
+            MySql($"CREATE TABLE {table} (id INT AUTO_INCREMENT PRIMARY KEY, name VARCHAR(20), DR TINYINT NOT NULL DEFAULT 0)");
+            var db = MakeDb($"INSERT INTO KR_DB (PK, PK_COMPANY, SDBNAME, STYPE, SCONNSTR, SINPUTTIME, DR) VALUES ('33330000-0000-0000-0000-000000000003', {Upper}, 'my', 1, '{MySqlConn}', '2026-01-01', 0);");
+
+            List<SQLMessage> Run(SQLArgument arg)
+            {
+                arg.DbName = "my";
+                var replies = new List<SQLMessage>();
+                var select = new Database.DatabaseSelect(db, arg);
+                select.OnRead += (s, m) => replies.Add(m);
+                select.Read(out _);
+                return replies;
+            }
+
+            var insert = Run(new SQLArgument { OperationType = OperationTypeEnum.insert, SQL = $"insert into {table} (name) values ('a')" }).Single();
+            Assert.Equal(1, insert.ResultCount);
+            Assert.Equal(1, Convert.ToInt32(insert.Result));
+            Assert.Equal(2, Run(new SQLArgument { OperationType = OperationTypeEnum.insert, SQL = $"insert into {table} (name) values ('b'); insert into {table} (name) values ('c');" }).Last().ResultCount);
+            Assert.Equal(1, Run(new SQLArgument { OperationType = OperationTypeEnum.update, SQL = $"update {table} set name = 'B' where id = 2" }).Single().ResultCount);
+
+            var page = Run(new SQLArgument { OperationType = OperationTypeEnum.select, SQL = $"select id, name from {table} where DR = 0", PageSize = 2, CurrentPage = 1, OrderByColumn = "id", OrderBy = "asc" }).Single();
+            Assert.Equal(3, page.ResultCount);
+            Assert.Equal(3, (int)((IDictionary<string, object>)((List<object>)page.Result).Single())["id"]);
+
+            // soft delete: DR=1, then the select is answered again without the row
+            var left = Run(new SQLArgument { OperationType = OperationTypeEnum.delete, TableName = table, PrimaryKey = "id", DeleteArr = "1,2", SQL = $"select id, name from {table} where DR = 0" }).Single();
+            Assert.Equal(3, (int)((IDictionary<string, object>)((List<object>)left.Result).Single())["id"]);
+            Assert.Equal(3L, Convert.ToInt64(MySql($"SELECT COUNT(*) FROM {table}")));
+            MySql($"DROP TABLE {table}");
+        }
+
+        static object MySql(string sql)
+        {
+            using (var conn = new MySqlConnection(MySqlConn))
+            {
+                conn.Open();
+                return new MySqlCommand(sql, conn).ExecuteScalar();
+            }
+        }
+
+        static int Count(string file, string table)
+        {
+            using (var conn = new SqliteConnection("Data Source=" + file))
+            {
+                conn.Open();
+                var cmd = conn.CreateCommand();
+                cmd.CommandText = "SELECT COUNT(*) FROM " + table;
+                return Convert.ToInt32(cmd.ExecuteScalar());
+            }
+        }
+
+        static int FreePort()
+        {
+            var l = new TcpListener(IPAddress.Loopback, 0);
+            l.Start();
+            var port = ((IPEndPoint)l.LocalEndpoint).Port;
+            l.Stop();
+            return port;
+        }
+    }
+}
