@@ -120,14 +120,14 @@ namespace Ixvino.IMR.Core
         {
             long timeStamp = DateTimeHelper.ConvertTimeStamp(time);
             this.WaitMaxtimeStamp = timeStamp;
-            if (MinTimeStamp == 0)
-            {
-                MinTimeStamp = WaitMintimeStamp;
-            }
-
             if (WaitMintimeStamp == 0)
             {
                 WaitMintimeStamp = timeStamp;
+            }
+
+            if (MinTimeStamp == 0)
+            {
+                MinTimeStamp = WaitMintimeStamp;
             }
 
             BsonValue value = BsonValue.Create(pdata.CalcValue);

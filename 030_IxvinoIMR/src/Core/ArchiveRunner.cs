@@ -88,7 +88,17 @@ namespace Ixvino.IMR.Core
                 {
                     try
                     {
-                        if (alarmexecution.TryDequeue(out AlarmDefine shelfEntity))
+                        if (DateTime.Now.Second != currentsecond)
+                        {
+                            currentsecond = DateTime.Now.Second;
+                            timercounter++;
+                            ArchiveAction(DateTime.Now);
+                        }
+                        if (archiveexecution.TryDequeue(out ArchiveDefine archiveEntity))
+                        {
+                            archiveEntity.BatchAction?.Invoke(archiveEntity.ArchiveModel);
+                        }
+                        else if (alarmexecution.TryDequeue(out AlarmDefine shelfEntity))
                         {
                             shelfEntity.Action?.Invoke(shelfEntity.ArchiveData, shelfEntity.ArchiveTime, shelfEntity.TableName);
                         }
@@ -106,6 +116,26 @@ namespace Ixvino.IMR.Core
             });
         }
 
+
+        /// <summary>
+        /// 按归档间隔把变量的当前值加入其批量，并排入归档执行队列
+        /// </summary>
+        void ArchiveAction(DateTime archivetime)
+        {
+            foreach (var kv in dicinterval)
+            {
+                if (timercounter % kv.Value != 0 || !Server.alldata.TryGetValue(dicvariable[kv.Key].SVARCODE, out PData pdata))
+                    continue;
+                var archiveProvider = ArchiveProviderFactory.GetArchiveProvider(kv.Key, dicarchiveconntype[kv.Key]);
+                if (archiveProvider == null)
+                    continue;
+                if (archiveDic.TryGetValue(kv.Key, out ArchiveDefine define))
+                    define.ArchiveModel.ChanageWaitDatas(pdata, archivetime);
+                else
+                    archiveDic[kv.Key] = define = new ArchiveDefine { BatchAction = archiveProvider.BatchArchive, ArchiveModel = new BatchArchiveModel(pdata, archivetime) };
+                archiveexecution.Enqueue(define);
+            }
+        }
 
         public void AlarmAction(PData pdata, DateTime alarmtime, string tableName)
         {

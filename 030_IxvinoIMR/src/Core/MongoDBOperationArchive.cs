@@ -121,7 +121,7 @@ namespace Ixvino.IMR.Core
                                     }
                                     else
                                     {
-                                        item.Value = intervalList.First(v => (bool)v.v);
+                                        item.Value = intervalList.First().v;
                                     }
                                 }
                                 item.StartTime = interval.StartTime;
@@ -373,7 +373,7 @@ namespace Ixvino.IMR.Core
                                     }
                                     else
                                     {
-                                        item.Value = intervalList.First(v => (bool)v.v);
+                                        item.Value = intervalList.First().v;
                                     }
                                 }
                                 item.StartTime = interval.StartTime;
@@ -681,7 +681,7 @@ namespace Ixvino.IMR.Core
 
                         if (code_ReturnValue.Value.Value.Count == 0)
                         {
-                            result_list.Add(new AlarmStruct
+                            code_ReturnValue.Value.Value.Add(new AlarmStruct
                             {
                                 Message = "空数据",
                                 VariableName = code_ReturnValue.Key,

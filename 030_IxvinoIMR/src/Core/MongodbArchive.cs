@@ -28,6 +28,7 @@ namespace Ixvino.IMR.Core
         {
             client = new MongoClient(krdb.SCONNSTR);
             databaseName = krdb.SMEMO;
+            database = client.GetDatabase(databaseName + DateTimeOffset.Now.Year);
         }
         /// <summary>
         /// 获取集合列表

@@ -91,6 +91,7 @@ namespace Ixvino.IMR.Core
                     cmd.ExecuteNonQuery();
                 }
                 trans.Commit();
+                baModel.ClearWaitDatas();
             }
             catch (Exception e)
             {
@@ -280,7 +281,6 @@ namespace Ixvino.IMR.Core
             {
                 if (conn.State == ConnectionState.Closed)
                     conn.Open();
-                using (conn)
                 {
                     using (IDbCommand cmd = conn.CreateCommand())
                     {

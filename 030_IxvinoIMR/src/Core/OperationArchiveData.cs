@@ -137,7 +137,7 @@ namespace Ixvino.IMR.Core
                             }
                             else
                             {
-                                s.Value= currenct.First(v => v.v);
+                                s.Value= currenct.First().v;
 
                             }
                         }

@@ -102,6 +102,7 @@ namespace Ixvino.IMR.Core
             variableService = new global::IMR.Service.VariableService(variables, devices, channels);
             archiveServer = new global::IMR.Archive.ArchiveServer(dbs.Find(row => row.STYPE == KR_DB_STYPE.MONGODB), variableService, alldata);
             archiveRunner = new ArchiveRunner(this, upper, dbs, variables);
+            global::IMR.Archive.AlarmVariableAchiveHandler.AlarmTriggered += data => archiveRunner.AlarmAction(data, DateTime.Now, "alarmTable");
             scheduler = new Scheduler.Server();
             try
             {
@@ -489,6 +490,27 @@ namespace Ixvino.IMR.Core
                             var select = new Database.DatabaseSelect(sdbfile, (SQLArgument)argument(typeof(SQLArgument)));
                             select.OnRead += (s, m) => Reply(name, session, m);
                             select.Read(out int allcount);
+                            break;
+                        }
+                    case MessageTypeEnum.ARCHIVEDATA:
+                        {
+                            //有独立数据库的变量从其数据库查询，其余从归档服务查询
+                            var arg = (ArchiveDataArgument)argument(typeof(ArchiveDataArgument));
+                            var owndb = variables.FindAll(v => v.PK_DB.HasValue && arg.Variables.Contains(v.SVARCODE));
+                            if (owndb.Count > 0)
+                                Reply(name, session, new ArchiveDataMessage<ArchiveStruct> { Guid = arg.MessageGuid, Result = owndb.Select(v => new ResponseArchive<ArchiveStruct> { PK = v.PK, SVARCODE = v.SVARCODE, Value = OperationArchiveData.GetOperationArchive(v, sdbfile)?.GetArchive<ArchiveStruct>(v, arg) }).ToList() });
+                            var codes = arg.Variables.Except(owndb.Select(v => v.SVARCODE)).ToList();
+                            if (codes.Count > 0)
+                                Reply(name, session, new ArchiveDataMessageSmall<ArchiveStructSmall> { Guid = arg.MessageGuid, Result = archiveServer.ProtocolVariableArchiveHandler.GetProtocol(codes, arg.StartTime, arg.EndTime, alldata).Result });
+                            break;
+                        }
+                    case MessageTypeEnum.ALARMDATA:
+                        {
+                            var arg = (ArchiveDataArgument)argument(typeof(ArchiveDataArgument));
+                            var asked = variables.FindAll(v => arg.Variables.Contains(v.SVARCODE));
+                            var result = archiveServer.AlarmVariableAchiveHandler.GetAlarm(asked.FindAll(v => !v.PK_DB.HasValue), arg, alldata).Result;
+                            result.AddRange(asked.FindAll(v => v.PK_DB.HasValue).Select(v => new ResponseArchive<AlarmStruct> { PK = v.PK, SVARCODE = v.SVARCODE, Value = OperationArchiveData.GetOperationArchive(v, sdbfile)?.GetArchive<AlarmStruct>(v, arg) }));
+                            Reply(name, session, new ArchiveDataMessage<AlarmStruct> { Guid = arg.MessageGuid, Result = result });
                             break;
                         }
                     case MessageTypeEnum.BUILD:

@@ -39,6 +39,10 @@ namespace IMR.Archive
         /// 报警变量集合名称
         /// </summary>
         const string AlarmTableName = "alarmTable";
+        /// <summary>
+        /// 报警变量值改变（报警或解除）
+        /// </summary>
+        public static event Action<PData> AlarmTriggered;
 
         /// <summary>
         /// 初始化归档数据库和报警变量分组
@@ -103,6 +107,7 @@ namespace IMR.Archive
                                     Status = Convert.ToBoolean(pdata.Value),
                                     TriggerTime = DateTimeOffset.UtcNow.AddHours(8)
                                 };
+                                AlarmTriggered?.Invoke(pdata);
                                 
                                 if(AlarmCachedQueue.Count() >= alarmVariableQueueLength)
                                 {
@@ -241,7 +246,7 @@ namespace IMR.Archive
                         }
                         if(code_ReturnValue.Value.Value.Count == 0)
                         {
-                            alarmStructs.Add(new AlarmStruct
+                            code_ReturnValue.Value.Value.Add(new AlarmStruct
                             {
                                 Message = "空数据",
                                 VariableName = code_ReturnValue.Key,

@@ -236,9 +236,12 @@ namespace IMR.Archive
                             {
                                 float valueF = 0;
                                 float temp = 0;
-                                if (float.TryParse(pData.Value.ToString(), out valueF))
+                                try
                                 {
-                                    temp = valueF;
+                                    valueF = Convert.ToSingle(pData.Value);
+                                }
+                                catch (Exception)
+                                {
                                 }
 
                                 currentChannelPDatas.PDatas.Add(new ArchiveKVModel(pData.PK, valueF, kr_VARIABLE.SARCHIVEMODE));
@@ -315,7 +318,7 @@ namespace IMR.Archive
                 {
 
                     DicChannelPKWithMMF.TryGetValue(variablePK_channelPK.Value, out MemoryMappedFileQueues mmf);
-                    var variableDataInMMF = mmf.GetAllData(new Guid(variablePK_channelPK.Key));//通道中数据对应的文件映射中的数据
+                    var variableDataInMMF = mmf?.GetAllData(new Guid(variablePK_channelPK.Key));//通道中数据对应的文件映射中的数据
                     if (variableDataInMMF != null)
                     {
                         LogHelper.Info(variablePK_channelPK.Key + "内存查询结果数：=========================>" + variableDataInMMF.Count.ToString());
