@@ -132,8 +132,8 @@ namespace Ixvino.IMR.Core
                             {
                                 s.MinValue = currenct.Min(v => Convert.ToDouble(v.v));
                                 s.MaxValue = currenct.Max(v => Convert.ToDouble(v.v));
-                                s.SumValue = currenct.Sum(v => Convert.ToDouble(v.v));
-                                s.AverageValue = currenct.Average(v => Convert.ToDouble(v.v));
+                                s.SumValue = currenct.Sum(v => (double)Convert.ToDouble(v.v));
+                                s.AverageValue = currenct.Average(v => (double)Convert.ToDouble(v.v));
                             }
                             else
                             {
@@ -155,7 +155,7 @@ namespace Ixvino.IMR.Core
         private List<string> GetTableNames(QueryArgument query,string FullName,Guid PK)
         {
             List<string> TableNames = new List<string>();
-            var dateSubValue = (query.EndTime).Subtract(query.StartTime);
+            var dateSubValue = (query.EndTime.Date).Subtract(query.StartTime.Date);
             for (int dayIndex = 0; dayIndex < dateSubValue.Days + 1; dayIndex++)
             {
                 var day = query.StartTime.AddDays(dayIndex).ToString("yyyy_MM_dd");

@@ -9,6 +9,7 @@ using System.Reflection;
 using System.Runtime.InteropServices;
 using System.Text;
 using System.Threading;
+using System.Threading.Tasks;
 using Ixvino.IMR.Helper;
 using Ixvino.IMR.Model;
 using Ixvino.IMR.Model.Message;
@@ -494,21 +495,21 @@ namespace Ixvino.IMR.Core
                         }
                     case MessageTypeEnum.ARCHIVEDATA:
                         {
-                            //有独立数据库的变量从其数据库查询，其余从归档服务查询
+                            //有独立数据库的变量从其数据库查询，其余从归档服务查询（在线程池上等待，不占用 websocket 的事件循环）
                             var arg = (ArchiveDataArgument)argument(typeof(ArchiveDataArgument));
                             var owndb = variables.FindAll(v => v.PK_DB.HasValue && arg.Variables.Contains(v.SVARCODE));
                             if (owndb.Count > 0)
                                 Reply(name, session, new ArchiveDataMessage<ArchiveStruct> { Guid = arg.MessageGuid, Result = owndb.Select(v => new ResponseArchive<ArchiveStruct> { PK = v.PK, SVARCODE = v.SVARCODE, Value = OperationArchiveData.GetOperationArchive(v, sdbfile)?.GetArchive<ArchiveStruct>(v, arg) }).ToList() });
                             var codes = arg.Variables.Except(owndb.Select(v => v.SVARCODE)).ToList();
                             if (codes.Count > 0)
-                                Reply(name, session, new ArchiveDataMessageSmall<ArchiveStructSmall> { Guid = arg.MessageGuid, Result = archiveServer.ProtocolVariableArchiveHandler.GetProtocol(codes, arg.StartTime, arg.EndTime, alldata).Result });
+                                Reply(name, session, new ArchiveDataMessageSmall<ArchiveStructSmall> { Guid = arg.MessageGuid, Result = Task.Run(() => archiveServer.ProtocolVariableArchiveHandler.GetProtocol(codes, arg.StartTime, arg.EndTime, alldata)).Result });
                             break;
                         }
                     case MessageTypeEnum.ALARMDATA:
                         {
                             var arg = (ArchiveDataArgument)argument(typeof(ArchiveDataArgument));
                             var asked = variables.FindAll(v => arg.Variables.Contains(v.SVARCODE));
-                            var result = archiveServer.AlarmVariableAchiveHandler.GetAlarm(asked.FindAll(v => !v.PK_DB.HasValue), arg, alldata).Result;
+                            var result = Task.Run(() => archiveServer.AlarmVariableAchiveHandler.GetAlarm(asked.FindAll(v => !v.PK_DB.HasValue), arg, alldata)).Result;
                             result.AddRange(asked.FindAll(v => v.PK_DB.HasValue).Select(v => new ResponseArchive<AlarmStruct> { PK = v.PK, SVARCODE = v.SVARCODE, Value = OperationArchiveData.GetOperationArchive(v, sdbfile)?.GetArchive<AlarmStruct>(v, arg) }));
                             Reply(name, session, new ArchiveDataMessage<AlarmStruct> { Guid = arg.MessageGuid, Result = result });
                             break;

@@ -1,0 +1,258 @@
+using System;
+using System.Collections.Generic;
+using System.Diagnostics;
+using System.IO;
+using System.Linq;
+using System.Net;
+using System.Net.Sockets;
+using System.Threading;
+using System.Threading.Tasks;
+using IMR.Archive;
+using Ixvino.IMR.Core;
+using Ixvino.IMR.Model.Message;
+using Ixvino.IMR.Protocol;
+using Ixvino.IMR.Stubs;
+using Microsoft.Data.Sqlite;
+using MongoDB.Bson;
+using MongoDB.Driver;
+using MySql.Data.MySqlClient;
+using Newtonsoft.Json;
+using Newtonsoft.Json.Linq;
+using Xunit;
+
+namespace Ixvino.IMR.Tests
+{
+    /// <summary>
+    /// An imrcore process of its own (its archive state is static) started as a user starts it, on a hard-linked copy of the
+    /// test output with a config.json without web, database and self ports. Its archive database is the MongoDB stand-in;
+    /// internal variables V1 (every second), VB (bool, every second), VM (every minute), VS (own database MariaDB), VG (own
+    /// database MongoDB); alarm variables A1, AS (MariaDB), AG (MongoDB) with V1 &gt; 50, and A2 without a formula.
+    /// </summary>
+    public class ArchiveFixture : IDisposable
+    {
+        public const string MariaDb = "Server=127.0.0.1;Database=imrtest;Uid=imrtest;Pwd=imrtest";
+        public readonly MongoServer Mongo = new MongoServer(0);
+        public readonly int WsPort;
+        public readonly string Dir = Path.Combine(Path.GetTempPath(), "imrarchive-" + Guid.NewGuid());
+        internal readonly CoreClient Client;
+        public readonly DateTime Yesterday = DateTime.Today.AddSeconds(-30);
+        readonly Process core;
+
+        public ArchiveFixture()
+        {
+            Mongo.Start();
+            Process.Start("mariadb", new[] { "-e", "CREATE DATABASE IF NOT EXISTS imrtest; CREATE USER IF NOT EXISTS 'imrtest'@'127.0.0.1' IDENTIFIED BY 'imrtest'; GRANT ALL ON imrtest.* TO 'imrtest'@'127.0.0.1';" }).WaitForExit();
+            foreach (var table in Sql("select table_name from information_schema.tables where table_schema='imrtest'"))
+                Sql("drop table `" + table + "`");
+            // a row of yesterday's day table of VS, as the archive wrote it
+            var yesterdaytable = "VS_" + Yesterday.ToString("yyyy_MM_dd") + "_11111111-0000-0000-0000-000000000005";
+            Sql("create table `" + yesterdaytable + "` (VTS datetime(6), VVALC int, primary key (VTS))");
+            Sql("insert into `" + yesterdaytable + "` values (@t, 11)", Yesterday);
+
+            Process.Start("cp", new[] { "-al", AppContext.BaseDirectory.TrimEnd('/'), Dir }).WaitForExit();
+            var config = JObject.Parse(File.ReadAllText(Path.Combine(Dir, "config.json")));
+            config.Remove("webport");
+            config.Remove("databaseport");
+            config.Remove("selfport");
+            File.Delete(Path.Combine(Dir, "config.json"));
+            File.WriteAllText(Path.Combine(Dir, "config.json"), config.ToString());
+            using (var conn = new SqliteConnection("Data Source=" + Path.Combine(Dir, "archive.sqlite")))
+            {
+                conn.Open();
+                var cmd = conn.CreateCommand();
+                cmd.CommandText = File.ReadAllText(Path.Combine(Dir, "data.sqlite.sql")) + @"
+INSERT INTO KR_DB (PK, PK_COMPANY, SDBNAME, STYPE, SCONNSTR, SMEMO, SINPUTTIME, DR) VALUES
+('33333333-0000-0000-0000-000000000001', '00000000-0000-0000-0000-000000000000', 'mongo', 3, $mongo, 'imr', '2026-01-01 00:00:00', 0),
+('33333333-0000-0000-0000-000000000002', '00000000-0000-0000-0000-000000000000', 'maria', 1, $maria, NULL, '2026-01-01 00:00:00', 0);
+INSERT INTO KR_VARIABLE (PK, PK_UPPER_ENTITY, PK_FOLDER, SVARTYPE, SVARCATEGORY, SVARCODE, SFORMULA, BISARCHIVE, PK_DB, IARCHIVEPERIOD_VALUE, SARCHIVEPERIOD_TYPE, SARCHIVEMODE, SALARM, SRELIEVE, IUPDATEPERIOD, SINPUTTIME, DR) VALUES
+('11111111-0000-0000-0000-000000000001', '00000000-0000-0000-0000-000000000000', '22222222-0000-0000-0000-000000000001', 9, 2, 'V1', NULL, 1, NULL, 1, 0, 0, NULL, NULL, 0, '2026-01-01 00:00:00', 0),
+('11111111-0000-0000-0000-000000000002', '00000000-0000-0000-0000-000000000000', '22222222-0000-0000-0000-000000000001', 6, 2, 'VB', NULL, 1, NULL, 1, 0, 0, NULL, NULL, 0, '2026-01-01 00:00:00', 0),
+('11111111-0000-0000-0000-000000000003', '00000000-0000-0000-0000-000000000000', '22222222-0000-0000-0000-000000000001', 9, 2, 'VM', NULL, 1, NULL, 1, 1, 0, NULL, NULL, 0, '2026-01-01 00:00:00', 0),
+('11111111-0000-0000-0000-000000000005', '00000000-0000-0000-0000-000000000000', '22222222-0000-0000-0000-000000000002', 9, 2, 'VS', NULL, 0, '33333333-0000-0000-0000-000000000002', 1, 0, 0, NULL, NULL, 0, '2026-01-01 00:00:00', 0),
+('11111111-0000-0000-0000-000000000006', '00000000-0000-0000-0000-000000000000', '22222222-0000-0000-0000-000000000002', 9, 2, 'VG', NULL, 0, '33333333-0000-0000-0000-000000000001', 1, 0, 0, NULL, NULL, 0, '2026-01-01 00:00:00', 0),
+('11111111-0000-0000-0000-000000000007', '00000000-0000-0000-0000-000000000000', NULL, 6, 3, 'A1', 'V1 > 50', 0, NULL, NULL, 0, 0, 'hot', 'cool', 0, '2026-01-01 00:00:00', 0),
+('11111111-0000-0000-0000-000000000008', '00000000-0000-0000-0000-000000000000', NULL, 6, 3, 'AS', 'V1 > 50', 0, '33333333-0000-0000-0000-000000000002', NULL, 0, 0, 'hot', 'cool', 0, '2026-01-01 00:00:00', 0),
+('11111111-0000-0000-0000-000000000009', '00000000-0000-0000-0000-000000000000', NULL, 6, 3, 'AG', 'V1 > 50', 0, '33333333-0000-0000-0000-000000000001', NULL, 0, 0, 'hot', 'cool', 0, '2026-01-01 00:00:00', 0),
+('11111111-0000-0000-0000-000000000010', '00000000-0000-0000-0000-000000000000', NULL, 6, 3, 'A2', NULL, 0, NULL, NULL, 0, 0, 'hot', 'cool', 0, '2026-01-01 00:00:00', 0);";
+                cmd.Parameters.AddWithValue("$mongo", "mongodb://127.0.0.1:" + Mongo.Port);
+                cmd.Parameters.AddWithValue("$maria", MariaDb);
+                cmd.ExecuteNonQuery();
+            }
+            SqliteConnection.ClearAllPools();
+
+            var l = new TcpListener(IPAddress.Loopback, 0);
+            l.Start();
+            WsPort = ((IPEndPoint)l.LocalEndpoint).Port;
+            l.Stop();
+            var start = new ProcessStartInfo("dotnet", new[] { "imrcore.dll", "archive.sqlite", WsPort.ToString(), Environment.ProcessId.ToString() })
+            { WorkingDirectory = Dir, RedirectStandardOutput = true, RedirectStandardError = true };
+            core = Process.Start(start);
+            core.OutputDataReceived += (s, e) => { };
+            core.ErrorDataReceived += (s, e) => { };
+            core.BeginOutputReadLine();
+            core.BeginErrorReadLine();
+            Until(() => { try { new TcpClient("127.0.0.1", WsPort).Dispose(); return true; } catch (SocketException) { return false; } }, 60);
+            Client = CoreClient.ConnectAsync(WsPort).GetAwaiter().GetResult();
+            Client.SendAsync("BATCHWRITE", new BatchWriteArgument { VariableCodes = new[] { "V1", "VB", "VS", "VG" }, VariableValues = new[] { "77", "true", "33", "44" } }).Wait();
+        }
+
+        public static List<object> Sql(string sql, params object[] values)
+        {
+            using var conn = new MySqlConnection(MariaDb);
+            conn.Open();
+            var cmd = new MySqlCommand(sql, conn);
+            for (int i = 0; i < values.Length; i++)
+                cmd.Parameters.AddWithValue("@" + (char)('t' + i), values[i]);
+            using var reader = cmd.ExecuteReader();
+            var rows = new List<object>();
+            while (reader.Read())
+                rows.Add(reader[0]);
+            return rows;
+        }
+
+        /// <summary>Asks until <paramref name="match"/> holds for an answer or the seconds are over; the last answer.</summary>
+        public JObject Ask(string name, ArchiveDataArgument argument, Func<JObject, bool> match, int seconds = 15)
+        {
+            JObject answer = null;
+            var end = DateTime.Now.AddSeconds(seconds);
+            do
+            {
+                argument.EndTime = DateTime.Now.AddSeconds(5);
+                Client.SendAsync(name, argument).Wait();
+                answer = Client.Next(name, match, 5) ?? answer;
+            } while ((answer == null || !match(answer)) && DateTime.Now < end);
+            return answer;
+        }
+
+        public static void Until(Func<bool> done, int seconds = 15)
+        {
+            for (var end = DateTime.Now.AddSeconds(seconds); !done() && DateTime.Now < end;)
+                Thread.Sleep(250);
+        }
+
+        public void Dispose()
+        {
+            Client.Dispose();
+            core.Kill(true);
+            core.WaitForExit();
+            Directory.Delete(Dir, true);
+        }
+    }
+
+    public class ArchiveTests : IClassFixture<ArchiveFixture>
+    {
+        readonly ArchiveFixture core;
+        public ArchiveTests(ArchiveFixture core) => this.core = core;
+
+        static ArchiveDataArgument Query(ArchiveMethod method, params string[] codes) =>
+            new ArchiveDataArgument { Variables = codes, Method = method, StartTime = DateTime.Now.AddMinutes(-2), Type = TimeType.minute };
+
+        [Fact]
+        public void ArchiveDataAnswersTheLiveValuesOfEachSecondButNotBeforeAMinutePeriod()
+        {
+            // A1 is no archived variable: the others are still answered; a boolean is archived as 1
+            Func<JObject, int> live = a => a["Result"][0]["Value"].Count(v => ((string)v["Value"]).Split(',').OrderBy(x => x).SequenceEqual(new[] { "1", "77" }));
+            var answer = core.Ask("ARCHIVEDATA", Query(ArchiveMethod.归档数据查询, "V1", "VB", "A1"), a => live(a) >= 3);
+            Assert.Equal(new[] { "V1", "VB" }, ((string)answer["Result"][0]["SVARCODE"]).Split(',').OrderBy(x => x));
+            Assert.True(live(answer) >= 3);
+
+            var minute = core.Ask("ARCHIVEDATA", Query(ArchiveMethod.归档数据查询, "VM"), a => true);
+            Assert.Empty(minute["Result"][0]["Value"]);
+        }
+
+        [Fact]
+        public void AlarmDataAnswersTheFormulaAlarmsWithMessageAndTime()
+        {
+            var answer = core.Ask("ALARMDATA", Query(ArchiveMethod.报警记录查询, "A1", "AS", "AG", "A2"),
+                a => a["Result"].All(r => r["Value"].Any()) && a["Result"].Where(r => (string)r["SVARCODE"] != "A2").All(r => r["Value"].Any(v => (string)v["Message"] == "hot")));
+            var result = answer["Result"].ToDictionary(r => (string)r["SVARCODE"], r => r["Value"]);
+            foreach (var code in new[] { "A1", "AS", "AG" })
+            {
+                var hot = result[code].First(v => (string)v["Message"] == "hot");
+                Assert.True((bool)hot["Status"]);
+                Assert.InRange(((DateTimeOffset)hot["TriggerTime"]).DateTime, DateTime.Now.AddMinutes(-2), DateTime.Now.AddHours(9));
+            }
+            // A2 has no record in the range: the placeholder answers it
+            Assert.Equal("空数据", (string)result["A2"].Single()["Message"]);
+        }
+
+        [Fact]
+        public void MariaDbHoldsTheDayTableAndAlarmTableAndAQueryJoinsTheDays()
+        {
+            var arg = Query(ArchiveMethod.归档数据查询, "VS");
+            // the range crosses midnight: yesterday's and today's day tables are both read
+            arg.StartTime = core.Yesterday;
+            arg.Type = TimeType.hour;
+            var answer = core.Ask("ARCHIVEDATA", arg, a => (double?)a["Result"]?[0]?["Value"]?.Last()?["MaxValue"] == 33);
+            var hours = answer["Result"][0]["Value"];
+            Assert.Equal(11, (double)hours.First()["MaxValue"]);
+            Assert.Equal(33, (double)hours.Last()["MaxValue"]);
+
+            var today = "VS_" + DateTime.Now.ToString("yyyy_MM_dd") + "_11111111-0000-0000-0000-000000000005";
+            Assert.True(Convert.ToDateTime(ArchiveFixture.Sql("select min(VTS) from `" + today + "`")[0]) > DateTime.Today);
+
+            // each change of AS is a row, not only the first
+            Func<List<string>> alarms = () => ArchiveFixture.Sql("select VMSG from alarmTable where VNAME='AS' order by VTS").Cast<string>().ToList();
+            ArchiveFixture.Until(() => alarms().Contains("hot"));
+            core.Client.SendAsync("WRITE", new WriteArgument { VariableCode = "V1", VariableValue = "10" }).Wait();
+            ArchiveFixture.Until(() => alarms().SkipWhile(m => m != "hot").Contains("cool"));
+            core.Client.SendAsync("WRITE", new WriteArgument { VariableCode = "V1", VariableValue = "77" }).Wait();
+            Assert.Contains("cool", alarms().SkipWhile(m => m != "hot"));
+        }
+
+        [Fact]
+        public void MongoDbHoldsTheVariableDocumentAndAlarmsInTheYearDatabase()
+        {
+            var db = new MongoClient("mongodb://127.0.0.1:" + core.Mongo.Port).GetDatabase("imr" + DateTime.Now.Year);
+            var vg = db.GetCollection<BsonDocument>("VG_11111111-0000-0000-0000-000000000006");
+            Func<BsonDocument> doc = () => vg.Find(FilterDefinition<BsonDocument>.Empty).FirstOrDefault();
+            ArchiveFixture.Until(() => doc()?["Value"].AsBsonArray.Any(v => v["v"].IsNumeric && v["v"].ToDouble() == 44) == true);
+            var d = doc();
+            Assert.Contains(d["Value"].AsBsonArray, v => v["v"].IsNumeric && v["v"].ToDouble() == 44);
+            Assert.Equal(d["Value"].AsBsonArray.Count, d["Count"].ToInt32());
+
+            Func<List<BsonDocument>> alarms = () => db.GetCollection<BsonDocument>("alarmTable").Find(FilterDefinition<BsonDocument>.Empty).ToList();
+            ArchiveFixture.Until(() => alarms().Any(a => a["name"] == "AG" && a["m"] == "hot"));
+            Assert.Contains(alarms(), a => a["name"] == "AG" && a["m"] == "hot");
+        }
+
+        [Fact]
+        public async Task MongoArchiverQueriesEachMonthsCollection()
+        {
+            var server = new MongoServer(0);
+            server.Start();
+            var url = "mongodb://127.0.0.1:" + server.Port;
+            var archiver = new MongoArchiver(url);
+            var pk = Guid.NewGuid().ToString();
+            var now = DateTime.Now;
+            var last = now.AddMonths(-1);
+            archiver.InsertProtocolRecord(new DequeueArchiveData { PK = pk, StartTimeStamp = new DateTimeOffset(now).ToUnixTimeMilliseconds(), LastTimeStamp = new DateTimeOffset(now).ToUnixTimeMilliseconds() + 1000, Count = 2, Data = { new QueueEntityData(0, 5), new QueueEntityData(1000, 6) } });
+            long lastms = new DateTimeOffset(last).ToUnixTimeMilliseconds();
+            await new MongoClient(url).GetDatabase("archive").GetCollection<BsonDocument>(last.Year + "_" + last.Month).InsertOneAsync(new BsonDocument
+                { { "PK", pk }, { "Average", 4.0 }, { "Max", 4.0 }, { "Min", 4.0 }, { "StartTimeStamp", lastms }, { "LastTimeStamp", lastms }, { "Count", 1 }, { "Data", new BsonArray { new BsonDocument { { "s", 0 }, { "v", 4.0 } } } } });
+
+            List<SearchArchiveModel> found = null;
+            for (int i = 0; i < 20 && (found == null || found.Count < 2); i++, Thread.Sleep(100))
+                found = await archiver.SearchProtocol(new List<string> { pk }, last.AddMinutes(-1), now.AddMinutes(1));
+            Assert.Equal(new object[] { 4.0, 5.0, 6.0 }, found.SelectMany(f => f.Data).Select(d => Convert.ToDouble(d.v)).OrderBy(v => v).Cast<object>());
+
+            archiver.BatchInsertAlarmRecord(new List<AlarmStruct> { new AlarmStruct { VariableName = "X", Status = true, Message = "hot", TriggerTime = DateTimeOffset.UtcNow.AddHours(8) } }, "alarmTable");
+            List<AlarmCollectionModel> alarms = null;
+            for (int i = 0; i < 20 && (alarms == null || alarms.Count == 0); i++, Thread.Sleep(100))
+                alarms = await archiver.SearchAlarm(new List<string> { "X" }, now.AddHours(7), now.AddHours(17));
+            Assert.Equal("hot", alarms.Single().m);
+        }
+
+        [Fact]
+        public void AccumulatedModeArchivesTheDifferenceToThePreviousValue()
+        {
+            PData Value(double v) => new PData { PK = Guid.NewGuid(), FullName = "C", Type = ValueTypeEnum.DOUBLE, SARCHIVEMODE = ArchiveModeEnum.累计, Quality = ReturnQualityEnum.GOOD, Value = v, CalcValue = v };
+            var now = DateTime.Now;
+            var model = new BatchArchiveModel(Value(10), now);
+            model.ChanageWaitDatas(Value(15), now.AddSeconds(1));
+            model.ChanageWaitDatas(Value(22), now.AddSeconds(2));
+            Assert.Equal(new[] { 10.0, 5.0, 7.0 }, model.WaitBatchDatas.Select(d => d["v"].ToDouble()));
+            Assert.Equal(new[] { 0L, 1000L, 2000L }, model.WaitBatchDatas.Select(d => d["d"].ToInt64()));
+        }
+    }
+}
