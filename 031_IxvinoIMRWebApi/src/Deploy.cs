@@ -255,14 +255,15 @@ namespace Ixvino.IMR.WebApi
 
             //------------
 
-            dm.KR_ROLE = db.KR_ROLE.Where(row => row.DR == false && (row.PK_COMPANY == dm.KR_COMPANY[0].PK && row.PK_PROJECT == dm.KR_PROJECT[0].PK) || (!row.PK_DEPARTMENT.HasValue)).ToList();
-            dm.KR_DEPARTMENT = db.KR_DEPARTMENT.Where(row => row.DR == false && row.PK_COMPANY == dm.KR_COMPANY[0].PK && row.PK_PROJECT == dm.KR_PROJECT[0].PK).ToList();
+            Guid pk_project = dm.KR_PROJECT.Count == 0 ? Guid.Empty : dm.KR_PROJECT[0].PK;
+            dm.KR_ROLE = db.KR_ROLE.Where(row => row.DR == false && ((row.PK_COMPANY == dm.KR_COMPANY[0].PK && row.PK_PROJECT == pk_project) || (!row.PK_DEPARTMENT.HasValue))).ToList();
+            dm.KR_DEPARTMENT = db.KR_DEPARTMENT.Where(row => row.DR == false && row.PK_COMPANY == dm.KR_COMPANY[0].PK && row.PK_PROJECT == pk_project).ToList();
             var pkroles = new Guid[dm.KR_ROLE.Count];
             for (int m = 0; m < dm.KR_ROLE.Count; m++)
             {
                 pkroles[m] = dm.KR_ROLE[m].PK;
             }
-            dm.KR_USER_ROLE = db.KR_USER_ROLE.Where(row => !row.DR && pkroles.Contains(row.PK)).ToList();
+            dm.KR_USER_ROLE = db.KR_USER_ROLE.Where(row => !row.DR && pkroles.Contains(row.PK_ROLE)).ToList();
             var pkusers = new Guid[dm.KR_USER_ROLE.Count];
             for (int m = 0; m < dm.KR_USER_ROLE.Count; m++)
             {
@@ -270,7 +271,7 @@ namespace Ixvino.IMR.WebApi
             }
             dm.KR_USER = db.KR_USER.Where(row => row.DR == false && (row.PK_COMPANY == dm.KR_COMPANY[0].PK || pkusers.Contains(row.PK))).ToList();
 
-            dm.KR_USER_PROJECT = db.KR_USER_PROJECT.Where(row => row.DR == false && row.PK_PROJECT == dm.KR_PROJECT[0].PK).ToList();
+            dm.KR_USER_PROJECT = db.KR_USER_PROJECT.Where(row => row.DR == false && row.PK_PROJECT == pk_project).ToList();
 
             foreach (KR_USER item in dm.KR_USER)
             {
@@ -282,7 +283,7 @@ namespace Ixvino.IMR.WebApi
                     {
                         PK = Guid.NewGuid(),
                         DR = false,
-                        PK_PROJECT = dm.KR_PROJECT[0].PK,
+                        PK_PROJECT = pk_project,
                         PK_USER = item.PK,
                         SINPUTTIME = DateTime.Now,
                         SINPUTUSER = item.SINPUTUSER

@@ -154,7 +154,7 @@ namespace Ixvino.IMR.WebApi
             var temp = db.KR_DEVICE_TEMP.SingleOrDefault(row => row.PK == template.PK);
             if (temp == null)
             {
-                if (string.IsNullOrEmpty(template.PK_PROTOCOL.ToString()))
+                if (template.PK_PROTOCOL == Guid.Empty)
                 {
                     throw new Exception("设备模板的协议PK不能为空");
                 }
@@ -175,7 +175,7 @@ namespace Ixvino.IMR.WebApi
             }
             else
             {
-                if (string.IsNullOrEmpty(template.PK_PROTOCOL.ToString()))
+                if (template.PK_PROTOCOL == Guid.Empty)
                 {
                     throw new Exception("设备模板的协议PK不能为空");
                 }

@@ -123,12 +123,13 @@ namespace Ixvino.IMR.WebApi
                 entity.NPRICE = 0;
                 entity.PK = Guid.NewGuid();
                 entity.PK_COMPANY = p_company.PK;
-                entity.PK_UPPER = entity.PK;
+                entity.PK_UPPER = upper.PK;
                 entity.SUPPERCODE = upper.SUPPERCODE + "-000001";
                 entity.SUPPERMODEL = upper.SUPPERMODEL;
                 entity.SUPPERNAME = upper.SUPPERMODEL;
                 entity.SINPUTTIME = DateTime.Now;
                 entity.SINPUTUSER = p_user.SLOGINNAME;
+                db.KR_UPPER_ENTITY.Add(entity);
             }
 
             var r = db.SaveChanges();
@@ -234,12 +235,13 @@ namespace Ixvino.IMR.WebApi
                 entity.NPRICE = 0;
                 entity.PK = Guid.NewGuid();
                 entity.PK_COMPANY = p_company.PK;
-                entity.PK_UPPER = entity.PK;
+                entity.PK_UPPER = upper.PK;
                 entity.SUPPERCODE = upper.SUPPERCODE + "-000001";
                 entity.SUPPERMODEL = upper.SUPPERMODEL;
                 entity.SUPPERNAME = upper.SUPPERMODEL;
                 entity.SINPUTTIME = DateTime.Now;
                 entity.SINPUTUSER = p_user.SLOGINNAME;
+                db.KR_UPPER_ENTITY.Add(entity);
             }
 
             var r = db.SaveChanges();

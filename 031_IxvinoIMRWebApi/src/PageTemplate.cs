@@ -15,7 +15,7 @@ namespace Ixvino.IMR.WebApi
         /// 方法1：分页查询公共页面模板
         /// </summary>
         /// <returns></returns>
-        public object GetPublicPageTemplate(int PAGETEMPLATECATEGORY = 0, int PAGEINDEX = 1, int PAGESIZE = 12)
+        public object GetPublicPageTemplate(int PAGETEMPLATECATEGORY = 0, int PAGEINDEX = 0, int PAGESIZE = 12)
         {
             var tempList = db.KR_PAGE_TEMPLATE.Where(row => row.DR == false).ToList();
 
@@ -715,7 +715,7 @@ namespace Ixvino.IMR.WebApi
         /// 分页查询共享的页面模板
         /// </summary>
         /// <returns></returns>
-        public object GetPublicPageApplication(int PAGETEMPLATECATEGORY = 0, int PAGEINDEX = 1, int PAGESIZE = 12)
+        public object GetPublicPageApplication(int PAGETEMPLATECATEGORY = 0, int PAGEINDEX = 0, int PAGESIZE = 12)
         {
             var tempList = db.KR_PAGE_TEMPLATE.Where(row => row.DR == false).ToList();
 

@@ -82,7 +82,7 @@ namespace Ixvino.IMR.WebApi
             KR_PROTOCOL_TEMPLATE t = db.KR_PROTOCOL_TEMPLATE.SingleOrDefault(row => row.PK == template.PK);
             if (t == null)
             {
-                if (template.PK_PROTOCOL == null)
+                if (template.PK_PROTOCOL == Guid.Empty)
                 {
                     throw new Exception("协议模板的协议PK不能为空");
                 }
@@ -107,7 +107,7 @@ namespace Ixvino.IMR.WebApi
             }
             else
             {
-                if (template.PK_PROTOCOL == null)
+                if (template.PK_PROTOCOL == Guid.Empty)
                 {
                     throw new Exception("协议模板的协议PK不能为空");
                 }

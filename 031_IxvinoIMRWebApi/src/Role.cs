@@ -135,6 +135,7 @@ namespace Ixvino.IMR.WebApi
             userRoleApi.TransmitLoginUser(this.LoginUser);
             //删除和角色相关的用户角色表信息
             userRoleApi.DeleteByRelationPK(pks);
+            db.SaveChanges();
         }
     }
 }

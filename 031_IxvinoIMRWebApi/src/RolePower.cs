@@ -66,6 +66,7 @@ namespace Ixvino.IMR.WebApi
                 m.SLASTTIME = DateTime.Now;
                 m.SLASTUSER = LoginUser.User.SLOGINNAME;
             }
+            db.SaveChanges();
         }
 
         /// <summary>
@@ -84,6 +85,7 @@ namespace Ixvino.IMR.WebApi
                 m.SLASTTIME = DateTime.Now;
                 m.SLASTUSER = LoginUser.User.SLOGINNAME;
             }
+            db.SaveChanges();
         }
     }
 }

@@ -132,6 +132,7 @@ namespace Ixvino.IMR.WebApi
                 item.SLASTTIME = DateTime.Now;
                 item.SLASTUSER = LoginUser.User.SLOGINNAME;
             }
+            db.SaveChanges();
         }
 
         public void DeleteByRelationPK(List<Guid> pks)
@@ -143,6 +144,7 @@ namespace Ixvino.IMR.WebApi
                 item.SLASTTIME = DateTime.Now;
                 item.SLASTUSER = LoginUser.User.SLOGINNAME;
             }
+            db.SaveChanges();
         }
     }
 }

@@ -133,13 +133,13 @@ namespace Ixvino.IMR.WebApi
             {
                 varList = db.KR_VARIABLE.Where(row => row.BISARCHIVE && row.IARCHIVEPERIOD_VALUE != null && row.DR == false && row.PK_DB != null && (pk_upper_entity != null ? row.PK_UPPER_ENTITY.Equals(pk_upper_entity.Value) : true) &&
                                                 ((row.PK_DEVICE != null && devicePKs.Contains(row.PK_DEVICE.Value)) || (row.PK_FOLDER != null && folderpks.Contains(row.PK_FOLDER.Value)) || (row.PK_FOLDER == null && row.PK_DEVICE == null && pk_upper_entity != null ? row.PK_UPPER_ENTITY.Equals(pk_upper_entity.Value) : false
-                                               ))).OrderBy(row => row.SVARADDRESS).OrderByDescending(row => row.SLASTTIME);
+                                               ))).OrderBy(row => row.SVARADDRESS).ThenByDescending(row => row.SLASTTIME);
             }
             else
             {
                 varList = db.KR_VARIABLE.Where(row => row.DR == false && (pk_upper_entity != null ? row.PK_UPPER_ENTITY.Equals(pk_upper_entity.Value) : true) &&
                                                 ((row.PK_DEVICE != null && devicePKs.Contains(row.PK_DEVICE.Value)) || (row.PK_FOLDER != null && folderpks.Contains(row.PK_FOLDER.Value)) || (row.PK_FOLDER == null && row.PK_DEVICE == null && pk_upper_entity != null ? row.PK_UPPER_ENTITY.Equals(pk_upper_entity.Value) : false
-                                               ))).OrderBy(row => row.SVARADDRESS).OrderByDescending(row => row.SLASTTIME);
+                                               ))).OrderBy(row => row.SVARADDRESS).ThenByDescending(row => row.SLASTTIME);
             }
         }
 
@@ -630,7 +630,7 @@ namespace Ixvino.IMR.WebApi
                     //一个device一个configlist
                     foreach (var variable in variablelist)
                     {
-                        var varCodeCount = db.KR_VARIABLE.Where(row => row.PK_UPPER_ENTITY == variable.PK_UPPER_ENTITY && row.SVARCODE == variable.SVARCODE).Count();
+                        var varCodeCount = db.KR_VARIABLE.Where(row => row.PK_UPPER_ENTITY == upperEntityPk && row.SVARCODE == variable.SVARCODE).Count();
                         if (varCodeCount > 0)
                         {
                             throw new Exception("变量代码不能重复,导入失败");
@@ -707,6 +707,7 @@ namespace Ixvino.IMR.WebApi
                 var dblist = db.KR_DB.Where(row => row.DR == false && row.PK_PROJECT == upper.PK_PROJECT).ToList();
                 var variables = new List<KR_VARIABLE>();
 
+                Encoding.RegisterProvider(CodePagesEncodingProvider.Instance);
                 using (IExcelDataReader reader = ExcelReaderFactory.CreateReader(fs))
                 {
                     var limit = this.db.KR_UPPER_ENTITY_LIMIT.SingleOrDefault(row => row.PK_UPPER_ENTITY == upperpk && row.DR == false);

@@ -131,9 +131,9 @@ namespace Ixvino.IMR.UpperLibrary.Manage
         /// <param name="stype"></param>
         /// <returns></returns>
         [HttpGet("GetJS")]
-        public ActionResult GetJS(Guid sessionid, string prefix, Guid? pk_page, string stype)
+        public ActionResult GetJS(Guid sessionid, string prefix, Guid? pk_page, string stype, Guid? pk_upper_entity = null)
         {
-            return GetJSAction(sessionid, prefix, pk_page, stype);
+            return GetJSAction(sessionid, prefix, pk_page, stype, pk_upper_entity);
         }
 
         /// <summary>
@@ -809,13 +809,14 @@ namespace Ixvino.IMR.UpperLibrary.Manage
         /// <param name="stype"></param>
         /// <returns></returns>
         [NonAction]
-        public ActionResult GetJSAction(Guid sessionid, string prefix, Guid? pk_page, string stype)
+        public ActionResult GetJSAction(Guid sessionid, string prefix, Guid? pk_page, string stype, Guid? pk_upper_entity = null)
         {
             string classname = "Page";
             string methodname = "GetPageJS";
             string jsonargs = JsonConvert.SerializeObject(new
             {
-                pk_page = pk_page
+                pk_page = pk_page,
+                pk_upper_entity = pk_upper_entity
             });
             Console.WriteLine("参数{0}，{1}，{2}，{3}，{4}", sessionid, prefix, classname, methodname, jsonargs);
             ReturnObject returnObject = GetReturnObject(sessionid, prefix, classname, methodname, jsonargs);
