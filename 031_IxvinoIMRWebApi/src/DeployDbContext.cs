@@ -20,6 +20,7 @@ namespace Ixvino.IMR.WebApi
             SqliteConnectionStringBuilder sqlstrbuilder = new SqliteConnectionStringBuilder();
             sqlstrbuilder.DataSource = sfilename;
             sqlstrbuilder.ForeignKeys = false;
+            sqlstrbuilder.Pooling = false;
             SqliteConnection sqlconn = new SqliteConnection(sqlstrbuilder.ConnectionString);
             optionsBuilder.UseSqlite(sqlconn, (x) =>
             {

@@ -28,6 +28,7 @@ namespace Ixvino.IMR.WebApi
             SqliteConnectionStringBuilder sqlconnbuilder = new SqliteConnectionStringBuilder();
             sqlconnbuilder.DataSource = sfilename;
             sqlconnbuilder.ForeignKeys = false;
+            sqlconnbuilder.Pooling = false;
             var Connection = new SqliteConnection(sqlconnbuilder.ConnectionString);
             optionsBuilder.UseSqlite(Connection,x=>
             {
