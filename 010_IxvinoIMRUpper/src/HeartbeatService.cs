@@ -250,6 +250,7 @@ namespace Ixvino.IMR.Upper
                 case MessageTypeEnum.MonitoringTH:
                 case MessageTypeEnum.MonitoringIR:
                 case MessageTypeEnum.MonitoringMachine:
+                case MessageTypeEnum.Alarm:
                     {
                         SendMessageWithPipe(message);
                         RedirectMessage?.Invoke(message);

@@ -8,7 +8,6 @@
  * gone quiet; every other request is forwarded to the core. Deploy and restart events stop,
  * relaunch and report on the core through CloseAll and StartService.
  */
-using DasMulli.Win32.ServiceUtils;
 using Ixvino.IMR.Model;
 using Ixvino.IMR.Model.Message;
 using Ixvino.IMR.Socket;
@@ -289,7 +288,7 @@ namespace Ixvino.IMR.Upper
 
                             JObject body = new JObject();
 
-                            body.Add("IMRCOREStatus", SystemtatusEnum.Downtime.ToString());
+                            body.Add("IMRCOREStatus", SystemtatusEnum.服务未启动.ToString());
 
                             heartbeat.SendOnce(MessageTypeEnum.Alarm, body, message.WebSocketSessionID);
 
@@ -588,8 +587,11 @@ namespace Ixvino.IMR.Upper
                 pinfo.WindowStyle = ProcessWindowStyle.Hidden;
 
             // Launches "dotnet" with a command line made of pinfo.FileName and pinfo.Arguments
-            // joined by spaces. The returned Process replaces the null placeholder under its key.
-            var process = Process.Start("dotnet", " " + pinfo.FileName + " " + pinfo.Arguments);
+            // joined by spaces, in the working directory built above. The returned Process replaces
+            // the null placeholder under its key.
+            pinfo.Arguments = pinfo.FileName + " " + pinfo.Arguments;
+            pinfo.FileName = "dotnet";
+            var process = Process.Start(pinfo);
 
 
             processes[processKey] = process;

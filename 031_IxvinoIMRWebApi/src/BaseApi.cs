@@ -78,32 +78,8 @@ namespace Ixvino.IMR.WebApi
         public void SendCommand(System.Net.IPEndPoint ip,MessageTypeEnum messagetype,string websocketsessionid,Guid sessionid,byte[] args)
         {
             System.Net.Sockets.UdpClient tempudp = new System.Net.Sockets.UdpClient();
-            byte[] head = new byte[] { ((byte)messagetype) };
-            byte[] sessionidbuffer = sessionid.ToByteArray();
-            byte[] websocketsessionidbuffer = System.Text.Encoding.ASCII.GetBytes(websocketsessionid);
-            if (args == null)
-                args = new byte[0];
-            byte[] sessionidlength = BitConverter.GetBytes(sessionidbuffer.Length);
-            byte[] websocketsessionidlength = BitConverter.GetBytes(websocketsessionidbuffer.Length);
-            byte[] arglength = BitConverter.GetBytes(args.Length);
-
-            byte[] tempbuffer = new byte[head.Length + sessionidlength.Length + websocketsessionidlength.Length + arglength.Length
-                + sessionidbuffer.Length + websocketsessionidbuffer.Length + args.Length];
-            int index = 0;
-            Buffer.BlockCopy(head, 0, tempbuffer, index, head.Length);
-            index += head.Length;
-            Buffer.BlockCopy(sessionidlength, 0, tempbuffer, index, sessionidlength.Length);
-            index += sessionidlength.Length;
-            Buffer.BlockCopy(websocketsessionidlength, 0, tempbuffer, index, websocketsessionidlength.Length);
-            index += websocketsessionidlength.Length;
-            Buffer.BlockCopy(arglength, 0, tempbuffer, index, arglength.Length);
-            index += arglength.Length;
-            Buffer.BlockCopy(sessionidbuffer, 0, tempbuffer, index, sessionidbuffer.Length);
-            index += sessionidbuffer.Length;
-            Buffer.BlockCopy(websocketsessionidbuffer, 0, tempbuffer, index, websocketsessionidbuffer.Length);
-            index += websocketsessionidbuffer.Length;
-            Buffer.BlockCopy(args, 0, tempbuffer, index, args.Length);
-
+            UpperMessage message = new UpperMessage { MessageType = messagetype, WebSocketSessionID = websocketsessionid, SessionID = sessionid, MessageBody = args };
+            byte[] tempbuffer = System.Linq.Enumerable.ToArray(System.Linq.Enumerable.Concat(new byte[] { 0 }, ZipHelper.Compress(new Ixvino.IMR.Socket.JsonSerializeProvider().Serialize(message))));
 
             System.Threading.Tasks.Task.Run(async () =>
             {

@@ -1,4 +1,5 @@
 using System.Net;
+using Microsoft.Extensions.Configuration;
 
 using Ixvino.IMR.Model;
 using Ixvino.IMR.Socket;
@@ -9,8 +10,14 @@ namespace Ixvino.IMR.WebApi
     {
         public static bool GetIP(string key,out IPEndPoint ip)
         {
-            ip = new IPEndPoint(IPAddress.Parse("127.0.0.1"),80);
-            return false;
+            ip = null;
+            var config = new ConfigurationBuilder().SetBasePath(System.IO.Directory.GetCurrentDirectory()).AddJsonFile("appsettings.json", true, true).Build();
+            byte[] data = new RedisServer(config.GetSection("sessionstorge_redis_server").Value).Get(System.Convert.ToInt32(config.GetSection("heartbeat_database_number").Value), key);
+            if (data == null || data.Length == 0)
+                return false;
+            UpperStatus status = ProtoBuf.Serializer.Deserialize<UpperStatus>(new System.IO.MemoryStream(data));
+            ip = new IPEndPoint(IPAddress.Parse(status.IP), status.HeartbeatPort);
+            return true;
         }
     }
 }

@@ -1,0 +1,70 @@
+using System;
+using System.Collections.Generic;
+using System.IO;
+using System.Linq;
+using System.Net.Http;
+using System.Threading.Tasks;
+using Ixvino.IMR.Database;
+using Ixvino.IMR.Upper;
+using Newtonsoft.Json;
+using SharpCompress.Archives;
+
+namespace Ixvino.IMR.UpperLibrary
+{
+    /// <summary>
+    /// 上位机命令：从云端下载升级包并部署
+    /// </summary>
+    public static class SocketCommand
+    {
+        public static void Deploy(string[] deploytype, Guid sessionid, string websocketsessionid, EventHandler completed, Action<object, Exception> failed)
+        {
+            Task.Run(() =>
+            {
+                try
+                {
+                    string basedir = Path.GetDirectoryName(HeartbeatService.dbfilepath);
+                    string jsonargs = JsonConvert.SerializeObject(new { synccontent = deploytype, pk_upper_entity = HeartbeatService.pkupperentity });
+                    string url = $"{HeartbeatService.cloudurl}/IMR/GetData?sessionid={sessionid}&prefix=Ixvino.IMR.WebApi&classname=Deploy&methodname=GetPackage&jsonargs={Uri.EscapeDataString(jsonargs)}";
+                    byte[] package;
+                    using (var http = new HttpClient())
+                    {
+                        var response = http.GetAsync(url).Result;
+                        response.EnsureSuccessStatusCode();
+                        package = response.Content.ReadAsByteArrayAsync().Result;
+                    }
+                    using (var archive = ArchiveFactory.Open(new MemoryStream(package)))
+                    {
+                        foreach (var entry in archive.Entries.Where(e => !e.IsDirectory))
+                        {
+                            string name = Path.GetFileName(entry.Key);
+                            if (name.EndsWith(".sqlite"))
+                            {
+                                string newdb = Path.Combine(basedir, name);
+                                entry.WriteToFile(newdb, new SharpCompress.Common.ExtractionOptions { Overwrite = true });
+                                var tables = deploytype.Where(t => HeartbeatService.dataTables.ContainsKey(t.ToLower())).SelectMany(t => HeartbeatService.dataTables[t.ToLower()]);
+                                var command = new DataCommand { DirectoryName = basedir, toUpdateTables = tables.Concat(HeartbeatService.dataTables["toUpdateTable"]).Distinct().ToArray() };
+                                bool updated = command.ToUpdateData(newdb, HeartbeatService.dbfilepath);
+                                File.Delete(newdb);
+                                if (!updated) throw new Exception("数据更新失败");
+                            }
+                            else if (name.EndsWith(".dll"))
+                                entry.WriteToFile(Path.Combine(basedir, "protocol", name), new SharpCompress.Common.ExtractionOptions { Overwrite = true });
+                            else if (name == "imrcore.zip" || name == "front.zip")
+                            {
+                                string target = name == "imrcore.zip" ? basedir : Path.Combine(basedir, "wwwroot");
+                                using (var inner = ArchiveFactory.Open(entry.OpenEntryStream()))
+                                    inner.WriteToDirectory(target, new SharpCompress.Common.ExtractionOptions { ExtractFullPath = true, Overwrite = true });
+                            }
+                        }
+                    }
+                    Ixvino.IMR.Upper.Version.Read();
+                    completed(null, EventArgs.Empty);
+                }
+                catch (Exception ex)
+                {
+                    failed(null, ex);
+                }
+            });
+        }
+    }
+}
