@@ -32,7 +32,7 @@ namespace Ixvino.IMR.UpperLibrary
                         response.EnsureSuccessStatusCode();
                         package = response.Content.ReadAsByteArrayAsync().Result;
                     }
-                    using (var archive = ArchiveFactory.Open(new MemoryStream(package)))
+                    using (var archive = ArchiveFactory.OpenArchive(new MemoryStream(package)))
                     {
                         foreach (var entry in archive.Entries.Where(e => !e.IsDirectory))
                         {
@@ -40,7 +40,7 @@ namespace Ixvino.IMR.UpperLibrary
                             if (name.EndsWith(".sqlite"))
                             {
                                 string newdb = Path.Combine(basedir, name);
-                                entry.WriteToFile(newdb, new SharpCompress.Common.ExtractionOptions { Overwrite = true });
+                                Save(entry, newdb);
                                 var tables = deploytype.Where(t => HeartbeatService.dataTables.ContainsKey(t.ToLower())).SelectMany(t => HeartbeatService.dataTables[t.ToLower()]);
                                 var command = new DataCommand { DirectoryName = basedir, toUpdateTables = tables.Concat(HeartbeatService.dataTables["toUpdateTable"]).Distinct().ToArray() };
                                 bool updated = command.ToUpdateData(newdb, HeartbeatService.dbfilepath);
@@ -48,12 +48,16 @@ namespace Ixvino.IMR.UpperLibrary
                                 if (!updated) throw new Exception("数据更新失败");
                             }
                             else if (name.EndsWith(".dll"))
-                                entry.WriteToFile(Path.Combine(basedir, "protocol", name), new SharpCompress.Common.ExtractionOptions { Overwrite = true });
+                                Save(entry, Path.Combine(basedir, "protocol", name));
                             else if (name == "imrcore.zip" || name == "front.zip")
                             {
                                 string target = name == "imrcore.zip" ? basedir : Path.Combine(basedir, "wwwroot");
-                                using (var inner = ArchiveFactory.Open(entry.OpenEntryStream()))
-                                    inner.WriteToDirectory(target, new SharpCompress.Common.ExtractionOptions { ExtractFullPath = true, Overwrite = true });
+                                var innerstream = new MemoryStream();
+                                entry.OpenEntryStream().CopyTo(innerstream);
+                                innerstream.Position = 0;
+                                using (var inner = ArchiveFactory.OpenArchive(innerstream))
+                                    foreach (var innerentry in inner.Entries.Where(e => !e.IsDirectory))
+                                        Save(innerentry, Path.Combine(target, innerentry.Key));
                             }
                         }
                     }
@@ -65,6 +69,14 @@ namespace Ixvino.IMR.UpperLibrary
                     failed(null, ex);
                 }
             });
+        }
+
+        private static void Save(IArchiveEntry entry, string path)
+        {
+            Directory.CreateDirectory(Path.GetDirectoryName(path));
+            using (var source = entry.OpenEntryStream())
+            using (var target = File.Create(path))
+                source.CopyTo(target);
         }
     }
 }

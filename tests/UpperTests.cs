@@ -1,0 +1,200 @@
+using System;
+using System.Collections.Concurrent;
+using System.IO;
+using System.Linq;
+using System.Net;
+using System.Net.Sockets;
+using System.Reflection;
+using System.Text;
+using System.Threading;
+using Ixvino.IMR.Model;
+using Ixvino.IMR.Socket;
+using Ixvino.IMR.Socket.DotNettyNew;
+using Ixvino.IMR.Upper;
+using Newtonsoft.Json;
+using Newtonsoft.Json.Linq;
+using SharpCompress.Common;
+using SharpCompress.Writers;
+using Xunit;
+
+namespace Ixvino.IMR.Tests
+{
+    // The upper host as Main starts it (IMRServer.Start, config.json beside it), registered with a DotNettyServer on a free
+    // loopback port that plays the operations platform, and a loopback HTTP listener that plays the cloud web host.
+    public class UpperFixture
+    {
+        public readonly Guid Pk = Guid.NewGuid();
+        public readonly BlockingCollection<UpperMessage> Received = new BlockingCollection<UpperMessage>();
+        public readonly DotNettyServer Platform;
+        public readonly HttpListener Cloud;
+        public readonly int RedisDb;
+        public IPEndPoint Upper;
+        public byte[] Package;
+
+        public static int FreePort(bool tcp)
+        {
+            if (tcp) { var l = new TcpListener(IPAddress.Loopback, 0); l.Start(); int p = ((IPEndPoint)l.LocalEndpoint).Port; l.Stop(); return p; }
+            using var u = new UdpClient(new IPEndPoint(IPAddress.Loopback, 0)); return ((IPEndPoint)u.Client.LocalEndPoint).Port;
+        }
+
+        public UpperFixture()
+        {
+            string dir = AppContext.BaseDirectory;
+            string settings = Path.Combine(Directory.GetCurrentDirectory(), "appsettings.json");
+            if (!File.Exists(settings)) File.WriteAllText(settings, "{\"sessionstorge_redis_server\":\"127.0.0.1:6379\",\"heartbeat_database_number\":9}");
+            RedisDb = (int)JObject.Parse(File.ReadAllText(settings))["heartbeat_database_number"];
+            using (var db = new Ixvino.IMR.WebApi.IMRDbContext()) db.Database.EnsureCreated();
+            using (var db = new UpperDbContext(Path.Combine(dir, "data.sqlite")))
+            {
+                db.KR_UPPER_ENTITY.Add(new KR_UPPER_ENTITY { PK = Pk, SVERSION = "1.1.0", SUPPERSTATUS = KR_UPPER_ENTITY_STATUS.待激活 });
+                db.SaveChanges();
+            }
+            int udp = FreePort(false), http = FreePort(true);
+            Cloud = new HttpListener();
+            Cloud.Prefixes.Add($"http://127.0.0.1:{http}/");
+            Cloud.Start();
+            new Thread(() => { while (true) { var c = Cloud.GetContext(); var body = Package ?? Encoding.UTF8.GetBytes("{\"error\":\"登录已失效\"}"); c.Response.OutputStream.Write(body); c.Response.Close(); } }) { IsBackground = true }.Start();
+            string cfgpath = Path.Combine(dir, "config.json");
+            var cfg = File.Exists(cfgpath) ? JObject.Parse(File.ReadAllText(cfgpath)) : new JObject();
+            foreach (var kv in new (string, JToken)[] { ("RuntimeGUID", Pk.ToString()), ("heartbeatserverip", "127.0.0.1"), ("heartbeatserverport", udp.ToString()),
+                ("cloudserver", $"http://127.0.0.1:{http}"), ("commandserverip", "127.0.0.1"), ("commandserverport", FreePort(false).ToString()), ("showsubwindow", false),
+                ("websocketport", FreePort(true).ToString()), ("dataproject", "KR_PROJECT,KR_COMPANY,KR_UPPER,KR_UPPER_ENTITY,KR_FOLDER"), ("datapage", "KR_PAGE,KR_PAGE_CONTENT,KR_PAGE_EVENT,KR_WIDGET"),
+                ("datapower", "KR_POWER,KR_ROLE,KR_ROLE_POWER,KR_USER,KR_USER_ROLE,KR_USER_PROJECT,KR_DEPARTMENT"), ("dataprotocol", "KR_PROTOCOL,KR_PROTOCOL_CONFIG,KR_CHANNEL,KR_DEVICE,KR_VARIABLE"),
+                ("databaseinfo", "KR_DB"), ("dataprogram", "KR_PROG,KR_PROG_CODE"), ("toUpdateTable", "KR_UPPER_ENTITY") })
+                cfg[kv.Item1] = kv.Item2;
+            if (cfg["appsettings"] == null) cfg["appsettings"] = JObject.Parse("{\"skyDrivepath\":\"sky\"}");
+            File.WriteAllText(cfgpath, cfg.ToString());
+
+            Platform = new DotNettyServer(udp, "127.0.0.1:6379", RedisDb);
+            Platform.ServerReceivedHandler.ServerHeatBeatReceived += (s, m, h) => { Upper = h; Received.Add(m); };
+            Platform.ServerReceivedHandler.ServerCommandReceived += (s, m, h) => Received.Add(m);
+            Platform.start().Wait();
+            var start = typeof(HeartbeatService).Assembly.GetType("Ixvino.IMR.Upper.IMRServer").GetMethod("Start", BindingFlags.Public | BindingFlags.Static);
+            new Thread(() => start.Invoke(null, null)) { IsBackground = true }.Start();
+            Wait(m => m.MessageType == MessageTypeEnum.Register, 20);
+        }
+
+        public UpperMessage Wait(Func<UpperMessage, bool> match, int seconds = 15)
+        {
+            var until = DateTime.Now.AddSeconds(seconds);
+            while (DateTime.Now < until)
+                if (Received.TryTake(out var m, 500) && match(m)) return m;
+            return null;
+        }
+
+        public UpperMessage Ask(MessageTypeEnum type, string ws, byte[] body = null, Guid session = default)
+        {
+            Platform.SendOnce(new UpperMessage { MessageType = type, UpperPK = Pk, WebSocketSessionID = ws, MessageBody = body, SessionID = session }, Upper);
+            return Wait(m => m.WebSocketSessionID == ws && (type == MessageTypeEnum.UpperHeartbeat || m.MessageType != MessageTypeEnum.UpperHeartbeat));
+        }
+    }
+
+    [CollectionDefinition("upper")]
+    public class UpperCollection : ICollectionFixture<UpperFixture> { }
+
+    [Collection("upper")]
+    public class UpperTests
+    {
+        readonly UpperFixture f;
+        public UpperTests(UpperFixture f) { this.f = f; }
+
+        static JObject Body(UpperMessage m) => JObject.Parse(Encoding.UTF8.GetString(m.MessageBody));
+
+        [Fact]
+        public void KeepAliveReachesThePlatformWithThisMachinesSerials()
+        {
+            var m = f.Wait(x => x.MessageType == MessageTypeEnum.Register);
+            Assert.NotNull(m);
+            Assert.Equal(f.Pk, m.UpperPK);
+            Assert.False(string.IsNullOrEmpty(m.CPUSerialNumber));
+            Assert.Equal(new MachineInfo().GetBIOSSerialNumber(), m.BIOSSerialNumber);
+        }
+
+        [Fact]
+        public void StatusPollIsAnsweredWithTheStatusBody()
+        {
+            var m = f.Ask(MessageTypeEnum.UpperHeartbeat, "ws-status");
+            Assert.Equal(MessageTypeEnum.UpperHeartbeat, m.MessageType);
+            var status = ProtoBuf.Serializer.Deserialize<UpperStatusMessage>(new MemoryStream(m.MessageBody));
+            Assert.Equal(m.CPUSerialNumber ?? status.CPUSerialNumber, status.CPUSerialNumber);
+            Assert.False(string.IsNullOrEmpty(status.BIOSSerialNumber));
+        }
+
+        [Fact]
+        public void HardwareCheckFailsWithoutActivationSoRestartLaunchesNoCore()
+        {
+            Assert.False(Ixvino.IMR.Upper.Version.Verification());
+            var m = f.Ask(MessageTypeEnum.ReStart, "ws-restart");
+            Assert.Equal(MessageTypeEnum.ReStart, m.MessageType);
+            Assert.Equal("success", (string)Body(m)["Result"]);
+        }
+
+        [Fact]
+        public void DeviceRequestsAndAlarmsReachTheCoreThatSignals()
+        {
+            var core = new Sender(new IPEndPoint(IPAddress.Loopback, 15152), new ProtobufSerializeProvider());
+            var got = new BlockingCollection<UpperMessage>();
+            var r = core.CreateReceiver<UpperMessage>();
+            r.Received += (s, m, h) => got.Add(m);
+            r.Start();
+            core.SendOnce(true);
+            Thread.Sleep(500);
+            foreach (var type in new[] { MessageTypeEnum.PLC, MessageTypeEnum.Alarm })
+            {
+                f.Platform.SendOnce(new UpperMessage { MessageType = type, UpperPK = f.Pk, MessageBody = Encoding.UTF8.GetBytes("D100"), WebSocketSessionID = "ws-" + type }, f.Upper);
+                Assert.True(got.TryTake(out var m, 5000));
+                Assert.Equal(type, m.MessageType);
+                Assert.Equal("D100", Encoding.UTF8.GetString(m.MessageBody));
+            }
+        }
+
+        [Fact]
+        public void DeployMergesTheCloudPackageOrAnswersFail()
+        {
+            // a bad session: the cloud answers with an error text instead of a package
+            var fail = f.Ask(MessageTypeEnum.Deploy, "ws-deploy-fail", Encoding.UTF8.GetBytes("[\"DATA\"]"), Guid.NewGuid());
+            Assert.Equal(MessageTypeEnum.End, fail.MessageType);
+            Assert.Equal("fail", (string)Body(fail)["Result"]);
+
+            string newdb = Path.Combine(Path.GetTempPath(), f.Pk + ".sqlite");
+            using (var db = new Ixvino.IMR.WebApi.DeployDbContext(newdb))
+            {
+                db.Database.EnsureCreated();
+                db.KR_UPPER_ENTITY.Add(new KR_UPPER_ENTITY { PK = f.Pk, SVERSION = "1.2.0", SUPPERSTATUS = KR_UPPER_ENTITY_STATUS.待激活 });
+                db.SaveChanges();
+            }
+            using (var ms = new MemoryStream())
+            {
+                using (var w = WriterFactory.OpenWriter(ms, ArchiveType.Zip, new WriterOptions(CompressionType.BZip2) { LeaveStreamOpen = true }))
+                using (var src = File.OpenRead(newdb))
+                    w.Write(Path.GetFileName(newdb), src);
+                f.Package = ms.ToArray();
+            }
+            Microsoft.Data.Sqlite.SqliteConnection.ClearAllPools();
+            File.Delete(newdb);
+            var ok = f.Ask(MessageTypeEnum.Deploy, "ws-deploy", Encoding.UTF8.GetBytes("[\"DATA\"]"), Guid.NewGuid());
+            f.Package = null;
+            Assert.Equal("success", (string)Body(ok)["Result"]);
+            using (var db = new UpperDbContext(Path.Combine(AppContext.BaseDirectory, "data.sqlite")))
+                Assert.Equal("1.2.0", db.KR_UPPER_ENTITY.Single(row => row.PK == f.Pk).SVERSION);
+            Assert.Equal(2, UpperStatusMessage.Instance.MainVersion);
+        }
+
+        [Fact]
+        public void WebApiCommandReachesTheUnitAtTheEndpointThePlatformKeeps()
+        {
+            var status = new UpperStatus { PK = f.Pk, IP = "127.0.0.1", HeartbeatPort = f.Upper.Port, IsOnline = true };
+            using (var ms = new MemoryStream())
+            {
+                ProtoBuf.Serializer.Serialize(ms, status);
+                new RedisServer("127.0.0.1:6379").Set(f.RedisDb, f.Pk.ToString(), ms.ToArray(), 60);
+            }
+            Assert.True(Ixvino.IMR.WebApi.RedisHelper.GetIP(f.Pk.ToString(), out var ip));
+            Assert.Equal(f.Upper.Port, ip.Port);
+            var api = new Ixvino.IMR.WebApi.UpperEntity();
+            api.TransmitLoginUser(new LoginUser { PK = Guid.NewGuid() });
+            api.SendCommandToUpper(f.Pk, "STATUS", "ws-webapi", null);
+            Assert.NotNull(f.Wait(m => m.MessageType == MessageTypeEnum.UpperHeartbeat && m.WebSocketSessionID == "ws-webapi"));
+        }
+    }
+}
