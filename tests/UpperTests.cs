@@ -163,6 +163,7 @@ namespace Ixvino.IMR.Tests
                 db.KR_UPPER_ENTITY.Add(new KR_UPPER_ENTITY { PK = f.Pk, SVERSION = "1.2.0", SUPPERSTATUS = KR_UPPER_ENTITY_STATUS.待激活 });
                 db.SaveChanges();
             }
+            Microsoft.Data.Sqlite.SqliteConnection.ClearAllPools();
             using (var ms = new MemoryStream())
             {
                 using (var w = WriterFactory.OpenWriter(ms, ArchiveType.Zip, new WriterOptions(CompressionType.BZip2) { LeaveStreamOpen = true }))
@@ -170,11 +171,10 @@ namespace Ixvino.IMR.Tests
                     w.Write(Path.GetFileName(newdb), src);
                 f.Package = ms.ToArray();
             }
-            Microsoft.Data.Sqlite.SqliteConnection.ClearAllPools();
             File.Delete(newdb);
             var ok = f.Ask(MessageTypeEnum.Deploy, "ws-deploy", Encoding.UTF8.GetBytes("[\"DATA\"]"), Guid.NewGuid());
             f.Package = null;
-            Assert.Equal("success", (string)Body(ok)["Result"]);
+            Assert.True("success" == (string)Body(ok)["Result"], Body(ok).ToString());
             using (var db = new UpperDbContext(Path.Combine(AppContext.BaseDirectory, "data.sqlite")))
                 Assert.Equal("1.2.0", db.KR_UPPER_ENTITY.Single(row => row.PK == f.Pk).SVERSION);
             Assert.Equal(2, UpperStatusMessage.Instance.MainVersion);

@@ -96,6 +96,7 @@ namespace Ixvino.IMR.WebApi
                     }
 
                 }
+                Microsoft.Data.Sqlite.SqliteConnection.ClearAllPools();
             }
 
             if (synccontent.Contains("PROTOCOL"))
