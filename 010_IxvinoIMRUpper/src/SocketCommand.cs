@@ -39,11 +39,12 @@ namespace Ixvino.IMR.UpperLibrary
                             string name = Path.GetFileName(entry.Key);
                             if (name.EndsWith(".sqlite"))
                             {
-                                string newdb = Path.Combine(basedir, name);
+                                string newdb = Path.Combine(Path.GetTempPath(), Guid.NewGuid().ToString("N") + name);
                                 Save(entry, newdb);
                                 var tables = deploytype.Where(t => HeartbeatService.dataTables.ContainsKey(t.ToLower())).SelectMany(t => HeartbeatService.dataTables[t.ToLower()]);
                                 var command = new DataCommand { DirectoryName = basedir, toUpdateTables = tables.Concat(HeartbeatService.dataTables["toUpdateTable"]).Distinct().ToArray() };
                                 bool updated = command.ToUpdateData(newdb, HeartbeatService.dbfilepath);
+                                Microsoft.Data.Sqlite.SqliteConnection.ClearAllPools();
                                 File.Delete(newdb);
                                 if (!updated) throw new Exception("数据更新失败");
                             }
