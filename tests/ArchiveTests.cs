@@ -50,6 +50,8 @@ namespace Ixvino.IMR.Tests
             Sql("insert into `" + yesterdaytable + "` values (@t, 11)", Yesterday);
 
             Process.Start("cp", new[] { "-al", AppContext.BaseDirectory.TrimEnd('/'), Dir }).WaitForExit();
+            if (Directory.Exists(Path.Combine(Dir, "data")))
+                Directory.Delete(Path.Combine(Dir, "data"), true);
             var config = JObject.Parse(File.ReadAllText(Path.Combine(Dir, "config.json")));
             config.Remove("webport");
             config.Remove("databaseport");
