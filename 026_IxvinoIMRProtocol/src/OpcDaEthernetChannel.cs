@@ -19,14 +19,5 @@ namespace Ixvino.IMR.Protocol
 
         [ConfigAttribute("写入超时时间", ChannelTypeEnum.协议)]
         public int NWriteTimeOut { get; set; }
-
-        [ConfigAttribute("轮询间隔", ChannelTypeEnum.协议)]
-        public int DelayMS { get; set; }
-
-        [ConfigAttribute("重试次数", ChannelTypeEnum.协议)]
-        public int RetryTime { get; set; }
-
-        [ConfigAttribute("出错时是否清除上一次正常值", ChannelTypeEnum.协议)]
-        public bool SetNullValueWhenError { get; set; }
     }
 }
