@@ -130,6 +130,24 @@ namespace Ixvino.IMR.Tests
         }
 
         [Fact]
+        public void DeviceRequestsAndAlarmsReachTheCoreThatSignals()
+        {
+            var core = new Sender(new IPEndPoint(IPAddress.Loopback, 15152), new ProtobufSerializeProvider());
+            var got = new BlockingCollection<UpperMessage>();
+            var r = core.CreateReceiver<UpperMessage>();
+            r.Received += (s, m, h) => got.Add(m);
+            System.Threading.Tasks.Task.Run(() => { r.Start(); core.SendOnce(true); });
+            Thread.Sleep(500);
+            foreach (var type in new[] { MessageTypeEnum.PLC, MessageTypeEnum.Alarm })
+            {
+                f.Platform.SendOnce(new UpperMessage { MessageType = type, UpperPK = f.Pk, MessageBody = Encoding.UTF8.GetBytes("D100"), WebSocketSessionID = "ws-" + type }, f.Upper);
+                Assert.True(got.TryTake(out var m, 5000));
+                Assert.Equal(type, m.MessageType);
+                Assert.Equal("D100", Encoding.UTF8.GetString(m.MessageBody));
+            }
+        }
+
+        [Fact]
         public void DeployMergesTheCloudPackageOrAnswersFail()
         {
             // a bad session: the cloud answers with an error text instead of a package

@@ -63,6 +63,13 @@ namespace OpsPlatform
 
         static void Received(object sender, UpperMessage message, IPEndPoint host)
         {
+            string body = message.MessageBody == null ? "" : Encoding.UTF8.GetString(message.MessageBody);
+            if (message.UpperPK == Guid.Empty)
+            {
+                // a reply to a command the web API sent, which carries no unit PK
+                Console.WriteLine($"{DateTime.Now:HH:mm:ss} {message.MessageType} from {host} ws {message.WebSocketSessionID} ({message.MessageBody?.Length ?? 0} bytes)");
+                return;
+            }
             upper = host;
             upperpk = message.UpperPK;
             var status = Load(message.UpperPK);
@@ -72,7 +79,6 @@ namespace OpsPlatform
             status.IsOnline = true;
             status.CPUSerialNumber = message.CPUSerialNumber ?? status.CPUSerialNumber;
             status.BIOSSerialNumber = message.BIOSSerialNumber ?? status.BIOSSerialNumber;
-            string body = message.MessageBody == null ? "" : Encoding.UTF8.GetString(message.MessageBody);
             if (message.MessageType == MessageTypeEnum.UpperHeartbeat && message.MessageBody != null)
             {
                 var s = Serializer.Deserialize<UpperStatusMessage>(new MemoryStream(message.MessageBody));
