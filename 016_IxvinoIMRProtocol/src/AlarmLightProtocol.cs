@@ -1,5 +1,6 @@
 using System;
 using Ixvino.IMR.Helper;
+using RJCP.IO.Ports;
 using System.Threading;
 
 
@@ -39,22 +40,22 @@ namespace Ixvino.IMR.Protocol
                 curCommand[6] = 0x03;
             }
 
-            System.IO.Ports.SerialPort sp = new System.IO.Ports.SerialPort();
+            RJCP.IO.Ports.SerialPortStream sp = new RJCP.IO.Ports.SerialPortStream();
             switch (this.Channel.SPARITY)
             {
-                case ParityEnum.None: sp.Parity = System.IO.Ports.Parity.None; break;
-                case ParityEnum.Even: sp.Parity = System.IO.Ports.Parity.Even; break;
-                case ParityEnum.Odd: sp.Parity = System.IO.Ports.Parity.Odd; break;
-                case ParityEnum.Space: sp.Parity = System.IO.Ports.Parity.Space; break;
-                case ParityEnum.Mark: sp.Parity = System.IO.Ports.Parity.Mark; break;
+                case ParityEnum.None: sp.Parity = RJCP.IO.Ports.Parity.None; break;
+                case ParityEnum.Even: sp.Parity = RJCP.IO.Ports.Parity.Even; break;
+                case ParityEnum.Odd: sp.Parity = RJCP.IO.Ports.Parity.Odd; break;
+                case ParityEnum.Space: sp.Parity = RJCP.IO.Ports.Parity.Space; break;
+                case ParityEnum.Mark: sp.Parity = RJCP.IO.Ports.Parity.Mark; break;
 
             }
             switch (this.Channel.NSTOPBITS)
             {
-                case StopBitsEnum.None: sp.StopBits = System.IO.Ports.StopBits.One; break;
-                case StopBitsEnum.One: sp.StopBits = System.IO.Ports.StopBits.One; break;
-                case StopBitsEnum.OnePointFive: sp.StopBits = System.IO.Ports.StopBits.OnePointFive; break;
-                case StopBitsEnum.Two: sp.StopBits = System.IO.Ports.StopBits.Two; break;
+                case StopBitsEnum.None: sp.StopBits = RJCP.IO.Ports.StopBits.One; break;
+                case StopBitsEnum.One: sp.StopBits = RJCP.IO.Ports.StopBits.One; break;
+                case StopBitsEnum.OnePointFive: sp.StopBits = RJCP.IO.Ports.StopBits.One5; break;
+                case StopBitsEnum.Two: sp.StopBits = RJCP.IO.Ports.StopBits.Two; break;
             }
             sp.BaudRate = this.Channel.NBAUD;
             sp.DataBits = this.Channel.NDATABITS;
@@ -62,7 +63,7 @@ namespace Ixvino.IMR.Protocol
             try
             {
                 sp.Open();
-                sp.Write(curCommand, 0, curCommand.Length);
+                sp.Write(new ReadOnlySpan<byte>(curCommand));
 
                 sp.Close();
                 LogHelper.Info("AlarmLightProtocol=================>给报警灯发送的命令" + BitConverter.ToString(curCommand));

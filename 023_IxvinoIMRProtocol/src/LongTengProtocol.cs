@@ -1,4 +1,4 @@
-using System.IO.Ports;
+using RJCP.IO.Ports;
 using System;
 using System.IO;
 using System.Text;
@@ -8,7 +8,7 @@ namespace Ixvino.IMR.Protocol
 {
     public class LongTengProtocol : IProtocol
     {
-        private SerialPort SerialPort;
+        private SerialPortStream SerialPort;
 
         public event PDataValueChanged ValueChanged;
         public event PDataWriteComplete WriteComplete;
@@ -61,14 +61,14 @@ namespace Ixvino.IMR.Protocol
         private void RunSerial(LongTengSerialChannel channel, CancellationTokenSource cancelToken)
         {
             LogHelper.Debug("LongTeng开始初始化串口对象");
-            string[] ArrayPortName = SerialPort.GetPortNames();
+            string[] ArrayPortName = SerialPortStream.GetPortNames();
             Console.WriteLine("Computer has " + ArrayPortName.Length + " Serial ports");
             foreach (string n in ArrayPortName)
             {
                 Console.WriteLine(n);
             }
 
-            SerialPort = new SerialPort();
+            SerialPort = new SerialPortStream();
             switch (channel.SPARITY)
             {
                 case ParityEnum.Even:
@@ -96,7 +96,7 @@ namespace Ixvino.IMR.Protocol
                     SerialPort.StopBits = StopBits.One;
                     break;
                 case StopBitsEnum.OnePointFive:
-                    SerialPort.StopBits = StopBits.OnePointFive;
+                    SerialPort.StopBits = StopBits.One5;
                     break;
                 case StopBitsEnum.Two:
                     SerialPort.StopBits = StopBits.Two;

@@ -299,23 +299,23 @@ namespace Ixvino.IMR.Protocol
                     switch (channel.SPARITY)
                     {
                         case ParityEnum.Even:
-                            modbusRtu.Parity = System.IO.Ports.Parity.Even;
+                            modbusRtu.Parity = RJCP.IO.Ports.Parity.Even;
                             break;
 
                         case ParityEnum.Mark:
-                            modbusRtu.Parity = System.IO.Ports.Parity.Mark;
+                            modbusRtu.Parity = RJCP.IO.Ports.Parity.Mark;
                             break;
 
                         case ParityEnum.None:
-                            modbusRtu.Parity = System.IO.Ports.Parity.None;
+                            modbusRtu.Parity = RJCP.IO.Ports.Parity.None;
                             break;
 
                         case ParityEnum.Odd:
-                            modbusRtu.Parity = System.IO.Ports.Parity.Odd;
+                            modbusRtu.Parity = RJCP.IO.Ports.Parity.Odd;
                             break;
 
                         case ParityEnum.Space:
-                            modbusRtu.Parity = System.IO.Ports.Parity.Space;
+                            modbusRtu.Parity = RJCP.IO.Ports.Parity.Space;
                             break;
                     }
 
@@ -324,19 +324,19 @@ namespace Ixvino.IMR.Protocol
                         // StopBitsEnum.None is opened as one stop bit, exactly as StopBitsEnum.One
                         // is.
                         case StopBitsEnum.None:
-                            modbusRtu.StopBits = System.IO.Ports.StopBits.One;
+                            modbusRtu.StopBits = RJCP.IO.Ports.StopBits.One;
                             break;
 
                         case StopBitsEnum.One:
-                            modbusRtu.StopBits = System.IO.Ports.StopBits.One;
+                            modbusRtu.StopBits = RJCP.IO.Ports.StopBits.One;
                             break;
 
                         case StopBitsEnum.OnePointFive:
-                            modbusRtu.StopBits = System.IO.Ports.StopBits.OnePointFive;
+                            modbusRtu.StopBits = RJCP.IO.Ports.StopBits.One5;
                             break;
 
                         case StopBitsEnum.Two:
-                            modbusRtu.StopBits = System.IO.Ports.StopBits.Two;
+                            modbusRtu.StopBits = RJCP.IO.Ports.StopBits.Two;
                             break;
                     }
                     modbusRtu.Open();

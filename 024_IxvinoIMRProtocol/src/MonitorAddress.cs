@@ -1,6 +1,7 @@
 /*
  * Pairs one watched register address with its first and latest values.
  */
+using RJCP.IO.Ports;
 
 namespace Ixvino.IMR.Protocol
 {

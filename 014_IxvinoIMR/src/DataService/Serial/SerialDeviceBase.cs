@@ -1,14 +1,14 @@
 using System;
-using System.IO.Ports;
+using RJCP.IO.Ports;
 
 namespace Ixvino.IMR.DataService.Serial
 {
     /// <summary>
-    /// A Modbus master on a serial port (System.IO.Ports); the framing is the subclass's.
+    /// A Modbus master on a serial port (RJCP SerialPortStream); the framing is the subclass's.
     /// </summary>
     public abstract class SerialDeviceBase<TTransform> : ModbusMasterBase where TTransform : ByteTransform, new()
     {
-        private readonly SerialPort sp = new SerialPort();
+        private readonly SerialPortStream sp = new SerialPortStream();
         private readonly object sync = new object();
         protected abstract ModbusFraming Framing { get; }
 
@@ -38,7 +38,7 @@ namespace Ixvino.IMR.DataService.Serial
                 sp.DiscardInBuffer();
                 var frame = ModbusFrame.Pack(Framing, 0, Station, pdu);
                 sp.Write(frame, 0, frame.Length);
-                var adu = ModbusFrame.Receive(Framing, sp.BaseStream, false, out _);
+                var adu = ModbusFrame.Receive(Framing, sp, false, out _);
                 if (adu[0] != Station) throw new InvalidOperationException("站号不符");
                 return adu.AsSpan(1).ToArray();
             }
