@@ -70,7 +70,7 @@ namespace Ixvino.IMR.Protocol
             }
             catch (Exception ex)
             {
-                LogHelper.Info("AlarmLightProtocol=================>写入失败{0}", ex.Message);
+                LogHelper.Info("AlarmLightProtocol=================>写入失败", ex.Message);
             }
         }
 
