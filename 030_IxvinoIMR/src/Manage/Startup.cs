@@ -34,6 +34,8 @@ namespace Ixvino.IMR.Manage
                 options.Cookie.IsEssential = true;
             });
 
+            services.AddApplicationInsightsTelemetry(Configuration);
+
             services.AddCors(o => o.AddPolicy("AllowSameDomain", b => b.AllowAnyOrigin().AllowAnyMethod().AllowAnyHeader()));
 
             services.AddMvc(o => o.EnableEndpointRouting = false).AddNewtonsoftJson(op => op.SerializerSettings.ContractResolver = new DefaultContractResolver());
