@@ -1,5 +1,6 @@
 namespace IMR.Archive
 {
+    using client;
     using IMR.Service;
     using Ixvino.IMR;
     using Ixvino.IMR.Core;

@@ -1,0 +1,6 @@
+namespace client
+{
+    internal class list
+    {
+    }
+}
