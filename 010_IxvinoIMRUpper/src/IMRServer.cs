@@ -281,7 +281,7 @@ namespace Ixvino.IMR.Upper
                     {
 
                         // Stale means the last signal is older than five minutes. For example,
-                        // last seen 10:00 and now 10:06 gives 10:00 < 10:01, so a Downtime status
+                        // last seen 10:00 and now 10:06 gives 10:00 < 10:01, so a 服务未启动 status
                         // is sent back to the requesting session and the message is not forwarded.
                         if (DateTime.Compare(imrcoretime, DateTime.Now.AddMinutes(-5)) < 0)
                         {
