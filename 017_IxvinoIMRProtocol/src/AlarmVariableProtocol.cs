@@ -1,4 +1,4 @@
-﻿using System;
+using System;
 using System.Collections.Generic;
 using Ixvino.IMR;
 using System.Threading;
@@ -39,15 +39,15 @@ namespace Ixvino.IMR.Protocol
         /// 变量数据心跳
         /// </summary>
         public event PDataAlived Alived;
+        public void AsyncReadValue()
+        {
+        }
         /// <summary>
         /// 异部写入变量值        
         /// </summary>
         /// <param name="stagnames">变量集变量标签名称</param>
         /// <param name="ovalues">对应值的数组 与stagnames应该对应</param>
         /// <param name="serveroperationcontext">服务请求上下文</param>        
-        public void AsyncReadValue()
-        {
-        }
         public void AsyncWriteValue(string[] stagnames, object[] ovalues, object serveroperationcontext)
         {
             if (stagnames == null)
