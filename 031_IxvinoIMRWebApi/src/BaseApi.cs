@@ -1,7 +1,9 @@
 using System;
 using System.Text;
 using System.IO;
+using System.Linq;
 using Ixvino.IMR.Model;
+using Ixvino.IMR.Socket;
 
 namespace Ixvino.IMR.WebApi
 {
@@ -79,7 +81,7 @@ namespace Ixvino.IMR.WebApi
         {
             System.Net.Sockets.UdpClient tempudp = new System.Net.Sockets.UdpClient();
             UpperMessage message = new UpperMessage { MessageType = messagetype, WebSocketSessionID = websocketsessionid, SessionID = sessionid, MessageBody = args };
-            byte[] tempbuffer = System.Linq.Enumerable.ToArray(System.Linq.Enumerable.Concat(new byte[] { 0 }, ZipHelper.Compress(new Ixvino.IMR.Socket.JsonSerializeProvider().Serialize(message))));
+            byte[] tempbuffer = new byte[] { 0 }.Concat(ZipHelper.Compress(new JsonSerializeProvider().Serialize(message))).ToArray();
 
             System.Threading.Tasks.Task.Run(async () =>
             {
