@@ -23,7 +23,7 @@ namespace Ixvino.IMR.Protocol
         // 其他文件中的写法
         Bool = BOOL, Boolean = BOOL, BOOLEAN = BOOL, Bit = BOOL, TypeAlertBool = BOOL, Byte = UINT8, BYTE = UINT8, SByte = INT8, Sbyte = INT8,
         UShort = WORD, Ushort = WORD, UInt16 = WORD, Short = SHORT, Int16 = SHORT, SmallInt = SHORT, UInt32 = DWORD, Uint = DWORD, UINT = DWORD,
-        Int = INT, Int32 = INT, ULong = ULONG, Ulong = ULONG, Long = LONG, Float = FLOAT, Floating = FLOAT, Real = FLOAT, Double = DOUBLE, Date = DATE, String = STRING, Char = STRING
+        Int = INT, Int32 = INT, ULong = ULONG, Ulong = ULONG, Long = LONG, Float = FLOAT, Floating = FLOAT, Real = FLOAT, Double = DOUBLE, Date = DATE, Char = STRING
     }
 
     /// <summary>

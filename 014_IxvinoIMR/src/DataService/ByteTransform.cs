@@ -32,7 +32,6 @@ namespace Ixvino.IMR.DataService
     {
         public DataFormat DataFormat { get; set; }
 
-        public ByteTransformBase() : this(DataFormat.ABCD) { }
         public ByteTransformBase(DataFormat dataFormat) { DataFormat = dataFormat; }
 
         /// <summary>
