@@ -4,7 +4,7 @@ using System.Buffers.Binary;
 namespace Ixvino.IMR.DataService
 {
     /// <summary>
-    /// Turns values into the bytes a device stores and back, in the byte order DataFormat names.
+    /// 数值与设备字节之间的转换，字节顺序由 DataFormat 给出
     /// </summary>
     public interface ByteTransform
     {
@@ -24,18 +24,21 @@ namespace Ixvino.IMR.DataService
     }
 
     /// <summary>
-    /// Byte orders, A being the most significant byte. 2 bytes: ABCD and CDAB keep AB, BADC and DCBA give BA.
-    /// 4 bytes: ABCD, BADC (bytes swapped in each word), CDAB (words swapped), DCBA (all reversed).
-    /// 8 bytes: ABCDEFGH, BADCFEHG, GHEFCDAB, HGFEDCBA. HL is ABCD and LHBA is DCBA.
+    /// 按字节顺序转换，A 为最高字节。2 字节：ABCD、CDAB 为 AB，BADC、DCBA 为 BA；
+    /// 4 字节：ABCD，BADC（每个字内两字节互换），CDAB（两个字互换），DCBA（全部倒序）；
+    /// 8 字节：ABCDEFGH、BADCFEHG、GHEFCDAB、HGFEDCBA。HL 同 ABCD，LHBA 同 DCBA
     /// </summary>
     public class ByteTransformBase : ByteTransform
     {
         public DataFormat DataFormat { get; set; }
 
-        public ByteTransformBase(DataFormat dataFormat) { DataFormat = dataFormat; }
+        public ByteTransformBase(DataFormat dataFormat)
+        {
+            DataFormat = dataFormat;
+        }
 
         /// <summary>
-        /// Copies length bytes at index from device order into big-endian order; every order is its own inverse.
+        /// 取 index 起 length 个字节，从设备顺序排成高字节在前；每种顺序排两次即复原
         /// </summary>
         private byte[] Order(byte[] buffer, int index, int length)
         {
@@ -56,13 +59,17 @@ namespace Ixvino.IMR.DataService
             if (swapBytes)
             {
                 for (int i = 0; i + 1 < length; i += 2)
-                    (b[i], b[i + 1]) = (b[i + 1], b[i]);
+                {
+                    byte temp = b[i];
+                    b[i] = b[i + 1];
+                    b[i + 1] = temp;
+                }
             }
             return b;
         }
 
         /// <summary>
-        /// length bytes give length*8 bools; within each 16-bit register element k is bit k of its value.
+        /// length 个字节得 length*8 个 bool；每个 16 位寄存器中第 k 个为其值的第 k 位
         /// </summary>
         public bool[] TransBool(byte[] buffer, int index, int length)
         {
@@ -71,38 +78,132 @@ namespace Ixvino.IMR.DataService
             {
                 int value = i + 1 < length ? TransUInt16(buffer, index + i) : buffer[index + i];
                 for (int k = 0; k < 16 && i * 8 + k < result.Length; k++)
+                {
                     result[i * 8 + k] = (value & (1 << k)) != 0;
+                }
             }
             return result;
         }
 
-        public ushort TransUInt16(byte[] buffer, int index) => BinaryPrimitives.ReadUInt16BigEndian(Order(buffer, index, 2));
-        public short TransInt16(byte[] buffer, int index) => BinaryPrimitives.ReadInt16BigEndian(Order(buffer, index, 2));
-        public uint TransUInt32(byte[] buffer, int index) => BinaryPrimitives.ReadUInt32BigEndian(Order(buffer, index, 4));
-        public int TransInt32(byte[] buffer, int index) => BinaryPrimitives.ReadInt32BigEndian(Order(buffer, index, 4));
-        public ulong TransUInt64(byte[] buffer, int index) => BinaryPrimitives.ReadUInt64BigEndian(Order(buffer, index, 8));
-        public long TransInt64(byte[] buffer, int index) => BinaryPrimitives.ReadInt64BigEndian(Order(buffer, index, 8));
-        public float TransSingle(byte[] buffer, int index) => BinaryPrimitives.ReadSingleBigEndian(Order(buffer, index, 4));
-        public double TransDouble(byte[] buffer, int index) => BinaryPrimitives.ReadDoubleBigEndian(Order(buffer, index, 8));
+        public ushort TransUInt16(byte[] buffer, int index)
+        {
+            return BinaryPrimitives.ReadUInt16BigEndian(Order(buffer, index, 2));
+        }
 
-        public byte[] TransByte(bool value) => new byte[] { (byte)(value ? 1 : 0) };
-        public byte[] TransByte(byte value) => new byte[] { value };
-        public byte[] TransByte(sbyte value) => new byte[] { (byte)value };
-        public byte[] TransByte(short value) { var b = new byte[2]; BinaryPrimitives.WriteInt16BigEndian(b, value); return Order(b, 0, 2); }
-        public byte[] TransByte(ushort value) { var b = new byte[2]; BinaryPrimitives.WriteUInt16BigEndian(b, value); return Order(b, 0, 2); }
-        public byte[] TransByte(int value) { var b = new byte[4]; BinaryPrimitives.WriteInt32BigEndian(b, value); return Order(b, 0, 4); }
-        public byte[] TransByte(uint value) { var b = new byte[4]; BinaryPrimitives.WriteUInt32BigEndian(b, value); return Order(b, 0, 4); }
-        public byte[] TransByte(long value) { var b = new byte[8]; BinaryPrimitives.WriteInt64BigEndian(b, value); return Order(b, 0, 8); }
-        public byte[] TransByte(ulong value) { var b = new byte[8]; BinaryPrimitives.WriteUInt64BigEndian(b, value); return Order(b, 0, 8); }
-        public byte[] TransByte(float value) { var b = new byte[4]; BinaryPrimitives.WriteSingleBigEndian(b, value); return Order(b, 0, 4); }
-        public byte[] TransByte(double value) { var b = new byte[8]; BinaryPrimitives.WriteDoubleBigEndian(b, value); return Order(b, 0, 8); }
+        public short TransInt16(byte[] buffer, int index)
+        {
+            return BinaryPrimitives.ReadInt16BigEndian(Order(buffer, index, 2));
+        }
+
+        public uint TransUInt32(byte[] buffer, int index)
+        {
+            return BinaryPrimitives.ReadUInt32BigEndian(Order(buffer, index, 4));
+        }
+
+        public int TransInt32(byte[] buffer, int index)
+        {
+            return BinaryPrimitives.ReadInt32BigEndian(Order(buffer, index, 4));
+        }
+
+        public ulong TransUInt64(byte[] buffer, int index)
+        {
+            return BinaryPrimitives.ReadUInt64BigEndian(Order(buffer, index, 8));
+        }
+
+        public long TransInt64(byte[] buffer, int index)
+        {
+            return BinaryPrimitives.ReadInt64BigEndian(Order(buffer, index, 8));
+        }
+
+        public float TransSingle(byte[] buffer, int index)
+        {
+            return BinaryPrimitives.ReadSingleBigEndian(Order(buffer, index, 4));
+        }
+
+        public double TransDouble(byte[] buffer, int index)
+        {
+            return BinaryPrimitives.ReadDoubleBigEndian(Order(buffer, index, 8));
+        }
+
+        public byte[] TransByte(bool value)
+        {
+            return new byte[] { (byte)(value ? 1 : 0) };
+        }
+
+        public byte[] TransByte(byte value)
+        {
+            return new byte[] { value };
+        }
+
+        public byte[] TransByte(sbyte value)
+        {
+            return new byte[] { (byte)value };
+        }
+
+        public byte[] TransByte(short value)
+        {
+            var b = new byte[2];
+            BinaryPrimitives.WriteInt16BigEndian(b, value);
+            return Order(b, 0, 2);
+        }
+
+        public byte[] TransByte(ushort value)
+        {
+            var b = new byte[2];
+            BinaryPrimitives.WriteUInt16BigEndian(b, value);
+            return Order(b, 0, 2);
+        }
+
+        public byte[] TransByte(int value)
+        {
+            var b = new byte[4];
+            BinaryPrimitives.WriteInt32BigEndian(b, value);
+            return Order(b, 0, 4);
+        }
+
+        public byte[] TransByte(uint value)
+        {
+            var b = new byte[4];
+            BinaryPrimitives.WriteUInt32BigEndian(b, value);
+            return Order(b, 0, 4);
+        }
+
+        public byte[] TransByte(long value)
+        {
+            var b = new byte[8];
+            BinaryPrimitives.WriteInt64BigEndian(b, value);
+            return Order(b, 0, 8);
+        }
+
+        public byte[] TransByte(ulong value)
+        {
+            var b = new byte[8];
+            BinaryPrimitives.WriteUInt64BigEndian(b, value);
+            return Order(b, 0, 8);
+        }
+
+        public byte[] TransByte(float value)
+        {
+            var b = new byte[4];
+            BinaryPrimitives.WriteSingleBigEndian(b, value);
+            return Order(b, 0, 4);
+        }
+
+        public byte[] TransByte(double value)
+        {
+            var b = new byte[8];
+            BinaryPrimitives.WriteDoubleBigEndian(b, value);
+            return Order(b, 0, 8);
+        }
     }
 
     /// <summary>
-    /// The transform the Modbus clients carry: registers in the order the device's DataFormat gives.
+    /// Modbus 客户端带的转换：寄存器按设备的 DataFormat 排列
     /// </summary>
     public class ReverseWordTransform : ByteTransformBase
     {
-        public ReverseWordTransform() : base(DataFormat.ABCD) { }
+        public ReverseWordTransform() : base(DataFormat.ABCD)
+        {
+        }
     }
 }

@@ -1,7 +1,7 @@
 namespace Ixvino.IMR.DataService
 {
     /// <summary>
-    /// Byte order of a multi-byte value as it comes off the wire (A = most significant byte).
+    /// 多字节数值在线路上的字节顺序（A 为最高字节）
     /// </summary>
     public enum DataFormat
     {

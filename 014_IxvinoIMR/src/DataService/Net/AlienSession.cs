@@ -6,7 +6,9 @@ using System.Threading;
 
 namespace Ixvino.IMR.DataService.Net
 {
-    /// <summary>A DTU that dialled in: its id and its socket.</summary>
+    /// <summary>
+    /// 拨入的 DTU：编号和它的连接
+    /// </summary>
     public class AlienSession
     {
         public string DTU { get; set; }
@@ -19,8 +21,8 @@ namespace Ixvino.IMR.DataService
     public delegate void AlienClientConnected(NetworkAlienClient network, Net.AlienSession session);
 
     /// <summary>
-    /// Listens for DTUs that dial in. A DTU first sends its registration line (RegistrationLine), then
-    /// answers Modbus TCP requests on the same socket; OnClientConnected is raised after the line is read.
+    /// 侦听拨入的 DTU。DTU 先发注册行（RegistrationLine），再在同一连接上应答 Modbus TCP 请求；
+    /// 读到注册行后触发 OnClientConnected
     /// </summary>
     public class NetworkAlienClient
     {
@@ -29,8 +31,13 @@ namespace Ixvino.IMR.DataService
 
         public event AlienClientConnected OnClientConnected;
 
-        /// <summary>The registration a DTU with this id sends first: "DTU:" + id + CRLF, ASCII.</summary>
-        public static byte[] RegistrationLine(string dtu) => Encoding.ASCII.GetBytes(RegistrationPrefix + dtu + "\r\n");
+        /// <summary>
+        /// 该编号的 DTU 先发的注册行："DTU:" + 编号 + CRLF，ASCII
+        /// </summary>
+        public static byte[] RegistrationLine(string dtu)
+        {
+            return Encoding.ASCII.GetBytes(RegistrationPrefix + dtu + "\r\n");
+        }
 
         public void ServerStart(int port, string ip)
         {
@@ -44,16 +51,28 @@ namespace Ixvino.IMR.DataService
             while (true)
             {
                 Socket s;
-                try { s = listener.AcceptSocket(); }
-                catch { return; }
+                try
+                {
+                    s = listener.AcceptSocket();
+                }
+                catch
+                {
+                    return;
+                }
                 try
                 {
                     s.ReceiveTimeout = 5000;
                     var line = new StringBuilder();
                     var one = new byte[1];
-                    while (s.Receive(one) == 1 && one[0] != '\n') line.Append((char)one[0]);
+                    while (s.Receive(one) == 1 && one[0] != '\n')
+                    {
+                        line.Append((char)one[0]);
+                    }
                     var text = line.ToString().Trim();
-                    if (!text.StartsWith(RegistrationPrefix)) throw new InvalidOperationException("DTU 注册信息错误: " + text);
+                    if (!text.StartsWith(RegistrationPrefix))
+                    {
+                        throw new InvalidOperationException("DTU 注册信息错误: " + text);
+                    }
                     OnClientConnected?.Invoke(this, new Net.AlienSession { DTU = text.Substring(RegistrationPrefix.Length), Socket = s });
                 }
                 catch (Exception ex)

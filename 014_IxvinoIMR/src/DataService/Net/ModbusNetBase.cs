@@ -4,8 +4,8 @@ using System.Net.Sockets;
 namespace Ixvino.IMR.DataService.Net
 {
     /// <summary>
-    /// A Modbus master over one TCP connection to ip:port. The connection is opened on the first request
-    /// (or by ConnectServer), kept while persistent, and dropped after a failure so the next request reconnects.
+    /// 经一个到 ip:port 的 TCP 连接的 Modbus 主站。连接在第一次请求时（或由 ConnectServer）打开，
+    /// 长连接时保持，出错后断开，下一次请求重新连接
     /// </summary>
     public abstract class ModbusNetBase : ModbusMasterBase
     {
@@ -16,11 +16,15 @@ namespace Ixvino.IMR.DataService.Net
         private readonly object sync = new object();
         private ushort transaction;
         private bool persistent;
-        /// <summary>Set by ConnectServer(null): the socket comes from a DTU that dials in, never from connecting.</summary>
+        /// <summary>
+        /// 由 ConnectServer(null) 置位：连接来自拨入的 DTU，从不主动连接
+        /// </summary>
         protected bool alien;
         protected Socket socket;
 
-        /// <summary>Connect timeout in ms.</summary>
+        /// <summary>
+        /// 连接超时（毫秒）
+        /// </summary>
         public int ConnectTimeOut { get; set; } = 10000;
 
         protected ModbusNetBase(string ip, int port, ModbusFraming framing)
@@ -30,7 +34,10 @@ namespace Ixvino.IMR.DataService.Net
             this.framing = framing;
         }
 
-        public void SetPersistentConnection() => persistent = true;
+        public void SetPersistentConnection()
+        {
+            persistent = true;
+        }
 
         public OperateResult ConnectServer()
         {
@@ -96,7 +103,10 @@ namespace Ixvino.IMR.DataService.Net
                 {
                     if (socket == null)
                     {
-                        if (alien) throw new InvalidOperationException("DTU 未连接");
+                        if (alien)
+                        {
+                            throw new InvalidOperationException("DTU 未连接");
+                        }
                         Connect();
                     }
                     var id = ++transaction;
@@ -105,9 +115,18 @@ namespace Ixvino.IMR.DataService.Net
                     while (true)
                     {
                         var adu = ModbusFrame.Receive(framing, stream, false, out var rid);
-                        if (framing == ModbusFraming.Tcp && rid != id) continue;
-                        if (adu[0] != Station) throw new InvalidOperationException("站号不符");
-                        if (!persistent && !alien) Close();
+                        if (framing == ModbusFraming.Tcp && rid != id)
+                        {
+                            continue;
+                        }
+                        if (adu[0] != Station)
+                        {
+                            throw new InvalidOperationException("站号不符");
+                        }
+                        if (!persistent && !alien)
+                        {
+                            Close();
+                        }
                         return adu.AsSpan(1).ToArray();
                     }
                 }
@@ -120,35 +139,59 @@ namespace Ixvino.IMR.DataService.Net
         }
     }
 
-    /// <summary>Modbus TCP (MBAP framing); also the client bound to a dialled-in DTU session.</summary>
+    /// <summary>
+    /// Modbus TCP（MBAP 报文）；也是绑定到拨入 DTU 会话的客户端
+    /// </summary>
     public class ModbusTcpNet : ModbusNetBase
     {
-        public ModbusTcpNet(string ip, int port) : base(ip, port, ModbusFraming.Tcp) { }
+        public ModbusTcpNet(string ip, int port) : base(ip, port, ModbusFraming.Tcp)
+        {
+        }
 
-        /// <summary>DTU id whose session this client serves (alien mode).</summary>
+        /// <summary>
+        /// 此客户端服务的 DTU 编号（DTU 拨入模式）
+        /// </summary>
         public string ConnectionId { get; set; }
 
-        /// <summary>null: wait for a DTU to dial in; a session: serve its socket from now on.</summary>
+        /// <summary>
+        /// null：等 DTU 拨入；给出会话：此后使用它的连接
+        /// </summary>
         public OperateResult ConnectServer(AlienSession session)
         {
             alien = true;
-            if (session != null) Adopt(session.Socket);
+            if (session != null)
+            {
+                Adopt(session.Socket);
+            }
             return OperateResult.Ok();
         }
 
-        /// <summary>FC04</summary>
-        public OperateResult<byte[]> ReadReadInputRegister(string address, ushort length) => ReadRegisters(address, length, 4);
+        /// <summary>
+        /// 读输入寄存器（04）
+        /// </summary>
+        public OperateResult<byte[]> ReadReadInputRegister(string address, ushort length)
+        {
+            return ReadRegisters(address, length, 4);
+        }
     }
 
-    /// <summary>RTU frames (CRC-16) over TCP, as a serial-to-Ethernet gateway passes them.</summary>
+    /// <summary>
+    /// 经 TCP 传 RTU 报文（CRC-16），如串口转以太网网关所转发
+    /// </summary>
     public class ModbusRtuTcp : ModbusNetBase
     {
-        public ModbusRtuTcp(string ip, int port) : base(ip, port, ModbusFraming.Rtu) { }
+        public ModbusRtuTcp(string ip, int port) : base(ip, port, ModbusFraming.Rtu)
+        {
+        }
     }
 
-    /// <summary>ASCII frames (LRC) over TCP.</summary>
+    /// <summary>
+    /// 经 TCP 传 ASCII 报文（LRC）
+    /// </summary>
     public class ModbusAsciiTcp : ModbusNetBase
     {
-        public ModbusAsciiTcp(string ip, int port) : base(ip, port, ModbusFraming.Ascii) { }
+        public ModbusAsciiTcp(string ip, int port) : base(ip, port, ModbusFraming.Ascii)
+        {
+        }
     }
 }
