@@ -5,6 +5,7 @@ using Ixvino.IMR.Model;
 using Ixvino.IMR.UpperLibrary.Manage;
 using Microsoft.AspNetCore.Mvc;
 using Microsoft.Data.Sqlite;
+using Newtonsoft.Json;
 using Xunit;
 
 namespace Ixvino.IMR.Tests
@@ -44,6 +45,21 @@ namespace Ixvino.IMR.Tests
 
         static ReturnObject Ret(IActionResult result) => (ReturnObject)((JsonResult)result).Value;
 
+        const string Company = "c0000000-0000-0000-0000-000000000001", Admin = "a0000000-0000-0000-0000-000000000001";
+
+        static Guid Login(IMRController c, string name) => ((LoginUser)Ret(c.Auth(name, name)).Value).PK;
+
+        static ReturnObject Call(IMRController c, Guid session, string classname, string method, object args) =>
+            Ret(c.GetData(session, Prefix, classname, method, JsonConvert.SerializeObject(args)));
+
+        /// <summary>A user of the seeded company made by admin; its password is its login name.</summary>
+        static Guid NewUser(IMRController c, string name, KR_USER_STYPE type)
+        {
+            var pk = Guid.NewGuid();
+            Call(c, Login(c, "admin"), "User", "Save", new { user = new { PK = pk, SLOGINNAME = name, SPASSWORD = name, SUSERNAME = name, STYPE = type, BISACTIVE = true, PK_COMPANY = Company } });
+            return pk;
+        }
+
         [Fact]
         public void AuthChecksThePasswordAndAuthTokenAnswersALiveSession()
         {
@@ -69,6 +85,18 @@ namespace Ixvino.IMR.Tests
 
             c.Logout(user.PK);
             Assert.Equal(401, ((StatusCodeResult)c.GetData(user.PK, Prefix, "Company", "GetList", null)).StatusCode);
+        }
+
+        [Fact]
+        public void EditingAnotherUserLeavesTheCallersSession()
+        {
+            var c = Controller();
+            var li = NewUser(c, "li", KR_USER_STYPE.项目浏览人员);
+            Guid admin = Login(c, "admin"), viewer = Login(c, "li");
+            Call(c, admin, "User", "Edit", new { user = new { PK = li, SUSERNAME = "李", SEMAIL = "li@x", STEL = "1" } });
+            Call(c, viewer, "User", "Edit", new { user = new { PK = Admin, SUSERNAME = "管理员", SEMAIL = "a@x", STEL = "2" } });
+            Assert.Equal("admin", ((LoginUser)Ret(c.Auth(admin.ToString())).Value).User.SLOGINNAME);
+            Assert.Equal(KR_USER_STYPE.项目浏览人员, ((LoginUser)Ret(c.Auth(viewer.ToString())).Value).User.STYPE);
         }
     }
 }

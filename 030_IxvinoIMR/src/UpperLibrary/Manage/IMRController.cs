@@ -592,7 +592,7 @@ namespace Ixvino.IMR.UpperLibrary.Manage
                 if (loginUserBuffer != null)
                 {
                     object loginUser = GetMethodResultForLogin("GetLoginUserFromBuffer", loginUserBuffer);
-                    if (loginUser != null && returnObject.Value != null)
+                    if (loginUser != null && returnObject.Value != null && (returnObject.Value is KR_USER user ? user.PK == ((LoginUser)loginUser).User.PK : ((KR_COMPANY)returnObject.Value).PK == ((LoginUser)loginUser).Company.PK))
                     {
                         object obj = new object();
 
