@@ -98,5 +98,16 @@ namespace Ixvino.IMR.Tests
             Assert.Equal("admin", ((LoginUser)Ret(c.Auth(admin.ToString())).Value).User.SLOGINNAME);
             Assert.Equal(KR_USER_STYPE.项目浏览人员, ((LoginUser)Ret(c.Auth(viewer.ToString())).Value).User.STYPE);
         }
+
+        [Fact]
+        public void RoleBatchDeleteAnswersTheRolesDeleted()
+        {
+            var c = Controller();
+            var admin = Login(c, "admin");
+            var pks = new[] { Guid.NewGuid(), Guid.NewGuid() };
+            foreach (var pk in pks)
+                Call(c, admin, "Role", "Save", new { role = new { PK = pk, PK_COMPANY = Company, PK_PROJECT = "b0000000-0000-0000-0000-000000000001", SROLENAME = "r" } });
+            Assert.Equal(2, Call(c, admin, "Role", "BatchDelete", new { PKs = pks }).Value);
+        }
     }
 }

@@ -96,7 +96,7 @@ namespace Ixvino.IMR.WebApi
             if (targetList != null && targetList.Count > 0)
             {
                 DeleteByRoles(targetList);
-                result = db.SaveChanges();
+                result = targetList.Count;
             }
             return result;
         }
