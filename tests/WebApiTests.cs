@@ -80,7 +80,7 @@ namespace Ixvino.IMR.Tests
             var c = Controller();
             var user = (LoginUser)Ret(c.Auth("admin", "admin")).Value;
             var companies = (IList)Ret(c.GetData(user.PK, Prefix, "Company", "GetList", null)).Value;
-            Assert.Equal("示例公司", ((KR_COMPANY)companies[0]).SCOMPANYNAME);
+            Assert.Equal("示例公司", ((KR_COMPANY)companies[companies.Count - 1]).SCOMPANYNAME);
             Assert.Equal(404, ((StatusCodeResult)c.GetData(user.PK, Prefix, "Nothing", "GetList", null)).StatusCode);
 
             c.Logout(user.PK);
@@ -108,6 +108,14 @@ namespace Ixvino.IMR.Tests
             foreach (var pk in pks)
                 Call(c, admin, "Role", "Save", new { role = new { PK = pk, PK_COMPANY = Company, PK_PROJECT = "b0000000-0000-0000-0000-000000000001", SROLENAME = "r" } });
             Assert.Equal(2, Call(c, admin, "Role", "BatchDelete", new { PKs = pks }).Value);
+        }
+
+        [Fact]
+        public void RegisterStoresTheInitialsOfTheCompanyName()
+        {
+            var c = Controller();
+            var user = (LoginUser)Call(c, Login(c, "admin"), "Login", "Register", new { SUSERNAME = "示例公司A1", SEMAIL = "w@x", STEL = "5", SLOGINNAME = "wang", SPASSWORD = "pw", SPASSWORD_RE = "pw" }).Value;
+            Assert.Equal("SLGSA1", user.Company.SNAMESPELL);
         }
     }
 }

@@ -231,9 +231,33 @@ namespace Ixvino.IMR.WebApi
             string result = BitConverter.ToString(b);
             return result;
         }
+        /// <summary>
+        /// 名称的拼音首字母（GB2312一级汉字按拼音排序，字母和数字保留）
+        /// </summary>
+        /// <param name="stext"></param>
+        /// <returns></returns>
         public static string GetSpell(string stext)
         {
-            return "";
+            System.Text.Encoding.RegisterProvider(System.Text.CodePagesEncodingProvider.Instance);
+            System.Text.Encoding gb2312 = System.Text.Encoding.GetEncoding("GB2312");
+            int[] starts = { 0xB0A1, 0xB0C5, 0xB2C1, 0xB4EE, 0xB6EA, 0xB7A2, 0xB8C1, 0xB9FE, 0xBBF7, 0xBFA6, 0xC0AC, 0xC2E8, 0xC4C3, 0xC5B6, 0xC5BE, 0xC6DA, 0xC8BB, 0xC8F6, 0xCBFA, 0xCDDA, 0xCEF4, 0xD1B9, 0xD4D1, 0xD7FA };
+            string letters = "ABCDEFGHJKLMNOPQRSTWXYZ";
+            string spell = "";
+            foreach (char c in stext ?? "")
+            {
+                byte[] b = gb2312.GetBytes(c.ToString());
+                int code = b.Length == 2 ? b[0] << 8 | b[1] : 0;
+                int i = Array.FindLastIndex(starts, start => start <= code);
+                if (c < 128 && char.IsLetterOrDigit(c))
+                {
+                    spell += c;
+                }
+                else if (i >= 0 && i < letters.Length)
+                {
+                    spell += letters[i];
+                }
+            }
+            return spell;
         }
     }
 }
