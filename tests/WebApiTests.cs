@@ -117,5 +117,13 @@ namespace Ixvino.IMR.Tests
             var user = (LoginUser)Call(c, Login(c, "admin"), "Login", "Register", new { SUSERNAME = "示例公司A1", SEMAIL = "w@x", STEL = "5", SLOGINNAME = "wang", SPASSWORD = "pw", SPASSWORD_RE = "pw" }).Value;
             Assert.Equal("SLGSA1", user.Company.SNAMESPELL);
         }
+
+        [Fact]
+        public void AProjectDeveloperCannotBuyUnits()
+        {
+            var c = Controller();
+            NewUser(c, "dev", KR_USER_STYPE.项目开发人员);
+            Assert.Equal("当前用户 dev 没有该权限！", Call(c, Login(c, "dev"), "BuyItem", "BuyUpper", new { PK_UPPER = "d0000000-0000-0000-0000-000000000001", buycount = 1 }).Exception.Message);
+        }
     }
 }

@@ -121,7 +121,7 @@ namespace Ixvino.IMR.Model
 
         // 其他文件中的写法
         PTGLY = 智雨管理员, ADMIN = 智雨管理员, 系统管理员 = 智雨管理员, administrator = 智雨管理员, IMR = 智雨运维人员, ADMIN_SHADOW = 智雨运维人员, 监控 = 智雨运维人员,
-        LxUser = 公司管理员, UPPER = 项目管理员, developer = 项目开发人员, 用户 = 项目浏览人员
+        LxUser = 公司管理员, UPPER = 项目管理员, developer = 智雨管理员, 用户 = 项目浏览人员
     }
 
     [ProtoContract]
