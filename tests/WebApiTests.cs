@@ -1,6 +1,7 @@
 using System;
 using System.Collections;
 using System.IO;
+using System.Linq;
 using Ixvino.IMR.Model;
 using Ixvino.IMR.UpperLibrary.Manage;
 using Microsoft.AspNetCore.Mvc;
@@ -124,6 +125,23 @@ namespace Ixvino.IMR.Tests
             var c = Controller();
             NewUser(c, "dev", KR_USER_STYPE.项目开发人员);
             Assert.Equal("当前用户 dev 没有该权限！", Call(c, Login(c, "dev"), "BuyItem", "BuyUpper", new { PK_UPPER = "d0000000-0000-0000-0000-000000000001", buycount = 1 }).Exception.Message);
+        }
+
+        [Fact]
+        public void UnitCommandsShareOneRedisConnection()
+        {
+            // this process's TCP connections to Redis (port 6379 = 18EB), from /proc
+            static int RedisSockets()
+            {
+                var sockets = new DirectoryInfo("/proc/self/fd").GetFiles().Select(f => f.LinkTarget).Where(t => t != null && t.StartsWith("socket:[")).Select(t => t[8..^1]).ToHashSet();
+                return File.ReadLines("/proc/net/tcp").Skip(1).Select(l => l.Split(' ', StringSplitOptions.RemoveEmptyEntries)).Count(f => f[2].EndsWith(":18EB") && f[3] == "01" && sockets.Contains(f[9]));
+            }
+            var c = Controller();
+            var admin = Login(c, "admin");
+            int before = RedisSockets();
+            for (int i = 0; i < 10; i++)
+                Call(c, admin, "UpperEntity", "SendCommandToUpper", new { PK = "e0000000-0000-0000-0000-000000000001", commandname = "STATUS", websocketsessionid = "x", args = new string[0] });
+            Assert.InRange(RedisSockets() - before, 0, 2);
         }
     }
 }

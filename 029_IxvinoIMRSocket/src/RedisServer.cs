@@ -1,4 +1,5 @@
 using System;
+using System.Collections.Generic;
 using StackExchange.Redis;
 
 namespace Ixvino.IMR
@@ -8,11 +9,21 @@ namespace Ixvino.IMR
     /// </summary>
     public class RedisServer
     {
+        private static readonly Dictionary<string, ConnectionMultiplexer> _connections = new Dictionary<string, ConnectionMultiplexer>();
         private readonly ConnectionMultiplexer _connection;
 
+        /// <summary>
+        /// 同一连接字符串共用一个连接
+        /// </summary>
         public RedisServer(string connection)
         {
-            _connection = ConnectionMultiplexer.Connect(connection);
+            lock (_connections)
+            {
+                if (!_connections.TryGetValue(connection, out _connection))
+                {
+                    _connections[connection] = _connection = ConnectionMultiplexer.Connect(connection);
+                }
+            }
         }
 
         /// <summary>
