@@ -14,6 +14,7 @@ using Microsoft.Data.Sqlite;
 using MySql.Data.MySqlClient;
 using Quartz;
 using Quartz.Impl;
+using Quartz.Impl.Matchers;
 using Xunit;
 
 namespace Ixvino.IMR.Tests
@@ -96,9 +97,12 @@ namespace Ixvino.IMR.Tests
             var cron = (ICronTrigger)Quartz().GetTrigger(new TriggerKey("hourlyS", "Script")).Result;
             Assert.Equal("5 30 * * * ?", cron.CronExpressionString);
 
-            Exec(db, "UPDATE KR_PROG_CODE SET SCODE = '" + string.Format(copy, 100) + "' WHERE PK = '22220000-0000-0000-0000-000000000001'");
+            // reloaded with new code, copyS1 renamed and hourlyS deleted
+            Exec(db, "UPDATE KR_PROG_CODE SET SCODE = '" + string.Format(copy, 100) + "' WHERE PK = '22220000-0000-0000-0000-000000000001';" +
+                "UPDATE KR_PROG SET SPROGCODE = 'copyS1b' WHERE SPROGCODE = 'copyS1'; UPDATE KR_PROG SET DR = 1 WHERE SPROGCODE = 'hourlyS'");
             scheduler.ReStartScriptJob();
             Assert.True(WaitFor(() => Equals(Server.alldata["S2"].Value, 400)));
+            Assert.Equal(new[] { "copyS1b" }, Quartz().GetJobKeys(GroupMatcher<JobKey>.GroupEquals("Script")).Result.Select(k => k.Name));
         }
 
         [Fact]

@@ -120,6 +120,14 @@ namespace IMR.Scheduler
             }
         }
 
+        /// <summary>
+        /// 删除全部脚本计划任务
+        /// </summary>
+        public async Task DeleteScriptJobsAsync()
+        {
+            await Scheduler.DeleteJobs(await Scheduler.GetJobKeys(GroupMatcher<JobKey>.GroupEquals("Script")));
+        }
+
         private ITrigger CreateCronTrigger(ScheduleEntity entity)
         {
             return TriggerBuilder.Create()

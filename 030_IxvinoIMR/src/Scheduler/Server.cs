@@ -100,6 +100,7 @@ namespace Ixvino.IMR.Scheduler
                 row.STYPE == KR_PROG_STYPE.FILE_TIME_TRIGGER_SCRIPT || row.STYPE == KR_PROG_STYPE.ITEM_TRIGGER_SCRIPT || row.STYPE == KR_PROG_STYPE.FILE_TRIGGER_SCRIPT)).ToList();
 
                 progcode_list = updbContext.KR_PROG_CODE.Where(row => !row.DR).ToList();
+                scheduler.DeleteScriptJobsAsync().GetAwaiter().GetResult();
                 foreach (KR_PROG prog in prog_list)
                 {
 
