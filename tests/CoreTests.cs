@@ -291,6 +291,19 @@ INSERT INTO KR_DB (PK, PK_COMPANY, SDBNAME, STYPE, SCONNSTR, SINPUTTIME, DR) VAL
         }
 
         [Fact]
+        public async Task SqlCommandOnASqliteDatabaseAnswersAnInsertAndAnEmptySelect()
+        {
+            using var client = await CoreClient.ConnectAsync(core.WsPort);
+            await client.SendAsync("SQL", new SQLArgument { DbName = "local", OperationType = OperationTypeEnum.insert, SQL = "insert into KR_SMS (PK, SINPUTTIME, DR) values ('s1', '2026-01-01', 0)" });
+            var insert = client.Next("SQL");
+            Assert.Equal(JTokenType.Null, insert["Ex"].Type);
+            Assert.Equal(1, (int)insert["ResultCount"]);
+            // no row: answered with the table's columns
+            await client.SendAsync("SQL", new SQLArgument { DbName = "local", OperationType = OperationTypeEnum.select, SQL = "select PK, PHONE from KR_SMS where DR = 1" });
+            Assert.Contains("PHONE", ((JObject)client.Next("SQL")["Result"][0]).Properties().Select(p => p.Name));
+        }
+
+        [Fact]
         public async Task SystemStatusAnswersEveryDatabase()
         {
             using var client = await CoreClient.ConnectAsync(core.WsPort);

@@ -100,13 +100,14 @@ namespace Ixvino.IMR.Database
             else
             {
                 //如果只有一条Insert语句
+                string identity = _dbmodel.STYPE == KR_DB_STYPE.SQLite ? "select changes(),last_insert_rowid()" : "select ROW_COUNT(),@@IDENTITY";
                 if (sql.Trim().Last().Equals(';'))
                 {
-                    sql += " select ROW_COUNT(),@@IDENTITY";
+                    sql += " " + identity;
                 }
                 else
                 {
-                    sql += "; select ROW_COUNT(),@@IDENTITY";
+                    sql += "; " + identity;
                 }
                 try
                 {
@@ -295,9 +296,15 @@ namespace Ixvino.IMR.Database
                     _sqlargs.TableName = sql.Split(new string[] { "from","FROM" }, StringSplitOptions.RemoveEmptyEntries)[1].Split(new string[] { "where", "WHERE" }, StringSplitOptions.RemoveEmptyEntries)[0].Split(new string[] { "order", "ORDER" }, StringSplitOptions.RemoveEmptyEntries)[0].Split(new string[] { "group", "GROUP" }, StringSplitOptions.RemoveEmptyEntries)[0];
                     string test = "select COLUMN_NAME from information_schema.columns where table_schema='" + connection.Database + "' and table_name='" + _sqlargs.TableName.Replace("`", "").Replace("'", "").Trim() + "';";
 
+                    datareader.Close();
                     connection.Close();
                     IDbCommand commandTABLE = connection.CreateCommand();
                     commandTABLE.CommandType = System.Data.CommandType.Text;
+                    if (_dbmodel.STYPE == KR_DB_STYPE.SQLite)
+                    {
+                        test = "select name from pragma_table_info($table);";
+                        commandTABLE.Parameters.Add(new SqliteParameter("$table", _sqlargs.TableName.Replace("`", "").Replace("'", "").Trim()));
+                    }
                     commandTABLE.CommandText = test;
                     if (connection.State != ConnectionState.Open) connection.Open();
                     IDataReader datareaderTABLE = commandTABLE.ExecuteReader(CommandBehavior.CloseConnection);
@@ -306,6 +313,7 @@ namespace Ixvino.IMR.Database
                     {
                         ((IDictionary<string, object>)data1).Add(datareaderTABLE[0].ToString(),"");
                     }
+                    datareaderTABLE.Close();
                     datas.Add(data1);
                     message.Result = datas;
                 }
