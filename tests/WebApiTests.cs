@@ -1,10 +1,12 @@
 using System;
 using System.Collections;
 using System.IO;
+using System.Linq;
 using Ixvino.IMR.Model;
 using Ixvino.IMR.UpperLibrary.Manage;
 using Microsoft.AspNetCore.Mvc;
 using Microsoft.Data.Sqlite;
+using Newtonsoft.Json;
 using Xunit;
 
 namespace Ixvino.IMR.Tests
@@ -44,6 +46,21 @@ namespace Ixvino.IMR.Tests
 
         static ReturnObject Ret(IActionResult result) => (ReturnObject)((JsonResult)result).Value;
 
+        const string Company = "c0000000-0000-0000-0000-000000000001", Admin = "a0000000-0000-0000-0000-000000000001";
+
+        static Guid Login(IMRController c, string name) => ((LoginUser)Ret(c.Auth(name, name)).Value).PK;
+
+        static ReturnObject Call(IMRController c, Guid session, string classname, string method, object args) =>
+            Ret(c.GetData(session, Prefix, classname, method, JsonConvert.SerializeObject(args)));
+
+        /// <summary>A user of the seeded company made by admin; its password is its login name.</summary>
+        static Guid NewUser(IMRController c, string name, KR_USER_STYPE type)
+        {
+            var pk = Guid.NewGuid();
+            Call(c, Login(c, "admin"), "User", "Save", new { user = new { PK = pk, SLOGINNAME = name, SPASSWORD = name, SUSERNAME = name, STYPE = type, BISACTIVE = true, PK_COMPANY = Company } });
+            return pk;
+        }
+
         [Fact]
         public void AuthChecksThePasswordAndAuthTokenAnswersALiveSession()
         {
@@ -64,11 +81,67 @@ namespace Ixvino.IMR.Tests
             var c = Controller();
             var user = (LoginUser)Ret(c.Auth("admin", "admin")).Value;
             var companies = (IList)Ret(c.GetData(user.PK, Prefix, "Company", "GetList", null)).Value;
-            Assert.Equal("示例公司", ((KR_COMPANY)companies[0]).SCOMPANYNAME);
+            Assert.Equal("示例公司", ((KR_COMPANY)companies[companies.Count - 1]).SCOMPANYNAME);
             Assert.Equal(404, ((StatusCodeResult)c.GetData(user.PK, Prefix, "Nothing", "GetList", null)).StatusCode);
 
             c.Logout(user.PK);
             Assert.Equal(401, ((StatusCodeResult)c.GetData(user.PK, Prefix, "Company", "GetList", null)).StatusCode);
+        }
+
+        [Fact]
+        public void EditingAnotherUserLeavesTheCallersSession()
+        {
+            var c = Controller();
+            var li = NewUser(c, "li", KR_USER_STYPE.项目浏览人员);
+            Guid admin = Login(c, "admin"), viewer = Login(c, "li");
+            Call(c, admin, "User", "Edit", new { user = new { PK = li, SUSERNAME = "李", SEMAIL = "li@x", STEL = "1" } });
+            Call(c, viewer, "User", "Edit", new { user = new { PK = Admin, SUSERNAME = "管理员", SEMAIL = "a@x", STEL = "2" } });
+            Assert.Equal("admin", ((LoginUser)Ret(c.Auth(admin.ToString())).Value).User.SLOGINNAME);
+            Assert.Equal(KR_USER_STYPE.项目浏览人员, ((LoginUser)Ret(c.Auth(viewer.ToString())).Value).User.STYPE);
+        }
+
+        [Fact]
+        public void RoleBatchDeleteAnswersTheRolesDeleted()
+        {
+            var c = Controller();
+            var admin = Login(c, "admin");
+            var pks = new[] { Guid.NewGuid(), Guid.NewGuid() };
+            foreach (var pk in pks)
+                Call(c, admin, "Role", "Save", new { role = new { PK = pk, PK_COMPANY = Company, PK_PROJECT = "b0000000-0000-0000-0000-000000000001", SROLENAME = "r" } });
+            Assert.Equal(2, Call(c, admin, "Role", "BatchDelete", new { PKs = pks }).Value);
+        }
+
+        [Fact]
+        public void RegisterStoresTheInitialsOfTheCompanyName()
+        {
+            var c = Controller();
+            var user = (LoginUser)Call(c, Login(c, "admin"), "Login", "Register", new { SUSERNAME = "示例公司A1", SEMAIL = "w@x", STEL = "5", SLOGINNAME = "wang", SPASSWORD = "pw", SPASSWORD_RE = "pw" }).Value;
+            Assert.Equal("SLGSA1", user.Company.SNAMESPELL);
+        }
+
+        [Fact]
+        public void AProjectDeveloperCannotBuyUnits()
+        {
+            var c = Controller();
+            NewUser(c, "dev", KR_USER_STYPE.项目开发人员);
+            Assert.Equal("当前用户 dev 没有该权限！", Call(c, Login(c, "dev"), "BuyItem", "BuyUpper", new { PK_UPPER = "d0000000-0000-0000-0000-000000000001", buycount = 1 }).Exception.Message);
+        }
+
+        [Fact]
+        public void UnitCommandsShareOneRedisConnection()
+        {
+            // this process's TCP connections to Redis (port 6379 = 18EB), from /proc
+            static int RedisSockets()
+            {
+                var sockets = new DirectoryInfo("/proc/self/fd").GetFiles().Select(f => f.LinkTarget).Where(t => t != null && t.StartsWith("socket:[")).Select(t => t[8..^1]).ToHashSet();
+                return File.ReadLines("/proc/net/tcp").Skip(1).Select(l => l.Split(' ', StringSplitOptions.RemoveEmptyEntries)).Count(f => f[2].EndsWith(":18EB") && f[3] == "01" && sockets.Contains(f[9]));
+            }
+            var c = Controller();
+            var admin = Login(c, "admin");
+            int before = RedisSockets();
+            for (int i = 0; i < 10; i++)
+                Call(c, admin, "UpperEntity", "SendCommandToUpper", new { PK = "e0000000-0000-0000-0000-000000000001", commandname = "STATUS", websocketsessionid = "x", args = new string[0] });
+            Assert.InRange(RedisSockets() - before, 0, 2);
         }
     }
 }
