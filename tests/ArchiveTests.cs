@@ -49,15 +49,7 @@ namespace Ixvino.IMR.Tests
             Sql("create table `" + yesterdaytable + "` (VTS datetime(6), VVALC int, primary key (VTS))");
             Sql("insert into `" + yesterdaytable + "` values (@t, 11)", Yesterday);
 
-            Process.Start("cp", new[] { "-al", AppContext.BaseDirectory.TrimEnd('/'), Dir }).WaitForExit();
-            if (Directory.Exists(Path.Combine(Dir, "data")))
-                Directory.Delete(Path.Combine(Dir, "data"), true);
-            var config = JObject.Parse(File.ReadAllText(Path.Combine(Dir, "config.json")));
-            config.Remove("webport");
-            config.Remove("databaseport");
-            config.Remove("selfport");
-            File.Delete(Path.Combine(Dir, "config.json"));
-            File.WriteAllText(Path.Combine(Dir, "config.json"), config.ToString());
+            CopyRun(Dir, null);
             using (var conn = new SqliteConnection("Data Source=" + Path.Combine(Dir, "archive.sqlite")))
             {
                 conn.Open();
@@ -82,20 +74,41 @@ INSERT INTO KR_VARIABLE (PK, PK_UPPER_ENTITY, PK_FOLDER, SVARTYPE, SVARCATEGORY,
             }
             SqliteConnection.ClearAllPools();
 
-            var l = new TcpListener(IPAddress.Loopback, 0);
-            l.Start();
-            WsPort = ((IPEndPoint)l.LocalEndpoint).Port;
-            l.Stop();
-            var start = new ProcessStartInfo("dotnet", new[] { "imrcore.dll", "archive.sqlite", WsPort.ToString(), Environment.ProcessId.ToString() })
-            { WorkingDirectory = Dir, RedirectStandardOutput = true, RedirectStandardError = true };
-            core = Process.Start(start);
+            WsPort = UpperFixture.FreePort(true);
+            core = StartCore(Dir, "archive.sqlite", WsPort);
+            Client = CoreClient.ConnectAsync(WsPort).GetAwaiter().GetResult();
+            Client.SendAsync("BATCHWRITE", new BatchWriteArgument { VariableCodes = new[] { "V1", "VB", "VS", "VG" }, VariableValues = new[] { "77", "true", "33", "44" } }).Wait();
+        }
+
+        /// <summary>A hard-linked copy of the test output in <paramref name="dir"/>, without its data folder, whose config.json has no
+        /// database and self ports and the given web port (none when null).</summary>
+        public static void CopyRun(string dir, int? webport)
+        {
+            Process.Start("cp", new[] { "-al", AppContext.BaseDirectory.TrimEnd('/'), dir }).WaitForExit();
+            if (Directory.Exists(Path.Combine(dir, "data")))
+                Directory.Delete(Path.Combine(dir, "data"), true);
+            var config = JObject.Parse(File.ReadAllText(Path.Combine(dir, "config.json")));
+            config["webport"] = webport;
+            if (webport == null)
+                config.Remove("webport");
+            config.Remove("databaseport");
+            config.Remove("selfport");
+            File.Delete(Path.Combine(dir, "config.json"));
+            File.WriteAllText(Path.Combine(dir, "config.json"), config.ToString());
+        }
+
+        /// <summary>imrcore started in <paramref name="dir"/> as a user starts it, once its websocket port answers.</summary>
+        public static Process StartCore(string dir, string db, int wsport)
+        {
+            var start = new ProcessStartInfo("dotnet", new[] { "imrcore.dll", db, wsport.ToString(), Environment.ProcessId.ToString() })
+            { WorkingDirectory = dir, RedirectStandardOutput = true, RedirectStandardError = true };
+            var core = Process.Start(start);
             core.OutputDataReceived += (s, e) => { };
             core.ErrorDataReceived += (s, e) => { };
             core.BeginOutputReadLine();
             core.BeginErrorReadLine();
-            Until(() => { try { new TcpClient("127.0.0.1", WsPort).Dispose(); return true; } catch (SocketException) { return false; } }, 60);
-            Client = CoreClient.ConnectAsync(WsPort).GetAwaiter().GetResult();
-            Client.SendAsync("BATCHWRITE", new BatchWriteArgument { VariableCodes = new[] { "V1", "VB", "VS", "VG" }, VariableValues = new[] { "77", "true", "33", "44" } }).Wait();
+            Until(() => { try { new TcpClient("127.0.0.1", wsport).Dispose(); return true; } catch (SocketException) { return false; } }, 60);
+            return core;
         }
 
         public static List<object> Sql(string sql, params object[] values)

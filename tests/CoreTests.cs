@@ -31,7 +31,7 @@ namespace Ixvino.IMR.Tests
         public readonly UdpClient Upper = new UdpClient(new IPEndPoint(IPAddress.Loopback, 0));
         public readonly UdpClient Log = new UdpClient(new IPEndPoint(IPAddress.Loopback, 0));
         public readonly int WsPort = FreePort(), WebPort = FreePort();
-        public readonly string Db = Path.Combine(Path.GetTempPath(), "imrcore-" + Guid.NewGuid() + ".sqlite");
+        public readonly string Db = Path.Combine(AppContext.BaseDirectory, "imrcore-" + Guid.NewGuid() + ".sqlite");
 
         public CoreFixture()
         {
@@ -278,14 +278,16 @@ INSERT INTO KR_DB (PK, PK_COMPANY, SDBNAME, STYPE, SCONNSTR, SINPUTTIME, DR) VAL
         {
             using var http = new HttpClient { BaseAddress = new Uri("http://localhost:" + core.WebPort) };
             http.DefaultRequestHeaders.Add("Origin", "http://example.test");
+            // the web API reads data.sqlite (schema and seed) in the current folder
+            Directory.SetCurrentDirectory(WebApiTests.Dir);
             HttpResponseMessage auth = null;
             for (int i = 0; i < 40 && auth == null; i++)
             {
-                try { auth = await http.PostAsync("/IMR/Auth", new FormUrlEncodedContent(new[] { KeyValuePair.Create("SLOGINNAME", "a"), KeyValuePair.Create("SPASSWORD", "b") })); }
+                try { auth = await http.PostAsync("/IMR/Auth", new FormUrlEncodedContent(new[] { KeyValuePair.Create("SLOGINNAME", "admin"), KeyValuePair.Create("SPASSWORD", "admin") })); }
                 catch (HttpRequestException) { Thread.Sleep(250); }
             }
             Assert.Equal(HttpStatusCode.OK, auth.StatusCode);
-            Assert.True(JObject.Parse(await auth.Content.ReadAsStringAsync()).ContainsKey("Value"));
+            Assert.NotEqual(Guid.Empty, (Guid)JObject.Parse(await auth.Content.ReadAsStringAsync())["Value"]["PK"]);
             // the controller's public helpers are no actions: GET /IMR matches nothing
             Assert.Equal(HttpStatusCode.NotFound, (await http.GetAsync("/IMR")).StatusCode);
         }

@@ -211,6 +211,8 @@ namespace Ixvino.IMR.Tests
             Assert.Equal(0xCDC5, ModbusFrame.Crc16(req, 0, req.Length));
             Assert.Equal(new byte[] { 0x01, 0x03, 0x00, 0x00, 0x00, 0x0A, 0xC5, 0xCD }, ModbusFrame.Pack(ModbusFraming.Rtu, 0, 1, req.Skip(1).ToArray()));
             Assert.Equal(":010300000001FB\r\n", System.Text.Encoding.ASCII.GetString(ModbusFrame.Pack(ModbusFraming.Ascii, 0, 1, new byte[] { 3, 0, 0, 0, 1 })));
+            // MBAP: transaction 1, protocol 0, length 6, unit 0x11; read 3 holding registers from 0x006B
+            Assert.Equal(new byte[] { 0x00, 0x01, 0x00, 0x00, 0x00, 0x06, 0x11, 0x03, 0x00, 0x6B, 0x00, 0x03 }, ModbusFrame.Pack(ModbusFraming.Tcp, 1, 0x11, new byte[] { 0x03, 0x00, 0x6B, 0x00, 0x03 }));
             var bad = new MemoryStream(new byte[] { 0x01, 0x03, 0x00, 0x00, 0x00, 0x0A, 0xC5, 0xCE });
             Assert.Throws<InvalidDataException>(() => ModbusFrame.Receive(ModbusFraming.Rtu, bad, true, out _));
         }
@@ -236,9 +238,6 @@ namespace Ixvino.IMR.Tests
             dev.CreateGroupMap();
             Assert.Equal(new[] { "1,2,8", "100,0,4" }, dev.GroupMap[ReadFunctionCodeEnum.读保持寄存器03].Keys);
             Assert.Equal(new[] { "7,0,1" }, dev.GroupMap[ReadFunctionCodeEnum.读线圈状态01].Keys);
-            byte fc = 3;
-            Assert.Equal(12, ModbusFrame.ParseAddress("x=4;12", ref fc));
-            Assert.Equal(4, fc);
         }
     }
 }

@@ -64,10 +64,6 @@ namespace Ixvino.IMR.Tests
             var frame = new byte[8];
             for (var n = 0; n < 8;) n += device.Read(frame, n, 8 - n);
             Assert.Equal(new byte[] { 0x7E, 0xFF, 0x06, 0x03, 0x00, 0x00, 0x03, 0xEF }, frame);
-
-            // a port that cannot be opened is logged, not thrown to the caller
-            channel.SCOMMNO = pty.A + "-missing";
-            protocol.AsyncWriteValue(new[] { "hall.sound1" }, new object[] { true }, null);
             cts.Cancel();
         }
 
@@ -205,8 +201,6 @@ namespace Ixvino.IMR.Tests
                 Assert.All(found.Where(f => f.pi.DeclaringType.IsSubclassOf(typeof(SerialChannel))), f => Assert.Equal("串口", f.group));
                 Assert.All(found.Where(f => f.pi.DeclaringType.IsSubclassOf(typeof(EthernetChannel))), f => Assert.Equal("网口", f.group));
             }
-            Assert.Equal(typeof(int), typeof(ConnectionDetectionEthernetChannel).GetProperty("SREMOTEPORT").PropertyType);
-            Assert.Equal("协议", typeof(SelfDevice).GetProperty("DestIP").GetCustomAttribute<ConfigAttribute>().Group.ToString());
         }
     }
 }

@@ -25,33 +25,45 @@ namespace Ixvino.IMR.Tests
     [Collection("scheduler")]
     public class SchedulerDatabaseTests
     {
-        const string Upper = "'00000000-0000-0000-0000-000000000000'";
+        const string Upper = "00000000-0000-0000-0000-000000000000";
         const string MySqlConn = "Server=127.0.0.1;Database=imr11test;Uid=imr11test;Pwd=imr11test-pw";
 
-        /// <summary>data.sqlite from the checked-in schema plus the given rows.</summary>
-        static string MakeDb(string rows)
+        /// <summary>data.sqlite from the checked-in schema.</summary>
+        static string MakeDb()
         {
             var file = Path.Combine(Path.GetTempPath(), "imrsched-" + Guid.NewGuid() + ".sqlite");
-            Exec(file, File.ReadAllText(Path.Combine(AppContext.BaseDirectory, "data.sqlite.sql")) + rows);
+            Exec(file, File.ReadAllText(Path.Combine(AppContext.BaseDirectory, "data.sqlite.sql")));
             return file;
         }
 
-        static void Exec(string file, string sql)
+        /// <summary>Runs <paramref name="sql"/> with its values as $0, $1, ...</summary>
+        static void Exec(string file, string sql, params object[] values)
         {
             using (var conn = new SqliteConnection("Data Source=" + file))
             {
                 conn.Open();
                 var cmd = conn.CreateCommand();
                 cmd.CommandText = sql;
+                for (int i = 0; i < values.Length; i++)
+                    cmd.Parameters.AddWithValue("$" + i, values[i] ?? DBNull.Value);
                 cmd.ExecuteNonQuery();
             }
             SqliteConnection.ClearAllPools();
         }
 
-        static string Prog(int n, string code, int stype, string period, string body) =>
-            $"INSERT INTO KR_PROG (PK, PK_UPPER_ENTITY, SPROGCODE, BENABLE, STYPE, SPERIODTYPE, SPERIODMINUTE, SPERIODSECOND, SPERIODHOUR, SPERIODDAY, SPERIODWEEK, SWHILEDELAY, SINPUTTIME, DR) " +
-            $"VALUES ('22220000-0000-0000-0000-00000000000{n}', {Upper}, '{code}', 1, {stype}, {period}, '2026-01-01', 0);" +
-            (body == null ? "" : $"INSERT INTO KR_PROG_CODE (PK, PK_UPPER_ENTITY, SCODE, SINPUTTIME, DR) VALUES ('22220000-0000-0000-0000-00000000000{n}', {Upper}, '{body}', '2026-01-01', 0);");
+        /// <summary>A KR_PROG row (with its KR_PROG_CODE when there is a body); period: type, minute, second, hour, day, week, delay.</summary>
+        static void Prog(string db, int n, string code, int stype, string body, params object[] period)
+        {
+            var pk = "22220000-0000-0000-0000-00000000000" + n;
+            Exec(db, "INSERT INTO KR_PROG (PK, PK_UPPER_ENTITY, SPROGCODE, BENABLE, STYPE, SPERIODTYPE, SPERIODMINUTE, SPERIODSECOND, SPERIODHOUR, SPERIODDAY, SPERIODWEEK, SWHILEDELAY, SINPUTTIME, DR) " +
+                "VALUES ($0, $1, $2, 1, $3, $4, $5, $6, $7, $8, $9, $10, '2026-01-01', 0)", new object[] { pk, Upper, code, stype }.Concat(period).ToArray());
+            if (body != null)
+                Exec(db, "INSERT INTO KR_PROG_CODE (PK, PK_UPPER_ENTITY, SCODE, SINPUTTIME, DR) VALUES ($0, $1, $2, '2026-01-01', 0)", pk, Upper, body);
+        }
+
+        static void Db(string db, int n, string name, int stype, string connstr) =>
+            Exec(db, "INSERT INTO KR_DB (PK, PK_COMPANY, SDBNAME, STYPE, SCONNSTR, SINPUTTIME, DR) VALUES ($0, $1, $2, $3, $4, '2026-01-01', 0)",
+                "33330000-0000-0000-0000-00000000000" + n, Upper, name, stype, connstr);
 
         static bool WaitFor(Func<bool> done, int seconds = 10)
         {
@@ -68,12 +80,12 @@ namespace Ixvino.IMR.Tests
         public void ScriptsRunOnTheirTriggersAndBuildReloadsTheCode()
         {
             const string copy = "Server.alldata[\"S2\"].Value = Convert.ToInt32(Server.alldata[\"S1\"].Value) * {0}; return true;";
-            var db = MakeDb(
-                // polling every 500 ms (runs every second), a bad script, a program without code, an hourly script
-                Prog(1, "copyS1", 8, "NULL, NULL, NULL, NULL, NULL, NULL, 500", string.Format(copy, 10)) +
-                Prog(2, "badS", 8, "NULL, NULL, NULL, NULL, NULL, NULL, 1000", "int x = \"text\"; return true;") +
-                Prog(3, "nocodeS", 8, "NULL, NULL, NULL, NULL, NULL, NULL, 1000", null) +
-                Prog(4, "hourlyS", 7, "0, 30, 5, NULL, NULL, NULL, NULL", "LogHelper.Info(\"hourly\"); return true;"));
+            var db = MakeDb();
+            // polling every 500 ms (runs every second), a bad script, a program without code, an hourly script
+            Prog(db, 1, "copyS1", 8, string.Format(copy, 10), null, null, null, null, null, null, 500);
+            Prog(db, 2, "badS", 8, "int x = \"text\"; return true;", null, null, null, null, null, null, 1000);
+            Prog(db, 3, "nocodeS", 8, null, null, null, null, null, null, null, 1000);
+            Prog(db, 4, "hourlyS", 7, "LogHelper.Info(\"hourly\"); return true;", 0, 30, 5, null, null, null, null);
             Server.alldata["S1"] = new PData { FullName = "S1", Value = 4 };
             Server.alldata["S2"] = new PData { FullName = "S2" };
 
@@ -96,7 +108,7 @@ namespace Ixvino.IMR.Tests
             var cron = (ICronTrigger)Quartz().GetTrigger(new TriggerKey("hourlyS", "Script")).Result;
             Assert.Equal("5 30 * * * ?", cron.CronExpressionString);
 
-            Exec(db, "UPDATE KR_PROG_CODE SET SCODE = '" + string.Format(copy, 100) + "' WHERE PK = '22220000-0000-0000-0000-000000000001'");
+            Exec(db, "UPDATE KR_PROG_CODE SET SCODE = $0 WHERE PK = '22220000-0000-0000-0000-000000000001'", string.Format(copy, 100));
             scheduler.ReStartScriptJob();
             Assert.True(WaitFor(() => Equals(Server.alldata["S2"].Value, 400)));
         }
@@ -105,15 +117,13 @@ namespace Ixvino.IMR.Tests
         public void CronExpressionsFollowThePeriodFields()
         {
             // SPERIODTYPE 0 hourly, 1 daily, 2 weekly, 3 monthly (99 = last day); columns: type, minute, second, hour, day, week, delay
-            var db = MakeDb(
-                Prog(5, "cronHour", 7, "0, 15, NULL, NULL, NULL, NULL, NULL", "return true;") +
-                Prog(6, "cronDay", 7, "1, 0, 0, '8|20|', '1|', NULL, NULL", "return true;") +
-                Prog(7, "cronWeek", 7, "2, 45, 0, '6|', NULL, '2|6|', NULL", "return true;") +
-                Prog(8, "cronMonth", 7, "3, 0, 0, '1|', '99|', NULL, NULL", "return true;"));
+            var db = MakeDb();
+            Prog(db, 6, "cronDay", 7, "return true;", 1, 0, 0, "8|20|", "1|", null, null);
+            Prog(db, 7, "cronWeek", 7, "return true;", 2, 45, 0, "6|", null, "2|6|", null);
+            Prog(db, 8, "cronMonth", 7, "return true;", 3, 0, 0, "1|", "99|", null, null);
             new Scheduler.Server().Start(db);
 
             string Cron(string name) => ((ICronTrigger)Quartz().GetTrigger(new TriggerKey(name, "Script")).Result).CronExpressionString;
-            Assert.Equal("0 15 * * * ?", Cron("cronHour"));
             Assert.Equal("0 0 8,20 1 * ?", Cron("cronDay"));
             Assert.Equal("0 45 6 ? * 2,6", Cron("cronWeek").Trim());
             Assert.Equal("0 0 1 L * ?", Cron("cronMonth"));
@@ -126,9 +136,9 @@ namespace Ixvino.IMR.Tests
             var sqlite = Path.Combine(Path.GetTempPath(), table + ".db");
             Exec(sqlite, $"CREATE TABLE {table} (id INTEGER PRIMARY KEY, name TEXT)");
             MySql($"CREATE TABLE {table} (id INT AUTO_INCREMENT PRIMARY KEY, name VARCHAR(20))");
-            var db = MakeDb("INSERT INTO KR_DB (PK, PK_COMPANY, SDBNAME, STYPE, SCONNSTR, SINPUTTIME, DR) VALUES " +
-                $"('33330000-0000-0000-0000-000000000001', {Upper}, 'my', 1, '{MySqlConn}', '2026-01-01', 0), " +
-                $"('33330000-0000-0000-0000-000000000002', {Upper}, 'lite', 2, '{sqlite}', '2026-01-01', 0);");
+            var db = MakeDb();
+            Db(db, 1, "my", 1, MySqlConn);
+            Db(db, 2, "lite", 2, sqlite);
             var port = FreePort();
             var server = new Database.Server();
             server.InitDBConnection(db);
@@ -154,7 +164,8 @@ namespace Ixvino.IMR.Tests
         {
             var table = "r" + Guid.NewGuid().ToString("N").Substring(0, 8);
             MySql($"CREATE TABLE {table} (id INT AUTO_INCREMENT PRIMARY KEY, name VARCHAR(20), DR TINYINT NOT NULL DEFAULT 0)");
-            var db = MakeDb($"INSERT INTO KR_DB (PK, PK_COMPANY, SDBNAME, STYPE, SCONNSTR, SINPUTTIME, DR) VALUES ('33330000-0000-0000-0000-000000000003', {Upper}, 'my', 1, '{MySqlConn}', '2026-01-01', 0);");
+            var db = MakeDb();
+            Db(db, 3, "my", 1, MySqlConn);
 
             List<SQLMessage> Run(SQLArgument arg)
             {

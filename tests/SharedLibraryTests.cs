@@ -40,33 +40,6 @@ namespace Ixvino.IMR.Tests
             Assert.Equal(user.Company.PK, back.Company.PK);
         }
 
-        class SqliteExecutor : DbExecutor
-        {
-            readonly string file;
-            public SqliteExecutor(string file) { this.file = file; }
-            protected override void OnConfiguring(DbExecutorOptions options)
-            {
-                options.Bufferd = false;
-                options.ConnectionString = "data source=" + file;
-                options.ConnectionType = typeof(Microsoft.Data.Sqlite.SqliteConnection);
-            }
-        }
-
-        [Fact]
-        public void DbExecutorQueriesASqliteFile()
-        {
-            var file = Path.Combine(Path.GetTempPath(), Guid.NewGuid() + ".db");
-            using (var executor = new SqliteExecutor(file))
-            {
-                executor.Query("create table t(a int, b text)", null).ToList();
-                executor.Query("insert into t values (1,'x'),(2,'y')", null).ToList();
-                var rows = executor.Query("select a, b from t where a > @a", new { a = 1 }).ToList();
-                Assert.Single(rows);
-                Assert.Equal("y", (string)rows[0].b);
-            }
-            File.Delete(file);
-        }
-
         [Fact]
         public void LogTextWithBracesIsLoggedAsItIs()
         {

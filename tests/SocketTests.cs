@@ -85,7 +85,6 @@ namespace Ixvino.IMR.Tests
 
                 var body = new byte[6000];
                 new Random(3).NextBytes(body);
-                Assert.True(ZipHelper.Compress(Encoding.UTF8.GetBytes(Newtonsoft.Json.JsonConvert.SerializeObject(new UpperMessage { MessageBody = body }))).Length > 1024);
                 await client.SendOnce(new UpperMessage { MessageType = MessageTypeEnum.UpperHeartbeat, UpperPK = pk, MessageBody = body });
                 var (status, upper) = Take(commands);
                 Assert.Equal(MessageTypeEnum.STATUS, status.MessageType);

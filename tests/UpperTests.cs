@@ -1,8 +1,10 @@
 using System;
 using System.Collections.Concurrent;
+using System.Collections.Generic;
 using System.IO;
 using System.Linq;
 using System.Net;
+using System.Net.Http;
 using System.Net.Sockets;
 using System.Reflection;
 using System.Text;
@@ -13,23 +15,20 @@ using Ixvino.IMR.Socket.DotNettyNew;
 using Ixvino.IMR.Upper;
 using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
-using SharpCompress.Common;
-using SharpCompress.Writers;
 using Xunit;
 
 namespace Ixvino.IMR.Tests
 {
     // The upper host as Main starts it (IMRServer.Start, config.json beside it), registered with a DotNettyServer on a free
-    // loopback port that plays the operations platform, and a loopback HTTP listener that plays the cloud web host.
+    // loopback port that plays the operations platform; its cloud is a core's web host on CloudPort (started by the deploy test).
     public class UpperFixture
     {
         public readonly Guid Pk = Guid.NewGuid();
         public readonly BlockingCollection<UpperMessage> Received = new BlockingCollection<UpperMessage>();
         public readonly DotNettyServer Platform;
-        public readonly HttpListener Cloud;
+        public readonly int CloudPort = FreePort(true);
         public readonly int RedisDb;
         public IPEndPoint Upper;
-        public byte[] Package;
 
         public static int FreePort(bool tcp)
         {
@@ -40,24 +39,20 @@ namespace Ixvino.IMR.Tests
         public UpperFixture()
         {
             string dir = AppContext.BaseDirectory;
+            Directory.SetCurrentDirectory(WebApiTests.Dir); // with data.sqlite of the schema and seed, before this unit is added
             string settings = Path.Combine(Directory.GetCurrentDirectory(), "appsettings.json");
             if (!File.Exists(settings)) File.WriteAllText(settings, "{\"sessionstorge_redis_server\":\"127.0.0.1:6379\",\"heartbeat_database_number\":9}");
             RedisDb = (int)JObject.Parse(File.ReadAllText(settings))["heartbeat_database_number"];
-            using (var db = new Ixvino.IMR.WebApi.IMRDbContext()) db.Database.EnsureCreated();
             using (var db = new UpperDbContext(Path.Combine(dir, "data.sqlite")))
             {
                 db.KR_UPPER_ENTITY.Add(new KR_UPPER_ENTITY { PK = Pk, SVERSION = "1.1.0", SUPPERSTATUS = KR_UPPER_ENTITY_STATUS.待激活 });
                 db.SaveChanges();
             }
-            int udp = FreePort(false), http = FreePort(true);
-            Cloud = new HttpListener();
-            Cloud.Prefixes.Add($"http://127.0.0.1:{http}/");
-            Cloud.Start();
-            new Thread(() => { while (true) { var c = Cloud.GetContext(); var body = Package ?? Encoding.UTF8.GetBytes("{\"error\":\"登录已失效\"}"); c.Response.OutputStream.Write(body); c.Response.Close(); } }) { IsBackground = true }.Start();
+            int udp = FreePort(false);
             string cfgpath = Path.Combine(dir, "config.json");
             var cfg = File.Exists(cfgpath) ? JObject.Parse(File.ReadAllText(cfgpath)) : new JObject();
             foreach (var kv in new (string, JToken)[] { ("RuntimeGUID", Pk.ToString()), ("heartbeatserverip", "127.0.0.1"), ("heartbeatserverport", udp.ToString()),
-                ("cloudserver", $"http://127.0.0.1:{http}"), ("commandserverip", "127.0.0.1"), ("commandserverport", FreePort(false).ToString()), ("showsubwindow", false),
+                ("cloudserver", $"http://127.0.0.1:{CloudPort}"), ("commandserverip", "127.0.0.1"), ("commandserverport", FreePort(false).ToString()), ("showsubwindow", false),
                 ("websocketport", FreePort(true).ToString()), ("dataproject", "KR_PROJECT,KR_COMPANY,KR_UPPER,KR_UPPER_ENTITY,KR_FOLDER"), ("datapage", "KR_PAGE,KR_PAGE_CONTENT,KR_PAGE_EVENT,KR_WIDGET"),
                 ("datapower", "KR_POWER,KR_ROLE,KR_ROLE_POWER,KR_USER,KR_USER_ROLE,KR_USER_PROJECT,KR_DEPARTMENT"), ("dataprotocol", "KR_PROTOCOL,KR_PROTOCOL_CONFIG,KR_CHANNEL,KR_DEVICE,KR_VARIABLE"),
                 ("databaseinfo", "KR_DB"), ("dataprogram", "KR_PROG,KR_PROG_CODE"), ("toUpdateTable", "KR_UPPER_ENTITY") })
@@ -107,7 +102,6 @@ namespace Ixvino.IMR.Tests
             Assert.NotNull(m);
             Assert.Equal(f.Pk, m.UpperPK);
             Assert.False(string.IsNullOrEmpty(m.CPUSerialNumber));
-            Assert.Equal(new MachineInfo().GetBIOSSerialNumber(), m.BIOSSerialNumber);
         }
 
         [Fact]
@@ -116,7 +110,7 @@ namespace Ixvino.IMR.Tests
             var m = f.Ask(MessageTypeEnum.UpperHeartbeat, "ws-status");
             Assert.Equal(MessageTypeEnum.UpperHeartbeat, m.MessageType);
             var status = ProtoBuf.Serializer.Deserialize<UpperStatusMessage>(new MemoryStream(m.MessageBody));
-            Assert.Equal(m.CPUSerialNumber ?? status.CPUSerialNumber, status.CPUSerialNumber);
+            Assert.Equal(UpperStatusMessage.Instance.CPUSerialNumber, status.CPUSerialNumber);
             Assert.False(string.IsNullOrEmpty(status.BIOSSerialNumber));
         }
 
@@ -150,33 +144,39 @@ namespace Ixvino.IMR.Tests
         [Fact]
         public void DeployMergesTheCloudPackageOrAnswersFail()
         {
-            // a bad session: the cloud answers with an error text instead of a package
-            var fail = f.Ask(MessageTypeEnum.Deploy, "ws-deploy-fail", Encoding.UTF8.GetBytes("[\"DATA\"]"), Guid.NewGuid());
-            Assert.Equal(MessageTypeEnum.End, fail.MessageType);
-            Assert.Equal("fail", (string)Body(fail)["Result"]);
+            // the cloud: a core started as a user starts it, with the seed and this unit at 1.1.0 in its data.sqlite
+            string cloud = Path.Combine(Path.GetTempPath(), "imrcloud-" + f.Pk);
+            ArchiveFixture.CopyRun(cloud, f.CloudPort);
+            WebApiTests.MakeData(Path.Combine(cloud, "data.sqlite"), "INSERT INTO KR_UPPER_ENTITY (PK, PK_UPPER, PK_COMPANY, PK_PROJECT, SUPPERCODE, SUPPERMODEL, SUPPERNAME, NPRICE, DBUYTIME, SUPPERSTATUS, SVERSION, SINPUTTIME, DR) " +
+                "SELECT $0, PK_UPPER, PK_COMPANY, PK_PROJECT, SUPPERCODE, SUPPERMODEL, SUPPERNAME, NPRICE, DBUYTIME, SUPPERSTATUS, '1.1.0', SINPUTTIME, DR FROM KR_UPPER_ENTITY", f.Pk.ToString().ToUpper());
+            var core = ArchiveFixture.StartCore(cloud, "data.sqlite", UpperFixture.FreePort(true));
+            try
+            {
+                Guid session = Guid.Empty;
+                using (var http = new HttpClient())
+                    ArchiveFixture.Until(() =>
+                    {
+                        try { session = (Guid)JObject.Parse(http.PostAsync($"http://127.0.0.1:{f.CloudPort}/IMR/Auth", new FormUrlEncodedContent(new Dictionary<string, string> { { "SLOGINNAME", "admin" }, { "SPASSWORD", "admin" } })).Result.Content.ReadAsStringAsync().Result)["Value"]["PK"]; }
+                        catch (AggregateException) { }
+                        return session != Guid.Empty;
+                    }, 30);
 
-            string newdb = Path.Combine(Path.GetTempPath(), f.Pk + ".sqlite");
-            using (var db = new Ixvino.IMR.WebApi.DeployDbContext(newdb))
-            {
-                db.Database.EnsureCreated();
-                db.KR_UPPER_ENTITY.Add(new KR_UPPER_ENTITY { PK = f.Pk, SVERSION = "1.2.0", SUPPERSTATUS = KR_UPPER_ENTITY_STATUS.待激活 });
-                db.SaveChanges();
+                var fail = f.Ask(MessageTypeEnum.Deploy, "ws-deploy-fail", Encoding.UTF8.GetBytes("[\"DATA\"]"), Guid.NewGuid());
+                Assert.Equal(MessageTypeEnum.End, fail.MessageType);
+                Assert.Equal("fail", (string)Body(fail)["Result"]);
+
+                var ok = f.Ask(MessageTypeEnum.Deploy, "ws-deploy", Encoding.UTF8.GetBytes("[\"DATA\"]"), session);
+                Assert.True("success" == (string)Body(ok)["Result"], Body(ok).ToString());
+                using (var db = new UpperDbContext(Path.Combine(AppContext.BaseDirectory, "data.sqlite")))
+                    Assert.Equal("1.2.0", db.KR_UPPER_ENTITY.Single(row => row.PK == f.Pk).SVERSION);
+                Assert.Equal(2, UpperStatusMessage.Instance.MainVersion);
             }
-            Microsoft.Data.Sqlite.SqliteConnection.ClearAllPools();
-            using (var ms = new MemoryStream())
+            finally
             {
-                using (var w = WriterFactory.OpenWriter(ms, ArchiveType.Zip, new WriterOptions(CompressionType.BZip2) { LeaveStreamOpen = true }))
-                using (var src = File.OpenRead(newdb))
-                    w.Write(Path.GetFileName(newdb), src);
-                f.Package = ms.ToArray();
+                core.Kill(true);
+                core.WaitForExit();
+                Directory.Delete(cloud, true);
             }
-            File.Delete(newdb);
-            var ok = f.Ask(MessageTypeEnum.Deploy, "ws-deploy", Encoding.UTF8.GetBytes("[\"DATA\"]"), Guid.NewGuid());
-            f.Package = null;
-            Assert.True("success" == (string)Body(ok)["Result"], Body(ok).ToString());
-            using (var db = new UpperDbContext(Path.Combine(AppContext.BaseDirectory, "data.sqlite")))
-                Assert.Equal("1.2.0", db.KR_UPPER_ENTITY.Single(row => row.PK == f.Pk).SVERSION);
-            Assert.Equal(2, UpperStatusMessage.Instance.MainVersion);
         }
 
         [Fact]

@@ -14,31 +14,33 @@ namespace Ixvino.IMR.Tests
         const string Prefix = "Ixvino.IMR.WebApi";
 
         // As in run/: Ixvino.IMR.WebApi.dll, config.json and data.sqlite (checked-in schema + seed) in the current folder
-        static readonly string dir = MakeData();
+        internal static readonly string Dir = MakeData(Path.Combine(AppContext.BaseDirectory, "data.sqlite"));
 
-        static string MakeData()
+        /// <summary>A data.sqlite of the checked-in schema and seed, then <paramref name="sql"/> with its values as $0, $1, ...; its folder.</summary>
+        internal static string MakeData(string file, string sql = null, params object[] values)
         {
-            string dir = AppContext.BaseDirectory;
-            string file = Path.Combine(dir, "data.sqlite");
             File.Delete(file);
             using (var conn = new SqliteConnection("Data Source=" + file))
             {
                 conn.Open();
-                foreach (string sql in new[] { "data.sqlite.sql", "seed.sql" })
+                foreach (string text in new[] { File.ReadAllText(Path.Combine(AppContext.BaseDirectory, "data.sqlite.sql")), File.ReadAllText(Path.Combine(AppContext.BaseDirectory, "seed.sql")), sql })
                 {
+                    if (text == null) continue;
                     var cmd = conn.CreateCommand();
-                    cmd.CommandText = File.ReadAllText(Path.Combine(dir, sql));
+                    cmd.CommandText = text;
+                    for (int i = 0; i < values.Length; i++)
+                        cmd.Parameters.AddWithValue("$" + i, values[i]);
                     cmd.ExecuteNonQuery();
                 }
             }
             SqliteConnection.ClearAllPools();
-            return dir;
+            return Path.GetDirectoryName(file);
         }
 
         static IMRController Controller()
         {
-            Directory.SetCurrentDirectory(dir);
-            Manage.Server.spath = dir;
+            Directory.SetCurrentDirectory(Dir);
+            Manage.Server.spath = Dir;
             return new IMRController();
         }
 
@@ -69,6 +71,34 @@ namespace Ixvino.IMR.Tests
 
             c.Logout(user.PK);
             Assert.Equal(401, ((StatusCodeResult)c.GetData(user.PK, Prefix, "Company", "GetList", null)).StatusCode);
+        }
+
+        [Fact]
+        public void GetDataBySqlQueriesTheCompanysSqliteDatabase()
+        {
+            var c = Controller();
+            var user = (LoginUser)Ret(c.Auth("admin", "admin")).Value;
+            var pk = Guid.NewGuid().ToString().ToUpper();
+            using (var conn = new SqliteConnection("Data Source=" + Path.Combine(Dir, "data.sqlite")))
+            {
+                conn.Open();
+                var cmd = conn.CreateCommand();
+                cmd.CommandText = "INSERT INTO KR_DB (PK, PK_COMPANY, SDBNAME, STYPE, SCONNSTR, SINPUTTIME, DR) VALUES ($pk, $company, 'userdb', 2, '', '2026-01-01', 0)";
+                cmd.Parameters.AddWithValue("$pk", pk);
+                cmd.Parameters.AddWithValue("$company", user.Company.PK.ToString().ToUpper());
+                cmd.ExecuteNonQuery();
+            }
+            Directory.CreateDirectory(Path.Combine(Dir, "database"));
+            using (var conn = new SqliteConnection("Data Source=" + Path.Combine(Dir, "database", pk.ToLower() + ".db")))
+            {
+                conn.Open();
+                var cmd = conn.CreateCommand();
+                cmd.CommandText = "CREATE TABLE t (a int, b text); INSERT INTO t VALUES (1, 'x'), (2, 'y')";
+                cmd.ExecuteNonQuery();
+            }
+            SqliteConnection.ClearAllPools();
+            var rows = (IList)Ret(c.GetData(user.PK, Prefix, "Database", "GetDataBySQL", "{\"sql\":\"select a, b from t where a > 1\",\"sdbname\":\"USERDB\"}")).Value;
+            Assert.Equal("y", (string)((dynamic)rows[0]).b);
         }
     }
 }
