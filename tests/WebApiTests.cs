@@ -16,31 +16,33 @@ namespace Ixvino.IMR.Tests
         const string Prefix = "Ixvino.IMR.WebApi";
 
         // As in run/: Ixvino.IMR.WebApi.dll, config.json and data.sqlite (checked-in schema + seed) in the current folder
-        static readonly string dir = MakeData();
+        internal static readonly string Dir = MakeData(Path.Combine(AppContext.BaseDirectory, "data.sqlite"));
 
-        static string MakeData()
+        /// <summary>A data.sqlite of the checked-in schema and seed, then <paramref name="sql"/> with its values as $0, $1, ...; its folder.</summary>
+        internal static string MakeData(string file, string sql = null, params object[] values)
         {
-            string dir = AppContext.BaseDirectory;
-            string file = Path.Combine(dir, "data.sqlite");
             File.Delete(file);
             using (var conn = new SqliteConnection("Data Source=" + file))
             {
                 conn.Open();
-                foreach (string sql in new[] { "data.sqlite.sql", "seed.sql" })
+                foreach (string text in new[] { File.ReadAllText(Path.Combine(AppContext.BaseDirectory, "data.sqlite.sql")), File.ReadAllText(Path.Combine(AppContext.BaseDirectory, "seed.sql")), sql })
                 {
+                    if (text == null) continue;
                     var cmd = conn.CreateCommand();
-                    cmd.CommandText = File.ReadAllText(Path.Combine(dir, sql));
+                    cmd.CommandText = text;
+                    for (int i = 0; i < values.Length; i++)
+                        cmd.Parameters.AddWithValue("$" + i, values[i]);
                     cmd.ExecuteNonQuery();
                 }
             }
             SqliteConnection.ClearAllPools();
-            return dir;
+            return Path.GetDirectoryName(file);
         }
 
         static IMRController Controller()
         {
-            Directory.SetCurrentDirectory(dir);
-            Manage.Server.spath = dir;
+            Directory.SetCurrentDirectory(Dir);
+            Manage.Server.spath = Dir;
             return new IMRController();
         }
 
@@ -142,6 +144,33 @@ namespace Ixvino.IMR.Tests
             for (int i = 0; i < 10; i++)
                 Call(c, admin, "UpperEntity", "SendCommandToUpper", new { PK = "e0000000-0000-0000-0000-000000000001", commandname = "STATUS", websocketsessionid = "x", args = new string[0] });
             Assert.InRange(RedisSockets() - before, 0, 2);
+        }
+
+        [Fact]
+        public void GetDataBySqlQueriesTheCompanysSqliteDatabase()
+        {
+            var c = Controller();
+            var pk = Guid.NewGuid().ToString().ToUpper();
+            using (var conn = new SqliteConnection("Data Source=" + Path.Combine(Dir, "data.sqlite")))
+            {
+                conn.Open();
+                var cmd = conn.CreateCommand();
+                cmd.CommandText = "INSERT INTO KR_DB (PK, PK_COMPANY, SDBNAME, STYPE, SCONNSTR, SINPUTTIME, DR) VALUES ($pk, $company, 'userdb', 2, '', '2026-01-01', 0)";
+                cmd.Parameters.AddWithValue("$pk", pk);
+                cmd.Parameters.AddWithValue("$company", Company.ToUpper());
+                cmd.ExecuteNonQuery();
+            }
+            Directory.CreateDirectory(Path.Combine(Dir, "database"));
+            using (var conn = new SqliteConnection("Data Source=" + Path.Combine(Dir, "database", pk.ToLower() + ".db")))
+            {
+                conn.Open();
+                var cmd = conn.CreateCommand();
+                cmd.CommandText = "CREATE TABLE t (a int, b text); INSERT INTO t VALUES (1, 'x'), (2, 'y')";
+                cmd.ExecuteNonQuery();
+            }
+            SqliteConnection.ClearAllPools();
+            var rows = (IList)Call(c, Login(c, "admin"), "Database", "GetDataBySQL", new { sql = "select a, b from t where a > 1", sdbname = "USERDB" }).Value;
+            Assert.Equal("y", (string)((dynamic)rows[0]).b);
         }
     }
 }
