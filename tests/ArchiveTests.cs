@@ -179,6 +179,24 @@ INSERT INTO KR_VARIABLE (PK, PK_UPPER_ENTITY, PK_FOLDER, SVARTYPE, SVARCATEGORY,
         }
 
         [Fact]
+        public void AlarmDataAnswersTheAlarmsFlushedToMongoDb()
+        {
+            // ten cached alarms go to the archive database; the newest one there is still answered
+            var archive = new MongoClient("mongodb://127.0.0.1:" + core.Mongo.Port).GetDatabase("archive").GetCollection<BsonDocument>("alarmTable_" + DateTime.Now.Year + "_" + DateTime.Now.Month);
+            Func<BsonDocument> newest = () => archive.Find(new BsonDocument("name", "A1")).Sort(new BsonDocument("t", -1)).FirstOrDefault();
+            for (int i = 0; newest() == null && i < 8; i++)
+            {
+                core.Client.SendAsync("WRITE", new WriteArgument { VariableCode = "V1", VariableValue = i % 2 == 0 ? "10" : "77" }).Wait();
+                ArchiveFixture.Until(() => newest() != null, 3);
+            }
+            core.Client.SendAsync("WRITE", new WriteArgument { VariableCode = "V1", VariableValue = "77" }).Wait();
+            var t = newest()["t"].ToUniversalTime();
+            var arg = Query(ArchiveMethod.报警记录查询, "A1");
+            arg.StartTime = DateTime.Now.AddMinutes(-10);
+            Assert.NotNull(core.Ask("ALARMDATA", arg, a => a["Result"][0]["Value"].Any(v => ((DateTimeOffset)v["TriggerTime"]).UtcDateTime == t)));
+        }
+
+        [Fact]
         public void MariaDbHoldsTheDayTableAndAlarmTableAndAQueryJoinsTheDays()
         {
             var arg = Query(ArchiveMethod.归档数据查询, "VS");

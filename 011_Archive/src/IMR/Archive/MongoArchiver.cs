@@ -45,7 +45,7 @@ namespace IMR.Archive
                 BsonDocument document = new BsonDocument
                 {
                     { "name",alarm.VariableName},
-                    { "t",alarm.TriggerTime.DateTime.AddHours(8)},
+                    { "t",alarm.TriggerTime.UtcDateTime},
                     { "v",alarm.Status},
                     { "m",alarm.Message },
                 };
