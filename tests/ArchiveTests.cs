@@ -237,6 +237,12 @@ INSERT INTO KR_VARIABLE (PK, PK_UPPER_ENTITY, PK_FOLDER, SVARTYPE, SVARCATEGORY,
         }
 
         [Fact]
+        public void ArchiveDataAnswersTheValuesInTheVariablesOwnMongoDb()
+        {
+            Assert.NotNull(core.Ask("ARCHIVEDATA", Query(ArchiveMethod.归档数据查询, "VG"), a => a["Result"][0]["Value"].Any(v => (double?)v["MaxValue"] == 44), 30));
+        }
+
+        [Fact]
         public async Task MongoArchiverQueriesEachMonthsCollection()
         {
             var server = new MongoServer(0);

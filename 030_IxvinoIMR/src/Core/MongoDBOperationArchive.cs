@@ -43,6 +43,7 @@ namespace Ixvino.IMR.Core
             try
             {
                 string collectionName = $"{variable.SVARCODE}_{variable.PK}";
+                database = client.GetDatabase(Krdb.SMEMO + qa.StartTime.Year.ToString());
                 var collection = database.GetCollection<ArchiveCollectionModel>(collectionName);
                 long starttimeStamp = DateTimeHelper.ConvertTimeStamp(qa.StartTime); //开始时间时间戳
                 long endtimeStamp = DateTimeHelper.ConvertTimeStamp(qa.EndTime);//结束时间戳
@@ -407,7 +408,7 @@ namespace Ixvino.IMR.Core
             {
                 case ArchiveMethod.MONGO:
                     TimeSpan ts = qa.EndTime.Subtract(qa.StartTime);
-                    arch_struct_list = GetLargeArchive(variable, qa) as List<T>;
+                    arch_struct_list = GetSmallArchive(variable, qa) as List<T>;
                     break;
                 case ArchiveMethod.ALARM:
                     qa.AlarmTable = "alarmTable";

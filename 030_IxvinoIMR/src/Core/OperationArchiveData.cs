@@ -290,6 +290,7 @@ namespace Ixvino.IMR.Core
     {
         public DateTime ts { get; set; }
 
+        [BsonElement("d")]
         public Int64 s { get; set; }
 
         public dynamic v { get; set; }
