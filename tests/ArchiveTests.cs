@@ -174,6 +174,9 @@ INSERT INTO KR_VARIABLE (PK, PK_UPPER_ENTITY, PK_FOLDER, SVARTYPE, SVARCATEGORY,
                 Assert.True((bool)hot["Status"]);
                 Assert.InRange(((DateTimeOffset)hot["TriggerTime"]).DateTime, DateTime.Now.AddMinutes(-2), DateTime.Now.AddHours(9));
             }
+            // each change of AG (own MongoDB) comes back once: no two records in a row with one state
+            var ag = result["AG"].OrderBy(v => (DateTimeOffset)v["TriggerTime"]).Select(v => (bool)v["Status"]).ToList();
+            Assert.DoesNotContain(ag.Zip(ag.Skip(1)), p => p.First == p.Second);
             // A2 has no record in the range: the placeholder answers it
             Assert.Equal("空数据", (string)result["A2"].Single()["Message"]);
         }

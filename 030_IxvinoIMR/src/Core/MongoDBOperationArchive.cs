@@ -480,7 +480,8 @@ namespace Ixvino.IMR.Core
                         .AsQueryable()
                         .Where(e => startTime <= e.TriggerTime && e.TriggerTime <= endTime && e.VariableName.Equals(variable.SVARCODE))
                         .OrderByDescending(e => e.TriggerTime);
-                    result_list.AddRange(fromQueue.ToList());
+                    if (Krdb == null)
+                        result_list.AddRange(fromQueue.ToList());
 
                     if (Krdb != null)
                     {
