@@ -26,7 +26,8 @@ namespace Ixvino.IMR.Tests
     /// An imrcore process of its own (its archive state is static) started as a user starts it, on a hard-linked copy of the
     /// test output with a config.json without web, database and self ports. Its archive database is the MongoDB stand-in;
     /// internal variables V1 (every second), VB (bool, every second), VM (every minute), VS (own database MariaDB), VG (own
-    /// database MongoDB); alarm variables A1, AS (MariaDB), AG (MongoDB) with V1 &gt; 50, and A2 without a formula.
+    /// database MongoDB); alarm variables A1, AS (MariaDB), AG (MongoDB) with V1 &gt; 50, AL with LinearCalc(V1,2,0,0) &gt; 100,
+    /// and A2 without a formula.
     /// </summary>
     public class ArchiveFixture : IDisposable
     {
@@ -75,7 +76,8 @@ INSERT INTO KR_VARIABLE (PK, PK_UPPER_ENTITY, PK_FOLDER, SVARTYPE, SVARCATEGORY,
 ('11111111-0000-0000-0000-000000000007', '00000000-0000-0000-0000-000000000000', NULL, 6, 3, 'A1', 'V1 > 50', 0, NULL, NULL, 0, 0, 'hot', 'cool', 0, '2026-01-01 00:00:00', 0),
 ('11111111-0000-0000-0000-000000000008', '00000000-0000-0000-0000-000000000000', NULL, 6, 3, 'AS', 'V1 > 50', 0, '33333333-0000-0000-0000-000000000002', NULL, 0, 0, 'hot', 'cool', 0, '2026-01-01 00:00:00', 0),
 ('11111111-0000-0000-0000-000000000009', '00000000-0000-0000-0000-000000000000', NULL, 6, 3, 'AG', 'V1 > 50', 0, '33333333-0000-0000-0000-000000000001', NULL, 0, 0, 'hot', 'cool', 0, '2026-01-01 00:00:00', 0),
-('11111111-0000-0000-0000-000000000010', '00000000-0000-0000-0000-000000000000', NULL, 6, 3, 'A2', NULL, 0, NULL, NULL, 0, 0, 'hot', 'cool', 0, '2026-01-01 00:00:00', 0);";
+('11111111-0000-0000-0000-000000000010', '00000000-0000-0000-0000-000000000000', NULL, 6, 3, 'A2', NULL, 0, NULL, NULL, 0, 0, 'hot', 'cool', 0, '2026-01-01 00:00:00', 0),
+('11111111-0000-0000-0000-000000000011', '00000000-0000-0000-0000-000000000000', NULL, 6, 3, 'AL', 'LinearCalc(V1,2,0,0) > 100', 0, NULL, NULL, 0, 0, 'hot', 'cool', 0, '2026-01-01 00:00:00', 0);";
                 cmd.Parameters.AddWithValue("$mongo", "mongodb://127.0.0.1:" + Mongo.Port);
                 cmd.Parameters.AddWithValue("$maria", MariaDb);
                 cmd.ExecuteNonQuery();
@@ -165,10 +167,10 @@ INSERT INTO KR_VARIABLE (PK, PK_UPPER_ENTITY, PK_FOLDER, SVARTYPE, SVARCATEGORY,
         [Fact]
         public void AlarmDataAnswersTheFormulaAlarmsWithMessageAndTime()
         {
-            var answer = core.Ask("ALARMDATA", Query(ArchiveMethod.报警记录查询, "A1", "AS", "AG", "A2"),
+            var answer = core.Ask("ALARMDATA", Query(ArchiveMethod.报警记录查询, "A1", "AS", "AG", "AL", "A2"),
                 a => a["Result"].All(r => r["Value"].Any()) && a["Result"].Where(r => (string)r["SVARCODE"] != "A2").All(r => r["Value"].Any(v => (string)v["Message"] == "hot")));
             var result = answer["Result"].ToDictionary(r => (string)r["SVARCODE"], r => r["Value"]);
-            foreach (var code in new[] { "A1", "AS", "AG" })
+            foreach (var code in new[] { "A1", "AS", "AG", "AL" })
             {
                 var hot = result[code].First(v => (string)v["Message"] == "hot");
                 Assert.True((bool)hot["Status"]);

@@ -69,7 +69,7 @@ namespace IMR.Service
                     var interpreter = new Interpreter();
 
                     //公式引入线性计算
-                    interpreter.SetFunction("LinearCalc", new Func<object, object, object, int, T>((v, k, b, n) => (T)(object)CommonClass.LinearCalc(v, k, b, n)));
+                    interpreter.SetFunction("LinearCalc", new Func<object, object, object, int, double>((v, k, b, n) => (double)CommonClass.LinearCalc(v, k, b, n)));
 
                     //引入类库
                     interpreter.Reference(typeof(BitConverter));
