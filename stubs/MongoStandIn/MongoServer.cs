@@ -2,7 +2,8 @@
 // It speaks the wire protocol (OP_QUERY handshake, OP_MSG) to MongoDB.Driver and does for real what the
 // project's code sends: hello, insert, find/getMore, update (upsert; $set, $setOnInsert, $inc, $push/$each,
 // $currentDate, dotted paths), aggregate ($match, $project, $unwind, $sort, $skip, $limit, $group/$count
-// for a count), listCollections, listIndexes, create, createIndexes, drop. Data stays in memory.
+// for a count), listCollections, listIndexes (the indexes createIndexes made), create, createIndexes, drop.
+// As a server does, only insert, an upsert, create and createIndexes make a collection. Data stays in memory.
 using System;
 using System.Collections.Generic;
 using System.IO;
@@ -19,6 +20,7 @@ namespace Ixvino.IMR.Stubs
     public class MongoServer
     {
         readonly Dictionary<string, List<BsonDocument>> collections = new Dictionary<string, List<BsonDocument>>();
+        readonly Dictionary<string, List<BsonDocument>> indexes = new Dictionary<string, List<BsonDocument>>();
         readonly TcpListener listener;
         int connectionid;
 
@@ -134,9 +136,16 @@ namespace Ixvino.IMR.Stubs
         List<BsonDocument> Collection(string db, string name)
         {
             if (!collections.TryGetValue(db + "." + name, out var list))
+            {
                 collections[db + "." + name] = list = new List<BsonDocument>();
+                indexes[db + "." + name] = new List<BsonDocument> { new BsonDocument { { "v", 2 }, { "key", new BsonDocument("_id", 1) }, { "name", "_id_" } } };
+            }
             return list;
         }
+
+        // a collection to read: one that does not exist reads as empty and is not made
+        List<BsonDocument> Existing(string db, string name) =>
+            collections.TryGetValue(db + "." + name, out var list) ? list : new List<BsonDocument>();
 
         static BsonDocument Cursor(string ns, IEnumerable<BsonDocument> docs) =>
             new BsonDocument { { "cursor", new BsonDocument { { "firstBatch", new BsonArray(docs) }, { "id", 0L }, { "ns", ns } } }, { "ok", 1 } };
@@ -158,18 +167,27 @@ namespace Ixvino.IMR.Stubs
                     };
                 case "ping":
                 case "endsessions":
+                    return new BsonDocument("ok", 1);
                 case "create":
+                    Collection(db, arg.AsString);
+                    return new BsonDocument("ok", 1);
                 case "createindexes":
-                    Collection(db, arg.ToString());
+                    Collection(db, arg.AsString);
+                    foreach (BsonDocument index in Items("indexes"))
+                        if (!indexes[db + "." + arg].Any(i => i["name"] == index["name"]))
+                            indexes[db + "." + arg].Add(new BsonDocument("v", 2).AddRange(index));
                     return new BsonDocument("ok", 1);
                 case "drop":
                     collections.Remove(db + "." + arg);
+                    indexes.Remove(db + "." + arg);
                     return new BsonDocument("ok", 1);
                 case "listcollections":
                     return Cursor(db + ".$cmd.listCollections", collections.Keys.Where(k => k.StartsWith(db + "."))
                         .Select(k => new BsonDocument { { "name", k.Substring(db.Length + 1) }, { "type", "collection" } }));
                 case "listindexes":
-                    return Cursor(db + "." + arg, new[] { new BsonDocument { { "v", 2 }, { "key", new BsonDocument("_id", 1) }, { "name", "_id_" } } });
+                    if (!indexes.TryGetValue(db + "." + arg, out var list))
+                        return new BsonDocument { { "ok", 0 }, { "errmsg", "ns does not exist: " + db + "." + arg }, { "code", 26 }, { "codeName", "NamespaceNotFound" } };
+                    return Cursor(db + "." + arg, list);
                 case "insert":
                     {
                         var docs = Items("documents");
@@ -178,7 +196,7 @@ namespace Ixvino.IMR.Stubs
                     }
                 case "find":
                     {
-                        IEnumerable<BsonDocument> docs = Collection(db, arg.AsString).Where(d => Matches(d, command.GetValue("filter", new BsonDocument()).AsBsonDocument));
+                        IEnumerable<BsonDocument> docs = Existing(db, arg.AsString).Where(d => Matches(d, command.GetValue("filter", new BsonDocument()).AsBsonDocument));
                         if (command.Contains("sort"))
                             docs = Sort(docs, command["sort"].AsBsonDocument);
                         docs = docs.Skip(command.GetValue("skip", 0).ToInt32());
@@ -190,10 +208,10 @@ namespace Ixvino.IMR.Stubs
                 case "getmore":
                     return new BsonDocument { { "cursor", new BsonDocument { { "nextBatch", new BsonArray() }, { "id", 0L }, { "ns", db + "." + command["collection"] } } }, { "ok", 1 } };
                 case "update":
-                    return Update(Collection(db, arg.AsString), Items("updates"));
+                    return Update(db, arg.AsString, Items("updates"));
                 case "aggregate":
                     {
-                        IEnumerable<BsonDocument> docs = Collection(db, arg.AsString).Select(d => d.DeepClone().AsBsonDocument);
+                        IEnumerable<BsonDocument> docs = Existing(db, arg.AsString).Select(d => d.DeepClone().AsBsonDocument);
                         foreach (BsonDocument stage in command["pipeline"].AsBsonArray)
                             docs = Stage(docs, stage).ToList();
                         return Cursor(db + "." + arg, docs);
@@ -203,8 +221,9 @@ namespace Ixvino.IMR.Stubs
             }
         }
 
-        BsonDocument Update(List<BsonDocument> collection, BsonArray updates)
+        BsonDocument Update(string db, string name, BsonArray updates)
         {
+            var collection = Existing(db, name);
             int n = 0, modified = 0;
             var upserted = new BsonArray();
             for (int i = 0; i < updates.Count; i++)
@@ -227,6 +246,7 @@ namespace Ixvino.IMR.Stubs
                     Apply(d, u["u"].AsBsonDocument, true);
                     if (!d.Contains("_id"))
                         d.InsertAt(0, new BsonElement("_id", ObjectId.GenerateNewId()));
+                    collection = Collection(db, name);
                     collection.Add(d);
                     upserted.Add(new BsonDocument { { "index", i }, { "_id", d["_id"] } });
                     n++;
