@@ -26,7 +26,8 @@ namespace Ixvino.IMR.Tests
     /// An imrcore process of its own (its archive state is static) started as a user starts it, on a hard-linked copy of the
     /// test output with a config.json without web, database and self ports. Its archive database is the MongoDB stand-in;
     /// internal variables V1 (every second), VB (bool, every second), VM (every minute), VS (own database MariaDB), VG (own
-    /// database MongoDB); alarm variables A1, AS (MariaDB), AG (MongoDB) with V1 &gt; 50, and A2 without a formula.
+    /// database MongoDB); alarm variables A1, AS (MariaDB), AG (MongoDB) with V1 &gt; 50, AL with LinearCalc(V1,2,0,0) &gt; 100,
+    /// and A2 without a formula.
     /// </summary>
     public class ArchiveFixture : IDisposable
     {
@@ -67,7 +68,8 @@ INSERT INTO KR_VARIABLE (PK, PK_UPPER_ENTITY, PK_FOLDER, SVARTYPE, SVARCATEGORY,
 ('11111111-0000-0000-0000-000000000007', '00000000-0000-0000-0000-000000000000', NULL, 6, 3, 'A1', 'V1 > 50', 0, NULL, NULL, 0, 0, 'hot', 'cool', 0, '2026-01-01 00:00:00', 0),
 ('11111111-0000-0000-0000-000000000008', '00000000-0000-0000-0000-000000000000', NULL, 6, 3, 'AS', 'V1 > 50', 0, '33333333-0000-0000-0000-000000000002', NULL, 0, 0, 'hot', 'cool', 0, '2026-01-01 00:00:00', 0),
 ('11111111-0000-0000-0000-000000000009', '00000000-0000-0000-0000-000000000000', NULL, 6, 3, 'AG', 'V1 > 50', 0, '33333333-0000-0000-0000-000000000001', NULL, 0, 0, 'hot', 'cool', 0, '2026-01-01 00:00:00', 0),
-('11111111-0000-0000-0000-000000000010', '00000000-0000-0000-0000-000000000000', NULL, 6, 3, 'A2', NULL, 0, NULL, NULL, 0, 0, 'hot', 'cool', 0, '2026-01-01 00:00:00', 0);";
+('11111111-0000-0000-0000-000000000010', '00000000-0000-0000-0000-000000000000', NULL, 6, 3, 'A2', NULL, 0, NULL, NULL, 0, 0, 'hot', 'cool', 0, '2026-01-01 00:00:00', 0),
+('11111111-0000-0000-0000-000000000011', '00000000-0000-0000-0000-000000000000', NULL, 6, 3, 'AL', 'LinearCalc(V1,2,0,0) > 100', 0, NULL, NULL, 0, 0, 'hot', 'cool', 0, '2026-01-01 00:00:00', 0);";
                 cmd.Parameters.AddWithValue("$mongo", "mongodb://127.0.0.1:" + Mongo.Port);
                 cmd.Parameters.AddWithValue("$maria", MariaDb);
                 cmd.ExecuteNonQuery();
@@ -178,17 +180,38 @@ INSERT INTO KR_VARIABLE (PK, PK_UPPER_ENTITY, PK_FOLDER, SVARTYPE, SVARCATEGORY,
         [Fact]
         public void AlarmDataAnswersTheFormulaAlarmsWithMessageAndTime()
         {
-            var answer = core.Ask("ALARMDATA", Query(ArchiveMethod.报警记录查询, "A1", "AS", "AG", "A2"),
+            var answer = core.Ask("ALARMDATA", Query(ArchiveMethod.报警记录查询, "A1", "AS", "AG", "AL", "A2"),
                 a => a["Result"].All(r => r["Value"].Any()) && a["Result"].Where(r => (string)r["SVARCODE"] != "A2").All(r => r["Value"].Any(v => (string)v["Message"] == "hot")));
             var result = answer["Result"].ToDictionary(r => (string)r["SVARCODE"], r => r["Value"]);
-            foreach (var code in new[] { "A1", "AS", "AG" })
+            foreach (var code in new[] { "A1", "AS", "AG", "AL" })
             {
                 var hot = result[code].First(v => (string)v["Message"] == "hot");
                 Assert.True((bool)hot["Status"]);
                 Assert.InRange(((DateTimeOffset)hot["TriggerTime"]).DateTime, DateTime.Now.AddMinutes(-2), DateTime.Now.AddHours(9));
             }
+            // each change of AG (own MongoDB) comes back once: no two records in a row with one state
+            var ag = result["AG"].OrderBy(v => (DateTimeOffset)v["TriggerTime"]).Select(v => (bool)v["Status"]).ToList();
+            Assert.DoesNotContain(ag.Zip(ag.Skip(1)), p => p.First == p.Second);
             // A2 has no record in the range: the placeholder answers it
             Assert.Equal("空数据", (string)result["A2"].Single()["Message"]);
+        }
+
+        [Fact]
+        public void AlarmDataAnswersTheAlarmsFlushedToMongoDb()
+        {
+            // ten cached alarms go to the archive database; the newest one there is still answered
+            var archive = new MongoClient("mongodb://127.0.0.1:" + core.Mongo.Port).GetDatabase("archive").GetCollection<BsonDocument>("alarmTable_" + DateTime.Now.Year + "_" + DateTime.Now.Month);
+            Func<BsonDocument> newest = () => archive.Find(new BsonDocument("name", "A1")).Sort(new BsonDocument("t", -1)).FirstOrDefault();
+            for (int i = 0; newest() == null && i < 8; i++)
+            {
+                core.Client.SendAsync("WRITE", new WriteArgument { VariableCode = "V1", VariableValue = i % 2 == 0 ? "10" : "77" }).Wait();
+                ArchiveFixture.Until(() => newest() != null, 3);
+            }
+            core.Client.SendAsync("WRITE", new WriteArgument { VariableCode = "V1", VariableValue = "77" }).Wait();
+            var t = newest()["t"].ToUniversalTime();
+            var arg = Query(ArchiveMethod.报警记录查询, "A1");
+            arg.StartTime = DateTime.Now.AddMinutes(-10);
+            Assert.NotNull(core.Ask("ALARMDATA", arg, a => a["Result"][0]["Value"].Any(v => ((DateTimeOffset)v["TriggerTime"]).UtcDateTime == t)));
         }
 
         [Fact]
@@ -229,6 +252,12 @@ INSERT INTO KR_VARIABLE (PK, PK_UPPER_ENTITY, PK_FOLDER, SVARTYPE, SVARCATEGORY,
             Func<List<BsonDocument>> alarms = () => db.GetCollection<BsonDocument>("alarmTable").Find(FilterDefinition<BsonDocument>.Empty).ToList();
             ArchiveFixture.Until(() => alarms().Any(a => a["name"] == "AG" && a["m"] == "hot"));
             Assert.Contains(alarms(), a => a["name"] == "AG" && a["m"] == "hot");
+        }
+
+        [Fact]
+        public void ArchiveDataAnswersTheValuesInTheVariablesOwnMongoDb()
+        {
+            Assert.NotNull(core.Ask("ARCHIVEDATA", Query(ArchiveMethod.归档数据查询, "VG"), a => a["Result"][0]["Value"].Any(v => (double?)v["MaxValue"] == 44), 30));
         }
 
         [Fact]
