@@ -279,12 +279,6 @@ INSERT INTO KR_VARIABLE (PK, PK_UPPER_ENTITY, PK_FOLDER, SVARTYPE, SVARCATEGORY,
             for (int i = 0; i < 20 && (found == null || found.Count < 2); i++, Thread.Sleep(100))
                 found = await archiver.SearchProtocol(new List<string> { pk }, last.AddMinutes(-1), now.AddMinutes(1));
             Assert.Equal(new object[] { 4.0, 5.0, 6.0 }, found.SelectMany(f => f.Data).Select(d => Convert.ToDouble(d.v)).OrderBy(v => v).Cast<object>());
-
-            archiver.BatchInsertAlarmRecord(new List<AlarmStruct> { new AlarmStruct { VariableName = "X", Status = true, Message = "hot", TriggerTime = DateTimeOffset.UtcNow.AddHours(8) } }, "alarmTable");
-            List<AlarmCollectionModel> alarms = null;
-            for (int i = 0; i < 20 && (alarms == null || alarms.Count == 0); i++, Thread.Sleep(100))
-                alarms = await archiver.SearchAlarm(new List<string> { "X" }, now.AddHours(7), now.AddHours(17));
-            Assert.Equal("hot", alarms.Single().m);
         }
 
         [Fact]

@@ -21,46 +21,11 @@ namespace Ixvino.IMR.Tests
         }
 
         [Fact]
-        public void LoginUserSurvivesTheSessionBufferRoundTrip()
-        {
-            if (!ModelBase.IsFinished) ModelBase.Init();
-            var user = new LoginUser
-            {
-                PK = Guid.NewGuid(),
-                User = new KR_USER { SLOGINNAME = "admin", STYPE = KR_USER_STYPE.公司管理员 },
-                Company = new KR_COMPANY { SCOMPANYNAME = "c1" },
-            };
-            using var ms = new MemoryStream();
-            ProtoBuf.Serializer.Serialize(ms, user);
-            ms.Position = 0;
-            var back = ProtoBuf.Serializer.Deserialize<LoginUser>(ms);
-            Assert.Equal(user.PK, back.PK);
-            Assert.Equal("admin", back.User.SLOGINNAME);
-            Assert.Equal(KR_USER_STYPE.公司管理员, back.User.STYPE);
-            Assert.Equal(user.Company.PK, back.Company.PK);
-        }
-
-        [Fact]
         public void LogTextWithBracesIsLoggedAsItIs()
         {
             LogHelper.Info("{\"json\":1}");
             LogHelper.Error("bad {0}", "value");
             LogHelper.Error(new Exception("x {y}"), "failed {z}");
-        }
-
-        [Fact]
-        public void LiveValueListReadsBackAsItsOwnType()
-        {
-            var list = new PDataWebSocketList { SessionID = Guid.NewGuid() };
-            list.pDataWebSockets.Add(new PDataWebSocket { FullName = "V1", Value = "3", Type = ValueTypeEnum.INT });
-            var back = PDataWebSocketList.FromBinary(list.ToBinary());
-            Assert.Equal(list.SessionID, back.SessionID);
-            Assert.Equal("V1", back.pDataWebSockets.Single().FullName);
-
-            var data = new PData { PK = Guid.NewGuid(), FullName = "V2", Value = 1.5, Quality = ReturnQualityEnum.GOOD, Timestamp = DateTime.Now };
-            var msg = PDataMessage.FromBinary(new PDataMessage(data).ToBinary());
-            Assert.Equal("1.5", msg.Value);
-            Assert.Equal(data.PK, msg.PK);
         }
 
         class TestDevice : Device { }

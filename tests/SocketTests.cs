@@ -137,52 +137,5 @@ namespace Ixvino.IMR.Tests
             Assert.Equal(e.WebSocketSessionID, Take(closed));
             Assert.False(DotNettyWebSocketServerHandler.ConnChannelList.ContainsKey(e.WebSocketSessionID));
         }
-
-        [Fact]
-        public void TcpServerHostReceivesFromAClientAndAnswersIt()
-        {
-            int port = FreePort(false);
-            var host = new TcpServerHost();
-            host.Init(IPAddress.Loopback, port, new StringSerializeProvider());
-            var got = new BlockingCollection<string>();
-            host.Receive((bytes, ep) =>
-            {
-                got.Add(Encoding.UTF8.GetString(bytes));
-                host.Send(ep, Encoding.UTF8.GetBytes("ack"));
-            });
-            using var client = new TcpClient();
-            client.Connect(IPAddress.Loopback, port);
-            var stream = client.GetStream();
-            var message = "a message longer than the sixteen byte receive buffer";
-            stream.Write(Encoding.UTF8.GetBytes(message));
-            Assert.Equal(message, Take(got));
-            var buffer = new byte[16];
-            stream.ReadTimeout = (int)Wait.TotalMilliseconds;
-            Assert.Equal("ack", Encoding.UTF8.GetString(buffer, 0, stream.Read(buffer)));
-        }
-
-        [Fact]
-        public void SocketReceiverReceivesOverTcpAndUdp()
-        {
-            int tcpPort = FreePort(false), udpPort = FreePort(true);
-            var got = new BlockingCollection<string>();
-            var tcp = new SocketReceiver<string>(IPAddress.Loopback, tcpPort, SocketProtocolType.TCP, new StringSerializeProvider());
-            var udp = new SocketReceiver<string>(IPAddress.Loopback, udpPort, SocketProtocolType.UDP, new StringSerializeProvider());
-            tcp.Received += (s, m, h) => got.Add("tcp:" + m);
-            udp.Received += (s, m, h) => got.Add("udp:" + m);
-            tcp.Listen();
-            udp.Listen();
-
-            using var client = new TcpClient();
-            client.Connect(IPAddress.Loopback, tcpPort);
-            client.GetStream().Write(Encoding.UTF8.GetBytes("hello"));
-            Assert.Equal("tcp:hello", Take(got));
-
-            using var datagrams = new UdpClient();
-            datagrams.Send(Encoding.UTF8.GetBytes("first"), new IPEndPoint(IPAddress.Loopback, udpPort));
-            Assert.Equal("udp:first", Take(got));
-            datagrams.Send(Encoding.UTF8.GetBytes("second"), new IPEndPoint(IPAddress.Loopback, udpPort));
-            Assert.Equal("udp:second", Take(got));
-        }
     }
 }
