@@ -1,10 +1,12 @@
 using System;
 using System.Collections;
 using System.IO;
+using System.Linq;
 using Ixvino.IMR.Model;
 using Ixvino.IMR.UpperLibrary.Manage;
 using Microsoft.AspNetCore.Mvc;
 using Microsoft.Data.Sqlite;
+using Newtonsoft.Json;
 using Xunit;
 
 namespace Ixvino.IMR.Tests
@@ -44,6 +46,17 @@ namespace Ixvino.IMR.Tests
 
         static ReturnObject Ret(IActionResult result) => (ReturnObject)((JsonResult)result).Value;
 
+        // the seeded unit, company and Modbus protocol
+        static readonly Guid Upper = Guid.Parse("E0000000-0000-0000-0000-000000000001"), Company = Guid.Parse("C0000000-0000-0000-0000-000000000001"), Modbus = Guid.Parse("5A0C1E9B-2F4D-4C7A-9E61-1B7D3F20A003");
+
+        // IMR/GetData as the web client calls it; the call's exception fails the test
+        static object Api(IMRController c, Guid session, string classname, string methodname, object args)
+        {
+            var ret = Ret(c.GetData(session, Prefix, classname, methodname, JsonConvert.SerializeObject(args)));
+            Assert.Null(ret.Exception);
+            return ret.Value;
+        }
+
         [Fact]
         public void AuthChecksThePasswordAndAuthTokenAnswersALiveSession()
         {
@@ -69,6 +82,21 @@ namespace Ixvino.IMR.Tests
 
             c.Logout(user.PK);
             Assert.Equal(401, ((StatusCodeResult)c.GetData(user.PK, Prefix, "Company", "GetList", null)).StatusCode);
+        }
+
+        [Fact]
+        public void DeviceTemplateBatchPrefixesTheFormulaOnceOnEachChannel()
+        {
+            var c = Controller();
+            var s = ((LoginUser)Ret(c.Auth("admin", "admin")).Value).PK;
+            Guid template = Guid.NewGuid();
+            var channels = new[] { "CH1", "CH2" }.Select(code => ((KR_CHANNEL)Api(c, s, "Channel", "Save", new { channel = new { PK = Guid.NewGuid(), PK_PROTOCOL = Modbus, PK_UPPER_ENTITY = Upper, SCHANNELCODE = code, SCHANNELNAME = code }, channelconfig = new object[0], protocolconfig = new object[0] })).PK).ToArray();
+            Api(c, s, "DeviceTemplate", "Save", new { template = new { PK = template, PK_PROTOCOL = Modbus, STEMPNAME = "t" } });
+            Api(c, s, "DeviceTemplate", "SaveTemplateConfig", new { templatePk = template, protocolconfig = new object[0] });
+            var device = new { SDEVICECODE = "D1", SDEVICENAME = "d1", deviceProtocolConfig = new object[0], variables = new[] { new { SVARCODE = "T", SVARNAME = "t", SFORMULA = "[T]*2" } } };
+            Api(c, s, "DeviceTemplate", "SaveBatchByTemplate", new { pk_upperEntity = Upper, pk_deviceTemplate = template, pk_channels = channels, devices = new[] { device } });
+            var saved = (KR_VARIABLE[])Api(c, s, "Variable", "GetVariablesByCodes", new { svarcodes = new[] { "CH1_D1_T", "CH2_D1_T" }, pk_upper_entity = Upper });
+            Assert.Equal(new[] { "CH1_D1_T*2", "CH2_D1_T*2" }, saved.OrderBy(v => v.SVARCODE).Select(v => v.SFORMULA));
         }
     }
 }

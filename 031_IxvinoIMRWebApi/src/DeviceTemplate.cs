@@ -564,11 +564,12 @@ namespace Ixvino.IMR.WebApi
                         {
                             Regex re = new Regex(@"\[(.+?)]");
                             MatchCollection mc = re.Matches(variable.SFORMULA);
+                            string formula = variable.SFORMULA;
                             foreach (var vars in mc)
                             {
-                                variable.SFORMULA = variable.SFORMULA.Replace(vars.ToString(), channel.SCHANNELCODE + "_" + device.SDEVICECODE + "_" + vars.ToString());
+                                formula = formula.Replace(vars.ToString(), channel.SCHANNELCODE + "_" + device.SDEVICECODE + "_" + vars.ToString());
                             }
-                            powerVariable.SFORMULA = variable.SFORMULA.Replace("[", "").Replace("]", "");
+                            powerVariable.SFORMULA = formula.Replace("[", "").Replace("]", "");
                         }
                         else
                         {
