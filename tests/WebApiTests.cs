@@ -4,9 +4,11 @@ using System.IO;
 using System.Linq;
 using Ixvino.IMR.Model;
 using Ixvino.IMR.UpperLibrary.Manage;
+using Microsoft.AspNetCore.Http;
 using Microsoft.AspNetCore.Mvc;
 using Microsoft.Data.Sqlite;
 using Newtonsoft.Json;
+using Newtonsoft.Json.Linq;
 using Xunit;
 
 namespace Ixvino.IMR.Tests
@@ -97,6 +99,55 @@ namespace Ixvino.IMR.Tests
             Api(c, s, "DeviceTemplate", "SaveBatchByTemplate", new { pk_upperEntity = Upper, pk_deviceTemplate = template, pk_channels = channels, devices = new[] { device } });
             var saved = (KR_VARIABLE[])Api(c, s, "Variable", "GetVariablesByCodes", new { svarcodes = new[] { "CH1_D1_T", "CH2_D1_T" }, pk_upper_entity = Upper });
             Assert.Equal(new[] { "CH1_D1_T*2", "CH2_D1_T*2" }, saved.OrderBy(v => v.SVARCODE).Select(v => v.SFORMULA));
+        }
+
+        [Fact]
+        public void RemovedPageEventsDoNotComeBackThroughPageTemplates()
+        {
+            var c = Controller();
+            c.ControllerContext = new ControllerContext { HttpContext = new DefaultHttpContext() };
+            var s = ((LoginUser)Ret(c.Auth("admin", "admin")).Value).PK;
+            Guid page = Guid.NewGuid(), target = Guid.NewGuid();
+            Guid[] cells = { Guid.NewGuid(), Guid.NewGuid(), Guid.NewGuid() }; // [2] removed on the page, [1] on its template
+            Api(c, s, "Page", "Save", new { page = new { PK = page, PK_UPPER_ENTITY = Upper, SPAGECODE = "ev", SPAGENAME = "ev" } });
+            Api(c, s, "Page", "Save", new { page = new { PK = target, PK_UPPER_ENTITY = Upper, SPAGECODE = "ev2", SPAGENAME = "ev2" } });
+            Api(c, s, "Page", "SavePageContent", new { model = new { PK = page } });
+            foreach (var cell in cells)
+            {
+                var ev = (KR_PAGE_EVENT)Api(c, s, "PageEvent", "GetPageEventByCellID", new { cellid = cell, PK_PAGE = page, PK_UPPER_ENTITY = Upper, stype = 0 });
+                ev.SCODE = "go('" + cell + "')";
+                Api(c, s, "PageEvent", "SavePageEvent", new { model = ev });
+            }
+            Api(c, s, "Page", "RemoveEvent", new { scellids = new[] { cells[2] } });
+            Guid Template(Func<JToken, bool> which) => (Guid)((JArray)JObject.FromObject(Api(c, s, "PageTemplate", "GetListByPage", new { pk_company = Company, pageIndex = 0, pageSize = 100 }))["root"]).Single(which)["PK"];
+            void Shows(Guid p, params int[] shown)
+            {
+                string js = (string)Api(c, s, "Page", "GetPageJS", new { pk_page = p });
+                Assert.Equal(shown, Enumerable.Range(0, 3).Where(i => js.Contains(cells[i].ToString())));
+            }
+
+            // page -> template, then the template's own removal; template -> new page, applied to a page, copied to a company
+            Api(c, s, "Page", "ExportToPageTemplate", new { pagePKs = new[] { page } });
+            Guid template = Template(t => (Guid?)t["PK_PAGE"] == page);
+            var tev = (KR_PAGE_TEMPLATE_EVENT)Api(c, s, "PageTemplate", "GetPageTemplateEventByCellID", new { cellid = cells[1], pk_page_template = template, stype = 0 });
+            tev.DR = true;
+            Api(c, s, "PageTemplate", "SavePageTemplateEvent", new { model = tev });
+            var export = ((PhysicalFileResult)c.GetData(s, Prefix, "Page", "Export", JsonConvert.SerializeObject(new { upperpk = Upper, PK = new[] { page } }))).FileName;
+            Api(c, s, "Page", "Delete", new { PK = new[] { page } });
+            Api(c, s, "Page", "ImportFromPageTemplate", new { upperEntityPK = Upper, folderPK = Guid.Empty, pageTemplatePKs = new[] { template } });
+            Shows(((KR_PAGE)Api(c, s, "Page", "GetByCode", new { pk_upper_entity = Upper, spagecode = "ev" })).PK, 0);
+            Api(c, s, "PageTemplate", "CreatePageContentByPageTempalte", new { pk = template, pk_page = target });
+            Shows(target, 0);
+            Api(c, s, "PageTemplate", "ExportToCompanyPageTemplate", new { pageTemplatePKs = new[] { template }, loginName = "admin" });
+            Api(c, s, "PageTemplate", "CreatePageContentByPageTempalte", new { pk = Template(t => (Guid?)t["PK_PAGE"] == template), pk_page = target });
+            Shows(target, 0);
+
+            // a template from the page's export file
+            var bytes = File.ReadAllBytes(export);
+            c.HttpContext.Request.Form = new FormCollection(null, new FormFileCollection { new FormFile(new MemoryStream(bytes), 0, bytes.Length, "file", "ev.sqlite") });
+            Api(c, s, "PageTemplate", "ImportByPage", new { pk_compnay = Company });
+            Api(c, s, "PageTemplate", "CreatePageContentByPageTempalte", new { pk = Template(t => (string)t["SPAGECODE"] == "ev" && t["PK_PAGE"].Type == JTokenType.Null), pk_page = target });
+            Shows(target, 0, 1);
         }
     }
 }

@@ -753,7 +753,7 @@ namespace Ixvino.IMR.WebApi
                 #endregion
 
                 #region 页面事件操作
-                List<KR_PAGE_EVENT> pageEvents = (from row in db.KR_PAGE_EVENT where row.PK_PAGE == pagePK select row).ToList();
+                List<KR_PAGE_EVENT> pageEvents = (from row in db.KR_PAGE_EVENT where row.PK_PAGE == pagePK && row.DR == false select row).ToList();
                 //先将以前的模板元件事件取消
                 List<KR_PAGE_TEMPLATE_EVENT> pageTemplateEvents = (from row in db.KR_PAGE_TEMPLATE_EVENT where row.PK_PAGE_TEMPLATE == pageTemplate.PK select row).ToList();
                 #region Test
@@ -845,7 +845,7 @@ namespace Ixvino.IMR.WebApi
                 pageContent.SLASTUSER = LoginUser.User.SLOGINNAME;
                 db.KR_PAGE_CONTENT.Add(pageContent);
 
-                List<KR_PAGE_TEMPLATE_EVENT> pageTemplateEvents = (from row in db.KR_PAGE_TEMPLATE_EVENT where row.PK_PAGE_TEMPLATE == pageTemplatePK select row).ToList();
+                List<KR_PAGE_TEMPLATE_EVENT> pageTemplateEvents = (from row in db.KR_PAGE_TEMPLATE_EVENT where row.PK_PAGE_TEMPLATE == pageTemplatePK && row.DR == false select row).ToList();
                 foreach (KR_PAGE_TEMPLATE_EVENT item in pageTemplateEvents)
                 {
                     KR_PAGE_EVENT evnt = new KR_PAGE_EVENT();

@@ -494,7 +494,7 @@ namespace Ixvino.IMR.WebApi
                                                              where row.PK == page.PK
                                                              select row).ToList();
                     List<KR_PAGE_EVENT> pageEventList = (from row in exportDbContext.KR_PAGE_EVENT
-                                                         where row.PK_PAGE == page.PK
+                                                         where row.PK_PAGE == page.PK && row.DR == false
                                                          select row).ToList();
                     pageTemplate.PK = pageTemplatePk;
                     pageTemplate.PK_COMPANY = pk_compnay;
@@ -611,7 +611,7 @@ namespace Ixvino.IMR.WebApi
             }
 
             List<KR_PAGE_TEMPLATE_EVENT> pageTemplateEventList = (from p in db.KR_PAGE_TEMPLATE_EVENT
-                                                                  where p.PK_PAGE_TEMPLATE == pk
+                                                                  where p.PK_PAGE_TEMPLATE == pk && p.DR == false
                                                                   select p).ToList();
             foreach (KR_PAGE_TEMPLATE_EVENT pageTemplateEvent in pageTemplateEventList)
             {
@@ -868,7 +868,7 @@ namespace Ixvino.IMR.WebApi
 
 
                 //处理页面模板事件的导出
-                List<KR_PAGE_TEMPLATE_EVENT> fromTemplateEvents = db.KR_PAGE_TEMPLATE_EVENT.Where(row => row.PK_PAGE_TEMPLATE == pageTemplatePK).ToList();
+                List<KR_PAGE_TEMPLATE_EVENT> fromTemplateEvents = db.KR_PAGE_TEMPLATE_EVENT.Where(row => row.PK_PAGE_TEMPLATE == pageTemplatePK && row.DR == false).ToList();
                 if (fromTemplateEvents.Count() > 0)
                 {
                     foreach (KR_PAGE_TEMPLATE_EVENT fromPageTemplateEvent in fromTemplateEvents)
