@@ -8,7 +8,8 @@ namespace Ixvino.IMR.UpperFile
     public class Startup
     {
         /// <summary>
-        /// 虚拟路径（~/...）转物理路径，~ 为 basePath，为空时取 config.json 的 appsettings.skyDrivepath
+        /// 虚拟路径（~/Files/...）转物理路径，~ 为 basePath，为空时取 config.json 的 appsettings.skyDrivepath；
+        /// 结果不在 basePath/Files 之内时抛出异常
         /// </summary>
         public string MapPath(string path, string basePath)
         {
@@ -18,7 +19,13 @@ namespace Ixvino.IMR.UpperFile
                 basePath = DLLConfigs.appsettings.skyDrivepath;
             }
             string[] parts = path.TrimStart('~').Split('/', StringSplitOptions.RemoveEmptyEntries);
-            return Path.GetFullPath(Path.Combine(new[] { basePath }.Concat(parts).ToArray()));
+            string full = Path.GetFullPath(Path.Combine(new[] { basePath }.Concat(parts).ToArray()));
+            string files = Path.GetFullPath(Path.Combine(basePath, "Files"));
+            if (full != files && !full.StartsWith(files + Path.DirectorySeparatorChar))
+            {
+                throw new UnauthorizedAccessException("目录不在 Files 之内：" + path);
+            }
+            return full;
         }
     }
 }

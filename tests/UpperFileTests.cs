@@ -161,6 +161,13 @@ namespace Ixvino.IMR.Tests
             Assert.False((bool)((dynamic)Raw(c, "cmd", "file", "target", outside)).success);
             Assert.Equal("errAccess", (string)Cmd(c, "cmd", "mkdir", "target", Hash(c, null), "name", "../escape").error);
             Assert.False(Directory.Exists(P("..", "escape")));
+
+            // a folder that leaves Files is refused through the controller
+            Manage.Server.spath = AppContext.BaseDirectory;
+            var get = new DefaultHttpContext();
+            get.Request.QueryString = new QueryString("?cmd=open&init=1");
+            var e = Assert.Throws<TargetInvocationException>(() => new IMRController { ControllerContext = new ControllerContext { HttpContext = get } }.ConnectorG("../..", null));
+            Assert.IsType<UnauthorizedAccessException>(e.InnerException);
         }
 
         [Fact]
