@@ -140,6 +140,33 @@ namespace Ixvino.IMR.Tests
         }
 
         [Fact]
+        public async Task WebsocketClientsConnectingTogetherAreAllServed()
+        {
+            int port = FreePort(false);
+            var server = new DotNettyWebsocketServer(port, false, null, null);
+            _ = Task.Run(() => server.Start());
+            for (int i = 0; ; i++)
+            {
+                try { using var probe = new TcpClient("127.0.0.1", port); break; }
+                catch (SocketException) when (i < 50) { await Task.Delay(100); }
+            }
+            // rounds of 16 raw connections that open together; each must get its handshake answered
+            for (int round = 0; round < 25; round++)
+            {
+                await Task.WhenAll(Enumerable.Range(0, 16).Select(async i =>
+                {
+                    using var tcp = new TcpClient();
+                    await tcp.ConnectAsync("127.0.0.1", port);
+                    var st = tcp.GetStream();
+                    await st.WriteAsync(Encoding.ASCII.GetBytes($"GET / HTTP/1.1\r\nHost: 127.0.0.1:{port}\r\nUpgrade: websocket\r\nConnection: Upgrade\r\nSec-WebSocket-Key: dGhlIHNhbXBsZSBub25jZQ==\r\nSec-WebSocket-Version: 13\r\n\r\n"));
+                    var buffer = new byte[256];
+                    int n = await st.ReadAsync(buffer, new CancellationTokenSource(Wait).Token);
+                    Assert.StartsWith("HTTP/1.1 101", Encoding.ASCII.GetString(buffer, 0, n));
+                }));
+            }
+        }
+
+        [Fact]
         public void TcpServerHostReceivesFromAClientAndAnswersIt()
         {
             int port = FreePort(false);

@@ -91,12 +91,12 @@ namespace Ixvino.IMR.Socket.DotNettyNew
                         {
                             pipeline.AddLast(DotNetty.Handlers.Tls.TlsHandler.Server(tlsCertificate));
                         }
-                        _dotNettyWebSocketServerHandler = new DotNettyWebSocketServerHandler();
-                        _dotNettyWebSocketServerHandler.OnMessage += OnMessagePassHandler;
-                        _dotNettyWebSocketServerHandler.OnClose += OnClosePassHandler;
+                        DotNettyWebSocketServerHandler handler = new DotNettyWebSocketServerHandler();
+                        handler.OnMessage += OnMessagePassHandler;
+                        handler.OnClose += OnClosePassHandler;
                         pipeline.AddLast(new HttpServerCodec());
                         pipeline.AddLast(new HttpObjectAggregator(Int32.MaxValue));                        
-                        pipeline.AddLast(_dotNettyWebSocketServerHandler);
+                        pipeline.AddLast(handler);
                     }));
 
                 IChannel bootstrapChannel = await bootstrap.BindAsync(IPAddress.Any, _port);
