@@ -162,6 +162,23 @@ namespace Ixvino.IMR.Tests
         }
 
         [Fact]
+        public void ShortConnectionsPollOverRtuAndAsciiToo()
+        {
+            var slave = new ModbusSlave();
+            slave.Set("40001", 42);
+            foreach (var (framing, mode) in new[] { (ModbusFraming.Rtu, TranMode.RTU_TCP), (ModbusFraming.Ascii, TranMode.ASCII) })
+            {
+                var port = FreePort();
+                slave.Listen(port, framing);
+                var dev = Dev("1", P("40001", ValueTypeEnum.WORD));
+                var channel = Eth(port, mode, dev);
+                channel.ConnectionType = ConnectionType.短链接;
+                ReadsAll(new ModbusProtocol(), channel);
+                Assert.Equal((ushort)42, dev.Datas[0].Value);
+            }
+        }
+
+        [Fact]
         public void DialInDtuIsPolledAndWritten()
         {
             var slave = new ModbusSlave();

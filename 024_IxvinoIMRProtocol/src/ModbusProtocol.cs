@@ -667,13 +667,13 @@ namespace Ixvino.IMR.Protocol
             }
             while (!canceltoken.IsCancellationRequested)
             {
-                // Short connections open modbusTcp before each pass and close it afterwards, then
-                // wait RECONNECTIONTIMESLOT milliseconds; with long connections passes run back to
-                // back, paced only by each device's DelayMS pause after every group in
-                // SetTypedValue.
+                // Short connections open the client of the channel's TranMode before each pass and
+                // close it afterwards, then wait RECONNECTIONTIMESLOT milliseconds; with long
+                // connections passes run back to back, paced only by each device's DelayMS pause
+                // after every group in SetTypedValue.
                 if (channel.ConnectionType == ConnectionType.短链接)
                 {
-                    modbusTcp.ConnectServer();
+                    NetClient(channel).ConnectServer();
                 }
 
                 foreach (var device in channel.Devices)
@@ -710,7 +710,7 @@ namespace Ixvino.IMR.Protocol
 
                 if (channel.ConnectionType == ConnectionType.短链接)
                 {
-                    modbusTcp.ConnectClose();
+                    NetClient(channel).ConnectClose();
                     Thread.Sleep(channel.RECONNECTIONTIMESLOT);
                 }
             }
@@ -1699,6 +1699,24 @@ namespace Ixvino.IMR.Protocol
             catch (Exception ex)
             {
                 throw new ModbusProtocolConvertException(ex, "站号 {0} 转换错误，类型：{1}，错误信息：{2}", mdevice.StationString, mdevice.StationStringType, ex.Message);
+            }
+        }
+
+        /// <summary>
+        /// The client that serves the Ethernet channel's TranMode; TCP and TCP_ALIEN share modbusTcp.
+        /// </summary>
+        private ModbusNetBase NetClient(ModbusEthernetChannel channel)
+        {
+            switch (channel.TranMode)
+            {
+                case TranMode.RTU_TCP:
+                    return modbusRtuTcp;
+
+                case TranMode.ASCII:
+                    return modbusAsciiTcp;
+
+                default:
+                    return modbusTcp;
             }
         }
 
