@@ -76,13 +76,13 @@ namespace Ixvino.IMR.Tests
             slave.Set("40002", Words(BitConverter.GetBytes(-100000).Reverse().ToArray()));
             slave.Set("40004", Words(Be(12.5f)));
             slave.Set("40006", Words(Be(-3.25e10)));
-            slave.Set("40010", 0b1000);
+            slave.Set("40010", 0b1000, 1);
             slave.Set("40020", Words(Be(7.75f)).Reverse().ToArray());
-            var d1 = Dev("1", P("40001", ValueTypeEnum.SHORT), P("40002", ValueTypeEnum.INT), P("40004", ValueTypeEnum.FLOAT), P("40006", ValueTypeEnum.DOUBLE), P("40010.3", ValueTypeEnum.BOOL), P("40010.2", ValueTypeEnum.BOOL));
+            var d1 = Dev("1", P("40001", ValueTypeEnum.SHORT), P("40002", ValueTypeEnum.INT), P("40004", ValueTypeEnum.FLOAT), P("40006", ValueTypeEnum.DOUBLE), P("40010.3", ValueTypeEnum.BOOL), P("40010.2", ValueTypeEnum.BOOL), P("40011", ValueTypeEnum.BOOL));
             var d2 = Dev("2", P("40020", ValueTypeEnum.FLOAT));
             d2.Floating32HL = DataFormat.CDAB;
             ReadsAll(new ModbusProtocol(), Eth(port, TranMode.TCP, d1, d2));
-            Assert.Equal(new object[] { (short)-1234, -100000, 12.5f, -3.25e10, true, false }, d1.Datas.Select(p => p.Value));
+            Assert.Equal(new object[] { (short)-1234, -100000, 12.5f, -3.25e10, true, false, true }, d1.Datas.Select(p => p.Value));
             Assert.Equal(7.75f, d2.Datas[0].Value);
             Assert.True(d1.State);
         }
@@ -93,7 +93,8 @@ namespace Ixvino.IMR.Tests
             var slave = new ModbusSlave();
             var port = FreePort();
             slave.Listen(port, ModbusFraming.Tcp);
-            var dev = Dev("1", P("40001", ValueTypeEnum.SHORT), P("40003", ValueTypeEnum.FLOAT), P("00005", ValueTypeEnum.BOOL));
+            slave.Set("40010", 0x10);
+            var dev = Dev("1", P("40001", ValueTypeEnum.SHORT), P("40003", ValueTypeEnum.FLOAT), P("00005", ValueTypeEnum.BOOL), P("40010.3", ValueTypeEnum.BOOL));
             var protocol = new ModbusProtocol();
             var done = new List<string>();
             protocol.WriteComplete += p => { lock (done) done.Add(p.FullName); };
@@ -101,14 +102,15 @@ namespace Ixvino.IMR.Tests
             try
             {
                 WaitFor(() => dev.Datas.All(p => p.Quality == ReturnQualityEnum.GOOD));
-                protocol.AsyncWriteValue(new[] { "T40001", "T40003", "T00005" }, new object[] { "-7", 1.5f, true }, null);
-                WaitFor(() => Equals(dev.Datas[1].Value, 1.5f) && Equals(dev.Datas[0].Value, (short)-7) && Equals(dev.Datas[2].Value, true));
+                protocol.AsyncWriteValue(new[] { "T40001", "T40003", "T00005", "T40010.3" }, new object[] { "-7", 1.5f, true, true }, null);
+                WaitFor(() => Equals(dev.Datas[1].Value, 1.5f) && Equals(dev.Datas[0].Value, (short)-7) && Equals(dev.Datas[2].Value, true) && Equals(dev.Datas[3].Value, true));
             }
             finally { cts.Cancel(); }
             Assert.Equal(0xFFF9, slave.Holding[0]);
             Assert.Equal(Words(Be(1.5f)), new int[] { slave.Holding[2], slave.Holding[3] });
             Assert.True(slave.Coils[4]);
-            Assert.Equal(3, done.Count);
+            Assert.Equal(0x18, slave.Holding[9]);
+            Assert.Equal(4, done.Count);
         }
 
         [Fact]

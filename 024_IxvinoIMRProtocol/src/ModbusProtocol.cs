@@ -827,13 +827,13 @@ namespace Ixvino.IMR.Protocol
                 DataService.ByteTransform transform = new DataService.ReverseWordTransform();
                 if (dtdata != null)
                 {
-                    // GetReadAddress yields the zero-based address and, for five-digit PLC
-                    // addresses, also sets mdevice.ReadFunctionCode from the first digit; 40010
-                    // gives 9. A bad address throws here, outside the try, so the exception leaves
-                    // WriteModbus without raising WriteComplete.
-                    var address = GetReadAddress(ref mdevice, dtdata);
                     try
                     {
+                        // GetReadAddress yields the zero-based address and, for five-digit PLC
+                        // addresses, also sets mdevice.ReadFunctionCode from the first digit; 40010
+                        // and 40010.3 give 9. A bad address is logged by the catch below like any
+                        // failed write.
+                        var address = GetReadAddress(ref mdevice, dtdata);
                         // The first character of the configured address picks the table: 0 or 1
                         // sends a single coil write with the value converted to bool, 3 or 4
                         // writes registers according to the point's Type, and any other character
@@ -880,10 +880,22 @@ namespace Ixvino.IMR.Protocol
                                         {
                                             // A Boolean held in a register is sent as one register
                                             // with 0 in the first byte and the bool's converted
-                                            // byte in the second.
+                                            // byte in the second; one with a bit (40010.3) reads the
+                                            // register and sends it back with only that bit changed.
                                             byte[] buffer = new byte[2] {
                                             0,
                                             transform.TransByte(Convert.ToBoolean(svarvalue))[0] };
+                                            if (dtdata.Address.Contains("."))
+                                            {
+                                                ModbusMasterBase client = channel is ModbusEthernetChannel ethernet ? NetClient(ethernet) : modbusRtu;
+                                                var read = client.Read(address.ToString(), 1);
+                                                if (!read.IsSuccess)
+                                                    throw new ModbusProtocolReadException("读取寄存器失败：{0}", read.Message);
+                                                int bit = 1 << ToInt16(dtdata.Address.Split(".")[1]);
+                                                int word = read.Content[0] << 8 | read.Content[1];
+                                                word = Convert.ToBoolean(svarvalue) ? word | bit : word & ~bit;
+                                                buffer = new byte[2] { (byte)(word >> 8), (byte)word };
+                                            }
                                             if (channel is ModbusSerialChannel)
                                             {
                                                 modbusRtu.WriteOneRegister(address.ToString(), buffer[0], buffer[1]);
@@ -1467,7 +1479,7 @@ namespace Ixvino.IMR.Protocol
                                     // Booleans in registers are decoded with a fixed CDAB
                                     // transform rather than the device's order; an address with a
                                     // dot such as 40005.3 takes bit 3 of the decoded bit array,
-                                    // and one without a dot takes the element at index 1.
+                                    // and one without a dot is true when the register is not 0.
                                     DataService.ByteTransformBase trans = new DataService.ByteTransformBase(DataService.DataFormat.CDAB);
                                     trans.DataFormat = DataFormat.CDAB;
                                     if (pdata.Address.Contains("."))
@@ -1484,9 +1496,9 @@ namespace Ixvino.IMR.Protocol
                                     }
                                     else
                                     {
-                                        if (datas.FirstOrDefault(d => d.Address == pdata.Address).Value == null || Convert.ToBoolean(datas.FirstOrDefault(d => d.Address == pdata.Address).Value) != trans.TransBool(buffer, 0, buffer.Length)[buffer.Length - 1])
+                                        if (datas.FirstOrDefault(d => d.Address == pdata.Address).Value == null || Convert.ToBoolean(datas.FirstOrDefault(d => d.Address == pdata.Address).Value) != (trans.TransUInt16(buffer, 0) != 0))
                                         {
-                                            datas.FirstOrDefault(d => d.Address == pdata.Address).Value = trans.TransBool(buffer, 0, buffer.Length)[buffer.Length - 1];
+                                            datas.FirstOrDefault(d => d.Address == pdata.Address).Value = trans.TransUInt16(buffer, 0) != 0;
                                             datas.FirstOrDefault(d => d.Address == pdata.Address).RawValue = byteToHexStr(buffer);
                                             ValueChanged?.Invoke(datas.FirstOrDefault(d => d.Address == pdata.Address));
                                         }
@@ -1722,7 +1734,7 @@ namespace Ixvino.IMR.Protocol
 
         /// <summary>
         /// Turns a point's configured address into the zero-based address used for writes.
-        /// PLC-style addresses must be exactly five characters after trimming: the first selects
+        /// PLC-style addresses, less any bit suffix (.3), must be exactly five characters after trimming: the first selects
         /// the function code and is stored on the device, and the remaining four are reduced by
         /// one, so 40001 gives 0 and 00017 gives 16, while 40000 reduces to -1 and fails the ushort
         /// conversion.
@@ -1736,7 +1748,7 @@ namespace Ixvino.IMR.Protocol
                 {
                     case AddressTypeEnum.寄存器PLC地址:
                         {
-                            var addressstr = data.Address.Trim();
+                            var addressstr = data.Address.Trim().Split('.')[0];
                             if (addressstr.Length != 5)
                             {
                                 throw new ModbusProtocolConvertException("变量 {0} 的地址错误，由于设备 {1} 设置的地址类型为“寄存器PLC地址”，其变量地址应为5位数字，且第一位应与功能码对应，例如40001，实际变量配置的地址为：{2}", data.Name, mdevice.AddressType, data.Address);
