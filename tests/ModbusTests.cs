@@ -181,6 +181,20 @@ namespace Ixvino.IMR.Tests
         }
 
         [Fact]
+        public void AMistypedStationFailsOnlyItsDeviceOnATcpChannel()
+        {
+            var slave = new ModbusSlave();
+            var port = FreePort();
+            slave.Listen(port, ModbusFraming.Tcp);
+            slave.Set("40001", 5);
+            var bad = Dev("x1", P("40001", ValueTypeEnum.WORD));
+            var good = Dev("1", P("40001", ValueTypeEnum.WORD));
+            var cts = Start(new ModbusProtocol(), Eth(port, TranMode.TCP, bad, good));
+            try { WaitFor(() => Equals(good.Datas[0].Value, (ushort)5) && bad.StateCode == DeviceStateCode.通讯异常); }
+            finally { cts.Cancel(); }
+        }
+
+        [Fact]
         public void DialInDtuIsPolledAndWritten()
         {
             var slave = new ModbusSlave();

@@ -678,34 +678,43 @@ namespace Ixvino.IMR.Protocol
 
                 foreach (var device in channel.Devices)
                 {
-                    var mdevice = (ModbusDevice)device;
-                    var slaveaddress = GetSlaveAddress(mdevice);
-
-                    // The station is set on whichever client serves the TranMode; TCP and
-                    // TCP_ALIEN share modbusTcp.
-                    switch (channel.TranMode)
+                    try
                     {
-                        case TranMode.TCPSERVER:
-                            modbusTcp.Station = slaveaddress;
-                            break;
+                        var mdevice = (ModbusDevice)device;
+                        var slaveaddress = GetSlaveAddress(mdevice);
 
-                        case TranMode.TCP:
-                            modbusTcp.Station = slaveaddress;
-                            break;
+                        // The station is set on whichever client serves the TranMode; TCP and
+                        // TCP_ALIEN share modbusTcp.
+                        switch (channel.TranMode)
+                        {
+                            case TranMode.TCPSERVER:
+                                modbusTcp.Station = slaveaddress;
+                                break;
 
-                        case TranMode.RTU_TCP:
-                            modbusRtuTcp.Station = slaveaddress;
-                            break;
+                            case TranMode.TCP:
+                                modbusTcp.Station = slaveaddress;
+                                break;
 
-                        case TranMode.ASCII:
-                            modbusAsciiTcp.Station = slaveaddress;
-                            break;
+                            case TranMode.RTU_TCP:
+                                modbusRtuTcp.Station = slaveaddress;
+                                break;
+
+                            case TranMode.ASCII:
+                                modbusAsciiTcp.Station = slaveaddress;
+                                break;
+                        }
+
+                        // Read and decode failures are absorbed inside SetTypedValue; any other
+                        // exception for one device, such as a bad station string, marks only that
+                        // device 通讯异常 below, as on the serial path.
+                        ReadTcpModbus(mdevice, slaveaddress, mdevice.Datas.ToArray(), false, delayMS, channel);
                     }
-
-                    // There is no catch here: read and decode failures are absorbed inside
-                    // SetTypedValue, but an exception from GetSlaveAddress or from the group-key
-                    // parsing ends polling and propagates out.
-                    ReadTcpModbus(mdevice, slaveaddress, mdevice.Datas.ToArray(), false, delayMS, channel);
+                    catch (Exception ex)
+                    {
+                        LogHelper.Error(ex.Message);
+                        var mdevice = (ModbusDevice)device;
+                        mdevice?.ChangeState(false, DeviceStateCode.通讯异常);
+                    }
                 }
 
                 if (channel.ConnectionType == ConnectionType.短链接)
