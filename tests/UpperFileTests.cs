@@ -2,6 +2,7 @@ using System;
 using System.Collections.Generic;
 using System.IO;
 using System.Linq;
+using System.Reflection;
 using System.Text;
 using Ixvino.IMR.UpperLibrary.Manage;
 using Microsoft.AspNetCore.Http;
@@ -100,6 +101,11 @@ namespace Ixvino.IMR.Tests
             Assert.IsNotType<PhysicalFileResult>(Raw(null, "cmd", "file", "target", outside));
             Assert.Equal("errAccess", (string)Cmd("cmd", "mkdir", "target", Hash(null), "name", "../escape").error);
             Assert.False(Directory.Exists(P("..", "escape")));
+            // a folder that leaves Files is refused, and nothing is made for it
+            var get = new DefaultHttpContext();
+            get.Request.QueryString = new QueryString("?cmd=open&init=1");
+            Assert.IsType<UnauthorizedAccessException>(Assert.Throws<TargetInvocationException>(() => Controller(get).ConnectorG("../" + folder, null)).InnerException);
+            Assert.False(Directory.Exists(P("..", "..", folder)));
 
             string locked = Hash("Folder1");
             Assert.Equal("errLocked", (string)Cmd("cmd", "rm", "targets[]", locked).error);

@@ -4,9 +4,11 @@ using System.IO;
 using System.Linq;
 using Ixvino.IMR.Model;
 using Ixvino.IMR.UpperLibrary.Manage;
+using Microsoft.AspNetCore.Http;
 using Microsoft.AspNetCore.Mvc;
 using Microsoft.Data.Sqlite;
 using Newtonsoft.Json;
+using Newtonsoft.Json.Linq;
 using Xunit;
 
 namespace Ixvino.IMR.Tests
@@ -48,7 +50,9 @@ namespace Ixvino.IMR.Tests
 
         static ReturnObject Ret(IActionResult result) => (ReturnObject)((JsonResult)result).Value;
 
-        const string Company = "c0000000-0000-0000-0000-000000000001", Admin = "a0000000-0000-0000-0000-000000000001";
+        // the seeded unit, company, administrator and Modbus protocol
+        static readonly Guid Upper = Guid.Parse("E0000000-0000-0000-0000-000000000001"), Company = Guid.Parse("C0000000-0000-0000-0000-000000000001"), Modbus = Guid.Parse("5A0C1E9B-2F4D-4C7A-9E61-1B7D3F20A003");
+        const string Admin = "a0000000-0000-0000-0000-000000000001";
 
         static Guid Login(IMRController c, string name) => ((LoginUser)Ret(c.Auth(name, name)).Value).PK;
 
@@ -61,6 +65,14 @@ namespace Ixvino.IMR.Tests
             var pk = Guid.NewGuid();
             Call(c, Login(c, "admin"), "User", "Save", new { user = new { PK = pk, SLOGINNAME = name, SPASSWORD = name, SUSERNAME = name, STYPE = type, BISACTIVE = true, PK_COMPANY = Company } });
             return pk;
+        }
+
+        // IMR/GetData as the web client calls it; the call's exception fails the test
+        static object Api(IMRController c, Guid session, string classname, string methodname, object args)
+        {
+            var ret = Call(c, session, classname, methodname, args);
+            Assert.Null(ret.Exception);
+            return ret.Value;
         }
 
         [Fact]
@@ -157,7 +169,7 @@ namespace Ixvino.IMR.Tests
                 var cmd = conn.CreateCommand();
                 cmd.CommandText = "INSERT INTO KR_DB (PK, PK_COMPANY, SDBNAME, STYPE, SCONNSTR, SINPUTTIME, DR) VALUES ($pk, $company, 'userdb', 2, '', '2026-01-01', 0)";
                 cmd.Parameters.AddWithValue("$pk", pk);
-                cmd.Parameters.AddWithValue("$company", Company.ToUpper());
+                cmd.Parameters.AddWithValue("$company", Company.ToString().ToUpper());
                 cmd.ExecuteNonQuery();
             }
             Directory.CreateDirectory(Path.Combine(Dir, "database"));
@@ -171,6 +183,70 @@ namespace Ixvino.IMR.Tests
             SqliteConnection.ClearAllPools();
             var rows = (IList)Call(c, Login(c, "admin"), "Database", "GetDataBySQL", new { sql = "select a, b from t where a > 1", sdbname = "USERDB" }).Value;
             Assert.Equal("y", (string)((dynamic)rows[0]).b);
+        }
+
+        [Fact]
+        public void DeviceTemplateBatchPrefixesTheFormulaOnceOnEachChannel()
+        {
+            var c = Controller();
+            var s = Login(c, "admin");
+            Guid template = Guid.NewGuid();
+            var channels = new[] { "CH1", "CH2" }.Select(code => ((KR_CHANNEL)Api(c, s, "Channel", "Save", new { channel = new { PK = Guid.NewGuid(), PK_PROTOCOL = Modbus, PK_UPPER_ENTITY = Upper, SCHANNELCODE = code, SCHANNELNAME = code }, channelconfig = new object[0], protocolconfig = new object[0] })).PK).ToArray();
+            Api(c, s, "DeviceTemplate", "Save", new { template = new { PK = template, PK_PROTOCOL = Modbus, STEMPNAME = "t" } });
+            Api(c, s, "DeviceTemplate", "SaveTemplateConfig", new { templatePk = template, protocolconfig = new object[0] });
+            var device = new { SDEVICECODE = "D1", SDEVICENAME = "d1", deviceProtocolConfig = new object[0], variables = new[] { new { SVARCODE = "T", SVARNAME = "t", SFORMULA = "[T]*2" } } };
+            Api(c, s, "DeviceTemplate", "SaveBatchByTemplate", new { pk_upperEntity = Upper, pk_deviceTemplate = template, pk_channels = channels, devices = new[] { device } });
+            var saved = (KR_VARIABLE[])Api(c, s, "Variable", "GetVariablesByCodes", new { svarcodes = new[] { "CH1_D1_T", "CH2_D1_T" }, pk_upper_entity = Upper });
+            Assert.Equal(new[] { "CH1_D1_T*2", "CH2_D1_T*2" }, saved.OrderBy(v => v.SVARCODE).Select(v => v.SFORMULA));
+        }
+
+        [Fact]
+        public void RemovedPageEventsDoNotComeBackThroughPageTemplates()
+        {
+            var c = Controller();
+            c.ControllerContext = new ControllerContext { HttpContext = new DefaultHttpContext() };
+            var s = Login(c, "admin");
+            Guid page = Guid.NewGuid(), target = Guid.NewGuid();
+            Guid[] cells = { Guid.NewGuid(), Guid.NewGuid(), Guid.NewGuid() }; // [2] removed on the page, [1] on its template
+            Api(c, s, "Page", "Save", new { page = new { PK = page, PK_UPPER_ENTITY = Upper, SPAGECODE = "ev", SPAGENAME = "ev" } });
+            Api(c, s, "Page", "Save", new { page = new { PK = target, PK_UPPER_ENTITY = Upper, SPAGECODE = "ev2", SPAGENAME = "ev2" } });
+            Api(c, s, "Page", "SavePageContent", new { model = new { PK = page } });
+            foreach (var cell in cells)
+            {
+                var ev = (KR_PAGE_EVENT)Api(c, s, "PageEvent", "GetPageEventByCellID", new { cellid = cell, PK_PAGE = page, PK_UPPER_ENTITY = Upper, stype = 0 });
+                ev.SCODE = "go('" + cell + "')";
+                Api(c, s, "PageEvent", "SavePageEvent", new { model = ev });
+            }
+            Api(c, s, "Page", "RemoveEvent", new { scellids = new[] { cells[2] } });
+            Guid Template(Func<JToken, bool> which) => (Guid)((JArray)JObject.FromObject(Api(c, s, "PageTemplate", "GetListByPage", new { pk_company = Company, pageIndex = 0, pageSize = 100 }))["root"]).Single(which)["PK"];
+            void Shows(Guid p, params int[] shown)
+            {
+                string js = (string)Api(c, s, "Page", "GetPageJS", new { pk_page = p });
+                Assert.Equal(shown, Enumerable.Range(0, 3).Where(i => js.Contains(cells[i].ToString())));
+            }
+
+            // page -> template, then the template's own removal; template -> new page, applied to a page, copied to a company
+            Api(c, s, "Page", "ExportToPageTemplate", new { pagePKs = new[] { page } });
+            Guid template = Template(t => (Guid?)t["PK_PAGE"] == page);
+            var tev = (KR_PAGE_TEMPLATE_EVENT)Api(c, s, "PageTemplate", "GetPageTemplateEventByCellID", new { cellid = cells[1], pk_page_template = template, stype = 0 });
+            tev.DR = true;
+            Api(c, s, "PageTemplate", "SavePageTemplateEvent", new { model = tev });
+            var export = ((PhysicalFileResult)c.GetData(s, Prefix, "Page", "Export", JsonConvert.SerializeObject(new { upperpk = Upper, PK = new[] { page } }))).FileName;
+            Api(c, s, "Page", "Delete", new { PK = new[] { page } });
+            Api(c, s, "Page", "ImportFromPageTemplate", new { upperEntityPK = Upper, folderPK = Guid.Empty, pageTemplatePKs = new[] { template } });
+            Shows(((KR_PAGE)Api(c, s, "Page", "GetByCode", new { pk_upper_entity = Upper, spagecode = "ev" })).PK, 0);
+            Api(c, s, "PageTemplate", "CreatePageContentByPageTempalte", new { pk = template, pk_page = target });
+            Shows(target, 0);
+            Api(c, s, "PageTemplate", "ExportToCompanyPageTemplate", new { pageTemplatePKs = new[] { template }, loginName = "admin" });
+            Api(c, s, "PageTemplate", "CreatePageContentByPageTempalte", new { pk = Template(t => (Guid?)t["PK_PAGE"] == template), pk_page = target });
+            Shows(target, 0);
+
+            // a template from the page's export file
+            var bytes = File.ReadAllBytes(export);
+            c.HttpContext.Request.Form = new FormCollection(null, new FormFileCollection { new FormFile(new MemoryStream(bytes), 0, bytes.Length, "file", "ev.sqlite") });
+            Api(c, s, "PageTemplate", "ImportByPage", new { pk_compnay = Company });
+            Api(c, s, "PageTemplate", "CreatePageContentByPageTempalte", new { pk = Template(t => (string)t["SPAGECODE"] == "ev" && t["PK_PAGE"].Type == JTokenType.Null), pk_page = target });
+            Shows(target, 0, 1);
         }
     }
 }

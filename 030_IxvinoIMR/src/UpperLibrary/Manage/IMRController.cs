@@ -866,11 +866,18 @@ namespace Ixvino.IMR.UpperLibrary.Manage
         public ActionResult ConnectorPost(string folder, string subFolder, HttpRequest request)
         {
             string skyDrivepath = SkyDrivepath;//临时映射地址，为了统一存储文件的位置
+            Assembly assembly = AssemblyFactory.GetAssembly("Ixvino.IMR.UpperFile.dll", Server.spath, false);
+            //添加文件root根目录
+            Type startUpClazz = assembly.GetType("Ixvino.IMR.UpperFile.Startup");
+
+            MethodInfo MapPathMethod = startUpClazz.GetMethod("MapPath");
+            object startUpInstance = Activator.CreateInstance(startUpClazz);
+
+            string resource = MapPathMethod.Invoke(startUpInstance, new string[2] { "~/Files/"+folder, null }).ToString();
             if (!Directory.Exists(Path.Combine(skyDrivepath, "Files", folder)))
             {
                 Directory.CreateDirectory(Path.Combine(skyDrivepath, "Files", folder));
             }
-            Assembly assembly = AssemblyFactory.GetAssembly("Ixvino.IMR.UpperFile.dll", Server.spath, false);
             object fileSystemDriver = assembly.CreateInstance("Ixvino.IMR.UpperFile.FileSystemDriver");
             if (fileSystemDriver == null)
             {
@@ -890,13 +897,6 @@ namespace Ixvino.IMR.UpperLibrary.Manage
 
             object diver = fileSystemDriver;//得到了filesystemdriver的方法
 
-            //添加文件root根目录
-            Type startUpClazz = assembly.GetType("Ixvino.IMR.UpperFile.Startup");
-
-            MethodInfo MapPathMethod = startUpClazz.GetMethod("MapPath");
-            object startUpInstance = Activator.CreateInstance(startUpClazz);
-
-            string resource = MapPathMethod.Invoke(startUpInstance, new string[2] { "~/Files/"+folder, null }).ToString();
             DirectoryInfo info = new DirectoryInfo(resource);
             object[] Roots = new object[2] { info, Server.url + "IMR/Files/" + folder }; 
             object root = assembly.CreateInstance("Ixvino.IMR.UpperFile.Root");
@@ -992,11 +992,18 @@ namespace Ixvino.IMR.UpperLibrary.Manage
         public ActionResult ConnectorGet(string folder, string subFolder, HttpRequest request)
         {
             string skyDrivepath = SkyDrivepath;//临时映射地址，为了统一存储文件的位置
+            Assembly assembly = AssemblyFactory.GetAssembly("Ixvino.IMR.UpperFile.dll", Server.spath, false);
+            //添加文件root根目录
+            Type startUpClazz = assembly.GetType("Ixvino.IMR.UpperFile.Startup");
+
+            MethodInfo MapPathMethod = startUpClazz.GetMethod("MapPath");
+            object startUpInstance = Activator.CreateInstance(startUpClazz);
+
+            string resource = MapPathMethod.Invoke(startUpInstance, new string[2] { "~/Files/" + folder, null }).ToString();
             if (!Directory.Exists(Path.Combine(skyDrivepath, "Files", folder)))
             {
                 Directory.CreateDirectory(Path.Combine(skyDrivepath, "Files", folder));
             }
-            Assembly assembly = AssemblyFactory.GetAssembly("Ixvino.IMR.UpperFile.dll", Server.spath, false);
             object fileSystemDriver = assembly.CreateInstance("Ixvino.IMR.UpperFile.FileSystemDriver");
             if (fileSystemDriver == null)
             {
@@ -1016,13 +1023,6 @@ namespace Ixvino.IMR.UpperLibrary.Manage
 
             object diver = fileSystemDriver;//得到了filesystemdriver的方法
 
-            //添加文件root根目录
-            Type startUpClazz = assembly.GetType("Ixvino.IMR.UpperFile.Startup");
-
-            MethodInfo MapPathMethod = startUpClazz.GetMethod("MapPath");
-            object startUpInstance = Activator.CreateInstance(startUpClazz);
-
-            string resource = MapPathMethod.Invoke(startUpInstance, new string[2] { "~/Files/" + folder, null }).ToString();
             DirectoryInfo info = new DirectoryInfo(resource);
             object[] Roots = new object[2] { info, Server.url + "IMR/Files/" + folder };
             object root = assembly.CreateInstance("Ixvino.IMR.UpperFile.Root");
