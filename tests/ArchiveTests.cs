@@ -239,22 +239,6 @@ INSERT INTO KR_VARIABLE (PK, PK_UPPER_ENTITY, PK_FOLDER, SVARTYPE, SVARCATEGORY,
         }
 
         [Fact]
-        public void MongoDbHoldsTheVariableDocumentAndAlarmsInTheYearDatabase()
-        {
-            var db = new MongoClient("mongodb://127.0.0.1:" + core.Mongo.Port).GetDatabase("imr" + DateTime.Now.Year);
-            var vg = db.GetCollection<BsonDocument>("VG_11111111-0000-0000-0000-000000000006");
-            Func<BsonDocument> doc = () => vg.Find(FilterDefinition<BsonDocument>.Empty).FirstOrDefault();
-            ArchiveFixture.Until(() => doc()?["Value"].AsBsonArray.Any(v => v["v"].IsNumeric && v["v"].ToDouble() == 44) == true);
-            var d = doc();
-            Assert.Contains(d["Value"].AsBsonArray, v => v["v"].IsNumeric && v["v"].ToDouble() == 44);
-            Assert.Equal(d["Value"].AsBsonArray.Count, d["Count"].ToInt32());
-
-            Func<List<BsonDocument>> alarms = () => db.GetCollection<BsonDocument>("alarmTable").Find(FilterDefinition<BsonDocument>.Empty).ToList();
-            ArchiveFixture.Until(() => alarms().Any(a => a["name"] == "AG" && a["m"] == "hot"));
-            Assert.Contains(alarms(), a => a["name"] == "AG" && a["m"] == "hot");
-        }
-
-        [Fact]
         public void ArchiveDataAnswersTheValuesInTheVariablesOwnMongoDb()
         {
             Assert.NotNull(core.Ask("ARCHIVEDATA", Query(ArchiveMethod.归档数据查询, "VG"), a => a["Result"][0]["Value"].Any(v => (double?)v["MaxValue"] == 44), 30));

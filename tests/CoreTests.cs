@@ -19,6 +19,7 @@ using Microsoft.Data.Sqlite;
 using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
 using Xunit;
+using static Ixvino.IMR.Tests.UpperFixture;
 
 namespace Ixvino.IMR.Tests
 {
@@ -30,7 +31,7 @@ namespace Ixvino.IMR.Tests
     {
         public readonly UdpClient Upper = new UdpClient(new IPEndPoint(IPAddress.Loopback, 0));
         public readonly UdpClient Log = new UdpClient(new IPEndPoint(IPAddress.Loopback, 0));
-        public readonly int WsPort = FreePort(), WebPort = FreePort();
+        public readonly int WsPort = FreePort(true), WebPort = FreePort(true);
         public readonly string Db = Path.Combine(AppContext.BaseDirectory, "imrcore-" + Guid.NewGuid() + ".sqlite");
 
         public CoreFixture()
@@ -49,7 +50,7 @@ INSERT INTO KR_DB (PK, PK_COMPANY, SDBNAME, STYPE, SCONNSTR, SINPUTTIME, DR) VAL
 ('33333333-0000-0000-0000-000000000001', '00000000-0000-0000-0000-000000000000', 'local', 2, $db, '2026-01-01 00:00:00', 0),
 ('33333333-0000-0000-0000-000000000002', '00000000-0000-0000-0000-000000000000', 'closed', 1, 'Server=127.0.0.1;Port=' || $port || ';Connect Timeout=2', '2026-01-01 00:00:00', 0);";
                 cmd.Parameters.AddWithValue("$db", db);
-                cmd.Parameters.AddWithValue("$port", FreePort());
+                cmd.Parameters.AddWithValue("$port", FreePort(true));
                 cmd.ExecuteNonQuery();
             }
             SqliteConnection.ClearAllPools();
@@ -57,8 +58,8 @@ INSERT INTO KR_DB (PK, PK_COMPANY, SDBNAME, STYPE, SCONNSTR, SINPUTTIME, DR) VAL
             var configfile = Path.Combine(AppContext.BaseDirectory, "config.json");
             var config = JObject.Parse(File.ReadAllText(configfile));
             config["webport"] = WebPort;
-            config["databaseport"] = FreePort();
-            config["selfport"] = FreePort();
+            config["databaseport"] = FreePort(true);
+            config["selfport"] = FreePort(true);
             File.WriteAllText(configfile, config.ToString());
 
             Server.UpperPort = ((IPEndPoint)Upper.Client.LocalEndPoint).Port;
@@ -66,14 +67,6 @@ INSERT INTO KR_DB (PK, PK_COMPANY, SDBNAME, STYPE, SCONNSTR, SINPUTTIME, DR) VAL
             new Server().Start(new[] { db, WsPort.ToString(), Environment.ProcessId.ToString() });
         }
 
-        static int FreePort()
-        {
-            var l = new TcpListener(IPAddress.Loopback, 0);
-            l.Start();
-            var port = ((IPEndPoint)l.LocalEndpoint).Port;
-            l.Stop();
-            return port;
-        }
 
         public static async Task<byte[]> ReceiveAsync(UdpClient udp, int seconds, Func<byte[], bool> match)
         {

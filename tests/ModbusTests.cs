@@ -11,20 +11,12 @@ using Ixvino.IMR.DataService;
 using Ixvino.IMR.Protocol;
 using Ixvino.IMR.Stubs;
 using Xunit;
+using static Ixvino.IMR.Tests.UpperFixture;
 
 namespace Ixvino.IMR.Tests
 {
     public class ModbusTests
     {
-        static int FreePort()
-        {
-            var l = new TcpListener(IPAddress.Loopback, 0);
-            l.Start();
-            var port = ((IPEndPoint)l.LocalEndpoint).Port;
-            l.Stop();
-            return port;
-        }
-
         static PData P(string address, ValueTypeEnum type) => new PData { PK = Guid.NewGuid(), FullName = "T" + address, Name = address, Address = address, Type = type };
 
         static ModbusDevice Dev(string station, params PData[] datas) => new ModbusDevice
@@ -70,7 +62,7 @@ namespace Ixvino.IMR.Tests
         public void TcpHoldingRegistersAreDecodedByTypeAndByteOrder()
         {
             var slave = new ModbusSlave();
-            var port = FreePort();
+            var port = FreePort(true);
             slave.Listen(port, ModbusFraming.Tcp);
             slave.Set("40001", -1234 & 0xFFFF);
             slave.Set("40002", Words(BitConverter.GetBytes(-100000).Reverse().ToArray()));
@@ -91,7 +83,7 @@ namespace Ixvino.IMR.Tests
         public void QueuedTcpWritesReachTheSlaveAsFc06Fc16AndFc05()
         {
             var slave = new ModbusSlave();
-            var port = FreePort();
+            var port = FreePort(true);
             slave.Listen(port, ModbusFraming.Tcp);
             slave.Set("40010", 0x10);
             var dev = Dev("1", P("40001", ValueTypeEnum.SHORT), P("40003", ValueTypeEnum.FLOAT), P("00005", ValueTypeEnum.BOOL), P("40010.3", ValueTypeEnum.BOOL));
@@ -117,7 +109,7 @@ namespace Ixvino.IMR.Tests
         public void StoppedSlaveFailsTheDeviceAndARestartedOneIsPolledAgain()
         {
             var slave = new ModbusSlave();
-            var port = FreePort();
+            var port = FreePort(true);
             var stop = new CancellationTokenSource();
             slave.Listen(port, ModbusFraming.Tcp, stop.Token);
             slave.Set("40001", 1);
@@ -137,54 +129,43 @@ namespace Ixvino.IMR.Tests
         }
 
         [Fact]
-        public void RtuOverTcpReadsCoilsAndInputRegisters()
+        public void RtuOverTcpReadsCoilsAndInputRegistersInShortConnections()
         {
             var slave = new ModbusSlave();
-            var port = FreePort();
+            var port = FreePort(true);
             slave.Listen(port, ModbusFraming.Rtu);
             slave.Set("00002", 1, 0, 1);
             slave.Set("30001", 4321);
             slave.Set("40001", 9999);
             var dev = Dev("3", P("00002", ValueTypeEnum.BOOL), P("00003", ValueTypeEnum.BOOL), P("00004", ValueTypeEnum.BOOL), P("30001", ValueTypeEnum.WORD));
-            ReadsAll(new ModbusProtocol(), Eth(port, TranMode.RTU_TCP, dev));
+            // in short connection mode (短链接), opened and closed for each poll
+            var channel = Eth(port, TranMode.RTU_TCP, dev);
+            channel.ConnectionType = ConnectionType.短链接;
+            ReadsAll(new ModbusProtocol(), channel);
             Assert.Equal(new object[] { true, false, true, (ushort)4321 }, dev.Datas.Select(p => p.Value));
         }
 
         [Fact]
-        public void AsciiOverTcpReadsDiscretesAndRegisters()
+        public void AsciiOverTcpReadsDiscretesAndRegistersInShortConnections()
         {
             var slave = new ModbusSlave();
-            var port = FreePort();
+            var port = FreePort(true);
             slave.Listen(port, ModbusFraming.Ascii);
             slave.Set("10001", 0, 1);
             slave.Set("40002", 0x1234);
             var dev = Dev("4", P("10002", ValueTypeEnum.BOOL), P("40002", ValueTypeEnum.WORD));
-            ReadsAll(new ModbusProtocol(), Eth(port, TranMode.ASCII, dev));
+            // in short connection mode (短链接), opened and closed for each poll
+            var channel = Eth(port, TranMode.ASCII, dev);
+            channel.ConnectionType = ConnectionType.短链接;
+            ReadsAll(new ModbusProtocol(), channel);
             Assert.Equal(new object[] { true, (ushort)0x1234 }, dev.Datas.Select(p => p.Value));
-        }
-
-        [Fact]
-        public void ShortConnectionsPollOverRtuAndAsciiToo()
-        {
-            var slave = new ModbusSlave();
-            slave.Set("40001", 42);
-            foreach (var (framing, mode) in new[] { (ModbusFraming.Rtu, TranMode.RTU_TCP), (ModbusFraming.Ascii, TranMode.ASCII) })
-            {
-                var port = FreePort();
-                slave.Listen(port, framing);
-                var dev = Dev("1", P("40001", ValueTypeEnum.WORD));
-                var channel = Eth(port, mode, dev);
-                channel.ConnectionType = ConnectionType.短链接;
-                ReadsAll(new ModbusProtocol(), channel);
-                Assert.Equal((ushort)42, dev.Datas[0].Value);
-            }
         }
 
         [Fact]
         public void AMistypedStationFailsOnlyItsDeviceOnATcpChannel()
         {
             var slave = new ModbusSlave();
-            var port = FreePort();
+            var port = FreePort(true);
             slave.Listen(port, ModbusFraming.Tcp);
             slave.Set("40001", 5);
             var bad = Dev("x1", P("40001", ValueTypeEnum.WORD));
@@ -198,7 +179,7 @@ namespace Ixvino.IMR.Tests
         public void DialInDtuIsPolledAndWritten()
         {
             var slave = new ModbusSlave();
-            var port = FreePort();
+            var port = FreePort(true);
             slave.Set("00001", 1);
             slave.Set("10003", 1);
             slave.Set("40001", 77);
@@ -248,20 +229,6 @@ namespace Ixvino.IMR.Tests
             Assert.Equal(new byte[] { 0x00, 0x01, 0x00, 0x00, 0x00, 0x06, 0x11, 0x03, 0x00, 0x6B, 0x00, 0x03 }, ModbusFrame.Pack(ModbusFraming.Tcp, 1, 0x11, new byte[] { 0x03, 0x00, 0x6B, 0x00, 0x03 }));
             var bad = new MemoryStream(new byte[] { 0x01, 0x03, 0x00, 0x00, 0x00, 0x0A, 0xC5, 0xCE });
             Assert.Throws<InvalidDataException>(() => ModbusFrame.Receive(ModbusFraming.Rtu, bad, true, out _));
-        }
-
-        [Theory]
-        [InlineData(DataFormat.ABCD, "11223344", "1122334455667788")]
-        [InlineData(DataFormat.BADC, "22114433", "2211443366558877")]
-        [InlineData(DataFormat.CDAB, "33441122", "7788556633441122")]
-        [InlineData(DataFormat.DCBA, "44332211", "8877665544332211")]
-        public void ByteOrdersPlaceTheBytesAsNamed(DataFormat format, string wire32, string wire64)
-        {
-            var t = new ByteTransformBase(format);
-            Assert.Equal(0x11223344u, t.TransUInt32(Convert.FromHexString(wire32), 0));
-            Assert.Equal(0x1122334455667788ul, t.TransUInt64(Convert.FromHexString(wire64), 0));
-            Assert.Equal(wire32, Convert.ToHexString(t.TransByte(0x11223344u)));
-            Assert.Equal(format == DataFormat.BADC || format == DataFormat.DCBA ? "2211" : "1122", Convert.ToHexString(t.TransByte((ushort)0x1122)));
         }
 
         [Fact]

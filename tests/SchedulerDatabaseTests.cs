@@ -16,6 +16,7 @@ using Quartz;
 using Quartz.Impl;
 using Quartz.Impl.Matchers;
 using Xunit;
+using static Ixvino.IMR.Tests.UpperFixture;
 
 namespace Ixvino.IMR.Tests
 {
@@ -143,7 +144,7 @@ namespace Ixvino.IMR.Tests
             var db = MakeDb();
             Db(db, 1, "my", 1, MySqlConn);
             Db(db, 2, "lite", 2, sqlite);
-            var port = FreePort();
+            var port = FreePort(true);
             var server = new Database.Server();
             server.InitDBConnection(db);
             server.Start(port);
@@ -216,15 +217,6 @@ namespace Ixvino.IMR.Tests
                 cmd.CommandText = "SELECT COUNT(*) FROM " + table;
                 return Convert.ToInt32(cmd.ExecuteScalar());
             }
-        }
-
-        static int FreePort()
-        {
-            var l = new TcpListener(IPAddress.Loopback, 0);
-            l.Start();
-            var port = ((IPEndPoint)l.LocalEndpoint).Port;
-            l.Stop();
-            return port;
         }
     }
 }

@@ -12,26 +12,13 @@ using Ixvino.IMR.Socket;
 using Ixvino.IMR.Socket.DotNettyNew;
 using Newtonsoft.Json.Linq;
 using Xunit;
+using static Ixvino.IMR.Tests.UpperFixture;
 
 namespace Ixvino.IMR.Tests
 {
     public class SocketTests
     {
         private static readonly TimeSpan Wait = TimeSpan.FromSeconds(10);
-
-        private static int FreePort(bool udp)
-        {
-            if (udp)
-            {
-                using var u = new UdpClient(new IPEndPoint(IPAddress.Loopback, 0));
-                return ((IPEndPoint)u.Client.LocalEndPoint).Port;
-            }
-            var l = new TcpListener(IPAddress.Loopback, 0);
-            l.Start();
-            int port = ((IPEndPoint)l.LocalEndpoint).Port;
-            l.Stop();
-            return port;
-        }
 
         private static T Take<T>(BlockingCollection<T> items)
         {
@@ -42,7 +29,7 @@ namespace Ixvino.IMR.Tests
         [Fact]
         public void SenderMessagesArriveWholeAtReceiverEvenWhenSplit()
         {
-            int port = FreePort(true);
+            int port = FreePort(false);
             var got = new BlockingCollection<string>();
             using var receiver = new Receiver<string>(port, new StringSerializeProvider());
             receiver.Received += (s, m, h) => got.Add(m);
@@ -66,7 +53,7 @@ namespace Ixvino.IMR.Tests
         [Fact]
         public async Task DotNettyClientAndServerExchangeUpperMessagesIncludingLargeOnesThroughRedis()
         {
-            int port = FreePort(true);
+            int port = FreePort(false);
             var heartbeats = new BlockingCollection<UpperMessage>();
             var commands = new BlockingCollection<(UpperMessage, IPEndPoint)>();
             var replies = new BlockingCollection<UpperMessage>();
@@ -105,7 +92,7 @@ namespace Ixvino.IMR.Tests
         [Fact]
         public async Task WebsocketClientCommandReachesServerAndSendResultComesBack()
         {
-            int port = FreePort(false);
+            int port = FreePort(true);
             var server = new DotNettyWebsocketServer(port, false, null, null);
             var messages = new BlockingCollection<WebSocketMessageEventArgs>();
             var closed = new BlockingCollection<string>();
@@ -141,7 +128,7 @@ namespace Ixvino.IMR.Tests
         [Fact]
         public async Task WebsocketClientsConnectingTogetherAreAllServed()
         {
-            int port = FreePort(false);
+            int port = FreePort(true);
             var server = new DotNettyWebsocketServer(port, false, null, null);
             _ = Task.Run(() => server.Start());
             for (int i = 0; ; i++)
