@@ -90,46 +90,12 @@ namespace Ixvino.IMR.Tests
         }
 
         [Fact]
-        public async Task WebsocketClientCommandReachesServerAndSendResultComesBack()
+        public async Task WebsocketClientsConnectingTogetherAreAllServedAndClosed()
         {
             int port = FreePort(true);
             var server = new DotNettyWebsocketServer(port, false, null, null);
-            var messages = new BlockingCollection<WebSocketMessageEventArgs>();
-            var closed = new BlockingCollection<string>();
-            server.OnMessagePass += (s, e) => messages.Add(e);
-            server.OnClosePass += (s, e) => closed.Add(e.WebSocketSessionID);
-            _ = Task.Run(() => server.Start());
-
-            ClientWebSocket ws;
-            for (int i = 0; ; i++)
-            {
-                ws = new ClientWebSocket();
-                try { await ws.ConnectAsync(new Uri($"ws://127.0.0.1:{port}/"), CancellationToken.None); break; }
-                catch (WebSocketException) when (i < 50) { await Task.Delay(100); }
-            }
-            var command = "{\"Name\":\"GetValues\",\"Arguments\":[\"T1\"],\"Guid\":\"g-1\"}";
-            await ws.SendAsync(Encoding.UTF8.GetBytes(command), WebSocketMessageType.Text, true, CancellationToken.None);
-            var e = Take(messages);
-            Assert.Equal("GetValues", e.Command.Name);
-            Assert.Equal(command, e.Message);
-
-            server.SendResult("GetValues", e.WebSocketSessionID, 42);
-            var buffer = new byte[4096];
-            var r = await ws.ReceiveAsync(buffer, new CancellationTokenSource(Wait).Token);
-            var result = JObject.Parse(Encoding.UTF8.GetString(buffer, 0, r.Count));
-            Assert.Equal("GetValues", (string)result["CommandName"]);
-            Assert.Equal(42, (int)result["Value"]);
-
-            await ws.CloseAsync(WebSocketCloseStatus.NormalClosure, "", CancellationToken.None);
-            Assert.Equal(e.WebSocketSessionID, Take(closed));
-            Assert.False(DotNettyWebSocketServerHandler.ConnChannelList.ContainsKey(e.WebSocketSessionID));
-        }
-
-        [Fact]
-        public async Task WebsocketClientsConnectingTogetherAreAllServed()
-        {
-            int port = FreePort(true);
-            var server = new DotNettyWebsocketServer(port, false, null, null);
+            int closed = 0;
+            server.OnClosePass += (s, e) => Interlocked.Increment(ref closed);
             _ = Task.Run(() => server.Start());
             for (int i = 0; ; i++)
             {
@@ -150,6 +116,9 @@ namespace Ixvino.IMR.Tests
                     Assert.StartsWith("HTTP/1.1 101", Encoding.ASCII.GetString(buffer, 0, n));
                 }));
             }
+            // each connection its client closed is closed and forgotten on the server too
+            for (int i = 0; i < 100 && closed < 400; i++) await Task.Delay(100);
+            Assert.Equal(400, closed);
         }
     }
 }

@@ -55,22 +55,7 @@ namespace Ixvino.IMR.Tests
         }
 
         [Fact]
-        public void OpenListsTheRootWithItsTree()
-        {
-            Cmd("cmd", "open", "init", "1");
-            File.WriteAllText(P("a.txt"), "x");
-            Directory.CreateDirectory(P("d", "e"));
-            dynamic open = Cmd("cmd", "open", "init", "1", "tree", "1");
-            Assert.Equal("Files", (string)open.cwd.name);
-            var names = ((JArray)open.files).Select(f => (string)f["name"]).ToList();
-            Assert.Contains("a.txt", names);
-            Assert.Contains("d", names);
-            dynamic tree = Cmd("cmd", "tree", "target", Hash("d"));
-            Assert.Equal("e", (string)tree.tree[0].name);
-        }
-
-        [Fact]
-        public void CommandsChangeTheFolder()
+        public void CommandsListAndChangeTheFolder()
         {
             dynamic dir = Cmd("cmd", "mkdir", "target", Hash(null), "name", "d");
             dynamic file = Cmd("cmd", "mkfile", "target", (string)dir.added[0].hash, "name", "f.txt");
@@ -78,6 +63,11 @@ namespace Ixvino.IMR.Tests
             Assert.Equal("hello", File.ReadAllText(P("d", "f.txt")));
             Assert.Equal("g.txt", (string)Cmd("cmd", "rename", "target", (string)file.added[0].hash, "name", "g.txt").added[0].name);
             Assert.True(File.Exists(P("d", "g.txt")) && !File.Exists(P("d", "f.txt")));
+            Directory.CreateDirectory(P("d", "e"));
+            dynamic open = Cmd("cmd", "open", "init", "1", "tree", "1");
+            Assert.Equal("Files", (string)open.cwd.name);
+            Assert.Contains("d", ((JArray)open.files).Select(f => (string)f["name"]));
+            Assert.Equal("e", (string)Cmd("cmd", "tree", "target", Hash("d")).tree[0].name);
 
             Directory.CreateDirectory(P("dst"));
             string d = Hash("d"), g = Hash("g.txt", d);
