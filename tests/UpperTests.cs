@@ -149,6 +149,9 @@ namespace Ixvino.IMR.Tests
             ArchiveFixture.CopyRun(cloud, f.CloudPort);
             WebApiTests.MakeData(Path.Combine(cloud, "data.sqlite"), "INSERT INTO KR_UPPER_ENTITY (PK, PK_UPPER, PK_COMPANY, PK_PROJECT, SUPPERCODE, SUPPERMODEL, SUPPERNAME, NPRICE, DBUYTIME, SUPPERSTATUS, SVERSION, SINPUTTIME, DR) " +
                 "SELECT $0, PK_UPPER, PK_COMPANY, PK_PROJECT, SUPPERCODE, SUPPERMODEL, SUPPERNAME, NPRICE, DBUYTIME, SUPPERSTATUS, '1.1.0', SINPUTTIME, DR FROM KR_UPPER_ENTITY", f.Pk.ToString().ToUpper());
+            // the unit's own data.sqlite is the web API tests' too: it is put back afterwards
+            string local = Path.Combine(AppContext.BaseDirectory, "data.sqlite");
+            File.Copy(local, local + ".before", true);
             var core = ArchiveFixture.StartCore(cloud, "data.sqlite", UpperFixture.FreePort(true));
             try
             {
@@ -167,7 +170,7 @@ namespace Ixvino.IMR.Tests
 
                 var ok = f.Ask(MessageTypeEnum.Deploy, "ws-deploy", Encoding.UTF8.GetBytes("[\"DATA\"]"), session);
                 Assert.True("success" == (string)Body(ok)["Result"], Body(ok).ToString());
-                using (var db = new UpperDbContext(Path.Combine(AppContext.BaseDirectory, "data.sqlite")))
+                using (var db = new UpperDbContext(local))
                     Assert.Equal("1.2.0", db.KR_UPPER_ENTITY.Single(row => row.PK == f.Pk).SVERSION);
                 Assert.Equal(2, UpperStatusMessage.Instance.MainVersion);
             }
@@ -176,6 +179,8 @@ namespace Ixvino.IMR.Tests
                 core.Kill(true);
                 core.WaitForExit();
                 Directory.Delete(cloud, true);
+                Microsoft.Data.Sqlite.SqliteConnection.ClearAllPools();
+                File.Move(local + ".before", local, true);
             }
         }
 
