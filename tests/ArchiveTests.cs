@@ -12,7 +12,6 @@ using Ixvino.IMR.Core;
 using Ixvino.IMR.Model.Message;
 using Ixvino.IMR.Protocol;
 using Ixvino.IMR.Stubs;
-using Microsoft.Data.Sqlite;
 using MongoDB.Bson;
 using MongoDB.Driver;
 using MySql.Data.MySqlClient;
@@ -51,30 +50,17 @@ namespace Ixvino.IMR.Tests
             Sql("insert into `" + yesterdaytable + "` values (@t, 11)", Yesterday);
 
             CopyRun(Dir, null);
-            using (var conn = new SqliteConnection("Data Source=" + Path.Combine(Dir, "archive.sqlite")))
-            {
-                conn.Open();
-                var cmd = conn.CreateCommand();
-                cmd.CommandText = File.ReadAllText(Path.Combine(Dir, "data.sqlite.sql")) + @"
+            WebApiTests.Exec(Path.Combine(Dir, "archive.sqlite"), File.ReadAllText(Path.Combine(Dir, "data.sqlite.sql")) + @"
 INSERT INTO KR_DB (PK, PK_COMPANY, SDBNAME, STYPE, SCONNSTR, SMEMO, SINPUTTIME, DR) VALUES
-('33333333-0000-0000-0000-000000000001', '00000000-0000-0000-0000-000000000000', 'mongo', 3, $mongo, 'imr', '2026-01-01 00:00:00', 0),
-('33333333-0000-0000-0000-000000000002', '00000000-0000-0000-0000-000000000000', 'maria', 1, $maria, NULL, '2026-01-01 00:00:00', 0);
-INSERT INTO KR_VARIABLE (PK, PK_UPPER_ENTITY, PK_FOLDER, SVARTYPE, SVARCATEGORY, SVARCODE, SFORMULA, BISARCHIVE, PK_DB, IARCHIVEPERIOD_VALUE, SARCHIVEPERIOD_TYPE, SARCHIVEMODE, SALARM, SRELIEVE, IUPDATEPERIOD, SINPUTTIME, DR) VALUES
-('11111111-0000-0000-0000-000000000001', '00000000-0000-0000-0000-000000000000', '22222222-0000-0000-0000-000000000001', 9, 2, 'V1', NULL, 1, NULL, 1, 0, 0, NULL, NULL, 0, '2026-01-01 00:00:00', 0),
-('11111111-0000-0000-0000-000000000002', '00000000-0000-0000-0000-000000000000', '22222222-0000-0000-0000-000000000001', 6, 2, 'VB', NULL, 1, NULL, 1, 0, 0, NULL, NULL, 0, '2026-01-01 00:00:00', 0),
-('11111111-0000-0000-0000-000000000003', '00000000-0000-0000-0000-000000000000', '22222222-0000-0000-0000-000000000001', 9, 2, 'VM', NULL, 1, NULL, 1, 1, 0, NULL, NULL, 0, '2026-01-01 00:00:00', 0),
-('11111111-0000-0000-0000-000000000005', '00000000-0000-0000-0000-000000000000', '22222222-0000-0000-0000-000000000002', 9, 2, 'VS', NULL, 0, '33333333-0000-0000-0000-000000000002', 1, 0, 0, NULL, NULL, 0, '2026-01-01 00:00:00', 0),
-('11111111-0000-0000-0000-000000000006', '00000000-0000-0000-0000-000000000000', '22222222-0000-0000-0000-000000000002', 9, 2, 'VG', NULL, 0, '33333333-0000-0000-0000-000000000001', 1, 0, 0, NULL, NULL, 0, '2026-01-01 00:00:00', 0),
-('11111111-0000-0000-0000-000000000007', '00000000-0000-0000-0000-000000000000', NULL, 6, 3, 'A1', 'V1 > 50', 0, NULL, NULL, 0, 0, 'hot', 'cool', 0, '2026-01-01 00:00:00', 0),
-('11111111-0000-0000-0000-000000000008', '00000000-0000-0000-0000-000000000000', NULL, 6, 3, 'AS', 'V1 > 50', 0, '33333333-0000-0000-0000-000000000002', NULL, 0, 0, 'hot', 'cool', 0, '2026-01-01 00:00:00', 0),
-('11111111-0000-0000-0000-000000000009', '00000000-0000-0000-0000-000000000000', NULL, 6, 3, 'AG', 'V1 > 50', 0, '33333333-0000-0000-0000-000000000001', NULL, 0, 0, 'hot', 'cool', 0, '2026-01-01 00:00:00', 0),
-('11111111-0000-0000-0000-000000000010', '00000000-0000-0000-0000-000000000000', NULL, 6, 3, 'A2', NULL, 0, NULL, NULL, 0, 0, 'hot', 'cool', 0, '2026-01-01 00:00:00', 0),
-('11111111-0000-0000-0000-000000000011', '00000000-0000-0000-0000-000000000000', NULL, 6, 3, 'AL', 'LinearCalc(V1,2,0,0) > 100', 0, NULL, NULL, 0, 0, 'hot', 'cool', 0, '2026-01-01 00:00:00', 0);";
-                cmd.Parameters.AddWithValue("$mongo", "mongodb://127.0.0.1:" + Mongo.Port);
-                cmd.Parameters.AddWithValue("$maria", MariaDb);
-                cmd.ExecuteNonQuery();
-            }
-            SqliteConnection.ClearAllPools();
+('33333333-0000-0000-0000-000000000001', '00000000-0000-0000-0000-000000000000', 'mongo', 3, $0, 'imr', '2026-01-01 00:00:00', 0),
+('33333333-0000-0000-0000-000000000002', '00000000-0000-0000-0000-000000000000', 'maria', 1, $1, NULL, '2026-01-01 00:00:00', 0);
+INSERT INTO KR_VARIABLE (PK, PK_UPPER_ENTITY, PK_FOLDER, SVARTYPE, SVARCATEGORY, SVARCODE, SFORMULA, BISARCHIVE, PK_DB, IARCHIVEPERIOD_VALUE, SARCHIVEPERIOD_TYPE, SARCHIVEMODE, SALARM, SRELIEVE, IUPDATEPERIOD, SINPUTTIME, DR)
+SELECT '11111111-0000-0000-0000-0000000000' || column1, '00000000-0000-0000-0000-000000000000', '22222222-0000-0000-0000-00000000000' || column2, column3, column4, column5, column6, column7,
+'33333333-0000-0000-0000-00000000000' || column8, column9, column10, 0, 'hot', 'cool', 0, '2026-01-01 00:00:00', 0 FROM (VALUES
+('01', 1, 9, 2, 'V1', NULL, 1, NULL, 1, 0), ('02', 1, 6, 2, 'VB', NULL, 1, NULL, 1, 0), ('03', 1, 9, 2, 'VM', NULL, 1, NULL, 1, 1),
+('05', 2, 9, 2, 'VS', NULL, 0, 2, 1, 0), ('06', 2, 9, 2, 'VG', NULL, 0, 1, 1, 0), ('07', NULL, 6, 3, 'A1', 'V1 > 50', 0, NULL, NULL, 0),
+('08', NULL, 6, 3, 'AS', 'V1 > 50', 0, 2, NULL, 0), ('09', NULL, 6, 3, 'AG', 'V1 > 50', 0, 1, NULL, 0), ('10', NULL, 6, 3, 'A2', NULL, 0, NULL, NULL, 0),
+('11', NULL, 6, 3, 'AL', 'LinearCalc(V1,2,0,0) > 100', 0, NULL, NULL, 0));", "mongodb://127.0.0.1:" + Mongo.Port, MariaDb);
 
             WsPort = UpperFixture.FreePort(true);
             core = StartCore(Dir, "archive.sqlite", WsPort);
@@ -109,7 +95,7 @@ INSERT INTO KR_VARIABLE (PK, PK_UPPER_ENTITY, PK_FOLDER, SVARTYPE, SVARCATEGORY,
             core.ErrorDataReceived += (s, e) => { };
             core.BeginOutputReadLine();
             core.BeginErrorReadLine();
-            Until(() => { try { new TcpClient("127.0.0.1", wsport).Dispose(); return true; } catch (SocketException) { return false; } }, 60);
+            Until(() => Listening(wsport), 60);
             return core;
         }
 
@@ -141,10 +127,19 @@ INSERT INTO KR_VARIABLE (PK, PK_UPPER_ENTITY, PK_FOLDER, SVARTYPE, SVARCATEGORY,
             return answer;
         }
 
-        public static void Until(Func<bool> done, int seconds = 15)
+        /// <summary>Whether <paramref name="done"/> holds within the seconds, asked every 100 ms.</summary>
+        public static bool Until(Func<bool> done, int seconds = 15)
         {
-            for (var end = DateTime.Now.AddSeconds(seconds); !done() && DateTime.Now < end;)
-                Thread.Sleep(250);
+            for (var end = DateTime.Now.AddSeconds(seconds); !done(); Thread.Sleep(100))
+                if (DateTime.Now > end)
+                    return false;
+            return true;
+        }
+
+        public static bool Listening(int port)
+        {
+            try { new TcpClient("127.0.0.1", port).Dispose(); return true; }
+            catch (SocketException) { return false; }
         }
 
         public void Dispose()

@@ -15,7 +15,6 @@ using Ixvino.IMR.Model;
 using Ixvino.IMR.Model.Message;
 using Ixvino.IMR.Protocol;
 using Ixvino.IMR.Socket;
-using Microsoft.Data.Sqlite;
 using Newtonsoft.Json;
 using Newtonsoft.Json.Linq;
 using Xunit;
@@ -36,24 +35,14 @@ namespace Ixvino.IMR.Tests
 
         public CoreFixture()
         {
-            var db = Db;
-            using (var conn = new SqliteConnection("Data Source=" + db))
-            {
-                conn.Open();
-                var cmd = conn.CreateCommand();
-                cmd.CommandText = File.ReadAllText(Path.Combine(AppContext.BaseDirectory, "data.sqlite.sql")) + @"
+            WebApiTests.Exec(Db, File.ReadAllText(Path.Combine(AppContext.BaseDirectory, "data.sqlite.sql")) + @"
 INSERT INTO KR_VARIABLE (PK, PK_UPPER_ENTITY, SVARTYPE, SVARCATEGORY, SVARCODE, SFORMULA, BISARCHIVE, SARCHIVEPERIOD_TYPE, SARCHIVEMODE, SALARM, SRELIEVE, IUPDATEPERIOD, SINPUTTIME, DR) VALUES
 ('11111111-0000-0000-0000-000000000001', '00000000-0000-0000-0000-000000000000', 9, 2, 'T1', NULL, 0, 0, 0, NULL, NULL, 0, '2026-01-01 00:00:00', 0),
 ('11111111-0000-0000-0000-000000000003', '00000000-0000-0000-0000-000000000000', 9, 2, 'T2', NULL, 0, 0, 0, NULL, NULL, 0, '2026-01-01 00:00:00', 0),
 ('11111111-0000-0000-0000-000000000002', '00000000-0000-0000-0000-000000000000', 6, 3, 'A1', 'T1 > 50', 0, 0, 0, 'hot', 'cool', 0, '2026-01-01 00:00:00', 0);
 INSERT INTO KR_DB (PK, PK_COMPANY, SDBNAME, STYPE, SCONNSTR, SINPUTTIME, DR) VALUES
-('33333333-0000-0000-0000-000000000001', '00000000-0000-0000-0000-000000000000', 'local', 2, $db, '2026-01-01 00:00:00', 0),
-('33333333-0000-0000-0000-000000000002', '00000000-0000-0000-0000-000000000000', 'closed', 1, 'Server=127.0.0.1;Port=' || $port || ';Connect Timeout=2', '2026-01-01 00:00:00', 0);";
-                cmd.Parameters.AddWithValue("$db", db);
-                cmd.Parameters.AddWithValue("$port", FreePort(true));
-                cmd.ExecuteNonQuery();
-            }
-            SqliteConnection.ClearAllPools();
+('33333333-0000-0000-0000-000000000001', '00000000-0000-0000-0000-000000000000', 'local', 2, $0, '2026-01-01 00:00:00', 0),
+('33333333-0000-0000-0000-000000000002', '00000000-0000-0000-0000-000000000000', 'closed', 1, 'Server=127.0.0.1;Port=' || $1 || ';Connect Timeout=2', '2026-01-01 00:00:00', 0);", Db, FreePort(true));
 
             var configfile = Path.Combine(AppContext.BaseDirectory, "config.json");
             var config = JObject.Parse(File.ReadAllText(configfile));
@@ -64,7 +53,7 @@ INSERT INTO KR_DB (PK, PK_COMPANY, SDBNAME, STYPE, SCONNSTR, SINPUTTIME, DR) VAL
 
             Server.UpperPort = ((IPEndPoint)Upper.Client.LocalEndPoint).Port;
             Server.LogPort = ((IPEndPoint)Log.Client.LocalEndPoint).Port;
-            new Server().Start(new[] { db, WsPort.ToString(), Environment.ProcessId.ToString() });
+            new Server().Start(new[] { Db, WsPort.ToString(), Environment.ProcessId.ToString() });
         }
 
 
@@ -223,30 +212,21 @@ INSERT INTO KR_DB (PK, PK_COMPANY, SDBNAME, STYPE, SCONNSTR, SINPUTTIME, DR) VAL
             var packet = new UdpPacket(1, 1, 1, message, message.Length).ToArray();
             await core.Upper.SendAsync(packet, packet.Length, live.RemoteEndPoint);
 
-            for (int i = 0; i < 40 && !Equals(Server.alldata["T2"].Value, 12); i++)
-                Thread.Sleep(100);
+            ArchiveFixture.Until(() => Equals(Server.alldata["T2"].Value, 12), 4);
             Assert.Equal(12, Server.alldata["T2"].Value);
         }
 
         [Fact]
         public async Task EndInitFromTheUpperReloadsTheConfiguration()
         {
-            using (var conn = new SqliteConnection("Data Source=" + core.Db))
-            {
-                conn.Open();
-                var cmd = conn.CreateCommand();
-                cmd.CommandText = "INSERT INTO KR_VARIABLE (PK, PK_UPPER_ENTITY, SVARTYPE, SVARCATEGORY, SVARCODE, BISARCHIVE, SARCHIVEPERIOD_TYPE, SARCHIVEMODE, SINPUTTIME, DR) " +
-                    "VALUES ('11111111-0000-0000-0000-000000000004', '00000000-0000-0000-0000-000000000000', 9, 2, 'T4', 0, 0, 0, '2026-01-01 00:00:00', 0)";
-                cmd.ExecuteNonQuery();
-            }
-            SqliteConnection.ClearAllPools();
+            WebApiTests.Exec(core.Db, "INSERT INTO KR_VARIABLE (PK, PK_UPPER_ENTITY, SVARTYPE, SVARCATEGORY, SVARCODE, BISARCHIVE, SARCHIVEPERIOD_TYPE, SARCHIVEMODE, SINPUTTIME, DR) " +
+                "VALUES ('11111111-0000-0000-0000-000000000004', '00000000-0000-0000-0000-000000000000', 9, 2, 'T4', 0, 0, 0, '2026-01-01 00:00:00', 0)");
             var live = await core.Upper.ReceiveAsync(new CancellationTokenSource(TimeSpan.FromSeconds(12)).Token);
             var message = new UpperMessage { MessageType = MessageTypeEnum.End, MessageBody = Encoding.Default.GetBytes("init") }.ToBinary();
             var packet = new UdpPacket(2, 1, 1, message, message.Length).ToArray();
             await core.Upper.SendAsync(packet, packet.Length, live.RemoteEndPoint);
 
-            for (int i = 0; i < 50 && !(Server.alldata.TryGetValue("T4", out var t4) && t4.Quality == ReturnQualityEnum.OK); i++)
-                Thread.Sleep(100);
+            ArchiveFixture.Until(() => Server.alldata.TryGetValue("T4", out var t4) && t4.Quality == ReturnQualityEnum.OK, 5);
             Assert.Equal(ReturnQualityEnum.OK, Server.alldata["T4"].Quality);
         }
 

@@ -4,8 +4,6 @@ using System.Collections.Generic;
 using System.Diagnostics;
 using System.IO;
 using System.Linq;
-using System.Net;
-using System.Net.Sockets;
 using System.Threading;
 using Ixvino.IMR.DataService;
 using Ixvino.IMR.Protocol;
@@ -37,15 +35,7 @@ namespace Ixvino.IMR.Tests
             return cts;
         }
 
-        static void WaitFor(Func<bool> condition)
-        {
-            var sw = Stopwatch.StartNew();
-            while (!condition())
-            {
-                Assert.True(sw.Elapsed < TimeSpan.FromSeconds(15), "timed out");
-                Thread.Sleep(20);
-            }
-        }
+        static void WaitFor(Func<bool> condition) => Assert.True(ArchiveFixture.Until(condition), "timed out");
 
         static int[] Words(byte[] bigEndian) => Enumerable.Range(0, bigEndian.Length / 2).Select(i => bigEndian[2 * i] << 8 | bigEndian[2 * i + 1]).ToArray();
         static byte[] Be(float v) { var b = new byte[4]; BinaryPrimitives.WriteSingleBigEndian(b, v); return b; }
@@ -188,7 +178,7 @@ namespace Ixvino.IMR.Tests
             var cts = Start(protocol, Eth(port, TranMode.TCPSERVER, dev));
             try
             {
-                WaitFor(() => { try { using var c = new TcpClient("127.0.0.1", port); return true; } catch (SocketException) { return false; } });
+                WaitFor(() => ArchiveFixture.Listening(port));
                 slave.DialIn("127.0.0.1", port, "DTU7", cts.Token);
                 WaitFor(() => dev.Datas.All(p => p.Quality == ReturnQualityEnum.GOOD));
                 Assert.Equal(new object[] { true, true, (ushort)77 }, dev.Datas.Select(p => p.Value));

@@ -12,6 +12,7 @@ using System.Threading;
 using Ixvino.IMR.Protocol;
 using Ixvino.IMR.Protocol.Connnection.Config;
 using Xunit;
+using static Ixvino.IMR.Tests.ArchiveFixture;
 
 namespace Ixvino.IMR.Tests
 {
@@ -28,7 +29,7 @@ namespace Ixvino.IMR.Tests
                 A = "/tmp/imr-pty-" + id + "-a";
                 B = "/tmp/imr-pty-" + id + "-b";
                 socat = Process.Start("socat", $"pty,raw,echo=0,link={A} pty,raw,echo=0,link={B}");
-                for (var i = 0; i < 50 && !(File.Exists(A) && File.Exists(B)); i++) Thread.Sleep(100);
+                Until(() => File.Exists(A) && File.Exists(B), 5);
             }
             public SerialPort OpenB()
             {
@@ -42,13 +43,6 @@ namespace Ixvino.IMR.Tests
         static void Start(IProtocol protocol, Channel channel, CancellationTokenSource cts) =>
             new Thread(() => protocol.Run(channel, cts)) { IsBackground = true }.Start();
 
-        static bool WaitFor(Func<bool> cond, int ms = 8000)
-        {
-            var sw = Stopwatch.StartNew();
-            while (!cond() && sw.ElapsedMilliseconds < ms) Thread.Sleep(50);
-            return cond();
-        }
-
         [Fact]
         public void AlarmLightWritesThePlayTrackFrameForTheTagToItsPort()
         {
@@ -58,7 +52,7 @@ namespace Ixvino.IMR.Tests
             var channel = new AlarmLightSerialChannel { SCOMMNO = pty.A, NBAUD = 9600, NDATABITS = 8, NSTOPBITS = StopBitsEnum.One };
             var cts = new CancellationTokenSource();
             Start(protocol, channel, cts);
-            Assert.True(WaitFor(() => protocol.Channel != null));
+            Assert.True(Until(() => protocol.Channel != null));
 
             protocol.AsyncWriteValue(new[] { "hall.sound3" }, new object[] { true }, null);
             var frame = new byte[8];
@@ -99,7 +93,7 @@ namespace Ixvino.IMR.Tests
             var cts = new CancellationTokenSource();
             Start(protocol, channel, cts);
 
-            Assert.True(WaitFor(() => alived >= 3));
+            Assert.True(Until(() => alived >= 3));
             cts.Cancel();
             Assert.Equal("T1", queries.First());
             Assert.Equal(new[] { "1.5\r\n", "2.5\r\n" }, changed.Take(2));
@@ -115,7 +109,7 @@ namespace Ixvino.IMR.Tests
             var dev = new LongTengDevice { longTengReadFunctionCode = LongTengReadFunctionCodeEnum.主动 };
             channel.Devices.Add(dev);
             Start(protocol, channel, new CancellationTokenSource());
-            Assert.True(WaitFor(() => dev.StateCode == DeviceStateCode.通讯异常));
+            Assert.True(Until(() => dev.StateCode == DeviceStateCode.通讯异常));
         }
 
         [Fact]
@@ -132,7 +126,7 @@ namespace Ixvino.IMR.Tests
             var cts = new CancellationTokenSource();
             protocol.Run(channel, cts);
 
-            Assert.True(WaitFor(() => Equals(dev.Datas[0].Value, true)));
+            Assert.True(Until(() => Equals(dev.Datas[0].Value, true)));
             Assert.Equal(ReturnQualityEnum.GOOD, dev.Datas[0].Quality);
             Assert.Null(dev.Datas[1].Value);
             Assert.Contains(protocol.GetValue(), d => d.FullName == "PING_LOCAL" && Equals(d.Value, true));
@@ -161,7 +155,7 @@ namespace Ixvino.IMR.Tests
             protocol.WriteComplete += d => written.Enqueue(d.FullName);
             var cts = new CancellationTokenSource();
             Start(protocol, channel, cts);
-            Assert.True(WaitFor(() => protocol.GetValue()?.Length == 1));
+            Assert.True(Until(() => protocol.GetValue()?.Length == 1));
 
             protocol.AsyncWriteValue(new[] { "SELF_A", "NOT_MINE" }, new object[] { 42, 7 }, null);
             Assert.Equal(new[] { "SELF_A" }, written);

@@ -3,10 +3,8 @@ using System.Collections.Generic;
 using System.Collections.Specialized;
 using System.IO;
 using System.Linq;
-using System.Net;
 using System.Net.Sockets;
 using System.Text;
-using System.Threading;
 using Ixvino.IMR.Core;
 using Ixvino.IMR.Model.Message;
 using Ixvino.IMR.Protocol;
@@ -17,6 +15,8 @@ using Quartz.Impl;
 using Quartz.Impl.Matchers;
 using Xunit;
 using static Ixvino.IMR.Tests.UpperFixture;
+using static Ixvino.IMR.Tests.WebApiTests;
+using static Ixvino.IMR.Tests.ArchiveFixture;
 
 namespace Ixvino.IMR.Tests
 {
@@ -38,21 +38,6 @@ namespace Ixvino.IMR.Tests
             return file;
         }
 
-        /// <summary>Runs <paramref name="sql"/> with its values as $0, $1, ...</summary>
-        static void Exec(string file, string sql, params object[] values)
-        {
-            using (var conn = new SqliteConnection("Data Source=" + file))
-            {
-                conn.Open();
-                var cmd = conn.CreateCommand();
-                cmd.CommandText = sql;
-                for (int i = 0; i < values.Length; i++)
-                    cmd.Parameters.AddWithValue("$" + i, values[i] ?? DBNull.Value);
-                cmd.ExecuteNonQuery();
-            }
-            SqliteConnection.ClearAllPools();
-        }
-
         /// <summary>A KR_PROG row (with its KR_PROG_CODE when there is a body); period: type, minute, second, hour, day, week, delay.</summary>
         static void Prog(string db, int n, string code, int stype, string body, params object[] period)
         {
@@ -66,14 +51,6 @@ namespace Ixvino.IMR.Tests
         static void Db(string db, int n, string name, int stype, string connstr) =>
             Exec(db, "INSERT INTO KR_DB (PK, PK_COMPANY, SDBNAME, STYPE, SCONNSTR, SINPUTTIME, DR) VALUES ($0, $1, $2, $3, $4, '2026-01-01', 0)",
                 "33330000-0000-0000-0000-00000000000" + n, Upper, name, stype, connstr);
-
-        static bool WaitFor(Func<bool> done, int seconds = 10)
-        {
-            for (var end = DateTime.Now.AddSeconds(seconds); DateTime.Now < end; Thread.Sleep(100))
-                if (done())
-                    return true;
-            return false;
-        }
 
         /// <summary>The scheduler SchedulerCenter made (looked up by its name, QuartzScheduler).</summary>
         static IScheduler Quartz() => new StdSchedulerFactory(new NameValueCollection()).GetScheduler().Result;
@@ -104,7 +81,7 @@ namespace Ixvino.IMR.Tests
                 Console.SetOut(console);
             }
 
-            Assert.True(WaitFor(() => Equals(Server.alldata["S2"].Value, 40)));
+            Assert.True(Until(() => Equals(Server.alldata["S2"].Value, 40)));
             Assert.Contains("error CS0029", output.ToString());
             Assert.False(Quartz().CheckExists(new JobKey("badS", "Script")).Result);
             var cron = (ICronTrigger)Quartz().GetTrigger(new TriggerKey("hourlyS", "Script")).Result;
@@ -114,7 +91,7 @@ namespace Ixvino.IMR.Tests
             Exec(db, "UPDATE KR_PROG_CODE SET SCODE = $0 WHERE PK = '22220000-0000-0000-0000-000000000001';" +
                 "UPDATE KR_PROG SET SPROGCODE = 'copyS1b' WHERE SPROGCODE = 'copyS1'; UPDATE KR_PROG SET DR = 1 WHERE SPROGCODE = 'hourlyS'", string.Format(copy, 100));
             scheduler.ReStartScriptJob();
-            Assert.True(WaitFor(() => Equals(Server.alldata["S2"].Value, 400)));
+            Assert.True(Until(() => Equals(Server.alldata["S2"].Value, 400)));
             Assert.Equal(new[] { "copyS1b" }, Quartz().GetJobKeys(GroupMatcher<JobKey>.GroupEquals("Script")).Result.Select(k => k.Name));
         }
 
@@ -159,8 +136,8 @@ namespace Ixvino.IMR.Tests
                 }
             }
 
-            Assert.True(WaitFor(() => Convert.ToInt32(MySql($"SELECT COUNT(*) FROM {table}")) == 1));
-            Assert.True(WaitFor(() => Count(sqlite, table) == 2));
+            Assert.True(Until(() => Convert.ToInt32(MySql($"SELECT COUNT(*) FROM {table}")) == 1));
+            Assert.True(Until(() => Count(sqlite, table) == 2));
             MySql($"DROP TABLE {table}");
         }
 

@@ -97,11 +97,7 @@ namespace Ixvino.IMR.Tests
             int closed = 0;
             server.OnClosePass += (s, e) => Interlocked.Increment(ref closed);
             _ = Task.Run(() => server.Start());
-            for (int i = 0; ; i++)
-            {
-                try { using var probe = new TcpClient("127.0.0.1", port); break; }
-                catch (SocketException) when (i < 50) { await Task.Delay(100); }
-            }
+            ArchiveFixture.Until(() => ArchiveFixture.Listening(port));
             // rounds of 16 raw connections that open together; each must get its handshake answered
             for (int round = 0; round < 25; round++)
             {
@@ -117,7 +113,7 @@ namespace Ixvino.IMR.Tests
                 }));
             }
             // each connection its client closed is closed and forgotten on the server too
-            for (int i = 0; i < 100 && closed < 400; i++) await Task.Delay(100);
+            ArchiveFixture.Until(() => closed == 400);
             Assert.Equal(400, closed);
         }
     }

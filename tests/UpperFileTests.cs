@@ -21,11 +21,9 @@ namespace Ixvino.IMR.Tests
 
         public UpperFileTests()
         {
-            string cfg = Path.Combine(AppContext.BaseDirectory, "config.json");
-            if (!File.Exists(cfg)) File.WriteAllText(cfg, "{\"appsettings\":{\"skyDrivepath\":\"sky\"}}");
             Manage.Server.spath = AppContext.BaseDirectory;
             Manage.Server.url = "http://localhost:5000/";
-            rootDir = Path.GetFullPath(Path.Combine((string)JObject.Parse(File.ReadAllText(cfg))["appsettings"]["skyDrivepath"], "Files", folder));
+            rootDir = Path.GetFullPath(Path.Combine((string)JObject.Parse(File.ReadAllText(Path.Combine(AppContext.BaseDirectory, "config.json")))["appsettings"]["skyDrivepath"], "Files", folder));
         }
 
         static IMRController Controller(HttpContext ctx) => new IMRController { ControllerContext = new ControllerContext { HttpContext = ctx } };

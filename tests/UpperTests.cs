@@ -40,24 +40,19 @@ namespace Ixvino.IMR.Tests
         {
             string dir = AppContext.BaseDirectory;
             Directory.SetCurrentDirectory(WebApiTests.Dir); // with data.sqlite of the schema and seed, before this unit is added
-            string settings = Path.Combine(Directory.GetCurrentDirectory(), "appsettings.json");
-            if (!File.Exists(settings)) File.WriteAllText(settings, "{\"sessionstorge_redis_server\":\"127.0.0.1:6379\",\"heartbeat_database_number\":9}");
-            RedisDb = (int)JObject.Parse(File.ReadAllText(settings))["heartbeat_database_number"];
+            RedisDb = (int)JObject.Parse(File.ReadAllText("appsettings.json"))["heartbeat_database_number"];
             using (var db = new UpperDbContext(Path.Combine(dir, "data.sqlite")))
             {
                 db.KR_UPPER_ENTITY.Add(new KR_UPPER_ENTITY { PK = Pk, SVERSION = "1.1.0", SUPPERSTATUS = KR_UPPER_ENTITY_STATUS.待激活 });
                 db.SaveChanges();
             }
             int udp = FreePort(false);
+            // config.json of 030 with this unit and its servers on free loopback ports
             string cfgpath = Path.Combine(dir, "config.json");
-            var cfg = File.Exists(cfgpath) ? JObject.Parse(File.ReadAllText(cfgpath)) : new JObject();
-            foreach (var kv in new (string, JToken)[] { ("RuntimeGUID", Pk.ToString()), ("heartbeatserverip", "127.0.0.1"), ("heartbeatserverport", udp.ToString()),
-                ("cloudserver", $"http://127.0.0.1:{CloudPort}"), ("commandserverip", "127.0.0.1"), ("commandserverport", FreePort(false).ToString()), ("showsubwindow", false),
-                ("websocketport", FreePort(true).ToString()), ("dataproject", "KR_PROJECT,KR_COMPANY,KR_UPPER,KR_UPPER_ENTITY,KR_FOLDER"), ("datapage", "KR_PAGE,KR_PAGE_CONTENT,KR_PAGE_EVENT,KR_WIDGET"),
-                ("datapower", "KR_POWER,KR_ROLE,KR_ROLE_POWER,KR_USER,KR_USER_ROLE,KR_USER_PROJECT,KR_DEPARTMENT"), ("dataprotocol", "KR_PROTOCOL,KR_PROTOCOL_CONFIG,KR_CHANNEL,KR_DEVICE,KR_VARIABLE"),
-                ("databaseinfo", "KR_DB"), ("dataprogram", "KR_PROG,KR_PROG_CODE"), ("toUpdateTable", "KR_UPPER_ENTITY") })
-                cfg[kv.Item1] = kv.Item2;
-            if (cfg["appsettings"] == null) cfg["appsettings"] = JObject.Parse("{\"skyDrivepath\":\"sky\"}");
+            var cfg = JObject.Parse(File.ReadAllText(cfgpath));
+            foreach (var kv in new (string, object)[] { ("RuntimeGUID", Pk), ("heartbeatserverport", udp), ("cloudserver", $"http://127.0.0.1:{CloudPort}"),
+                ("commandserverport", FreePort(false)), ("websocketport", FreePort(true)) })
+                cfg[kv.Item1] = kv.Item2.ToString();
             File.WriteAllText(cfgpath, cfg.ToString());
 
             Platform = new DotNettyServer(udp, "127.0.0.1:6379", RedisDb);

@@ -24,21 +24,26 @@ namespace Ixvino.IMR.Tests
         internal static string MakeData(string file, string sql = null, params object[] values)
         {
             File.Delete(file);
+            foreach (var name in new[] { "data.sqlite.sql", "seed.sql" })
+                Exec(file, File.ReadAllText(Path.Combine(AppContext.BaseDirectory, name)));
+            if (sql != null)
+                Exec(file, sql, values);
+            return Path.GetDirectoryName(file);
+        }
+
+        /// <summary>Runs <paramref name="sql"/> on the SQLite file with its values as $0, $1, ...</summary>
+        internal static void Exec(string file, string sql, params object[] values)
+        {
             using (var conn = new SqliteConnection("Data Source=" + file))
             {
                 conn.Open();
-                foreach (string text in new[] { File.ReadAllText(Path.Combine(AppContext.BaseDirectory, "data.sqlite.sql")), File.ReadAllText(Path.Combine(AppContext.BaseDirectory, "seed.sql")), sql })
-                {
-                    if (text == null) continue;
-                    var cmd = conn.CreateCommand();
-                    cmd.CommandText = text;
-                    for (int i = 0; i < values.Length; i++)
-                        cmd.Parameters.AddWithValue("$" + i, values[i]);
-                    cmd.ExecuteNonQuery();
-                }
+                var cmd = conn.CreateCommand();
+                cmd.CommandText = sql;
+                for (int i = 0; i < values.Length; i++)
+                    cmd.Parameters.AddWithValue("$" + i, values[i] ?? DBNull.Value);
+                cmd.ExecuteNonQuery();
             }
             SqliteConnection.ClearAllPools();
-            return Path.GetDirectoryName(file);
         }
 
         static IMRController Controller()
@@ -163,24 +168,9 @@ namespace Ixvino.IMR.Tests
         {
             var c = Controller();
             var pk = Guid.NewGuid().ToString().ToUpper();
-            using (var conn = new SqliteConnection("Data Source=" + Path.Combine(Dir, "data.sqlite")))
-            {
-                conn.Open();
-                var cmd = conn.CreateCommand();
-                cmd.CommandText = "INSERT INTO KR_DB (PK, PK_COMPANY, SDBNAME, STYPE, SCONNSTR, SINPUTTIME, DR) VALUES ($pk, $company, 'userdb', 2, '', '2026-01-01', 0)";
-                cmd.Parameters.AddWithValue("$pk", pk);
-                cmd.Parameters.AddWithValue("$company", Company.ToString().ToUpper());
-                cmd.ExecuteNonQuery();
-            }
+            Exec(Path.Combine(Dir, "data.sqlite"), "INSERT INTO KR_DB (PK, PK_COMPANY, SDBNAME, STYPE, SCONNSTR, SINPUTTIME, DR) VALUES ($0, $1, 'userdb', 2, '', '2026-01-01', 0)", pk, Company.ToString().ToUpper());
             Directory.CreateDirectory(Path.Combine(Dir, "database"));
-            using (var conn = new SqliteConnection("Data Source=" + Path.Combine(Dir, "database", pk.ToLower() + ".db")))
-            {
-                conn.Open();
-                var cmd = conn.CreateCommand();
-                cmd.CommandText = "CREATE TABLE t (a int, b text); INSERT INTO t VALUES (1, 'x'), (2, 'y')";
-                cmd.ExecuteNonQuery();
-            }
-            SqliteConnection.ClearAllPools();
+            Exec(Path.Combine(Dir, "database", pk.ToLower() + ".db"), "CREATE TABLE t (a int, b text); INSERT INTO t VALUES (1, 'x'), (2, 'y')");
             var rows = (IList)Call(c, Login(c, "admin"), "Database", "GetDataBySQL", new { sql = "select a, b from t where a > 1", sdbname = "USERDB" }).Value;
             Assert.Equal("y", (string)((dynamic)rows[0]).b);
         }
