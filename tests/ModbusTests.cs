@@ -35,6 +35,14 @@ namespace Ixvino.IMR.Tests
             return cts;
         }
 
+        /// <summary>A ModbusSlave listening on a free loopback port.</summary>
+        static ModbusSlave Slave(ModbusFraming framing, out int port)
+        {
+            var slave = new ModbusSlave();
+            slave.Listen(port = FreePort(true), framing);
+            return slave;
+        }
+
         static void WaitFor(Func<bool> condition) => Assert.True(ArchiveFixture.Until(condition), "timed out");
 
         static int[] Words(byte[] bigEndian) => Enumerable.Range(0, bigEndian.Length / 2).Select(i => bigEndian[2 * i] << 8 | bigEndian[2 * i + 1]).ToArray();
@@ -51,9 +59,7 @@ namespace Ixvino.IMR.Tests
         [Fact]
         public void TcpHoldingRegistersAreDecodedByTypeAndByteOrder()
         {
-            var slave = new ModbusSlave();
-            var port = FreePort(true);
-            slave.Listen(port, ModbusFraming.Tcp);
+            var slave = Slave(ModbusFraming.Tcp, out int port);
             slave.Set("40001", -1234 & 0xFFFF);
             slave.Set("40002", Words(BitConverter.GetBytes(-100000).Reverse().ToArray()));
             slave.Set("40004", Words(Be(12.5f)));
@@ -72,9 +78,7 @@ namespace Ixvino.IMR.Tests
         [Fact]
         public void QueuedTcpWritesReachTheSlaveAsFc06Fc16AndFc05()
         {
-            var slave = new ModbusSlave();
-            var port = FreePort(true);
-            slave.Listen(port, ModbusFraming.Tcp);
+            var slave = Slave(ModbusFraming.Tcp, out int port);
             slave.Set("40010", 0x10);
             var dev = Dev("1", P("40001", ValueTypeEnum.SHORT), P("40003", ValueTypeEnum.FLOAT), P("00005", ValueTypeEnum.BOOL), P("40010.3", ValueTypeEnum.BOOL));
             var protocol = new ModbusProtocol();
@@ -121,9 +125,7 @@ namespace Ixvino.IMR.Tests
         [Fact]
         public void RtuOverTcpReadsCoilsAndInputRegistersInShortConnections()
         {
-            var slave = new ModbusSlave();
-            var port = FreePort(true);
-            slave.Listen(port, ModbusFraming.Rtu);
+            var slave = Slave(ModbusFraming.Rtu, out int port);
             slave.Set("00002", 1, 0, 1);
             slave.Set("30001", 4321);
             slave.Set("40001", 9999);
@@ -138,9 +140,7 @@ namespace Ixvino.IMR.Tests
         [Fact]
         public void AsciiOverTcpReadsDiscretesAndRegistersInShortConnections()
         {
-            var slave = new ModbusSlave();
-            var port = FreePort(true);
-            slave.Listen(port, ModbusFraming.Ascii);
+            var slave = Slave(ModbusFraming.Ascii, out int port);
             slave.Set("10001", 0, 1);
             slave.Set("40002", 0x1234);
             var dev = Dev("4", P("10002", ValueTypeEnum.BOOL), P("40002", ValueTypeEnum.WORD));
@@ -154,9 +154,7 @@ namespace Ixvino.IMR.Tests
         [Fact]
         public void AMistypedStationFailsOnlyItsDeviceOnATcpChannel()
         {
-            var slave = new ModbusSlave();
-            var port = FreePort(true);
-            slave.Listen(port, ModbusFraming.Tcp);
+            var slave = Slave(ModbusFraming.Tcp, out int port);
             slave.Set("40001", 5);
             var bad = Dev("x1", P("40001", ValueTypeEnum.WORD));
             var good = Dev("1", P("40001", ValueTypeEnum.WORD));
