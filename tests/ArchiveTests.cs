@@ -24,7 +24,7 @@ namespace Ixvino.IMR.Tests
     /// <summary>
     /// An imrcore process of its own (its archive state is static) started as a user starts it, on a hard-linked copy of the
     /// test output with a config.json without web, database and self ports. Its archive database is the MongoDB stand-in;
-    /// internal variables V1 (every second), VB (bool, every second), VM (every minute), VS (own database MariaDB), VG (own
+    /// internal variables V1 (every second), VB (bool, every second, at the unit's root), VM (every minute), VS (own database MariaDB), VG (own
     /// database MongoDB); alarm variables A1, AS (MariaDB), AG (MongoDB) with V1 &gt; 50, AL with LinearCalc(V1,2,0,0) &gt; 100,
     /// and A2 without a formula.
     /// </summary>
@@ -57,7 +57,7 @@ INSERT INTO KR_DB (PK, PK_COMPANY, SDBNAME, STYPE, SCONNSTR, SMEMO, SINPUTTIME, 
 INSERT INTO KR_VARIABLE (PK, PK_UPPER_ENTITY, PK_FOLDER, SVARTYPE, SVARCATEGORY, SVARCODE, SFORMULA, BISARCHIVE, PK_DB, IARCHIVEPERIOD_VALUE, SARCHIVEPERIOD_TYPE, SARCHIVEMODE, SALARM, SRELIEVE, IUPDATEPERIOD, SINPUTTIME, DR)
 SELECT '11111111-0000-0000-0000-0000000000' || column1, '00000000-0000-0000-0000-000000000000', '22222222-0000-0000-0000-00000000000' || column2, column3, column4, column5, column6, column7,
 '33333333-0000-0000-0000-00000000000' || column8, column9, column10, 0, 'hot', 'cool', 0, '2026-01-01 00:00:00', 0 FROM (VALUES
-('01', 1, 9, 2, 'V1', NULL, 1, NULL, 1, 0), ('02', 1, 6, 2, 'VB', NULL, 1, NULL, 1, 0), ('03', 1, 9, 2, 'VM', NULL, 1, NULL, 1, 1),
+('01', 1, 9, 2, 'V1', NULL, 1, NULL, 1, 0), ('02', NULL, 6, 2, 'VB', NULL, 1, NULL, 1, 0), ('03', 1, 9, 2, 'VM', NULL, 1, NULL, 1, 1),
 ('05', 2, 9, 2, 'VS', NULL, 0, 2, 1, 0), ('06', 2, 9, 2, 'VG', NULL, 0, 1, 1, 0), ('07', NULL, 6, 3, 'A1', 'V1 > 50', 0, NULL, NULL, 0),
 ('08', NULL, 6, 3, 'AS', 'V1 > 50', 0, 2, NULL, 0), ('09', NULL, 6, 3, 'AG', 'V1 > 50', 0, 1, NULL, 0), ('10', NULL, 6, 3, 'A2', NULL, 0, NULL, NULL, 0),
 ('11', NULL, 6, 3, 'AL', 'LinearCalc(V1,2,0,0) > 100', 0, NULL, NULL, 0));", "mongodb://127.0.0.1:" + Mongo.Port, MariaDb);

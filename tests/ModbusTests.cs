@@ -173,17 +173,18 @@ namespace Ixvino.IMR.Tests
             slave.Set("40001", 77);
             var dev = Dev("1", P("00001", ValueTypeEnum.BOOL), P("10003", ValueTypeEnum.BOOL), P("40001", ValueTypeEnum.WORD));
             var protocol = new ModbusProtocol();
+            // the DTU dials while its channel starts: it is taken once the channel waits for it
+            var dial = new CancellationTokenSource();
+            slave.DialIn("127.0.0.1", port, "DTU7", dial.Token);
             var cts = Start(protocol, Eth(port, TranMode.TCPSERVER, dev));
             try
             {
-                WaitFor(() => ArchiveFixture.Listening(port));
-                slave.DialIn("127.0.0.1", port, "DTU7", cts.Token);
                 WaitFor(() => dev.Datas.All(p => p.Quality == ReturnQualityEnum.GOOD));
                 Assert.Equal(new object[] { true, true, (ushort)77 }, dev.Datas.Select(p => p.Value));
                 protocol.AsyncWriteValue(new[] { "T40001" }, new object[] { 300 }, null);
                 WaitFor(() => slave.Holding[0] == 300);
             }
-            finally { cts.Cancel(); }
+            finally { cts.Cancel(); dial.Cancel(); }
         }
 
         [Fact]

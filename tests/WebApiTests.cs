@@ -184,10 +184,10 @@ namespace Ixvino.IMR.Tests
             var channels = new[] { "CH1", "CH2" }.Select(code => ((KR_CHANNEL)Api(c, s, "Channel", "Save", new { channel = new { PK = Guid.NewGuid(), PK_PROTOCOL = Modbus, PK_UPPER_ENTITY = Upper, SCHANNELCODE = code, SCHANNELNAME = code }, channelconfig = new object[0], protocolconfig = new object[0] })).PK).ToArray();
             Api(c, s, "DeviceTemplate", "Save", new { template = new { PK = template, PK_PROTOCOL = Modbus, STEMPNAME = "t" } });
             Api(c, s, "DeviceTemplate", "SaveTemplateConfig", new { templatePk = template, protocolconfig = new object[0] });
-            var device = new { SDEVICECODE = "D1", SDEVICENAME = "d1", deviceProtocolConfig = new object[0], variables = new[] { new { SVARCODE = "T", SVARNAME = "t", SFORMULA = "[T]*2" } } };
+            var device = new { SDEVICECODE = "D1", SDEVICENAME = "d1", deviceProtocolConfig = new object[0], variables = new[] { new { SVARCODE = "T", SVARNAME = "t", SFORMULA = "[T]*[T]" } } };
             Api(c, s, "DeviceTemplate", "SaveBatchByTemplate", new { pk_upperEntity = Upper, pk_deviceTemplate = template, pk_channels = channels, devices = new[] { device } });
             var saved = (KR_VARIABLE[])Api(c, s, "Variable", "GetVariablesByCodes", new { svarcodes = new[] { "CH1_D1_T", "CH2_D1_T" }, pk_upper_entity = Upper });
-            Assert.Equal(new[] { "CH1_D1_T*2", "CH2_D1_T*2" }, saved.OrderBy(v => v.SVARCODE).Select(v => v.SFORMULA));
+            Assert.Equal(new[] { "CH1_D1_T*CH1_D1_T", "CH2_D1_T*CH2_D1_T" }, saved.OrderBy(v => v.SVARCODE).Select(v => v.SFORMULA));
         }
 
         [Fact]

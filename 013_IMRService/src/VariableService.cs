@@ -65,7 +65,7 @@ namespace IMR.Service
             }
             else if (variableModel.SVARCATEGORY == KR_VARIABLE_SVARCATEGORY.EnumValueFolder)
             {
-                channelPk = variableModel.PK_FOLDER.ToString(); //如果为内部变量，则将变量组PK作为通道标识
+                channelPk = (variableModel.PK_FOLDER ?? Guid.Empty).ToString(); //如果为内部变量，则将变量组PK作为通道标识
             }
 
             return channelPk;
@@ -143,7 +143,7 @@ namespace IMR.Service
             //处理内部变量
             List<KR_VARIABLE> varList = VariableList.FindAll(row => !row.DR && row.PK_DEVICE == null && row.SVARCATEGORY == KR_VARIABLE_SVARCATEGORY.EnumValueFolder && row.IARCHIVEPERIOD_VALUE != null && row.BISARCHIVE);
             LogHelper.Info(string.Format("归档的内部变量变量个数：=====>{0}", varList.Count));//总共有几个变量
-            var varForGroup = varList.GroupBy(k => k.PK_FOLDER).ToDictionary(k => k.Key, v => v.ToList());//按变量组PK分组
+            var varForGroup = varList.GroupBy(k => k.PK_FOLDER ?? Guid.Empty).ToDictionary(k => k.Key, v => v.ToList());//按变量组PK分组
             varForGroup.ToList().ForEach(kv => LogHelper.Info(string.Format("内部变量分组结果=====>通道PK：{0} 变量个数：{1}", kv.Key, kv.Value.Count)));
 
             varForGroup.ToList().ForEach(kv => dicVariable.Add(kv.Key.ToString(), kv.Value.ToList()));//加入字典

@@ -505,13 +505,13 @@ namespace Ixvino.IMR.Protocol
                     // connects.
                     networkAlien = new NetworkAlienClient();
                     networkAlien.OnClientConnected += NetworkAlien_OnClientConnected;
-                    networkAlien.ServerStart((int)channel.SREMOTEPORT, channel.SREMOTEIP);
 
                     modbusTcp = new ModbusTcpNet(channel.SREMOTEIP, channel.SREMOTEPORT);
                     modbusTcp.ConnectServer(null);
                     // ConnectionId is what NetworkAlien_OnClientConnected compares with each new
                     // session's DTU.
                     modbusTcp.ConnectionId = channel.DTUID;
+                    networkAlien.ServerStart((int)channel.SREMOTEPORT, channel.SREMOTEIP);
                 }
 
                 else if (channel.TranMode == TranMode.RTU_TCP)
@@ -599,11 +599,11 @@ namespace Ixvino.IMR.Protocol
                 {
                     networkAlien = new NetworkAlienClient();
                     networkAlien.OnClientConnected += NetworkAlien_OnClientConnected;
-                    networkAlien.ServerStart((int)channel.SREMOTEPORT, channel.SREMOTEIP);
 
                     modbusTcp = new ModbusTcpNet(channel.SREMOTEIP, channel.SREMOTEPORT);
                     modbusTcp.ConnectServer(null);
                     modbusTcp.ConnectionId = channel.DTUID;
+                    networkAlien.ServerStart((int)channel.SREMOTEPORT, channel.SREMOTEIP);
                 }
 
                 else if (channel.TranMode == TranMode.RTU_TCP)

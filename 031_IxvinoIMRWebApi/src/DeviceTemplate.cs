@@ -565,7 +565,7 @@ namespace Ixvino.IMR.WebApi
                             Regex re = new Regex(@"\[(.+?)]");
                             MatchCollection mc = re.Matches(variable.SFORMULA);
                             string formula = variable.SFORMULA;
-                            foreach (var vars in mc)
+                            foreach (var vars in mc.Select(m => m.Value).Distinct())
                             {
                                 formula = formula.Replace(vars.ToString(), channel.SCHANNELCODE + "_" + device.SDEVICECODE + "_" + vars.ToString());
                             }
