@@ -21,6 +21,20 @@ namespace Ixvino.IMR.Tests
         }
 
         [Fact]
+        public void TimeIntervalsCoverTheQueryFromItsStartToItsEndInCalendarUnits()
+        {
+            string Pieces(TimeType type, int step, DateTimeOffset start, DateTimeOffset end) => string.Join(" ",
+                DateTimeHelper.TakeTimeInterval(new QueryArgument(type, step, start, end)).Select(p => $"{p.StartTime:MM-dd HH:mm:ss zzz}/{p.EndTime:HH:mm:ss}"));
+            var start = new DateTimeOffset(2026, 1, 31, 23, 59, 30, TimeSpan.FromHours(8));
+            // under an hour across midnight: the last seconds of yesterday, then today
+            Assert.Equal("01-31 23:59:30 +08:00/23:59:59 02-01 00:00:00 +08:00/00:50:00", Pieces(TimeType.hour, 1, start, start.AddMinutes(50).AddSeconds(30)));
+            Assert.Equal("01-31 23:59:30 +08:00/23:59:59 02-01 00:00:00 +08:00/00:00:30", Pieces(TimeType.month, 1, start, start.AddMinutes(1)));
+            // ten hours in steps of three
+            Assert.Equal("02-01 00:20:00 +08:00/02:59:59 02-01 03:00:00 +08:00/05:59:59 02-01 06:00:00 +08:00/08:59:59 02-01 09:00:00 +08:00/10:00:00",
+                Pieces(TimeType.hour, 3, start.AddMinutes(20).AddSeconds(30), start.AddHours(10).AddSeconds(30)));
+        }
+
+        [Fact]
         public void LogTextWithBracesIsLoggedAsItIs()
         {
             LogHelper.Info("{\"json\":1}");

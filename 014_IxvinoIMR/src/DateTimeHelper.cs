@@ -3,8 +3,8 @@
  * sub-ranges by year, month, day, hour or minute. TakeTimeInterval counts how many units the range
  * spans. It then hands that count and the step size from QueryArgument to the matching splitter,
  * which appends TimeInterval items to a shared list. Inner boundaries are truncated to the unit,
- * and each piece ends one second before the next begins. The outer ends keep the exact query times
- * only where the loop lands on them.
+ * keeping the query's offset, and each piece ends one second before the next begins. The first piece
+ * starts at the exact start time and the last one ends at the exact end time.
  */
 using System;
 using System.Collections.Generic;
@@ -23,11 +23,8 @@ namespace Ixvino.IMR
         /// <returns>long</returns>
         public static long ConvertTimeStamp(DateTime dt)
         {
-            // ConvertTime treats the unspecified epoch as local and converts it to local, so
-            // startTime stays 1970-01-01 00:00. The subtraction ignores Kind and measures dt's
-            // clock value from that midnight, and the cast drops any fraction of a millisecond.
-            DateTime startTime = TimeZoneInfo.ConvertTime(new System.DateTime(1970, 1, 1), TimeZoneInfo.Local);
-            long t = (long)(dt - startTime).TotalMilliseconds;
+            // An unspecified time counts as local; any fraction of a millisecond is dropped.
+            long t = new DateTimeOffset(dt).ToUnixTimeMilliseconds();
             return t;
         }
 
@@ -38,10 +35,9 @@ namespace Ixvino.IMR
         /// <returns></returns>
         public static DateTime ConvertDateTime(long timeStamp)
         {
-            // Uses the same start as ConvertTimeStamp, so the two methods round-trip a value to
-            // the millisecond.
-            DateTime startTime = TimeZoneInfo.ConvertTime(new System.DateTime(1970, 1, 1), TimeZoneInfo.Local);
-            DateTime dt = startTime.AddMilliseconds(timeStamp);
+            // The local time of the Unix timestamp, so the two methods round-trip a value to the
+            // millisecond.
+            DateTime dt = DateTimeOffset.FromUnixTimeMilliseconds(timeStamp).LocalDateTime;
             return dt;
         }
         #endregion
@@ -66,28 +62,28 @@ namespace Ixvino.IMR
             {
                 case TimeType.year:
                     {
-                        // Year and month counts compare calendar fields only, e.g. 2019-12-31 to
-                        // 2020-01-01 counts one year and one month although a single day passes.
-                        intervalNum = (queryArgument.EndTime.Year - queryArgument.StartTime.Year);
+                        // Year and month counts are the calendar units the range touches, e.g.
+                        // 2019-12-31 to 2020-01-01 counts two years and two months.
+                        intervalNum = (queryArgument.EndTime.Year - queryArgument.StartTime.Year) + 1;
                         TakeTimeIntervarToYear(queryArgument.StartTime, queryArgument.EndTime, timeIntervals, intervalNum, queryArgument.IntervalValue);
                         break;
                     }
                 case TimeType.month:
-                    intervalNum = ((queryArgument.EndTime.Year - queryArgument.StartTime.Year)*12+(queryArgument.EndTime.Month-queryArgument.StartTime.Month));
+                    intervalNum = ((queryArgument.EndTime.Year - queryArgument.StartTime.Year)*12+(queryArgument.EndTime.Month-queryArgument.StartTime.Month)) + 1;
                     TakeTimeIntervarToMonth(queryArgument.StartTime, queryArgument.EndTime, timeIntervals, intervalNum, queryArgument.IntervalValue);
                     break;
                 case TimeType.day:
-                    // Day, hour and minute counts round the span up, e.g. 2 h 45 min gives 3
-                    // hours; a zero span gives 0, which the splitters raise to 1.
-                    intervalNum = (int)Math.Ceiling(ts.TotalDays);
+                    // Day, hour and minute counts round the span from the start of its unit up, e.g.
+                    // 10:20 to 13:05 gives 4 hours; a zero span gives 0, which the splitters raise to 1.
+                    intervalNum = (int)Math.Ceiling(ts.Add(queryArgument.StartTime.TimeOfDay).TotalDays);
                     TakeTimeIntervarToDay(queryArgument.StartTime, queryArgument.EndTime, timeIntervals, intervalNum, queryArgument.IntervalValue);
                     break;
                 case TimeType.hour:
-                    intervalNum = (int)Math.Ceiling(ts.TotalHours);
+                    intervalNum = (int)Math.Ceiling(ts.Add(TimeSpan.FromTicks(queryArgument.StartTime.Ticks % TimeSpan.TicksPerHour)).TotalHours);
                     TakeTimeIntervarToHour(queryArgument.StartTime, queryArgument.EndTime, timeIntervals, intervalNum, queryArgument.IntervalValue);
                     break;
                 case TimeType.minute:
-                    intervalNum = (int)Math.Ceiling(ts.TotalMinutes);
+                    intervalNum = (int)Math.Ceiling(ts.Add(TimeSpan.FromTicks(queryArgument.StartTime.Ticks % TimeSpan.TicksPerMinute)).TotalMinutes);
                     TakeTimeIntervarToMinute(queryArgument.StartTime, queryArgument.EndTime, timeIntervals, intervalNum, queryArgument.IntervalValue);
                     break;
                 default:
@@ -99,26 +95,24 @@ namespace Ixvino.IMR
         //分
         private static void TakeTimeIntervarToMinute(DateTimeOffset startTime, DateTimeOffset endTime, List<TimeInterval> timeIntervals, int intervalNum, int intervalValue = 1)
         {
-            // A zero count becomes 1, so an empty span still yields one interval when the step is
-            // 1; if the step exceeds the count, the loop never runs and nothing is added.
+            // A zero count becomes 1, so an empty span still yields one interval.
             intervalNum = intervalNum == 0 ? 1 : intervalNum;
             // start is the end of the current piece in units from startTime and advances by
-            // intervalValue. For example, a count of 10 with a step of 3 visits 3, 6 and 9, and
-            // the exact endTime is used only when start equals the count.
-            for (int start = intervalValue; start <= intervalNum; start = intervalValue + start)
+            // intervalValue. For example, a count of 10 with a step of 3 visits 3, 6, 9 and 12, and
+            // the piece that reaches the count ends at the exact endTime.
+            for (int start = intervalValue; start - intervalValue < intervalNum; start = intervalValue + start)
             {
                 // Formatting with zero seconds and parsing back truncates to the whole minute; the
-                // parse uses the current culture, and the DateTime becomes a DateTimeOffset with
-                // the local offset when stored.
-                var startDate = Convert.ToDateTime(startTime.AddMinutes(start - intervalValue).ToString("yyyy-MM-dd HH:mm:00"));
-                var endDate = Convert.ToDateTime(startTime.AddMinutes(start).ToString("yyyy-MM-dd HH:mm:00")).AddSeconds(-1);
+                // parse uses the current culture, and startTime's offset is kept.
+                var startDate = new DateTimeOffset(Convert.ToDateTime(startTime.AddMinutes(start - intervalValue).ToString("yyyy-MM-dd HH:mm:00")), startTime.Offset);
+                var endDate = new DateTimeOffset(Convert.ToDateTime(startTime.AddMinutes(start).ToString("yyyy-MM-dd HH:mm:00")), startTime.Offset).AddSeconds(-1);
                 // The last-piece test comes first, so with a count of 1 the single piece runs from
                 // the truncated start to endTime.
-                if (start == intervalNum)
+                if (start >= intervalNum)
                 {
                     timeIntervals.Add(new TimeInterval(startDate, endTime));
                 }
-                else if (start == 1)
+                else if (start == intervalValue)
                 {
                     timeIntervals.Add(new TimeInterval(startTime, endDate));
                 }
@@ -133,17 +127,18 @@ namespace Ixvino.IMR
         private static void TakeTimeIntervarToHour(DateTimeOffset startTime, DateTimeOffset endTime, List<TimeInterval> timeIntervals, int intervalNum, int intervalValue = 1)
         {
             // Same scheme as the minute splitter, with hours. For 10:20 to 13:05 in steps of 1,
-            // the count is 3 and the pieces are 10:20–10:59:59, 11:00–11:59:59, then 12:00–13:05.
+            // the count is 4 and the pieces are 10:20–10:59:59, 11:00–11:59:59, 12:00–12:59:59,
+            // then 13:00–13:05.
             intervalNum = intervalNum == 0 ? 1 : intervalNum;
-            for (int start = intervalValue; start <= intervalNum; start = intervalValue + start)
+            for (int start = intervalValue; start - intervalValue < intervalNum; start = intervalValue + start)
             {
-                var startDate = Convert.ToDateTime(startTime.AddHours(start - intervalValue).ToString("yyyy-MM-dd HH:00:00"));
-                var endDate = Convert.ToDateTime(startTime.AddHours(start).ToString("yyyy-MM-dd HH:00:00")).AddSeconds(-1);
-                if (start == intervalNum)
+                var startDate = new DateTimeOffset(Convert.ToDateTime(startTime.AddHours(start - intervalValue).ToString("yyyy-MM-dd HH:00:00")), startTime.Offset);
+                var endDate = new DateTimeOffset(Convert.ToDateTime(startTime.AddHours(start).ToString("yyyy-MM-dd HH:00:00")), startTime.Offset).AddSeconds(-1);
+                if (start >= intervalNum)
                 {
                     timeIntervals.Add(new TimeInterval(startDate, endTime));
                 }
-                else if (start == 1)
+                else if (start == intervalValue)
                 {
                     timeIntervals.Add(new TimeInterval(startTime, endDate));
                 }
@@ -158,17 +153,17 @@ namespace Ixvino.IMR
         private static void TakeTimeIntervarToDay(DateTimeOffset startTime, DateTimeOffset endTime, List<TimeInterval> timeIntervals, int intervalNum, int intervalValue = 1)
         {
             intervalNum = intervalNum == 0 ? 1 : intervalNum;
-            for (int start = intervalValue; start <= intervalNum; start = intervalValue + start)
+            for (int start = intervalValue; start - intervalValue < intervalNum; start = intervalValue + start)
             {
-                // Day, month and year boundaries add the unit first and then take the date part of
-                // the offset's own clock time, dropping time of day.
-                var startDate = startTime.AddDays(start - intervalValue).Date;
-                var endDate = startTime.AddDays(start).Date.AddSeconds(-1);
-                if (start == intervalNum)
+                // Day boundaries add the unit first and then take the date part of the offset's own
+                // clock time, dropping time of day and keeping the offset.
+                var startDate = new DateTimeOffset(startTime.AddDays(start - intervalValue).Date, startTime.Offset);
+                var endDate = new DateTimeOffset(startTime.AddDays(start).Date, startTime.Offset).AddSeconds(-1);
+                if (start >= intervalNum)
                 {
                     timeIntervals.Add(new TimeInterval(startDate, endTime));
                 }
-                else if (start == 1)
+                else if (start == intervalValue)
                 {
                     timeIntervals.Add(new TimeInterval(startTime, endDate));
                 }
@@ -183,18 +178,16 @@ namespace Ixvino.IMR
         private static void TakeTimeIntervarToMonth(DateTimeOffset startTime, DateTimeOffset endTime, List<TimeInterval> timeIntervals, int intervalNum, int intervalValue = 1)
         {
             intervalNum = intervalNum == 0 ? 1 : intervalNum;
-            for (int start = intervalValue; start <= intervalNum; start = intervalValue + start)
+            for (int start = intervalValue; start - intervalValue < intervalNum; start = intervalValue + start)
             {
-                // Boundaries fall on startTime's day of month rather than the 1st, because each is
-                // added to startTime directly. Short months clamp, e.g. from Jan 31 the boundaries
-                // land on Feb 28 or 29, then Mar 31.
-                var startDate = startTime.AddMonths(start - intervalValue).Date;
-                var endDate = startTime.AddMonths(start).Date.AddSeconds(-1);
-                if (start == intervalNum)
+                // Boundaries fall on the 1st of each month, counted from startTime's month.
+                var startDate = new DateTimeOffset(startTime.Year, startTime.Month, 1, 0, 0, 0, startTime.Offset).AddMonths(start - intervalValue);
+                var endDate = new DateTimeOffset(startTime.Year, startTime.Month, 1, 0, 0, 0, startTime.Offset).AddMonths(start).AddSeconds(-1);
+                if (start >= intervalNum)
                 {
                     timeIntervals.Add(new TimeInterval(startDate, endTime));
                 }
-                else if (start == 1)
+                else if (start == intervalValue)
                 {
                     timeIntervals.Add(new TimeInterval(startTime, endDate));
                 }
@@ -209,17 +202,16 @@ namespace Ixvino.IMR
         private static void TakeTimeIntervarToYear(DateTimeOffset startTime, DateTimeOffset endTime, List<TimeInterval> timeIntervals, int intervalNum, int intervalValue = 1)
         {
             intervalNum = intervalNum == 0 ? 1 : intervalNum;
-            for (int start = intervalValue; start <= intervalNum; start = intervalValue + start)
+            for (int start = intervalValue; start - intervalValue < intervalNum; start = intervalValue + start)
             {
-                // As with months, year boundaries are anniversaries of startTime's date, and Feb
-                // 29 clamps to Feb 28 in other years.
-                var startDate = startTime.AddYears(start - intervalValue).Date;
-                var endDate = startTime.AddYears(start).Date.AddSeconds(-1);
-                if (start == intervalNum)
+                // As with months, year boundaries fall on January 1st, counted from startTime's year.
+                var startDate = new DateTimeOffset(startTime.Year, 1, 1, 0, 0, 0, startTime.Offset).AddYears(start - intervalValue);
+                var endDate = new DateTimeOffset(startTime.Year, 1, 1, 0, 0, 0, startTime.Offset).AddYears(start).AddSeconds(-1);
+                if (start >= intervalNum)
                 {
                     timeIntervals.Add(new TimeInterval(startDate, endTime));
                 }
-                else if (start == 1)
+                else if (start == intervalValue)
                 {
                     timeIntervals.Add(new TimeInterval(startTime, endDate));
                 }

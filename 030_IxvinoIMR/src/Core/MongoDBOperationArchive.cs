@@ -321,7 +321,7 @@ namespace Ixvino.IMR.Core
                     {
                         var item = new ArchiveStruct();
                         item.Value = row.v;
-                        row.ts = DateTimeHelper.ConvertDateTime(row.s).AddHours(8);
+                        row.ts = DateTimeHelper.ConvertDateTime(row.s);
                         item.StartTime = row.ts;
                         item.EndTime = row.ts;
                         result_list.Add(item);
