@@ -18,6 +18,10 @@ namespace Ixvino.IMR.Tests
             var pms = new List<CalParameter> { new CalParameter("TANK_LEVEL", "12.5") };
             Assert.Equal(26.0, CalculateHelper.Calculate("tank_level*2+1", pms));
             Assert.Equal(3.33, CalculateHelper.Calculate("10/3#2", new List<CalParameter>()));
+            // a minus after an operator negates its operand; a rounding in parentheses; a name that is part of sin
+            Assert.Equal(-6.0, CalculateHelper.Calculate("2*-3", new List<CalParameter>()));
+            Assert.Equal(2.46, CalculateHelper.Calculate("(1.234#2)*2", new List<CalParameter>()));
+            Assert.Equal(1.0, CalculateHelper.Calculate("sin(n)*2", new List<CalParameter> { new CalParameter("N", "30") }), 9);
         }
 
         [Fact]
@@ -32,6 +36,20 @@ namespace Ixvino.IMR.Tests
             // ten hours in steps of three
             Assert.Equal("02-01 00:20:00 +08:00/02:59:59 02-01 03:00:00 +08:00/05:59:59 02-01 06:00:00 +08:00/08:59:59 02-01 09:00:00 +08:00/10:00:00",
                 Pieces(TimeType.hour, 3, start.AddMinutes(20).AddSeconds(30), start.AddHours(10).AddSeconds(30)));
+        }
+
+        [Fact]
+        public void CacheKeepsAValueWithoutTimeoutAndAFailedJsonWriteKeepsTheFile()
+        {
+            IMRCache.SetValue("SharedLibraryTests", 1);
+            Assert.Equal(1, IMRCache.GetValue("SharedLibraryTests"));
+            var path = Path.GetTempFileName();
+            File.WriteAllText(path, "{\"a\":1}");
+            var loop = new Dictionary<string, object>();
+            loop["self"] = loop;
+            Assert.False(JsonHelper.WriteJsonToModel(path, loop));
+            Assert.Equal("{\"a\":1}", File.ReadAllText(path));
+            File.Delete(path);
         }
 
         [Fact]

@@ -18,13 +18,12 @@ namespace Ixvino.IMR
         /// <param name="CacheKey"></param>
         /// <param name="Timeout">-60为永久</param>
         /// <param name="content"></param>
-        public static void SetValue(string CacheKey,object content, int Timeout = 0)
+        public static void SetValue(string CacheKey,object content, int Timeout = -60)
         {
             //永久缓存 设为100年
             if (Timeout == -60)
             {
-                // -60 stores for 100 years; any other value counts seconds from now, so the
-                // default 0 sets an expiration at the current moment.
+                // -60, the default, stores for 100 years; any other value counts seconds from now.
                 _cache.Set<object>(CacheKey, content, DateTime.Now.AddYears(100));
             }
             else

@@ -108,9 +108,9 @@ namespace Ixvino.IMR
             {
                 lock (obj)
                 {
-                    // FileMode.Create truncates the file before serialization, so an exception
-                    // midway leaves it empty or partly written while the method returns false.
-                    using (FileStream file = new FileStream(jsonPath, FileMode.Create))
+                    // The text is serialized in memory first, so an exception midway leaves the
+                    // file as it was while the method returns false.
+                    using (MemoryStream file = new MemoryStream())
                     {
                         using (var writer = new StreamWriter(file))
                         {
@@ -124,8 +124,9 @@ namespace Ixvino.IMR
                                
                                 serializer.Serialize(jsonWriter, model);
                                 // Closing the JsonWriter also closes the StreamWriter and flushes
-                                // the text to the file before success is recorded.
+                                // the text, which then replaces the file before success is recorded.
                                 jsonWriter.Close();
+                                File.WriteAllBytes(jsonPath, file.ToArray());
                                 writer.Dispose();
 
                                 isSuccess = true;

@@ -12,6 +12,7 @@ using System;
 using System.Collections.Generic;
 using System.Linq;
 using System.Text;
+using System.Text.RegularExpressions;
 
 
 namespace Ixvino.IMR.Helper
@@ -43,8 +44,9 @@ namespace Ixvino.IMR.Helper
             {
                 // Longest names go first so a short name cannot consume part of a longer one: with
                 // a=1 and ab=5, "ab+a" becomes "5+1", whereas replacing "a" first would leave
-                // "1b+1". Every occurrence is replaced, including inside words such as sin.
-                formular = formular.Replace(c.Name.ToLower(), c.Value);
+                // "1b+1". Every occurrence is replaced except inside sin, cos and tan, which a name
+                // longer than them is tried before.
+                formular = Regex.Replace(formular, c.Name.Length > 3 ? Regex.Escape(c.Name.ToLower()) + "|(sin|cos|tan)" : "(sin|cos|tan)|" + Regex.Escape(c.Name.ToLower()), m => m.Groups[1].Success ? m.Value : c.Value);
             }
 
      
@@ -200,7 +202,7 @@ namespace Ixvino.IMR.Helper
                     case "s":
                     case "c":
                     case "t":
-                    // "#" has Grade -1, so on arrival it pops every stacked operator, and once
+                    // "#" has Grade -1, so on arrival it pops every stacked operator down to "(", and once
                     // stacked nothing but ")" or the end moves it. So "1+2.345#1" becomes 1 2.345
                     // + 1 #, rounding the whole sum to one decimal.
                     case "#":
@@ -290,9 +292,9 @@ namespace Ixvino.IMR.Helper
                         {
                             strBuil.Append(curChar);
                         }
-                        else if (preChar == "^")
+                        else if (IsSymbol(preChar))
                         {
-                            // After "^" the minus becomes "_", which IsNum counts as a digit, so
+                            // After an operator the minus becomes "_", which IsNum counts as a digit, so
                             // "2^-1" becomes "2^_1"; ParseNum reads -1 and the result is 0.5.
                             strBuil.Append("_");
                         }
@@ -383,8 +385,8 @@ namespace Ixvino.IMR.Helper
         private static bool Priority(string a, string b)
         {
             // Returns true, meaning "pop b", when the incoming a does not outrank the stacked b;
-            // only a strictly higher grade leaves b in place.
-            if (Grade(a) > Grade(b))
+            // only a strictly higher grade or a stacked "(" leaves b in place.
+            if (Grade(a) > Grade(b) || b == "(")
                 return false;
             else
                 return true;
