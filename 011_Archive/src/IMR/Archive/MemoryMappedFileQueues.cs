@@ -166,7 +166,7 @@ namespace IMR.Archive
                 long oldtimestamp = DateTimeOffset.Now.ToUnixTimeMilliseconds();
                 Queue<UInt16> deleteQueue = new Queue<ushort>();
                 //递归读取MemoryMappedFile文件 如果已存在变量PK 则加载到字典，否则删除
-                for (UInt16 i = 0; i < QUEUE_COUNT; i++)
+                for (UInt16 i = 0; i < Math.Max(QUEUE_COUNT, existFileLength / QUEUE_LENGTH); i++)
                 {
                     //Accessor
                     MemoryMappedViewAccessor accessor = MMFile.CreateViewAccessor(i * QUEUE_LENGTH, QUEUE_LENGTH);

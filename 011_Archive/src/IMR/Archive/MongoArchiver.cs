@@ -21,21 +21,21 @@ namespace IMR.Archive
 
         //集合的名称 按年_月份
         //批量插入
-        public async void BatchInsertProtocolRecord(List<DequeueArchiveData> sendLevelDequeDataList)
+        public async Task BatchInsertProtocolRecord(List<DequeueArchiveData> sendLevelDequeDataList)
         {
             String collecitonName = DateTimeOffset.Now.Year + "_" + DateTimeOffset.Now.Month;
             System.Collections.Generic.List<BsonDocument> documents = ToMongoDoc(sendLevelDequeDataList);
             await MongoEntity.BatchInsertAsync(collecitonName, documents, "PK");
         }
 
-        public async void InsertProtocolRecord(DequeueArchiveData sendLevelDequeData)
+        public async Task InsertProtocolRecord(DequeueArchiveData sendLevelDequeData)
         {
             String collecitonName = DateTimeOffset.Now.Year + "_" + DateTimeOffset.Now.Month;
             BsonDocument document = ToSingleMongoDoc(sendLevelDequeData);
             await MongoEntity.InsertAsync(collecitonName, document, "PK");
         }
 
-        public async void BatchInsertAlarmRecord(List<AlarmStruct> alarms,String tableName)
+        public async Task BatchInsertAlarmRecord(List<AlarmStruct> alarms,String tableName)
         {
             LogHelper.Info(string.Format("报警变量批量归档======>个数{0}", alarms.Count));
             String collecitonName = tableName + "_" + DateTimeOffset.Now.Year + "_" + DateTimeOffset.Now.Month;
@@ -82,14 +82,14 @@ namespace IMR.Archive
                     else if (startTime.Year.ToString() == endTime.Year.ToString() && startTime.Month.ToString() == endTime.Month.ToString())
                     {
                         collectionName = collectionName + startTime.Year + "_" + startTime.Month;
-                        newStartTime = new DateTimeOffset(startTime.Year, startTime.Month, 1, 1, 0, 0, TimeSpan.FromHours(8)).DateTime;
+                        newStartTime = new DateTimeOffset(startTime.Year, startTime.Month, 1, 0, 0, 0, TimeSpan.FromHours(8)).DateTime;
                         result.AddRange(await MongoEntity.SearchAlarm(collectionName, newStartTime, endTime, variableCodes));
                         break;
                     }
                     else
                     {
                         collectionName = collectionName + startTime.Year + "_" + startTime.Month;
-                        newStartTime = new DateTimeOffset(startTime.Year, startTime.Month, 1, 1, 0, 0, TimeSpan.FromHours(8)).DateTime;
+                        newStartTime = new DateTimeOffset(startTime.Year, startTime.Month, 1, 0, 0, 0, TimeSpan.FromHours(8)).DateTime;
                         newEndTime = new DateTimeOffset(startTime.Year, startTime.Month, DateTime.DaysInMonth(startTime.Year, startTime.Month), 23, 59, 59, TimeSpan.FromHours(8)).DateTime;
                         result.AddRange(await MongoEntity.SearchAlarm(collectionName, newStartTime, newEndTime, variableCodes));
 
@@ -129,14 +129,14 @@ namespace IMR.Archive
                     else if (startTime.Year.ToString() == endTime.Year.ToString() && startTime.Month.ToString() == endTime.Month.ToString())
                     {
                         String collectionName = startTime.Year + "_" + startTime.Month;
-                        newStartTime = new DateTimeOffset(startTime.Year, startTime.Month, 1, 1, 0, 0, TimeSpan.FromHours(8)).DateTime;
+                        newStartTime = new DateTimeOffset(startTime.Year, startTime.Month, 1, 0, 0, 0, TimeSpan.FromHours(8)).DateTime;
                         result.AddRange(await MongoEntity.SearchProtocol(collectionName, newStartTime, endTime, variablePKs));
                         break;
                     }
                     else
                     {
                         String collectionName = startTime.Year + "_" + startTime.Month;
-                        newStartTime = new DateTimeOffset(startTime.Year, startTime.Month, 1, 1, 0, 0, TimeSpan.FromHours(8)).DateTime;
+                        newStartTime = new DateTimeOffset(startTime.Year, startTime.Month, 1, 0, 0, 0, TimeSpan.FromHours(8)).DateTime;
                         newEndTime = new DateTimeOffset(startTime.Year, startTime.Month, DateTime.DaysInMonth(startTime.Year, startTime.Month), 23, 59, 59, TimeSpan.FromHours(8)).DateTime;
                         result.AddRange(await MongoEntity.SearchProtocol(collectionName, newStartTime, newEndTime, variablePKs));
 

@@ -32,7 +32,7 @@ namespace IMR.Archive
         public void BatchInsert(String collectionName, List<BsonDocument> docs, String indexKey)
         {
             SetCollection(collectionName);
-            CreateIndex(collectionName, indexKey);
+            CreateIndex(collectionName, indexKey).Wait();
             try
             {
                 if (Collection != null)
@@ -50,7 +50,7 @@ namespace IMR.Archive
         public async Task BatchInsertAsync(String collectionName, List<BsonDocument> docs, String indexKey)
         {
             SetCollection(collectionName);
-            CreateIndex(collectionName, indexKey);
+            await CreateIndex(collectionName, indexKey);
             try
             {
                 if (Collection != null)
@@ -70,7 +70,7 @@ namespace IMR.Archive
         public async Task InsertAsync(String collectionName, BsonDocument doc, String indexKey)
         {
             SetCollection(collectionName);
-            CreateIndex(collectionName,indexKey);
+            await CreateIndex(collectionName,indexKey);
             try
             {
                 if (Collection != null)
@@ -87,8 +87,10 @@ namespace IMR.Archive
             }
         }
 
-        public async void CreateIndex(String collectionName,String key)
+        public async Task CreateIndex(String collectionName,String key)
         {
+            try
+            {
             var indexes = Collection.Indexes.ListAsync();
             int indexesNum = indexes.Result.ToList().Count;
             if (indexesNum == 1)
@@ -106,6 +108,11 @@ namespace IMR.Archive
                 var indexModel = new CreateIndexModel<BsonDocument>(keys, options);
                 //创建索引
                 await Collection.Indexes.CreateOneAsync(indexModel);
+            }
+            }
+            catch (Exception ex)
+            {
+                LogHelper.Error(("CreateIndex Exception:" + ex.Message));
             }
         }
 

@@ -130,7 +130,6 @@ namespace IMR.Archive
                                 if (archiveDocList != null)
                                 {
                                     mongoArchiver.InsertProtocolRecord(archiveDocList);
-                                    break;
                                 }
                             }
                         }
@@ -242,6 +241,7 @@ namespace IMR.Archive
                                 }
                                 catch (Exception)
                                 {
+                                    continue;
                                 }
 
                                 currentChannelPDatas.PDatas.Add(new ArchiveKVModel(pData.PK, valueF, kr_VARIABLE.SARCHIVEMODE));
