@@ -24,7 +24,7 @@ namespace Ixvino.IMR.Tests
     /// <summary>
     /// An imrcore process of its own (its archive state is static) started as a user starts it, on a hard-linked copy of the
     /// test output with a config.json without web, database and self ports. Its archive database is the MongoDB stand-in;
-    /// internal variables V1 (every second), VB (bool, every second, at the unit's root), VM (every minute), VS (own database MariaDB), VG (own
+    /// internal variables V1 (every second), VB (bool, every second, at the unit's root), VT (text, every second), VM (every minute), VS (own database MariaDB), VG (own
     /// database MongoDB); alarm variables A1, AS (MariaDB), AG (MongoDB) with V1 &gt; 50, AL with LinearCalc(V1,2,0,0) &gt; 100,
     /// and A2 without a formula.
     /// </summary>
@@ -57,7 +57,7 @@ INSERT INTO KR_DB (PK, PK_COMPANY, SDBNAME, STYPE, SCONNSTR, SMEMO, SINPUTTIME, 
 INSERT INTO KR_VARIABLE (PK, PK_UPPER_ENTITY, PK_FOLDER, SVARTYPE, SVARCATEGORY, SVARCODE, SFORMULA, BISARCHIVE, PK_DB, IARCHIVEPERIOD_VALUE, SARCHIVEPERIOD_TYPE, SARCHIVEMODE, SALARM, SRELIEVE, IUPDATEPERIOD, SINPUTTIME, DR)
 SELECT '11111111-0000-0000-0000-0000000000' || column1, '00000000-0000-0000-0000-000000000000', '22222222-0000-0000-0000-00000000000' || column2, column3, column4, column5, column6, column7,
 '33333333-0000-0000-0000-00000000000' || column8, column9, column10, 0, 'hot', 'cool', 0, '2026-01-01 00:00:00', 0 FROM (VALUES
-('01', 1, 9, 2, 'V1', NULL, 1, NULL, 1, 0), ('02', NULL, 6, 2, 'VB', NULL, 1, NULL, 1, 0), ('03', 1, 9, 2, 'VM', NULL, 1, NULL, 1, 1),
+('01', 1, 9, 2, 'V1', NULL, 1, NULL, 1, 0), ('02', NULL, 6, 2, 'VB', NULL, 1, NULL, 1, 0), ('03', 1, 9, 2, 'VM', NULL, 1, NULL, 1, 1), ('04', 1, 5, 2, 'VT', NULL, 1, NULL, 1, 0),
 ('05', 2, 9, 2, 'VS', NULL, 0, 2, 1, 0), ('06', 2, 9, 2, 'VG', NULL, 0, 1, 1, 0), ('07', NULL, 6, 3, 'A1', 'V1 > 50', 0, NULL, NULL, 0),
 ('08', NULL, 6, 3, 'AS', 'V1 > 50', 0, 2, NULL, 0), ('09', NULL, 6, 3, 'AG', 'V1 > 50', 0, 1, NULL, 0), ('10', NULL, 6, 3, 'A2', NULL, 0, NULL, NULL, 0),
 ('11', NULL, 6, 3, 'AL', 'LinearCalc(V1,2,0,0) > 100', 0, NULL, NULL, 0));", "mongodb://127.0.0.1:" + Mongo.Port, MariaDb);
@@ -65,7 +65,7 @@ SELECT '11111111-0000-0000-0000-0000000000' || column1, '00000000-0000-0000-0000
             WsPort = UpperFixture.FreePort(true);
             core = StartCore(Dir, "archive.sqlite", WsPort);
             Client = CoreClient.ConnectAsync(WsPort).GetAwaiter().GetResult();
-            Client.SendAsync("BATCHWRITE", new BatchWriteArgument { VariableCodes = new[] { "V1", "VB", "VS", "VG" }, VariableValues = new[] { "77", "true", "33", "44" } }).Wait();
+            Client.SendAsync("BATCHWRITE", new BatchWriteArgument { VariableCodes = new[] { "V1", "VB", "VS", "VG", "VT" }, VariableValues = new[] { "77", "true", "33", "44", "abc" } }).Wait();
         }
 
         /// <summary>A hard-linked copy of the test output in <paramref name="dir"/>, without its data folder, whose config.json has no
@@ -170,6 +170,8 @@ SELECT '11111111-0000-0000-0000-0000000000' || column1, '00000000-0000-0000-0000
 
             var minute = core.Ask("ARCHIVEDATA", Query(ArchiveMethod.归档数据查询, "VM"), a => true);
             Assert.Empty(minute["Result"][0]["Value"]);
+            // a text that is no number is not archived as 0
+            Assert.Null(core.Ask("ARCHIVEDATA", Query(ArchiveMethod.归档数据查询, "VT"), a => a["Result"][0]["Value"].Any(v => (string)v["Value"] == "0"), 5));
         }
 
         [Fact]
@@ -249,15 +251,42 @@ SELECT '11111111-0000-0000-0000-0000000000' || column1, '00000000-0000-0000-0000
             var pk = Guid.NewGuid().ToString();
             var now = DateTime.Now;
             var last = now.AddMonths(-1);
-            archiver.InsertProtocolRecord(new DequeueArchiveData { PK = pk, StartTimeStamp = new DateTimeOffset(now).ToUnixTimeMilliseconds(), LastTimeStamp = new DateTimeOffset(now).ToUnixTimeMilliseconds() + 1000, Count = 2, Data = { new QueueEntityData(0, 5), new QueueEntityData(1000, 6) } });
+            await archiver.InsertProtocolRecord(new DequeueArchiveData { PK = pk, StartTimeStamp = new DateTimeOffset(now).ToUnixTimeMilliseconds(), LastTimeStamp = new DateTimeOffset(now).ToUnixTimeMilliseconds() + 1000, Count = 2, Data = { new QueueEntityData(0, 5), new QueueEntityData(1000, 6) } });
             long lastms = new DateTimeOffset(last).ToUnixTimeMilliseconds();
             await new MongoClient(url).GetDatabase("archive").GetCollection<BsonDocument>(last.Year + "_" + last.Month).InsertOneAsync(new BsonDocument
                 { { "PK", pk }, { "Average", 4.0 }, { "Max", 4.0 }, { "Min", 4.0 }, { "StartTimeStamp", lastms }, { "LastTimeStamp", lastms }, { "Count", 1 }, { "Data", new BsonArray { new BsonDocument { { "s", 0 }, { "v", 4.0 } } } } });
+            // and one in the first hour of this month
+            long firstms = new DateTimeOffset(new DateTime(now.Year, now.Month, 1, 0, 30, 0)).ToUnixTimeMilliseconds();
+            await new MongoClient(url).GetDatabase("archive").GetCollection<BsonDocument>(now.Year + "_" + now.Month).InsertOneAsync(new BsonDocument
+                { { "PK", pk }, { "Average", 3.0 }, { "Max", 3.0 }, { "Min", 3.0 }, { "StartTimeStamp", firstms }, { "LastTimeStamp", firstms }, { "Count", 1 }, { "Data", new BsonArray { new BsonDocument { { "s", 0 }, { "v", 3.0 } } } } });
 
             List<SearchArchiveModel> found = null;
-            for (int i = 0; i < 20 && (found == null || found.Count < 2); i++, Thread.Sleep(100))
-                found = await archiver.SearchProtocol(new List<string> { pk }, last.AddMinutes(-1), now.AddMinutes(1));
-            Assert.Equal(new object[] { 4.0, 5.0, 6.0 }, found.SelectMany(f => f.Data).Select(d => Convert.ToDouble(d.v)).OrderBy(v => v).Cast<object>());
+            for (int i = 0; i < 20 && (found == null || found.Count < 3); i++, Thread.Sleep(100))
+                found = await archiver.SearchProtocol(new List<string> { pk }, last.AddMinutes(-1), now.AddHours(1));
+            Assert.Equal(new object[] { 3.0, 4.0, 5.0, 6.0 }, found.SelectMany(f => f.Data).Select(d => Convert.ToDouble(d.v)).OrderBy(v => v).Cast<object>());
+        }
+
+        [Fact]
+        public void MappedFileQueuesKeepWhatWasQueued()
+        {
+            // the core's queue: empty, then wrapped round its four slots (three hold data)
+            var pk = Guid.NewGuid();
+            var queue = new Ixvino.IMR.Core.MemoryMappedFileQueues("test-" + pk, FileMode.Create, 1, 4);
+            queue.AddQueue(pk);
+            Assert.Equal(0, queue.Count(pk));
+            Assert.Empty(queue.BatchPeek(pk));
+            Assert.Null(queue.Dequeue(pk));
+            for (int i = 1; i <= 5; i++)
+                queue.Enqueue(pk, new Ixvino.IMR.Core.QueueDataObject(i, i));
+            Assert.Equal(3, queue.Count(pk));
+            Assert.Equal(new[] { 3.0, 4.0, 5.0 }, queue.BatchPeek(pk).Select(d => d.Value));
+
+            // the archive's file, started again with fewer variables, still holds the data of one in a higher slot
+            Guid a = Guid.NewGuid(), b = Guid.NewGuid();
+            new global::IMR.Archive.MemoryMappedFileQueues("test-" + a, new List<Guid> { a, b }, 10).Enqueue(b, new global::IMR.Archive.QueueData(DateTimeOffset.Now.ToUnixTimeMilliseconds(), 5f));
+            Assert.Equal(5f, new global::IMR.Archive.MemoryMappedFileQueues("test-" + a, new List<Guid> { b }, 10).GetAllData(b).Data.Single().Value);
+            foreach (var name in new[] { pk, a })
+                File.Delete(Path.Combine("data", "test-" + name + ".data"));
         }
 
         [Fact]

@@ -146,6 +146,8 @@ namespace Ixvino.IMR.Core
                     
                     KR_DB archiveSetting = dicarchiveconntype[pdata.PK];
                     var archiveProvider = ArchiveProviderFactory.GetArchiveProvider(pdata.PK, archiveSetting);
+                    if (archiveProvider == null)
+                        return;
                     var data = TransExpV2<PData, PData>.Trans(pdata);
                     Action<PData, DateTime, string> action = archiveProvider.AlarmRecord;
                     AlarmDefine defineAction = new AlarmDefine { Action = action, ArchiveData = data, ArchiveTime = alarmtime, TableName = tableName };

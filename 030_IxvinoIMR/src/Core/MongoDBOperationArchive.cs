@@ -502,12 +502,12 @@ namespace Ixvino.IMR.Core
 
                         }
                         result_list = result_list.OrderByDescending(row => row.TriggerTime).ToList();
-                        if (result_list.Count == 0 || result_list.Count > 0 && !result_list[0].TriggerTime.Equals(startTime))
+                        if (result_list.Count == 0 || result_list.Count > 0 && !result_list[result_list.Count - 1].TriggerTime.Equals(startTime))
                         {
                             var lastRow = collection.AsQueryable().Where(e => e.t < startTime && e.name.Equals(variable.SVARCODE)).OrderByDescending(e => e.t).FirstOrDefault();
                             if (lastRow != null && !string.IsNullOrEmpty(lastRow.name))
                             {
-                                result_list.Insert(result_list.Count() == 0 ? 0 : (result_list.Count() - 1), new AlarmStruct
+                                result_list.Insert(result_list.Count(), new AlarmStruct
                                 {
                                     Message = lastRow.m,
                                     VariableName = lastRow.name,

@@ -7,6 +7,7 @@ using System;
 using System.Collections.Concurrent;
 using System.Collections.Generic;
 using System.Linq;
+using System.Threading.Tasks;
 
 namespace Ixvino.IMR.Core
 {
@@ -204,7 +205,7 @@ namespace Ixvino.IMR.Core
         /// </summary>
         /// <param name="alarms"></param>
         /// <param name="tableName"></param>
-        public async void BatchAlarmRecord(List<AlarmStruct> alarms, string tableName)
+        public async Task BatchAlarmRecord(List<AlarmStruct> alarms, string tableName)
         {
             database = client.GetDatabase(databaseName + DateTimeOffset.Now.Year.ToString());
             var documents = new List<BsonDocument>();

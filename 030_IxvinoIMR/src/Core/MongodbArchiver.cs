@@ -81,6 +81,8 @@ namespace Ixvino.IMR.Core
         public void BatchArchive(AutoResetEvent resetEvent)
         {
             LogHelper.Info($"上位机 开始批量归档");
+            try
+            {
             foreach (var variable in VariableList)
             {
                 if (memoryMappedFileQueue.IsExist(variable.PK))
@@ -149,11 +151,15 @@ namespace Ixvino.IMR.Core
                                                   .Set("LastTimeStamp", endTimeStamp)
                                                   .Inc("Count", bsonValues.Count())
                                                   .PushEach("Data", bsonValues);
-                    var result = collection.UpdateOneAsync(filter, update, UpdateOption);
+                    var result = collection.UpdateOne(filter, update, UpdateOption);
                 }
                 Thread.Sleep(50);
             }
-            resetEvent.Set();
+            }
+            finally
+            {
+                resetEvent.Set();
+            }
         }
 
     }

@@ -187,7 +187,7 @@ namespace Ixvino.IMR.Core
         [MethodImplAttribute(MethodImplOptions.Synchronized)]
         public QueueDataObject Dequeue(Guid pk)
         {
-            if (GuidAccessorDic.TryGetValue(pk, out UnmanagedMemoryAccessor accessor))
+            if (GuidAccessorDic.TryGetValue(pk, out UnmanagedMemoryAccessor accessor) && !IsEmpty(pk))
             {
                 var head = GetHead(pk);
                 accessor.Read(head, out QueueData queueData);
@@ -213,14 +213,13 @@ namespace Ixvino.IMR.Core
             long tail = GetTail(pk);
 
             long len = 0;
-            if (head < tail)
+            if (head <= tail)
             {
                 len = (tail - head) / SINGLE_QUEUEDATA_LENGTH;
             }
             else
             {
-                head -= SINGLE_QUEUEDATA_LENGTH;
-                tail -= SINGLE_QUEUEDATA_LENGTH;
+                tail -= SINGLE_METADATA_LENGTH;
 
                 long lenBeforeHead = (QUEUE_LENGTH - head) / SINGLE_QUEUEDATA_LENGTH;
                 long lenBeforeTail = (tail) / SINGLE_QUEUEDATA_LENGTH;
@@ -243,7 +242,7 @@ namespace Ixvino.IMR.Core
 
                 long len = 0;
                 QueueData[] queueDatas;
-                if (head < tail)
+                if (head <= tail)
                 {
                     len = (tail - head) / SINGLE_QUEUEDATA_LENGTH;
                     queueDatas = new QueueData[len];
@@ -251,8 +250,7 @@ namespace Ixvino.IMR.Core
                 }
                 else
                 {
-                    head -= SINGLE_QUEUEDATA_LENGTH;
-                    tail -= SINGLE_QUEUEDATA_LENGTH;
+                    tail -= SINGLE_METADATA_LENGTH;
 
                     long lenBeforeHead = (QUEUE_LENGTH - head) / SINGLE_QUEUEDATA_LENGTH;
                     long lenBeforeTail = (tail) / SINGLE_QUEUEDATA_LENGTH;
