@@ -550,26 +550,26 @@ namespace Ixvino.IMR.Upper
                 if (string.IsNullOrEmpty(servicearg))
 
 
-                    pinfo.Arguments = Path.Combine(scorepath, servicecmd) + " " + sdbfilepath + " " + websocketport + " " + IMRID;
+                    pinfo.Arguments = "\"" + Path.Combine(scorepath, servicecmd) + "\" \"" + sdbfilepath + "\" " + websocketport + " " + IMRID;
 
                 else
-                    pinfo.Arguments = Path.Combine(scorepath, servicecmd) + " " + servicearg + " " + sdbfilepath + " " + websocketport + " " + IMRID;
+                    pinfo.Arguments = "\"" + Path.Combine(scorepath, servicecmd) + "\" " + servicearg + " \"" + sdbfilepath + "\" " + websocketport + " " + IMRID;
 
             }
             else
             {
 
-                pinfo.FileName = servicecmd;
+                pinfo.FileName = "dotnet";
 
 
 
                 if (string.IsNullOrEmpty(servicearg))
 
-                    pinfo.Arguments = sdbfilepath + " " + websocketport + " " + IMRID;
+                    pinfo.Arguments = servicecmd + " \"" + sdbfilepath + "\" " + websocketport + " " + IMRID;
 
 
                 else
-                    pinfo.Arguments = servicearg + " " + sdbfilepath + " " + websocketport + " " + IMRID;
+                    pinfo.Arguments = servicecmd + " " + servicearg + " \"" + sdbfilepath + "\" " + websocketport + " " + IMRID;
 
             }
 
@@ -586,11 +586,9 @@ namespace Ixvino.IMR.Upper
 
                 pinfo.WindowStyle = ProcessWindowStyle.Hidden;
 
-            // Launches "dotnet" with a command line made of pinfo.FileName and pinfo.Arguments
-            // joined by spaces, in the working directory built above. The returned Process replaces
-            // the null placeholder under its key.
-            pinfo.Arguments = pinfo.FileName + " " + pinfo.Arguments;
-            pinfo.FileName = "dotnet";
+            // Launches pinfo as built above: mono or dotnet with the dll, in the working directory
+            // and window style set here. The returned Process replaces the null placeholder under its
+            // key.
             var process = Process.Start(pinfo);
 
 
