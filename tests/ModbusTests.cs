@@ -4,6 +4,8 @@ using System.Collections.Generic;
 using System.Diagnostics;
 using System.IO;
 using System.Linq;
+using System.Net;
+using System.Net.Sockets;
 using System.Threading;
 using Ixvino.IMR.DataService;
 using Ixvino.IMR.Protocol;
@@ -97,6 +99,39 @@ namespace Ixvino.IMR.Tests
             Assert.True(slave.Coils[4]);
             Assert.Equal(0x18, slave.Holding[9]);
             Assert.Equal(4, done.Count);
+        }
+
+        [Fact]
+        public void AWriteLeavesTheStationToItsDeviceAndAValueQueuedWhileItCompletesIsSentNext()
+        {
+            // stations 1 and 2 behind one Modbus TCP port
+            var slaves = new[] { null, new ModbusSlave(), new ModbusSlave() };
+            slaves[1].Set("40001", 11);
+            slaves[2].Set("40001", 22);
+            var listener = new TcpListener(IPAddress.Loopback, 0);
+            listener.Start();
+            new Thread(() =>
+            {
+                using var stream = listener.AcceptTcpClient().GetStream();
+                try { while (true) { var adu = ModbusFrame.Receive(ModbusFraming.Tcp, stream, true, out var tid); stream.Write(ModbusFrame.Pack(ModbusFraming.Tcp, tid, adu[0], slaves[adu[0]].Handle(adu[1..]))); } }
+                catch (Exception) { }
+            }) { IsBackground = true }.Start();
+            var d1 = Dev("1", P("40001", ValueTypeEnum.WORD), P("40003", ValueTypeEnum.WORD));
+            var d2 = Dev("2", P("40001", ValueTypeEnum.WORD));
+            var protocol = new ModbusProtocol();
+            var read = new List<object>();
+            protocol.ValueChanged += p => { if (p == d1.Datas[0]) read.Add(p.Value); };
+            var completed = 0;
+            protocol.WriteComplete += p => { if (completed++ == 0) protocol.AsyncWriteValue(new[] { "T40003" }, new object[] { 6 }, null); };
+            var cts = Start(protocol, Eth(((IPEndPoint)listener.LocalEndpoint).Port, TranMode.TCP, d1, d2));
+            try
+            {
+                WaitFor(() => Equals(d1.Datas[0].Value, (ushort)11) && Equals(d2.Datas[0].Value, (ushort)22));
+                protocol.AsyncWriteValue(new[] { "T40003" }, new object[] { 5 }, null);
+                WaitFor(() => slaves[1].Holding[2] == 6 && Equals(d1.Datas[1].Value, (ushort)6));
+            }
+            finally { cts.Cancel(); listener.Stop(); }
+            Assert.Equal(new object[] { (ushort)11 }, read);
         }
 
         [Fact]

@@ -155,11 +155,11 @@ namespace Ixvino.IMR.Protocol
                 if (WriteDic.ContainsKey(stagnames[i]))
                 {
                     WriteDic.Remove(stagnames[i]);
-                    WriteDic.Add(stagnames[i], ovalues[i]);
+                    WriteDic[stagnames[i]] = ovalues[i];
                 }
                 else
                 {
-                    WriteDic.Add(stagnames[i], ovalues[i]);
+                    WriteDic[stagnames[i]] = ovalues[i];
                 }
             }
         }
@@ -794,10 +794,10 @@ namespace Ixvino.IMR.Protocol
             // finally below, so WriteComplete is not raised for it.
             if (svarvalue == null)
                 return;
-            // Every device on the channel is visited, but only the one whose Datas holds a point
-            // with this FullName sends anything; the station is set for each visited device before
-            // the lookup, so the owner's station is current when its write goes out.
-            foreach (var device in channel.Devices)
+            // Only the device whose Datas holds a point with this FullName is visited, so the
+            // shared client's station is the owner's when its write goes out and stays so for the
+            // reads of the device being polled, which is that owner.
+            foreach (var device in channel.Devices.Where(row => row.Datas.Any(data => data.FullName == svarcode)))
             {
                 var mdevice = (ModbusDevice)device;
                 var highLow = mdevice;
@@ -1272,9 +1272,10 @@ namespace Ixvino.IMR.Protocol
                     finally
                     {
                         // Runs whether the write succeeded or threw: the tag is reported complete
-                        // and dropped from WriteDic, so a failed write is not tried again.
+                        // and dropped from WriteDic, so a failed write is not tried again; a value
+                        // queued for the tag meanwhile stays queued for the next pass.
                         WriteComplete?.Invoke(dtdata);
-                        WriteDic.Remove(svarcode);
+                        WriteDic.Remove(new KeyValuePair<string, object>(svarcode, svarvalue));
                     }
                 }
             }
