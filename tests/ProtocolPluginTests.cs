@@ -40,8 +40,19 @@ namespace Ixvino.IMR.Tests
             public void Dispose() { socat.Kill(); socat.WaitForExit(); }
         }
 
-        static void Start(IProtocol protocol, Channel channel, CancellationTokenSource cts) =>
-            new Thread(() => protocol.Run(channel, cts)) { IsBackground = true }.Start();
+        static Thread Start(IProtocol protocol, Channel channel, CancellationTokenSource cts)
+        {
+            var thread = new Thread(() => protocol.Run(channel, cts)) { IsBackground = true };
+            thread.Start();
+            return thread;
+        }
+
+        /// <summary>Whether this process has the device behind the link (a pty end) open.</summary>
+        public static bool Holds(string link)
+        {
+            var device = File.ResolveLinkTarget(link, true).FullName;
+            return Directory.GetFiles("/proc/self/fd").Any(fd => { try { return File.ResolveLinkTarget(fd, false)?.FullName == device; } catch (IOException) { return false; } });
+        }
 
         [Fact]
         public void AlarmLightWritesThePlayTrackFrameForTheTagToItsPort()
@@ -91,10 +102,14 @@ namespace Ixvino.IMR.Tests
             protocol.ValueChanged += d => changed.Enqueue((string)d.Value);
             protocol.Alived += d => Interlocked.Increment(ref alived);
             var cts = new CancellationTokenSource();
-            Start(protocol, channel, cts);
+            var thread = Start(protocol, channel, cts);
 
             Assert.True(Until(() => alived >= 3));
             cts.Cancel();
+            // stopped and disposed as the core stops a channel: the port is closed
+            Assert.True(thread.Join(10000));
+            protocol.Dispose();
+            Assert.False(Holds(pty.A));
             Assert.Equal("T1", queries.First());
             Assert.Equal(new[] { "1.5\r\n", "2.5\r\n" }, changed.Take(2));
             Assert.Equal(ReturnQualityEnum.GOOD, dev.Datas[0].Quality);
@@ -108,8 +123,11 @@ namespace Ixvino.IMR.Tests
             var channel = new LongTengSerialChannel { SCOMMNO = "/tmp/imr-pty-none", NBAUD = 9600, NDATABITS = 8, NSTOPBITS = StopBitsEnum.One, RECONNECTIONTIMESLOT = 100 };
             var dev = new LongTengDevice { longTengReadFunctionCode = LongTengReadFunctionCodeEnum.主动 };
             channel.Devices.Add(dev);
-            Start(protocol, channel, new CancellationTokenSource());
+            var cts = new CancellationTokenSource();
+            var thread = Start(protocol, channel, cts);
             Assert.True(Until(() => dev.StateCode == DeviceStateCode.通讯异常));
+            cts.Cancel();
+            Assert.True(thread.Join(2000));
         }
 
         [Fact]

@@ -23,7 +23,7 @@ namespace Ixvino.IMR.Protocol
         /// <summary>
         /// 释放协议占用资源
         /// </summary>
-        public void Dispose() { }
+        public void Dispose() { SerialPort?.Close(); }
 
         /// <summary>
         /// 此协议只能通过上报的方式获取数据
@@ -111,7 +111,7 @@ namespace Ixvino.IMR.Protocol
 
         private void RunSerialDevice(LongTengSerialChannel channel, int retryTime, bool setNullValueWhenError, CancellationTokenSource cancelToken)
         {
-            while (true)
+            while (!cancelToken.IsCancellationRequested)
             {
                 try
                 {
@@ -224,7 +224,7 @@ namespace Ixvino.IMR.Protocol
                             {
                                 ReadDataMemoryBlock.Dispose();
                                 LogHelper.Error(er);
-                                break;
+                                throw;
                             }
                         }
                         var ResponsePacket = ReadDataMemoryBlock.ToArray();
