@@ -218,6 +218,12 @@ namespace Ixvino.IMR.Tests
                 Assert.Equal(new object[] { true, true, (ushort)77 }, dev.Datas.Select(p => p.Value));
                 protocol.AsyncWriteValue(new[] { "T40001" }, new object[] { 300 }, null);
                 WaitFor(() => slave.Holding[0] == 300);
+                // stopped and disposed as the core stops a channel: its port is free again
+                cts.Cancel();
+                protocol.Dispose();
+                var again = new TcpListener(IPAddress.Loopback, port);
+                again.Start();
+                again.Stop();
             }
             finally { cts.Cancel(); dial.Cancel(); }
         }
@@ -236,8 +242,11 @@ namespace Ixvino.IMR.Tests
                 slave.Set("40001", Words(Be(-2.5f)));
                 var dev = Dev("5", P("40001", ValueTypeEnum.FLOAT));
                 var channel = new ModbusSerialChannel { SCOMMNO = a, NBAUD = 9600, NDATABITS = 8, SPARITY = ParityEnum.None, NSTOPBITS = StopBitsEnum.One, NREADTIMEOUT = 1000, RECONNECTIONTIMESLOT = 500, Devices = new List<Device> { dev } };
-                ReadsAll(new ModbusProtocol(), channel);
+                var protocol = new ModbusProtocol();
+                ReadsAll(protocol, channel);
                 Assert.Equal(-2.5f, dev.Datas[0].Value);
+                protocol.Dispose();
+                Assert.False(ProtocolPluginTests.Holds(a));
             }
             finally { socat.Kill(); }
         }

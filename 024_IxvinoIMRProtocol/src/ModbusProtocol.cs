@@ -166,6 +166,11 @@ namespace Ixvino.IMR.Protocol
 
         public void Dispose()
         {
+            modbusRtu?.Close();
+            modbusTcp?.ConnectClose();
+            modbusRtuTcp?.ConnectClose();
+            modbusAsciiTcp?.ConnectClose();
+            networkAlien?.ServerClose();
         }
 
         /// <summary>
@@ -280,11 +285,10 @@ namespace Ixvino.IMR.Protocol
         /// </summary>
         private void RunSerialDevice(ModbusSerialChannel channel, int retryTime, int delayMS, bool setNullValueWhenError, CancellationTokenSource canceltoken)
         {
-            // This first loop opens the port and leaves only when Open succeeds. It checks no
-            // cancellation token, so with a missing or busy port it retries every
-            // RECONNECTIONTIMESLOT milliseconds for as long as that lasts, marking every device
-            // 通讯异常 on each failed attempt.
-            while (true)
+            // This first loop opens the port and leaves when Open succeeds or the channel is
+            // cancelled, so with a missing or busy port it retries every RECONNECTIONTIMESLOT
+            // milliseconds until then, marking every device 通讯异常 on each failed attempt.
+            while (!canceltoken.IsCancellationRequested)
             {
                 try
                 {
@@ -547,9 +551,9 @@ namespace Ixvino.IMR.Protocol
 
                 // ReConnection polls the devices itself through RunTcpDevice once it connects and
                 // returns true only after that loop ends, so this loop spins only while connection
-                // attempts fail, each pausing RECONNECTIONTIMESLOT milliseconds; num counts those
-                // failures for the log.
-                while (!(connectionsuccess = ReConnection(channel)))
+                // attempts fail, each pausing RECONNECTIONTIMESLOT milliseconds, until the channel
+                // is cancelled; num counts those failures for the log.
+                while (!(connectionsuccess = ReConnection(channel)) && !_cancelToken.IsCancellationRequested)
                 {
                     num++;
                     foreach (var adevice in channel.Devices)

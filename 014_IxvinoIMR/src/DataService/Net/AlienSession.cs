@@ -46,6 +46,14 @@ namespace Ixvino.IMR.DataService
             new Thread(Accept) { IsBackground = true, Name = "DTU " + ip + ":" + port }.Start();
         }
 
+        /// <summary>
+        /// 停止侦听；已拨入的连接由绑定它的客户端关闭
+        /// </summary>
+        public void ServerClose()
+        {
+            listener?.Stop();
+        }
+
         private void Accept()
         {
             while (true)

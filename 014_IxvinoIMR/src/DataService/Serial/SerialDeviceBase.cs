@@ -60,6 +60,14 @@ namespace Ixvino.IMR.DataService.Serial
             }
         }
 
+        /// <summary>
+        /// 关闭串口
+        /// </summary>
+        public void Close()
+        {
+            sp.Close();
+        }
+
         protected override byte[] Exchange(byte[] pdu)
         {
             lock (sync)
