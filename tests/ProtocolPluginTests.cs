@@ -134,10 +134,12 @@ namespace Ixvino.IMR.Tests
         public void ConnectionDetectionSetsTheBoolOfTheAddressItPings()
         {
             var protocol = new ConnectionDetectionProtocol();
-            var channel = new ConnectionDetectionEthernetChannel { SREMOTEIP = "127.0.0.1", RECONNECTIONTIMESLOT = 1000, DelayMS = 100 };
+            // a name that cannot be resolved counts as not reachable
+            var channel = new ConnectionDetectionEthernetChannel { SREMOTEIP = "nohost.invalid,127.0.0.1", RECONNECTIONTIMESLOT = 1000, DelayMS = 100 };
             var dev = new ConncctionDetectionDevice();
             dev.Datas.Add(new PData { FullName = "PING_LOCAL", Address = "127.0.0.1", Type = ValueTypeEnum.BOOL });
             dev.Datas.Add(new PData { FullName = "PING_TEXT", Address = "127.0.0.1", Type = ValueTypeEnum.STRING });
+            dev.Datas.Add(new PData { FullName = "PING_NONE", Address = "nohost.invalid", Type = ValueTypeEnum.BOOL });
             channel.Devices.Add(dev);
             var alived = 0;
             protocol.Alived += d => Interlocked.Increment(ref alived);
@@ -147,6 +149,7 @@ namespace Ixvino.IMR.Tests
             Assert.True(Until(() => Equals(dev.Datas[0].Value, true)));
             Assert.Equal(ReturnQualityEnum.GOOD, dev.Datas[0].Quality);
             Assert.Null(dev.Datas[1].Value);
+            Assert.False((bool)dev.Datas[2].Value);
             Assert.Contains(protocol.GetValue(), d => d.FullName == "PING_LOCAL" && Equals(d.Value, true));
 
             // cancelled and disposed as the core stops a channel: the ping loop ends

@@ -95,14 +95,23 @@ namespace Ixvino.IMR.Protocol
                 ipList.Add(remoteip);
             }
 
-            var ping = new Ping();
+            using var ping = new Ping();
             var pv = new PValue();
 
             while (!CancelToken.IsCancellationRequested)
             {
                 foreach (string address in ipList)
                 {
-                    PingReply pingReply = ping.Send(address, ethernetchannel.RECONNECTIONTIMESLOT);
+                    PingReply pingReply = null;
+                    try
+                    {
+                        pingReply = ping.Send(address, ethernetchannel.RECONNECTIONTIMESLOT);
+                    }
+                    catch (Exception ex)
+                    {
+                        //地址无法解析等，按ping不通处理
+                        LogHelper.Error(ex.Message);
+                    }
 
                     pv.Address = address;
                     pv.Quality = ReturnQualityEnum.Good;
@@ -110,7 +119,7 @@ namespace Ixvino.IMR.Protocol
                     
                     
                     //如果ping通将设备连接状态置为true
-                    if (pingReply.Status == IPStatus.Success)
+                    if (pingReply?.Status == IPStatus.Success)
                     {
                         
                         pv.Value = true;
@@ -125,7 +134,7 @@ namespace Ixvino.IMR.Protocol
                         this.SetPDataValue(detectionDevice.Datas, pvs);
                     }
                 }
-                Task.Delay(ethernetchannel.DelayMS).Wait();
+                CancelToken.Token.WaitHandle.WaitOne(ethernetchannel.DelayMS);
             }
         }
 
