@@ -40,7 +40,7 @@ namespace Ixvino.IMR.Protocol
                 curCommand[6] = 0x03;
             }
 
-            RJCP.IO.Ports.SerialPortStream sp = new RJCP.IO.Ports.SerialPortStream();
+            using RJCP.IO.Ports.SerialPortStream sp = new RJCP.IO.Ports.SerialPortStream();
             switch (this.Channel.SPARITY)
             {
                 case ParityEnum.None: sp.Parity = RJCP.IO.Ports.Parity.None; break;
