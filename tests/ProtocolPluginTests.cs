@@ -161,6 +161,31 @@ namespace Ixvino.IMR.Tests
             Assert.Equal(after, alived);
         }
 
+        class Folder : Channel { }
+        class FolderDevice : Device { }
+
+        [Fact]
+        public void InnerVariableStoresAWriteAsItsVariablesType()
+        {
+            var protocol = (IProtocol)AssemblyFactory.GetAssembly("Ixvino.IMR.Protocol.InnerVariable.dll", Path.Combine(AppContext.BaseDirectory, "protocol"))
+                .CreateInstance("Ixvino.IMR.Protocol.InnerVariableProtocol");
+            var dev = new FolderDevice();
+            dev.Datas.Add(new PData { FullName = "D", Type = ValueTypeEnum.DOUBLE });
+            dev.Datas.Add(new PData { FullName = "S", Type = ValueTypeEnum.SHORT });
+            dev.Datas.Add(new PData { FullName = "U", Type = ValueTypeEnum.ULONG });
+            var channel = new Folder();
+            channel.Devices.Add(dev);
+            var alived = 0;
+            protocol.Alived += d => Interlocked.Increment(ref alived);
+            var cts = new CancellationTokenSource();
+            Start(protocol, channel, cts);
+            Assert.True(Until(() => alived == 3));
+
+            protocol.AsyncWriteValue(new[] { "D", "S", "U" }, new object[] { "123456789.123", "-7", "18446744073709551615" }, null);
+            Assert.Equal(new object[] { 123456789.123, -7, ulong.MaxValue }, dev.Datas.Select(d => d.Value));
+            cts.Cancel();
+        }
+
         [Fact]
         public void SelfSendsItsDevicesValuesAsFramedPDataMessages()
         {

@@ -73,6 +73,8 @@ namespace Ixvino.IMR.Protocol
                                 }
                                 break;
                             case ValueTypeEnum.BYTE:
+                            case ValueTypeEnum.WORD:
+                            case ValueTypeEnum.SHORT:
                             case ValueTypeEnum.INT:
                                 int ivalue;
                                 if (int.TryParse(svalue, out ivalue))
@@ -91,7 +93,6 @@ namespace Ixvino.IMR.Protocol
                                 }
                                 break;
                             case ValueTypeEnum.FLOAT:
-                            case ValueTypeEnum.DOUBLE:
                                 float fvalue;
                                 if (float.TryParse(svalue, out fvalue))
                                 {
@@ -100,6 +101,23 @@ namespace Ixvino.IMR.Protocol
                                     if (!fvalue.Equals(data.Value))
                                     {
                                         data.Value = fvalue;
+                                        ValueChanged?.Invoke(data);
+                                    }
+                                }
+                                else
+                                {
+                                    data.Quality = ReturnQualityEnum.WRONG;
+                                }
+                                break;
+                            case ValueTypeEnum.DOUBLE:
+                                double dvalue;
+                                if (double.TryParse(svalue, out dvalue))
+                                {
+                                    data.Quality = ReturnQualityEnum.OK;
+                                    data.Timestamp = DateTime.Now;
+                                    if (!dvalue.Equals(data.Value))
+                                    {
+                                        data.Value = dvalue;
                                         ValueChanged?.Invoke(data);
                                     }
                                 }
@@ -118,6 +136,7 @@ namespace Ixvino.IMR.Protocol
                                 }
                                 break;
                             case ValueTypeEnum.UINT:
+                            case ValueTypeEnum.ULONG:
                                 ulong ulvalue;
                                 if (ulong.TryParse(svalue, out ulvalue))
                                 {
