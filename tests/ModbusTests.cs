@@ -4,6 +4,8 @@ using System.Collections.Generic;
 using System.Diagnostics;
 using System.IO;
 using System.Linq;
+using System.Net;
+using System.Net.Sockets;
 using System.Threading;
 using Ixvino.IMR.DataService;
 using Ixvino.IMR.Protocol;
@@ -100,6 +102,39 @@ namespace Ixvino.IMR.Tests
         }
 
         [Fact]
+        public void AWriteLeavesTheStationToItsDeviceAndAValueQueuedWhileItCompletesIsSentNext()
+        {
+            // stations 1 and 2 behind one Modbus TCP port
+            var slaves = new[] { null, new ModbusSlave(), new ModbusSlave() };
+            slaves[1].Set("40001", 11);
+            slaves[2].Set("40001", 22);
+            var listener = new TcpListener(IPAddress.Loopback, 0);
+            listener.Start();
+            new Thread(() =>
+            {
+                using var stream = listener.AcceptTcpClient().GetStream();
+                try { while (true) { var adu = ModbusFrame.Receive(ModbusFraming.Tcp, stream, true, out var tid); stream.Write(ModbusFrame.Pack(ModbusFraming.Tcp, tid, adu[0], slaves[adu[0]].Handle(adu[1..]))); } }
+                catch (Exception) { }
+            }) { IsBackground = true }.Start();
+            var d1 = Dev("1", P("40001", ValueTypeEnum.WORD), P("40003", ValueTypeEnum.WORD));
+            var d2 = Dev("2", P("40001", ValueTypeEnum.WORD));
+            var protocol = new ModbusProtocol();
+            var read = new List<object>();
+            protocol.ValueChanged += p => { if (p == d1.Datas[0]) read.Add(p.Value); };
+            var completed = 0;
+            protocol.WriteComplete += p => { if (completed++ == 0) protocol.AsyncWriteValue(new[] { "T40003" }, new object[] { 6 }, null); };
+            var cts = Start(protocol, Eth(((IPEndPoint)listener.LocalEndpoint).Port, TranMode.TCP, d1, d2));
+            try
+            {
+                WaitFor(() => Equals(d1.Datas[0].Value, (ushort)11) && Equals(d2.Datas[0].Value, (ushort)22));
+                protocol.AsyncWriteValue(new[] { "T40003" }, new object[] { 5 }, null);
+                WaitFor(() => slaves[1].Holding[2] == 6 && Equals(d1.Datas[1].Value, (ushort)6));
+            }
+            finally { cts.Cancel(); listener.Stop(); }
+            Assert.Equal(new object[] { (ushort)11 }, read);
+        }
+
+        [Fact]
         public void StoppedSlaveFailsTheDeviceAndARestartedOneIsPolledAgain()
         {
             var slave = new ModbusSlave();
@@ -183,6 +218,12 @@ namespace Ixvino.IMR.Tests
                 Assert.Equal(new object[] { true, true, (ushort)77 }, dev.Datas.Select(p => p.Value));
                 protocol.AsyncWriteValue(new[] { "T40001" }, new object[] { 300 }, null);
                 WaitFor(() => slave.Holding[0] == 300);
+                // stopped and disposed as the core stops a channel: its port is free again
+                cts.Cancel();
+                protocol.Dispose();
+                var again = new TcpListener(IPAddress.Loopback, port);
+                again.Start();
+                again.Stop();
             }
             finally { cts.Cancel(); dial.Cancel(); }
         }
@@ -201,8 +242,11 @@ namespace Ixvino.IMR.Tests
                 slave.Set("40001", Words(Be(-2.5f)));
                 var dev = Dev("5", P("40001", ValueTypeEnum.FLOAT));
                 var channel = new ModbusSerialChannel { SCOMMNO = a, NBAUD = 9600, NDATABITS = 8, SPARITY = ParityEnum.None, NSTOPBITS = StopBitsEnum.One, NREADTIMEOUT = 1000, RECONNECTIONTIMESLOT = 500, Devices = new List<Device> { dev } };
-                ReadsAll(new ModbusProtocol(), channel);
+                var protocol = new ModbusProtocol();
+                ReadsAll(protocol, channel);
                 Assert.Equal(-2.5f, dev.Datas[0].Value);
+                protocol.Dispose();
+                Assert.False(ProtocolPluginTests.Holds(a));
             }
             finally { socat.Kill(); }
         }

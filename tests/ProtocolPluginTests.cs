@@ -40,8 +40,19 @@ namespace Ixvino.IMR.Tests
             public void Dispose() { socat.Kill(); socat.WaitForExit(); }
         }
 
-        static void Start(IProtocol protocol, Channel channel, CancellationTokenSource cts) =>
-            new Thread(() => protocol.Run(channel, cts)) { IsBackground = true }.Start();
+        static Thread Start(IProtocol protocol, Channel channel, CancellationTokenSource cts)
+        {
+            var thread = new Thread(() => protocol.Run(channel, cts)) { IsBackground = true };
+            thread.Start();
+            return thread;
+        }
+
+        /// <summary>Whether this process has the device behind the link (a pty end) open.</summary>
+        public static bool Holds(string link)
+        {
+            var device = File.ResolveLinkTarget(link, true).FullName;
+            return Directory.GetFiles("/proc/self/fd").Any(fd => { try { return File.ResolveLinkTarget(fd, false)?.FullName == device; } catch (IOException) { return false; } });
+        }
 
         [Fact]
         public void AlarmLightWritesThePlayTrackFrameForTheTagToItsPort()
@@ -91,10 +102,14 @@ namespace Ixvino.IMR.Tests
             protocol.ValueChanged += d => changed.Enqueue((string)d.Value);
             protocol.Alived += d => Interlocked.Increment(ref alived);
             var cts = new CancellationTokenSource();
-            Start(protocol, channel, cts);
+            var thread = Start(protocol, channel, cts);
 
             Assert.True(Until(() => alived >= 3));
             cts.Cancel();
+            // stopped and disposed as the core stops a channel: the port is closed
+            Assert.True(thread.Join(10000));
+            protocol.Dispose();
+            Assert.False(Holds(pty.A));
             Assert.Equal("T1", queries.First());
             Assert.Equal(new[] { "1.5\r\n", "2.5\r\n" }, changed.Take(2));
             Assert.Equal(ReturnQualityEnum.GOOD, dev.Datas[0].Quality);
@@ -108,18 +123,23 @@ namespace Ixvino.IMR.Tests
             var channel = new LongTengSerialChannel { SCOMMNO = "/tmp/imr-pty-none", NBAUD = 9600, NDATABITS = 8, NSTOPBITS = StopBitsEnum.One, RECONNECTIONTIMESLOT = 100 };
             var dev = new LongTengDevice { longTengReadFunctionCode = LongTengReadFunctionCodeEnum.主动 };
             channel.Devices.Add(dev);
-            Start(protocol, channel, new CancellationTokenSource());
+            var cts = new CancellationTokenSource();
+            var thread = Start(protocol, channel, cts);
             Assert.True(Until(() => dev.StateCode == DeviceStateCode.通讯异常));
+            cts.Cancel();
+            Assert.True(thread.Join(2000));
         }
 
         [Fact]
         public void ConnectionDetectionSetsTheBoolOfTheAddressItPings()
         {
             var protocol = new ConnectionDetectionProtocol();
-            var channel = new ConnectionDetectionEthernetChannel { SREMOTEIP = "127.0.0.1", RECONNECTIONTIMESLOT = 1000, DelayMS = 100 };
+            // a name that cannot be resolved counts as not reachable
+            var channel = new ConnectionDetectionEthernetChannel { SREMOTEIP = "nohost.invalid,127.0.0.1", RECONNECTIONTIMESLOT = 1000, DelayMS = 100 };
             var dev = new ConncctionDetectionDevice();
             dev.Datas.Add(new PData { FullName = "PING_LOCAL", Address = "127.0.0.1", Type = ValueTypeEnum.BOOL });
             dev.Datas.Add(new PData { FullName = "PING_TEXT", Address = "127.0.0.1", Type = ValueTypeEnum.STRING });
+            dev.Datas.Add(new PData { FullName = "PING_NONE", Address = "nohost.invalid", Type = ValueTypeEnum.BOOL });
             channel.Devices.Add(dev);
             var alived = 0;
             protocol.Alived += d => Interlocked.Increment(ref alived);
@@ -129,6 +149,7 @@ namespace Ixvino.IMR.Tests
             Assert.True(Until(() => Equals(dev.Datas[0].Value, true)));
             Assert.Equal(ReturnQualityEnum.GOOD, dev.Datas[0].Quality);
             Assert.Null(dev.Datas[1].Value);
+            Assert.False((bool)dev.Datas[2].Value);
             Assert.Contains(protocol.GetValue(), d => d.FullName == "PING_LOCAL" && Equals(d.Value, true));
 
             // cancelled and disposed as the core stops a channel: the ping loop ends
@@ -138,6 +159,31 @@ namespace Ixvino.IMR.Tests
             var after = alived;
             Thread.Sleep(400);
             Assert.Equal(after, alived);
+        }
+
+        class Folder : Channel { }
+        class FolderDevice : Device { }
+
+        [Fact]
+        public void InnerVariableStoresAWriteAsItsVariablesType()
+        {
+            var protocol = (IProtocol)AssemblyFactory.GetAssembly("Ixvino.IMR.Protocol.InnerVariable.dll", Path.Combine(AppContext.BaseDirectory, "protocol"))
+                .CreateInstance("Ixvino.IMR.Protocol.InnerVariableProtocol");
+            var dev = new FolderDevice();
+            dev.Datas.Add(new PData { FullName = "D", Type = ValueTypeEnum.DOUBLE });
+            dev.Datas.Add(new PData { FullName = "S", Type = ValueTypeEnum.SHORT });
+            dev.Datas.Add(new PData { FullName = "U", Type = ValueTypeEnum.ULONG });
+            var channel = new Folder();
+            channel.Devices.Add(dev);
+            var alived = 0;
+            protocol.Alived += d => Interlocked.Increment(ref alived);
+            var cts = new CancellationTokenSource();
+            Start(protocol, channel, cts);
+            Assert.True(Until(() => alived == 3));
+
+            protocol.AsyncWriteValue(new[] { "D", "S", "U" }, new object[] { "123456789.123", "-7", "18446744073709551615" }, null);
+            Assert.Equal(new object[] { 123456789.123, -7, ulong.MaxValue }, dev.Datas.Select(d => d.Value));
+            cts.Cancel();
         }
 
         [Fact]

@@ -155,17 +155,22 @@ namespace Ixvino.IMR.Protocol
                 if (WriteDic.ContainsKey(stagnames[i]))
                 {
                     WriteDic.Remove(stagnames[i]);
-                    WriteDic.Add(stagnames[i], ovalues[i]);
+                    WriteDic[stagnames[i]] = ovalues[i];
                 }
                 else
                 {
-                    WriteDic.Add(stagnames[i], ovalues[i]);
+                    WriteDic[stagnames[i]] = ovalues[i];
                 }
             }
         }
 
         public void Dispose()
         {
+            modbusRtu?.Close();
+            modbusTcp?.ConnectClose();
+            modbusRtuTcp?.ConnectClose();
+            modbusAsciiTcp?.ConnectClose();
+            networkAlien?.ServerClose();
         }
 
         /// <summary>
@@ -280,11 +285,10 @@ namespace Ixvino.IMR.Protocol
         /// </summary>
         private void RunSerialDevice(ModbusSerialChannel channel, int retryTime, int delayMS, bool setNullValueWhenError, CancellationTokenSource canceltoken)
         {
-            // This first loop opens the port and leaves only when Open succeeds. It checks no
-            // cancellation token, so with a missing or busy port it retries every
-            // RECONNECTIONTIMESLOT milliseconds for as long as that lasts, marking every device
-            // 通讯异常 on each failed attempt.
-            while (true)
+            // This first loop opens the port and leaves when Open succeeds or the channel is
+            // cancelled, so with a missing or busy port it retries every RECONNECTIONTIMESLOT
+            // milliseconds until then, marking every device 通讯异常 on each failed attempt.
+            while (!canceltoken.IsCancellationRequested)
             {
                 try
                 {
@@ -547,9 +551,9 @@ namespace Ixvino.IMR.Protocol
 
                 // ReConnection polls the devices itself through RunTcpDevice once it connects and
                 // returns true only after that loop ends, so this loop spins only while connection
-                // attempts fail, each pausing RECONNECTIONTIMESLOT milliseconds; num counts those
-                // failures for the log.
-                while (!(connectionsuccess = ReConnection(channel)))
+                // attempts fail, each pausing RECONNECTIONTIMESLOT milliseconds, until the channel
+                // is cancelled; num counts those failures for the log.
+                while (!(connectionsuccess = ReConnection(channel)) && !_cancelToken.IsCancellationRequested)
                 {
                     num++;
                     foreach (var adevice in channel.Devices)
@@ -794,10 +798,10 @@ namespace Ixvino.IMR.Protocol
             // finally below, so WriteComplete is not raised for it.
             if (svarvalue == null)
                 return;
-            // Every device on the channel is visited, but only the one whose Datas holds a point
-            // with this FullName sends anything; the station is set for each visited device before
-            // the lookup, so the owner's station is current when its write goes out.
-            foreach (var device in channel.Devices)
+            // Only the device whose Datas holds a point with this FullName is visited, so the
+            // shared client's station is the owner's when its write goes out and stays so for the
+            // reads of the device being polled, which is that owner.
+            foreach (var device in channel.Devices.Where(row => row.Datas.Any(data => data.FullName == svarcode)))
             {
                 var mdevice = (ModbusDevice)device;
                 var highLow = mdevice;
@@ -1272,9 +1276,10 @@ namespace Ixvino.IMR.Protocol
                     finally
                     {
                         // Runs whether the write succeeded or threw: the tag is reported complete
-                        // and dropped from WriteDic, so a failed write is not tried again.
+                        // and dropped from WriteDic, so a failed write is not tried again; a value
+                        // queued for the tag meanwhile stays queued for the next pass.
                         WriteComplete?.Invoke(dtdata);
-                        WriteDic.Remove(svarcode);
+                        WriteDic.Remove(new KeyValuePair<string, object>(svarcode, svarvalue));
                     }
                 }
             }
