@@ -84,7 +84,13 @@ namespace Ixvino.IMR.Tests
         public void AuthChecksThePasswordAndAuthTokenAnswersALiveSession()
         {
             var c = Controller();
-            Assert.Equal("用户名或密码错误", Ret(c.Auth("admin", "wrong")).Exception.Message);
+            // the password stays out of the console
+            var console = Console.Out;
+            var output = new StringWriter();
+            Console.SetOut(output);
+            try { Assert.Equal("用户名或密码错误", Ret(c.Auth("admin", "wrong")).Exception.Message); }
+            finally { Console.SetOut(console); }
+            Assert.DoesNotContain("wrong", output.ToString());
             var user = (LoginUser)Ret(c.Auth("admin", "admin")).Value;
             Assert.Null(user.User.SPASSWORD);
             Assert.Equal("示例公司", user.Company.SCOMPANYNAME);
@@ -102,6 +108,11 @@ namespace Ixvino.IMR.Tests
             var companies = (IList)Ret(c.GetData(user.PK, Prefix, "Company", "GetList", null)).Value;
             Assert.Equal("示例公司", ((KR_COMPANY)companies[companies.Count - 1]).SCOMPANYNAME);
             Assert.Equal(404, ((StatusCodeResult)c.GetData(user.PK, Prefix, "Nothing", "GetList", null)).StatusCode);
+            // a prefix names an assembly of the app folder only
+            var outside = Path.Combine(Path.GetTempPath(), "imr-" + Guid.NewGuid() + ".dll");
+            File.WriteAllText(outside, "");
+            Assert.Equal(404, ((StatusCodeResult)c.GetData(user.PK, Path.GetRelativePath(Dir, outside)[..^4], "User", "GetList", null)).StatusCode);
+            File.Delete(outside);
 
             c.Logout(user.PK);
             Assert.Equal(401, ((StatusCodeResult)c.GetData(user.PK, Prefix, "Company", "GetList", null)).StatusCode);

@@ -371,7 +371,7 @@ namespace Ixvino.IMR.UpperLibrary.Manage
         private object GetMethodResultForLogin(string methodname, params object[] parameters)
         {
             foreach (object t in parameters) {
-                Console.WriteLine("对象是{0}", t);
+                Console.WriteLine("对象是{0}", t?.GetType());
             }
             Assembly assembly = AssemblyFactory.GetAssembly("Ixvino.IMR.WebApi.dll", Server.spath, false);
             //查看assembly由那些类
@@ -410,8 +410,8 @@ namespace Ixvino.IMR.UpperLibrary.Manage
                     returnObject.Value = HttpStatusCode.PaymentRequired;
                     return returnObject;
                 }
-                string assemblyPathname = Path.Combine(this.AssemblyPath, prefix + ".dll");
-                if (!System.IO.File.Exists(assemblyPathname))
+                string assemblyPathname = Path.GetFullPath(Path.Combine(this.AssemblyPath, prefix + ".dll"));
+                if (Path.GetDirectoryName(assemblyPathname) != Path.GetFullPath(this.AssemblyPath) || !System.IO.File.Exists(assemblyPathname))
                 {
                     // 返回代码 404 的意思是，找不到请求的对象
                     Console.WriteLine("检查prefix是否存在");
