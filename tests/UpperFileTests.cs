@@ -94,6 +94,9 @@ namespace Ixvino.IMR.Tests
             get.Request.QueryString = new QueryString("?cmd=open&init=1");
             Assert.IsType<UnauthorizedAccessException>(Assert.Throws<TargetInvocationException>(() => Controller(get).ConnectorG("../" + folder, null)).InnerException);
             Assert.False(Directory.Exists(P("..", "..", folder)));
+            // a rooted folder is one under Files too
+            Controller(get).ConnectorG("/" + folder, null);
+            Assert.False(Directory.Exists("/" + folder));
 
             string locked = Hash("Folder1");
             Assert.Equal("errLocked", (string)Cmd("cmd", "rm", "targets[]", locked).error);
@@ -118,6 +121,7 @@ namespace Ixvino.IMR.Tests
         {
             var data = Encoding.UTF8.GetBytes("bytes\0\xff");
             var post = new DefaultHttpContext();
+            post.Request.QueryString = new QueryString("?folder=" + folder);
             post.Request.Form = new FormCollection(new Dictionary<string, StringValues> { { "cmd", "upload" }, { "target", "v1_Lw" } },
                 new FormFileCollection { new FormFile(new MemoryStream(data), 0, data.Length, "upload[]", "b.bin") });
             dynamic added = JObject.FromObject(((JsonResult)Controller(post).ConnectorP(folder, null)).Value);

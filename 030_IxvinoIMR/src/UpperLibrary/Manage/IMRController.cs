@@ -873,10 +873,10 @@ namespace Ixvino.IMR.UpperLibrary.Manage
             MethodInfo MapPathMethod = startUpClazz.GetMethod("MapPath");
             object startUpInstance = Activator.CreateInstance(startUpClazz);
 
-            string resource = MapPathMethod.Invoke(startUpInstance, new string[2] { "~/Files/"+folder, null }).ToString();
-            if (!Directory.Exists(Path.Combine(skyDrivepath, "Files", folder)))
+            string resource = MapPathMethod.Invoke(startUpInstance, new string[2] { "~/Files/"+folder, skyDrivepath }).ToString();
+            if (!Directory.Exists(resource))
             {
-                Directory.CreateDirectory(Path.Combine(skyDrivepath, "Files", folder));
+                Directory.CreateDirectory(resource);
             }
             object fileSystemDriver = assembly.CreateInstance("Ixvino.IMR.UpperFile.FileSystemDriver");
             if (fileSystemDriver == null)
@@ -887,7 +887,7 @@ namespace Ixvino.IMR.UpperLibrary.Manage
             MethodInfo DeserlizeListMethod = o1.GetType().GetMethod("detoList");
             if (!string.IsNullOrEmpty(subFolder))
             {
-                object DeserlizeListResult = DeserlizeListMethod.Invoke(o1, new object[2] { subFolder, Path.Combine(skyDrivepath, "Files", folder) });
+                object DeserlizeListResult = DeserlizeListMethod.Invoke(o1, new object[2] { subFolder, resource });
                 fileSystemDriver.GetType().GetProperty("list1").SetValue(fileSystemDriver, DeserlizeListResult, null);
             }
             else
@@ -926,11 +926,11 @@ namespace Ixvino.IMR.UpperLibrary.Manage
                     parm.Add(str, request.Query[str]);
                 }
             }
-            else
+            if (request.HasFormContentType)
             {
                 foreach (string str in request.Form.Keys)
                 {
-                    parm.Add(str, request.Form[str]);
+                    parm[str] = request.Form[str];
                 }
             }
 
@@ -999,10 +999,10 @@ namespace Ixvino.IMR.UpperLibrary.Manage
             MethodInfo MapPathMethod = startUpClazz.GetMethod("MapPath");
             object startUpInstance = Activator.CreateInstance(startUpClazz);
 
-            string resource = MapPathMethod.Invoke(startUpInstance, new string[2] { "~/Files/" + folder, null }).ToString();
-            if (!Directory.Exists(Path.Combine(skyDrivepath, "Files", folder)))
+            string resource = MapPathMethod.Invoke(startUpInstance, new string[2] { "~/Files/" + folder, skyDrivepath }).ToString();
+            if (!Directory.Exists(resource))
             {
-                Directory.CreateDirectory(Path.Combine(skyDrivepath, "Files", folder));
+                Directory.CreateDirectory(resource);
             }
             object fileSystemDriver = assembly.CreateInstance("Ixvino.IMR.UpperFile.FileSystemDriver");
             if (fileSystemDriver == null)
@@ -1013,7 +1013,7 @@ namespace Ixvino.IMR.UpperLibrary.Manage
             MethodInfo DeserlizeListMethod = o1.GetType().GetMethod("detoList");
             if (!string.IsNullOrEmpty(subFolder))
             {
-                object DeserlizeListResult = DeserlizeListMethod.Invoke(o1, new object[2] { subFolder, Path.Combine(skyDrivepath, "Files", folder) });
+                object DeserlizeListResult = DeserlizeListMethod.Invoke(o1, new object[2] { subFolder, resource });
                 fileSystemDriver.GetType().GetProperty("list1").SetValue(fileSystemDriver, DeserlizeListResult, null);
             }
             else
