@@ -5,6 +5,7 @@ using System.IO;
 using System.Linq;
 using System.Net.Sockets;
 using System.Text;
+using System.Threading;
 using Ixvino.IMR.Core;
 using Ixvino.IMR.Model.Message;
 using Ixvino.IMR.Protocol;
@@ -127,17 +128,48 @@ namespace Ixvino.IMR.Tests
             server.Start(port);
 
             foreach (var line in new[] { "my|insert into " + table + " (name) values ('a')", "lite|insert into " + table + " (name) values ('a')", "lite|insert into " + table + " (name) values ('b')" })
-            {
-                using (var client = new TcpClient("127.0.0.1", port) { ReceiveTimeout = 5000 })
-                {
-                    client.GetStream().Write(Encoding.UTF8.GetBytes(line));
-                    // the service closes each connection once it has read the statement
-                    Assert.Equal(0, client.GetStream().Read(new byte[1]));
-                }
-            }
+                Send(port, line);
+            // a statement written in two parts, the client ending its side
+            Send(port, "lite|insert into " + table + " (name) ", "values ('c')");
 
             Assert.True(Until(() => Convert.ToInt32(MySql($"SELECT COUNT(*) FROM {table}")) == 1));
-            Assert.True(Until(() => Count(sqlite, table) == 2));
+            Assert.True(Until(() => Count(sqlite, table) == 3));
+            MySql($"DROP TABLE {table}");
+        }
+
+        /// <summary>Sends one statement to the SQL service in the given parts (then ends its side when there are several).</summary>
+        static void Send(int port, params string[] parts)
+        {
+            using (var client = new TcpClient("127.0.0.1", port) { ReceiveTimeout = 5000, NoDelay = true })
+            {
+                var stream = client.GetStream();
+                foreach (var part in parts)
+                {
+                    stream.Write(Encoding.UTF8.GetBytes(part));
+                    Thread.Sleep(2);
+                }
+                if (parts.Length > 1)
+                    client.Client.Shutdown(SocketShutdown.Send);
+                // the service closes each connection once it has read the statement
+                Assert.Equal(0, stream.Read(new byte[1]));
+            }
+        }
+
+        [Fact]
+        public void SqlServiceCommitsOnceAThousandRowsAreWritten()
+        {
+            var table = "r" + Guid.NewGuid().ToString("N").Substring(0, 8);
+            MySql($"CREATE TABLE {table} (id INT AUTO_INCREMENT PRIMARY KEY, name VARCHAR(20))");
+            var db = MakeDb();
+            Db(db, 4, "my", 1, MySqlConn);
+            var port = FreePort(true);
+            var server = new Database.Server();
+            server.InitDBConnection(db);
+            server.Start(port);
+            // 1200 rows in one statement between slow ones: seen before the queue is empty
+            foreach (var sql in new[] { "do sleep(1)", $"insert into {table} (name) select 'x' from seq_1_to_1200", "do sleep(10)" })
+                Send(port, "my|" + sql);
+            Assert.True(Until(() => Convert.ToInt32(MySql($"SELECT COUNT(*) FROM {table}")) == 1200, 6));
             MySql($"DROP TABLE {table}");
         }
 

@@ -61,7 +61,11 @@ namespace Ixvino.IMR.Database
                         {
                             if (queue.Value.Count > 0)
                             {
-                                var s = queue.Value.Dequeue();
+                                string s;
+                                lock (connlock)
+                                {
+                                    s = queue.Value.Dequeue();
+                                }
                                 var count = Execute(queue.Key, s);
                             }
                             else
@@ -89,15 +93,17 @@ namespace Ixvino.IMR.Database
                     try
                     {
                         //接收本地连接消息
-                        var client = socket.Accept();
+                        using var client = socket.Accept();
                         client.ReceiveTimeout = 10;
-                        while (true)
+                        ms.SetLength(0);
+                        try
                         {
-                            var size = client.Receive(b);
-                            ms.Write(b, 0, size);
-                            if (client.Available <= 0)
-                                break;
+                            //读到客户端关闭发送或 10ms 内再无数据为止
+                            int size;
+                            while ((size = client.Receive(b)) > 0)
+                                ms.Write(b, 0, size);
                         }
+                        catch (SocketException ex) when (ex.SocketErrorCode == SocketError.TimedOut && ms.Length > 0) { }
                         client.Close();
                         var str = Encoding.UTF8.GetString(ms.ToArray());
                         ms.Dispose();
@@ -108,7 +114,10 @@ namespace Ixvino.IMR.Database
                         var sql = str.Substring(index + 1);
                         if (dicqueue.ContainsKey(dbname))
                         {
-                            dicqueue[dbname].Enqueue(sql);
+                            lock (connlock)
+                            {
+                                dicqueue[dbname].Enqueue(sql);
+                            }
                             Console.WriteLine(str + ", " + dicqueue[dbname].Count);
                         }
                     }
@@ -162,7 +171,7 @@ namespace Ixvino.IMR.Database
                     cmd.CommandText = ssql;
                     var ret = cmd.ExecuteNonQuery();
                     dicret[sdbname] += ret;
-                    if (dicret[sdbname] == 1000)
+                    if (dicret[sdbname] >= 1000)
                     {
                         try
                         {
