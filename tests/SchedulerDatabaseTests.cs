@@ -194,8 +194,10 @@ namespace Ixvino.IMR.Tests
             var insert = Run(new SQLArgument { OperationType = OperationTypeEnum.insert, SQL = $"insert into {table} (name) values ('a')" }).Single();
             Assert.Equal(1, insert.ResultCount);
             Assert.Equal(1, Convert.ToInt32(insert.Result));
-            Assert.Equal(2, Run(new SQLArgument { OperationType = OperationTypeEnum.insert, SQL = $"insert into {table} (name) values ('b'); insert into {table} (name) values ('c');" }).Last().ResultCount);
+            // several statements: one answer
+            Assert.Equal(2, Run(new SQLArgument { OperationType = OperationTypeEnum.insert, SQL = $"insert into {table} (name) values ('b'); insert into {table} (name) values ('c');" }).Single().ResultCount);
             Assert.Equal(1, Run(new SQLArgument { OperationType = OperationTypeEnum.update, SQL = $"update {table} set name = 'B' where id = 2" }).Single().ResultCount);
+            Assert.Equal(2, Run(new SQLArgument { OperationType = OperationTypeEnum.update, SQL = $"update {table} set name = 'C' where id = 3; update {table} set name = 'B' where id = 2;" }).Single().ResultCount);
 
             var page = Run(new SQLArgument { OperationType = OperationTypeEnum.select, SQL = $"select id, name from {table} where DR = 0", PageSize = 2, CurrentPage = 1, OrderByColumn = "id", OrderBy = "asc" }).Single();
             Assert.Equal(3, page.ResultCount);
@@ -205,6 +207,13 @@ namespace Ixvino.IMR.Tests
             var left = Run(new SQLArgument { OperationType = OperationTypeEnum.delete, TableName = table, PrimaryKey = "id", DeleteArr = "1,2", SQL = $"select id, name from {table} where DR = 0" }).Single();
             Assert.Equal(3, (int)((IDictionary<string, object>)((List<object>)left.Result).Single())["id"]);
             Assert.Equal(3L, Convert.ToInt64(MySql($"SELECT COUNT(*) FROM {table}")));
+
+            // a delete gives its connection back
+            long Connections() => Convert.ToInt64(MySql("SELECT COUNT(*) FROM information_schema.PROCESSLIST WHERE USER = 'imr11test'"));
+            var before = Connections();
+            for (int id = 1; id <= 3; id++)
+                Assert.Equal(1, Run(new SQLArgument { OperationType = OperationTypeEnum.delete, SQL = $"delete from {table} where id = {id}" }).Single().ResultCount);
+            Assert.InRange(Connections() - before, 0, 1);
             MySql($"DROP TABLE {table}");
         }
 

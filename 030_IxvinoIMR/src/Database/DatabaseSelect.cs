@@ -87,7 +87,6 @@ namespace Ixvino.IMR.Database
                         tran.Commit();
                         message.ResultCount = count;
                         message.Result = count;
-                        OnRead?.Invoke(this, message);
                     }
                     catch (Exception ex)
                     {
@@ -171,9 +170,9 @@ namespace Ixvino.IMR.Database
                     message.Ex = new Exception("删除失败，受影响行数为0");
                     message.Guid = _sqlargs.MessageGuid;
                     OnRead?.Invoke(this, message);
-                    cmd.Dispose();
-                    connection.Close();
                 }
+                cmd.Dispose();
+                connection.Close();
             }
         }
 
@@ -214,7 +213,6 @@ namespace Ixvino.IMR.Database
                         tran.Commit();
                         message.ResultCount = count;
                         message.Result = count;
-                        OnRead?.Invoke(this, message);
                     }
                     catch (Exception ex)
                     {
