@@ -217,6 +217,31 @@ namespace Ixvino.IMR.Tests
             MySql($"DROP TABLE {table}");
         }
 
+        [Fact]
+        public void UpdateDataAddsMissingColumnsAndKeepsTheOldRowsWhenItFails()
+        {
+            // the old file lacks a nullable column of the model: it is added and the new rows replace the old
+            string Old()
+            {
+                var file = MakeDb();
+                Exec(file, "ALTER TABLE KR_DB DROP COLUMN PK_FOLDER");
+                Db(file, 5, "old", 2, "x");
+                return file;
+            }
+            var newdb = MakeDb();
+            Db(newdb, 6, "new", 2, "y");
+            var command = new Database.DataCommand { DirectoryName = AppContext.BaseDirectory, toUpdateTables = new[] { "KR_DB" } };
+            var old = Old();
+            Assert.True(command.ToUpdateData(newdb, old));
+            Assert.Equal(new[] { 0, 1 }, new[] { Count(old, "KR_DB WHERE SDBNAME = 'old'"), Count(old, "KR_DB WHERE SDBNAME = 'new'") });
+
+            // a new file the model cannot read: the old rows stay
+            Exec(newdb, "ALTER TABLE KR_DB DROP COLUMN SMEMO");
+            old = Old();
+            Assert.False(command.ToUpdateData(newdb, old));
+            Assert.Equal(1, Count(old, "KR_DB WHERE SDBNAME = 'old'"));
+        }
+
         static object MySql(string sql)
         {
             using (var conn = new MySqlConnection(MySqlConn))

@@ -1,5 +1,6 @@
 using Ixvino.IMR.Model;
 using Microsoft.EntityFrameworkCore;
+using Microsoft.EntityFrameworkCore.Storage;
 using System;
 using System.Collections.Generic;
 using System.Linq;
@@ -38,6 +39,8 @@ namespace Ixvino.IMR.Database
             {
                 oldcontext = new UpperDbContext(oldsdbfilename);
                 newcontext = new UpperDbContext(newsdbfilename);
+                //删除、加列与保存在同一事务中，任一步失败则原数据不变
+                var transaction = oldcontext.Database.BeginTransaction();
                 foreach (var item in toUpdateTables)
                 {
                     var tableName = item.Trim();
@@ -52,6 +55,7 @@ namespace Ixvino.IMR.Database
                         {
                             command.CommandText = "PRAGMA table_info(" + tableName + ")";
                             command.CommandType = System.Data.CommandType.Text;
+                            command.Transaction = transaction.GetDbTransaction();
                             oldcontext.Database.OpenConnection();
                             using (var reader = command.ExecuteReader())
                             {
@@ -72,27 +76,28 @@ namespace Ixvino.IMR.Database
                             {
                                 if (!colArray.Contains(col.Name))
                                 {
-                                    if (col.PropertyType == typeof(int))
+                                    var type = Nullable.GetUnderlyingType(col.PropertyType) ?? col.PropertyType;
+                                    if (type == typeof(int))
                                     {
                                         oldcontext.Database.ExecuteSqlRaw("ALTER TABLE " + tableName + " ADD COLUMN " + col.Name + " INTEGER; ");
                                     }
-                                    else if (col.PropertyType == typeof(string))
+                                    else if (type == typeof(string))
                                     {
                                         oldcontext.Database.ExecuteSqlRaw("ALTER TABLE " + tableName + " ADD COLUMN " + col.Name + " TEXT; ");
                                     }
-                                    else if (col.PropertyType == typeof(DateTime))
+                                    else if (type == typeof(DateTime))
                                     {
                                         oldcontext.Database.ExecuteSqlRaw("ALTER TABLE " + tableName + " ADD COLUMN " + col.Name + " TEXT; ");
                                     }
-                                    else if (col.PropertyType == typeof(double) || col.PropertyType == typeof(float))
+                                    else if (type == typeof(double) || type == typeof(float))
                                     {
                                         oldcontext.Database.ExecuteSqlRaw("ALTER TABLE " + tableName + " ADD COLUMN " + col.Name + " NUMERIC; ");
                                     }
-                                    else if (col.PropertyType == typeof(Guid))
+                                    else if (type == typeof(Guid))
                                     {
                                         oldcontext.Database.ExecuteSqlRaw("ALTER TABLE " + tableName + " ADD COLUMN " + col.Name + " BLOB; ");
                                     }
-                                    else if (col.PropertyType.IsEnum) //枚举
+                                    else if (type.IsEnum) //枚举
                                     {
                                         oldcontext.Database.ExecuteSqlRaw("ALTER TABLE " + tableName + " ADD COLUMN " + col.Name + " INTEGER; ");
                                     }
@@ -113,6 +118,7 @@ namespace Ixvino.IMR.Database
                 }
 
                 var effect = oldcontext.SaveChanges();
+                transaction.Commit();
                 issaccess = effect > -1;
                 oldcontext.Dispose();
                 oldcontext = null;
@@ -121,12 +127,14 @@ namespace Ixvino.IMR.Database
                 //释放程序集
                 AssemblyFactory.Unload();
             }
-            catch
+            catch (Exception ex)
             {
-
+                LogHelper.Error(ex);
             }
             finally
             {
+                //失败时释放连接，未提交的事务随之回滚
+                oldcontext?.Dispose();
                 if (newcontext != null)
                 {
                     //释放程序集
