@@ -5,6 +5,7 @@ using System.IO;
 using System.Linq;
 using System.Net.Sockets;
 using System.Text;
+using System.Threading;
 using Ixvino.IMR.Core;
 using Ixvino.IMR.Model.Message;
 using Ixvino.IMR.Protocol;
@@ -127,17 +128,48 @@ namespace Ixvino.IMR.Tests
             server.Start(port);
 
             foreach (var line in new[] { "my|insert into " + table + " (name) values ('a')", "lite|insert into " + table + " (name) values ('a')", "lite|insert into " + table + " (name) values ('b')" })
-            {
-                using (var client = new TcpClient("127.0.0.1", port) { ReceiveTimeout = 5000 })
-                {
-                    client.GetStream().Write(Encoding.UTF8.GetBytes(line));
-                    // the service closes each connection once it has read the statement
-                    Assert.Equal(0, client.GetStream().Read(new byte[1]));
-                }
-            }
+                Send(port, line);
+            // a statement written in two parts, the client ending its side
+            Send(port, "lite|insert into " + table + " (name) ", "values ('c')");
 
             Assert.True(Until(() => Convert.ToInt32(MySql($"SELECT COUNT(*) FROM {table}")) == 1));
-            Assert.True(Until(() => Count(sqlite, table) == 2));
+            Assert.True(Until(() => Count(sqlite, table) == 3));
+            MySql($"DROP TABLE {table}");
+        }
+
+        /// <summary>Sends one statement to the SQL service in the given parts (then ends its side when there are several).</summary>
+        static void Send(int port, params string[] parts)
+        {
+            using (var client = new TcpClient("127.0.0.1", port) { ReceiveTimeout = 5000, NoDelay = true })
+            {
+                var stream = client.GetStream();
+                foreach (var part in parts)
+                {
+                    stream.Write(Encoding.UTF8.GetBytes(part));
+                    Thread.Sleep(2);
+                }
+                if (parts.Length > 1)
+                    client.Client.Shutdown(SocketShutdown.Send);
+                // the service closes each connection once it has read the statement
+                Assert.Equal(0, stream.Read(new byte[1]));
+            }
+        }
+
+        [Fact]
+        public void SqlServiceCommitsOnceAThousandRowsAreWritten()
+        {
+            var table = "r" + Guid.NewGuid().ToString("N").Substring(0, 8);
+            MySql($"CREATE TABLE {table} (id INT AUTO_INCREMENT PRIMARY KEY, name VARCHAR(20))");
+            var db = MakeDb();
+            Db(db, 4, "my", 1, MySqlConn);
+            var port = FreePort(true);
+            var server = new Database.Server();
+            server.InitDBConnection(db);
+            server.Start(port);
+            // 1200 rows in one statement between slow ones: seen before the queue is empty
+            foreach (var sql in new[] { "do sleep(1)", $"insert into {table} (name) select 'x' from seq_1_to_1200", "do sleep(10)" })
+                Send(port, "my|" + sql);
+            Assert.True(Until(() => Convert.ToInt32(MySql($"SELECT COUNT(*) FROM {table}")) == 1200, 6));
             MySql($"DROP TABLE {table}");
         }
 
@@ -162,8 +194,10 @@ namespace Ixvino.IMR.Tests
             var insert = Run(new SQLArgument { OperationType = OperationTypeEnum.insert, SQL = $"insert into {table} (name) values ('a')" }).Single();
             Assert.Equal(1, insert.ResultCount);
             Assert.Equal(1, Convert.ToInt32(insert.Result));
-            Assert.Equal(2, Run(new SQLArgument { OperationType = OperationTypeEnum.insert, SQL = $"insert into {table} (name) values ('b'); insert into {table} (name) values ('c');" }).Last().ResultCount);
+            // several statements: one answer
+            Assert.Equal(2, Run(new SQLArgument { OperationType = OperationTypeEnum.insert, SQL = $"insert into {table} (name) values ('b'); insert into {table} (name) values ('c');" }).Single().ResultCount);
             Assert.Equal(1, Run(new SQLArgument { OperationType = OperationTypeEnum.update, SQL = $"update {table} set name = 'B' where id = 2" }).Single().ResultCount);
+            Assert.Equal(2, Run(new SQLArgument { OperationType = OperationTypeEnum.update, SQL = $"update {table} set name = 'C' where id = 3; update {table} set name = 'B' where id = 2;" }).Single().ResultCount);
 
             var page = Run(new SQLArgument { OperationType = OperationTypeEnum.select, SQL = $"select id, name from {table} where DR = 0", PageSize = 2, CurrentPage = 1, OrderByColumn = "id", OrderBy = "asc" }).Single();
             Assert.Equal(3, page.ResultCount);
@@ -173,7 +207,39 @@ namespace Ixvino.IMR.Tests
             var left = Run(new SQLArgument { OperationType = OperationTypeEnum.delete, TableName = table, PrimaryKey = "id", DeleteArr = "1,2", SQL = $"select id, name from {table} where DR = 0" }).Single();
             Assert.Equal(3, (int)((IDictionary<string, object>)((List<object>)left.Result).Single())["id"]);
             Assert.Equal(3L, Convert.ToInt64(MySql($"SELECT COUNT(*) FROM {table}")));
+
+            // a delete gives its connection back
+            long Connections() => Convert.ToInt64(MySql("SELECT COUNT(*) FROM information_schema.PROCESSLIST WHERE USER = 'imr11test'"));
+            var before = Connections();
+            for (int id = 1; id <= 3; id++)
+                Assert.Equal(1, Run(new SQLArgument { OperationType = OperationTypeEnum.delete, SQL = $"delete from {table} where id = {id}" }).Single().ResultCount);
+            Assert.InRange(Connections() - before, 0, 1);
             MySql($"DROP TABLE {table}");
+        }
+
+        [Fact]
+        public void UpdateDataAddsMissingColumnsAndKeepsTheOldRowsWhenItFails()
+        {
+            // the old file lacks a nullable column of the model: it is added and the new rows replace the old
+            string Old()
+            {
+                var file = MakeDb();
+                Exec(file, "ALTER TABLE KR_DB DROP COLUMN PK_FOLDER");
+                Db(file, 5, "old", 2, "x");
+                return file;
+            }
+            var newdb = MakeDb();
+            Db(newdb, 6, "new", 2, "y");
+            var command = new Database.DataCommand { DirectoryName = AppContext.BaseDirectory, toUpdateTables = new[] { "KR_DB" } };
+            var old = Old();
+            Assert.True(command.ToUpdateData(newdb, old));
+            Assert.Equal(new[] { 0, 1 }, new[] { Count(old, "KR_DB WHERE SDBNAME = 'old'"), Count(old, "KR_DB WHERE SDBNAME = 'new'") });
+
+            // a new file the model cannot read: the old rows stay
+            Exec(newdb, "ALTER TABLE KR_DB DROP COLUMN SMEMO");
+            old = Old();
+            Assert.False(command.ToUpdateData(newdb, old));
+            Assert.Equal(1, Count(old, "KR_DB WHERE SDBNAME = 'old'"));
         }
 
         static object MySql(string sql)
