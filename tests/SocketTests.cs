@@ -112,6 +112,14 @@ namespace Ixvino.IMR.Tests
                     Assert.StartsWith("HTTP/1.1 101", Encoding.ASCII.GetString(buffer, 0, n));
                 }));
             }
+            // a request whose body is longer than an upgrade needs is answered 413, the body not read
+            using (var big = new TcpClient("127.0.0.1", port))
+            {
+                await big.GetStream().WriteAsync(Encoding.ASCII.GetBytes("POST / HTTP/1.1\r\nHost: 127.0.0.1\r\nContent-Length: 100000\r\n\r\n"));
+                var answer = new byte[64];
+                int n = await big.GetStream().ReadAsync(answer, new CancellationTokenSource(Wait).Token);
+                Assert.StartsWith("HTTP/1.1 413", Encoding.ASCII.GetString(answer, 0, n));
+            }
             // each connection its client closed is closed and forgotten on the server too
             ArchiveFixture.Until(() => closed == 400);
             Assert.Equal(400, closed);

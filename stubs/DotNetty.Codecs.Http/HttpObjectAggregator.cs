@@ -1,5 +1,6 @@
 // Stands in for HttpObjectAggregator of the package DotNetty.Codecs.Http (not served). The stand-in
-// HttpServerCodec already yields whole requests, so this handler passes every message on unchanged.
+// HttpServerCodec already yields whole requests, so this handler passes every message on unchanged;
+// the codec reads its maxContentLength and answers a request whose body is longer with 413.
 using DotNetty.Transport.Channels;
 
 namespace DotNetty.Codecs.Http
@@ -8,6 +9,9 @@ namespace DotNetty.Codecs.Http
     {
         public HttpObjectAggregator(int maxContentLength)
         {
+            MaxContentLength = maxContentLength;
         }
+
+        public int MaxContentLength { get; }
     }
 }

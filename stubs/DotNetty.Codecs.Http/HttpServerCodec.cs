@@ -1,6 +1,8 @@
 // Stands in for HttpServerCodec of the package DotNetty.Codecs.Http (not served). Inbound it turns each
 // HTTP/1.1 request (request line, headers, a body of Content-Length bytes) into one DefaultFullHttpRequest;
-// outbound it writes a DefaultFullHttpResponse as bytes. Chunked request bodies are not read.
+// outbound it writes a DefaultFullHttpResponse as bytes. Chunked request bodies are not read. A body longer
+// than the maxContentLength of the pipeline's HttpObjectAggregator is not read: the answer is 413 and the
+// connection is closed, as the package's aggregator does.
 using System;
 using System.Collections.Generic;
 using System.Text;
@@ -12,8 +14,15 @@ namespace DotNetty.Codecs.Http
 {
     public class HttpServerCodec : ByteToMessageDecoder
     {
+        private bool discarding;
+
         protected override void Decode(IChannelHandlerContext context, IByteBuffer input, List<object> output)
         {
+            if (discarding)
+            {
+                input.SkipBytes(input.ReadableBytes);
+                return;
+            }
             int start = input.ReaderIndex;
             int headLength = -1;
             for (int i = start; i + 3 < input.WriterIndex; i++)
@@ -37,6 +46,16 @@ namespace DotNetty.Codecs.Http
                     headers.Set(lines[i].Substring(0, colon).Trim(), lines[i].Substring(colon + 1).Trim());
             }
             int.TryParse(headers.Get("Content-Length"), out int contentLength);
+            HttpObjectAggregator aggregator = context.Channel.Pipeline.Get<HttpObjectAggregator>();
+            if (aggregator != null && contentLength > aggregator.MaxContentLength)
+            {
+                discarding = true;
+                input.SkipBytes(input.ReadableBytes);
+                var tooLarge = new DefaultFullHttpResponse(HttpResponseStatus.RequestEntityTooLarge);
+                tooLarge.Headers.Set("Content-Length", 0).Set("Connection", "close");
+                context.Channel.WriteAndFlushAsync(tooLarge).ContinueWith(t => context.Channel.CloseAsync());
+                return;
+            }
             if (input.ReadableBytes < headLength + contentLength)
                 return;
 

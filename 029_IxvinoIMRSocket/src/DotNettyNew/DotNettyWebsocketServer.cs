@@ -95,7 +95,7 @@ namespace Ixvino.IMR.Socket.DotNettyNew
                         handler.OnMessage += OnMessagePassHandler;
                         handler.OnClose += OnClosePassHandler;
                         pipeline.AddLast(new HttpServerCodec());
-                        pipeline.AddLast(new HttpObjectAggregator(Int32.MaxValue));                        
+                        pipeline.AddLast(new HttpObjectAggregator(65536));                        
                         pipeline.AddLast(handler);
                     }));
 
