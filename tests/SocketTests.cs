@@ -48,6 +48,10 @@ namespace Ixvino.IMR.Tests
             using var plain = new UdpClient();
             plain.Send(Encoding.UTF8.GetBytes("plain log line"), new IPEndPoint(IPAddress.Loopback, port));
             Assert.Equal("plain log line", Take(got));
+
+            // sent every 5 s, as the core's liveness; the Dispose at the end stops it
+            sender.SendForever("alive");
+            Assert.Equal("alive", Take(got));
         }
 
         [Fact]

@@ -155,8 +155,7 @@ namespace Ixvino.IMR.Socket
             {
                 if (_sequenceNumber >= int.MaxValue)
                     _sequenceNumber = 0;
-                _sequenceNumber += 10;
-                var seqments = UdpPacketSplitter.Split(_sequenceNumber, buffer, 65507 - 18);
+                var seqments = UdpPacketSplitter.Split(Interlocked.Add(ref _sequenceNumber, 10), buffer, 65507 - 18);
                 foreach (var packet in seqments)
                 {
                     var datagram = packet.ToArray();
@@ -183,6 +182,7 @@ namespace Ixvino.IMR.Socket
         {
             var buffer = _serializeprovider.Serialize(message);
             BackgroundWorker bwsend = new BackgroundWorker();
+            bwsend.WorkerSupportsCancellation = true;
             _foreverworkers.Add(bwsend);
             bwsend.DoWork += SendForeverWorker;
             bwsend.RunWorkerAsync(buffer);
@@ -222,8 +222,7 @@ namespace Ixvino.IMR.Socket
                 {
                     if (_sequenceNumber >= int.MaxValue)
                         _sequenceNumber = 0;
-                    _sequenceNumber += 10;
-                    var seqments = UdpPacketSplitter.Split(_sequenceNumber, buffer, 65507 - 18);
+                    var seqments = UdpPacketSplitter.Split(Interlocked.Add(ref _sequenceNumber, 10), buffer, 65507 - 18);
                     foreach (var packet in seqments)
                     {
                         var datagram = packet.ToArray();
@@ -247,7 +246,7 @@ namespace Ixvino.IMR.Socket
         public void Dispose()
         {
             //终止所有持续发送线程
-            foreach (var worker in _foreverworkers)
+            foreach (var worker in _foreverworkers.ToArray())
             {
                 worker.CancelAsync();
                 worker.Dispose();
