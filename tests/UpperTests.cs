@@ -107,6 +107,10 @@ namespace Ixvino.IMR.Tests
             var status = ProtoBuf.Serializer.Deserialize<UpperStatusMessage>(new MemoryStream(m.MessageBody));
             Assert.Equal(UpperStatusMessage.Instance.CPUSerialNumber, status.CPUSerialNumber);
             Assert.False(string.IsNullOrEmpty(status.BIOSSerialNumber));
+            // a status message writes itself, not the one made last (as this copy, each new one becomes Instance)
+            var copy = ProtoBuf.Serializer.Deserialize<UpperStatusMessage>(new MemoryStream(status.ToBinary()));
+            copy.Message = "copy";
+            Assert.Equal(status.Message, ProtoBuf.Serializer.Deserialize<UpperStatusMessage>(new MemoryStream(status.ToBinary())).Message);
         }
 
         [Fact]

@@ -187,7 +187,7 @@ namespace Ixvino.IMR.Model
         {
             using (MemoryStream ms = new MemoryStream())
             {
-                Serializer.Serialize(ms, Instance);
+                Serializer.Serialize(ms, this);
                 byte[] rems = ms.ToArray();
                 return rems;
             }
