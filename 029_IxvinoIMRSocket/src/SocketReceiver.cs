@@ -197,6 +197,12 @@ namespace Ixvino.IMR.Socket
         /// </summary>
         private void ProcessAccept(SocketAsyncEventArgs e)
         {
+            //接受连接失败：客户端握手中断开则继续接受，监听已关闭则停止
+            if (e.SocketError != SocketError.Success)
+            {
+                if (e.SocketError != SocketError.OperationAborted) StartAccept(e);
+                return;
+            }
             //目标连接套接字，设置连接后台操作
             var acceptEventArg = new SocketAsyncEventArgs();
             acceptEventArg.Completed += IO_Completed;
@@ -207,7 +213,7 @@ namespace Ixvino.IMR.Socket
             //开始投递连接后台操作
             var remoteip = (e.AcceptSocket.RemoteEndPoint as IPEndPoint);
             var hostname = remoteip.Address.ToString() + ":" + remoteip.Port.ToString();
-            _acceptSockets.Add(hostname, e.AcceptSocket);
+            lock (_sendSocketsLock) _acceptSockets.Add(hostname, e.AcceptSocket);
             var willRaiseEvent = e.AcceptSocket.ReceiveAsync(acceptEventArg);
             if (!willRaiseEvent)
             {
@@ -307,16 +313,22 @@ namespace Ixvino.IMR.Socket
         {
             if (e.SocketError == SocketError.Success)
             {
+                //发送完成，参数放回表中供同一目标下次发送
+                var dest = e.RemoteEndPoint as IPEndPoint;
+                if (dest != null) lock (_sendSocketsLock) _sendArgs[dest.Address.ToString() + ":" + dest.Port.ToString()] = e;
                 if(_protocoltype ==SocketProtocolType.TCP)
                 {
                     var token = e.UserToken as AsyncUserToken;
                     var remoteip = (token.Socket.RemoteEndPoint as IPEndPoint);
                     var hostname = remoteip.Address.ToString() + ":" + remoteip.Port.ToString();
-                    if (!_sendSockets.ContainsKey(hostname))
+                    lock (_sendSocketsLock)
                     {
-                        if (!_acceptSockets.ContainsKey(hostname))
+                        if (!_sendSockets.ContainsKey(hostname))
                         {
-                            _sendSockets.Add(hostname, token.Socket);
+                            if (!_acceptSockets.ContainsKey(hostname))
+                            {
+                                _sendSockets.Add(hostname, token.Socket);
+                            }
                         }
                     }
                 }
@@ -349,7 +361,7 @@ namespace Ixvino.IMR.Socket
 
                 }
                 token.Socket.Dispose();
-                if(_acceptSockets.ContainsKey(hostname))_acceptSockets.Remove(hostname);
+                lock (_sendSocketsLock) { _acceptSockets.Remove(hostname); _sendSockets.Remove(hostname); }
                 //释放SOCKET     
             }
         }
@@ -372,25 +384,29 @@ namespace Ixvino.IMR.Socket
         }
         public void Send(IPAddress ip, int port, T message)
         {
-            var s = GetSendSocket(ip, port, message);
-            Send(s, ip,port, message);
+            lock (_sendSocketsLock)
+            {
+                var s = GetSendSocket(ip, port, message);
+                //新建的TCP连接尚未连通时不在其上发送，消息在连接完成后发出(ConnEventArg_Completed)
+                if (_protocoltype != SocketProtocolType.TCP || s.Connected) Send(s, ip,port, message);
+            }
         }
         private void Send(System.Net.Sockets.Socket sendsocket, IPAddress ip, int port, T message)
         {
             var hostname = ip.ToString() + ":" + port.ToString();
             SocketAsyncEventArgs sendArgs = null;
-            if (!_sendArgs.ContainsKey(hostname))
+            //发送中的参数不在表中，完成后(ProcessSend)才放回
+            if (!_sendArgs.Remove(hostname, out sendArgs))
             {
                 var asyncToken = new AsyncUserToken(sendsocket);
                 sendArgs = new SocketAsyncEventArgs();
                 sendArgs.RemoteEndPoint = new IPEndPoint(ip, port);
                 sendArgs.UserToken = asyncToken;
                 sendArgs.Completed += IO_Completed;
-                _sendArgs.Add(hostname, sendArgs);
             }
             else
             {
-                sendArgs = _sendArgs[hostname];
+                ((AsyncUserToken)sendArgs.UserToken).Socket = sendsocket;
                 sendArgs.SetBuffer(0, 0);
             }
             var sendbyteArr = _provider.Serialize<T>(message);
@@ -456,6 +472,11 @@ namespace Ixvino.IMR.Socket
         {
             //处理连接套接字
             var conntoken = (AsyncUserToken)e.UserToken;
+            if (e.SocketError != SocketError.Success)
+            {
+                conntoken.Socket.Dispose();
+                return;
+            }
 
             var sendtoken = new AsyncUserToken(conntoken.Socket);
 
@@ -473,15 +494,18 @@ namespace Ixvino.IMR.Socket
                     ProcessSend(sendevents);
                 }
             }
-            else
-            {
-                ProcessConnect(e);
-            }
+            ProcessConnect(e);
         }
         private void ProcessConnect(SocketAsyncEventArgs e)
         {
             //处理连接套接字
             var conntoken = (AsyncUserToken)e.UserToken;
+            if (e.SocketError != SocketError.Success)
+            {
+                //同步完成的连接失败，交给调用Send的一方
+                conntoken.Socket.Dispose();
+                throw new SocketException((int)e.SocketError);
+            }
 
             //开始接收
             var receiveevents = new SocketAsyncEventArgs();
