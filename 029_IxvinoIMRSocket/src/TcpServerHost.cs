@@ -1,4 +1,5 @@
 using System;
+using System.Collections.Concurrent;
 using System.Collections.Generic;
 using System.Net;
 using System.Net.Sockets;
@@ -12,8 +13,8 @@ namespace Ixvino.IMR.Socket
         private System.Net.Sockets.Socket _socket;
         private ISerializeProvider _provider;
         private Action<byte[], System.Net.IPEndPoint> _receivedCallback;
-        private Stack<SocketAsyncEventArgs> _sendargs;
-        private Dictionary<string, System.Net.Sockets.Socket> _acceptSockets;
+        private ConcurrentStack<SocketAsyncEventArgs> _sendargs;
+        private ConcurrentDictionary<string, System.Net.Sockets.Socket> _acceptSockets;
         private const int BUFFERSIZE_TCP = 16;
 
         public bool Init(IPAddress ip, int port, ISerializeProvider provider)
@@ -24,8 +25,8 @@ namespace Ixvino.IMR.Socket
             _ip = ip;
             _port = port;
             _provider = provider;
-            _acceptSockets = new Dictionary<string, System.Net.Sockets.Socket>();
-            _sendargs = new Stack<SocketAsyncEventArgs>();
+            _acceptSockets = new ConcurrentDictionary<string, System.Net.Sockets.Socket>();
+            _sendargs = new ConcurrentStack<SocketAsyncEventArgs>();
             return true;
         }
 
@@ -43,9 +44,8 @@ namespace Ixvino.IMR.Socket
         public bool Send(IPEndPoint destip, byte[] sendMessage)
         {
             var hostname = destip.Address.ToString() + ":" + destip.Port.ToString();
-            if(_acceptSockets.ContainsKey(hostname))
+            if(_acceptSockets.TryGetValue(hostname, out var sendsocket))
             {
-                var sendsocket = _acceptSockets[hostname];
                 var sendevents = GetSendArg();
                 sendevents.RemoteEndPoint = destip;
                 sendevents.SetBuffer(sendMessage, 0, sendMessage.Length);
@@ -65,9 +65,8 @@ namespace Ixvino.IMR.Socket
         private SocketAsyncEventArgs GetSendArg()
         {
             SocketAsyncEventArgs result = null;
-            if (_sendargs.Count > 0)
+            if (_sendargs.TryPop(out result))
             {
-                result = _sendargs.Pop();
                 if (result == null)
                 {
                     result = new SocketAsyncEventArgs();
@@ -118,6 +117,12 @@ namespace Ixvino.IMR.Socket
         /// </summary>
         private void ProcessAccept(SocketAsyncEventArgs e)
         {
+            //接受连接失败：客户端握手中断开则继续接受，监听已关闭则停止
+            if (e.SocketError != SocketError.Success)
+            {
+                if (e.SocketError != SocketError.OperationAborted) StartAccept(e);
+                return;
+            }
             //目标连接套接字，设置连接后台操作
             var acceptEventArg = new SocketAsyncEventArgs();
             acceptEventArg.Completed += IO_Completed;
@@ -129,7 +134,7 @@ namespace Ixvino.IMR.Socket
             //开始投递连接后台操作
             var remoteip0 = (e.AcceptSocket.RemoteEndPoint as IPEndPoint);
             var hostname0 = remoteip0.Address.ToString() + ":" + remoteip0.Port.ToString();
-            _acceptSockets.Add(hostname0, e.AcceptSocket);
+            _acceptSockets[hostname0] = e.AcceptSocket;
             var willRaiseEvent = e.AcceptSocket.ReceiveAsync(acceptEventArg);
             if (!willRaiseEvent)
             {
@@ -251,7 +256,7 @@ namespace Ixvino.IMR.Socket
             }
             //释放SOCKET
             token.Socket.Dispose();
-            if (_acceptSockets.ContainsKey(hostname)) _acceptSockets.Remove(hostname);
+            _acceptSockets.TryRemove(hostname, out _);
         }
     }
 }
