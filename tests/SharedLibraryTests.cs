@@ -28,6 +28,30 @@ namespace Ixvino.IMR.Tests
             LogHelper.Error(new Exception("x {y}"), "failed {z}");
         }
 
+        static T RoundTrip<T>(T value)
+        {
+            using var ms = new MemoryStream();
+            ProtoBuf.Serializer.Serialize(ms, value);
+            ms.Position = 0;
+            return ProtoBuf.Serializer.Deserialize<T>(ms);
+        }
+
+        [Fact]
+        public void ModelsAndLiveValuesReadBackAsWritten()
+        {
+            if (!ModelBase.IsFinished) ModelBase.Init();
+            var dm = new DeployModel { KR_DEPARTMENT = new List<KR_DEPARTMENT> { new KR_DEPARTMENT { SDEPARTMENTNAME = "d1" } } };
+            Assert.Equal("d1", RoundTrip(dm).KR_DEPARTMENT.Single().SDEPARTMENTNAME);
+            var when = new DateTimeOffset(2024, 5, 6, 7, 8, 9, TimeSpan.Zero);
+            Assert.Equal(when, RoundTrip(when));
+
+            var list = new PDataWebSocketList { SessionID = Guid.NewGuid() };
+            list.pDataWebSockets.Add(new PDataWebSocket { FullName = "V1", Value = "3" });
+            var back = PDataWebSocketList.FromBinary(list.ToBinary());
+            Assert.Equal(list.SessionID, back.SessionID);
+            Assert.Equal("V1", PDataWebSocket.FromBinary(back.pDataWebSockets.Single().ToBinary()).FullName);
+        }
+
         class TestDevice : Device { }
 
         [Fact]

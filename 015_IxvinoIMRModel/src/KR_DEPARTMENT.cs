@@ -4,6 +4,7 @@ using System;
 
 namespace Ixvino.IMR.Model
 {
+    [ProtoContract]
     public class KR_DEPARTMENT : ModelBase
     {
         /// <summary>

@@ -144,6 +144,7 @@ namespace Ixvino.IMR.Model
     /// Carries a DateTimeOffset as text under member 201, converted by the two implicit operators
     /// below.
     /// </summary>
+    [ProtoContract]
     public class DateTimeOffsetSurrogate
     {
         [ProtoMember(201)]
