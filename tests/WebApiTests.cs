@@ -72,6 +72,15 @@ namespace Ixvino.IMR.Tests
             return pk;
         }
 
+        /// <summary>A unit of the seeded model in <paramref name="company"/> (made if new) and the seeded project.</summary>
+        static Guid Unit(Guid company, int dr = 0)
+        {
+            var pk = Guid.NewGuid();
+            Exec(Path.Combine(Dir, "data.sqlite"), "INSERT OR IGNORE INTO KR_COMPANY (PK, SCOMPANYNAME, SRTLIMIT, SINPUTTIME, DR) VALUES ($1, '', 1, '2026-01-02', 0); INSERT INTO KR_UPPER_ENTITY (PK, PK_UPPER, PK_COMPANY, PK_PROJECT, NPRICE, DBUYTIME, SUPPERSTATUS, SINPUTTIME, DR) " +
+                "VALUES ($0, 'D0000000-0000-0000-0000-000000000001', $1, 'B0000000-0000-0000-0000-000000000001', 0, '2026-01-01', 1, '2026-01-01', $2)", pk.ToString().ToUpper(), company.ToString().ToUpper(), dr);
+            return pk;
+        }
+
         // IMR/GetData as the web client calls it; the call's exception fails the test
         static object Api(IMRController c, Guid session, string classname, string methodname, object args)
         {
@@ -161,6 +170,29 @@ namespace Ixvino.IMR.Tests
             for (int i = 0; i < 10; i++)
                 Call(c, admin, "UpperEntity", "SendCommandToUpper", new { PK = "e0000000-0000-0000-0000-000000000001", commandname = "STATUS", websocketsessionid = "x", args = new string[0] });
             Assert.InRange(RedisSockets() - before, 0, 2);
+        }
+
+        [Fact]
+        public void ConfigTreesHoldTheCallersLiveUnitsAndMovesAnswerTheTreeTheySaved()
+        {
+            var c = Controller();
+            var s = Login(c, "admin");
+            Guid other = Unit(Guid.NewGuid()), deleted = Unit(Company, 1), moved = Unit(Company), channel = Guid.NewGuid(), database = Guid.NewGuid(), folder = Guid.NewGuid();
+            Assert.Null(((UpperTreeModel)Api(c, s, "Config", "GetUpperConfigData", new { pk_upper_entity = other })).Channels);
+            foreach (var args in new object[] { new { pk_project = "b0000000-0000-0000-0000-000000000001" }, new { } })
+                Assert.DoesNotContain(((TreeModel)Api(c, s, "Config", "GetConfigData", args)).Uppers, u => u.PK == deleted);
+
+            // out of any project, or to a unit that is not there
+            Api(c, s, "Config", "MoveUpper", new { PK_UPPER = moved });
+            Api(c, s, "Channel", "Save", new { channel = new { PK = channel, PK_PROTOCOL = Modbus, PK_UPPER_ENTITY = Upper, SCHANNELCODE = "MV", SCHANNELNAME = "mv" }, channelconfig = new object[0], protocolconfig = new object[0] });
+            Assert.Equal($"不存在PK为 {deleted} 的上位机", Call(c, s, "Config", "MoveChannel", new { PK_CHANNEL = channel, PK_UPPER = deleted }).Exception.Message);
+            Assert.Equal(Upper, ((KR_CHANNEL)Api(c, s, "Channel", "GetByPK", new { pk = channel })).PK_UPPER_ENTITY);
+            Api(c, s, "Config", "MoveChannel", new { PK_CHANNEL = channel, PK_UPPER = moved });
+            Api(c, s, "Database", "Save", new { database = new { PK = database, PK_PROJECT = "b0000000-0000-0000-0000-000000000001", SDBNAME = "mv", STYPE = 2 } });
+            Api(c, s, "Config", "MoveDatabase", new { PK_DB = database });
+            Exec(Path.Combine(Dir, "data.sqlite"), "INSERT INTO KR_FOLDER (PK, PK_PARENT, PK_COMPANY, PK_PROJECT, SFOLDERNAME, BISUSER, BISROLE, STYPE, SINPUTTIME, DR) VALUES ($0, $1, $2, 'B0000000-0000-0000-0000-000000000001', 'f', 0, 0, 0, '2026-01-01', 0)",
+                folder.ToString().ToUpper(), Guid.Empty.ToString(), Company.ToString().ToUpper());
+            Api(c, s, "Config", "MoveFolder", new { PK_FOLDER = folder, PK_PARENT = Guid.Empty });
         }
 
         [Fact]

@@ -19,7 +19,9 @@ namespace Ixvino.IMR.WebApi
             if (pk_upper_entity.HasValue)
             {
                 uppers = db.KR_UPPER_ENTITY.FirstOrDefault(row => !row.DR
-                    && row.PK == pk_upper_entity.Value && row.PK_PROJECT.HasValue);
+                    && row.PK == pk_upper_entity.Value && row.PK_PROJECT.HasValue
+                    && (LoginUser.Company != null ? row.PK_COMPANY == LoginUser.Company.PK
+                        : LoginUser.User.STYPE == KR_USER_STYPE.IMR || LoginUser.User.STYPE == KR_USER_STYPE.ADMIN));
             }
             else
             {
@@ -175,7 +177,7 @@ namespace Ixvino.IMR.WebApi
                                             .OrderBy(row => row.SFOLDERNAME).ToList();
 
             //载入上位机
-            tree.Uppers = db.KR_UPPER_ENTITY.Where(row => row.PK_COMPANY == LoginUser.Company.PK && row.PK_PROJECT.Value.Equals(pk_project.Value))
+            tree.Uppers = db.KR_UPPER_ENTITY.Where(row => !row.DR && row.PK_COMPANY == LoginUser.Company.PK && row.PK_PROJECT.Value.Equals(pk_project.Value))
                 .OrderBy(row => row.SUPPERNAME).ToList();
             var pk_upper_entity = tree.Uppers.Select(row => row.PK).ToArray();
             //载入通讯通道
@@ -247,7 +249,7 @@ namespace Ixvino.IMR.WebApi
 
 
             //载入上位机
-            tree.Uppers = db.KR_UPPER_ENTITY.Where(row => row.PK_COMPANY == LoginUser.Company.PK
+            tree.Uppers = db.KR_UPPER_ENTITY.Where(row => !row.DR && row.PK_COMPANY == LoginUser.Company.PK
                 && (row.PK_PROJECT.HasValue == false || db.KR_USER_PROJECT.Any(row2 => !row2.DR
                                                                 && row2.PK_PROJECT == row.PK_PROJECT
                                                                 && row2.PK_USER == LoginUser.User.PK)))
@@ -321,7 +323,7 @@ namespace Ixvino.IMR.WebApi
             upper.SLASTTIME = DateTime.Now;
             upper.SLASTUSER = LoginUser.User.SLOGINNAME;
             int result = db.SaveChanges();
-            return GetConfigData(upper.PK_PROJECT.Value);
+            return GetConfigData(upper.PK_PROJECT);
         }
 
         public TreeModel MoveChannel(Guid PK_CHANNEL, Guid? PK_FOLDER, Guid PK_UPPER)
@@ -331,13 +333,17 @@ namespace Ixvino.IMR.WebApi
             {
                 throw new Exception(string.Format("不存在PK为 {0} 的通讯通道", PK_CHANNEL));
             }
+            var upper = db.KR_UPPER_ENTITY.SingleOrDefault(row => row.PK == PK_UPPER && !row.DR);
+            if (upper == null)
+            {
+                throw new Exception(string.Format("不存在PK为 {0} 的上位机", PK_UPPER));
+            }
             chan.PK_FOLDER = PK_FOLDER;
             chan.PK_UPPER_ENTITY = PK_UPPER;
             chan.SLASTTIME = DateTime.Now;
             chan.SLASTUSER = LoginUser.User.SLOGINNAME;
             int result = db.SaveChanges();
-            var upper = db.KR_UPPER_ENTITY.SingleOrDefault(row => row.PK == PK_UPPER && !row.DR);
-            return GetConfigData(upper.PK_PROJECT.Value);
+            return GetConfigData(upper.PK_PROJECT);
         }
 
         public TreeModel MoveDevice(Guid PK_DEVICE, Guid? PK_FOLDER, Guid PK_CHANNEL, Guid PK_UPPER)
@@ -347,14 +353,18 @@ namespace Ixvino.IMR.WebApi
             {
                 throw new Exception(string.Format("不存在PK为 {0} 的设备", PK_DEVICE));
             }
+            var upper = db.KR_UPPER_ENTITY.SingleOrDefault(row => row.PK == PK_UPPER && !row.DR);
+            if (upper == null)
+            {
+                throw new Exception(string.Format("不存在PK为 {0} 的上位机", PK_UPPER));
+            }
             device.PK_FOLDER = PK_FOLDER;
             device.PK_UPPER_ENTITY = PK_UPPER;
             device.PK_CHANNEL = PK_CHANNEL;
             device.SLASTTIME = DateTime.Now;
             device.SLASTUSER = LoginUser.User.SLOGINNAME;
             int result = db.SaveChanges();
-            var upper = db.KR_UPPER_ENTITY.SingleOrDefault(row => row.PK == PK_UPPER && !row.DR);
-            return GetConfigData(upper.PK_PROJECT.Value);
+            return GetConfigData(upper.PK_PROJECT);
         }
 
         public TreeModel MovePage(Guid PK_PAGE, Guid? PK_FOLDER, Guid PK_UPPER)
@@ -364,13 +374,17 @@ namespace Ixvino.IMR.WebApi
             {
                 throw new Exception(string.Format("不存在PK为 {0} 的页面", PK_PAGE));
             }
+            var upper = db.KR_UPPER_ENTITY.SingleOrDefault(row => row.PK == PK_UPPER && !row.DR);
+            if (upper == null)
+            {
+                throw new Exception(string.Format("不存在PK为 {0} 的上位机", PK_UPPER));
+            }
             page.PK_FOLDER = PK_FOLDER;
             page.PK_UPPER_ENTITY = PK_UPPER;
             page.SLASTTIME = DateTime.Now;
             page.SLASTUSER = LoginUser.User.SLOGINNAME;
             int result = db.SaveChanges();
-            var upper = db.KR_UPPER_ENTITY.SingleOrDefault(row => row.PK == PK_UPPER && !row.DR);
-            return GetConfigData(upper.PK_PROJECT.Value);
+            return GetConfigData(upper.PK_PROJECT);
         }
 
         public TreeModel MoveVariable(Guid PK_VARIABLE, Guid? PK_FOLDER, Guid PK_UPPER, Guid? PK_DEVICE)
@@ -380,14 +394,18 @@ namespace Ixvino.IMR.WebApi
             {
                 throw new Exception(string.Format("不存在PK为 {0} 的变量", PK_VARIABLE));
             }
+            var upper = db.KR_UPPER_ENTITY.SingleOrDefault(row => row.PK == PK_UPPER && !row.DR);
+            if (upper == null)
+            {
+                throw new Exception(string.Format("不存在PK为 {0} 的上位机", PK_UPPER));
+            }
             vari.PK_FOLDER = PK_FOLDER;
             vari.PK_UPPER_ENTITY = PK_UPPER;
             vari.PK_DEVICE = PK_DEVICE;
             vari.SLASTTIME = DateTime.Now;
             vari.SLASTUSER = LoginUser.User.SLOGINNAME;
             int result = db.SaveChanges();
-            var upper = db.KR_UPPER_ENTITY.SingleOrDefault(row => row.PK == PK_UPPER && !row.DR);
-            return GetConfigData(upper.PK_PROJECT.Value);
+            return GetConfigData(upper.PK_PROJECT);
         }
 
         public TreeModel MoveDatabase(Guid PK_DB, Guid? PK_FOLDER, Guid? PK_PROJECT)
@@ -402,7 +420,7 @@ namespace Ixvino.IMR.WebApi
             database.SLASTTIME = DateTime.Now;
             database.SLASTUSER = LoginUser.User.SLOGINNAME;
             int result = db.SaveChanges();
-            return GetConfigData(database.PK_PROJECT.Value);
+            return GetConfigData(database.PK_PROJECT);
         }
         public TreeModel MoveProg(Guid PK_PROG, Guid? PK_FOLDER, Guid PK_UPPER)
         {
@@ -411,13 +429,17 @@ namespace Ixvino.IMR.WebApi
             {
                 throw new Exception(string.Format("不存在PK为 {0} 的程序", PK_PROG));
             }
+            var upper = db.KR_UPPER_ENTITY.SingleOrDefault(row => row.PK == PK_UPPER && !row.DR);
+            if (upper == null)
+            {
+                throw new Exception(string.Format("不存在PK为 {0} 的上位机", PK_UPPER));
+            }
             prog.PK_FOLDER = PK_FOLDER;
             prog.PK_UPPER_ENTITY = PK_UPPER;
             prog.SLASTTIME = DateTime.Now;
             prog.SLASTUSER = LoginUser.User.SLOGINNAME;
             int result = db.SaveChanges();
-            var upper = db.KR_UPPER_ENTITY.SingleOrDefault(row => row.PK == PK_UPPER && !row.DR);
-            return GetConfigData(upper.PK_PROJECT.Value);
+            return GetConfigData(upper.PK_PROJECT);
         }
         public TreeModel MoveFolder(Guid PK_FOLDER, Guid PK_PARENT, Guid? PK_PROJECT, Guid? PK_UPPER,
             Guid? PK_CHANNEL, Guid? PK_DEVICE, bool BISUSER, bool BISROLE)
@@ -464,7 +486,7 @@ namespace Ixvino.IMR.WebApi
 
             int result = db.SaveChanges();
 
-            return GetConfigData(folder.PK_PROJECT.Value);
+            return GetConfigData(folder.PK_PROJECT);
         }
     }
 }
