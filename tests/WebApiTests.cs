@@ -196,6 +196,36 @@ namespace Ixvino.IMR.Tests
         }
 
         [Fact]
+        public void AccountPowerAndDatabaseSavesKeepWhatTheyAreGiven()
+        {
+            var c = Controller();
+            var s = Login(c, "admin");
+            // a new database belongs to the caller's company; a Mongo archive's name and memo are saved with its address
+            Guid database = Guid.NewGuid(), mongo = Guid.NewGuid();
+            Api(c, s, "Database", "Save", new { database = new { PK = database, PK_COMPANY = Guid.NewGuid(), SDBNAME = "db", STYPE = 2 } });
+            Api(c, s, "Database", "GetByPK", new { pk = database });
+            Exec(Path.Combine(Dir, "data.sqlite"), "INSERT INTO KR_DB (PK, PK_COMPANY, SDBNAME, STYPE, SCONNSTR, SINPUTTIME, DR) VALUES ($0, $1, 'archive', 3, 'mongodb://127.0.0.1:27017', '2026-01-01', 0)", mongo.ToString().ToUpper(), Company.ToString().ToUpper());
+            Api(c, s, "Database", "Save", new { database = new { PK = mongo, SDBNAME = "archive2", SMEMO = "imr2", STYPE = 3, SCONNSTR = "127.0.0.1:27018" } });
+            var saved = (KR_DB)Api(c, s, "Database", "GetByPK", new { pk = mongo });
+            Assert.Equal(("archive2", "imr2", "127.0.0.1:27018"), (saved.SDBNAME, saved.SMEMO, saved.SCONNSTR));
+
+            // a unit's powers with the system ones; no power of a code is no power
+            Api(c, s, "Power", "Save", new { power = new { PK = Guid.NewGuid(), SPOWERCODE = "unit", PK_UPPER_ENTITY = Upper } });
+            Api(c, s, "Power", "Save", new { power = new { PK = Guid.NewGuid(), SPOWERCODE = "system", SISSYSTEM = true } });
+            var codes = ((IList)Api(c, s, "Power", "GetList", new { pk_upper_entity = Upper })).Cast<KR_POWER>().Select(p => p.SPOWERCODE);
+            Assert.Contains("unit", codes);
+            Assert.Contains("system", codes);
+            Assert.Null(Api(c, s, "Power", "GetByCode", new { pk_upper_entity = Upper, spowercode = "none" }));
+
+            Api(c, s, "Project", "BatchSave", new { userprojects = new object[0] });
+            NewUser(c, "zhao", KR_USER_STYPE.项目浏览人员);
+            Assert.Equal("密码不允许为空", Call(c, Login(c, "zhao"), "User", "EditPassWord", new { oldPW = "zhao", newPW = "" }).Exception.Message);
+            Api(c, s, "User", "Save", new { user = new { PK = Guid.NewGuid(), SLOGINNAME = "qian", SPASSWORD = "qian", SUSERNAME = "qian", STEL = "13900000001", BISACTIVE = true, PK_COMPANY = Company } });
+            Api(c, s, "Login", "StoreSMSCode", new { PHONE = "13900000001", code = "1234" });
+            Assert.Equal("手机号重复", Call(c, s, "Login", "NewRegister", new { STEL = "13900000001", SLOGINNAME = "sun", SPASSWORD = "pw", SPASSWORD_RE = "pw", SMSCODE = "1234" }).Exception.Message);
+        }
+
+        [Fact]
         public void GetDataBySqlQueriesTheCompanysSqliteDatabase()
         {
             var c = Controller();

@@ -39,6 +39,7 @@ namespace Ixvino.IMR.WebApi
                     throw new Exception("不支持的数据库类型");
                 }
 
+                database.PK_COMPANY = this.LoginUser.Company.PK;
                 db.KR_DB.Add(database);
 
                 o = database;
@@ -47,7 +48,12 @@ namespace Ixvino.IMR.WebApi
             {
                 if (database.STYPE == KR_DB_STYPE.MongoDB)
                 {
+                    o.SDBNAME = database.SDBNAME;
+                    o.SMEMO = database.SMEMO;
+                    o.STYPE = database.STYPE;
                     o.SCONNSTR = "mongodb://" + database.SCONNSTR;
+                    o.SLASTTIME = DateTime.Now;
+                    o.SLASTUSER = LoginUser.User.SLOGINNAME;
                 }
                 else
                 {

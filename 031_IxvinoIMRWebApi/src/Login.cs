@@ -171,7 +171,7 @@ namespace Ixvino.IMR.WebApi
             }
 
             var list_users = db.KR_USER.Where(row => row.STEL == STEL && !row.DR).ToList();
-            if(list_users.Count>1)
+            if(list_users.Count>0)
             {
                 throw new Exception("手机号重复");
             }

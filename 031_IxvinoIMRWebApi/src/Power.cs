@@ -20,7 +20,7 @@ namespace Ixvino.IMR.WebApi
             
             if (pk_upper_entity != null)
             {
-                list = db.KR_POWER.Where(row => (!row.DR) && (!row.SISSYSTEM) && (row.PK_UPPER_ENTITY.Equals(pk_upper_entity.Value) || row.SISSYSTEM)).OrderByDescending(row => row.SSORT).ToList();
+                list = db.KR_POWER.Where(row => (!row.DR) && (row.PK_UPPER_ENTITY.Equals(pk_upper_entity.Value) || row.SISSYSTEM)).OrderByDescending(row => row.SSORT).ToList();
             }
             else 
             {
@@ -47,7 +47,7 @@ namespace Ixvino.IMR.WebApi
         /// <returns></returns>
         public KR_POWER GetByCode(Guid pk_upper_entity, String spowercode)
         {
-            KR_POWER power = db.KR_POWER.Single(row => row.PK_UPPER_ENTITY==pk_upper_entity  && row.SPOWERCODE == spowercode && !row.DR);
+            KR_POWER power = db.KR_POWER.SingleOrDefault(row => row.PK_UPPER_ENTITY==pk_upper_entity  && row.SPOWERCODE == spowercode && !row.DR);
             return power;
         }
 

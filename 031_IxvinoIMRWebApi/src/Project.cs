@@ -129,7 +129,7 @@ namespace Ixvino.IMR.WebApi
                     db.SaveChanges();
                 }
             }
-            var list = GetUserProjectByUser(pk_user.Value);
+            var list = GetUserProjectByUser(pk_user);
             return list;
         }
         /// <summary>

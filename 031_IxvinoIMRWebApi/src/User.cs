@@ -183,7 +183,7 @@ namespace Ixvino.IMR.WebApi
             {
                 throw new Exception("原始密码输入错误！");
             }
-            if(string.IsNullOrEmpty(user.SPASSWORD))
+            if(string.IsNullOrEmpty(newPW))
             {
                 throw new Exception("密码不允许为空");
             }
