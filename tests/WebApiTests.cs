@@ -2,6 +2,10 @@ using System;
 using System.Collections;
 using System.IO;
 using System.Linq;
+using System.Net;
+using System.Net.Sockets;
+using System.Text;
+using Ixvino.IMR.Socket;
 using Ixvino.IMR.Model;
 using Ixvino.IMR.UpperLibrary.Manage;
 using Microsoft.AspNetCore.Http;
@@ -170,6 +174,23 @@ namespace Ixvino.IMR.Tests
             for (int i = 0; i < 10; i++)
                 Call(c, admin, "UpperEntity", "SendCommandToUpper", new { PK = "e0000000-0000-0000-0000-000000000001", commandname = "STATUS", websocketsessionid = "x", args = new string[0] });
             Assert.InRange(RedisSockets() - before, 0, 2);
+        }
+
+        [Fact]
+        public void UnitCommandArgumentsGoOutAsUtf8()
+        {
+            var c = Controller();
+            var unit = Unit(Company);
+            using var udp = new UdpClient(new IPEndPoint(IPAddress.Loopback, 0)) { Client = { ReceiveTimeout = 5000 } };
+            using (var ms = new MemoryStream())
+            {
+                ProtoBuf.Serializer.Serialize(ms, new UpperStatus { IP = "127.0.0.1", HeartbeatPort = ((IPEndPoint)udp.Client.LocalEndPoint).Port });
+                new RedisServer("127.0.0.1:6379").Set((int)JObject.Parse(File.ReadAllText(Path.Combine(Dir, "appsettings.json")))["heartbeat_database_number"], unit.ToString(), ms.ToArray(), 60);
+            }
+            Api(c, Login(c, "admin"), "UpperEntity", "SendCommandToUpper", new { PK = unit, commandname = "DEPLOY", websocketsessionid = "ws", args = new[] { "DATA", "页面" } });
+            IPEndPoint from = null;
+            var message = new JsonSerializeProvider().Deserialize<UpperMessage>(ZipHelper.Decompress(udp.Receive(ref from)[1..]));
+            Assert.Equal("[\"DATA\",\"页面\"]", Encoding.UTF8.GetString(message.MessageBody));
         }
 
         [Fact]

@@ -530,14 +530,14 @@ namespace Ixvino.IMR.WebApi
                         base.SendCommand(point, MessageTypeEnum.getStatus, websocketsessionid, LoginUser.PK, null);
                         break;
                     case "DEPLOY":
-                        byte[] upperentity = Encoding.ASCII.GetBytes(JsonConvert.SerializeObject(args));
+                        byte[] upperentity = Encoding.UTF8.GetBytes(JsonConvert.SerializeObject(args));
                         base.SendCommand(point, MessageTypeEnum.Deploy, websocketsessionid, LoginUser.PK, upperentity);
                         break;
                     case "STATUSCLOSE":
                         base.SendCommand(point, MessageTypeEnum.CloseStatus, websocketsessionid, LoginUser.PK, null);
                         break;
                     case "SIMDATA":
-                        byte[] demovariable = Encoding.ASCII.GetBytes(JsonConvert.SerializeObject(args));
+                        byte[] demovariable = Encoding.UTF8.GetBytes(JsonConvert.SerializeObject(args));
                         base.SendCommand(point, MessageTypeEnum.SimulatorData, websocketsessionid, LoginUser.PK, demovariable);
                         break;
                     default:
