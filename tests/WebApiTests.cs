@@ -266,11 +266,37 @@ namespace Ixvino.IMR.Tests
             Guid template = Guid.NewGuid();
             var channels = new[] { "CH1", "CH2" }.Select(code => ((KR_CHANNEL)Api(c, s, "Channel", "Save", new { channel = new { PK = Guid.NewGuid(), PK_PROTOCOL = Modbus, PK_UPPER_ENTITY = Upper, SCHANNELCODE = code, SCHANNELNAME = code }, channelconfig = new object[0], protocolconfig = new object[0] })).PK).ToArray();
             Api(c, s, "DeviceTemplate", "Save", new { template = new { PK = template, PK_PROTOCOL = Modbus, STEMPNAME = "t" } });
-            Api(c, s, "DeviceTemplate", "SaveTemplateConfig", new { templatePk = template, protocolconfig = new object[0] });
-            var device = new { SDEVICECODE = "D1", SDEVICENAME = "d1", deviceProtocolConfig = new object[0], variables = new[] { new { SVARCODE = "T", SVARNAME = "t", SFORMULA = "[T]*[T]" } } };
-            Api(c, s, "DeviceTemplate", "SaveBatchByTemplate", new { pk_upperEntity = Upper, pk_deviceTemplate = template, pk_channels = channels, devices = new[] { device } });
+            Api(c, s, "DeviceTemplate", "SaveTemplateConfig", new { templatePk = template, protocolconfig = new[] { new { PropertyName = "Station", ChannelType = "协议", Value = "0" } } });
+            object[] devices = {
+                new { SDEVICECODE = "D1", SDEVICENAME = "d1", deviceProtocolConfig = new[] { new { PropertyName = "Station", ChannelType = "协议", Value = "7" }, new { PropertyName = "Extra", ChannelType = "协议", Value = "1" } },
+                    variables = new[] { new { SVARCODE = "T", SVARNAME = "t", SFORMULA = "[T]*[T]" } } },
+                new { SDEVICECODE = "D2", SDEVICENAME = "d2", deviceProtocolConfig = new object[0], variables = new object[0] } };
+            var batch = new { pk_upperEntity = Upper, pk_deviceTemplate = template, pk_channels = channels, devices };
+            Api(c, s, "DeviceTemplate", "SaveBatchByTemplate", batch);
             var saved = (KR_VARIABLE[])Api(c, s, "Variable", "GetVariablesByCodes", new { svarcodes = new[] { "CH1_D1_T", "CH2_D1_T" }, pk_upper_entity = Upper });
             Assert.Equal(new[] { "CH1_D1_T*CH1_D1_T", "CH2_D1_T*CH2_D1_T" }, saved.OrderBy(v => v.SVARCODE).Select(v => v.SFORMULA));
+
+            // each device starts from the template's config; the same devices on the same channels again are refused
+            string Config(string code) => ((KR_PROTOCOL_CONFIG)Api(c, s, "DeviceTemplate", "GetConfig", new { pk = ((IList)Api(c, s, "Device", "GetAllDevice", new { pk_upper_entity = Upper })).Cast<KR_DEVICE>().Single(d => d.SDEVICECODE == code).PK })).SCONFIG;
+            Assert.Contains("\"Extra\"", Config("CH2_D1"));
+            Assert.Contains("\"Value\":\"0\"", Config("CH2_D2"));
+            Assert.Equal("上位机设备代码不能重复", Call(c, s, "DeviceTemplate", "SaveBatchByTemplate", batch).Exception.Message);
+        }
+
+        [Fact]
+        public void ProtocolTemplateBatchStartsEachChannelFromTheTemplateConfig()
+        {
+            var c = Controller();
+            var s = Login(c, "admin");
+            Guid template = Guid.NewGuid(), first = Guid.NewGuid(), second = Guid.NewGuid();
+            Api(c, s, "ProtocolTemplate", "Save", new { template = new { PK = template, PK_PROTOCOL = Modbus, SCHANNELTYPE = "TCP", SNAME = "pt", SCODE = "pt" } });
+            Api(c, s, "ProtocolTemplate", "SaveTemplateConfig", new { templatePk = template, channelconfig = new[] { new { PropertyName = "Port", ChannelType = "TCP", Value = "502" } }, protocolconfig = new object[0] });
+            Api(c, s, "ProtocolTemplate", "BatchSaveChannel", new { upperEntityPk = Upper, templatePk = template, channelWithConfigList = new object[] {
+                new { channel = new { PK = first, SCHANNELCODE = "PA", SCHANNELNAME = "pa" }, config = new[] { new { PropertyName = "Port", Value = "1502" }, new { PropertyName = "Extra", Value = "1" } } },
+                new { channel = new { PK = second, SCHANNELCODE = "PB", SCHANNELNAME = "pb" }, config = new object[0] } } });
+            string Config(Guid pk) => ((KR_PROTOCOL_CONFIG)Api(c, s, "ProtocolTemplate", "GetConfig", new { pk })).SCONFIG;
+            Assert.Contains("\"Extra\"", Config(first));
+            Assert.Contains("\"Value\":\"502\"", Config(second));
         }
 
         [Fact]

@@ -459,14 +459,16 @@ namespace Ixvino.IMR.WebApi
             }
 
             int dbVarCount = 0;//检查当前变量数是否超限      
+            var channels = db.KR_CHANNEL.Where(row => pk_channels.Contains(row.PK)).ToList();
             foreach(var device in devices)
             {
                 if (string.IsNullOrEmpty(device.SDEVICECODE))
                 {
                     throw new Exception("设备代码不能为空");
                 }
-                //删除的设备不应计算进内
-                var variableCount = db.KR_DEVICE.Where(row => row.PK_UPPER_ENTITY == pk_upperEntity && row.SDEVICECODE == device.SDEVICECODE && row.DR == false).Count();
+                //删除的设备不应计算进内（保存的代码带通道代码前缀）
+                var codes = channels.Select(row => row.SCHANNELCODE + "_" + device.SDEVICECODE).ToList();
+                var variableCount = db.KR_DEVICE.Where(row => row.PK_UPPER_ENTITY == pk_upperEntity && codes.Contains(row.SDEVICECODE) && row.DR == false).Count();
                 if (variableCount > 0)
                 {
                     throw new Exception("上位机设备代码不能重复");
@@ -476,14 +478,16 @@ namespace Ixvino.IMR.WebApi
                     throw new Exception("设备名称不能为空");
                 }
                 //删除的设备不应计算进内
-                var variableNameCount = db.KR_DEVICE.Where(row => row.PK_UPPER_ENTITY == pk_upperEntity && row.SDEVICENAME == device.SDEVICENAME && row.DR == false).Count();
+                var names = channels.Select(row => row.SCHANNELNAME + "_" + device.SDEVICENAME).ToList();
+                var variableNameCount = db.KR_DEVICE.Where(row => row.PK_UPPER_ENTITY == pk_upperEntity && names.Contains(row.SDEVICENAME) && row.DR == false).Count();
                 if (variableNameCount > 0)
                 {
                     throw new Exception("上位机设备名称不能重复");
                 }
                 foreach (var variable in device.variables)
                 {
-                    int queryCount = db.KR_VARIABLE.Where(row => row.PK_UPPER_ENTITY == pk_upperEntity && row.SVARCODE == variable.SVARCODE && row.DR == false).Count();
+                    var varcodes = codes.Select(code => code + "_" + variable.SVARCODE).ToList();
+                    int queryCount = db.KR_VARIABLE.Where(row => row.PK_UPPER_ENTITY == pk_upperEntity && varcodes.Contains(row.SVARCODE) && row.DR == false).Count();
                     if (queryCount > 0)
                     {
                         throw new Exception("变量CODE重复，数据库已有相同变量CODE");
@@ -537,9 +541,15 @@ namespace Ixvino.IMR.WebApi
                     //设备协议配置保存
                     KR_PROTOCOL_CONFIG deviceProtocolConfig = new KR_PROTOCOL_CONFIG();
                     deviceProtocolConfig.PK = powerDevice.PK;
+                    deviceTempProtocolConfig = JsonConvert.DeserializeObject<List<ConfigModel>>(protocolConfig.SCONFIG);//每个设备从模板配置开始
                     foreach(var configModel in device.deviceProtocolConfig)
                     {
                         var isExist = deviceTempProtocolConfig.Find(row => row.PropertyName == configModel.PropertyName);
+                        if (isExist == null)
+                        {
+                            deviceTempProtocolConfig.Add(configModel);
+                            continue;
+                        }
                         isExist.ChannelType = configModel.ChannelType;
                         isExist.Value = configModel.Value;
                     }

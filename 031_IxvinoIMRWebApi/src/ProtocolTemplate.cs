@@ -263,16 +263,20 @@ namespace Ixvino.IMR.WebApi
                 throw new Exception("未找到用于批量生成通道的协议模板配置");
             }
 
-            List<ConfigModel> configmodels = JsonConvert.DeserializeObject<List<ConfigModel>>(protocolConfig.SCONFIG);
-
             foreach (ChannelWithConfig item in channelWithConfigList)
             {
                 KR_PROTOCOL_CONFIG c = new KR_PROTOCOL_CONFIG();
                 c.PK = item.channel.PK;
+                List<ConfigModel> configmodels = JsonConvert.DeserializeObject<List<ConfigModel>>(protocolConfig.SCONFIG);
                 
                 foreach (ConfigModel model in item.config)
                 {
                     var cnfg = configmodels.Find(row => row.PropertyName == model.PropertyName);
+                    if (cnfg == null)
+                    {
+                        configmodels.Add(model);
+                        continue;
+                    }
                     cnfg.Value = model.Value;
                 }
                 
