@@ -300,6 +300,24 @@ namespace Ixvino.IMR.Tests
         }
 
         [Fact]
+        public void AVariablesArchiveFlagAndAnEmptyPageTemplateAreSavedAndUsed()
+        {
+            var c = Controller();
+            var s = Login(c, "admin");
+            var variable = new { PK = Guid.NewGuid(), PK_UPPER_ENTITY = Upper, SVARCODE = "AR", SVARNAME = "ar", BISARCHIVE = false };
+            Api(c, s, "Variable", "Save", new { variable });
+            Api(c, s, "Variable", "Save", new { variable = variable with { BISARCHIVE = true } });
+            Assert.True(((KR_VARIABLE)Api(c, s, "Variable", "GetByPK", new { pk = variable.PK })).BISARCHIVE);
+
+            // a page template whose content was never saved, copied to a company and applied to a page
+            Guid template = Guid.NewGuid(), page = Guid.NewGuid();
+            Api(c, s, "PageTemplate", "Save", new { page = new { PK = template, PK_COMPANY = Company, SPAGECODE = "empty", SPAGENAME = "empty" } });
+            Api(c, s, "PageTemplate", "ExportToCompanyPageTemplate", new { pageTemplatePKs = new[] { template }, loginName = "admin" });
+            Api(c, s, "Page", "Save", new { page = new { PK = page, PK_UPPER_ENTITY = Upper, SPAGECODE = "empty", SPAGENAME = "empty" } });
+            Api(c, s, "PageTemplate", "CreatePageContentByPageTempalte", new { pk = template, pk_page = page });
+        }
+
+        [Fact]
         public void RemovedPageEventsDoNotComeBackThroughPageTemplates()
         {
             var c = Controller();

@@ -585,7 +585,7 @@ namespace Ixvino.IMR.WebApi
             }
 
 
-            List<KR_PAGE_TEMPLATE_CONTENT> pageTemplateList = db.KR_PAGE_TEMPLATE_CONTENT.Where(row => row.PK == pk).ToList();
+            List<KR_PAGE_TEMPLATE_CONTENT> pageTemplateList = new List<KR_PAGE_TEMPLATE_CONTENT> { GetPageTemplateContentByPK(pk) };
             row.NHEIGHT = pageTemplateList[0].NHEIGHT;
             row.NWIDTH = pageTemplateList[0].NWIDTH;
             row.SBGCOLOR = pageTemplateList[0].SBGCOLOR;
@@ -845,7 +845,7 @@ namespace Ixvino.IMR.WebApi
 
 
                 //处理页面模板内容的导出
-                KR_PAGE_TEMPLATE_CONTENT fromTemplateContent = db.KR_PAGE_TEMPLATE_CONTENT.SingleOrDefault(row => row.PK == pageTemplatePK && row.DR == false);
+                KR_PAGE_TEMPLATE_CONTENT fromTemplateContent = db.KR_PAGE_TEMPLATE_CONTENT.SingleOrDefault(row => row.PK == pageTemplatePK && row.DR == false) ?? new KR_PAGE_TEMPLATE_CONTENT();
                 KR_PAGE_TEMPLATE_CONTENT toTemplateContent = new KR_PAGE_TEMPLATE_CONTENT();
                 toTemplateContent.PK = toPageTemplate.PK;
                 toTemplateContent.PK_COMPANY = companyPK;

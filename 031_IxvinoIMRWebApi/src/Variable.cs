@@ -464,6 +464,7 @@ namespace Ixvino.IMR.WebApi
             entity.IUPDATEPERIOD = variable.IUPDATEPERIOD;
             entity.SOPCUAPATH = variable.SOPCUAPATH;
             entity.SFORMULA = variable.SFORMULA;
+            entity.BISARCHIVE = variable.BISARCHIVE;
             if (variable.BISARCHIVE)
             {
                 var db_rtn = db.KR_DB.SingleOrDefault(row => row.PK_PROJECT == upperEntity.PK_PROJECT && row.STYPE == KR_DB_STYPE._3_);
@@ -630,7 +631,7 @@ namespace Ixvino.IMR.WebApi
                     //一个device一个configlist
                     foreach (var variable in variablelist)
                     {
-                        var varCodeCount = db.KR_VARIABLE.Where(row => row.PK_UPPER_ENTITY == upperEntityPk && row.SVARCODE == variable.SVARCODE).Count();
+                        var varCodeCount = db.KR_VARIABLE.Where(row => row.PK_UPPER_ENTITY == upperEntityPk && row.SVARCODE == variable.SVARCODE && row.DR == false).Count();
                         if (varCodeCount > 0)
                         {
                             throw new Exception("变量代码不能重复,导入失败");
