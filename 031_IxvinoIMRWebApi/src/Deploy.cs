@@ -93,6 +93,7 @@ namespace Ixvino.IMR.WebApi
                     catch(Exception ex)
                     {
                         Console.WriteLine(ex);
+                        throw;
                     }
 
                 }

@@ -531,6 +531,7 @@ namespace Ixvino.IMR.WebApi
                 catch (Exception ex)
                 {
                     Console.WriteLine(ex);
+                    throw;
                 }
             }
             return path;

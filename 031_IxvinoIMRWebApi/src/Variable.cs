@@ -563,6 +563,7 @@ namespace Ixvino.IMR.WebApi
             catch (Exception e)
             {
                 Console.WriteLine(e);
+                throw;
             }
         }
 
