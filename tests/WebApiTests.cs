@@ -2,6 +2,10 @@ using System;
 using System.Collections;
 using System.IO;
 using System.Linq;
+using System.Net;
+using System.Net.Sockets;
+using System.Text;
+using Ixvino.IMR.Socket;
 using Ixvino.IMR.Model;
 using Ixvino.IMR.UpperLibrary.Manage;
 using Microsoft.AspNetCore.Http;
@@ -69,6 +73,15 @@ namespace Ixvino.IMR.Tests
         {
             var pk = Guid.NewGuid();
             Call(c, Login(c, "admin"), "User", "Save", new { user = new { PK = pk, SLOGINNAME = name, SPASSWORD = name, SUSERNAME = name, STYPE = type, BISACTIVE = true, PK_COMPANY = Company } });
+            return pk;
+        }
+
+        /// <summary>A unit of the seeded model in <paramref name="company"/> (made if new) and the seeded project.</summary>
+        static Guid Unit(Guid company, int dr = 0)
+        {
+            var pk = Guid.NewGuid();
+            Exec(Path.Combine(Dir, "data.sqlite"), "INSERT OR IGNORE INTO KR_COMPANY (PK, SCOMPANYNAME, SRTLIMIT, SINPUTTIME, DR) VALUES ($1, '', 1, '2026-01-02', 0); INSERT INTO KR_UPPER_ENTITY (PK, PK_UPPER, PK_COMPANY, PK_PROJECT, NPRICE, DBUYTIME, SUPPERSTATUS, SINPUTTIME, DR) " +
+                "VALUES ($0, 'D0000000-0000-0000-0000-000000000001', $1, 'B0000000-0000-0000-0000-000000000001', 0, '2026-01-01', 1, '2026-01-01', $2)", pk.ToString().ToUpper(), company.ToString().ToUpper(), dr);
             return pk;
         }
 
@@ -175,6 +188,76 @@ namespace Ixvino.IMR.Tests
         }
 
         [Fact]
+        public void UnitCommandArgumentsGoOutAsUtf8()
+        {
+            var c = Controller();
+            var unit = Unit(Company);
+            using var udp = new UdpClient(new IPEndPoint(IPAddress.Loopback, 0)) { Client = { ReceiveTimeout = 5000 } };
+            using (var ms = new MemoryStream())
+            {
+                ProtoBuf.Serializer.Serialize(ms, new UpperStatus { IP = "127.0.0.1", HeartbeatPort = ((IPEndPoint)udp.Client.LocalEndPoint).Port });
+                new RedisServer("127.0.0.1:6379").Set((int)JObject.Parse(File.ReadAllText(Path.Combine(Dir, "appsettings.json")))["heartbeat_database_number"], unit.ToString(), ms.ToArray(), 60);
+            }
+            Api(c, Login(c, "admin"), "UpperEntity", "SendCommandToUpper", new { PK = unit, commandname = "DEPLOY", websocketsessionid = "ws", args = new[] { "DATA", "页面" } });
+            IPEndPoint from = null;
+            var message = new JsonSerializeProvider().Deserialize<UpperMessage>(ZipHelper.Decompress(udp.Receive(ref from)[1..]));
+            Assert.Equal("[\"DATA\",\"页面\"]", Encoding.UTF8.GetString(message.MessageBody));
+        }
+
+        [Fact]
+        public void ConfigTreesHoldTheCallersLiveUnitsAndMovesAnswerTheTreeTheySaved()
+        {
+            var c = Controller();
+            var s = Login(c, "admin");
+            Guid other = Unit(Guid.NewGuid()), deleted = Unit(Company, 1), moved = Unit(Company), channel = Guid.NewGuid(), database = Guid.NewGuid(), folder = Guid.NewGuid();
+            Assert.Null(((UpperTreeModel)Api(c, s, "Config", "GetUpperConfigData", new { pk_upper_entity = other })).Channels);
+            foreach (var args in new object[] { new { pk_project = "b0000000-0000-0000-0000-000000000001" }, new { } })
+                Assert.DoesNotContain(((TreeModel)Api(c, s, "Config", "GetConfigData", args)).Uppers, u => u.PK == deleted);
+
+            // out of any project, or to a unit that is not there
+            Api(c, s, "Config", "MoveUpper", new { PK_UPPER = moved });
+            Api(c, s, "Channel", "Save", new { channel = new { PK = channel, PK_PROTOCOL = Modbus, PK_UPPER_ENTITY = Upper, SCHANNELCODE = "MV", SCHANNELNAME = "mv" }, channelconfig = new object[0], protocolconfig = new object[0] });
+            Assert.Equal($"不存在PK为 {deleted} 的上位机", Call(c, s, "Config", "MoveChannel", new { PK_CHANNEL = channel, PK_UPPER = deleted }).Exception.Message);
+            Assert.Equal(Upper, ((KR_CHANNEL)Api(c, s, "Channel", "GetByPK", new { pk = channel })).PK_UPPER_ENTITY);
+            Api(c, s, "Config", "MoveChannel", new { PK_CHANNEL = channel, PK_UPPER = moved });
+            Api(c, s, "Database", "Save", new { database = new { PK = database, PK_PROJECT = "b0000000-0000-0000-0000-000000000001", SDBNAME = "mv", STYPE = 2 } });
+            Api(c, s, "Config", "MoveDatabase", new { PK_DB = database });
+            Exec(Path.Combine(Dir, "data.sqlite"), "INSERT INTO KR_FOLDER (PK, PK_PARENT, PK_COMPANY, PK_PROJECT, SFOLDERNAME, BISUSER, BISROLE, STYPE, SINPUTTIME, DR) VALUES ($0, $1, $2, 'B0000000-0000-0000-0000-000000000001', 'f', 0, 0, 0, '2026-01-01', 0)",
+                folder.ToString().ToUpper(), Guid.Empty.ToString(), Company.ToString().ToUpper());
+            Api(c, s, "Config", "MoveFolder", new { PK_FOLDER = folder, PK_PARENT = Guid.Empty });
+        }
+
+        [Fact]
+        public void AccountPowerAndDatabaseSavesKeepWhatTheyAreGiven()
+        {
+            var c = Controller();
+            var s = Login(c, "admin");
+            // a new database belongs to the caller's company; a Mongo archive's name and memo are saved with its address
+            Guid database = Guid.NewGuid(), mongo = Guid.NewGuid();
+            Api(c, s, "Database", "Save", new { database = new { PK = database, PK_COMPANY = Guid.NewGuid(), SDBNAME = "db", STYPE = 2 } });
+            Api(c, s, "Database", "GetByPK", new { pk = database });
+            Exec(Path.Combine(Dir, "data.sqlite"), "INSERT INTO KR_DB (PK, PK_COMPANY, SDBNAME, STYPE, SCONNSTR, SINPUTTIME, DR) VALUES ($0, $1, 'archive', 3, 'mongodb://127.0.0.1:27017', '2026-01-01', 0)", mongo.ToString().ToUpper(), Company.ToString().ToUpper());
+            Api(c, s, "Database", "Save", new { database = new { PK = mongo, SDBNAME = "archive2", SMEMO = "imr2", STYPE = 3, SCONNSTR = "127.0.0.1:27018" } });
+            var saved = (KR_DB)Api(c, s, "Database", "GetByPK", new { pk = mongo });
+            Assert.Equal(("archive2", "imr2", "127.0.0.1:27018"), (saved.SDBNAME, saved.SMEMO, saved.SCONNSTR));
+
+            // a unit's powers with the system ones; no power of a code is no power
+            Api(c, s, "Power", "Save", new { power = new { PK = Guid.NewGuid(), SPOWERCODE = "unit", PK_UPPER_ENTITY = Upper } });
+            Api(c, s, "Power", "Save", new { power = new { PK = Guid.NewGuid(), SPOWERCODE = "system", SISSYSTEM = true } });
+            var codes = ((IList)Api(c, s, "Power", "GetList", new { pk_upper_entity = Upper })).Cast<KR_POWER>().Select(p => p.SPOWERCODE);
+            Assert.Contains("unit", codes);
+            Assert.Contains("system", codes);
+            Assert.Null(Api(c, s, "Power", "GetByCode", new { pk_upper_entity = Upper, spowercode = "none" }));
+
+            Api(c, s, "Project", "BatchSave", new { userprojects = new object[0] });
+            NewUser(c, "zhao", KR_USER_STYPE.项目浏览人员);
+            Assert.Equal("密码不允许为空", Call(c, Login(c, "zhao"), "User", "EditPassWord", new { oldPW = "zhao", newPW = "" }).Exception.Message);
+            Api(c, s, "User", "Save", new { user = new { PK = Guid.NewGuid(), SLOGINNAME = "qian", SPASSWORD = "qian", SUSERNAME = "qian", STEL = "13900000001", BISACTIVE = true, PK_COMPANY = Company } });
+            Api(c, s, "Login", "StoreSMSCode", new { PHONE = "13900000001", code = "1234" });
+            Assert.Equal("手机号重复", Call(c, s, "Login", "NewRegister", new { STEL = "13900000001", SLOGINNAME = "sun", SPASSWORD = "pw", SPASSWORD_RE = "pw", SMSCODE = "1234" }).Exception.Message);
+        }
+
+        [Fact]
         public void GetDataBySqlQueriesTheCompanysSqliteDatabase()
         {
             var c = Controller();
@@ -194,11 +277,55 @@ namespace Ixvino.IMR.Tests
             Guid template = Guid.NewGuid();
             var channels = new[] { "CH1", "CH2" }.Select(code => ((KR_CHANNEL)Api(c, s, "Channel", "Save", new { channel = new { PK = Guid.NewGuid(), PK_PROTOCOL = Modbus, PK_UPPER_ENTITY = Upper, SCHANNELCODE = code, SCHANNELNAME = code }, channelconfig = new object[0], protocolconfig = new object[0] })).PK).ToArray();
             Api(c, s, "DeviceTemplate", "Save", new { template = new { PK = template, PK_PROTOCOL = Modbus, STEMPNAME = "t" } });
-            Api(c, s, "DeviceTemplate", "SaveTemplateConfig", new { templatePk = template, protocolconfig = new object[0] });
-            var device = new { SDEVICECODE = "D1", SDEVICENAME = "d1", deviceProtocolConfig = new object[0], variables = new[] { new { SVARCODE = "T", SVARNAME = "t", SFORMULA = "[T]*[T]" } } };
-            Api(c, s, "DeviceTemplate", "SaveBatchByTemplate", new { pk_upperEntity = Upper, pk_deviceTemplate = template, pk_channels = channels, devices = new[] { device } });
+            Api(c, s, "DeviceTemplate", "SaveTemplateConfig", new { templatePk = template, protocolconfig = new[] { new { PropertyName = "Station", ChannelType = "协议", Value = "0" } } });
+            object[] devices = {
+                new { SDEVICECODE = "D1", SDEVICENAME = "d1", deviceProtocolConfig = new[] { new { PropertyName = "Station", ChannelType = "协议", Value = "7" }, new { PropertyName = "Extra", ChannelType = "协议", Value = "1" } },
+                    variables = new[] { new { SVARCODE = "T", SVARNAME = "t", SFORMULA = "[T]*[T]" } } },
+                new { SDEVICECODE = "D2", SDEVICENAME = "d2", deviceProtocolConfig = new object[0], variables = new object[0] } };
+            var batch = new { pk_upperEntity = Upper, pk_deviceTemplate = template, pk_channels = channels, devices };
+            Api(c, s, "DeviceTemplate", "SaveBatchByTemplate", batch);
             var saved = (KR_VARIABLE[])Api(c, s, "Variable", "GetVariablesByCodes", new { svarcodes = new[] { "CH1_D1_T", "CH2_D1_T" }, pk_upper_entity = Upper });
             Assert.Equal(new[] { "CH1_D1_T*CH1_D1_T", "CH2_D1_T*CH2_D1_T" }, saved.OrderBy(v => v.SVARCODE).Select(v => v.SFORMULA));
+
+            // each device starts from the template's config; the same devices on the same channels again are refused
+            string Config(string code) => ((KR_PROTOCOL_CONFIG)Api(c, s, "DeviceTemplate", "GetConfig", new { pk = ((IList)Api(c, s, "Device", "GetAllDevice", new { pk_upper_entity = Upper })).Cast<KR_DEVICE>().Single(d => d.SDEVICECODE == code).PK })).SCONFIG;
+            Assert.Contains("\"Extra\"", Config("CH2_D1"));
+            Assert.Contains("\"Value\":\"0\"", Config("CH2_D2"));
+            Assert.Equal("上位机设备代码不能重复", Call(c, s, "DeviceTemplate", "SaveBatchByTemplate", batch).Exception.Message);
+        }
+
+        [Fact]
+        public void ProtocolTemplateBatchStartsEachChannelFromTheTemplateConfig()
+        {
+            var c = Controller();
+            var s = Login(c, "admin");
+            Guid template = Guid.NewGuid(), first = Guid.NewGuid(), second = Guid.NewGuid();
+            Api(c, s, "ProtocolTemplate", "Save", new { template = new { PK = template, PK_PROTOCOL = Modbus, SCHANNELTYPE = "TCP", SNAME = "pt", SCODE = "pt" } });
+            Api(c, s, "ProtocolTemplate", "SaveTemplateConfig", new { templatePk = template, channelconfig = new[] { new { PropertyName = "Port", ChannelType = "TCP", Value = "502" } }, protocolconfig = new object[0] });
+            Api(c, s, "ProtocolTemplate", "BatchSaveChannel", new { upperEntityPk = Upper, templatePk = template, channelWithConfigList = new object[] {
+                new { channel = new { PK = first, SCHANNELCODE = "PA", SCHANNELNAME = "pa" }, config = new[] { new { PropertyName = "Port", Value = "1502" }, new { PropertyName = "Extra", Value = "1" } } },
+                new { channel = new { PK = second, SCHANNELCODE = "PB", SCHANNELNAME = "pb" }, config = new object[0] } } });
+            string Config(Guid pk) => ((KR_PROTOCOL_CONFIG)Api(c, s, "ProtocolTemplate", "GetConfig", new { pk })).SCONFIG;
+            Assert.Contains("\"Extra\"", Config(first));
+            Assert.Contains("\"Value\":\"502\"", Config(second));
+        }
+
+        [Fact]
+        public void AVariablesArchiveFlagAndAnEmptyPageTemplateAreSavedAndUsed()
+        {
+            var c = Controller();
+            var s = Login(c, "admin");
+            var variable = new { PK = Guid.NewGuid(), PK_UPPER_ENTITY = Upper, SVARCODE = "AR", SVARNAME = "ar", BISARCHIVE = false };
+            Api(c, s, "Variable", "Save", new { variable });
+            Api(c, s, "Variable", "Save", new { variable = variable with { BISARCHIVE = true } });
+            Assert.True(((KR_VARIABLE)Api(c, s, "Variable", "GetByPK", new { pk = variable.PK })).BISARCHIVE);
+
+            // a page template whose content was never saved, copied to a company and applied to a page
+            Guid template = Guid.NewGuid(), page = Guid.NewGuid();
+            Api(c, s, "PageTemplate", "Save", new { page = new { PK = template, PK_COMPANY = Company, SPAGECODE = "empty", SPAGENAME = "empty" } });
+            Api(c, s, "PageTemplate", "ExportToCompanyPageTemplate", new { pageTemplatePKs = new[] { template }, loginName = "admin" });
+            Api(c, s, "Page", "Save", new { page = new { PK = page, PK_UPPER_ENTITY = Upper, SPAGECODE = "empty", SPAGENAME = "empty" } });
+            Api(c, s, "PageTemplate", "CreatePageContentByPageTempalte", new { pk = template, pk_page = page });
         }
 
         [Fact]
