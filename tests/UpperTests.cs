@@ -104,8 +104,9 @@ namespace Ixvino.IMR.Tests
         {
             var m = f.Ask(MessageTypeEnum.UpperHeartbeat, "ws-status");
             Assert.Equal(MessageTypeEnum.UpperHeartbeat, m.MessageType);
+            var sent = UpperStatusMessage.Instance.CPUSerialNumber;
             var status = ProtoBuf.Serializer.Deserialize<UpperStatusMessage>(new MemoryStream(m.MessageBody));
-            Assert.Equal(UpperStatusMessage.Instance.CPUSerialNumber, status.CPUSerialNumber);
+            Assert.Equal(sent, status.CPUSerialNumber);
             Assert.False(string.IsNullOrEmpty(status.BIOSSerialNumber));
             // a status message writes itself, not the one made last (as this copy, each new one becomes Instance)
             var copy = ProtoBuf.Serializer.Deserialize<UpperStatusMessage>(new MemoryStream(status.ToBinary()));
