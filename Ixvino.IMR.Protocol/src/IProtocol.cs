@@ -1,13 +1,35 @@
-using Ixvino.IMR.Protocol;
+using System;
+using System.Threading;
 
 namespace Ixvino.IMR.Protocol
 {
-    public delegate void PDataValueChanged(PData changeddata);
+    public interface IProtocol: IDisposable
+    {
+         Guid ChannelPK { get; set; }
 
-    public delegate void PDataWriteComplete(PData completedata);
+        void Run(Channel channel, CancellationTokenSource canceltoken);
 
-    public delegate void PDataReadComplete(PData completedata);
+    
 
-    public delegate void PDataAlived(PData aliveddata);
+        void AsyncReadValue();
+
+        void AsyncWriteValue(string[] stagnames, object[] ovalues, object serveroperationcontext);
+
+
+        PData[] GetValue();
+
+
+        event PDataValueChanged ValueChanged;
+
+
+        event PDataWriteComplete WriteComplete;
+
+        event PDataReadComplete ReadComplete;
+
+        event PDataAlived Alived;
+
+
+
+    }
 
 }
