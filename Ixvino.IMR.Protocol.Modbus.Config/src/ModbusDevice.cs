@@ -111,17 +111,17 @@ namespace Ixvino.IMR.Protocol
         {
             groupMap = new Dictionary<ReadFunctionCodeEnum, Dictionary<string, List<PData>>>();
             //线圈状态 01 开头
-            var _01PDatas = this.Datas.Where(d => d.Address.IndexOf("0") == 0).ToList();
-            MakeGroup(_01PDatas, ReadFunctionCodeEnum.读线圈状态01);//读线圈 
+            var coilPDatas = this.Datas.Where(d => d.Address.IndexOf("0") == 0).ToList();
+            MakeGroup(coilPDatas, ReadFunctionCodeEnum.读线圈状态01);//读线圈 
             //离散输入状态 02 开头
-            var _02PDatas = this.Datas.Where(d => d.Address.IndexOf("1") == 0).ToList();
-            MakeGroup(_02PDatas, ReadFunctionCodeEnum.读离散输入状态02);//读离散
+            var discreteInputPDatas = this.Datas.Where(d => d.Address.IndexOf("1") == 0).ToList();
+            MakeGroup(discreteInputPDatas, ReadFunctionCodeEnum.读离散输入状态02);//读离散
             //输入寄存器 04 开头
-            var _03PDatas = this.Datas.Where(d => d.Address.IndexOf("3") == 0).ToList();
-            MakeGroup(_03PDatas, ReadFunctionCodeEnum.读输入寄存器04);//读输入寄存器
+            var inputRegisterPDatas = this.Datas.Where(d => d.Address.IndexOf("3") == 0).ToList();
+            MakeGroup(inputRegisterPDatas, ReadFunctionCodeEnum.读输入寄存器04);//读输入寄存器
             //保持寄存器 03 开头
-            var _04PDatas = this.Datas.Where(d => d.Address.IndexOf("4") == 0).ToList();
-            MakeGroup(_04PDatas, ReadFunctionCodeEnum.读保持寄存器03);//读保持寄存器
+            var holdingRegisterPDatas = this.Datas.Where(d => d.Address.IndexOf("4") == 0).ToList();
+            MakeGroup(holdingRegisterPDatas, ReadFunctionCodeEnum.读保持寄存器03);//读保持寄存器
         }
         private void MakeGroup(List<PData> readFunctionPDatas, ReadFunctionCodeEnum functionCode)
         {
