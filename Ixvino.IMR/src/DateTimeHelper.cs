@@ -24,8 +24,7 @@ namespace Ixvino.IMR
         public static long ConvertTimeStamp(DateTime dt)
         {
             // An unspecified time counts as local; any fraction of a millisecond is dropped.
-            long t = new DateTimeOffset(dt).ToUnixTimeMilliseconds();
-            return t;
+            return new DateTimeOffset(dt).ToUnixTimeMilliseconds();
         }
 
         /// <summary>
@@ -37,8 +36,7 @@ namespace Ixvino.IMR
         {
             // The local time of the Unix timestamp, so the two methods round-trip a value to the
             // millisecond.
-            DateTime dt = DateTimeOffset.FromUnixTimeMilliseconds(timeStamp).LocalDateTime;
-            return dt;
+            return DateTimeOffset.FromUnixTimeMilliseconds(timeStamp).LocalDateTime;
         }
         #endregion
 

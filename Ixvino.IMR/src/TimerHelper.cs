@@ -39,10 +39,8 @@ namespace Ixvino.IMR
         {
             timerCallback = timerCallbacks;
             this.state = state;
-            var _dueTime = new TimeSpan(0, 0, 0, 0, dueTime);
-            var _period = new TimeSpan(0, 0, 0, 0, period);
-            this.dueTime = _dueTime;
-            this.period = _period;
+            this.dueTime = new TimeSpan(0, 0, 0, 0, dueTime);
+            this.period = new TimeSpan(0, 0, 0, 0, period);
         }
         /// <summary>
         /// 构造函数,使用毫秒
@@ -54,10 +52,8 @@ namespace Ixvino.IMR
         {
             this.timerCallback = timerCallbacks;
             this.state = state;
-            TimeSpan _dueTime = new TimeSpan(dueTime  * TimeSpan.TicksPerMillisecond);
-            TimeSpan _period = new TimeSpan(period * TimeSpan.TicksPerMillisecond);
-            this.dueTime = _dueTime;
-            this.period = _period;
+            this.dueTime = new TimeSpan(dueTime  * TimeSpan.TicksPerMillisecond);
+            this.period = new TimeSpan(period * TimeSpan.TicksPerMillisecond);
         }
         /// <summary>
         /// 构造函数

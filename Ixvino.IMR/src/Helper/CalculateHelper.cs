@@ -57,9 +57,7 @@ namespace Ixvino.IMR.Helper
             //转后缀表达式
             List<object> postFix = ToPostfix(formular);
             //进行计算
-            double calResult = CalculationPostfix(postFix);
-
-            return calResult;
+            return CalculationPostfix(postFix);
         }
 
         /// <summary>
