@@ -17,7 +17,7 @@ namespace Ixvino.IMR
         /// One lock object serves both path-based methods and is held through the whole open, parse
         /// or write, and close.
         /// </summary>
-        private static object obj = new object();
+        private static object fileLock = new object();
 
         #region  Json操作
         /// <summary>
@@ -66,7 +66,7 @@ namespace Ixvino.IMR
             // A missing file returns default(T) without locking or opening anything.
             if (File.Exists(jsonPath))
             {
-                lock (obj)
+                lock (fileLock)
                 {
                     using (FileStream file = new FileStream(jsonPath, FileMode.OpenOrCreate))
                     {
@@ -106,7 +106,7 @@ namespace Ixvino.IMR
             // Only an existing file is written; otherwise nothing happens and false is returned.
             if (File.Exists(jsonPath))
             {
-                lock (obj)
+                lock (fileLock)
                 {
                     // The text is serialized in memory first, so an exception midway leaves the
                     // file as it was while the method returns false.
