@@ -40,13 +40,13 @@ namespace Ixvino.IMR.Helper
             var sortedPar = calParameters.OrderByDescending(p => p.Name.Length);
  
             //进行参数曹成
-            foreach (var c in sortedPar)
+            foreach (var parameter in sortedPar)
             {
                 // Longest names go first so a short name cannot consume part of a longer one: with
                 // a=1 and ab=5, "ab+a" becomes "5+1", whereas replacing "a" first would leave
                 // "1b+1". Every occurrence is replaced except inside sin, cos and tan, which a name
                 // longer than them is tried before.
-                formular = Regex.Replace(formular, c.Name.Length > 3 ? Regex.Escape(c.Name.ToLower()) + "|(sin|cos|tan)" : "(sin|cos|tan)|" + Regex.Escape(c.Name.ToLower()), m => m.Groups[1].Success ? m.Value : c.Value);
+                formular = Regex.Replace(formular, parameter.Name.Length > 3 ? Regex.Escape(parameter.Name.ToLower()) + "|(sin|cos|tan)" : "(sin|cos|tan)|" + Regex.Escape(parameter.Name.ToLower()), m => m.Groups[1].Success ? m.Value : parameter.Value);
             }
 
      
@@ -341,12 +341,12 @@ namespace Ixvino.IMR.Helper
         /// </summary>
         /// <param name="a"></param>
         /// <param name="b"></param>
-        /// <param name="c"></param>
+        /// <param name="op"></param>
         /// <returns></returns>
-        private static double Operation(double a, double b, string c)
+        private static double Operation(double a, double b, string op)
         {
             // a is the left operand and b the right, in the order CalculationPostfix passes them.
-            switch (c)
+            switch (op)
             {
                 case "+":
                     return a + b;
