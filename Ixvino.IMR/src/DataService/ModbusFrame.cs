@@ -236,10 +236,10 @@ namespace Ixvino.IMR.DataService
 
         private static byte[] Concat(byte[] a, byte[] b)
         {
-            var r = new byte[a.Length + b.Length];
-            Array.Copy(a, r, a.Length);
-            Array.Copy(b, 0, r, a.Length, b.Length);
-            return r;
+            var result = new byte[a.Length + b.Length];
+            Array.Copy(a, result, a.Length);
+            Array.Copy(b, 0, result, a.Length, b.Length);
+            return result;
         }
     }
 
@@ -272,15 +272,15 @@ namespace Ixvino.IMR.DataService
             try
             {
                 var start = ModbusFrame.ParseAddress(address, ref function);
-                var r = Send(ModbusFrame.Request(function, start, length));
-                if (!r.IsSuccess)
+                var response = Send(ModbusFrame.Request(function, start, length));
+                if (!response.IsSuccess)
                 {
-                    return new OperateResult<bool[]>(r.Message) { ErrorCode = r.ErrorCode };
+                    return new OperateResult<bool[]>(response.Message) { ErrorCode = response.ErrorCode };
                 }
                 var bits = new bool[length];
                 for (int i = 0; i < length; i++)
                 {
-                    bits[i] = (r.Content[2 + i / 8] & (1 << (i % 8))) != 0;
+                    bits[i] = (response.Content[2 + i / 8] & (1 << (i % 8))) != 0;
                 }
                 return OperateResult<bool[]>.Ok(bits);
             }
@@ -295,16 +295,16 @@ namespace Ixvino.IMR.DataService
             try
             {
                 var start = ModbusFrame.ParseAddress(address, ref function);
-                var r = Send(ModbusFrame.Request(function, start, length));
-                if (!r.IsSuccess)
+                var response = Send(ModbusFrame.Request(function, start, length));
+                if (!response.IsSuccess)
                 {
-                    return r;
+                    return response;
                 }
-                if (r.Content[1] != length * 2 || r.Content.Length < 2 + length * 2)
+                if (response.Content[1] != length * 2 || response.Content.Length < 2 + length * 2)
                 {
                     return new OperateResult<byte[]>("返回长度不符");
                 }
-                return OperateResult<byte[]>.Ok(r.Content.AsSpan(2, length * 2).ToArray());
+                return OperateResult<byte[]>.Ok(response.Content.AsSpan(2, length * 2).ToArray());
             }
             catch (Exception ex)
             {
@@ -317,8 +317,8 @@ namespace Ixvino.IMR.DataService
             try
             {
                 byte function = 0;
-                var r = Send(request(ModbusFrame.ParseAddress(address, ref function)));
-                return r.IsSuccess ? OperateResult.Ok() : r;
+                var response = Send(request(ModbusFrame.ParseAddress(address, ref function)));
+                return response.IsSuccess ? OperateResult.Ok() : response;
             }
             catch (Exception ex)
             {
@@ -355,7 +355,7 @@ namespace Ixvino.IMR.DataService
         /// </summary>
         public OperateResult WriteCoil(string address, bool value)
         {
-            return Execute(address, a => ModbusFrame.Request(5, a, (ushort)(value ? 0xFF00 : 0)));
+            return Execute(address, start => ModbusFrame.Request(5, start, (ushort)(value ? 0xFF00 : 0)));
         }
 
         /// <summary>
@@ -363,7 +363,7 @@ namespace Ixvino.IMR.DataService
         /// </summary>
         public OperateResult WriteOneRegister(string address, byte high, byte low)
         {
-            return Execute(address, a => ModbusFrame.Request(6, a, (ushort)(high << 8 | low)));
+            return Execute(address, start => ModbusFrame.Request(6, start, (ushort)(high << 8 | low)));
         }
 
         /// <summary>
@@ -371,7 +371,7 @@ namespace Ixvino.IMR.DataService
         /// </summary>
         public OperateResult Write(string address, byte[] value)
         {
-            return Execute(address, a => ModbusFrame.WriteRegistersRequest(a, value));
+            return Execute(address, start => ModbusFrame.WriteRegistersRequest(start, value));
         }
     }
 }

@@ -58,10 +58,10 @@ namespace Ixvino.IMR.DataService
         {
             while (true)
             {
-                Socket s;
+                Socket socket;
                 try
                 {
-                    s = listener.AcceptSocket();
+                    socket = listener.AcceptSocket();
                 }
                 catch
                 {
@@ -69,10 +69,10 @@ namespace Ixvino.IMR.DataService
                 }
                 try
                 {
-                    s.ReceiveTimeout = 5000;
+                    socket.ReceiveTimeout = 5000;
                     var line = new StringBuilder();
                     var one = new byte[1];
-                    while (s.Receive(one) == 1 && one[0] != '\n')
+                    while (socket.Receive(one) == 1 && one[0] != '\n')
                     {
                         line.Append((char)one[0]);
                     }
@@ -81,12 +81,12 @@ namespace Ixvino.IMR.DataService
                     {
                         throw new InvalidOperationException("DTU 注册信息错误: " + text);
                     }
-                    OnClientConnected?.Invoke(this, new Net.AlienSession { DTU = text.Substring(RegistrationPrefix.Length), Socket = s });
+                    OnClientConnected?.Invoke(this, new Net.AlienSession { DTU = text.Substring(RegistrationPrefix.Length), Socket = socket });
                 }
                 catch (Exception ex)
                 {
                     LogHelper.Error(ex, ex.Message);
-                    s.Dispose();
+                    socket.Dispose();
                 }
             }
         }

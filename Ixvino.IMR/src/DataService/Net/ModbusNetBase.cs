@@ -80,13 +80,13 @@ namespace Ixvino.IMR.DataService.Net
 
         private void Connect()
         {
-            var s = new Socket(AddressFamily.InterNetwork, SocketType.Stream, ProtocolType.Tcp) { ReceiveTimeout = ReceiveTimeOut, NoDelay = true };
-            if (!s.ConnectAsync(ip, port).Wait(ConnectTimeOut > 0 ? ConnectTimeOut : 10000))
+            var client = new Socket(AddressFamily.InterNetwork, SocketType.Stream, ProtocolType.Tcp) { ReceiveTimeout = ReceiveTimeOut, NoDelay = true };
+            if (!client.ConnectAsync(ip, port).Wait(ConnectTimeOut > 0 ? ConnectTimeOut : 10000))
             {
-                s.Dispose();
+                client.Dispose();
                 throw new TimeoutException("连接 " + ip + ":" + port + " 超时");
             }
-            socket = s;
+            socket = client;
         }
 
         private void Close()
