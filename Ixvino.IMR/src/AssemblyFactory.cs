@@ -39,12 +39,12 @@ namespace Ixvino.IMR
 
             Console.WriteLine("filename=" + filename);
 
-            var load = new AssemblyLoader(runtimepath);
+            var loader = new AssemblyLoader(runtimepath);
 
-            assembly = load.LoadFromStream(filename);
+            assembly = loader.LoadFromFile(filename);
 
             if (assembly != null)
-                dic[filename] = new AssemblyStream { Assembly = assembly, AssemblyLoader = load };
+                dic[filename] = new AssemblyStream { Assembly = assembly, AssemblyLoader = loader };
 
             return assembly;
         }
@@ -80,7 +80,7 @@ namespace Ixvino.IMR
         {
             this.folderPath = folderPath;
         }
-        public Assembly LoadFromStream(string filename)
+        public Assembly LoadFromFile(string filename)
         {
             var assemblyPath = Path.Combine(folderPath, filename);
             // Assembly.LoadFrom throws if the combined path doesn't exist, so GetAssembly gets an
