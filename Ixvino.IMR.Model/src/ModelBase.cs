@@ -158,8 +158,7 @@ namespace Ixvino.IMR.Model
             // The "u" format converts to UTC and keeps whole seconds, so 08:30:15.750 at +08:00 is
             // written as 00:30:15Z: the instant survives to the second, but the milliseconds and
             // the original offset are lost.
-            var result = new DateTimeOffsetSurrogate { DateTimeString = value.ToString("u") };
-            return result;
+            return new DateTimeOffsetSurrogate { DateTimeString = value.ToString("u") };
         }
 
         public static implicit operator DateTimeOffset(DateTimeOffsetSurrogate value)
