@@ -194,10 +194,10 @@ namespace Ixvino.IMR.Core
                     Name = v.SVARNAME,
                     FullName = v.SVARCODE,
                     Address = v.SVARADDRESS,
-                    Type = (ValueTypeEnum)(int)v.SVARTYPE,
-                    Category = (VARCATEGORY)(int)v.SVARCATEGORY,
+                    Type = (ValueTypeEnum)v.SVARTYPE,
+                    Category = (VARCATEGORY)v.SVARCATEGORY,
                     Formular = v.SFORMULA,
-                    SARCHIVEMODE = (ArchiveModeEnum)(int)v.SARCHIVEMODE,
+                    SARCHIVEMODE = (ArchiveModeEnum)v.SARCHIVEMODE,
                     IUPDATEPERIOD = v.IUPDATEPERIOD,
                     AlarmMessage = v.SALARM,
                     RelieveMessage = v.SRELIEVE
