@@ -134,56 +134,56 @@ namespace Ixvino.IMR.Core
             }
         }
 
-        private object ConvertValue(ValueTypeEnum Type, object val)
+        private object ConvertValue(ValueTypeEnum type, object val)
         {
             // 1:int, 2:real, 3:float, 4:date, 5:char , 6:bit, 0:smallint            
             object result = DBNull.Value;
-            switch (Type)
+            switch (type)
             {
                 case ValueTypeEnum.Bit:
-                    bool dRe = false;
-                    if (bool.TryParse(val.ToString(), out dRe))
+                    bool boolValue = false;
+                    if (bool.TryParse(val.ToString(), out boolValue))
                     {
-                        result = dRe;
+                        result = boolValue;
                     }
                     else
                         result = false;
                     break;
                 case ValueTypeEnum.Date:
-                    DateTime dRe2;
-                    if (DateTime.TryParse(val.ToString(), out dRe2))
+                    DateTime dateValue;
+                    if (DateTime.TryParse(val.ToString(), out dateValue))
                     {
-                        result = dRe2;
+                        result = dateValue;
                     }
 
                     break;
                 case ValueTypeEnum.Int:
-                    int dRe3;
-                    if (int.TryParse(val.ToString(), out dRe3))
+                    int intValue;
+                    if (int.TryParse(val.ToString(), out intValue))
                     {
-                        result = dRe3;
+                        result = intValue;
                     }
                     break;
                 case ValueTypeEnum.SmallInt:
-                    short dRe4;
-                    if (short.TryParse(val.ToString(), out dRe4))
+                    short shortValue;
+                    if (short.TryParse(val.ToString(), out shortValue))
                     {
-                        result = dRe4;
+                        result = shortValue;
                     }
                     break;
                 case ValueTypeEnum.Real:
-                    float dRe5;
-                    if (float.TryParse(val.ToString(), out dRe5))
+                    float floatValue;
+                    if (float.TryParse(val.ToString(), out floatValue))
                     {
-                        result = dRe5;
+                        result = floatValue;
                     }
 
                     break;
                 case ValueTypeEnum.DOUBLE:
-                    double dRe7;
-                    if (double.TryParse(val.ToString(), out dRe7))
+                    double doubleValue;
+                    if (double.TryParse(val.ToString(), out doubleValue))
                     {
-                        result = dRe7;
+                        result = doubleValue;
                     }
 
                     break;
