@@ -40,14 +40,13 @@ namespace Ixvino.IMR.Core
              KR_VARIABLE variable,
              ArchiveDataArgument qa)
         {
-            var LstAlarmStruct = new List<AlarmStruct>();
+            var alarms = new List<AlarmStruct>();
             if (variable.SVARCATEGORY == KR_VARIABLE_SVARCATEGORY.报警)
             {
                 try
                 {
-                    string sconnstr = qa.AlarmTable;
                     StringBuilder sb = new StringBuilder();
-                    sb.AppendFormat("select VTS, VNAME, VVAL, VMSG from `{0}` ", sconnstr);
+                    sb.AppendFormat("select VTS, VNAME, VVAL, VMSG from `{0}` ", qa.AlarmTable);
                     sb.Append(" where VTS BETWEEN @StartTime AND @EndTime and VNAME=@VarName ");
                     sb.Append(" order by VTS ");
                     using (MySql.Data.MySqlClient.MySqlConnection conn = new MySql.Data.MySqlClient.MySqlConnection(connstr))
@@ -71,7 +70,7 @@ namespace Ixvino.IMR.Core
                                     Status = Convert.ToBoolean(reader["VVAL"]),
                                     TriggerTime = Convert.ToDateTime(reader["VTS"])
                                 };
-                                LstAlarmStruct.Add(row);
+                                alarms.Add(row);
                             }
                         }
                     }
@@ -81,17 +80,17 @@ namespace Ixvino.IMR.Core
                     LogHelper.Error(ex, "报警数据查询错误，查询变量：" + variable.SVARCODE);
                 }
             }
-            return LstAlarmStruct;
+            return alarms;
         }
         private List<ArchiveStruct> GetArchiveToArchiveStruct(
             KR_VARIABLE variable,
             ArchiveDataArgument query)
         {
-            List<ArchiveStruct> lstStruct = new List<ArchiveStruct>();
-            var lst = new List<ArchiveModel>();
+            List<ArchiveStruct> archives = new List<ArchiveStruct>();
+            var rows = new List<ArchiveModel>();
             bool isComputable = IsComputable(variable.SVARTYPE);
-            QueryArgument Query = new QueryArgument(query.Type, query.IntervalValue.HasValue ? Convert.ToInt32(query.IntervalValue.Value) : 1, query.StartTime,query.EndTime);
-            List<string> tablenames = GetTableNames(Query, variable.SVARCODE,variable.PK);
+            QueryArgument intervalQuery = new QueryArgument(query.Type, query.IntervalValue.HasValue ? Convert.ToInt32(query.IntervalValue.Value) : 1, query.StartTime,query.EndTime);
+            List<string> tablenames = GetTableNames(intervalQuery, variable.SVARCODE,variable.PK);
             foreach (var table in tablenames)
             {   
                 StringBuilder sb = new StringBuilder();
@@ -111,55 +110,55 @@ namespace Ixvino.IMR.Core
 
                         while (reader.Read())
                         { 
-                            lst.Add(new ArchiveModel() { v = reader.IsDBNull(0) ? null : reader[0], ts = reader.GetDateTime(1) });
+                            rows.Add(new ArchiveModel() { v = reader.IsDBNull(0) ? null : reader[0], ts = reader.GetDateTime(1) });
                         }
                     }
                 }
             }
 
-            if(lst.Count>0)
+            if(rows.Count>0)
             {
-                var rlt = DateTimeHelper.TakeTimeInterval(Query);
-                foreach(var interval in rlt)
+                var intervals = DateTimeHelper.TakeTimeInterval(intervalQuery);
+                foreach(var interval in intervals)
                 {
-                    var currenct = lst.Where(v => v.ts >= interval.StartTime && v.ts <= interval.EndTime)?.ToList();
-                    if(currenct != null)
+                    var inInterval = rows.Where(v => v.ts >= interval.StartTime && v.ts <= interval.EndTime)?.ToList();
+                    if(inInterval != null)
                     {
-                        var s = new ArchiveStruct();
-                        if (currenct.Count > 0)
+                        var archive = new ArchiveStruct();
+                        if (inInterval.Count > 0)
                         {
                             if (isComputable)
                             {
-                                s.MinValue = currenct.Min(v => Convert.ToDouble(v.v));
-                                s.MaxValue = currenct.Max(v => Convert.ToDouble(v.v));
-                                s.SumValue = currenct.Sum(v => (double)Convert.ToDouble(v.v));
-                                s.AverageValue = currenct.Average(v => (double)Convert.ToDouble(v.v));
+                                archive.MinValue = inInterval.Min(v => Convert.ToDouble(v.v));
+                                archive.MaxValue = inInterval.Max(v => Convert.ToDouble(v.v));
+                                archive.SumValue = inInterval.Sum(v => (double)Convert.ToDouble(v.v));
+                                archive.AverageValue = inInterval.Average(v => (double)Convert.ToDouble(v.v));
                             }
                             else
                             {
-                                s.Value= currenct.First().v;
+                                archive.Value= inInterval.First().v;
 
                             }
                         }
-                        s.StartTime = interval.StartTime;
-                        s.EndTime = interval.EndTime;
-                        lstStruct.Add(s);
+                        archive.StartTime = interval.StartTime;
+                        archive.EndTime = interval.EndTime;
+                        archives.Add(archive);
 
                     }
                 }
             }
 
-            return lstStruct;
+            return archives;
         }
 
-        private List<string> GetTableNames(QueryArgument query,string FullName,Guid PK)
+        private List<string> GetTableNames(QueryArgument query,string fullName,Guid pk)
         {
-            List<string> TableNames = new List<string>();
+            List<string> tableNames = new List<string>();
             var dateSubValue = (query.EndTime.Date).Subtract(query.StartTime.Date);
             for (int dayIndex = 0; dayIndex < dateSubValue.Days + 1; dayIndex++)
             {
                 var day = query.StartTime.AddDays(dayIndex).ToString("yyyy_MM_dd");
-                string tableName = string.Format("{0}_{1}_{2}", FullName, day,PK);
+                string tableName = string.Format("{0}_{1}_{2}", fullName, day,pk);
                 using (MySql.Data.MySqlClient.MySqlConnection conn = new MySql.Data.MySqlClient.MySqlConnection(connstr))
                 {
                     string checkExistSql = "select count(1) from INFORMATION_SCHEMA.TABLES where TABLE_SCHEMA=@Schema and table_name=@TableName;";
@@ -167,26 +166,26 @@ namespace Ixvino.IMR.Core
                     conn.Open();
                     using (conn)
                     {
-                        MySql.Data.MySqlClient.MySqlCommand cmd2 = conn.CreateCommand();
-                        cmd2.CommandText = checkExistSql;
-                        cmd2.CommandType = CommandType.Text;
-                        cmd2.Parameters.AddWithValue("@Schema", schema);
-                        cmd2.Parameters.AddWithValue("@TableName", tableName);
-                        int count = Convert.ToInt32(cmd2.ExecuteScalar());
+                        MySql.Data.MySqlClient.MySqlCommand cmd = conn.CreateCommand();
+                        cmd.CommandText = checkExistSql;
+                        cmd.CommandType = CommandType.Text;
+                        cmd.Parameters.AddWithValue("@Schema", schema);
+                        cmd.Parameters.AddWithValue("@TableName", tableName);
+                        int count = Convert.ToInt32(cmd.ExecuteScalar());
                         if (count > 0)
                         {
-                            TableNames.Add(tableName);
+                            tableNames.Add(tableName);
                         }
                     }
                 }
             }
-            return TableNames;
+            return tableNames;
         }
 
-        private bool IsComputable(KR_VARIABLE_SVARTYPE Type)
+        private bool IsComputable(KR_VARIABLE_SVARTYPE type)
         {
             bool isComputable = false;
-            switch (Type)
+            switch (type)
             {
                 case KR_VARIABLE_SVARTYPE.bool变量:
                     {
