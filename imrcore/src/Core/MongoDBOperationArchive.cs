@@ -21,8 +21,7 @@ namespace Ixvino.IMR.Core
         {
             if (krdb != null)
             {
-                var connnectionString = krdb.SCONNSTR;
-                var url = new MongoUrl(connnectionString);
+                var url = new MongoUrl(krdb.SCONNSTR);
                 var clientSettings = MongoClientSettings.FromUrl(url);
                 clientSettings.ServerSelectionTimeout = new TimeSpan(0,0,10);
                 client = new MongoClient(clientSettings);
@@ -39,7 +38,7 @@ namespace Ixvino.IMR.Core
         private List<ArchiveStruct> GetSmallArchive(KR_VARIABLE variable, ArchiveDataArgument qa)
         {
             var archive = new List<ArchiveModel>();
-            var result_list = new List<ArchiveStruct>();
+            var results = new List<ArchiveStruct>();
             try
             {
                 string collectionName = $"{variable.SVARCODE}_{variable.PK}";
@@ -47,13 +46,13 @@ namespace Ixvino.IMR.Core
                 var collection = database.GetCollection<ArchiveCollectionModel>(collectionName);
                 long starttimeStamp = DateTimeHelper.ConvertTimeStamp(qa.StartTime); //开始时间时间戳
                 long endtimeStamp = DateTimeHelper.ConvertTimeStamp(qa.EndTime);//结束时间戳
-                bool IsComputed = IsComputable(variable.SVARTYPE);
+                bool isComputable = IsComputable(variable.SVARTYPE);
                 var rows = collection.AsQueryable().Where(e => starttimeStamp <= e.Min_TimeStamp && e.Min_TimeStamp <= endtimeStamp || starttimeStamp >= e.Min_TimeStamp && e.Max_TimeStamp >= endtimeStamp || e.Max_TimeStamp >= starttimeStamp && e.Max_TimeStamp <= endtimeStamp).OrderByDescending(e => e.Min_TimeStamp);
-                int ReceivedSize = rows.Count();
-                int row_num = 0;
+                int receivedSize = rows.Count();
+                int rowNum = 0;
                 foreach (var row in rows)
                 {
-                    if (row_num == 0 || row_num == ReceivedSize - 1)
+                    if (rowNum == 0 || rowNum == receivedSize - 1)
                     {
                         long startdiff = starttimeStamp - row.Min_TimeStamp;
                         long enddiff = endtimeStamp - row.Min_TimeStamp;
@@ -73,9 +72,9 @@ namespace Ixvino.IMR.Core
                         row.ts= DateTimeHelper.ConvertDateTime(row.s);
                         item.StartTime = row.ts;
                         item.EndTime = row.ts;
-                        result_list.Add(item);
+                        results.Add(item);
                     }
-                    return result_list;
+                    return results;
                 }
                 if (archive.Count>0)
                 {
@@ -85,7 +84,7 @@ namespace Ixvino.IMR.Core
                         foreach (var row in archive)
                         {
                             var item = new ArchiveStruct();
-                            if (IsComputed)
+                            if (isComputable)
                             {
                                 item.MinValue = row.v is BsonNull ? 0 : Convert.ToDouble(row.v);
                                 item.MaxValue = item.MinValue;
@@ -99,7 +98,7 @@ namespace Ixvino.IMR.Core
                             row.ts = DateTimeHelper.ConvertDateTime(row.s);
                             item.StartTime = row.ts;
                             item.EndTime = row.ts;
-                            result_list.Add(item);
+                            results.Add(item);
                         }
                     }
                     else
@@ -113,7 +112,7 @@ namespace Ixvino.IMR.Core
                                 var item = new ArchiveStruct();
                                 if (intervalList.Count > 0)
                                 {
-                                    if (IsComputed)
+                                    if (isComputable)
                                     {
                                         item.MinValue = intervalList.Min(v => Convert.ToDouble(v.v));
                                         item.MaxValue = intervalList.Max(v => Convert.ToDouble(v.v));
@@ -127,7 +126,7 @@ namespace Ixvino.IMR.Core
                                 }
                                 item.StartTime = interval.StartTime;
                                 item.EndTime = interval.EndTime;
-                                result_list.Add(item);
+                                results.Add(item);
                             }
                         }
                     }
@@ -138,7 +137,7 @@ namespace Ixvino.IMR.Core
             {
                 LogHelper.Error(exc, "归档数据查询错误，查询变量：" + variable.SVARCODE);
             }
-            return result_list;
+            return results;
             
         }
 
@@ -151,24 +150,24 @@ namespace Ixvino.IMR.Core
         private List<ArchiveStruct> GetLargeArchive(KR_VARIABLE variable, ArchiveDataArgument qa)
         {
             var archive = new List<ArchiveModel>();
-            var result_list = new List<ArchiveStruct>();
+            var results = new List<ArchiveStruct>();
             var filelist = new List<QueueDataObject>();
             long startTimeStamp = new DateTimeOffset(qa.StartTime).ToUnixTimeMilliseconds(); //开始时间时间戳
             long endTimeStamp = new DateTimeOffset(qa.EndTime).ToUnixTimeMilliseconds();//结束时间戳
-            int FromYear=qa.StartTime.Year;
-            int ToYear=qa.EndTime.Year;
-            if (FromYear!=ToYear)
+            int fromYear=qa.StartTime.Year;
+            int toYear=qa.EndTime.Year;
+            if (fromYear!=toYear)
             {
-                if (FromYear<ToYear)
+                if (fromYear<toYear)
                 {
-                    qa.EndTime =new DateTimeOffset(FromYear,12,31,23,59,59,TimeSpan.FromHours(8)).DateTime;
+                    qa.EndTime =new DateTimeOffset(fromYear,12,31,23,59,59,TimeSpan.FromHours(8)).DateTime;
                 }
             }
 
             try
             {
                 string collectionName = $"{variable.PK}";
-                bool IsComputed = IsComputable(variable.SVARTYPE);
+                bool isComputable = IsComputable(variable.SVARTYPE);
                 int i = 0;
                 while (true)
                 {
@@ -252,7 +251,7 @@ namespace Ixvino.IMR.Core
 
                     if (Krdb != null)
                     {
-                        database = client.GetDatabase(Krdb.SMEMO+FromYear.ToString());
+                        database = client.GetDatabase(Krdb.SMEMO+fromYear.ToString());
                         var collection = database.GetCollection<BsonDocument>(collectionName);
                         var list = collection.Aggregate(pipelines).ToList();
 
@@ -282,7 +281,7 @@ namespace Ixvino.IMR.Core
                 if (qa.Type == TimeType.NONE)
                 {
                     //实时库模块
-                    string ModelName = null;
+                    string modelName = null;
                     int count = 0;
                     foreach (KeyValuePair<string, ConcurrentBag<KR_VARIABLE>> model in Archive.dicVariableGroup)
                     {
@@ -290,27 +289,27 @@ namespace Ixvino.IMR.Core
                         {
                             if (modelVariable.PK == variable.PK)
                             {
-                                ModelName = model.Key;
+                                modelName = model.Key;
                                 count = model.Value.Count();
                                 break;
                             }
                         }
                     }
-                    if (ModelName != null)
+                    if (modelName != null)
                     {
-                        Archive.dicMemoryMappedFile.TryGetValue(ModelName, out MemoryMappedFileQueues memoryMappedFileQueues);
+                        Archive.dicMemoryMappedFile.TryGetValue(modelName, out MemoryMappedFileQueues memoryMappedFileQueues);
                         filelist = memoryMappedFileQueues.BatchPeek(variable.PK);
                     }
                     LogHelper.Info(filelist.Count().ToString());
                     if (filelist.Count > 0)
                     {
-                        foreach (QueueDataObject OneFile in filelist)
+                        foreach (QueueDataObject queued in filelist)
                         {
-                            if (startTimeStamp <= OneFile.TimeStamp && OneFile.TimeStamp <= endTimeStamp)
+                            if (startTimeStamp <= queued.TimeStamp && queued.TimeStamp <= endTimeStamp)
                             {
                                 ArchiveModel model = new ArchiveModel();
-                                model.s = OneFile.TimeStamp;
-                                model.v = OneFile.Value;
+                                model.s = queued.TimeStamp;
+                                model.v = queued.Value;
                                 archive.Add(model);
                             }
                         }
@@ -324,9 +323,9 @@ namespace Ixvino.IMR.Core
                         row.ts = DateTimeHelper.ConvertDateTime(row.s);
                         item.StartTime = row.ts;
                         item.EndTime = row.ts;
-                        result_list.Add(item);
+                        results.Add(item);
                     }
-                    return result_list;
+                    return results;
                 }
 
                if (archive.Count>0)
@@ -337,7 +336,7 @@ namespace Ixvino.IMR.Core
                         foreach (var row in archive)
                         {
                             var item = new ArchiveStruct();
-                            if (IsComputed)
+                            if (isComputable)
                             {
                                 item.MinValue = row.v is BsonNull ? 0 : Convert.ToDouble(row.v);
                                 item.MaxValue = item.MinValue;
@@ -351,7 +350,7 @@ namespace Ixvino.IMR.Core
                             row.ts = DateTimeHelper.ConvertDateTime(row.s);
                             item.StartTime = row.ts;
                             item.EndTime = row.ts;
-                            result_list.Add(item);
+                            results.Add(item);
                         }
                     }
                     else
@@ -365,7 +364,7 @@ namespace Ixvino.IMR.Core
                                 var item = new ArchiveStruct();
                                 if (intervalList.Count > 0)
                                 {
-                                    if (IsComputed)
+                                    if (isComputable)
                                     {
                                         item.MinValue = intervalList.Min(v => (double)Convert.ToDouble(v.v is BsonNull? 0:v.v));
                                         item.MaxValue = intervalList.Max(v => (double)Convert.ToDouble(v.v is BsonNull ? 0 : v.v));
@@ -379,7 +378,7 @@ namespace Ixvino.IMR.Core
                                 }
                                 item.StartTime = interval.StartTime;
                                 item.EndTime = interval.EndTime;
-                                result_list.Add(item);
+                                results.Add(item);
                             }
                         }
                     }
@@ -390,7 +389,7 @@ namespace Ixvino.IMR.Core
             {
                 LogHelper.Error(exc, "归档数据查询错误，查询变量：" + variable.SVARCODE);
             }
-            return result_list;
+            return results;
 
         }
 
@@ -403,30 +402,29 @@ namespace Ixvino.IMR.Core
         /// <returns></returns>
         public List<T> GetArchive<T>(KR_VARIABLE variable, ArchiveDataArgument qa)
         {
-            List<T> arch_struct_list = new List<T>();
+            List<T> results = new List<T>();
             switch (qa.Method)
             {
                 case ArchiveMethod.MONGO:
-                    TimeSpan ts = qa.EndTime.Subtract(qa.StartTime);
-                    arch_struct_list = GetSmallArchive(variable, qa) as List<T>;
+                    results = GetSmallArchive(variable, qa) as List<T>;
                     break;
                 case ArchiveMethod.ALARM:
                     qa.AlarmTable = "alarmTable";
-                    arch_struct_list = GetAlarm(variable, qa) as List<T>;
+                    results = GetAlarm(variable, qa) as List<T>;
                     break;
             }
-            return arch_struct_list;
+            return results;
         }
 
         /// <summary>
         /// 判断变量数据类型是否为数值类型
         /// </summary>
-        /// <param name="Type"></param>
+        /// <param name="type"></param>
         /// <returns></returns>
-        private bool IsComputable(KR_VARIABLE_SVARTYPE Type)
+        private bool IsComputable(KR_VARIABLE_SVARTYPE type)
         {
             bool ret = false;
-            switch (Type)
+            switch (type)
             {
                 case KR_VARIABLE_SVARTYPE.BOOL:
                     break;
@@ -460,20 +458,20 @@ namespace Ixvino.IMR.Core
         {
 
 
-            var result_list = new List<AlarmStruct>();
+            var results = new List<AlarmStruct>();
             if (variable.SVARCATEGORY == KR_VARIABLE_SVARCATEGORY.ALARM)
             {
                 var startTime = qa.StartTime.AddHours(8);
                 var endTime = qa.EndTime.AddHours(8);
                 try
                 {
-                    int FromYear = qa.StartTime.Year;
-                    int ToYear = qa.EndTime.Year;
-                    if (FromYear != ToYear)
+                    int fromYear = qa.StartTime.Year;
+                    int toYear = qa.EndTime.Year;
+                    if (fromYear != toYear)
                     {
-                        if (FromYear < ToYear)
+                        if (fromYear < toYear)
                         {
-                            qa.EndTime = new DateTimeOffset(FromYear, 12, 31, 23, 59, 59, TimeSpan.FromHours(8)).DateTime;
+                            qa.EndTime = new DateTimeOffset(fromYear, 12, 31, 23, 59, 59, TimeSpan.FromHours(8)).DateTime;
                         }
                     }
                     var fromQueue = Archive.AlarmCachedQueue
@@ -481,17 +479,17 @@ namespace Ixvino.IMR.Core
                         .Where(e => startTime <= e.TriggerTime && e.TriggerTime <= endTime && e.VariableName.Equals(variable.SVARCODE))
                         .OrderByDescending(e => e.TriggerTime);
                     if (Krdb == null)
-                        result_list.AddRange(fromQueue.ToList());
+                        results.AddRange(fromQueue.ToList());
 
                     if (Krdb != null)
                     {
-                        database = client.GetDatabase(Krdb.SMEMO + FromYear.ToString());
+                        database = client.GetDatabase(Krdb.SMEMO + fromYear.ToString());
                         string collectionName = qa.AlarmTable;
                         var collection = database.GetCollection<AlarmCollectionModel>(collectionName);
                         var rows = collection.AsQueryable().Where(e => startTime <= e.t && e.t <= endTime && e.name.Equals(variable.SVARCODE)).OrderByDescending(e => e.t);
                         foreach (var row in rows)
                         {
-                            result_list.Add(
+                            results.Add(
                                 new AlarmStruct
                                 {
                                     Message = row.m,
@@ -501,13 +499,13 @@ namespace Ixvino.IMR.Core
                                 });
 
                         }
-                        result_list = result_list.OrderByDescending(row => row.TriggerTime).ToList();
-                        if (result_list.Count == 0 || result_list.Count > 0 && !result_list[result_list.Count - 1].TriggerTime.Equals(startTime))
+                        results = results.OrderByDescending(row => row.TriggerTime).ToList();
+                        if (results.Count == 0 || results.Count > 0 && !results[results.Count - 1].TriggerTime.Equals(startTime))
                         {
                             var lastRow = collection.AsQueryable().Where(e => e.t < startTime && e.name.Equals(variable.SVARCODE)).OrderByDescending(e => e.t).FirstOrDefault();
                             if (lastRow != null && !string.IsNullOrEmpty(lastRow.name))
                             {
-                                result_list.Insert(result_list.Count(), new AlarmStruct
+                                results.Insert(results.Count(), new AlarmStruct
                                 {
                                     Message = lastRow.m,
                                     VariableName = lastRow.name,
@@ -519,27 +517,27 @@ namespace Ixvino.IMR.Core
                     }
 
                     //buffer Archive.AlarmCachedQueue
-                    if (result_list.Count == 0)
+                    if (results.Count == 0)
                     {
-                        var fromqueue = Archive.AlarmCachedQueue
+                        var cached = Archive.AlarmCachedQueue
                         .AsQueryable()
                         .Where(e => e.TriggerTime < startTime && e.VariableName.Equals(variable.SVARCODE))
                         .OrderByDescending(e => e.TriggerTime).FirstOrDefault();
-                        if (fromqueue != null)
+                        if (cached != null)
                         {
-                            result_list.Add(new AlarmStruct
+                            results.Add(new AlarmStruct
                             {
-                                Message = fromqueue.Message,
-                                VariableName = fromqueue.VariableName,
-                                Status = fromqueue.Status,
-                                TriggerTime = fromqueue.TriggerTime
+                                Message = cached.Message,
+                                VariableName = cached.VariableName,
+                                Status = cached.Status,
+                                TriggerTime = cached.TriggerTime
                             });
                         }
                     }
 
-                    if (result_list.Count == 0)
+                    if (results.Count == 0)
                     {
-                        result_list.Add(new AlarmStruct
+                        results.Add(new AlarmStruct
                         {
                             Message = "空数据",
                             VariableName = variable.SVARCODE,
@@ -553,7 +551,7 @@ namespace Ixvino.IMR.Core
                     LogHelper.Error(exc, "报警数据查询错误，查询变量：" + variable.SVARCODE);
                 }
             }
-            return result_list;
+            return results;
 
         }
 
@@ -567,17 +565,17 @@ namespace Ixvino.IMR.Core
         {
 
            Console.WriteLine($"使用新报警变量查询：=============》共有报警变量{variables.Count()}");
-            var result_list = new List<AlarmStruct>();
+            var results = new List<AlarmStruct>();
             List<string> variableCodes = new List<string>();
-            var result_ = new Dictionary<string, ResponseArchive<AlarmStruct>>();
+            var responses = new Dictionary<string, ResponseArchive<AlarmStruct>>();
             foreach (var variable in variables)
             {
                 variableCodes.Add(variable.SVARCODE);
-                var Adata = new ResponseArchive<AlarmStruct>();
-                Adata.PK = variable.PK;
-                Adata.SVARCODE = variable.SVARCODE;
-                Adata.Value = new List<AlarmStruct>();
-                result_.Add(variable.SVARCODE, Adata);
+                var response = new ResponseArchive<AlarmStruct>();
+                response.PK = variable.PK;
+                response.SVARCODE = variable.SVARCODE;
+                response.Value = new List<AlarmStruct>();
+                responses.Add(variable.SVARCODE, response);
             }
 
 
@@ -588,32 +586,31 @@ namespace Ixvino.IMR.Core
                 var endTime = qa.EndTime.AddHours(8);
                 Console.WriteLine($"查询时间：=============》开始{startTime}");
                 Console.WriteLine($"查询时间：=============》结束{endTime}");
-                int FromYear = qa.StartTime.Year;
-                int ToYear = qa.EndTime.Year;
-                if (FromYear != ToYear)
+                int fromYear = qa.StartTime.Year;
+                int toYear = qa.EndTime.Year;
+                if (fromYear != toYear)
                 {
-                    if (FromYear < ToYear)
+                    if (fromYear < toYear)
                     {
-                        qa.EndTime = new DateTimeOffset(FromYear, 12, 31, 23, 59, 59, TimeSpan.FromHours(8)).DateTime;
+                        qa.EndTime = new DateTimeOffset(fromYear, 12, 31, 23, 59, 59, TimeSpan.FromHours(8)).DateTime;
                     }
                 }
                Console.WriteLine($"内存队列中：=============》共有缓存报警变量{ Archive.AlarmCachedQueue.Count}");
                 if (startTime == endTime)
                 {
                     Console.WriteLine($"取最新报警记录内容：=============》变量数：{variableCodes.Count()}");
-                    var service = new Server();
                     foreach (var code in variableCodes)
                     {
-                        var result = Server.alldata.Values.ToList().Find(p => p.FullName == code);
-                        result_.TryGetValue(code, out var item);
-                        if (result != null && result.CalcValue != null)
+                        var pdata = Server.alldata.Values.ToList().Find(p => p.FullName == code);
+                        responses.TryGetValue(code, out var item);
+                        if (pdata != null && pdata.CalcValue != null)
                         {
                             item.Value.Add(new AlarmStruct()
                             {
-                                Message = Convert.ToBoolean(result.CalcValue) ? result.AlarmMessage : result.RelieveMessage,
-                                VariableName = result.FullName,
-                                Status= Convert.ToBoolean(result.CalcValue),
-                                TriggerTime= result.Timestamp.Value
+                                Message = Convert.ToBoolean(pdata.CalcValue) ? pdata.AlarmMessage : pdata.RelieveMessage,
+                                VariableName = pdata.FullName,
+                                Status= Convert.ToBoolean(pdata.CalcValue),
+                                TriggerTime= pdata.Timestamp.Value
                             });
                         }
                     }
@@ -629,21 +626,21 @@ namespace Ixvino.IMR.Core
                    Console.WriteLine($"内存中查询报警变量个数：=============》{fromqueue.Count()}");
                     foreach (var row in fromqueue)
                     {
-                        result_.TryGetValue(row.VariableName, out var item);
+                        responses.TryGetValue(row.VariableName, out var item);
                         item.Value.Add(row);
 
                     }
 
                     if (Krdb != null)
                     {
-                        database = client.GetDatabase(Krdb.SMEMO + FromYear.ToString());
+                        database = client.GetDatabase(Krdb.SMEMO + fromYear.ToString());
                         string collectionName = "alarmTable";
                         var collection = database.GetCollection<AlarmCollectionModel>(collectionName);
                         var rows = collection.AsQueryable().Where(e => startTime <= e.t && e.t <= endTime && variableCodes.Contains(e.name)).OrderByDescending(e => e.t);
                        Console.WriteLine($"IMR时序库中查询报警变量个数：=============》{rows.Count()}");
                         foreach (var row in rows)
                         {
-                            result_.TryGetValue(row.name, out var item);
+                            responses.TryGetValue(row.name, out var item);
                             item.Value.Add(
                                 new AlarmStruct
                                 {
@@ -658,35 +655,35 @@ namespace Ixvino.IMR.Core
                     }
 
 
-                    foreach (var code_ReturnValue in result_)
+                    foreach (var codeResponse in responses)
                     {
-                        code_ReturnValue.Value.Value = code_ReturnValue.Value.Value.OrderByDescending(r => r.TriggerTime).ToList();
-                        if (code_ReturnValue.Value.Value.Count == 0)
+                        codeResponse.Value.Value = codeResponse.Value.Value.OrderByDescending(r => r.TriggerTime).ToList();
+                        if (codeResponse.Value.Value.Count == 0)
                         {
                             //buffer Archive.AlarmCachedQueue
-                            var fromqeueu = Archive.AlarmCachedQueue
+                            var cached = Archive.AlarmCachedQueue
                            .AsQueryable()
-                           .Where(e => e.TriggerTime < startTime && e.VariableName.Equals(code_ReturnValue.Key))
+                           .Where(e => e.TriggerTime < startTime && e.VariableName.Equals(codeResponse.Key))
                            .OrderByDescending(e => e.TriggerTime).FirstOrDefault();
 
-                            if (fromqeueu != null)
+                            if (cached != null)
                             {
-                                code_ReturnValue.Value.Value.Add(new AlarmStruct
+                                codeResponse.Value.Value.Add(new AlarmStruct
                                 {
-                                    Message = fromqeueu.Message,
-                                    VariableName = fromqeueu.VariableName,
-                                    Status = fromqeueu.Status,
-                                    TriggerTime = fromqeueu.TriggerTime
+                                    Message = cached.Message,
+                                    VariableName = cached.VariableName,
+                                    Status = cached.Status,
+                                    TriggerTime = cached.TriggerTime
                                 });
                             }
                         }
 
-                        if (code_ReturnValue.Value.Value.Count == 0)
+                        if (codeResponse.Value.Value.Count == 0)
                         {
-                            code_ReturnValue.Value.Value.Add(new AlarmStruct
+                            codeResponse.Value.Value.Add(new AlarmStruct
                             {
                                 Message = "空数据",
-                                VariableName = code_ReturnValue.Key,
+                                VariableName = codeResponse.Key,
                                 Status = false,
                                 TriggerTime = qa.StartTime
                             });
@@ -699,8 +696,7 @@ namespace Ixvino.IMR.Core
                 LogHelper.Error(exc, "报警数据查询错误");
             }
 
-            var _result = result_.Values.ToList();
-            return _result;
+            return responses.Values.ToList();
 
         }
     }
