@@ -98,9 +98,9 @@ namespace Ixvino.IMR.Core
                         {
                             archiveEntity.BatchAction?.Invoke(archiveEntity.ArchiveModel);
                         }
-                        else if (alarmexecution.TryDequeue(out AlarmDefine shelfEntity))
+                        else if (alarmexecution.TryDequeue(out AlarmDefine alarmEntity))
                         {
-                            shelfEntity.Action?.Invoke(shelfEntity.ArchiveData, shelfEntity.ArchiveTime, shelfEntity.TableName);
+                            alarmEntity.Action?.Invoke(alarmEntity.ArchiveData, alarmEntity.ArchiveTime, alarmEntity.TableName);
                         }
                         else
                         {
@@ -149,9 +149,7 @@ namespace Ixvino.IMR.Core
                     if (archiveProvider == null)
                         return;
                     var data = TransExpV2<PData, PData>.Trans(pdata);
-                    Action<PData, DateTime, string> action = archiveProvider.AlarmRecord;
-                    AlarmDefine defineAction = new AlarmDefine { Action = action, ArchiveData = data, ArchiveTime = alarmtime, TableName = tableName };
-                    alarmexecution.Enqueue(defineAction);
+                    alarmexecution.Enqueue(new AlarmDefine { Action = archiveProvider.AlarmRecord, ArchiveData = data, ArchiveTime = alarmtime, TableName = tableName });
                 }
 
             }

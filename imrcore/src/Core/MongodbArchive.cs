@@ -144,7 +144,7 @@ namespace Ixvino.IMR.Core
                         {
                             ahModel.MinTimeStamp = ahModel.WaitMintimeStamp;
                         }
-                        List<UpdateDefinition<BsonDocument>> ls = new List<UpdateDefinition<BsonDocument>>();
+                        List<UpdateDefinition<BsonDocument>> resetDelays = new List<UpdateDefinition<BsonDocument>>();
                         for (int i = 0; i < ahModel.WaitBatchDatas.Count; i++)
                         {
                             var resetdelay = ahModel.WaitBatchDatas[i]["d"].ToInt64() - (ahModel.WaitMintimeStamp - Min_TimeStamp_bak);
@@ -152,9 +152,9 @@ namespace Ixvino.IMR.Core
                             {
                                 resetdelay = 0;
                             }
-                            ls.Add(Builders<BsonDocument>.Update.Set("Value." + i + ".d", resetdelay));
+                            resetDelays.Add(Builders<BsonDocument>.Update.Set("Value." + i + ".d", resetdelay));
                         }
-                        var resetvalue = Builders<BsonDocument>.Update.Combine(ls);
+                        var resetvalue = Builders<BsonDocument>.Update.Combine(resetDelays);
                         collection.UpdateOne(Builders<BsonDocument>.Filter.Eq("_id", result.UpsertedId), resetvalue);
                     }
                     ahModel.ClearWaitDatas();

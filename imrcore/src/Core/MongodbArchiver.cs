@@ -151,7 +151,7 @@ namespace Ixvino.IMR.Core
                                                   .Set("LastTimeStamp", endTimeStamp)
                                                   .Inc("Count", bsonValues.Count())
                                                   .PushEach("Data", bsonValues);
-                    var result = collection.UpdateOne(filter, update, UpdateOption);
+                    collection.UpdateOne(filter, update, UpdateOption);
                 }
                 Thread.Sleep(50);
             }
