@@ -29,12 +29,12 @@ namespace Ixvino.IMR.Database
         /// <returns></returns>
         public bool ToUpdateData(string newsdbfilename, string oldsdbfilename)
         {
-            var issaccess = false;
-            if (toUpdateTables == null) return issaccess;
-            if (toUpdateTables.Length == 0) return issaccess;
+            var success = false;
+            if (toUpdateTables == null) return success;
+            if (toUpdateTables.Length == 0) return success;
             UpperDbContext oldcontext = null, newcontext = null;
             //动态找到程序集
-            var asssembly = AssemblyFactory.GetAssembly(@"Ixvino.IMR.Model.dll", DirectoryName, true);
+            var assembly = AssemblyFactory.GetAssembly(@"Ixvino.IMR.Model.dll", DirectoryName, true);
             try
             {
                 oldcontext = new UpperDbContext(oldsdbfilename);
@@ -48,7 +48,7 @@ namespace Ixvino.IMR.Database
                     if (prop != null)
                     {
                         //删除原有
-                        var effectcount = oldcontext.Database.ExecuteSqlRaw("delete from " + tableName);
+                        oldcontext.Database.ExecuteSqlRaw("delete from " + tableName);
                         //获取表中所有的列
                         List<string> cols = new List<string>();
                         using (var command = oldcontext.Database.GetDbConnection().CreateCommand())
@@ -67,7 +67,7 @@ namespace Ixvino.IMR.Database
                         }
                         var colArray = cols.ToArray();
                         //过滤掉新列
-                        var instance = asssembly.CreateInstance("Ixvino.IMR.Model." + tableName);
+                        var instance = assembly.CreateInstance("Ixvino.IMR.Model." + tableName);
                         if (instance != null)
                         {
                             var columns = instance.GetType().GetProperties();
@@ -108,10 +108,10 @@ namespace Ixvino.IMR.Database
                         var datalist = data.ToList();
                         if (datalist != null)
                         {
-                            var m = prop.PropertyType.GetMethod("Add");
-                            foreach (var item1 in datalist)
+                            var addMethod = prop.PropertyType.GetMethod("Add");
+                            foreach (var row in datalist)
                             {
-                                m.Invoke(prop.GetValue(oldcontext, null), new object[] { item1 });
+                                addMethod.Invoke(prop.GetValue(oldcontext, null), new object[] { row });
                             }
                         }
                     }
@@ -119,7 +119,7 @@ namespace Ixvino.IMR.Database
 
                 var effect = oldcontext.SaveChanges();
                 transaction.Commit();
-                issaccess = effect > -1;
+                success = effect > -1;
                 oldcontext.Dispose();
                 oldcontext = null;
                 newcontext.Dispose();
@@ -144,7 +144,7 @@ namespace Ixvino.IMR.Database
                 GC.Collect();
                 GC.WaitForPendingFinalizers();
             }
-            return issaccess;
+            return success;
 
         }
     }

@@ -61,12 +61,12 @@ namespace Ixvino.IMR.Database
                         {
                             if (queue.Value.Count > 0)
                             {
-                                string s;
+                                string sql;
                                 lock (connlock)
                                 {
-                                    s = queue.Value.Dequeue();
+                                    sql = queue.Value.Dequeue();
                                 }
-                                var count = Execute(queue.Key, s);
+                                Execute(queue.Key, sql);
                             }
                             else
                             {
@@ -86,7 +86,7 @@ namespace Ixvino.IMR.Database
             Started?.Invoke(this, EventArgs.Empty);
             Task.Factory.StartNew(new Action(() =>
             {
-                byte[] b = new byte[32];
+                byte[] buffer = new byte[32];
                 MemoryStream ms = new MemoryStream();
                 while (true)
                 {
@@ -100,25 +100,25 @@ namespace Ixvino.IMR.Database
                         {
                             //读到客户端关闭发送或 10ms 内再无数据为止
                             int size;
-                            while ((size = client.Receive(b)) > 0)
-                                ms.Write(b, 0, size);
+                            while ((size = client.Receive(buffer)) > 0)
+                                ms.Write(buffer, 0, size);
                         }
                         catch (SocketException ex) when (ex.SocketErrorCode == SocketError.TimedOut && ms.Length > 0) { }
                         client.Close();
-                        var str = Encoding.UTF8.GetString(ms.ToArray());
+                        var message = Encoding.UTF8.GetString(ms.ToArray());
                         ms.Dispose();
                         ms = new MemoryStream();
-                        var index = str.IndexOf('|');
+                        var index = message.IndexOf('|');
                         if (index < 0) continue;
-                        var dbname = str.Substring(0, index);
-                        var sql = str.Substring(index + 1);
+                        var dbname = message.Substring(0, index);
+                        var sql = message.Substring(index + 1);
                         if (dicqueue.ContainsKey(dbname))
                         {
                             lock (connlock)
                             {
                                 dicqueue[dbname].Enqueue(sql);
                             }
-                            Console.WriteLine(str + ", " + dicqueue[dbname].Count);
+                            Console.WriteLine(message + ", " + dicqueue[dbname].Count);
                         }
                     }
                     catch (Exception ex)
@@ -249,8 +249,8 @@ namespace Ixvino.IMR.Database
                 var client = new MongoClient(krdb.SCONNSTR);
                 if (client != null)
                 {
-                    var _db = client.GetDatabase(krdb.SMEMO);
-                    var list = _db.ListCollections().ToList();
+                    var database = client.GetDatabase(krdb.SMEMO);
+                    var list = database.ListCollections().ToList();
                     if (list != null && list.Count > 0)
                     {
                         return true;
