@@ -292,27 +292,27 @@ namespace Ixvino.IMR.Database
                 if (datas.Count == 0)
                 {
                     _sqlargs.TableName = sql.Split(new string[] { "from","FROM" }, StringSplitOptions.RemoveEmptyEntries)[1].Split(new string[] { "where", "WHERE" }, StringSplitOptions.RemoveEmptyEntries)[0].Split(new string[] { "order", "ORDER" }, StringSplitOptions.RemoveEmptyEntries)[0].Split(new string[] { "group", "GROUP" }, StringSplitOptions.RemoveEmptyEntries)[0];
-                    string test = "select COLUMN_NAME from information_schema.columns where table_schema='" + connection.Database + "' and table_name='" + _sqlargs.TableName.Replace("`", "").Replace("'", "").Trim() + "';";
+                    string columnsSql = "select COLUMN_NAME from information_schema.columns where table_schema='" + connection.Database + "' and table_name='" + _sqlargs.TableName.Replace("`", "").Replace("'", "").Trim() + "';";
 
                     datareader.Close();
                     connection.Close();
-                    IDbCommand commandTABLE = connection.CreateCommand();
-                    commandTABLE.CommandType = System.Data.CommandType.Text;
+                    IDbCommand columnsCommand = connection.CreateCommand();
+                    columnsCommand.CommandType = System.Data.CommandType.Text;
                     if (_dbmodel.STYPE == KR_DB_STYPE.SQLite)
                     {
-                        test = "select name from pragma_table_info($table);";
-                        commandTABLE.Parameters.Add(new SqliteParameter("$table", _sqlargs.TableName.Replace("`", "").Replace("'", "").Trim()));
+                        columnsSql = "select name from pragma_table_info($table);";
+                        columnsCommand.Parameters.Add(new SqliteParameter("$table", _sqlargs.TableName.Replace("`", "").Replace("'", "").Trim()));
                     }
-                    commandTABLE.CommandText = test;
+                    columnsCommand.CommandText = columnsSql;
                     if (connection.State != ConnectionState.Open) connection.Open();
-                    IDataReader datareaderTABLE = commandTABLE.ExecuteReader(CommandBehavior.CloseConnection);
-                    dynamic data1 = new ExpandoObject();
-                    while (datareaderTABLE.Read())
+                    IDataReader columnsReader = columnsCommand.ExecuteReader(CommandBehavior.CloseConnection);
+                    dynamic emptyRow = new ExpandoObject();
+                    while (columnsReader.Read())
                     {
-                        ((IDictionary<string, object>)data1).Add(datareaderTABLE[0].ToString(),"");
+                        ((IDictionary<string, object>)emptyRow).Add(columnsReader[0].ToString(),"");
                     }
-                    datareaderTABLE.Close();
-                    datas.Add(data1);
+                    columnsReader.Close();
+                    datas.Add(emptyRow);
                     message.Result = datas;
                 }
 
