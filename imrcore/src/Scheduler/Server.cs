@@ -38,41 +38,38 @@ namespace Ixvino.IMR.Scheduler
                     var progcode = progcode_list.FirstOrDefault(row => row.PK == prog.PK);
                     if (progcode == null)
                         continue;
-                    ScheduleEntity sche = new ScheduleEntity()
+                    ScheduleEntity schedule = new ScheduleEntity()
                     {
                         JobName = prog.SPROGCODE,
                         JobGroup = "Script",
                         IntervalSecond = prog.SWHILEDELAY == null ? null : Math.Max(1, prog.SWHILEDELAY.Value / 1000),
                         Cron = GetCronExpression(prog),
                     };
-                    LogHelper.Info("Script Name: " + sche.JobName);
+                    LogHelper.Info("Script Name: " + schedule.JobName);
                     if (prog.STYPE == KR_PROG_STYPE.FILE_TIME_TRIGGER_SCRIPT)
                     {
-                        sche.TriggerType = TriggerTypeEnum.Cron;
-                        LogHelper.Info("CronExpression: " + sche.Cron);
+                        schedule.TriggerType = TriggerTypeEnum.Cron;
+                        LogHelper.Info("CronExpression: " + schedule.Cron);
                     }
-                    string code = progcode.SCODE;
-                    RunSchedulerScriptAsync(sche, code).GetAwaiter().GetResult();
+                    RunSchedulerScriptAsync(schedule, progcode.SCODE).GetAwaiter().GetResult();
                 }
 
 
-                Server svr = new Server();
-                ScheduleEntity se = new ScheduleEntity()
+                ScheduleEntity archiveSchedule = new ScheduleEntity()
                 {
                     JobName = "归档变量",
                     JobGroup = "Achive",
                     IntervalSecond = 1,
                 };
-                LogHelper.Info("SchedulerJob Name: " + se.JobName);
-                svr.RunSchedulerAchiveAsync(se, global::IMR.Archive.ArchiveServer.ArchiveTimeTrigger).GetAwaiter().GetResult();
+                LogHelper.Info("SchedulerJob Name: " + archiveSchedule.JobName);
+                RunSchedulerAchiveAsync(archiveSchedule, global::IMR.Archive.ArchiveServer.ArchiveTimeTrigger).GetAwaiter().GetResult();
 
                 updbContext.Dispose();
                 GC.Collect();
             }
             catch (Exception ex)
             {
-                Exception exception = new Exception("计划任务出错", ex);
-                throw exception;
+                throw new Exception("计划任务出错", ex);
             }
             finally
             {
@@ -107,28 +104,26 @@ namespace Ixvino.IMR.Scheduler
                     var progcode = progcode_list.FirstOrDefault(row => row.PK == prog.PK);
                     if (progcode == null)
                         continue;
-                    string code = progcode.SCODE;
 
-                    ScheduleEntity sche = new ScheduleEntity()
+                    ScheduleEntity schedule = new ScheduleEntity()
                     {
                         JobName = prog.SPROGCODE,
                         JobGroup = "Script",
                         IntervalSecond = prog.SWHILEDELAY == null ? null : Math.Max(1, prog.SWHILEDELAY.Value / 1000),
                         Cron = GetCronExpression(prog)
                     };
-                    LogHelper.Info("Script Name: " + sche.JobName);
+                    LogHelper.Info("Script Name: " + schedule.JobName);
                     if (prog.STYPE == KR_PROG_STYPE.FILE_TIME_TRIGGER_SCRIPT)
                     {
-                        sche.TriggerType = TriggerTypeEnum.Cron;
-                        LogHelper.Info("CronExpression: " + sche.Cron);
+                        schedule.TriggerType = TriggerTypeEnum.Cron;
+                        LogHelper.Info("CronExpression: " + schedule.Cron);
                     }
-                    RunSchedulerScriptAsync(sche, code).GetAwaiter().GetResult();
+                    RunSchedulerScriptAsync(schedule, progcode.SCODE).GetAwaiter().GetResult();
                 }
             }
             catch (Exception ex)
             {
-                Exception exception = new Exception("计划任务出错", ex);
-                throw exception;
+                throw new Exception("计划任务出错", ex);
             }
             finally
             {
@@ -180,7 +175,7 @@ namespace Ixvino.IMR.Scheduler
         /// <returns></returns>
         private static string GetCronExpression(KR_PROG prog)
         {
-            string sCronExpreeion = "";
+            string cronExpression = "";
             if (prog is null)
                 return null;
 
@@ -192,41 +187,41 @@ namespace Ixvino.IMR.Scheduler
                 //Seconds
                 if (prog.SPERIODSECOND != null && !string.Empty.Equals(prog.SPERIODSECOND))
                 {
-                    sCronExpreeion += prog.SPERIODSECOND.ToString() + " ";
+                    cronExpression += prog.SPERIODSECOND.ToString() + " ";
                 }
                 else
                 {
-                    sCronExpreeion += "0 ";
+                    cronExpression += "0 ";
                 }
 
                 //Minutes
                 if (prog.SPERIODMINUTE != null && !string.Empty.Equals(prog.SPERIODMINUTE))
                 {
-                    sCronExpreeion += prog.SPERIODMINUTE.ToString() + " ";
+                    cronExpression += prog.SPERIODMINUTE.ToString() + " ";
                 }
                 else
                 {
-                    sCronExpreeion += "0 ";
+                    cronExpression += "0 ";
                 }
 
                 //Hours
                 if (prog.SPERIODHOUR != null && !string.Empty.Equals(prog.SPERIODHOUR))
                 {
-                    sCronExpreeion += prog.SPERIODHOUR.Replace("|", ",").Remove(prog.SPERIODHOUR.Length - 1) + " ";
+                    cronExpression += prog.SPERIODHOUR.Replace("|", ",").Remove(prog.SPERIODHOUR.Length - 1) + " ";
                 }
                 else
                 {
-                    sCronExpreeion += "* ";
+                    cronExpression += "* ";
                 }
 
                 //DayofMonth
-                sCronExpreeion += "* ";
+                cronExpression += "* ";
 
                 //Month
-                sCronExpreeion += "* ";
+                cronExpression += "* ";
 
                 //DayOfWeek
-                sCronExpreeion += "?";
+                cronExpression += "?";
 
             }
             if (prog.SPERIODTYPE == KR_PROG_SPERIODTYPE.Hour)
@@ -234,112 +229,112 @@ namespace Ixvino.IMR.Scheduler
                 //Seconds
                 if (prog.SPERIODSECOND != null && !string.Empty.Equals(prog.SPERIODSECOND))
                 {
-                    sCronExpreeion += prog.SPERIODSECOND.ToString() + " ";
+                    cronExpression += prog.SPERIODSECOND.ToString() + " ";
                 }
                 else
                 {
-                    sCronExpreeion += "0 ";
+                    cronExpression += "0 ";
                 }
 
                 //Minutes
                 if (prog.SPERIODMINUTE != null && !string.Empty.Equals(prog.SPERIODMINUTE))
                 {
-                    sCronExpreeion += prog.SPERIODMINUTE.ToString() + " ";
+                    cronExpression += prog.SPERIODMINUTE.ToString() + " ";
                 }
                 else
                 {
-                    sCronExpreeion += "0 ";
+                    cronExpression += "0 ";
                 }
 
                 //Hours
                 if (prog.SPERIODHOUR != null && !string.Empty.Equals(prog.SPERIODHOUR))
                 {
-                    sCronExpreeion += prog.SPERIODHOUR.Replace("|", ",").Remove(prog.SPERIODHOUR.Length - 1) + " ";
+                    cronExpression += prog.SPERIODHOUR.Replace("|", ",").Remove(prog.SPERIODHOUR.Length - 1) + " ";
                 }
                 else
                 {
-                    sCronExpreeion += "* ";
+                    cronExpression += "* ";
                 }
 
                 //DayofMonth
                 if (prog.SPERIODDAY != null && !string.Empty.Equals(prog.SPERIODDAY))
                 {
 
-                    sCronExpreeion += prog.SPERIODDAY.Replace("|", ",").Remove(prog.SPERIODDAY.Length - 1) + " ";
+                    cronExpression += prog.SPERIODDAY.Replace("|", ",").Remove(prog.SPERIODDAY.Length - 1) + " ";
                     //最后一天
-                    if (sCronExpreeion.Contains("99"))
+                    if (cronExpression.Contains("99"))
                     {
                         if (prog.SPERIODDAY.Length > 3)
                         {
                             LogHelper.Error(prog.SPROGCODE + "Cron错误，触发时间的每月最后一天不能和其它日期并存，计划任务不能正常运行");
                         }
-                        sCronExpreeion = sCronExpreeion.Replace("99", "L");
+                        cronExpression = cronExpression.Replace("99", "L");
                     }
                 }
                 else
                 {
-                    sCronExpreeion += "* ";
+                    cronExpression += "* ";
                 }
 
                 //Month
-                sCronExpreeion += "* ";
+                cronExpression += "* ";
 
                 //DayOfWeek
-                sCronExpreeion += "?";
+                cronExpression += "?";
             }
             if (prog.SPERIODTYPE == KR_PROG_SPERIODTYPE.Day)
             {
                 //Seconds
                 if (prog.SPERIODSECOND != null && !string.Empty.Equals(prog.SPERIODSECOND))
                 {
-                    sCronExpreeion += prog.SPERIODSECOND.ToString() + " ";
+                    cronExpression += prog.SPERIODSECOND.ToString() + " ";
                 }
                 else
                 {
-                    sCronExpreeion += "0 ";
+                    cronExpression += "0 ";
                 }
 
                 //Minutes
                 if (prog.SPERIODMINUTE != null && !string.Empty.Equals(prog.SPERIODMINUTE))
                 {
-                    sCronExpreeion += prog.SPERIODMINUTE.ToString() + " ";
+                    cronExpression += prog.SPERIODMINUTE.ToString() + " ";
                 }
                 else
                 {
-                    sCronExpreeion += "0 ";
+                    cronExpression += "0 ";
                 }
 
                 //Hours
                 if (prog.SPERIODHOUR != null && !string.Empty.Equals(prog.SPERIODHOUR))
                 {
-                    sCronExpreeion += prog.SPERIODHOUR.Replace("|", ",").Remove(prog.SPERIODHOUR.Length - 1) + " ";
+                    cronExpression += prog.SPERIODHOUR.Replace("|", ",").Remove(prog.SPERIODHOUR.Length - 1) + " ";
                 }
                 else
                 {
-                    sCronExpreeion += "* ";
+                    cronExpression += "* ";
                 }
 
                 //DayofMonth
-                sCronExpreeion += "? ";
+                cronExpression += "? ";
 
                 //Month
                 if (prog.SPERIODMONTH != null && !string.Empty.Equals(prog.SPERIODMONTH))
                 {
-                    sCronExpreeion += prog.SPERIODMONTH.Replace("|", ",").Remove(prog.SPERIODMONTH.Length - 1) + " ";
+                    cronExpression += prog.SPERIODMONTH.Replace("|", ",").Remove(prog.SPERIODMONTH.Length - 1) + " ";
                 }
                 else
                 {
-                    sCronExpreeion += "* ";
+                    cronExpression += "* ";
                 }
 
                 //DayOfWeek
                 if (prog.SPERIODWEEK != null && !string.Empty.Equals(prog.SPERIODWEEK))
                 {
-                    sCronExpreeion += prog.SPERIODWEEK.Replace("|", ",").Remove(prog.SPERIODWEEK.Length - 1) + " ";
+                    cronExpression += prog.SPERIODWEEK.Replace("|", ",").Remove(prog.SPERIODWEEK.Length - 1) + " ";
                 }
                 else
                 {
-                    sCronExpreeion += "*";
+                    cronExpression += "*";
                 }
             }
             if (prog.SPERIODTYPE == KR_PROG_SPERIODTYPE.Week)
@@ -347,67 +342,67 @@ namespace Ixvino.IMR.Scheduler
                 //Seconds
                 if (prog.SPERIODSECOND != null && !string.Empty.Equals(prog.SPERIODSECOND))
                 {
-                    sCronExpreeion += prog.SPERIODSECOND.ToString() + " ";
+                    cronExpression += prog.SPERIODSECOND.ToString() + " ";
                 }
                 else
                 {
-                    sCronExpreeion += "0 ";
+                    cronExpression += "0 ";
                 }
 
                 //Minutes
                 if (prog.SPERIODMINUTE != null && !string.Empty.Equals(prog.SPERIODMINUTE))
                 {
-                    sCronExpreeion += prog.SPERIODMINUTE.ToString() + " ";
+                    cronExpression += prog.SPERIODMINUTE.ToString() + " ";
                 }
                 else
                 {
-                    sCronExpreeion += "0 ";
+                    cronExpression += "0 ";
                 }
 
                 //Hours
                 if (prog.SPERIODHOUR != null && !string.Empty.Equals(prog.SPERIODHOUR))
                 {
-                    sCronExpreeion += prog.SPERIODHOUR.Replace("|", ",").Remove(prog.SPERIODHOUR.Length - 1) + " ";
+                    cronExpression += prog.SPERIODHOUR.Replace("|", ",").Remove(prog.SPERIODHOUR.Length - 1) + " ";
                 }
                 else
                 {
-                    sCronExpreeion += "* ";
+                    cronExpression += "* ";
                 }
 
                 //DayofMonth
                 if (prog.SPERIODDAY != null && !string.Empty.Equals(prog.SPERIODDAY))
                 {
 
-                    sCronExpreeion += prog.SPERIODDAY.Replace("|", ",").Remove(prog.SPERIODDAY.Length - 1) + " ";
+                    cronExpression += prog.SPERIODDAY.Replace("|", ",").Remove(prog.SPERIODDAY.Length - 1) + " ";
                     //最后一天
-                    if (sCronExpreeion.Contains("99"))
+                    if (cronExpression.Contains("99"))
                     {
                         if (prog.SPERIODDAY.Length > 3)
                         {
                             LogHelper.Error(prog.SPROGCODE + "Cron错误，触发时间的每月最后一天不能和其它日期并存，计划任务不能正常运行");
                         }
-                        sCronExpreeion = sCronExpreeion.Replace("99", "L");
+                        cronExpression = cronExpression.Replace("99", "L");
                     }
                 }
                 else
                 {
-                    sCronExpreeion += "* ";
+                    cronExpression += "* ";
                 }
 
                 //Month
                 if (prog.SPERIODMONTH != null && !string.Empty.Equals(prog.SPERIODMONTH))
                 {
-                    sCronExpreeion += prog.SPERIODMONTH.Replace("|", ",").Remove(prog.SPERIODMONTH.Length - 1) + " ";
+                    cronExpression += prog.SPERIODMONTH.Replace("|", ",").Remove(prog.SPERIODMONTH.Length - 1) + " ";
                 }
                 else
                 {
-                    sCronExpreeion += "* ";
+                    cronExpression += "* ";
                 }
 
                 //DayOfWeek
-                sCronExpreeion += "?";
+                cronExpression += "?";
             }
-            return sCronExpreeion;
+            return cronExpression;
 
         }
 
