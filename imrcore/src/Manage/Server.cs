@@ -26,8 +26,7 @@ namespace Ixvino.IMR.Manage
         public void Start(int port, string sdbfilepath)
         {
             Server.sdbfilepath = sdbfilepath;
-            FileInfo f = new FileInfo(sdbfilepath);
-            spath = f.DirectoryName;
+            spath = new FileInfo(sdbfilepath).DirectoryName;
 
             try
             {
@@ -38,18 +37,18 @@ namespace Ixvino.IMR.Manage
                 LogHelper.Error(ex);
             }
         }
-        private string[] GetLocalIP
+        private string[] LocalIPs
         {
             get
             {
-                var json = JsonHelper.ReadJsonToModel<dynamic>(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "config.json"));
-                string hostIP = json.appsettings.webHostIP;
+                var config = JsonHelper.ReadJsonToModel<dynamic>(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "config.json"));
+                string hostIP = config.appsettings.webHostIP;
                 if (!string.IsNullOrEmpty(hostIP))//添加真实IP作为浏览器访问地址
                 {
-                    List<string> add = new List<string>();
-                    add.Add("localhost");
-                    add.Add(hostIP);
-                    return add.ToArray();
+                    List<string> hosts = new List<string>();
+                    hosts.Add("localhost");
+                    hosts.Add(hostIP);
+                    return hosts.ToArray();
                 }
                 else
                 {
@@ -60,11 +59,11 @@ namespace Ixvino.IMR.Manage
 
         private void StartWeb(int port)
         {
-            Uri[] uris = new Uri[GetLocalIP.Length];
-            string[] sUris = new string[GetLocalIP.Length];
-            for(int i=0;i< GetLocalIP.Length; i++)
+            Uri[] uris = new Uri[LocalIPs.Length];
+            string[] sUris = new string[LocalIPs.Length];
+            for(int i=0;i< LocalIPs.Length; i++)
             {
-                uris[i] = new Uri("http://" + GetLocalIP[i] + ":" + port.ToString());
+                uris[i] = new Uri("http://" + LocalIPs[i] + ":" + port.ToString());
                 sUris[i] = uris[i].ToString();
             }         
 
