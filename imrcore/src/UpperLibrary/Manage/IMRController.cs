@@ -32,8 +32,8 @@ namespace Ixvino.IMR.UpperLibrary.Manage
         {
             get
             {
-                dynamic DLLConfigs = JsonHelper.ReadJsonToModel<object>(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "config.json"));
-                return DLLConfigs.appsettings.sessiontimeout;
+                dynamic config = JsonHelper.ReadJsonToModel<object>(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "config.json"));
+                return config.appsettings.sessiontimeout;
             }
         }
 
@@ -41,8 +41,8 @@ namespace Ixvino.IMR.UpperLibrary.Manage
         {
             get
             {
-                dynamic DLLConfigs = JsonHelper.ReadJsonToModel<object>(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "config.json"));
-                return DLLConfigs.appsettings.skyDrivepath;
+                dynamic config = JsonHelper.ReadJsonToModel<object>(Path.Combine(AppDomain.CurrentDomain.BaseDirectory, "config.json"));
+                return config.appsettings.skyDrivepath;
             }
         }
 
@@ -185,14 +185,13 @@ namespace Ixvino.IMR.UpperLibrary.Manage
         private object GetMethodResultForPageTemplate(string methodName, params object[] parameters)
         {
             Assembly assembly = AssemblyFactory.GetAssembly("Ixvino.IMR.WebApi.dll", Server.spath, false);
-            object obj = assembly.CreateInstance("Ixvino.IMR.WebApi.PageTemplate");
-            if (obj == null)
+            object pageTemplate = assembly.CreateInstance("Ixvino.IMR.WebApi.PageTemplate");
+            if (pageTemplate == null)
             {
                 throw new Exception("对象 Ixvino.IMR.WebApi.Login 为 null");
             }
-            MethodInfo method = obj.GetType().GetMethod(methodName);
-            object obj2 = method.Invoke(obj, parameters);
-            return obj2;
+            MethodInfo method = pageTemplate.GetType().GetMethod(methodName);
+            return method.Invoke(pageTemplate, parameters);
         }
 
         /// <summary>
@@ -378,14 +377,13 @@ namespace Ixvino.IMR.UpperLibrary.Manage
             foreach (Type t in assembly.ExportedTypes) {
                 Console.WriteLine("类的全名称是{0}", t.FullName);
             }
-            object obj = assembly.CreateInstance("Ixvino.IMR.WebApi.Login");
-            if (obj == null)
+            object login = assembly.CreateInstance("Ixvino.IMR.WebApi.Login");
+            if (login == null)
             {
                 throw new Exception("对象 Ixvino.IMR.WebApi.Login 为 null");
             }
-            MethodInfo method = obj.GetType().GetMethod(methodname);
-            object obj2 = method.Invoke(obj, parameters);
-            return obj2;
+            MethodInfo method = login.GetType().GetMethod(methodname);
+            return method.Invoke(login, parameters);
         }
 
         /// <summary>
@@ -427,7 +425,7 @@ namespace Ixvino.IMR.UpperLibrary.Manage
                     return returnObject;
                 }
                 Assembly assembly = AssemblyFactory.GetAssembly(prefix + ".dll", AssemblyPath, false);
-                if (assembly == (Assembly)null)
+                if (assembly == null)
                 {
                     // 返回代码 404 的意思是，找不到请求的对象
                     returnObject.Value = HttpStatusCode.NotFound;
@@ -435,7 +433,7 @@ namespace Ixvino.IMR.UpperLibrary.Manage
                     return returnObject;
                 }
                 Type type = assembly.GetType(prefix + "." + classname);
-                if (type == (Type)null)
+                if (type == null)
                 {
                     // 返回代码 404 的意思是，找不到请求的对象
                     returnObject.Value = HttpStatusCode.NotFound;
@@ -443,7 +441,7 @@ namespace Ixvino.IMR.UpperLibrary.Manage
                     return returnObject;
                 }
                 MethodInfo methodInfo = type.GetMethod(methodname);
-                if (methodInfo == (MethodInfo)null)
+                if (methodInfo == null)
                 {
                     // 返回代码 404 的意思是，找不到请求的对象
                     returnObject.Value = HttpStatusCode.NotFound;
@@ -452,7 +450,7 @@ namespace Ixvino.IMR.UpperLibrary.Manage
                 }
                 ParameterInfo[] parameters = methodInfo.GetParameters();
                 Console.WriteLine("组织参数");
-                object[] array = new object[parameters.Length];
+                object[] arguments = new object[parameters.Length];
                 if (!string.IsNullOrEmpty(jsonargs))
                 {
                     JObject jObject = JObject.Parse(jsonargs);
@@ -462,7 +460,7 @@ namespace Ixvino.IMR.UpperLibrary.Manage
                         {
                             if (parameters[i].DefaultValue != DBNull.Value)
                             {
-                                array[i] = parameters[i].DefaultValue;
+                                arguments[i] = parameters[i].DefaultValue;
                                 continue;
                             }
                         }
@@ -484,55 +482,50 @@ namespace Ixvino.IMR.UpperLibrary.Manage
                         if (parameters[i].ParameterType == typeof(Stream))
                         {
                             if (this.Request.Form.Files.Count > 0 && this.Request.Form.Files[0] != null)
-                                array[i] = this.Request.Form.Files[0].OpenReadStream();
+                                arguments[i] = this.Request.Form.Files[0].OpenReadStream();
                         }
                         else if (jObject[parameters[i].Name] == null)
-                            array[i] = null;
+                            arguments[i] = null;
                         else
-                            array[i] = jObject[parameters[i].Name].ToObject(parameters[i].ParameterType);
+                            arguments[i] = jObject[parameters[i].Name].ToObject(parameters[i].ParameterType);
                     }
                 }
                 Console.WriteLine("初始化类型");
-                object obj = Activator.CreateInstance(type);
-                if (obj == null)
+                object instance = Activator.CreateInstance(type);
+                if (instance == null)
                 {
                     // 返回代码 404 的意思是，找不到请求的对象
                     returnObject.Value = HttpStatusCode.NotFound;
                     Console.WriteLine("创建类型实体{0}", type);
                     return returnObject;
                 }
-                MethodInfo method = obj.GetType().GetMethod("SetAssemblyPath");
-                if (method != (MethodInfo)null)
+                MethodInfo setAssemblyPath = instance.GetType().GetMethod("SetAssemblyPath");
+                if (setAssemblyPath != null)
                 {
-                    method.Invoke(obj, new object[1] { AssemblyPath });
+                    setAssemblyPath.Invoke(instance, new object[1] { AssemblyPath });
                 }
                 Console.WriteLine("初始化类型1");
-                MethodInfo method10 = obj.GetType().GetMethod("SetLoginUser");
-                if (method10 != (MethodInfo)null)
+                MethodInfo setLoginUser = instance.GetType().GetMethod("SetLoginUser");
+                if (setLoginUser != null)
                 {
                     Console.WriteLine("初始化类型2");
-                    object obj2 = method10.Invoke(obj, new object[1] { loginUserBuffer });
-                    byte[] array3 = (byte[])obj2;
+                    byte[] renewedBuffer = (byte[])setLoginUser.Invoke(instance, new object[1] { loginUserBuffer });
 
                     if (IMRCache.Exists(sessionid.ToString()))
                     {
                         Console.WriteLine("初始化类型3");
-                        TimeSpan sessionTimeout = TimeSpan.FromMinutes(SessionTimeout);
-                        double sessionTimeoutDouble = sessionTimeout.TotalSeconds;
-                        int sessionTimeoutInt = Convert.ToInt32(sessionTimeoutDouble);
-                        IMRCache.SetValue(sessionid.ToString(), array3, sessionTimeoutInt);
+                        int sessionTimeoutInt = Convert.ToInt32(TimeSpan.FromMinutes(SessionTimeout).TotalSeconds);
+                        IMRCache.SetValue(sessionid.ToString(), renewedBuffer, sessionTimeoutInt);
                     }
                     else
                     {
                         Console.WriteLine("初始化类型4");
-                        TimeSpan sessionTimeout = TimeSpan.FromMinutes(SessionTimeout);
-                        double sessionTimeoutDouble = sessionTimeout.TotalSeconds;
-                        int sessionTimeoutInt = Convert.ToInt32(sessionTimeoutDouble);
-                        IMRCache.SetValue(sessionid.ToString(), array3, sessionTimeoutInt);
+                        int sessionTimeoutInt = Convert.ToInt32(TimeSpan.FromMinutes(SessionTimeout).TotalSeconds);
+                        IMRCache.SetValue(sessionid.ToString(), renewedBuffer, sessionTimeoutInt);
                     }
                 }
                 Console.WriteLine("初始化类型5");
-                returnObject.Value = methodInfo.Invoke(obj, array);//执行方法
+                returnObject.Value = methodInfo.Invoke(instance, arguments);//执行方法
             }
             catch (Exception ex)
             {
@@ -587,28 +580,27 @@ namespace Ixvino.IMR.UpperLibrary.Manage
             // 更新登录人信息
             if ((classname.Equals("User") || classname.Equals("Company")) && methodname.Equals("Edit"))
             {
-                object value2 = IMRCache.GetValue(sessionid.ToString());
-                byte[] loginUserBuffer = value2 != null ? (byte[])value2 : null;
+                object cached = IMRCache.GetValue(sessionid.ToString());
+                byte[] loginUserBuffer = cached != null ? (byte[])cached : null;
                 if (loginUserBuffer != null)
                 {
                     object loginUser = GetMethodResultForLogin("GetLoginUserFromBuffer", loginUserBuffer);
                     if (loginUser != null && returnObject.Value != null && (returnObject.Value is KR_USER user ? user.PK == ((LoginUser)loginUser).User.PK : ((KR_COMPANY)returnObject.Value).PK == ((LoginUser)loginUser).Company.PK))
                     {
-                        object obj = new object();
+                        object renewedBuffer = new object();
 
                         switch(classname){
                             case "User":
-                                obj = GetMethodResultForLogin("RenewLoginUserBuffer", loginUser, returnObject.Value, null, null, null, null);
+                                renewedBuffer = GetMethodResultForLogin("RenewLoginUserBuffer", loginUser, returnObject.Value, null, null, null, null);
                                 break;
                             case "Company":
-                                obj = GetMethodResultForLogin("RenewLoginUserBuffer", loginUser, null, returnObject.Value, null, null, null);
+                                renewedBuffer = GetMethodResultForLogin("RenewLoginUserBuffer", loginUser, null, returnObject.Value, null, null, null);
                                 break;
                         }
 
 
-                        byte[] array = (byte[])obj;
                         int sessionTimeoutInt = Convert.ToInt32(TimeSpan.FromMinutes(this.SessionTimeout).TotalSeconds);
-                        IMRCache.SetValue(sessionid.ToString(), array, sessionTimeoutInt);
+                        IMRCache.SetValue(sessionid.ToString(), (byte[])renewedBuffer, sessionTimeoutInt);
                     }
                 }
                 return Json(returnObject);
@@ -654,18 +646,12 @@ namespace Ixvino.IMR.UpperLibrary.Manage
                 {
                     throw new Exception("登陆返回null");
                 }
-                var obj10 = user;
-                Type type = obj10.GetType();
+                PropertyInfo pkProperty = user.GetType().GetProperty("PK");
+                var pk = (System.Guid)pkProperty.GetValue(user, null);
 
-                PropertyInfo propG = type.GetProperty("PK");
-                var pk = (System.Guid)propG.GetValue(obj10, null);
+                byte[] buffer = (byte[])GetMethodResultForLogin("GetLoginUserBuffer", user);
 
-                object User = GetMethodResultForLogin("GetLoginUserBuffer", user);
-                byte[] buffer = (byte[])User;
-
-                TimeSpan sessionTimeout = TimeSpan.FromMinutes(SessionTimeout);
-                double sessionTimeoutDouble = sessionTimeout.TotalSeconds;
-                int sessionTimeoutInt = Convert.ToInt32(sessionTimeoutDouble);
+                int sessionTimeoutInt = Convert.ToInt32(TimeSpan.FromMinutes(SessionTimeout).TotalSeconds);
                 IMRCache.SetValue(pk.ToString(), buffer, sessionTimeoutInt);//设置到缓存中
 
                 ret.Value = user;
@@ -694,18 +680,12 @@ namespace Ixvino.IMR.UpperLibrary.Manage
                 {
                     throw new Exception("登陆返回null");
                 }
-                var obj10 = user;
-                Type type = obj10.GetType();
+                PropertyInfo pkProperty = user.GetType().GetProperty("PK");
+                var pk = (System.Guid)pkProperty.GetValue(user, null);
 
-                PropertyInfo propG = type.GetProperty("PK");
-                var pk = (System.Guid)propG.GetValue(obj10, null);
+                byte[] buffer = (byte[])GetMethodResultForLogin("GetLoginUserBuffer", user);
 
-                object User = GetMethodResultForLogin("GetLoginUserBuffer", user);
-                byte[] buffer = (byte[])User;
-
-                TimeSpan sessionTimeout = TimeSpan.FromMinutes(SessionTimeout);
-                double sessionTimeoutDouble = sessionTimeout.TotalSeconds;
-                int sessionTimeoutInt = Convert.ToInt32(sessionTimeoutDouble);
+                int sessionTimeoutInt = Convert.ToInt32(TimeSpan.FromMinutes(SessionTimeout).TotalSeconds);
                 IMRCache.SetValue(pk.ToString(), buffer, sessionTimeoutInt);//设置到缓存中
 
                 ret.Value = user;
@@ -752,8 +732,7 @@ namespace Ixvino.IMR.UpperLibrary.Manage
             {
                 if (PK != Guid.Empty)
                 {
-                    var User = IMRCache.GetValue(PK.ToString());
-                    byte[] buffer = (byte[])User;
+                    byte[] buffer = (byte[])IMRCache.GetValue(PK.ToString());
 
                     if (buffer != null)
                     {
@@ -868,12 +847,12 @@ namespace Ixvino.IMR.UpperLibrary.Manage
             string skyDrivepath = SkyDrivepath;//临时映射地址，为了统一存储文件的位置
             Assembly assembly = AssemblyFactory.GetAssembly("Ixvino.IMR.UpperFile.dll", Server.spath, false);
             //添加文件root根目录
-            Type startUpClazz = assembly.GetType("Ixvino.IMR.UpperFile.Startup");
+            Type startupType = assembly.GetType("Ixvino.IMR.UpperFile.Startup");
 
-            MethodInfo MapPathMethod = startUpClazz.GetMethod("MapPath");
-            object startUpInstance = Activator.CreateInstance(startUpClazz);
+            MethodInfo mapPathMethod = startupType.GetMethod("MapPath");
+            object startup = Activator.CreateInstance(startupType);
 
-            string resource = MapPathMethod.Invoke(startUpInstance, new string[2] { "~/Files/"+folder, skyDrivepath }).ToString();
+            string resource = mapPathMethod.Invoke(startup, new string[2] { "~/Files/"+folder, skyDrivepath }).ToString();
             if (!Directory.Exists(resource))
             {
                 Directory.CreateDirectory(resource);
@@ -883,98 +862,95 @@ namespace Ixvino.IMR.UpperLibrary.Manage
             {
                 throw new Exception("对象 Ixvino.IMR.UpperFile.FileSystemDriver 为 null");
             }
-            object o1 = assembly.CreateInstance("Ixvino.IMR.UpperFile.DeserlizeList");
-            MethodInfo DeserlizeListMethod = o1.GetType().GetMethod("detoList");
+            object deserializeList = assembly.CreateInstance("Ixvino.IMR.UpperFile.DeserlizeList");
+            MethodInfo toListMethod = deserializeList.GetType().GetMethod("detoList");
             if (!string.IsNullOrEmpty(subFolder))
             {
-                object DeserlizeListResult = DeserlizeListMethod.Invoke(o1, new object[2] { subFolder, resource });
-                fileSystemDriver.GetType().GetProperty("list1").SetValue(fileSystemDriver, DeserlizeListResult, null);
+                object subFolderList = toListMethod.Invoke(deserializeList, new object[2] { subFolder, resource });
+                fileSystemDriver.GetType().GetProperty("list1").SetValue(fileSystemDriver, subFolderList, null);
             }
             else
             {
                 fileSystemDriver.GetType().GetProperty("list1").SetValue(fileSystemDriver, null, null);
             }
 
-            object diver = fileSystemDriver;//得到了filesystemdriver的方法
-
             DirectoryInfo info = new DirectoryInfo(resource);
-            object[] Roots = new object[2] { info, Server.url + "IMR/Files/" + folder }; 
+            object[] rootArguments = new object[2] { info, Server.url + "IMR/Files/" + folder }; 
             object root = assembly.CreateInstance("Ixvino.IMR.UpperFile.Root");
             MethodInfo rootInit = root.GetType().GetMethod("setroot");
-            rootInit.Invoke(root, Roots);
+            rootInit.Invoke(root, rootArguments);
 
             root.GetType().GetProperty("IsReadOnly").SetValue(root, false, null);
             root.GetType().GetProperty("Alias").SetValue(root, "Files", null);
             root.GetType().GetProperty("MaxUploadSizeInKb").SetValue(root, 1048576d, null);
             root.GetType().GetProperty("LockedFolders").SetValue(root, new List<string>(new string[] { "Folder1"}), null);
 
-            MethodInfo diverMethod = diver.GetType().GetMethod("AddRoot");
-            diverMethod.Invoke(diver, new object[1] { root });//执行文件起始目录添加对象
+            MethodInfo addRootMethod = fileSystemDriver.GetType().GetMethod("AddRoot");
+            addRootMethod.Invoke(fileSystemDriver, new object[1] { root });//执行文件起始目录添加对象
 
-            object[] setdirver = new object[1] { diver };
             object connector = assembly.CreateInstance("Ixvino.IMR.UpperFile.Connector");
-            MethodInfo con = connector.GetType().GetMethod("setDriver");//获取了Connector的方法
-            con.Invoke(connector, setdirver);//执行添加目录
+            MethodInfo setDriverMethod = connector.GetType().GetMethod("setDriver");//获取了Connector的方法
+            setDriverMethod.Invoke(connector, new object[1] { fileSystemDriver });//执行添加目录
 
-            MethodInfo contest = connector.GetType().GetMethod("Process");
+            MethodInfo processMethod = connector.GetType().GetMethod("Process");
 
-            Dictionary<string, string> parm = new Dictionary<string, string>();
+            Dictionary<string, string> parameters = new Dictionary<string, string>();
             if (request.Query.Count > 0)
             {
-                foreach (string str in request.Query.Keys)
+                foreach (string key in request.Query.Keys)
                 {
-                    parm.Add(str, request.Query[str]);
+                    parameters.Add(key, request.Query[key]);
                 }
             }
             if (request.HasFormContentType)
             {
-                foreach (string str in request.Form.Keys)
+                foreach (string key in request.Form.Keys)
                 {
-                    parm[str] = request.Form[str];
+                    parameters[key] = request.Form[key];
                 }
             }
 
             object content;
-            if (parm["cmd"] == "upload")
+            if (parameters["cmd"] == "upload")
             {
                 MethodInfo uploadMethod = connector.GetType().GetMethod("ProcessUpload");
                 List<IFormFile> files = request.Form.Files.ToList();
-                List<Stream> attach = new List<Stream>();
-                List<string> file_name = new List<string>();
+                List<Stream> streams = new List<Stream>();
+                List<string> fileNames = new List<string>();
                 foreach (var file in files)
                 {
-                    file_name.Add(file.FileName);
-                    attach.Add(file.OpenReadStream());
+                    fileNames.Add(file.FileName);
+                    streams.Add(file.OpenReadStream());
                 }
-                content = uploadMethod.Invoke(connector, new object[3] { parm["target"], attach, file_name });
-                foreach (Stream st in attach)
+                content = uploadMethod.Invoke(connector, new object[3] { parameters["target"], streams, fileNames });
+                foreach (Stream stream in streams)
                 {
-                    st.Dispose();
+                    stream.Dispose();
                 }
             }
-            else if (parm["cmd"] == "file")
+            else if (parameters["cmd"] == "file")
             {
-                content = contest.Invoke(connector, new object[1] { parm });
+                content = processMethod.Invoke(connector, new object[1] { parameters });
 
-                dynamic obj = content;
+                dynamic result = content;
 
-                if (obj.success)
+                if (result.success)
                 {
 
                     this.Response.Headers["Content-Disposition"] = new ContentDispositionHeaderValue("attachment")
                     {
-                        FileName = obj.FileName
+                        FileName = result.FileName
                     }.ToString();
-                    return new PhysicalFileResult(obj.FileFullName, obj.ContentType);
+                    return new PhysicalFileResult(result.FileFullName, result.ContentType);
                 }
                 else
                 {
-                    content = obj.message;
+                    content = result.message;
                 }
             }
             else
             {
-                content = contest.Invoke(connector, new object[1] { parm });
+                content = processMethod.Invoke(connector, new object[1] { parameters });
             }
 
             return new JsonResult(content);
@@ -994,12 +970,12 @@ namespace Ixvino.IMR.UpperLibrary.Manage
             string skyDrivepath = SkyDrivepath;//临时映射地址，为了统一存储文件的位置
             Assembly assembly = AssemblyFactory.GetAssembly("Ixvino.IMR.UpperFile.dll", Server.spath, false);
             //添加文件root根目录
-            Type startUpClazz = assembly.GetType("Ixvino.IMR.UpperFile.Startup");
+            Type startupType = assembly.GetType("Ixvino.IMR.UpperFile.Startup");
 
-            MethodInfo MapPathMethod = startUpClazz.GetMethod("MapPath");
-            object startUpInstance = Activator.CreateInstance(startUpClazz);
+            MethodInfo mapPathMethod = startupType.GetMethod("MapPath");
+            object startup = Activator.CreateInstance(startupType);
 
-            string resource = MapPathMethod.Invoke(startUpInstance, new string[2] { "~/Files/" + folder, skyDrivepath }).ToString();
+            string resource = mapPathMethod.Invoke(startup, new string[2] { "~/Files/" + folder, skyDrivepath }).ToString();
             if (!Directory.Exists(resource))
             {
                 Directory.CreateDirectory(resource);
@@ -1009,69 +985,66 @@ namespace Ixvino.IMR.UpperLibrary.Manage
             {
                 throw new Exception("对象 Ixvino.IMR.UpperFile.FileSystemDriver 为 null");
             }
-            object o1 = assembly.CreateInstance("Ixvino.IMR.UpperFile.DeserlizeList");
-            MethodInfo DeserlizeListMethod = o1.GetType().GetMethod("detoList");
+            object deserializeList = assembly.CreateInstance("Ixvino.IMR.UpperFile.DeserlizeList");
+            MethodInfo toListMethod = deserializeList.GetType().GetMethod("detoList");
             if (!string.IsNullOrEmpty(subFolder))
             {
-                object DeserlizeListResult = DeserlizeListMethod.Invoke(o1, new object[2] { subFolder, resource });
-                fileSystemDriver.GetType().GetProperty("list1").SetValue(fileSystemDriver, DeserlizeListResult, null);
+                object subFolderList = toListMethod.Invoke(deserializeList, new object[2] { subFolder, resource });
+                fileSystemDriver.GetType().GetProperty("list1").SetValue(fileSystemDriver, subFolderList, null);
             }
             else
             {
                 fileSystemDriver.GetType().GetProperty("list1").SetValue(fileSystemDriver, null, null);
             }
 
-            object diver = fileSystemDriver;//得到了filesystemdriver的方法
-
             DirectoryInfo info = new DirectoryInfo(resource);
-            object[] Roots = new object[2] { info, Server.url + "IMR/Files/" + folder };
+            object[] rootArguments = new object[2] { info, Server.url + "IMR/Files/" + folder };
             object root = assembly.CreateInstance("Ixvino.IMR.UpperFile.Root");
             MethodInfo rootInit = root.GetType().GetMethod("setroot");
-            rootInit.Invoke(root, Roots);
+            rootInit.Invoke(root, rootArguments);
 
             root.GetType().GetProperty("IsReadOnly").SetValue(root, false, null);
             root.GetType().GetProperty("Alias").SetValue(root, "Files", null);
             root.GetType().GetProperty("MaxUploadSizeInKb").SetValue(root, 1048576d, null);
             root.GetType().GetProperty("LockedFolders").SetValue(root, new List<string>(new string[] { "Folder1" }), null);
 
-            MethodInfo diverMethod = diver.GetType().GetMethod("AddRoot");
-            diverMethod.Invoke(diver, new object[1] { root });//执行文件起始目录添加对象
+            MethodInfo addRootMethod = fileSystemDriver.GetType().GetMethod("AddRoot");
+            addRootMethod.Invoke(fileSystemDriver, new object[1] { root });//执行文件起始目录添加对象
 
-            object[] setdirver = new object[1] { diver };
             object connector = assembly.CreateInstance("Ixvino.IMR.UpperFile.Connector");
-            MethodInfo con = connector.GetType().GetMethod("setDriver");//获取了Connector的方法
-            con.Invoke(connector, setdirver);//执行添加目录
+            MethodInfo setDriverMethod = connector.GetType().GetMethod("setDriver");//获取了Connector的方法
+            setDriverMethod.Invoke(connector, new object[1] { fileSystemDriver });//执行添加目录
 
-            MethodInfo contest = connector.GetType().GetMethod("Process");
+            MethodInfo processMethod = connector.GetType().GetMethod("Process");
 
-            Dictionary<string, string> parm = new Dictionary<string, string>();
-            parm.Add("cmd", request.Query["cmd"]);
-            parm.Add("target", request.Query["target"]);
-            parm.Add("init", request.Query["init"]);
-            parm.Add("tree", request.Query["tree"]);
-            parm.Add("_", request.Query["_"]);
-            parm.Add("folder", request.Query["folder"]);
-            parm.Add("subFolder", request.Query["subFolder"]);
-            parm.Add("targets[]", request.Query["targets[]"]);
-            parm.Add("name", request.Query["name"]);
-            parm.Add("content", request.Query["content"]);
-            parm.Add("download", request.Query["download"]);
-            parm.Add("src", request.Query["src"]);
-            parm.Add("dst", request.Query["dst"]);
-            parm.Add("cut", request.Query["cut"]);
-            object content = contest.Invoke(connector, new object[1] { parm });
-            if (parm["cmd"] == "file")
+            Dictionary<string, string> parameters = new Dictionary<string, string>();
+            parameters.Add("cmd", request.Query["cmd"]);
+            parameters.Add("target", request.Query["target"]);
+            parameters.Add("init", request.Query["init"]);
+            parameters.Add("tree", request.Query["tree"]);
+            parameters.Add("_", request.Query["_"]);
+            parameters.Add("folder", request.Query["folder"]);
+            parameters.Add("subFolder", request.Query["subFolder"]);
+            parameters.Add("targets[]", request.Query["targets[]"]);
+            parameters.Add("name", request.Query["name"]);
+            parameters.Add("content", request.Query["content"]);
+            parameters.Add("download", request.Query["download"]);
+            parameters.Add("src", request.Query["src"]);
+            parameters.Add("dst", request.Query["dst"]);
+            parameters.Add("cut", request.Query["cut"]);
+            object content = processMethod.Invoke(connector, new object[1] { parameters });
+            if (parameters["cmd"] == "file")
             {
-                dynamic obj = content;
-                if (obj.success)
+                dynamic result = content;
+                if (result.success)
                 {
                     this.Response.Headers["Content-Disposition"] = new ContentDispositionHeaderValue("attachment")
                     {
-                        FileName = obj.FileName
+                        FileName = result.FileName
                     }.ToString();
-                    return new PhysicalFileResult(obj.FileFullName, obj.ContentType);
+                    return new PhysicalFileResult(result.FileFullName, result.ContentType);
                 }
-                content = obj.message;
+                content = result.message;
             }
             return new JsonResult(content);
         }
