@@ -32,9 +32,9 @@ namespace Ixvino.IMR.WebApi
         }
 
         int varCountTotal = db.KR_VARIABLE.Where(row => row.PK_UPPER_ENTITY == upperEntityPk && row.DR == false).Count();
-        int varCount_Protocol = db.KR_VARIABLE.Where(row => row.PK_UPPER_ENTITY == upperEntityPk && row.SVARCATEGORY == KR_VARIABLE_SVARCATEGORY._1_ && row.DR == false).Count();
-        int varCount_Alarm = db.KR_VARIABLE.Where(row => row.PK_UPPER_ENTITY == upperEntityPk && row.SVARCATEGORY == KR_VARIABLE_SVARCATEGORY._3_ && row.DR == false).Count();
-        int varCount_Internal = db.KR_VARIABLE.Where(row => row.PK_UPPER_ENTITY == upperEntityPk && row.SVARCATEGORY == KR_VARIABLE_SVARCATEGORY._2_ && row.DR == false).Count();
+        int varCount_Protocol = db.KR_VARIABLE.Where(row => row.PK_UPPER_ENTITY == upperEntityPk && row.SVARCATEGORY == KR_VARIABLE_SVARCATEGORY.协议变量 && row.DR == false).Count();
+        int varCount_Alarm = db.KR_VARIABLE.Where(row => row.PK_UPPER_ENTITY == upperEntityPk && row.SVARCATEGORY == KR_VARIABLE_SVARCATEGORY.报警变量 && row.DR == false).Count();
+        int varCount_Internal = db.KR_VARIABLE.Where(row => row.PK_UPPER_ENTITY == upperEntityPk && row.SVARCATEGORY == KR_VARIABLE_SVARCATEGORY.内部变量 && row.DR == false).Count();
 
         return new { varCountTotal, varCount_Protocol, varCount_Alarm, varCount_Internal };
     }
@@ -88,41 +88,41 @@ namespace Ixvino.IMR.WebApi
         IQueryable<KR_VARIABLE> varList = null;
         if (varcategory != -1)
         {
-            if (varcategory == (int)KR_VARIABLE_SVARCATEGORY._1_)
+            if (varcategory == (int)KR_VARIABLE_SVARCATEGORY.协议变量)
             {
                 if (isArchive)
                 {
-                    varList = db.KR_VARIABLE.Where(row => row.BISARCHIVE && row.IARCHIVEPERIOD_VALUE != null && row.DR == false && row.SVARCATEGORY == KR_VARIABLE_SVARCATEGORY._1_ && (pk_upper_entity != null ? row.PK_UPPER_ENTITY.Equals(pk_upper_entity.Value) : true) &&
+                    varList = db.KR_VARIABLE.Where(row => row.BISARCHIVE && row.IARCHIVEPERIOD_VALUE != null && row.DR == false && row.SVARCATEGORY == KR_VARIABLE_SVARCATEGORY.协议变量 && (pk_upper_entity != null ? row.PK_UPPER_ENTITY.Equals(pk_upper_entity.Value) : true) &&
                     ((row.PK_DEVICE != null && devicePKs.Contains(row.PK_DEVICE.Value)) || (row.PK_FOLDER != null && folderpks.Contains(row.PK_FOLDER.Value)) || (row.PK_FOLDER == null && row.PK_DEVICE == null && pk_upper_entity != null ? row.PK_UPPER_ENTITY.Equals(pk_upper_entity.Value) : false
                                                            ))).OrderBy(row => row.SVARADDRESS);
                 }
                 else
                 {
-                    varList = db.KR_VARIABLE.Where(row => row.DR == false && row.SVARCATEGORY == KR_VARIABLE_SVARCATEGORY._1_ && (pk_upper_entity != null ? row.PK_UPPER_ENTITY.Equals(pk_upper_entity.Value) : true) &&
+                    varList = db.KR_VARIABLE.Where(row => row.DR == false && row.SVARCATEGORY == KR_VARIABLE_SVARCATEGORY.协议变量 && (pk_upper_entity != null ? row.PK_UPPER_ENTITY.Equals(pk_upper_entity.Value) : true) &&
                     ((row.PK_DEVICE != null && devicePKs.Contains(row.PK_DEVICE.Value)) || (row.PK_FOLDER != null && folderpks.Contains(row.PK_FOLDER.Value)) || (row.PK_FOLDER == null && row.PK_DEVICE == null && pk_upper_entity != null ? row.PK_UPPER_ENTITY.Equals(pk_upper_entity.Value) : false
                                                            ))).OrderBy(row => row.SVARADDRESS);
                 }
             }
 
-            if (varcategory == (int)KR_VARIABLE_SVARCATEGORY._2_)
+            if (varcategory == (int)KR_VARIABLE_SVARCATEGORY.内部变量)
             {
                 if (isArchive)
                 {
-                    varList = db.KR_VARIABLE.Where(row => row.BISARCHIVE && row.IARCHIVEPERIOD_VALUE != null && row.DR == false && row.PK_DB != null && row.SVARCATEGORY == KR_VARIABLE_SVARCATEGORY._2_ && (pk_upper_entity != null ? row.PK_UPPER_ENTITY.Equals(pk_upper_entity.Value) : true) &&
+                    varList = db.KR_VARIABLE.Where(row => row.BISARCHIVE && row.IARCHIVEPERIOD_VALUE != null && row.DR == false && row.PK_DB != null && row.SVARCATEGORY == KR_VARIABLE_SVARCATEGORY.内部变量 && (pk_upper_entity != null ? row.PK_UPPER_ENTITY.Equals(pk_upper_entity.Value) : true) &&
                     ((row.PK_DEVICE != null && devicePKs.Contains(row.PK_DEVICE.Value)) || (row.PK_FOLDER != null && folderpks.Contains(row.PK_FOLDER.Value)) || (row.PK_FOLDER == null && row.PK_DEVICE == null && pk_upper_entity != null ? row.PK_UPPER_ENTITY.Equals(pk_upper_entity.Value) : false
                                                            ))).OrderBy(row => row.SVARADDRESS);
                 }
                 else
                 {
-                    varList = db.KR_VARIABLE.Where(row => row.DR == false && row.SVARCATEGORY == KR_VARIABLE_SVARCATEGORY._2_ && (pk_upper_entity != null ? row.PK_UPPER_ENTITY.Equals(pk_upper_entity.Value) : true) &&
+                    varList = db.KR_VARIABLE.Where(row => row.DR == false && row.SVARCATEGORY == KR_VARIABLE_SVARCATEGORY.内部变量 && (pk_upper_entity != null ? row.PK_UPPER_ENTITY.Equals(pk_upper_entity.Value) : true) &&
                     ((row.PK_DEVICE != null && devicePKs.Contains(row.PK_DEVICE.Value)) || (row.PK_FOLDER != null && folderpks.Contains(row.PK_FOLDER.Value)) || (row.PK_FOLDER == null && row.PK_DEVICE == null && pk_upper_entity != null ? row.PK_UPPER_ENTITY.Equals(pk_upper_entity.Value) : false
                                                            ))).OrderBy(row => row.SVARADDRESS);
                 }
             }
 
-            if (varcategory == (int)KR_VARIABLE_SVARCATEGORY._3_)
+            if (varcategory == (int)KR_VARIABLE_SVARCATEGORY.报警变量)
             {
-                varList = db.KR_VARIABLE.Where(row => row.DR == false && row.SVARCATEGORY == KR_VARIABLE_SVARCATEGORY._3_ && (pk_upper_entity != null ? row.PK_UPPER_ENTITY.Equals(pk_upper_entity.Value) : true) &&
+                varList = db.KR_VARIABLE.Where(row => row.DR == false && row.SVARCATEGORY == KR_VARIABLE_SVARCATEGORY.报警变量 && (pk_upper_entity != null ? row.PK_UPPER_ENTITY.Equals(pk_upper_entity.Value) : true) &&
                 ((row.PK_DEVICE != null && devicePKs.Contains(row.PK_DEVICE.Value)) || (row.PK_FOLDER != null && folderpks.Contains(row.PK_FOLDER.Value)) || (row.PK_FOLDER == null && row.PK_DEVICE == null && pk_upper_entity != null ? row.PK_UPPER_ENTITY.Equals(pk_upper_entity.Value) : false
                                                ))).OrderBy(row => row.SVARADDRESS);
             }
@@ -154,10 +154,10 @@ namespace Ixvino.IMR.WebApi
 
         return new { list = rtnvarList, total = count, pageSize = pageSize, };
     }
-    public object SearchVariableByPage(int pageIndex, Guid upperEntityPK, string keyword, int pageSize = 10, KR_VARIABLE_SVARCATEGORY category = KR_VARIABLE_SVARCATEGORY._1_, Guid? devicePK = null, Guid? folderPK = null)
+    public object SearchVariableByPage(int pageIndex, Guid upperEntityPK, string keyword, int pageSize = 10, KR_VARIABLE_SVARCATEGORY category = KR_VARIABLE_SVARCATEGORY.协议变量, Guid? devicePK = null, Guid? folderPK = null)
     {
         IQueryable<KR_VARIABLE> allQuery = null;
-        if (category == KR_VARIABLE_SVARCATEGORY._1_)
+        if (category == KR_VARIABLE_SVARCATEGORY.协议变量)
         {
             if (devicePK == null)
             {
@@ -217,10 +217,10 @@ namespace Ixvino.IMR.WebApi
 
         return new { list = varList, total = count, pageSize = pageSize, };
     }
-    public object SearchArchiveVariableByPage(int pageIndex, Guid upperEntityPK, string keyword, int pageSize = 10, KR_VARIABLE_SVARCATEGORY category = KR_VARIABLE_SVARCATEGORY._1_, Guid? devicePK = null, Guid? folderPK = null)
+    public object SearchArchiveVariableByPage(int pageIndex, Guid upperEntityPK, string keyword, int pageSize = 10, KR_VARIABLE_SVARCATEGORY category = KR_VARIABLE_SVARCATEGORY.协议变量, Guid? devicePK = null, Guid? folderPK = null)
     {
         IQueryable<KR_VARIABLE> allQuery = null;
-        if (category == KR_VARIABLE_SVARCATEGORY._1_)
+        if (category == KR_VARIABLE_SVARCATEGORY.协议变量)
         {
             if (devicePK == null)
             {
@@ -354,7 +354,7 @@ namespace Ixvino.IMR.WebApi
                 variable.DR = false;
                 if (variable.BISARCHIVE)
                 {
-                    var db_rtn = db.KR_DB.SingleOrDefault(row => row.PK_PROJECT == upperEntity.PK_PROJECT && row.STYPE == KR_DB_STYPE._3_);
+                    var db_rtn = db.KR_DB.SingleOrDefault(row => row.PK_PROJECT == upperEntity.PK_PROJECT && row.STYPE == KR_DB_STYPE.MONGODB);
                     if (db_rtn != null)
                     {
                         variable.PK_DB = db_rtn.PK;
@@ -382,7 +382,7 @@ namespace Ixvino.IMR.WebApi
                 entity.SFORMULA = variable.SFORMULA;
                 if (variable.BISARCHIVE)
                 {
-                    var db_rtn = db.KR_DB.SingleOrDefault(row => row.PK_PROJECT == upperEntity.PK_PROJECT && row.STYPE == KR_DB_STYPE._3_);
+                    var db_rtn = db.KR_DB.SingleOrDefault(row => row.PK_PROJECT == upperEntity.PK_PROJECT && row.STYPE == KR_DB_STYPE.MONGODB);
                     if (db_rtn != null)
                     {
                         entity.PK_DB = db_rtn.PK;
@@ -467,7 +467,7 @@ namespace Ixvino.IMR.WebApi
             entity.BISARCHIVE = variable.BISARCHIVE;
             if (variable.BISARCHIVE)
             {
-                var db_rtn = db.KR_DB.SingleOrDefault(row => row.PK_PROJECT == upperEntity.PK_PROJECT && row.STYPE == KR_DB_STYPE._3_);
+                var db_rtn = db.KR_DB.SingleOrDefault(row => row.PK_PROJECT == upperEntity.PK_PROJECT && row.STYPE == KR_DB_STYPE.MONGODB);
                 if (db_rtn != null)
                 {
                     entity.PK_DB = db_rtn.PK;
@@ -750,7 +750,7 @@ namespace Ixvino.IMR.WebApi
                                     variable.PK_DEVICE = devicepk;
                                 }
                                 variable.SVARCATEGORY = ConvertGory(Convert.ToInt32(reader.GetValue(0)));
-                                if (variable.SVARCATEGORY == KR_VARIABLE_SVARCATEGORY._1_)
+                                if (variable.SVARCATEGORY == KR_VARIABLE_SVARCATEGORY.协议变量)
                                 {
                                     variable.SVARTYPE = ConvertType(Convert.ToInt32(reader.GetValue(3)));
                                     if (reader.GetValue(3) == null)
@@ -806,7 +806,7 @@ namespace Ixvino.IMR.WebApi
                                     variable.SALARM = "";
                                     variable.SRELIEVE = "";
                                 }
-                                else if (variable.SVARCATEGORY == KR_VARIABLE_SVARCATEGORY._3_)
+                                else if (variable.SVARCATEGORY == KR_VARIABLE_SVARCATEGORY.报警变量)
                                 {
                                     variable.SVARNAME = reader.GetString(2);
                                     variable.SVARADDRESS = "";
@@ -842,7 +842,7 @@ namespace Ixvino.IMR.WebApi
                                     variable.SLASTUSER = LoginUser.User.SLOGINNAME;
                                     variable.DR = false;
                                 }
-                                else if (variable.SVARCATEGORY == KR_VARIABLE_SVARCATEGORY._2_)
+                                else if (variable.SVARCATEGORY == KR_VARIABLE_SVARCATEGORY.内部变量)
                                 {
                                     variable.PK_FOLDER = folderpk;
                                     variable.SVARNAME = reader.GetString(2);
@@ -1079,11 +1079,11 @@ namespace Ixvino.IMR.WebApi
         switch (vgory)
         {
             case "协议变量":
-                return KR_VARIABLE_SVARCATEGORY._1_;
+                return KR_VARIABLE_SVARCATEGORY.协议变量;
             case "内部变量":
-                return KR_VARIABLE_SVARCATEGORY._2_;
+                return KR_VARIABLE_SVARCATEGORY.内部变量;
             case "报警变量":
-                return KR_VARIABLE_SVARCATEGORY._3_;
+                return KR_VARIABLE_SVARCATEGORY.报警变量;
             default:
                 throw new Exception("导入的变量存在无法识别的变量类别！");
         }
