@@ -492,12 +492,12 @@ namespace Ixvino.IMR.WebApi
 
     public int Delete(Guid[] PK)
     {
-        var userList = db.KR_VARIABLE.Where(row => PK.Contains(row.PK)).ToList();
-        foreach (var user in userList)
+        var variableList = db.KR_VARIABLE.Where(row => PK.Contains(row.PK)).ToList();
+        foreach (var variable in variableList)
         {
-            user.DR = true;
-            user.SLASTTIME = DateTime.Now;
-            user.SLASTUSER = LoginUser.User.SLOGINNAME;
+            variable.DR = true;
+            variable.SLASTTIME = DateTime.Now;
+            variable.SLASTUSER = LoginUser.User.SLOGINNAME;
         }
 
         int rtn = db.SaveChanges();
@@ -544,7 +544,7 @@ namespace Ixvino.IMR.WebApi
                             var mi_add = property.PropertyType.GetMethod("Add");
                             foreach (var item in valuelist)
                             {
-                                mi_add.Invoke((object)property.GetValue(subdb), new object[] {item});
+                                mi_add.Invoke(property.GetValue(subdb), new object[] {item});
                             }
                         }
                         else
@@ -637,8 +637,7 @@ namespace Ixvino.IMR.WebApi
                         {
                             throw new Exception("变量代码不能重复,导入失败");
                         }
-                        var guid = System.Guid.NewGuid();
-                        variable.PK = guid;
+                        variable.PK = System.Guid.NewGuid();
                         variable.PK_DEVICE = deviceGuid;
                         variable.PK_FOLDER = null;
                         variable.PK_UPPER_ENTITY = upperEntityPk;
