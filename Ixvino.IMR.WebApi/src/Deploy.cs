@@ -26,7 +26,7 @@ namespace Ixvino.IMR.WebApi
         public Byte[] GetPackage(String[] synccontent, Guid pk_upper_entity)
         {
             string dbsqlite = "";
-            List<String> ls = new List<string>();
+            List<String> protocolFiles = new List<string>();
             string FirmwarePath = "";
             String FrontPackagePath = "";
             string configpath = "";
@@ -64,12 +64,12 @@ namespace Ixvino.IMR.WebApi
                             if (dataPi != null)
                             {
                                 //有可能是配置里面多了表
-                                System.Collections.IList llist = dataPi.GetValue(data) as System.Collections.IList;
-                                if (llist != null)
+                                System.Collections.IList rows = dataPi.GetValue(data) as System.Collections.IList;
+                                if (rows != null)
                                 {
                                     var methodadd = pi.PropertyType.GetMethod("Add");
                                     //获取这个表是“List”类型，并拿到list遍历，
-                                    foreach (object item in llist)
+                                    foreach (object item in rows)
                                     {
                                         //  Add方法
                                         methodadd.Invoke(pi.GetValue(db), new Object[] { item });
@@ -105,12 +105,12 @@ namespace Ixvino.IMR.WebApi
                 var channels = db.KR_CHANNEL.Where(row => row.DR == false && row.PK_UPPER_ENTITY == pk_upper_entity).Include(row => row.Protocol).ToList();
                 foreach (KR_CHANNEL channel in channels)
                 {
-                    ls.Add(Path.Combine(AssemblyPath, "protocol", channel.Protocol.SDLLFILE + ".dll"));
-                    ls.Add(Path.Combine(AssemblyPath, "protocol", channel.Protocol.SDLLFILE + ".Config.dll"));
+                    protocolFiles.Add(Path.Combine(AssemblyPath, "protocol", channel.Protocol.SDLLFILE + ".dll"));
+                    protocolFiles.Add(Path.Combine(AssemblyPath, "protocol", channel.Protocol.SDLLFILE + ".Config.dll"));
                 }
                 //升级包里面需要内置变量实体，报警变量实体
-                ls.Add(Path.Combine(AssemblyPath, "protocol", "Ixvino.IMR.Protocol.InnerVariable.dll"));
-                ls.Add(Path.Combine(AssemblyPath, "protocol", "Ixvino.IMR.Protocol.AlarmVariable.dll"));
+                protocolFiles.Add(Path.Combine(AssemblyPath, "protocol", "Ixvino.IMR.Protocol.InnerVariable.dll"));
+                protocolFiles.Add(Path.Combine(AssemblyPath, "protocol", "Ixvino.IMR.Protocol.AlarmVariable.dll"));
             }
 
             if (synccontent.Contains("FRONTPACKAGE"))
@@ -150,7 +150,7 @@ namespace Ixvino.IMR.WebApi
                             File.Delete(configpath);
                         }
 
-                        foreach (String path in ls)
+                        foreach (String path in protocolFiles)
                         {
                             if (String.IsNullOrEmpty(path)) continue;
                             if (!File.Exists(path)) continue;
@@ -203,9 +203,9 @@ namespace Ixvino.IMR.WebApi
             }
             else
             {
-                var svsons = upper.SVERSION.Split('.');
+                var versionParts = upper.SVERSION.Split('.');
                 int vs1, vs2, vs3;
-                if (int.TryParse(svsons[0], out vs1) && int.TryParse(svsons[1], out vs2) && int.TryParse(svsons[2], out vs3))
+                if (int.TryParse(versionParts[0], out vs1) && int.TryParse(versionParts[1], out vs2) && int.TryParse(versionParts[2], out vs3))
                 {
                     vs2 = vs2 + 1;
                     upper.SVERSION = vs1.ToString() + "." + vs2.ToString() + "." + vs3.ToString();
@@ -248,9 +248,9 @@ namespace Ixvino.IMR.WebApi
                 pkconfigs[j] = kr_channel.PK;
                 j++;
             }
-            foreach (KR_DEVICE kr_channel in dm.KR_DEVICE)
+            foreach (KR_DEVICE kr_device in dm.KR_DEVICE)
             {
-                pkconfigs[j] = kr_channel.PK;
+                pkconfigs[j] = kr_device.PK;
                 j++;
             }
             dm.KR_PROTOCOL_CONFIG = db.KR_PROTOCOL_CONFIG.Where(row => row.DR == false && pkconfigs.Contains(row.PK)).ToList(); //每次更新，协议仍然加载所有，这里管理放开
@@ -277,8 +277,7 @@ namespace Ixvino.IMR.WebApi
 
             foreach (KR_USER item in dm.KR_USER)
             {
-                Guid guid = Guid.Empty;
-                if (guid.Equals(item.PK_COMPANY) && (item.STYPE.Equals(KR_USER_STYPE.ADMIN) || item.STYPE.Equals(KR_USER_STYPE.ADMIN_SHADOW)))
+                if (Guid.Empty.Equals(item.PK_COMPANY) && (item.STYPE.Equals(KR_USER_STYPE.ADMIN) || item.STYPE.Equals(KR_USER_STYPE.ADMIN_SHADOW)))
                 {
                     item.PK_COMPANY = dm.KR_COMPANY[0].PK;
                     dm.KR_USER_PROJECT.Add(new KR_USER_PROJECT()
@@ -336,8 +335,8 @@ namespace Ixvino.IMR.WebApi
                 itemP.Name = chn.SCHANNELNAME;
                 itemP.Code = chn.SCHANNELCODE;
                 itemP.Type = chn.SCHANNELTYPE;
-                KR_PROTOCOL row_p = db.KR_PROTOCOL.Where(row => row.PK == chn.PK_PROTOCOL && !row.DR).SingleOrDefault();
-                itemP.ProtocolDLL = row_p.SDLLFILE;
+                KR_PROTOCOL protocol = db.KR_PROTOCOL.Where(row => row.PK == chn.PK_PROTOCOL && !row.DR).SingleOrDefault();
+                itemP.ProtocolDLL = protocol.SDLLFILE;
 
                 KR_PROTOCOL_CONFIG protocolConfig = db.KR_PROTOCOL_CONFIG.Where(row => row.PK == chn.PK && !row.DR).SingleOrDefault();
                 List<ConfigModel> clist = new List<ConfigModel>();
@@ -366,18 +365,18 @@ namespace Ixvino.IMR.WebApi
 
                     List<KR_VARIABLE> varitems = db.KR_VARIABLE.Where(row => row.PK_UPPER_ENTITY == upperEntityPK && row.PK_DEVICE == d.PK && row.DR == false).ToList();
                     List<object> vars = new List<object>();
-                    foreach (KR_VARIABLE var in varitems)
+                    foreach (KR_VARIABLE variable in varitems)
                     {
                         dynamic itemvar = new ExpandoObject();
-                        itemvar.Address = var.SVARADDRESS;
-                        itemvar.Formular = var.SFORMULA;
-                        itemvar.FullName = var.SVARCODE;
-                        itemvar.Name = var.SVARNAME;
-                        itemvar.PK = var.PK;
-                        itemvar.Type = var.SVARTYPE;
-                        itemvar.SARCHIVEMODE = var.SARCHIVEMODE;
-                        itemvar.IUPDATEPERIOD = var.IUPDATEPERIOD;
-                        itemvar.Category = var.SVARCATEGORY;
+                        itemvar.Address = variable.SVARADDRESS;
+                        itemvar.Formular = variable.SFORMULA;
+                        itemvar.FullName = variable.SVARCODE;
+                        itemvar.Name = variable.SVARNAME;
+                        itemvar.PK = variable.PK;
+                        itemvar.Type = variable.SVARTYPE;
+                        itemvar.SARCHIVEMODE = variable.SARCHIVEMODE;
+                        itemvar.IUPDATEPERIOD = variable.IUPDATEPERIOD;
+                        itemvar.Category = variable.SVARCATEGORY;
                         vars.Add(itemvar);
                     }
                     itemd.Datas = vars.ToArray();
