@@ -231,8 +231,8 @@ namespace Ixvino.IMR.WebApi
             }
             foreach (var variable in variables)
             {
-                var power = db.KR_DEVICE_TEMP_VARIABLE.SingleOrDefault(row => row.PK == variable.PK);
-                if(power == null)
+                var existing = db.KR_DEVICE_TEMP_VARIABLE.SingleOrDefault(row => row.PK == variable.PK);
+                if(existing == null)
                 {
                     var saveVariable = new KR_DEVICE_TEMP_VARIABLE();
                     saveVariable.PK_DEVICE_TEMP = pk_deviceTemplate;
@@ -253,21 +253,21 @@ namespace Ixvino.IMR.WebApi
                 }
                 else
                 {
-                    power.PK_DEVICE_TEMP = pk_deviceTemplate;
-                    power.SVARTYPE = variable.SVARTYPE;
-                    power.SVARCODE = variable.SVARCODE;
-                    power.SVARNAME = variable.SVARNAME;
-                    power.SVARADDRESS = variable.SVARADDRESS;
-                    power.SFORMULA = variable.SFORMULA;
-                    power.BISARCHIVE = variable.BISARCHIVE;
-                    power.SARCHIVEMODE = variable.SARCHIVEMODE;
-                    power.IARCHIVEPERIOD_VALUE = variable.IARCHIVEPERIOD_VALUE;
-                    power.SARCHIVEPERIOD_TYPE = variable.SARCHIVEPERIOD_TYPE;
-                    power.IUPDATEPERIOD = variable.IUPDATEPERIOD;
-                    power.SOPCUAPATH = variable.SOPCUAPATH;
-                    power.SLASTTIME = DateTime.Now;
-                    power.SLASTUSER = "admin";
-                    db.KR_DEVICE_TEMP_VARIABLE.Update(power);
+                    existing.PK_DEVICE_TEMP = pk_deviceTemplate;
+                    existing.SVARTYPE = variable.SVARTYPE;
+                    existing.SVARCODE = variable.SVARCODE;
+                    existing.SVARNAME = variable.SVARNAME;
+                    existing.SVARADDRESS = variable.SVARADDRESS;
+                    existing.SFORMULA = variable.SFORMULA;
+                    existing.BISARCHIVE = variable.BISARCHIVE;
+                    existing.SARCHIVEMODE = variable.SARCHIVEMODE;
+                    existing.IARCHIVEPERIOD_VALUE = variable.IARCHIVEPERIOD_VALUE;
+                    existing.SARCHIVEPERIOD_TYPE = variable.SARCHIVEPERIOD_TYPE;
+                    existing.IUPDATEPERIOD = variable.IUPDATEPERIOD;
+                    existing.SOPCUAPATH = variable.SOPCUAPATH;
+                    existing.SLASTTIME = DateTime.Now;
+                    existing.SLASTUSER = "admin";
+                    db.KR_DEVICE_TEMP_VARIABLE.Update(existing);
                 }
             }
             var result = db.SaveChanges();
@@ -370,9 +370,9 @@ namespace Ixvino.IMR.WebApi
 
         private void InitConfigModel(Type t,List<ConfigModel> lstcfg)
         {
-            TypeInfo t_d_display = t.GetTypeInfo();
+            TypeInfo typeInfo = t.GetTypeInfo();
             //反射
-            if (t_d_display.BaseType != null) InitConfigModel(t_d_display.BaseType, lstcfg);
+            if (typeInfo.BaseType != null) InitConfigModel(typeInfo.BaseType, lstcfg);
 
             var piArray = t.GetProperties();
             foreach (var pi in piArray)
@@ -390,12 +390,12 @@ namespace Ixvino.IMR.WebApi
                         if (pi.PropertyType.GetTypeInfo().IsEnum)
                         {
                             model.SelectItems = new List<ConfigModel.SelectItem>();
-                            foreach (var item2 in Enum.GetValues(pi.PropertyType))
+                            foreach (var value in Enum.GetValues(pi.PropertyType))
                             {
-                                string text = Enum.GetName(pi.PropertyType, item2);
+                                string name = Enum.GetName(pi.PropertyType, value);
                                 ConfigModel.SelectItem si = new ConfigModel.SelectItem();
-                                si.Text = text;
-                                si.Value = ((int)item2).ToString();
+                                si.Text = name;
+                                si.Value = ((int)value).ToString();
                                 model.SelectItems.Add(si);
                             }
                         }
@@ -412,8 +412,8 @@ namespace Ixvino.IMR.WebApi
         {
 
              List<ConfigModel> cfg = protocolconfig;
-             var power = db.KR_PROTOCOL_CONFIG.SingleOrDefault(row => row.PK == templatePk && row.DR == false);
-            if (power == null)
+             var config = db.KR_PROTOCOL_CONFIG.SingleOrDefault(row => row.PK == templatePk && row.DR == false);
+            if (config == null)
             {
                 KR_PROTOCOL_CONFIG model = new KR_PROTOCOL_CONFIG();
                 model.PK = templatePk;
@@ -421,17 +421,17 @@ namespace Ixvino.IMR.WebApi
                 model.SINPUTUSER = "admin";
                 model.SINPUTTIME = DateTime.Now;
                 db.KR_PROTOCOL_CONFIG.Add(model);
-                power = model;
+                config = model;
             }
             else
             {
-                power.SCONFIG = Newtonsoft.Json.JsonConvert.SerializeObject(cfg);
-                power.SLASTUSER = "admin";
-                power.SLASTTIME = DateTime.Now;
+                config.SCONFIG = Newtonsoft.Json.JsonConvert.SerializeObject(cfg);
+                config.SLASTUSER = "admin";
+                config.SLASTTIME = DateTime.Now;
 
             }
             var result = db.SaveChanges();
-            return power;
+            return config;
         }
 
         /// <summary>
@@ -468,8 +468,8 @@ namespace Ixvino.IMR.WebApi
                 }
                 //删除的设备不应计算进内（保存的代码带通道代码前缀）
                 var codes = channels.Select(row => row.SCHANNELCODE + "_" + device.SDEVICECODE).ToList();
-                var variableCount = db.KR_DEVICE.Where(row => row.PK_UPPER_ENTITY == pk_upperEntity && codes.Contains(row.SDEVICECODE) && row.DR == false).Count();
-                if (variableCount > 0)
+                var deviceCodeCount = db.KR_DEVICE.Where(row => row.PK_UPPER_ENTITY == pk_upperEntity && codes.Contains(row.SDEVICECODE) && row.DR == false).Count();
+                if (deviceCodeCount > 0)
                 {
                     throw new Exception("上位机设备代码不能重复");
                 }
@@ -479,8 +479,8 @@ namespace Ixvino.IMR.WebApi
                 }
                 //删除的设备不应计算进内
                 var names = channels.Select(row => row.SCHANNELNAME + "_" + device.SDEVICENAME).ToList();
-                var variableNameCount = db.KR_DEVICE.Where(row => row.PK_UPPER_ENTITY == pk_upperEntity && names.Contains(row.SDEVICENAME) && row.DR == false).Count();
-                if (variableNameCount > 0)
+                var deviceNameCount = db.KR_DEVICE.Where(row => row.PK_UPPER_ENTITY == pk_upperEntity && names.Contains(row.SDEVICENAME) && row.DR == false).Count();
+                if (deviceNameCount > 0)
                 {
                     throw new Exception("上位机设备名称不能重复");
                 }
@@ -544,14 +544,14 @@ namespace Ixvino.IMR.WebApi
                     deviceTempProtocolConfig = JsonConvert.DeserializeObject<List<ConfigModel>>(protocolConfig.SCONFIG);//每个设备从模板配置开始
                     foreach(var configModel in device.deviceProtocolConfig)
                     {
-                        var isExist = deviceTempProtocolConfig.Find(row => row.PropertyName == configModel.PropertyName);
-                        if (isExist == null)
+                        var existing = deviceTempProtocolConfig.Find(row => row.PropertyName == configModel.PropertyName);
+                        if (existing == null)
                         {
                             deviceTempProtocolConfig.Add(configModel);
                             continue;
                         }
-                        isExist.ChannelType = configModel.ChannelType;
-                        isExist.Value = configModel.Value;
+                        existing.ChannelType = configModel.ChannelType;
+                        existing.Value = configModel.Value;
                     }
                     
                     deviceProtocolConfig.SCONFIG = Newtonsoft.Json.JsonConvert.SerializeObject(deviceTempProtocolConfig);
