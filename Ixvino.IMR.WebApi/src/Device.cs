@@ -219,11 +219,11 @@ namespace Ixvino.IMR.WebApi
 
                 //位号
                 List<KR_VARIABLE> lstVar = this.db.KR_VARIABLE.Where(row => row.PK_DEVICE != null && row.PK_DEVICE == item && !row.DR).ToList();
-                foreach (KR_VARIABLE var in lstVar)
+                foreach (KR_VARIABLE variable in lstVar)
                 {
-                    var.DR = true;
-                    var.SLASTTIME = DateTime.Now;
-                    var.SLASTUSER = this.LoginUser.User.SLOGINNAME;
+                    variable.DR = true;
+                    variable.SLASTTIME = DateTime.Now;
+                    variable.SLASTUSER = this.LoginUser.User.SLOGINNAME;
                 }
             }
             int i = this.db.SaveChanges();
