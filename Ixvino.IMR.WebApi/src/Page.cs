@@ -560,46 +560,45 @@ namespace Ixvino.IMR.WebApi
             using (ExportDbContext pagesdb = new ExportDbContext(tempfilename))
             {
                 //遍历内容块表
-                foreach (KR_PAGE iteam in pagesdb.KR_PAGE)
+                foreach (KR_PAGE page in pagesdb.KR_PAGE)
                 {
                     //生成新的GUID
                     Guid newpk = Guid.NewGuid();
                     //给允许为空的字段赋值
                     DateTime date = DateTime.Now;
                     //从sqlite文件中取得关联的数据
-                    List<KR_PAGE_CONTENT> page_contents = pagesdb.KR_PAGE_CONTENT.Where(row => row.PK == iteam.PK).ToList();
-                    List<KR_PAGE_EVENT> page_events = pagesdb.KR_PAGE_EVENT.Where(row => row.PK_PAGE == iteam.PK).ToList();
+                    List<KR_PAGE_CONTENT> page_contents = pagesdb.KR_PAGE_CONTENT.Where(row => row.PK == page.PK).ToList();
+                    List<KR_PAGE_EVENT> page_events = pagesdb.KR_PAGE_EVENT.Where(row => row.PK_PAGE == page.PK).ToList();
 
                     //对数据进行修改
-                    iteam.PK = newpk;
-                    iteam.PK_UPPER_ENTITY = upperpk;
-                    iteam.PK_FOLDER = folderpk;
-                    iteam.SLASTTIME = date;
-                    iteam.SINPUTTIME = date;
-                    iteam.SINPUTUSER = LoginUser.User.SLOGINNAME;
-                    iteam.SLASTUSER = LoginUser.User.SLOGINNAME;
-                    db.KR_PAGE.Add(iteam);
-                    foreach (KR_PAGE_CONTENT item2 in page_contents)
+                    page.PK = newpk;
+                    page.PK_UPPER_ENTITY = upperpk;
+                    page.PK_FOLDER = folderpk;
+                    page.SLASTTIME = date;
+                    page.SINPUTTIME = date;
+                    page.SINPUTUSER = LoginUser.User.SLOGINNAME;
+                    page.SLASTUSER = LoginUser.User.SLOGINNAME;
+                    db.KR_PAGE.Add(page);
+                    foreach (KR_PAGE_CONTENT content in page_contents)
                     {
-                        item2.PK = newpk;
-                        item2.PK_UPPER_ENTITY = upperpk;                        
-                        item2.SLASTTIME = date;
-                        item2.SINPUTTIME = date;
-                        item2.SINPUTUSER = LoginUser.User.SLOGINNAME;
-                        item2.SLASTUSER = LoginUser.User.SLOGINNAME;
-                        db.KR_PAGE_CONTENT.Add(item2);
+                        content.PK = newpk;
+                        content.PK_UPPER_ENTITY = upperpk;                        
+                        content.SLASTTIME = date;
+                        content.SINPUTTIME = date;
+                        content.SINPUTUSER = LoginUser.User.SLOGINNAME;
+                        content.SLASTUSER = LoginUser.User.SLOGINNAME;
+                        db.KR_PAGE_CONTENT.Add(content);
                     }
-                    foreach (KR_PAGE_EVENT item3 in page_events)
+                    foreach (KR_PAGE_EVENT pageEvent in page_events)
                     {
-                        Guid eventpk = Guid.NewGuid();
-                        item3.PK = eventpk;
-                        item3.PK_UPPER_ENTITY = upperpk;
-                        item3.PK_PAGE = newpk;
-                        item3.SLASTTIME = date;
-                        item3.SINPUTTIME = date;
-                        item3.SINPUTUSER = LoginUser.User.SLOGINNAME;
-                        item3.SLASTUSER = LoginUser.User.SLOGINNAME;
-                        db.KR_PAGE_EVENT.Add(item3);
+                        pageEvent.PK = Guid.NewGuid();
+                        pageEvent.PK_UPPER_ENTITY = upperpk;
+                        pageEvent.PK_PAGE = newpk;
+                        pageEvent.SLASTTIME = date;
+                        pageEvent.SINPUTTIME = date;
+                        pageEvent.SINPUTUSER = LoginUser.User.SLOGINNAME;
+                        pageEvent.SLASTUSER = LoginUser.User.SLOGINNAME;
+                        db.KR_PAGE_EVENT.Add(pageEvent);
                     }
                 }
             }
