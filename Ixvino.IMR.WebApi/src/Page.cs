@@ -37,7 +37,7 @@ namespace Ixvino.IMR.WebApi
         /// <param name="pageSize">每页的数量，默认为10个每页</param>
         public object GetList(int pageIndex, int pageSize = 10, Guid? pk_upper_entity = null)
         {
-            List<KR_PAGE> listProject = new List<KR_PAGE>();
+            List<KR_PAGE> listPage = new List<KR_PAGE>();
             int totle = 0;
             IQueryable<KR_PAGE> table;
             if (pk_upper_entity != null)
@@ -48,9 +48,9 @@ namespace Ixvino.IMR.WebApi
             if (totle > pageIndex * pageSize)
             {
                 //将数据放到数组里
-                listProject = (from project in table.Skip(pageIndex * pageSize).Take(pageSize) select project).ToList();
+                listPage = (from page in table.Skip(pageIndex * pageSize).Take(pageSize) select page).ToList();
             }
-            return new { list = listProject, totle = totle, pageSize = pageSize };
+            return new { list = listPage, totle = totle, pageSize = pageSize };
         }
 
         /// <summary>
@@ -64,7 +64,7 @@ namespace Ixvino.IMR.WebApi
             Folder folderWebApi = new Folder();
             List<KR_FOLDER> folders = folderWebApi.GetFolderAndSubsetsByPK(pk_folder);
             int totle = 0;
-            List<KR_PAGE> listProject = new List<KR_PAGE>();
+            List<KR_PAGE> listPage = new List<KR_PAGE>();
             if (null != folders && folders.Count > 0)
             {
                 List<Guid> pk_folders = new List<Guid>();
@@ -76,10 +76,10 @@ namespace Ixvino.IMR.WebApi
                 if (totle > pageIndex * pageSize)
                 {
                     //将数据放到数组里
-                    listProject = (from project in table.Skip(pageIndex * pageSize).Take(pageSize) select project).ToList();
+                    listPage = (from page in table.Skip(pageIndex * pageSize).Take(pageSize) select page).ToList();
                 }
             }
-            return new { list = listProject, totle = totle, pageSize = pageSize };
+            return new { list = listPage, totle = totle, pageSize = pageSize };
         }
 
         /// <summary>
@@ -503,7 +503,7 @@ namespace Ixvino.IMR.WebApi
             {                
                 try
                 {
-                    int d;
+                    int count;
                     //深拷贝数据
                     foreach (PropertyInfo item in ps)
                     {
@@ -526,7 +526,7 @@ namespace Ixvino.IMR.WebApi
                             }
                         }
                     }
-                    d = sqlitedbcontext.SaveChanges();
+                    count = sqlitedbcontext.SaveChanges();
                 }
                 catch (Exception ex)
                 {
