@@ -545,8 +545,7 @@ namespace Ixvino.IMR.WebApi
                     foreach (KR_PAGE_EVENT pageEvent in pageEventList)
                     {
                         KR_PAGE_TEMPLATE_EVENT pageTemplateEvent = new KR_PAGE_TEMPLATE_EVENT();
-                        Guid key = Guid.NewGuid();
-                        pageTemplateEvent.PK = key;
+                        pageTemplateEvent.PK = Guid.NewGuid();
                         pageTemplateEvent.PK_PAGE_TEMPLATE = pageTemplatePk;
                         pageTemplateEvent.STYPE = pageEvent.STYPE;
                         pageTemplateEvent.SCELLID = pageEvent.SCELLID;
@@ -585,20 +584,20 @@ namespace Ixvino.IMR.WebApi
             }
 
 
-            List<KR_PAGE_TEMPLATE_CONTENT> pageTemplateList = new List<KR_PAGE_TEMPLATE_CONTENT> { GetPageTemplateContentByPK(pk) };
-            row.NHEIGHT = pageTemplateList[0].NHEIGHT;
-            row.NWIDTH = pageTemplateList[0].NWIDTH;
-            row.SBGCOLOR = pageTemplateList[0].SBGCOLOR;
-            row.SBGIMAGE = pageTemplateList[0].SBGIMAGE;
-            row.SBGIMAGESTYLE = pageTemplateList[0].SBGIMAGESTYLE;
-            row.SBGTYPE = pageTemplateList[0].SBGTYPE;
-            row.SFUNCTIONCODE = pageTemplateList[0].SFUNCTIONCODE;
-            row.SCSSCODE = pageTemplateList[0].SCSSCODE;
+            KR_PAGE_TEMPLATE_CONTENT templateContent = GetPageTemplateContentByPK(pk);
+            row.NHEIGHT = templateContent.NHEIGHT;
+            row.NWIDTH = templateContent.NWIDTH;
+            row.SBGCOLOR = templateContent.SBGCOLOR;
+            row.SBGIMAGE = templateContent.SBGIMAGE;
+            row.SBGIMAGESTYLE = templateContent.SBGIMAGESTYLE;
+            row.SBGTYPE = templateContent.SBGTYPE;
+            row.SFUNCTIONCODE = templateContent.SFUNCTIONCODE;
+            row.SCSSCODE = templateContent.SCSSCODE;
             row.SLASTTIME = DateTime.Now;
             row.SLASTUSER = LoginUser.User.SLOGINNAME;
-            row.SMEMO = pageTemplateList[0].SMEMO;
-            row.SPAGECONTENT = pageTemplateList[0].SPAGECONTENT;
-            row.SRENDERDONEEVENTCODE = pageTemplateList[0].SRENDERDONEEVENTCODE;
+            row.SMEMO = templateContent.SMEMO;
+            row.SPAGECONTENT = templateContent.SPAGECONTENT;
+            row.SRENDERDONEEVENTCODE = templateContent.SRENDERDONEEVENTCODE;
 
             List<KR_PAGE_EVENT> pageEventList = (from p in db.KR_PAGE_EVENT
                                                  where p.PK_PAGE == pk_page
@@ -616,8 +615,7 @@ namespace Ixvino.IMR.WebApi
             foreach (KR_PAGE_TEMPLATE_EVENT pageTemplateEvent in pageTemplateEventList)
             {
                 KR_PAGE_EVENT pageEvent = new KR_PAGE_EVENT();
-                Guid key = Guid.NewGuid();
-                pageEvent.PK = key;
+                pageEvent.PK = Guid.NewGuid();
                 pageEvent.PK_PAGE = pk_page;
                 pageEvent.STYPE = pageTemplateEvent.STYPE;
                 pageEvent.SCELLID = pageTemplateEvent.SCELLID;
@@ -808,12 +806,12 @@ namespace Ixvino.IMR.WebApi
             foreach (Guid pageTemplatePK in pageTemplatePKs)
             {
                 // 判断PK_COMPANY是否已经存过相应的PAGE_TEMPLATE
-                KR_PAGE_TEMPLATE excitePageTemplate = db.KR_PAGE_TEMPLATE.
+                KR_PAGE_TEMPLATE existingPageTemplate = db.KR_PAGE_TEMPLATE.
                     SingleOrDefault(row => row.PK_PAGE == pageTemplatePK
                     && row.DR == false
                     && row.PK_COMPANY == companyPK);
 
-                if (excitePageTemplate != null)
+                if (existingPageTemplate != null)
                 {
                     throw new Exception("选择的公司已经导出过此页面模板，不能重复导出");
                 }
