@@ -98,7 +98,7 @@ namespace Ixvino.IMR.WebApi
                 powerModel.SLASTUSER = LoginUser.User.SLOGINNAME;
             }
 
-            int flag = db.SaveChanges();
+            int changed = db.SaveChanges();
             return powerModel;
         }
 
@@ -115,7 +115,7 @@ namespace Ixvino.IMR.WebApi
             //重构排序
             RestructureSort(powerModels, powerModel, power.SSORT);
             //保存
-            int flag = db.SaveChanges();
+            int changed = db.SaveChanges();
             return GetList();
         }
 
@@ -131,7 +131,7 @@ namespace Ixvino.IMR.WebApi
                 //需要重构排序
                 var models = db.KR_POWER.Where(p => !p.DR && p.PK!=power.PK && p.PK_PARENT == power.PK_PARENT).OrderByDescending(m => m.SSORT).ToList();
                 groupModels.AddRange(models);
-                int flag = 0;
+                int changed = 0;
                 if (groupModels != null && groupModels.Count>0) 
                 {
                     if (index >= groupModels.Count)
@@ -146,14 +146,14 @@ namespace Ixvino.IMR.WebApi
                     foreach (KR_POWER p in groupModels)
                     {
                         p.SSORT = i;
-                        flag++;
+                        changed++;
                         i--;
                     }
                         
 
                 }
             
-            return flag;
+            return changed;
         }
 
         /// <summary>
@@ -164,7 +164,7 @@ namespace Ixvino.IMR.WebApi
         /// <returns></returns>
         public int Delete(Guid PK)
         {
-            int flag = 0;
+            int changed = 0;
 
             KR_POWER power = db.KR_POWER.Single(row => row.PK == PK);
             if (!power.SISSYSTEM)
@@ -181,11 +181,11 @@ namespace Ixvino.IMR.WebApi
                 rp.TransmitLoginUser(LoginUser);
                 rp.DeleteByRelationPK(PKs);
 
-                flag = db.SaveChanges();
+                changed = db.SaveChanges();
             }
 
 
-            return flag;
+            return changed;
         }
 
         private void LoopDelete(Guid PK, List<Guid> PKs)

@@ -142,7 +142,7 @@ namespace Ixvino.IMR.WebApi
                 widgetRow.SLASTTIME = DateTime.Now;
                 widgetRow.SLASTUSER = LoginUser.User.SLOGINNAME;
             }
-			int flag = db.SaveChanges();
+			int changed = db.SaveChanges();
 			return widgetRow;
 		}
 
@@ -160,8 +160,8 @@ namespace Ixvino.IMR.WebApi
 				widgetRow.SLASTTIME = DateTime.Now;
 				widgetRow.SLASTUSER = LoginUser.User.SLOGINNAME;
 			}
-			int flag = db.SaveChanges();
-			return flag;
+			int changed = db.SaveChanges();
+			return changed;
 		}
     }
 }
