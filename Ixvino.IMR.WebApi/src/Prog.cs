@@ -19,18 +19,18 @@ namespace Ixvino.IMR.WebApi
             var script = CSharpScript.Create<String>(code);
             
             var errors = script.Compile();
-            string isSucess = "";
+            string messages = "";
             foreach (Microsoft.CodeAnalysis.Diagnostic error in errors)
             {
-                isSucess = isSucess+(DateTimeOffset.Now.ToString() + " Line number: " + error.Location + " Error Number: " + error.Id + " Message: " + error.GetMessage() + ";");
+                messages = messages+(DateTimeOffset.Now.ToString() + " Line number: " + error.Location + " Error Number: " + error.Id + " Message: " + error.GetMessage() + ";");
             }
-            if (String.IsNullOrEmpty(isSucess))
+            if (String.IsNullOrEmpty(messages))
             {
                 return DateTimeOffset.Now.ToString() + " 编译成功";
             }
             else 
             {
-                return isSucess;
+                return messages;
             }
             
         }
@@ -211,7 +211,7 @@ namespace Ixvino.IMR.WebApi
                 codeModel.SLASTUSER = LoginUser.User.SLOGINNAME;
             }
 
-            int flag = db.SaveChanges();
+            int changed = db.SaveChanges();
             return progModel;
         }
 
@@ -235,10 +235,10 @@ namespace Ixvino.IMR.WebApi
                 prog_code.SLASTUSER = LoginUser.User.SLOGINNAME;
             }
 
-            int flag = db.SaveChanges();
+            int changed = db.SaveChanges();
 
 
-            return flag;
+            return changed;
         }
     }
 }
