@@ -42,18 +42,18 @@ namespace Ixvino.IMR.WebApi
             if (userroles.Count > 0)
             {
                 pk_role = pk_role ?? userroles[0].PK_ROLE ;
-                var cs = db.KR_USER_ROLE.Where(row => row.PK_ROLE == pk_role.Value && !row.DR).ToList();
+                var existing = db.KR_USER_ROLE.Where(row => row.PK_ROLE == pk_role.Value && !row.DR).ToList();
                 foreach (var item in userroles)
                 {
-                    if (!cs.Any(l => l.PK_USER == item.PK_USER))
+                    if (!existing.Any(l => l.PK_USER == item.PK_USER))
                     {
-                        var nr = GetNew();
-                        nr.PK_USER = item.PK_USER;
-                        nr.PK_ROLE = pk_role.Value;
-                        db.KR_USER_ROLE.Add(nr);
+                        var userRole = GetNew();
+                        userRole.PK_USER = item.PK_USER;
+                        userRole.PK_ROLE = pk_role.Value;
+                        db.KR_USER_ROLE.Add(userRole);
                     }
                 }
-                foreach (var item in cs)
+                foreach (var item in existing)
                 {
                     if (!userroles.Any(m => item.PK_USER == m.PK_USER))
                     {
@@ -66,8 +66,8 @@ namespace Ixvino.IMR.WebApi
             }
             else {
                 if (pk_role.HasValue) {
-                    var cs = db.KR_USER_ROLE.Where(row => row.PK_ROLE == pk_role.Value && !row.DR).ToList();
-                    foreach (var r in cs)
+                    var existing = db.KR_USER_ROLE.Where(row => row.PK_ROLE == pk_role.Value && !row.DR).ToList();
+                    foreach (var r in existing)
                     {
                         r.DR = true;
                         r.SLASTTIME = DateTime.Now;
