@@ -90,14 +90,14 @@ namespace Ixvino.IMR.WebApi
                 {
                     throw new Exception("协议模板的类型不能为空");
                 }
-                int sa = db.KR_PROTOCOL_TEMPLATE.Where(row => row.SNAME == template.SNAME && row.DR == false).Count();
-                if (sa > 0)
+                int sameCount = db.KR_PROTOCOL_TEMPLATE.Where(row => row.SNAME == template.SNAME && row.DR == false).Count();
+                if (sameCount > 0)
                 {
                     throw new Exception("协议模板名称不能重复");
                 }
 
-                sa = db.KR_PROTOCOL_TEMPLATE.Where(row => row.SCODE == template.SCODE && row.PK != template.PK && row.DR == false).Count();
-                if (sa > 0)
+                sameCount = db.KR_PROTOCOL_TEMPLATE.Where(row => row.SCODE == template.SCODE && row.PK != template.PK && row.DR == false).Count();
+                if (sameCount > 0)
                 {
                     throw new Exception("协议模板编码不能重复");
                 }
@@ -112,14 +112,14 @@ namespace Ixvino.IMR.WebApi
                     throw new Exception("协议模板的协议PK不能为空");
                 }
 
-                int sa = db.KR_PROTOCOL_TEMPLATE.Where(row => row.SNAME == template.SNAME && row.PK != template.PK && row.DR == false).Count();
-                if (sa > 0)
+                int sameCount = db.KR_PROTOCOL_TEMPLATE.Where(row => row.SNAME == template.SNAME && row.PK != template.PK && row.DR == false).Count();
+                if (sameCount > 0)
                 {
                     throw new Exception("协议模板名称不能重复");
                 }
 
-                sa = db.KR_PROTOCOL_TEMPLATE.Where(row => row.SCODE == template.SCODE && row.PK != template.PK && row.DR == false).Count();
-                if (sa > 0)
+                sameCount = db.KR_PROTOCOL_TEMPLATE.Where(row => row.SCODE == template.SCODE && row.PK != template.PK && row.DR == false).Count();
+                if (sameCount > 0)
                 {
                     throw new Exception("协议模板编码不能重复");
                 }
