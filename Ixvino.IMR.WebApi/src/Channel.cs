@@ -64,13 +64,13 @@ namespace Ixvino.IMR.WebApi
 
             KR_PROTOCOL_CONFIG config = db.KR_PROTOCOL_CONFIG
                 .SingleOrDefault(row => row.PK == PK && row.DR == false);
-            List<ConfigModel> LstConfigModel = new List<ConfigModel>();
+            List<ConfigModel> savedConfig = new List<ConfigModel>();
             if (config != null)
             {
-                LstConfigModel = JsonConvert.DeserializeObject<List<ConfigModel>>(config.SCONFIG);
-                LstConfigModel = LstConfigModel.FindAll(row => row.ChannelType == SCHANNELTYPE);
+                savedConfig = JsonConvert.DeserializeObject<List<ConfigModel>>(config.SCONFIG);
+                savedConfig = savedConfig.FindAll(row => row.ChannelType == SCHANNELTYPE);
             }
-            if (LstConfigModel != null && LstConfigModel.Count() > 0)
+            if (savedConfig != null && savedConfig.Count() > 0)
             {
                 lstConfig = JsonConvert.DeserializeObject<List<ConfigModel>>(config.SCONFIG);
             }
