@@ -50,8 +50,8 @@ namespace Ixvino.IMR.WebApi
             var users = db.KR_USER.Where(row => row.DR != true).OrderByDescending(row => row.SINPUTTIME);
             if (pk_project != null)
             {
-                var rows = db.KR_USER_PROJECT.Where(row => row.PK_PROJECT == pk_project.Value).Select(row => row.PK_USER).ToArray();
-                users = db.KR_USER.Where(row => row.DR != true && rows.Contains(row.PK)).OrderByDescending(row => row.SINPUTTIME);
+                var pk_users = db.KR_USER_PROJECT.Where(row => row.PK_PROJECT == pk_project.Value).Select(row => row.PK_USER).ToArray();
+                users = db.KR_USER.Where(row => row.DR != true && pk_users.Contains(row.PK)).OrderByDescending(row => row.SINPUTTIME);
             }
             int total = users.Count();
 
