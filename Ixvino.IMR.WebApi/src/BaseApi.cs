@@ -42,15 +42,15 @@ namespace Ixvino.IMR.WebApi
         /// </remarks>
         public byte[] SetLoginUser(byte[] loginuserbuffer)
         {
-            MemoryStream m = new MemoryStream(loginuserbuffer);
-            this.loginuser = ProtoBuf.Serializer.Deserialize<LoginUser>(m);
+            MemoryStream input = new MemoryStream(loginuserbuffer);
+            this.loginuser = ProtoBuf.Serializer.Deserialize<LoginUser>(input);
             loginuser.LastActiveTime = DateTime.Now;
-            m.Dispose();
-            MemoryStream m2 = new MemoryStream();
-            ProtoBuf.Serializer.Serialize(m2, loginuser);
-            byte[] t = m2.ToArray();
-            m2.Dispose();
-            return t;
+            input.Dispose();
+            MemoryStream output = new MemoryStream();
+            ProtoBuf.Serializer.Serialize(output, loginuser);
+            byte[] buffer = output.ToArray();
+            output.Dispose();
+            return buffer;
         }
         /// <summary>
         /// 用户登录信息
