@@ -15,26 +15,26 @@ namespace Ixvino.IMR.WebApi
             UpperTreeModel tree = new UpperTreeModel();
             tree.UserType = LoginUser.User.STYPE;
 
-            KR_UPPER_ENTITY uppers = new KR_UPPER_ENTITY();
+            KR_UPPER_ENTITY upperEntity = new KR_UPPER_ENTITY();
             if (pk_upper_entity.HasValue)
             {
-                uppers = db.KR_UPPER_ENTITY.FirstOrDefault(row => !row.DR
+                upperEntity = db.KR_UPPER_ENTITY.FirstOrDefault(row => !row.DR
                     && row.PK == pk_upper_entity.Value && row.PK_PROJECT.HasValue
                     && (LoginUser.Company != null ? row.PK_COMPANY == LoginUser.Company.PK
                         : LoginUser.User.STYPE == KR_USER_STYPE.IMR || LoginUser.User.STYPE == KR_USER_STYPE.ADMIN));
             }
             else
             {
-                uppers = db.KR_UPPER_ENTITY.FirstOrDefault(row => !row.DR
+                upperEntity = db.KR_UPPER_ENTITY.FirstOrDefault(row => !row.DR
                     && row.PK_COMPANY == LoginUser.Company.PK && row.PK_PROJECT.HasValue);
             }
-            if (uppers != null)
+            if (upperEntity != null)
             {
-                pk_upper_entity = uppers.PK;
+                pk_upper_entity = upperEntity.PK;
 
                 //载入文件柜
                 tree.Folders = db.KR_FOLDER.Where(row => !row.DR
-                     && row.PK_COMPANY == uppers.PK_COMPANY
+                     && row.PK_COMPANY == upperEntity.PK_COMPANY
                      && (row.PK_PROJECT.HasValue == false || row.BISROLE || row.BISUSER
                      || (db.KR_USER_PROJECT.Any(row2 => !row2.DR
                                 && row2.PK_PROJECT == row.PK_PROJECT && row2.PK_USER == LoginUser.User.PK))))
@@ -53,7 +53,7 @@ namespace Ixvino.IMR.WebApi
                     {
                         //载入权限
                         var roles = db.KR_ROLE
-                            .Where(row => !row.DR && row.PK_PROJECT == uppers.PK_PROJECT.Value)
+                            .Where(row => !row.DR && row.PK_PROJECT == upperEntity.PK_PROJECT.Value)
                             .Select(row => row.PK).ToArray();
 
                         var role_PK_List = db.KR_USER_ROLE
@@ -74,7 +74,7 @@ namespace Ixvino.IMR.WebApi
                                                                 && row.SISSYSTEM)))
                                             .OrderByDescending(row => row.SSORT).ToList();
 
-                        var value = db.KR_UPPER.Single(row => row.PK == uppers.PK_UPPER).SSYSCONFIG;
+                        var value = db.KR_UPPER.Single(row => row.PK == upperEntity.PK_UPPER).SSYSCONFIG;
                         JObject jobj = JsonConvert.DeserializeObject<JObject>(value);
                         var pks = jobj.GetValue("power").ToArray();
 
@@ -108,8 +108,8 @@ namespace Ixvino.IMR.WebApi
                 {
                     //载入数据库
                     tree.Databases = db.KR_DB.Where(row => row.DR == false
-                    && row.PK_COMPANY == uppers.PK_COMPANY
-                    && row.PK_PROJECT == uppers.PK_PROJECT)
+                    && row.PK_COMPANY == upperEntity.PK_COMPANY
+                    && row.PK_PROJECT == upperEntity.PK_PROJECT)
                         .OrderBy(row => row.SDBNAME).ToList();
                 }
 
