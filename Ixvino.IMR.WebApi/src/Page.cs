@@ -37,7 +37,7 @@ namespace Ixvino.IMR.WebApi
         /// <param name="pageSize">每页的数量，默认为10个每页</param>
         public object GetList(int pageIndex, int pageSize = 10, Guid? pk_upper_entity = null)
         {
-            List<KR_PAGE> listProject = new List<KR_PAGE>();
+            List<KR_PAGE> listPage = new List<KR_PAGE>();
             int totle = 0;
             IQueryable<KR_PAGE> table;
             if (pk_upper_entity != null)
@@ -48,9 +48,9 @@ namespace Ixvino.IMR.WebApi
             if (totle > pageIndex * pageSize)
             {
                 //将数据放到数组里
-                listProject = (from project in table.Skip(pageIndex * pageSize).Take(pageSize) select project).ToList();
+                listPage = (from page in table.Skip(pageIndex * pageSize).Take(pageSize) select page).ToList();
             }
-            return new { list = listProject, totle = totle, pageSize = pageSize };
+            return new { list = listPage, totle = totle, pageSize = pageSize };
         }
 
         /// <summary>
@@ -64,7 +64,7 @@ namespace Ixvino.IMR.WebApi
             Folder folderWebApi = new Folder();
             List<KR_FOLDER> folders = folderWebApi.GetFolderAndSubsetsByPK(pk_folder);
             int totle = 0;
-            List<KR_PAGE> listProject = new List<KR_PAGE>();
+            List<KR_PAGE> listPage = new List<KR_PAGE>();
             if (null != folders && folders.Count > 0)
             {
                 List<Guid> pk_folders = new List<Guid>();
@@ -76,10 +76,10 @@ namespace Ixvino.IMR.WebApi
                 if (totle > pageIndex * pageSize)
                 {
                     //将数据放到数组里
-                    listProject = (from project in table.Skip(pageIndex * pageSize).Take(pageSize) select project).ToList();
+                    listPage = (from page in table.Skip(pageIndex * pageSize).Take(pageSize) select page).ToList();
                 }
             }
-            return new { list = listProject, totle = totle, pageSize = pageSize };
+            return new { list = listPage, totle = totle, pageSize = pageSize };
         }
 
         /// <summary>
@@ -503,7 +503,7 @@ namespace Ixvino.IMR.WebApi
             {                
                 try
                 {
-                    int d;
+                    int count;
                     //深拷贝数据
                     foreach (PropertyInfo item in ps)
                     {
@@ -526,7 +526,7 @@ namespace Ixvino.IMR.WebApi
                             }
                         }
                     }
-                    d = sqlitedbcontext.SaveChanges();
+                    count = sqlitedbcontext.SaveChanges();
                 }
                 catch (Exception ex)
                 {
@@ -560,46 +560,45 @@ namespace Ixvino.IMR.WebApi
             using (ExportDbContext pagesdb = new ExportDbContext(tempfilename))
             {
                 //遍历内容块表
-                foreach (KR_PAGE iteam in pagesdb.KR_PAGE)
+                foreach (KR_PAGE page in pagesdb.KR_PAGE)
                 {
                     //生成新的GUID
                     Guid newpk = Guid.NewGuid();
                     //给允许为空的字段赋值
                     DateTime date = DateTime.Now;
                     //从sqlite文件中取得关联的数据
-                    List<KR_PAGE_CONTENT> page_contents = pagesdb.KR_PAGE_CONTENT.Where(row => row.PK == iteam.PK).ToList();
-                    List<KR_PAGE_EVENT> page_events = pagesdb.KR_PAGE_EVENT.Where(row => row.PK_PAGE == iteam.PK).ToList();
+                    List<KR_PAGE_CONTENT> page_contents = pagesdb.KR_PAGE_CONTENT.Where(row => row.PK == page.PK).ToList();
+                    List<KR_PAGE_EVENT> page_events = pagesdb.KR_PAGE_EVENT.Where(row => row.PK_PAGE == page.PK).ToList();
 
                     //对数据进行修改
-                    iteam.PK = newpk;
-                    iteam.PK_UPPER_ENTITY = upperpk;
-                    iteam.PK_FOLDER = folderpk;
-                    iteam.SLASTTIME = date;
-                    iteam.SINPUTTIME = date;
-                    iteam.SINPUTUSER = LoginUser.User.SLOGINNAME;
-                    iteam.SLASTUSER = LoginUser.User.SLOGINNAME;
-                    db.KR_PAGE.Add(iteam);
-                    foreach (KR_PAGE_CONTENT item2 in page_contents)
+                    page.PK = newpk;
+                    page.PK_UPPER_ENTITY = upperpk;
+                    page.PK_FOLDER = folderpk;
+                    page.SLASTTIME = date;
+                    page.SINPUTTIME = date;
+                    page.SINPUTUSER = LoginUser.User.SLOGINNAME;
+                    page.SLASTUSER = LoginUser.User.SLOGINNAME;
+                    db.KR_PAGE.Add(page);
+                    foreach (KR_PAGE_CONTENT content in page_contents)
                     {
-                        item2.PK = newpk;
-                        item2.PK_UPPER_ENTITY = upperpk;                        
-                        item2.SLASTTIME = date;
-                        item2.SINPUTTIME = date;
-                        item2.SINPUTUSER = LoginUser.User.SLOGINNAME;
-                        item2.SLASTUSER = LoginUser.User.SLOGINNAME;
-                        db.KR_PAGE_CONTENT.Add(item2);
+                        content.PK = newpk;
+                        content.PK_UPPER_ENTITY = upperpk;                        
+                        content.SLASTTIME = date;
+                        content.SINPUTTIME = date;
+                        content.SINPUTUSER = LoginUser.User.SLOGINNAME;
+                        content.SLASTUSER = LoginUser.User.SLOGINNAME;
+                        db.KR_PAGE_CONTENT.Add(content);
                     }
-                    foreach (KR_PAGE_EVENT item3 in page_events)
+                    foreach (KR_PAGE_EVENT pageEvent in page_events)
                     {
-                        Guid eventpk = Guid.NewGuid();
-                        item3.PK = eventpk;
-                        item3.PK_UPPER_ENTITY = upperpk;
-                        item3.PK_PAGE = newpk;
-                        item3.SLASTTIME = date;
-                        item3.SINPUTTIME = date;
-                        item3.SINPUTUSER = LoginUser.User.SLOGINNAME;
-                        item3.SLASTUSER = LoginUser.User.SLOGINNAME;
-                        db.KR_PAGE_EVENT.Add(item3);
+                        pageEvent.PK = Guid.NewGuid();
+                        pageEvent.PK_UPPER_ENTITY = upperpk;
+                        pageEvent.PK_PAGE = newpk;
+                        pageEvent.SLASTTIME = date;
+                        pageEvent.SINPUTTIME = date;
+                        pageEvent.SINPUTUSER = LoginUser.User.SLOGINNAME;
+                        pageEvent.SLASTUSER = LoginUser.User.SLOGINNAME;
+                        db.KR_PAGE_EVENT.Add(pageEvent);
                     }
                 }
             }
