@@ -66,20 +66,20 @@ namespace Ixvino.IMR.Protocol
                     PData p = lstdata.Find(row => row.FullName == stagnames[i]);
                     if (p != null && p.PK != null)
                     {
-                        object obj = ovalues[i];
-                        //设置原始值为obj
-                        p.RawValue = obj;
-                        if (obj != null)
+                        object ovalue = ovalues[i];
+                        //设置原始值为ovalue
+                        p.RawValue = ovalue;
+                        if (ovalue != null)
                         {
-                            string str = obj.ToString();
+                            string svalue = ovalue.ToString();
                             switch (p.Type)
                             {                                
                                 case ValueTypeEnum.BOOL:
                                     {
-                                        if (bool.TryParse(str, out bool b))
+                                        if (bool.TryParse(svalue, out bool bvalue))
                                         {
                                             //先判断是否一样
-                                            bool samevalue = b.Equals(p.Value);
+                                            bool samevalue = bvalue.Equals(p.Value);
 
                                             //samequality 判断质量是否一样 如果上次质量不正确 现在来个正确的也算是不一样的 要推送一次
                                             bool samequality = p.Quality.Equals(ReturnQualityEnum.CORRECT);
@@ -90,7 +90,7 @@ namespace Ixvino.IMR.Protocol
                                             if (!samevalue || !samequality)
                                             {
                                                 //设置value  
-                                                p.Value = b;
+                                                p.Value = bvalue;
                                                 //数据发生了改变 触发ValueChanged事件
                                                 ValueChanged?.Invoke(p);
                                             }                                          
