@@ -166,7 +166,7 @@ namespace Ixvino.IMR.Protocol
         private void RunSerial(Channel channel, CancellationTokenSource canceltoken)
         {
             int lastsec = -1;
-            long ms = 0;
+            long seconds = 0;
 
             while (!canceltoken.IsCancellationRequested)
             {
@@ -176,14 +176,14 @@ namespace Ixvino.IMR.Protocol
                     if (lastsec != sec)
                     {
                         //计时器重置为0（一天)
-                        if (ms > 86400)
-                            ms = 0;
+                        if (seconds > 86400)
+                            seconds = 0;
 
 
                         lastsec = sec;
                         foreach (var kv in dicinterval)
                         {
-                            if (kv.Value == 0 || ms % kv.Value == 0)
+                            if (kv.Value == 0 || seconds % kv.Value == 0)
                             {
                                 PData p = lstdata.Find(row => row.PK == kv.Key);
                                 if (p != null && p.PK != null)
@@ -192,7 +192,7 @@ namespace Ixvino.IMR.Protocol
                             }
                         }
 
-                        ms = ms + 1;    
+                        seconds = seconds + 1;    
                     }
                     Thread.Sleep(500);
                 }
