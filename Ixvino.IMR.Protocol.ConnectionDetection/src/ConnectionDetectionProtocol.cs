@@ -83,7 +83,6 @@ namespace Ixvino.IMR.Protocol
         private void RunDetection(ConnectionDetectionEthernetChannel ethernetchannel, ConncctionDetectionDevice detectionDevice)
         {
             string remoteip = ethernetchannel.SREMOTEIP;
-            var remoteport = ethernetchannel.SREMOTEPORT;
             var ipList = new List<string>();
             if (remoteip.Contains(","))
             {
