@@ -152,7 +152,7 @@ namespace Ixvino.IMR.Protocol
                                 if (!Equals(data.RawValue, pv.Value))
                                 {
                                     ischanged = true;
-                                    data.Value = pv.Value ?? (object)false;
+                                    data.Value = pv.Value ?? false;
                                     data.RawValue = pv.Value;
                                 }
                                 data.Quality = pv.Quality;
