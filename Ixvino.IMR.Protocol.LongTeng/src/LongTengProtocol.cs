@@ -43,8 +43,7 @@ namespace Ixvino.IMR.Protocol
             {
                 if (channel is LongTengSerialChannel)
                 {
-                    var ch = channel as LongTengSerialChannel;
-                    RunSerial(ch, canceltoken);
+                    RunSerial(channel as LongTengSerialChannel, canceltoken);
                 }
                 else
                 {
