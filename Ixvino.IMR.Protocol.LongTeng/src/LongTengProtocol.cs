@@ -62,9 +62,9 @@ namespace Ixvino.IMR.Protocol
             LogHelper.Debug("LongTeng开始初始化串口对象");
             string[] ArrayPortName = SerialPortStream.GetPortNames();
             Console.WriteLine("Computer has " + ArrayPortName.Length + " Serial ports");
-            foreach (string n in ArrayPortName)
+            foreach (string portName in ArrayPortName)
             {
-                Console.WriteLine(n);
+                Console.WriteLine(portName);
             }
 
             SerialPort = new SerialPortStream();
