@@ -69,7 +69,6 @@ namespace Ixvino.IMR.Protocol
             List<UdpClient> udpclients = new List<UdpClient>();
             if (channel is SelfEthernetChannel)//如果当前通道是自定义网口的类型
             {
-                SelfEthernetChannel channel_self = channel as SelfEthernetChannel;
                 foreach (var item in channel.Devices)
                 {
                     if (item is SelfDevice)
