@@ -814,9 +814,9 @@ namespace Ixvino.IMR.Protocol
 
                 if (channel is ModbusEthernetChannel)
                 {
-                    var ethernetchannle = (ModbusEthernetChannel)channel;
+                    var ethernetchannel = (ModbusEthernetChannel)channel;
 
-                    switch (ethernetchannle.TranMode)
+                    switch (ethernetchannel.TranMode)
                     {
                         case TranMode.TCPSERVER:
                         case TranMode.TCP:
@@ -863,9 +863,9 @@ namespace Ixvino.IMR.Protocol
                                     }
                                     if (channel is ModbusEthernetChannel)
                                     {
-                                        var ethernetchannle = (ModbusEthernetChannel)channel;
+                                        var ethernetchannel = (ModbusEthernetChannel)channel;
 
-                                        switch (ethernetchannle.TranMode)
+                                        switch (ethernetchannel.TranMode)
                                         {
                                             case TranMode.TCPSERVER:
                                             case TranMode.TCP:
@@ -915,9 +915,9 @@ namespace Ixvino.IMR.Protocol
                                             }
                                             if (channel is ModbusEthernetChannel)
                                             {
-                                                var ethernetchannle = (ModbusEthernetChannel)channel;
+                                                var ethernetchannel = (ModbusEthernetChannel)channel;
 
-                                                switch (ethernetchannle.TranMode)
+                                                switch (ethernetchannel.TranMode)
                                                 {
                                                     case TranMode.TCPSERVER:
                                                     case TranMode.TCP:
@@ -952,9 +952,9 @@ namespace Ixvino.IMR.Protocol
                                             }
                                             if (channel is ModbusEthernetChannel)
                                             {
-                                                var ethernetchannle = (ModbusEthernetChannel)channel;
+                                                var ethernetchannel = (ModbusEthernetChannel)channel;
 
-                                                switch (ethernetchannle.TranMode)
+                                                switch (ethernetchannel.TranMode)
                                                 {
                                                     case TranMode.TCPSERVER:
                                                     case TranMode.TCP:
@@ -985,9 +985,9 @@ namespace Ixvino.IMR.Protocol
                                             }
                                             if (channel is ModbusEthernetChannel)
                                             {
-                                                var ethernetchannle = (ModbusEthernetChannel)channel;
+                                                var ethernetchannel = (ModbusEthernetChannel)channel;
 
-                                                switch (ethernetchannle.TranMode)
+                                                switch (ethernetchannel.TranMode)
                                                 {
                                                     case TranMode.TCPSERVER:
                                                     case TranMode.TCP:
@@ -1023,9 +1023,9 @@ namespace Ixvino.IMR.Protocol
                                         }
                                         if (channel is ModbusEthernetChannel)
                                         {
-                                            var ethernetchannle = (ModbusEthernetChannel)channel;
+                                            var ethernetchannel = (ModbusEthernetChannel)channel;
 
-                                            switch (ethernetchannle.TranMode)
+                                            switch (ethernetchannel.TranMode)
                                             {
                                                 case TranMode.TCPSERVER:
                                                 case TranMode.TCP:
@@ -1057,9 +1057,9 @@ namespace Ixvino.IMR.Protocol
                                         }
                                         if (channel is ModbusEthernetChannel)
                                         {
-                                            var ethernetchannle = (ModbusEthernetChannel)channel;
+                                            var ethernetchannel = (ModbusEthernetChannel)channel;
 
-                                            switch (ethernetchannle.TranMode)
+                                            switch (ethernetchannel.TranMode)
                                             {
                                                 case TranMode.TCPSERVER:
                                                 case TranMode.TCP:
@@ -1091,9 +1091,9 @@ namespace Ixvino.IMR.Protocol
                                         }
                                         if (channel is ModbusEthernetChannel)
                                         {
-                                            var ethernetchannle = (ModbusEthernetChannel)channel;
+                                            var ethernetchannel = (ModbusEthernetChannel)channel;
 
-                                            switch (ethernetchannle.TranMode)
+                                            switch (ethernetchannel.TranMode)
                                             {
                                                 case TranMode.TCPSERVER:
                                                 case TranMode.TCP:
@@ -1121,9 +1121,9 @@ namespace Ixvino.IMR.Protocol
                                         }
                                         if (channel is ModbusEthernetChannel)
                                         {
-                                            var ethernetchannle = (ModbusEthernetChannel)channel;
+                                            var ethernetchannel = (ModbusEthernetChannel)channel;
 
-                                            switch (ethernetchannle.TranMode)
+                                            switch (ethernetchannel.TranMode)
                                             {
                                                 case TranMode.TCPSERVER:
                                                 case TranMode.TCP:
@@ -1151,9 +1151,9 @@ namespace Ixvino.IMR.Protocol
                                         }
                                         if (channel is ModbusEthernetChannel)
                                         {
-                                            var ethernetchannle = (ModbusEthernetChannel)channel;
+                                            var ethernetchannel = (ModbusEthernetChannel)channel;
 
-                                            switch (ethernetchannle.TranMode)
+                                            switch (ethernetchannel.TranMode)
                                             {
                                                 case TranMode.TCPSERVER:
                                                 case TranMode.TCP:
@@ -1181,9 +1181,9 @@ namespace Ixvino.IMR.Protocol
                                         }
                                         if (channel is ModbusEthernetChannel)
                                         {
-                                            var ethernetchannle = (ModbusEthernetChannel)channel;
+                                            var ethernetchannel = (ModbusEthernetChannel)channel;
 
-                                            switch (ethernetchannle.TranMode)
+                                            switch (ethernetchannel.TranMode)
                                             {
                                                 case TranMode.TCPSERVER:
                                                 case TranMode.TCP:
@@ -1214,9 +1214,9 @@ namespace Ixvino.IMR.Protocol
                                         }
                                         if (channel is ModbusEthernetChannel)
                                         {
-                                            var ethernetchannle = (ModbusEthernetChannel)channel;
+                                            var ethernetchannel = (ModbusEthernetChannel)channel;
 
-                                            switch (ethernetchannle.TranMode)
+                                            switch (ethernetchannel.TranMode)
                                             {
                                                 case TranMode.TCPSERVER:
                                                 case TranMode.TCP:
@@ -1244,9 +1244,9 @@ namespace Ixvino.IMR.Protocol
                                         }
                                         if (channel is ModbusEthernetChannel)
                                         {
-                                            var ethernetchannle = (ModbusEthernetChannel)channel;
+                                            var ethernetchannel = (ModbusEthernetChannel)channel;
 
-                                            switch (ethernetchannle.TranMode)
+                                            switch (ethernetchannel.TranMode)
                                             {
                                                 case TranMode.TCPSERVER:
                                                 case TranMode.TCP:
