@@ -590,10 +590,10 @@ namespace Ixvino.IMR.Protocol
                     modbusTcp = new ModbusTcpNet(channel.SREMOTEIP, channel.SREMOTEPORT);
                     modbusTcp.ConnectTimeOut = channel.RECONNECTIONTIMESLOT;
                     modbusTcp.SetPersistentConnection();
-                    var flag = modbusTcp.ConnectServer();
+                    var connectresult = modbusTcp.ConnectServer();
                     // An unsuccessful result is turned into an exception so that every kind of
                     // failure shares the catch below, which logs, marks devices 通讯异常 and sleeps.
-                    if (!flag.IsSuccess)
+                    if (!connectresult.IsSuccess)
                         throw new Exception();
 
                     channel?.ChangeState(true, ChannelStateCode.正常);
@@ -615,8 +615,8 @@ namespace Ixvino.IMR.Protocol
                     modbusRtuTcp = new ModbusRtuTcp(channel.SREMOTEIP, channel.SREMOTEPORT);
                     modbusRtuTcp.ConnectTimeOut = channel.RECONNECTIONTIMESLOT;
                     modbusRtuTcp.SetPersistentConnection();
-                    var flag = modbusRtuTcp.ConnectServer();
-                    if (!flag.IsSuccess)
+                    var connectresult = modbusRtuTcp.ConnectServer();
+                    if (!connectresult.IsSuccess)
                         throw new Exception();
 
                     channel?.ChangeState(true, ChannelStateCode.正常);
@@ -627,8 +627,8 @@ namespace Ixvino.IMR.Protocol
                     modbusAsciiTcp = new ModbusAsciiTcp(channel.SREMOTEIP, channel.SREMOTEPORT);
                     modbusAsciiTcp.ConnectTimeOut = channel.RECONNECTIONTIMESLOT;
                     modbusAsciiTcp.SetPersistentConnection();
-                    var flag = modbusAsciiTcp.ConnectServer();
-                    if (!flag.IsSuccess)
+                    var connectresult = modbusAsciiTcp.ConnectServer();
+                    if (!connectresult.IsSuccess)
                         throw new Exception();
                     channel?.ChangeState(true, ChannelStateCode.正常);
                 }
