@@ -546,22 +546,22 @@ namespace Ixvino.IMR.Protocol
                     mdevice?.ChangeState(false, DeviceStateCode.通讯异常);
                 }
                 channel?.ChangeState(false, ChannelStateCode.连接失败);
-                long num = 0;
+                long reconnectcount = 0;
                 bool connectionsuccess = false;
 
                 // ReConnection polls the devices itself through RunTcpDevice once it connects and
                 // returns true only after that loop ends, so this loop spins only while connection
                 // attempts fail, each pausing RECONNECTIONTIMESLOT milliseconds, until the channel
-                // is cancelled; num counts those failures for the log.
+                // is cancelled; reconnectcount counts those failures for the log.
                 while (!(connectionsuccess = ReConnection(channel)) && !_cancelToken.IsCancellationRequested)
                 {
-                    num++;
+                    reconnectcount++;
                     foreach (var adevice in channel.Devices)
                     {
                         var modbusdevice = (ModbusDevice)adevice;
                         modbusdevice?.ChangeState(false, DeviceStateCode.通讯异常);
                     }
-                    LogHelper.Error("MODBUS协议==========》网口IP: " + channel.SREMOTEIP + ":" + channel.SREMOTEPORT + " Modbus协议重连次数 =================》" + num);
+                    LogHelper.Error("MODBUS协议==========》网口IP: " + channel.SREMOTEIP + ":" + channel.SREMOTEPORT + " Modbus协议重连次数 =================》" + reconnectcount);
                 }
                 if (!connectionsuccess)
                     throw;
