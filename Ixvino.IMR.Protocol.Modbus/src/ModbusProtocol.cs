@@ -859,7 +859,7 @@ namespace Ixvino.IMR.Protocol
                                     var writedata = Convert.ToBoolean(svarvalue);
                                     if (channel is ModbusSerialChannel)
                                     {
-                                        var writeresult = modbusRtu.WriteCoil(address.ToString(), writedata);
+                                        modbusRtu.WriteCoil(address.ToString(), writedata);
                                     }
                                     if (channel is ModbusEthernetChannel)
                                     {
