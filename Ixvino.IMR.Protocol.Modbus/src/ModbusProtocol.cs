@@ -1031,9 +1031,9 @@ namespace Ixvino.IMR.Protocol
                                                 case TranMode.TCP:
                                                     // Only the TCP mode logs the device's reply for this
                                                     // type.
-                                                    var casr=modbusTcp.WriteOneRegister(address.ToString(), ushortbuffer[0], ushortbuffer[1]);
-                                                    LogHelper.Info("写modbus成功：" + casr.IsSuccess);
-                                                    LogHelper.Info("写modbus回复消息：" + casr.Message);
+                                                    var writeresult=modbusTcp.WriteOneRegister(address.ToString(), ushortbuffer[0], ushortbuffer[1]);
+                                                    LogHelper.Info("写modbus成功：" + writeresult.IsSuccess);
+                                                    LogHelper.Info("写modbus回复消息：" + writeresult.Message);
                                                     break;
 
                                                 case TranMode.RTU_TCP:
