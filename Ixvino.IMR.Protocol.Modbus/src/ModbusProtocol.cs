@@ -1019,7 +1019,7 @@ namespace Ixvino.IMR.Protocol
                                         byte[] ushortbuffer = transform.TransByte(ushort.Parse(svarvalue.ToString()));
                                         if (channel is ModbusSerialChannel)
                                         {
-                                            ((DataService.Serial.SerialDeviceBase<DataService.ReverseWordTransform>)modbusRtu).Write(address.ToString(), ushortbuffer);
+                                            modbusRtu.Write(address.ToString(), ushortbuffer);
                                         }
                                         if (channel is ModbusEthernetChannel)
                                         {
@@ -1053,7 +1053,7 @@ namespace Ixvino.IMR.Protocol
                                         byte[] shortbuffer = transform.TransByte(short.Parse(svarvalue.ToString()));
                                         if (channel is ModbusSerialChannel)
                                         {
-                                            ((DataService.Serial.SerialDeviceBase<DataService.ReverseWordTransform>)modbusRtu).Write(address.ToString(), shortbuffer);
+                                            modbusRtu.Write(address.ToString(), shortbuffer);
                                         }
                                         if (channel is ModbusEthernetChannel)
                                         {
@@ -1087,7 +1087,7 @@ namespace Ixvino.IMR.Protocol
                                         byte[] uintbuffer = transform.TransByte(uint.Parse(svarvalue.ToString()));
                                         if (channel is ModbusSerialChannel)
                                         {
-                                            ((DataService.Serial.SerialDeviceBase<DataService.ReverseWordTransform>)modbusRtu).Write(address.ToString(), uintbuffer);
+                                            modbusRtu.Write(address.ToString(), uintbuffer);
                                         }
                                         if (channel is ModbusEthernetChannel)
                                         {
@@ -1117,7 +1117,7 @@ namespace Ixvino.IMR.Protocol
                                         byte[] intbuffer = transform.TransByte(int.Parse(svarvalue.ToString()));
                                         if (channel is ModbusSerialChannel)
                                         {
-                                            ((DataService.Serial.SerialDeviceBase<DataService.ReverseWordTransform>)modbusRtu).Write(address.ToString(), intbuffer);
+                                            modbusRtu.Write(address.ToString(), intbuffer);
                                         }
                                         if (channel is ModbusEthernetChannel)
                                         {
@@ -1147,7 +1147,7 @@ namespace Ixvino.IMR.Protocol
                                         byte[] ulongbuffer = transform.TransByte(ulong.Parse(svarvalue.ToString()));
                                         if (channel is ModbusSerialChannel)
                                         {
-                                            ((DataService.Serial.SerialDeviceBase<DataService.ReverseWordTransform>)modbusRtu).Write(address.ToString(), ulongbuffer);
+                                            modbusRtu.Write(address.ToString(), ulongbuffer);
                                         }
                                         if (channel is ModbusEthernetChannel)
                                         {
@@ -1177,7 +1177,7 @@ namespace Ixvino.IMR.Protocol
                                         byte[] longbuffer = transform.TransByte(long.Parse(svarvalue.ToString()));
                                         if (channel is ModbusSerialChannel)
                                         {
-                                            ((DataService.Serial.SerialDeviceBase<DataService.ReverseWordTransform>)modbusRtu).Write(address.ToString(), longbuffer);
+                                            modbusRtu.Write(address.ToString(), longbuffer);
                                         }
                                         if (channel is ModbusEthernetChannel)
                                         {
@@ -1210,7 +1210,7 @@ namespace Ixvino.IMR.Protocol
                                         byte[] singlebuffer = transform.TransByte(float.Parse(svarvalue.ToString()));
                                         if (channel is ModbusSerialChannel)
                                         {
-                                            ((DataService.Serial.SerialDeviceBase<DataService.ReverseWordTransform>)modbusRtu).Write(address.ToString(), singlebuffer);
+                                            modbusRtu.Write(address.ToString(), singlebuffer);
                                         }
                                         if (channel is ModbusEthernetChannel)
                                         {
@@ -1240,7 +1240,7 @@ namespace Ixvino.IMR.Protocol
                                         byte[] doublebuffer = transform.TransByte(double.Parse(svarvalue.ToString()));
                                         if (channel is ModbusSerialChannel)
                                         {
-                                            ((DataService.Serial.SerialDeviceBase<DataService.ReverseWordTransform>)modbusRtu).Write(address.ToString(), doublebuffer);
+                                            modbusRtu.Write(address.ToString(), doublebuffer);
                                         }
                                         if (channel is ModbusEthernetChannel)
                                         {
