@@ -515,7 +515,7 @@ namespace Ixvino.IMR.Protocol
                     // ConnectionId is what NetworkAlien_OnClientConnected compares with each new
                     // session's DTU.
                     modbusTcp.ConnectionId = channel.DTUID;
-                    networkAlien.ServerStart((int)channel.SREMOTEPORT, channel.SREMOTEIP);
+                    networkAlien.ServerStart(channel.SREMOTEPORT, channel.SREMOTEIP);
                 }
 
                 else if (channel.TranMode == TranMode.RTU_TCP)
@@ -607,7 +607,7 @@ namespace Ixvino.IMR.Protocol
                     modbusTcp = new ModbusTcpNet(channel.SREMOTEIP, channel.SREMOTEPORT);
                     modbusTcp.ConnectServer(null);
                     modbusTcp.ConnectionId = channel.DTUID;
-                    networkAlien.ServerStart((int)channel.SREMOTEPORT, channel.SREMOTEIP);
+                    networkAlien.ServerStart(channel.SREMOTEPORT, channel.SREMOTEIP);
                 }
 
                 else if (channel.TranMode == TranMode.RTU_TCP)
@@ -809,7 +809,7 @@ namespace Ixvino.IMR.Protocol
 
                 if (channel is ModbusSerialChannel)
                 {
-                    modbusRtu.Station = Convert.ToByte(slaveaddress);
+                    modbusRtu.Station = slaveaddress;
                 }
 
                 if (channel is ModbusEthernetChannel)
@@ -820,15 +820,15 @@ namespace Ixvino.IMR.Protocol
                     {
                         case TranMode.TCPSERVER:
                         case TranMode.TCP:
-                            modbusTcp.Station = Convert.ToByte(slaveaddress);
+                            modbusTcp.Station = slaveaddress;
                             break;
 
                         case TranMode.RTU_TCP:
-                            modbusRtuTcp.Station = Convert.ToByte(slaveaddress);
+                            modbusRtuTcp.Station = slaveaddress;
                             break;
 
                         case TranMode.ASCII:
-                            modbusAsciiTcp.Station = Convert.ToByte(slaveaddress);
+                            modbusAsciiTcp.Station = slaveaddress;
                             break;
                     }
                 }
