@@ -804,7 +804,6 @@ namespace Ixvino.IMR.Protocol
             foreach (var device in channel.Devices.Where(row => row.Datas.Any(data => data.FullName == svarcode)))
             {
                 var mdevice = (ModbusDevice)device;
-                var highLow = mdevice;
                 var slaveaddress = GetSlaveAddress(mdevice);
 
                 if (channel is ModbusSerialChannel)
@@ -1011,7 +1010,7 @@ namespace Ixvino.IMR.Protocol
                                         // out as one register: serial sends the whole buffer
                                         // through the SerialDeviceBase Write, and Ethernet sends
                                         // its two bytes through WriteOneRegister.
-                                        transform.DataFormat = highLow.Integer16HL;
+                                        transform.DataFormat = mdevice.Integer16HL;
                                         // The value is parsed from its string form, so any object
                                         // whose ToString is a valid number works, such as the
                                         // string 65535 or a boxed int 300; text such as abc, or
@@ -1049,7 +1048,7 @@ namespace Ixvino.IMR.Protocol
                                         break;
 
                                     case ValueTypeEnum.Short:
-                                        transform.DataFormat = highLow.Integer16HL;
+                                        transform.DataFormat = mdevice.Integer16HL;
                                         byte[] shortbuffer = transform.TransByte(short.Parse(svarvalue.ToString()));
                                         if (channel is ModbusSerialChannel)
                                         {
@@ -1083,7 +1082,7 @@ namespace Ixvino.IMR.Protocol
                                         // Integer64HL, Floating32HL or Floating64HL order, and the
                                         // whole converted buffer, 4 bytes for uint or 8 for
                                         // double, is passed to Write on every client.
-                                        transform.DataFormat = highLow.Integer32HL;
+                                        transform.DataFormat = mdevice.Integer32HL;
                                         byte[] uintbuffer = transform.TransByte(uint.Parse(svarvalue.ToString()));
                                         if (channel is ModbusSerialChannel)
                                         {
@@ -1113,7 +1112,7 @@ namespace Ixvino.IMR.Protocol
                                         break;
 
                                     case ValueTypeEnum.Int:
-                                        transform.DataFormat = highLow.Integer32HL;
+                                        transform.DataFormat = mdevice.Integer32HL;
                                         byte[] intbuffer = transform.TransByte(int.Parse(svarvalue.ToString()));
                                         if (channel is ModbusSerialChannel)
                                         {
@@ -1143,7 +1142,7 @@ namespace Ixvino.IMR.Protocol
                                         break;
 
                                     case ValueTypeEnum.Ulong:
-                                        transform.DataFormat = highLow.Integer64HL;
+                                        transform.DataFormat = mdevice.Integer64HL;
                                         byte[] ulongbuffer = transform.TransByte(ulong.Parse(svarvalue.ToString()));
                                         if (channel is ModbusSerialChannel)
                                         {
@@ -1173,7 +1172,7 @@ namespace Ixvino.IMR.Protocol
                                         break;
 
                                     case ValueTypeEnum.Long:
-                                        transform.DataFormat = highLow.Integer64HL;
+                                        transform.DataFormat = mdevice.Integer64HL;
                                         byte[] longbuffer = transform.TransByte(long.Parse(svarvalue.ToString()));
                                         if (channel is ModbusSerialChannel)
                                         {
@@ -1203,7 +1202,7 @@ namespace Ixvino.IMR.Protocol
                                         break;
 
                                     case ValueTypeEnum.Float:
-                                        transform.DataFormat = highLow.Floating32HL;
+                                        transform.DataFormat = mdevice.Floating32HL;
                                         // float.Parse and double.Parse follow the current culture,
                                         // so a value whose text is 12.5 is read with that
                                         // culture's decimal separator.
@@ -1236,7 +1235,7 @@ namespace Ixvino.IMR.Protocol
                                         break;
 
                                     case ValueTypeEnum.Double:
-                                        transform.DataFormat = highLow.Floating64HL;
+                                        transform.DataFormat = mdevice.Floating64HL;
                                         byte[] doublebuffer = transform.TransByte(double.Parse(svarvalue.ToString()));
                                         if (channel is ModbusSerialChannel)
                                         {
