@@ -1518,12 +1518,8 @@ namespace Ixvino.IMR.Protocol
                                     }
                                     break;
                                 case ValueTypeEnum.Sbyte:
-                                    byte[] sbytebuffer = new byte[2];
-
                                     break;
                                 case ValueTypeEnum.Byte:
-                                    byte[] bytebuffer = new byte[2];
-
                                     break;
                                 case ValueTypeEnum.Ushort:
                                     // Ushort and Short copy two bytes and decode them with the
