@@ -1302,20 +1302,20 @@ namespace Ixvino.IMR.Protocol
             ushort beforelength = 0;
             // GetValueOrDefault returns null when the device has no group for this code; both
             // callers pass only codes taken from GroupMap.Keys.
-            var beginaddresstodlist = mdevice.GroupMap.GetValueOrDefault(readFunctionCode);
-            foreach (var itembegginaddresskey in beginaddresstodlist.Keys)
+            var groups = mdevice.GroupMap.GetValueOrDefault(readFunctionCode);
+            foreach (var groupkey in groups.Keys)
             {
                 // These conversions run before the try, so a start above 32767, or count fields
                 // that do not fit a ushort, throw out of SetTypedValue to the polling loop instead
                 // of being treated as a read error.
-                beginaddress = itembegginaddresskey.Split(",")[0];
+                beginaddress = groupkey.Split(",")[0];
                 int decimalbeginaddress = Convert.ToInt16(beginaddress);
                 // decimalbeginaddress keeps the 1-based start for measuring each point's offset
                 // later, while beginaddress becomes the zero-based text sent on the wire; a key
                 // starting at 1 is requested from 0.
                 beginaddress = (Convert.ToUInt16(beginaddress) - 1).ToString();
-                beforelength = Convert.ToUInt16((Convert.ToUInt16(itembegginaddresskey.Split(",")[2]) + 1) / 2);
-                length = Convert.ToUInt16(itembegginaddresskey.Split(",")[1]);
+                beforelength = Convert.ToUInt16((Convert.ToUInt16(groupkey.Split(",")[2]) + 1) / 2);
+                length = Convert.ToUInt16(groupkey.Split(",")[1]);
                 length = Convert.ToUInt16(length + beforelength);
                 // Coil and discrete reads fill Content1 with one bool per address, register reads
                 // fill Content2 with two bytes per register, and the matching list below is built
@@ -1470,7 +1470,7 @@ namespace Ixvino.IMR.Protocol
                     // Points are decoded in the order the group lists them, and each one's state
                     // is looked up in datas by Address, so a point missing from datas throws and
                     // stops the rest of the group.
-                    foreach (var pdata in beginaddresstodlist.GetValueOrDefault(itembegginaddresskey))
+                    foreach (var pdata in groups.GetValueOrDefault(groupkey))
                     {
                         // positionaddress drops the leading table digit and any bit suffix:
                         // 40007.3 gives 0007, which is parsed as 7.
