@@ -1299,7 +1299,7 @@ namespace Ixvino.IMR.Protocol
             // and asks for 12 units.
             string beginaddress = "";
             ushort length = 0;
-            ushort beforelength = 0;
+            ushort lastpointlength = 0;
             // GetValueOrDefault returns null when the device has no group for this code; both
             // callers pass only codes taken from GroupMap.Keys.
             var groups = mdevice.GroupMap.GetValueOrDefault(readFunctionCode);
@@ -1314,9 +1314,9 @@ namespace Ixvino.IMR.Protocol
                 // later, while beginaddress becomes the zero-based text sent on the wire; a key
                 // starting at 1 is requested from 0.
                 beginaddress = (Convert.ToUInt16(beginaddress) - 1).ToString();
-                beforelength = Convert.ToUInt16((Convert.ToUInt16(groupkey.Split(",")[2]) + 1) / 2);
+                lastpointlength = Convert.ToUInt16((Convert.ToUInt16(groupkey.Split(",")[2]) + 1) / 2);
                 length = Convert.ToUInt16(groupkey.Split(",")[1]);
-                length = Convert.ToUInt16(length + beforelength);
+                length = Convert.ToUInt16(length + lastpointlength);
                 // Coil and discrete reads fill Content1 with one bool per address, register reads
                 // fill Content2 with two bytes per register, and the matching list below is built
                 // from whichever was filled.
