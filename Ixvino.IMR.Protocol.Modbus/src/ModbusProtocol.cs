@@ -1763,8 +1763,8 @@ namespace Ixvino.IMR.Protocol
                                 throw new ModbusProtocolConvertException("变量 {0} 的地址错误，由于设备 {1} 设置的地址类型为“寄存器PLC地址”，其变量地址应为5位数字，且第一位应与功能码对应，例如40001，实际变量配置的地址为：{2}", data.Name, mdevice.AddressType, data.Address);
 
                             }
-                            var fucode = addressstr.Substring(0, 1);
-                            switch (fucode)
+                            var funccode = addressstr.Substring(0, 1);
+                            switch (funccode)
                             {
                                 case "0":
                                     mdevice.ReadFunctionCode = ReadFunctionCodeEnum.读线圈状态01;
@@ -1787,12 +1787,12 @@ namespace Ixvino.IMR.Protocol
                             }
 
                             var offaddress = addressstr.Substring(1, addressstr.Length - 1);
-                            if (!int.TryParse(offaddress, out int oa))
+                            if (!int.TryParse(offaddress, out int offset))
                             {
                                 throw new ModbusProtocolConvertException("变量 {0} 的地址错误，由于设备 {1} 设置的地址类型为“寄存器PLC地址”，变量地址后四位转换为ushort时出错，实际变量配置的地址为：{2}", data.Name, mdevice.AddressType, data.Address);
                             }
-                            oa -= 1;
-                            address = Convert.ToUInt16(oa);
+                            offset -= 1;
+                            address = Convert.ToUInt16(offset);
                         }
                         break;
 
