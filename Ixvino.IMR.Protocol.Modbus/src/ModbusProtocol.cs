@@ -1818,11 +1818,11 @@ namespace Ixvino.IMR.Protocol
         /// byte order; on a little-endian machine 01 02 becomes 0x0201. An odd trailing byte is
         /// dropped and a null buffer throws.
         /// </summary>
-        public static ushort[] ToUshotArr(byte[] buffer)
+        public static ushort[] ToUshortArr(byte[] buffer)
         {
-            var ushotarr = new ushort[buffer.Length / 2];
-            Buffer.BlockCopy(buffer, 0, ushotarr, 0, ushotarr.Length * 2);
-            return ushotarr;
+            var ushortarr = new ushort[buffer.Length / 2];
+            Buffer.BlockCopy(buffer, 0, ushortarr, 0, ushortarr.Length * 2);
+            return ushortarr;
         }
         /// <summary>
         /// Renders bytes as uppercase two-digit hex with no separators, so 0A FF gives 0AFF, and a
