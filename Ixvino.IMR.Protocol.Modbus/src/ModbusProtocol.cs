@@ -54,7 +54,7 @@ namespace Ixvino.IMR.Protocol
 
         /// <summary>
         /// Only one of these four clients is created for a channel, chosen by its TranMode:
-        /// modbusTcp serves TCP and TCP_ALIEN, modbusRtuTcp serves RTU_TCP, modbusAsciiTcp serves
+        /// modbusTcp serves TCP and TCPSERVER, modbusRtuTcp serves RTU_TCP, modbusAsciiTcp serves
         /// Ethernet Ascii and modbusRtu serves serial ports. The other three stay null for the life
         /// of the instance.
         /// </summary>
@@ -688,7 +688,7 @@ namespace Ixvino.IMR.Protocol
                         var slaveaddress = GetSlaveAddress(mdevice);
 
                         // The station is set on whichever client serves the TranMode; TCP and
-                        // TCP_ALIEN share modbusTcp.
+                        // TCPSERVER share modbusTcp.
                         switch (channel.TranMode)
                         {
                             case TranMode.TCPSERVER:
@@ -1387,7 +1387,7 @@ namespace Ixvino.IMR.Protocol
                                 switch (channel.TranMode)
                                 {
                                     case TranMode.TCP:
-                                        // Input registers on TCP and TCP_ALIEN go through
+                                        // Input registers on TCP and TCPSERVER go through
                                         // ReadReadInputRegister; RTU_TCP, Ascii and serial read them
                                         // with Read and the x=4; prefix, which selects FC04.
                                         results.Content2 = modbusTcp.ReadReadInputRegister("x=4;" + beginaddress, length).Content;
@@ -1724,7 +1724,7 @@ namespace Ixvino.IMR.Protocol
         }
 
         /// <summary>
-        /// The client that serves the Ethernet channel's TranMode; TCP and TCP_ALIEN share modbusTcp.
+        /// The client that serves the Ethernet channel's TranMode; TCP and TCPSERVER share modbusTcp.
         /// </summary>
         private ModbusNetBase NetClient(ModbusEthernetChannel channel)
         {
