@@ -66,20 +66,20 @@ namespace Ixvino.IMR.Protocol
                     PData p = lstdata.Find(row => row.FullName == stagnames[i]);
                     if (p != null && p.PK != null)
                     {
-                        object obj = ovalues[i];
-                        //设置原始值为obj
-                        p.RawValue = obj;
-                        if (obj != null)
+                        object ovalue = ovalues[i];
+                        //设置原始值为ovalue
+                        p.RawValue = ovalue;
+                        if (ovalue != null)
                         {
-                            string str = obj.ToString();
+                            string svalue = ovalue.ToString();
                             switch (p.Type)
                             {                                
                                 case ValueTypeEnum.BOOL:
                                     {
-                                        if (bool.TryParse(str, out bool b))
+                                        if (bool.TryParse(svalue, out bool bvalue))
                                         {
                                             //先判断是否一样
-                                            bool samevalue = b.Equals(p.Value);
+                                            bool samevalue = bvalue.Equals(p.Value);
 
                                             //samequality 判断质量是否一样 如果上次质量不正确 现在来个正确的也算是不一样的 要推送一次
                                             bool samequality = p.Quality.Equals(ReturnQualityEnum.CORRECT);
@@ -90,7 +90,7 @@ namespace Ixvino.IMR.Protocol
                                             if (!samevalue || !samequality)
                                             {
                                                 //设置value  
-                                                p.Value = b;
+                                                p.Value = bvalue;
                                                 //数据发生了改变 触发ValueChanged事件
                                                 ValueChanged?.Invoke(p);
                                             }                                          
@@ -166,7 +166,7 @@ namespace Ixvino.IMR.Protocol
         private void RunSerial(Channel channel, CancellationTokenSource canceltoken)
         {
             int lastsec = -1;
-            long ms = 0;
+            long seconds = 0;
 
             while (!canceltoken.IsCancellationRequested)
             {
@@ -176,14 +176,14 @@ namespace Ixvino.IMR.Protocol
                     if (lastsec != sec)
                     {
                         //计时器重置为0（一天)
-                        if (ms > 86400)
-                            ms = 0;
+                        if (seconds > 86400)
+                            seconds = 0;
 
 
                         lastsec = sec;
                         foreach (var kv in dicinterval)
                         {
-                            if (kv.Value == 0 || ms % kv.Value == 0)
+                            if (kv.Value == 0 || seconds % kv.Value == 0)
                             {
                                 PData p = lstdata.Find(row => row.PK == kv.Key);
                                 if (p != null && p.PK != null)
@@ -192,7 +192,7 @@ namespace Ixvino.IMR.Protocol
                             }
                         }
 
-                        ms = ms + 1;    
+                        seconds = seconds + 1;    
                     }
                     Thread.Sleep(500);
                 }

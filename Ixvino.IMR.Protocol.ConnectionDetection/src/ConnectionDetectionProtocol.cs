@@ -83,7 +83,6 @@ namespace Ixvino.IMR.Protocol
         private void RunDetection(ConnectionDetectionEthernetChannel ethernetchannel, ConncctionDetectionDevice detectionDevice)
         {
             string remoteip = ethernetchannel.SREMOTEIP;
-            var remoteport = ethernetchannel.SREMOTEPORT;
             var ipList = new List<string>();
             if (remoteip.Contains(","))
             {
@@ -153,7 +152,7 @@ namespace Ixvino.IMR.Protocol
                                 if (!Equals(data.RawValue, pv.Value))
                                 {
                                     ischanged = true;
-                                    data.Value = pv.Value ?? (object)false;
+                                    data.Value = pv.Value ?? false;
                                     data.RawValue = pv.Value;
                                 }
                                 data.Quality = pv.Quality;

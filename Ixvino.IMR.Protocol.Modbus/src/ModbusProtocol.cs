@@ -54,7 +54,7 @@ namespace Ixvino.IMR.Protocol
 
         /// <summary>
         /// Only one of these four clients is created for a channel, chosen by its TranMode:
-        /// modbusTcp serves TCP and TCP_ALIEN, modbusRtuTcp serves RTU_TCP, modbusAsciiTcp serves
+        /// modbusTcp serves TCP and TCPSERVER, modbusRtuTcp serves RTU_TCP, modbusAsciiTcp serves
         /// Ethernet Ascii and modbusRtu serves serial ports. The other three stay null for the life
         /// of the instance.
         /// </summary>
@@ -515,7 +515,7 @@ namespace Ixvino.IMR.Protocol
                     // ConnectionId is what NetworkAlien_OnClientConnected compares with each new
                     // session's DTU.
                     modbusTcp.ConnectionId = channel.DTUID;
-                    networkAlien.ServerStart((int)channel.SREMOTEPORT, channel.SREMOTEIP);
+                    networkAlien.ServerStart(channel.SREMOTEPORT, channel.SREMOTEIP);
                 }
 
                 else if (channel.TranMode == TranMode.RTU_TCP)
@@ -546,22 +546,22 @@ namespace Ixvino.IMR.Protocol
                     mdevice?.ChangeState(false, DeviceStateCode.通讯异常);
                 }
                 channel?.ChangeState(false, ChannelStateCode.连接失败);
-                long num = 0;
+                long reconnectcount = 0;
                 bool connectionsuccess = false;
 
                 // ReConnection polls the devices itself through RunTcpDevice once it connects and
                 // returns true only after that loop ends, so this loop spins only while connection
                 // attempts fail, each pausing RECONNECTIONTIMESLOT milliseconds, until the channel
-                // is cancelled; num counts those failures for the log.
+                // is cancelled; reconnectcount counts those failures for the log.
                 while (!(connectionsuccess = ReConnection(channel)) && !_cancelToken.IsCancellationRequested)
                 {
-                    num++;
+                    reconnectcount++;
                     foreach (var adevice in channel.Devices)
                     {
                         var modbusdevice = (ModbusDevice)adevice;
                         modbusdevice?.ChangeState(false, DeviceStateCode.通讯异常);
                     }
-                    LogHelper.Error("MODBUS协议==========》网口IP: " + channel.SREMOTEIP + ":" + channel.SREMOTEPORT + " Modbus协议重连次数 =================》" + num);
+                    LogHelper.Error("MODBUS协议==========》网口IP: " + channel.SREMOTEIP + ":" + channel.SREMOTEPORT + " Modbus协议重连次数 =================》" + reconnectcount);
                 }
                 if (!connectionsuccess)
                     throw;
@@ -590,10 +590,10 @@ namespace Ixvino.IMR.Protocol
                     modbusTcp = new ModbusTcpNet(channel.SREMOTEIP, channel.SREMOTEPORT);
                     modbusTcp.ConnectTimeOut = channel.RECONNECTIONTIMESLOT;
                     modbusTcp.SetPersistentConnection();
-                    var flag = modbusTcp.ConnectServer();
+                    var connectresult = modbusTcp.ConnectServer();
                     // An unsuccessful result is turned into an exception so that every kind of
                     // failure shares the catch below, which logs, marks devices 通讯异常 and sleeps.
-                    if (!flag.IsSuccess)
+                    if (!connectresult.IsSuccess)
                         throw new Exception();
 
                     channel?.ChangeState(true, ChannelStateCode.正常);
@@ -607,7 +607,7 @@ namespace Ixvino.IMR.Protocol
                     modbusTcp = new ModbusTcpNet(channel.SREMOTEIP, channel.SREMOTEPORT);
                     modbusTcp.ConnectServer(null);
                     modbusTcp.ConnectionId = channel.DTUID;
-                    networkAlien.ServerStart((int)channel.SREMOTEPORT, channel.SREMOTEIP);
+                    networkAlien.ServerStart(channel.SREMOTEPORT, channel.SREMOTEIP);
                 }
 
                 else if (channel.TranMode == TranMode.RTU_TCP)
@@ -615,8 +615,8 @@ namespace Ixvino.IMR.Protocol
                     modbusRtuTcp = new ModbusRtuTcp(channel.SREMOTEIP, channel.SREMOTEPORT);
                     modbusRtuTcp.ConnectTimeOut = channel.RECONNECTIONTIMESLOT;
                     modbusRtuTcp.SetPersistentConnection();
-                    var flag = modbusRtuTcp.ConnectServer();
-                    if (!flag.IsSuccess)
+                    var connectresult = modbusRtuTcp.ConnectServer();
+                    if (!connectresult.IsSuccess)
                         throw new Exception();
 
                     channel?.ChangeState(true, ChannelStateCode.正常);
@@ -627,8 +627,8 @@ namespace Ixvino.IMR.Protocol
                     modbusAsciiTcp = new ModbusAsciiTcp(channel.SREMOTEIP, channel.SREMOTEPORT);
                     modbusAsciiTcp.ConnectTimeOut = channel.RECONNECTIONTIMESLOT;
                     modbusAsciiTcp.SetPersistentConnection();
-                    var flag = modbusAsciiTcp.ConnectServer();
-                    if (!flag.IsSuccess)
+                    var connectresult = modbusAsciiTcp.ConnectServer();
+                    if (!connectresult.IsSuccess)
                         throw new Exception();
                     channel?.ChangeState(true, ChannelStateCode.正常);
                 }
@@ -688,7 +688,7 @@ namespace Ixvino.IMR.Protocol
                         var slaveaddress = GetSlaveAddress(mdevice);
 
                         // The station is set on whichever client serves the TranMode; TCP and
-                        // TCP_ALIEN share modbusTcp.
+                        // TCPSERVER share modbusTcp.
                         switch (channel.TranMode)
                         {
                             case TranMode.TCPSERVER:
@@ -804,31 +804,30 @@ namespace Ixvino.IMR.Protocol
             foreach (var device in channel.Devices.Where(row => row.Datas.Any(data => data.FullName == svarcode)))
             {
                 var mdevice = (ModbusDevice)device;
-                var highLow = mdevice;
                 var slaveaddress = GetSlaveAddress(mdevice);
 
                 if (channel is ModbusSerialChannel)
                 {
-                    modbusRtu.Station = Convert.ToByte(slaveaddress);
+                    modbusRtu.Station = slaveaddress;
                 }
 
                 if (channel is ModbusEthernetChannel)
                 {
-                    var ethernetchannle = (ModbusEthernetChannel)channel;
+                    var ethernetchannel = (ModbusEthernetChannel)channel;
 
-                    switch (ethernetchannle.TranMode)
+                    switch (ethernetchannel.TranMode)
                     {
                         case TranMode.TCPSERVER:
                         case TranMode.TCP:
-                            modbusTcp.Station = Convert.ToByte(slaveaddress);
+                            modbusTcp.Station = slaveaddress;
                             break;
 
                         case TranMode.RTU_TCP:
-                            modbusRtuTcp.Station = Convert.ToByte(slaveaddress);
+                            modbusRtuTcp.Station = slaveaddress;
                             break;
 
                         case TranMode.ASCII:
-                            modbusAsciiTcp.Station = Convert.ToByte(slaveaddress);
+                            modbusAsciiTcp.Station = slaveaddress;
                             break;
                     }
                 }
@@ -859,13 +858,13 @@ namespace Ixvino.IMR.Protocol
                                     var writedata = Convert.ToBoolean(svarvalue);
                                     if (channel is ModbusSerialChannel)
                                     {
-                                        var writeresult = modbusRtu.WriteCoil(address.ToString(), writedata);
+                                        modbusRtu.WriteCoil(address.ToString(), writedata);
                                     }
                                     if (channel is ModbusEthernetChannel)
                                     {
-                                        var ethernetchannle = (ModbusEthernetChannel)channel;
+                                        var ethernetchannel = (ModbusEthernetChannel)channel;
 
-                                        switch (ethernetchannle.TranMode)
+                                        switch (ethernetchannel.TranMode)
                                         {
                                             case TranMode.TCPSERVER:
                                             case TranMode.TCP:
@@ -915,9 +914,9 @@ namespace Ixvino.IMR.Protocol
                                             }
                                             if (channel is ModbusEthernetChannel)
                                             {
-                                                var ethernetchannle = (ModbusEthernetChannel)channel;
+                                                var ethernetchannel = (ModbusEthernetChannel)channel;
 
-                                                switch (ethernetchannle.TranMode)
+                                                switch (ethernetchannel.TranMode)
                                                 {
                                                     case TranMode.TCPSERVER:
                                                     case TranMode.TCP:
@@ -952,9 +951,9 @@ namespace Ixvino.IMR.Protocol
                                             }
                                             if (channel is ModbusEthernetChannel)
                                             {
-                                                var ethernetchannle = (ModbusEthernetChannel)channel;
+                                                var ethernetchannel = (ModbusEthernetChannel)channel;
 
-                                                switch (ethernetchannle.TranMode)
+                                                switch (ethernetchannel.TranMode)
                                                 {
                                                     case TranMode.TCPSERVER:
                                                     case TranMode.TCP:
@@ -985,9 +984,9 @@ namespace Ixvino.IMR.Protocol
                                             }
                                             if (channel is ModbusEthernetChannel)
                                             {
-                                                var ethernetchannle = (ModbusEthernetChannel)channel;
+                                                var ethernetchannel = (ModbusEthernetChannel)channel;
 
-                                                switch (ethernetchannle.TranMode)
+                                                switch (ethernetchannel.TranMode)
                                                 {
                                                     case TranMode.TCPSERVER:
                                                     case TranMode.TCP:
@@ -1011,7 +1010,7 @@ namespace Ixvino.IMR.Protocol
                                         // out as one register: serial sends the whole buffer
                                         // through the SerialDeviceBase Write, and Ethernet sends
                                         // its two bytes through WriteOneRegister.
-                                        transform.DataFormat = highLow.Integer16HL;
+                                        transform.DataFormat = mdevice.Integer16HL;
                                         // The value is parsed from its string form, so any object
                                         // whose ToString is a valid number works, such as the
                                         // string 65535 or a boxed int 300; text such as abc, or
@@ -1019,21 +1018,21 @@ namespace Ixvino.IMR.Protocol
                                         byte[] ushortbuffer = transform.TransByte(ushort.Parse(svarvalue.ToString()));
                                         if (channel is ModbusSerialChannel)
                                         {
-                                            ((DataService.Serial.SerialDeviceBase<DataService.ReverseWordTransform>)modbusRtu).Write(address.ToString(), ushortbuffer);
+                                            modbusRtu.Write(address.ToString(), ushortbuffer);
                                         }
                                         if (channel is ModbusEthernetChannel)
                                         {
-                                            var ethernetchannle = (ModbusEthernetChannel)channel;
+                                            var ethernetchannel = (ModbusEthernetChannel)channel;
 
-                                            switch (ethernetchannle.TranMode)
+                                            switch (ethernetchannel.TranMode)
                                             {
                                                 case TranMode.TCPSERVER:
                                                 case TranMode.TCP:
                                                     // Only the TCP mode logs the device's reply for this
                                                     // type.
-                                                    var casr=modbusTcp.WriteOneRegister(address.ToString(), ushortbuffer[0], ushortbuffer[1]);
-                                                    LogHelper.Info("写modbus成功：" + casr.IsSuccess);
-                                                    LogHelper.Info("写modbus回复消息：" + casr.Message);
+                                                    var writeresult=modbusTcp.WriteOneRegister(address.ToString(), ushortbuffer[0], ushortbuffer[1]);
+                                                    LogHelper.Info("写modbus成功：" + writeresult.IsSuccess);
+                                                    LogHelper.Info("写modbus回复消息：" + writeresult.Message);
                                                     break;
 
                                                 case TranMode.RTU_TCP:
@@ -1049,17 +1048,17 @@ namespace Ixvino.IMR.Protocol
                                         break;
 
                                     case ValueTypeEnum.Short:
-                                        transform.DataFormat = highLow.Integer16HL;
+                                        transform.DataFormat = mdevice.Integer16HL;
                                         byte[] shortbuffer = transform.TransByte(short.Parse(svarvalue.ToString()));
                                         if (channel is ModbusSerialChannel)
                                         {
-                                            ((DataService.Serial.SerialDeviceBase<DataService.ReverseWordTransform>)modbusRtu).Write(address.ToString(), shortbuffer);
+                                            modbusRtu.Write(address.ToString(), shortbuffer);
                                         }
                                         if (channel is ModbusEthernetChannel)
                                         {
-                                            var ethernetchannle = (ModbusEthernetChannel)channel;
+                                            var ethernetchannel = (ModbusEthernetChannel)channel;
 
-                                            switch (ethernetchannle.TranMode)
+                                            switch (ethernetchannel.TranMode)
                                             {
                                                 case TranMode.TCPSERVER:
                                                 case TranMode.TCP:
@@ -1083,17 +1082,17 @@ namespace Ixvino.IMR.Protocol
                                         // Integer64HL, Floating32HL or Floating64HL order, and the
                                         // whole converted buffer, 4 bytes for uint or 8 for
                                         // double, is passed to Write on every client.
-                                        transform.DataFormat = highLow.Integer32HL;
+                                        transform.DataFormat = mdevice.Integer32HL;
                                         byte[] uintbuffer = transform.TransByte(uint.Parse(svarvalue.ToString()));
                                         if (channel is ModbusSerialChannel)
                                         {
-                                            ((DataService.Serial.SerialDeviceBase<DataService.ReverseWordTransform>)modbusRtu).Write(address.ToString(), uintbuffer);
+                                            modbusRtu.Write(address.ToString(), uintbuffer);
                                         }
                                         if (channel is ModbusEthernetChannel)
                                         {
-                                            var ethernetchannle = (ModbusEthernetChannel)channel;
+                                            var ethernetchannel = (ModbusEthernetChannel)channel;
 
-                                            switch (ethernetchannle.TranMode)
+                                            switch (ethernetchannel.TranMode)
                                             {
                                                 case TranMode.TCPSERVER:
                                                 case TranMode.TCP:
@@ -1113,17 +1112,17 @@ namespace Ixvino.IMR.Protocol
                                         break;
 
                                     case ValueTypeEnum.Int:
-                                        transform.DataFormat = highLow.Integer32HL;
+                                        transform.DataFormat = mdevice.Integer32HL;
                                         byte[] intbuffer = transform.TransByte(int.Parse(svarvalue.ToString()));
                                         if (channel is ModbusSerialChannel)
                                         {
-                                            ((DataService.Serial.SerialDeviceBase<DataService.ReverseWordTransform>)modbusRtu).Write(address.ToString(), intbuffer);
+                                            modbusRtu.Write(address.ToString(), intbuffer);
                                         }
                                         if (channel is ModbusEthernetChannel)
                                         {
-                                            var ethernetchannle = (ModbusEthernetChannel)channel;
+                                            var ethernetchannel = (ModbusEthernetChannel)channel;
 
-                                            switch (ethernetchannle.TranMode)
+                                            switch (ethernetchannel.TranMode)
                                             {
                                                 case TranMode.TCPSERVER:
                                                 case TranMode.TCP:
@@ -1143,17 +1142,17 @@ namespace Ixvino.IMR.Protocol
                                         break;
 
                                     case ValueTypeEnum.Ulong:
-                                        transform.DataFormat = highLow.Integer64HL;
+                                        transform.DataFormat = mdevice.Integer64HL;
                                         byte[] ulongbuffer = transform.TransByte(ulong.Parse(svarvalue.ToString()));
                                         if (channel is ModbusSerialChannel)
                                         {
-                                            ((DataService.Serial.SerialDeviceBase<DataService.ReverseWordTransform>)modbusRtu).Write(address.ToString(), ulongbuffer);
+                                            modbusRtu.Write(address.ToString(), ulongbuffer);
                                         }
                                         if (channel is ModbusEthernetChannel)
                                         {
-                                            var ethernetchannle = (ModbusEthernetChannel)channel;
+                                            var ethernetchannel = (ModbusEthernetChannel)channel;
 
-                                            switch (ethernetchannle.TranMode)
+                                            switch (ethernetchannel.TranMode)
                                             {
                                                 case TranMode.TCPSERVER:
                                                 case TranMode.TCP:
@@ -1173,17 +1172,17 @@ namespace Ixvino.IMR.Protocol
                                         break;
 
                                     case ValueTypeEnum.Long:
-                                        transform.DataFormat = highLow.Integer64HL;
+                                        transform.DataFormat = mdevice.Integer64HL;
                                         byte[] longbuffer = transform.TransByte(long.Parse(svarvalue.ToString()));
                                         if (channel is ModbusSerialChannel)
                                         {
-                                            ((DataService.Serial.SerialDeviceBase<DataService.ReverseWordTransform>)modbusRtu).Write(address.ToString(), longbuffer);
+                                            modbusRtu.Write(address.ToString(), longbuffer);
                                         }
                                         if (channel is ModbusEthernetChannel)
                                         {
-                                            var ethernetchannle = (ModbusEthernetChannel)channel;
+                                            var ethernetchannel = (ModbusEthernetChannel)channel;
 
-                                            switch (ethernetchannle.TranMode)
+                                            switch (ethernetchannel.TranMode)
                                             {
                                                 case TranMode.TCPSERVER:
                                                 case TranMode.TCP:
@@ -1203,20 +1202,20 @@ namespace Ixvino.IMR.Protocol
                                         break;
 
                                     case ValueTypeEnum.Float:
-                                        transform.DataFormat = highLow.Floating32HL;
+                                        transform.DataFormat = mdevice.Floating32HL;
                                         // float.Parse and double.Parse follow the current culture,
                                         // so a value whose text is 12.5 is read with that
                                         // culture's decimal separator.
                                         byte[] singlebuffer = transform.TransByte(float.Parse(svarvalue.ToString()));
                                         if (channel is ModbusSerialChannel)
                                         {
-                                            ((DataService.Serial.SerialDeviceBase<DataService.ReverseWordTransform>)modbusRtu).Write(address.ToString(), singlebuffer);
+                                            modbusRtu.Write(address.ToString(), singlebuffer);
                                         }
                                         if (channel is ModbusEthernetChannel)
                                         {
-                                            var ethernetchannle = (ModbusEthernetChannel)channel;
+                                            var ethernetchannel = (ModbusEthernetChannel)channel;
 
-                                            switch (ethernetchannle.TranMode)
+                                            switch (ethernetchannel.TranMode)
                                             {
                                                 case TranMode.TCPSERVER:
                                                 case TranMode.TCP:
@@ -1236,17 +1235,17 @@ namespace Ixvino.IMR.Protocol
                                         break;
 
                                     case ValueTypeEnum.Double:
-                                        transform.DataFormat = highLow.Floating64HL;
+                                        transform.DataFormat = mdevice.Floating64HL;
                                         byte[] doublebuffer = transform.TransByte(double.Parse(svarvalue.ToString()));
                                         if (channel is ModbusSerialChannel)
                                         {
-                                            ((DataService.Serial.SerialDeviceBase<DataService.ReverseWordTransform>)modbusRtu).Write(address.ToString(), doublebuffer);
+                                            modbusRtu.Write(address.ToString(), doublebuffer);
                                         }
                                         if (channel is ModbusEthernetChannel)
                                         {
-                                            var ethernetchannle = (ModbusEthernetChannel)channel;
+                                            var ethernetchannel = (ModbusEthernetChannel)channel;
 
-                                            switch (ethernetchannle.TranMode)
+                                            switch (ethernetchannel.TranMode)
                                             {
                                                 case TranMode.TCPSERVER:
                                                 case TranMode.TCP:
@@ -1300,24 +1299,24 @@ namespace Ixvino.IMR.Protocol
             // and asks for 12 units.
             string beginaddress = "";
             ushort length = 0;
-            ushort beforelength = 0;
+            ushort lastpointlength = 0;
             // GetValueOrDefault returns null when the device has no group for this code; both
             // callers pass only codes taken from GroupMap.Keys.
-            var beginaddresstodlist = mdevice.GroupMap.GetValueOrDefault(readFunctionCode);
-            foreach (var itembegginaddresskey in beginaddresstodlist.Keys)
+            var groups = mdevice.GroupMap.GetValueOrDefault(readFunctionCode);
+            foreach (var groupkey in groups.Keys)
             {
                 // These conversions run before the try, so a start above 32767, or count fields
                 // that do not fit a ushort, throw out of SetTypedValue to the polling loop instead
                 // of being treated as a read error.
-                beginaddress = itembegginaddresskey.Split(",")[0];
+                beginaddress = groupkey.Split(",")[0];
                 int decimalbeginaddress = Convert.ToInt16(beginaddress);
                 // decimalbeginaddress keeps the 1-based start for measuring each point's offset
                 // later, while beginaddress becomes the zero-based text sent on the wire; a key
                 // starting at 1 is requested from 0.
                 beginaddress = (Convert.ToUInt16(beginaddress) - 1).ToString();
-                beforelength = Convert.ToUInt16((Convert.ToUInt16(itembegginaddresskey.Split(",")[2]) + 1) / 2);
-                length = Convert.ToUInt16(itembegginaddresskey.Split(",")[1]);
-                length = Convert.ToUInt16(length + beforelength);
+                lastpointlength = Convert.ToUInt16((Convert.ToUInt16(groupkey.Split(",")[2]) + 1) / 2);
+                length = Convert.ToUInt16(groupkey.Split(",")[1]);
+                length = Convert.ToUInt16(length + lastpointlength);
                 // Coil and discrete reads fill Content1 with one bool per address, register reads
                 // fill Content2 with two bytes per register, and the matching list below is built
                 // from whichever was filled.
@@ -1388,7 +1387,7 @@ namespace Ixvino.IMR.Protocol
                                 switch (channel.TranMode)
                                 {
                                     case TranMode.TCP:
-                                        // Input registers on TCP and TCP_ALIEN go through
+                                        // Input registers on TCP and TCPSERVER go through
                                         // ReadReadInputRegister; RTU_TCP, Ascii and serial read them
                                         // with Read and the x=4; prefix, which selects FC04.
                                         results.Content2 = modbusTcp.ReadReadInputRegister("x=4;" + beginaddress, length).Content;
@@ -1471,7 +1470,7 @@ namespace Ixvino.IMR.Protocol
                     // Points are decoded in the order the group lists them, and each one's state
                     // is looked up in datas by Address, so a point missing from datas throws and
                     // stops the rest of the group.
-                    foreach (var pdata in beginaddresstodlist.GetValueOrDefault(itembegginaddresskey))
+                    foreach (var pdata in groups.GetValueOrDefault(groupkey))
                     {
                         // positionaddress drops the leading table digit and any bit suffix:
                         // 40007.3 gives 0007, which is parsed as 7.
@@ -1519,12 +1518,8 @@ namespace Ixvino.IMR.Protocol
                                     }
                                     break;
                                 case ValueTypeEnum.Sbyte:
-                                    byte[] sbytebuffer = new byte[2];
-
                                     break;
                                 case ValueTypeEnum.Byte:
-                                    byte[] bytebuffer = new byte[2];
-
                                     break;
                                 case ValueTypeEnum.Ushort:
                                     // Ushort and Short copy two bytes and decode them with the
@@ -1729,7 +1724,7 @@ namespace Ixvino.IMR.Protocol
         }
 
         /// <summary>
-        /// The client that serves the Ethernet channel's TranMode; TCP and TCP_ALIEN share modbusTcp.
+        /// The client that serves the Ethernet channel's TranMode; TCP and TCPSERVER share modbusTcp.
         /// </summary>
         private ModbusNetBase NetClient(ModbusEthernetChannel channel)
         {
@@ -1768,8 +1763,8 @@ namespace Ixvino.IMR.Protocol
                                 throw new ModbusProtocolConvertException("变量 {0} 的地址错误，由于设备 {1} 设置的地址类型为“寄存器PLC地址”，其变量地址应为5位数字，且第一位应与功能码对应，例如40001，实际变量配置的地址为：{2}", data.Name, mdevice.AddressType, data.Address);
 
                             }
-                            var fucode = addressstr.Substring(0, 1);
-                            switch (fucode)
+                            var funccode = addressstr.Substring(0, 1);
+                            switch (funccode)
                             {
                                 case "0":
                                     mdevice.ReadFunctionCode = ReadFunctionCodeEnum.读线圈状态01;
@@ -1792,12 +1787,12 @@ namespace Ixvino.IMR.Protocol
                             }
 
                             var offaddress = addressstr.Substring(1, addressstr.Length - 1);
-                            if (!int.TryParse(offaddress, out int oa))
+                            if (!int.TryParse(offaddress, out int offset))
                             {
                                 throw new ModbusProtocolConvertException("变量 {0} 的地址错误，由于设备 {1} 设置的地址类型为“寄存器PLC地址”，变量地址后四位转换为ushort时出错，实际变量配置的地址为：{2}", data.Name, mdevice.AddressType, data.Address);
                             }
-                            oa -= 1;
-                            address = Convert.ToUInt16(oa);
+                            offset -= 1;
+                            address = Convert.ToUInt16(offset);
                         }
                         break;
 
@@ -1823,11 +1818,11 @@ namespace Ixvino.IMR.Protocol
         /// byte order; on a little-endian machine 01 02 becomes 0x0201. An odd trailing byte is
         /// dropped and a null buffer throws.
         /// </summary>
-        public static ushort[] ToUshotArr(byte[] buffer)
+        public static ushort[] ToUshortArr(byte[] buffer)
         {
-            var ushotarr = new ushort[buffer.Length / 2];
-            Buffer.BlockCopy(buffer, 0, ushotarr, 0, ushotarr.Length * 2);
-            return ushotarr;
+            var ushortarr = new ushort[buffer.Length / 2];
+            Buffer.BlockCopy(buffer, 0, ushortarr, 0, ushortarr.Length * 2);
+            return ushortarr;
         }
         /// <summary>
         /// Renders bytes as uppercase two-digit hex with no separators, so 0A FF gives 0AFF, and a
