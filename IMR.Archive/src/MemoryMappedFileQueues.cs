@@ -221,7 +221,7 @@ namespace IMR.Archive
                 {//当原MemoryMappedFile已存放变量小于现在变量大小
                  //把原MemoryMappedFile剩余个空间继续添加新的变量队列
 
-                    int victoryLocationIndex = -1;
+                    int newQueueIndex = -1;
                     foreach (var pk in queuePKs)
                     {
                         UnmanagedMemoryAccessor accessor;
@@ -234,14 +234,14 @@ namespace IMR.Archive
                             }
                             else
                             {
-                                if (victoryLocationIndex== -1)
+                                if (newQueueIndex== -1)
                                 {
-                                    victoryLocationIndex = AddQueue(existFileLength, pk);
+                                    newQueueIndex = AddQueue(existFileLength, pk);
                                 }
                                 else
                                 {
-                                    updateQueue((UInt16)victoryLocationIndex, pk);
-                                    victoryLocationIndex = victoryLocationIndex + 1;
+                                    updateQueue((UInt16)newQueueIndex, pk);
+                                    newQueueIndex = newQueueIndex + 1;
                                 }
                             }
                         }                    
@@ -250,7 +250,7 @@ namespace IMR.Archive
                 else if (existFileLength == fileLength && existFileLength > 0)
                 {//当原MemoryMappedFile已存放变量等于于现在变量大小
                  //把原MemoryMappedFile已删除变量重新利用起来
-                    int victoryLocationIndex = -1;
+                    int newQueueIndex = -1;
                     foreach (var pk in queuePKs)
                     {
                         UnmanagedMemoryAccessor accessor;
@@ -259,7 +259,7 @@ namespace IMR.Archive
                         {
                             if (deleteQueue.Count > 0)
                             {
-                                victoryLocationIndex = updateQueue(deleteQueue.Dequeue(), pk);
+                                newQueueIndex = updateQueue(deleteQueue.Dequeue(), pk);
                             }
                         }
                     }
@@ -382,8 +382,8 @@ namespace IMR.Archive
             if (r)
             {
                 //2.清除队列主键
-                Guid pk1 = Guid.Empty;
-                accessor.Write<Guid>(0, ref pk1);
+                Guid emptyPK = Guid.Empty;
+                accessor.Write<Guid>(0, ref emptyPK);
                 //3.清除区域
                 SetDataArea(accessor, 0);
                 //4.清除队头指针
@@ -397,7 +397,7 @@ namespace IMR.Archive
                 //8.清除第二个队开始时间计数
                 SetSecondTimeStamp(accessor, 0);
                 //9.删除缓存队列
-                GuidAccessorDic.TryRemove(pk,out UnmanagedMemoryAccessor accessor1);
+                GuidAccessorDic.TryRemove(pk,out UnmanagedMemoryAccessor removedAccessor);
                 return true;
             }
             return false;
@@ -647,9 +647,9 @@ namespace IMR.Archive
         {
             if (accessor != null)
             {
-                QueueMetaData myStruct;
-                accessor.Read<QueueMetaData>(0, out myStruct);
-                return myStruct;
+                QueueMetaData metaData;
+                accessor.Read<QueueMetaData>(0, out metaData);
+                return metaData;
             }
             return new QueueMetaData();
         }
