@@ -85,10 +85,10 @@ namespace IMR.Archive
 
             foreach (var k in DicChannelPKWithFirstLevelQueue)
             {
-                DicChannelPKWithProtocolVariable.TryGetValue(k.Key, out List<KR_VARIABLE> variableCodes);
-                var variabelPKs = variableCodes.Select(row => row.PK).ToList();
-                MemoryMappedFileQueues Mmf = new MemoryMappedFileQueues(k.Key, variabelPKs, MemoryMappedFileQueueLength);
-                DicChannelPKWithMMF.Add(k.Key, Mmf);
+                DicChannelPKWithProtocolVariable.TryGetValue(k.Key, out List<KR_VARIABLE> variables);
+                var variabelPKs = variables.Select(row => row.PK).ToList();
+                MemoryMappedFileQueues mmf = new MemoryMappedFileQueues(k.Key, variabelPKs, MemoryMappedFileQueueLength);
+                DicChannelPKWithMMF.Add(k.Key, mmf);
             }
         }
 
@@ -106,14 +106,14 @@ namespace IMR.Archive
             {
                 Task.Run(() =>
                 {
-                    DicChannelPKWithMMF.TryGetValue(channelPKWithFirstLevelQueue.Key, out MemoryMappedFileQueues _memoryMappedFileQueues);
+                    DicChannelPKWithMMF.TryGetValue(channelPKWithFirstLevelQueue.Key, out MemoryMappedFileQueues memoryMappedFileQueues);
                     try
                     {
                         if (channelPKWithFirstLevelQueue.Value.Count > 0)
                         {
                             if (channelPKWithFirstLevelQueue.Value.TryDequeue(out FirstLevelQueueModel firstLevelQueueModel))
                             {
-                                HandleProtocolVariableSecondLevelQueue(_memoryMappedFileQueues, firstLevelQueueModel);
+                                HandleProtocolVariableSecondLevelQueue(memoryMappedFileQueues, firstLevelQueueModel);
                             }
                         }
 
@@ -122,11 +122,11 @@ namespace IMR.Archive
                         if (ArchiveDB != null)
                         {
                             MongoArchiver mongoArchiver = new MongoArchiver(ArchiveDB.SCONNSTR);
-                            DicChannelPKWithProtocolVariable.TryGetValue(channelPKWithFirstLevelQueue.Key, out List<KR_VARIABLE> variableCodes);
-                            var variabelPKs = variableCodes.Select(row => row.PK).ToList();
+                            DicChannelPKWithProtocolVariable.TryGetValue(channelPKWithFirstLevelQueue.Key, out List<KR_VARIABLE> variables);
+                            var variabelPKs = variables.Select(row => row.PK).ToList();
                             foreach (var variablePK in variabelPKs)
                             {
-                                var archiveDocList = _memoryMappedFileQueues.GetDataAreaData(variablePK);
+                                var archiveDocList = memoryMappedFileQueues.GetDataAreaData(variablePK);
                                 if (archiveDocList != null)
                                 {
                                     mongoArchiver.InsertProtocolRecord(archiveDocList);
@@ -224,17 +224,16 @@ namespace IMR.Archive
                     FirstLevelQueueModel currentChannelPDatas = new FirstLevelQueueModel();
                     currentChannelPDatas.TimeStamp = triggerTimeStamp;
 
-                    foreach (KR_VARIABLE kr_VARIABLE in channelPKWithVariables.Value)
+                    foreach (KR_VARIABLE variable in channelPKWithVariables.Value)
                     {
-                        if ((timeCounter % GetTimeSlotInSecond(kr_VARIABLE)) == 0)
+                        if ((timeCounter % GetTimeSlotInSecond(variable)) == 0)
                         {
                             PData pData = null;
-                            allPdata.TryGetValue(kr_VARIABLE.SVARCODE, out pData);
+                            allPdata.TryGetValue(variable.SVARCODE, out pData);
 
                             if (pData != null && pData.Value != null)
                             {
                                 float valueF = 0;
-                                float temp = 0;
                                 try
                                 {
                                     valueF = Convert.ToSingle(pData.Value);
@@ -244,7 +243,7 @@ namespace IMR.Archive
                                     continue;
                                 }
 
-                                currentChannelPDatas.PDatas.Add(new ArchiveKVModel(pData.PK, valueF, kr_VARIABLE.SARCHIVEMODE));
+                                currentChannelPDatas.PDatas.Add(new ArchiveKVModel(pData.PK, valueF, variable.SARCHIVEMODE));
                             }
                         }
                     }
@@ -436,27 +435,27 @@ namespace IMR.Archive
         }
 
         [MethodImpl(MethodImplOptions.Synchronized)]
-        private static int GetTimeSlotInSecond(KR_VARIABLE vARIABLE)
+        private static int GetTimeSlotInSecond(KR_VARIABLE variable)
         {
-            int TimeSlot = 1;
+            int timeSlot = 1;
 
-            if (vARIABLE.IARCHIVEPERIOD_VALUE != null)
+            if (variable.IARCHIVEPERIOD_VALUE != null)
             {
-                switch (vARIABLE.SARCHIVEPERIOD_TYPE)
+                switch (variable.SARCHIVEPERIOD_TYPE)
                 {
                     case KR_VARIABLE_SARCHIVEPERIOD_TYPE.SECOND:
-                        TimeSlot = (int)vARIABLE.IARCHIVEPERIOD_VALUE * 1;
+                        timeSlot = (int)variable.IARCHIVEPERIOD_VALUE * 1;
                         break;
                     case KR_VARIABLE_SARCHIVEPERIOD_TYPE.MINUTE:
-                        TimeSlot = (int)vARIABLE.IARCHIVEPERIOD_VALUE * 60;
+                        timeSlot = (int)variable.IARCHIVEPERIOD_VALUE * 60;
                         break;
                     case KR_VARIABLE_SARCHIVEPERIOD_TYPE.HOUR:
-                        TimeSlot = (int)vARIABLE.IARCHIVEPERIOD_VALUE * 60 * 60;
+                        timeSlot = (int)variable.IARCHIVEPERIOD_VALUE * 60 * 60;
                         break;
                 }
             }
 
-            return TimeSlot;
+            return timeSlot;
         }
 
         #endregion
