@@ -222,7 +222,7 @@ namespace IMR.Archive
                             Message = ee.m,
                             VariableName = ee.name,
                             Status = ee.v,
-                            TriggerTime = (DateTimeOffset)ee.t
+                            TriggerTime = ee.t
                         });
                     }
                 }
@@ -251,7 +251,7 @@ namespace IMR.Archive
                                 Message = "空数据",
                                 VariableName = code_ReturnValue.Key,
                                 Status = false,
-                                TriggerTime = (DateTimeOffset)qa.StartTime
+                                TriggerTime = qa.StartTime
                             });
                         }
                     }

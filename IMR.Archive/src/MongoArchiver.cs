@@ -24,7 +24,7 @@ namespace IMR.Archive
         public async Task BatchInsertProtocolRecord(List<DequeueArchiveData> sendLevelDequeDataList)
         {
             String collecitonName = DateTimeOffset.Now.Year + "_" + DateTimeOffset.Now.Month;
-            System.Collections.Generic.List<BsonDocument> documents = ToMongoDoc(sendLevelDequeDataList);
+            List<BsonDocument> documents = ToMongoDoc(sendLevelDequeDataList);
             await MongoEntity.BatchInsertAsync(collecitonName, documents, "PK");
         }
 
@@ -39,7 +39,7 @@ namespace IMR.Archive
         {
             LogHelper.Info(string.Format("报警变量批量归档======>个数{0}", alarms.Count));
             String collecitonName = tableName + "_" + DateTimeOffset.Now.Year + "_" + DateTimeOffset.Now.Month;
-            System.Collections.Generic.List<BsonDocument> documents = new List<BsonDocument>();
+            List<BsonDocument> documents = new List<BsonDocument>();
             foreach (var alarm in alarms)
             {
                 BsonDocument document = new BsonDocument
