@@ -205,24 +205,24 @@ namespace IMR.Archive
             {
                 var cachedAlarms = AlarmVariableAchiveHandler.AlarmCachedQueue.AsQueryable().Where(e => startTime <= e.TriggerTime && e.TriggerTime <= endTime && variableCodes.Contains(e.VariableName)).OrderByDescending(e => e.TriggerTime);
                 Console.WriteLine("内存中查询报警变量个数：=============》" + cachedAlarms.Count());
-                foreach (var ee in cachedAlarms)
+                foreach (var alarm in cachedAlarms)
                 {
-                    tempResponseArchives.TryGetValue(ee.VariableName, out var achives);
-                    achives.Value.Add(ee);
+                    tempResponseArchives.TryGetValue(alarm.VariableName, out var achives);
+                    achives.Value.Add(alarm);
                 }
                 if (ArchiveDB != null)
                 {
-                    var r = await MongoArchiver.SearchAlarm(variableCodes, startTime, endTime);
-                    Console.WriteLine("IMR时序库中查询报警变量个数：=============》" + r.Count());
-                    foreach (var ee in r)
+                    var storedAlarms = await MongoArchiver.SearchAlarm(variableCodes, startTime, endTime);
+                    Console.WriteLine("IMR时序库中查询报警变量个数：=============》" + storedAlarms.Count());
+                    foreach (var alarm in storedAlarms)
                     {
-                        tempResponseArchives.TryGetValue(ee.name, out var achives);
+                        tempResponseArchives.TryGetValue(alarm.name, out var achives);
                         achives.Value.Add(new AlarmStruct
                         {
-                            Message = ee.m,
-                            VariableName = ee.name,
-                            Status = ee.v,
-                            TriggerTime = ee.t
+                            Message = alarm.m,
+                            VariableName = alarm.name,
+                            Status = alarm.v,
+                            TriggerTime = alarm.t
                         });
                     }
                 }
