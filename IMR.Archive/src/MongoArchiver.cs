@@ -21,17 +21,17 @@ namespace IMR.Archive
 
         //集合的名称 按年_月份
         //批量插入
-        public async Task BatchInsertProtocolRecord(List<DequeueArchiveData> sendLevelDequeDataList)
+        public async Task BatchInsertProtocolRecord(List<DequeueArchiveData> secondLevelDequeDataList)
         {
             String collecitonName = DateTimeOffset.Now.Year + "_" + DateTimeOffset.Now.Month;
-            List<BsonDocument> documents = ToMongoDoc(sendLevelDequeDataList);
+            List<BsonDocument> documents = ToMongoDoc(secondLevelDequeDataList);
             await MongoEntity.BatchInsertAsync(collecitonName, documents, "PK");
         }
 
-        public async Task InsertProtocolRecord(DequeueArchiveData sendLevelDequeData)
+        public async Task InsertProtocolRecord(DequeueArchiveData secondLevelDequeData)
         {
             String collecitonName = DateTimeOffset.Now.Year + "_" + DateTimeOffset.Now.Month;
-            BsonDocument document = ToSingleMongoDoc(sendLevelDequeData);
+            BsonDocument document = ToSingleMongoDoc(secondLevelDequeData);
             await MongoEntity.InsertAsync(collecitonName, document, "PK");
         }
 
