@@ -23,19 +23,18 @@ namespace IMR.Service
         /// <returns></returns>
         public static object AlivedCalculation<T>(string formular, ConcurrentDictionary<string, PData> alldata)
         {
-            T t = default(T);
+            T result = default(T);
 
-            List<KeyValuePair<string, PData>> badata = new List<KeyValuePair<string, PData>>();
+            List<KeyValuePair<string, PData>> dataItems = new List<KeyValuePair<string, PData>>();
             if (alldata != null && alldata.Count > 0)
             {
-                var tempdata = alldata.ToArray();
-                badata.AddRange(tempdata);
+                dataItems.AddRange(alldata.ToArray());
             }
 
             try
             {
                 List<Parameter> parameters = new List<Parameter>();
-                foreach (var item in badata)
+                foreach (var item in dataItems)
                 {
                     if (formular.IndexOf(item.Key) > -1)
                     {
@@ -75,7 +74,7 @@ namespace IMR.Service
                     interpreter.Reference(typeof(BitConverter));
 
 
-                    t = interpreter.Eval<T>(formular, parameters.ToArray());
+                    result = interpreter.Eval<T>(formular, parameters.ToArray());
                 }
             }
             catch (Exception ex)
@@ -85,7 +84,7 @@ namespace IMR.Service
             }
 
 
-            return t;
+            return result;
         }
         #endregion
     }
