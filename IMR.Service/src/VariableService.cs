@@ -84,21 +84,21 @@ namespace IMR.Service
             try
             {
                 var varList = VariableList.FindAll(row => row.SVARCATEGORY == category);
-                var tempList = varList.OrderByDescending(row => row.SVARCODE).ToList();
-                int groupNum = (tempList.Count() / numInGroup) + 1;
+                var sortedList = varList.OrderByDescending(row => row.SVARCODE).ToList();
+                int groupNum = (sortedList.Count() / numInGroup) + 1;
                 for (int index = 0; index < groupNum; index++)
                 {
                     //取每组变量
-                    List<KR_VARIABLE> temp = new List<KR_VARIABLE>();
+                    List<KR_VARIABLE> group = new List<KR_VARIABLE>();
                     if (index == groupNum - 1)
                     {
-                        temp = tempList.GetRange(index * numInGroup, tempList.Count() - index * numInGroup);
+                        group = sortedList.GetRange(index * numInGroup, sortedList.Count() - index * numInGroup);
                     }
                     else
                     {
-                        temp = tempList.GetRange(index * numInGroup, numInGroup);
+                        group = sortedList.GetRange(index * numInGroup, numInGroup);
                     }
-                    variableGroupList.Add(temp);
+                    variableGroupList.Add(group);
                 }
             }
             catch (Exception)
@@ -119,8 +119,8 @@ namespace IMR.Service
             foreach (var channel in ChannelList)
             {
                 var deviceVariableList = new List<KR_VARIABLE>();
-                var device = DeviceList.FindAll(row => row.PK_CHANNEL == channel.PK);//该通道下所有设备
-                foreach (var d in device)
+                var devices = DeviceList.FindAll(row => row.PK_CHANNEL == channel.PK);//该通道下所有设备
+                foreach (var d in devices)
                 {
                     var relaVar = VariableList.FindAll(row => row.PK_DEVICE == d.PK);//找到每台设备下的变量
                     foreach (var v in relaVar)
