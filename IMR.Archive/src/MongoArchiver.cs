@@ -21,17 +21,17 @@ namespace IMR.Archive
 
         //集合的名称 按年_月份
         //批量插入
-        public async Task BatchInsertProtocolRecord(List<DequeueArchiveData> sendLevelDequeDataList)
+        public async Task BatchInsertProtocolRecord(List<DequeueArchiveData> secondLevelDequeDataList)
         {
             String collecitonName = DateTimeOffset.Now.Year + "_" + DateTimeOffset.Now.Month;
-            System.Collections.Generic.List<BsonDocument> documents = ToMongoDoc(sendLevelDequeDataList);
+            List<BsonDocument> documents = ToMongoDoc(secondLevelDequeDataList);
             await MongoEntity.BatchInsertAsync(collecitonName, documents, "PK");
         }
 
-        public async Task InsertProtocolRecord(DequeueArchiveData sendLevelDequeData)
+        public async Task InsertProtocolRecord(DequeueArchiveData secondLevelDequeData)
         {
             String collecitonName = DateTimeOffset.Now.Year + "_" + DateTimeOffset.Now.Month;
-            BsonDocument document = ToSingleMongoDoc(sendLevelDequeData);
+            BsonDocument document = ToSingleMongoDoc(secondLevelDequeData);
             await MongoEntity.InsertAsync(collecitonName, document, "PK");
         }
 
@@ -39,7 +39,7 @@ namespace IMR.Archive
         {
             LogHelper.Info(string.Format("报警变量批量归档======>个数{0}", alarms.Count));
             String collecitonName = tableName + "_" + DateTimeOffset.Now.Year + "_" + DateTimeOffset.Now.Month;
-            System.Collections.Generic.List<BsonDocument> documents = new List<BsonDocument>();
+            List<BsonDocument> documents = new List<BsonDocument>();
             foreach (var alarm in alarms)
             {
                 BsonDocument document = new BsonDocument
