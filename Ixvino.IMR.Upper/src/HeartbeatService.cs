@@ -215,14 +215,14 @@ namespace Ixvino.IMR.Upper
             }
 
         }
-        internal void SendOnce(MessageTypeEnum messageType, JObject message, string websocketsessionidg)
+        internal void SendOnce(MessageTypeEnum messageType, JObject message, string websocketsessionid)
         {
             if (message != null)
             {
                 var sendmessage = new UpperMessage();
                 sendmessage.MessageType = messageType;
                 sendmessage.MessageBody = System.Text.Encoding.UTF8.GetBytes(message.ToString());
-                sendmessage.WebSocketSessionID = websocketsessionidg;
+                sendmessage.WebSocketSessionID = websocketsessionid;
                 sendmessage.UpperPK = HeartbeatService.pkupperentity;
                 UDPClient.SendOnce(sendmessage).Wait();
             }
