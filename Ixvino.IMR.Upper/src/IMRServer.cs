@@ -723,19 +723,19 @@ namespace Ixvino.IMR.Upper
 
             // The core receives an End message carrying "init" and this host's RuntimeGUID, sent
             // to the last endpoint that sent a liveness signal.
-            byte[] filebody = Encoding.Default.GetBytes("init");
+            byte[] initbody = Encoding.Default.GetBytes("init");
 
-            UpperMessage usermessage = new UpperMessage();
+            UpperMessage initmessage = new UpperMessage();
 
-            usermessage.MessageBody = filebody;
+            initmessage.MessageBody = initbody;
 
-            usermessage.MessageType = MessageTypeEnum.End;
+            initmessage.MessageType = MessageTypeEnum.End;
 
-            usermessage.UpperPK = pkupperentity;
+            initmessage.UpperPK = pkupperentity;
 
             Sender send = new Sender(coreserverip, new ProtobufSerializeProvider());
 
-            send.SendOnce(usermessage);
+            send.SendOnce(initmessage);
         }
 
 
