@@ -17,8 +17,7 @@ namespace Ixvino.IMR.Socket
             try
             {
                 string strmsg = System.Text.Encoding.UTF8.GetString(messageraw);
-                T obj = JsonConvert.DeserializeObject<T>(strmsg);
-                return obj;
+                return JsonConvert.DeserializeObject<T>(strmsg);
             }
             catch
             {
@@ -32,8 +31,7 @@ namespace Ixvino.IMR.Socket
         public byte[] Serialize<T>(T message)
         {
             string strmsg = JsonConvert.SerializeObject(message);
-            var btmsg = System.Text.Encoding.UTF8.GetBytes(strmsg);
-            return btmsg;
+            return System.Text.Encoding.UTF8.GetBytes(strmsg);
         }
     }
 }

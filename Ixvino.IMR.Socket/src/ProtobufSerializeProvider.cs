@@ -13,10 +13,9 @@ namespace Ixvino.IMR.Socket
         /// </summary>
         public T Deserialize<T>(byte[] messageraw)
         {
-            using (MemoryStream Stream = new MemoryStream(messageraw))
+            using (MemoryStream stream = new MemoryStream(messageraw))
             {
-                T obj = Serializer.Deserialize<T>(Stream);
-                return obj;
+                return Serializer.Deserialize<T>(stream);
             }
 
         }
@@ -26,11 +25,10 @@ namespace Ixvino.IMR.Socket
         /// </summary>
         public byte[] Serialize<T>(T message)
         {
-            using (MemoryStream Stream = new MemoryStream())
+            using (MemoryStream stream = new MemoryStream())
             {
-                Serializer.Serialize(Stream, message);
-                byte[] b = Stream.ToArray();
-                return b;
+                Serializer.Serialize(stream, message);
+                return stream.ToArray();
             }
         }
     }

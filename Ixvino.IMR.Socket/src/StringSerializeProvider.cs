@@ -8,14 +8,12 @@ namespace Ixvino.IMR.Socket
         {
             if (messageraw == null) messageraw = new byte[0];
             var result = Encoding.UTF8.GetString(messageraw);
-            T re = (T)(object)result;
-            return re;
+            return (T)(object)result;
         }
 
         public byte[] Serialize<T>(T message)
         {
-            var result = Encoding.UTF8.GetBytes(message.ToString());
-            return result;
+            return Encoding.UTF8.GetBytes(message.ToString());
         }
     }
 }

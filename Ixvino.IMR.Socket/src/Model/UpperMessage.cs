@@ -77,8 +77,7 @@ namespace Ixvino.IMR.Model
             using (MemoryStream ms = new MemoryStream())
             {
                 Serializer.Serialize(ms, this);
-                byte[] rems = ms.ToArray();
-                return rems;
+                return ms.ToArray();
             }
         }
     }
@@ -188,8 +187,7 @@ namespace Ixvino.IMR.Model
             using (MemoryStream ms = new MemoryStream())
             {
                 Serializer.Serialize(ms, this);
-                byte[] rems = ms.ToArray();
-                return rems;
+                return ms.ToArray();
             }
         }
     }
