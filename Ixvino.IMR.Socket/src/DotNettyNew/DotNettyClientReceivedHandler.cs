@@ -33,23 +33,23 @@ namespace Ixvino.IMR.Socket.DotNettyNew
             else
             {
                 var largePacket = serializeProvider.Deserialize<UDPMessage>(readMessage);
-                var largePakcetList = new List<UDPMessage>();
+                var largePacketList = new List<UDPMessage>();
                 if (!PacketDic.ContainsKey(largePacket.MessageID))
                 {
-                    largePakcetList.Add(largePacket);
-                    PacketDic.Add(largePacket.MessageID, largePakcetList);
+                    largePacketList.Add(largePacket);
+                    PacketDic.Add(largePacket.MessageID, largePacketList);
                 }
                 else
                 {
-                    largePakcetList = PacketDic[largePacket.MessageID];
-                    if (largePakcetList.Count + 1 == largePacket.MessageAmount)
+                    largePacketList = PacketDic[largePacket.MessageID];
+                    if (largePacketList.Count + 1 == largePacket.MessageAmount)
                     {
-                        largePakcetList.Add(largePacket);
-                        largePakcetList = largePakcetList.OrderBy(i => i.MessageSeqNum).ToList();
+                        largePacketList.Add(largePacket);
+                        largePacketList = largePacketList.OrderBy(i => i.MessageSeqNum).ToList();
                         var msgList = new List<byte>();
-                        foreach (var packet1 in largePakcetList)
+                        foreach (var part in largePacketList)
                         {
-                            foreach (var b in packet1.MessageBody)
+                            foreach (var b in part.MessageBody)
                             {
                                 msgList.Add(b);
                             }
@@ -68,8 +68,8 @@ namespace Ixvino.IMR.Socket.DotNettyNew
                     }
                     else
                     {
-                        largePakcetList.Add(largePacket);
-                        PacketDic[largePacket.MessageID] = largePakcetList;
+                        largePacketList.Add(largePacket);
+                        PacketDic[largePacket.MessageID] = largePacketList;
                     }
                 }
             }

@@ -17,39 +17,38 @@ namespace Ixvino.IMR.Socket.DotNettyNew
         protected override void Encode(IChannelHandlerContext context, DatagramPacket message, List<object> output)
         {
             if (message == null) return;
-            var vs = new byte[message.Content.ReadableBytes];
-            message.Content.ReadBytes(vs);
-            var size = vs.Length;
-            var key = new byte[1];
+            var data = new byte[message.Content.ReadableBytes];
+            message.Content.ReadBytes(data);
+            var size = data.Length;
+            var flag = new byte[1];
             if (size <= UDPPACKETLENGTH)
             {
-                key[0] = 0;
-                vs = key.Concat(vs).ToArray();
-                output.Add(new DatagramPacket(Unpooled.WrappedBuffer(vs), message.Recipient));
+                flag[0] = 0;
+                data = flag.Concat(data).ToArray();
+                output.Add(new DatagramPacket(Unpooled.WrappedBuffer(data), message.Recipient));
             }
             else
             {
-                key[0] = 1;
+                flag[0] = 1;
                 var messageID = Guid.NewGuid();
-                var messAmount = size / UDPPACKETLENGTH + 1;
-                for (var i = 0; i < messAmount; i++)
+                var messageAmount = size / UDPPACKETLENGTH + 1;
+                for (var i = 0; i < messageAmount; i++)
                 {
                     var udpMsg = new UDPMessage();
                     udpMsg.MessageID = messageID;
-                    udpMsg.MessageAmount = messAmount;
+                    udpMsg.MessageAmount = messageAmount;
                     udpMsg.MessageSeqNum = i;
-                    if ((i + 1) * UDPPACKETLENGTH < vs.Length)
+                    if ((i + 1) * UDPPACKETLENGTH < data.Length)
                     {
-                        udpMsg.MessageBody = vs.Skip(i * UDPPACKETLENGTH).Take(UDPPACKETLENGTH).ToArray();
+                        udpMsg.MessageBody = data.Skip(i * UDPPACKETLENGTH).Take(UDPPACKETLENGTH).ToArray();
                     }
                     else
                     {
-                        udpMsg.MessageBody = vs.Skip(i * UDPPACKETLENGTH).Take(vs.Length - i * UDPPACKETLENGTH).ToArray();
+                        udpMsg.MessageBody = data.Skip(i * UDPPACKETLENGTH).Take(data.Length - i * UDPPACKETLENGTH).ToArray();
                     }
 
-                    var vs2 = key.Concat(serializeProvider.Serialize(udpMsg)).ToArray();
-                    var by = Unpooled.WrappedBuffer(vs2);
-                    output.Add(new DatagramPacket(by, message.Recipient));
+                    var datagram = flag.Concat(serializeProvider.Serialize(udpMsg)).ToArray();
+                    output.Add(new DatagramPacket(Unpooled.WrappedBuffer(datagram), message.Recipient));
                     Task.Delay(30);
                 }
             }

@@ -48,7 +48,7 @@ namespace Ixvino.IMR.Socket.DotNettyNew
             else
             {
                 var largePacket = serializeProvider.Deserialize<UDPMessage>(readMessage);
-                var largePakcetList = new List<UDPMessage>();
+                var largePacketList = new List<UDPMessage>();
                 var cache = new byte[]{};
                 try
                 {
@@ -60,10 +60,10 @@ namespace Ixvino.IMR.Socket.DotNettyNew
                 }
                 if (cache==null||cache.Length==0)
                 {
-                    largePakcetList.Add(largePacket);
+                    largePacketList.Add(largePacket);
                     try
                     {
-                        RedisServer.Set(RedisDBNum, largePacket.MessageID.ToString(),serializeProvider.Serialize(largePakcetList), 60);
+                        RedisServer.Set(RedisDBNum, largePacket.MessageID.ToString(),serializeProvider.Serialize(largePacketList), 60);
                     }
                     catch (Exception)
                     {
@@ -72,27 +72,27 @@ namespace Ixvino.IMR.Socket.DotNettyNew
                 }
                 else
                 {
-                    byte[] cache2 = new byte[]{};
+                    byte[] cachedPackets = new byte[]{};
                     try
                     {
                         
-                        cache2 = RedisServer.Get(RedisDBNum, largePacket.MessageID.ToString());
+                        cachedPackets = RedisServer.Get(RedisDBNum, largePacket.MessageID.ToString());
                     }
                     catch (Exception)
                     {
                         LogHelper.Error("Redis取分包缓存结果错误3");
                     }
-                    if (cache2 != null && cache2.Length > 0)
+                    if (cachedPackets != null && cachedPackets.Length > 0)
                     {
-                        largePakcetList = serializeProvider.Deserialize<List<UDPMessage>>(cache2);
-                        if (largePakcetList.Count + 1 == largePacket.MessageAmount)
+                        largePacketList = serializeProvider.Deserialize<List<UDPMessage>>(cachedPackets);
+                        if (largePacketList.Count + 1 == largePacket.MessageAmount)
                         {
-                            largePakcetList.Add(largePacket);
-                            largePakcetList = largePakcetList.OrderBy(i => i.MessageSeqNum).ToList();
+                            largePacketList.Add(largePacket);
+                            largePacketList = largePacketList.OrderBy(i => i.MessageSeqNum).ToList();
                             var msgList = new List<byte>();
-                            foreach (var packet1 in largePakcetList)
+                            foreach (var part in largePacketList)
                             {
-                                foreach (var b in packet1.MessageBody) msgList.Add(b);
+                                foreach (var b in part.MessageBody) msgList.Add(b);
                             }
 
                             var data = msgList.ToArray();
@@ -105,9 +105,9 @@ namespace Ixvino.IMR.Socket.DotNettyNew
                         {
                             try
                             {
-                                largePakcetList.Add(largePacket);
+                                largePacketList.Add(largePacket);
                                 RedisServer.Set(RedisDBNum, largePacket.MessageID.ToString(),
-                                    serializeProvider.Serialize(largePakcetList), 60);
+                                    serializeProvider.Serialize(largePacketList), 60);
                                 ctx.Channel.Flush();
                             }
                             catch (Exception e)
