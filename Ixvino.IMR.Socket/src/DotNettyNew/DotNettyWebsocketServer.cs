@@ -138,8 +138,8 @@ namespace Ixvino.IMR.Socket.DotNettyNew
                         }
                         else
                         {
-                            DotNetty.Transport.Channels.IChannel rChannel;
-                            DotNettyWebSocketServerHandler.ConnChannelList.TryRemove(websocketsessionid, out rChannel); //释放不用的内容
+                            DotNetty.Transport.Channels.IChannel removedChannel;
+                            DotNettyWebSocketServerHandler.ConnChannelList.TryRemove(websocketsessionid, out removedChannel); //释放不用的内容
                             LogHelper.Info("客户端websocket连接直接关闭，但并没有发送正式websocket关闭命令通知服务器端，服务器端删除本连接, WebsocketID:" + websocketsessionid);
 
                         }
