@@ -105,9 +105,9 @@ namespace Ixvino.IMR.Socket
                     if (!message.Success)
                     {
                         LogHelper.Error("接收上位机消息，消息为旧格式发送！");
-                        T obj = _serializeprovider.Deserialize<T>(receiveresult.Buffer);
-                        if (obj != null)
-                            Received?.Invoke(this, obj, receiveresult.RemoteEndPoint);
+                        T oldformatmessage = _serializeprovider.Deserialize<T>(receiveresult.Buffer);
+                        if (oldformatmessage != null)
+                            Received?.Invoke(this, oldformatmessage, receiveresult.RemoteEndPoint);
                         continue;
                     }
 

@@ -144,8 +144,7 @@ namespace Ixvino.IMR.Socket
             byte[] buffer;
             if (typeof(T) == typeof(byte[]))
             {
-                object objmsg = message;
-                buffer = (byte[])objmsg;
+                buffer = (byte[])(object)message;
             }
             else
             {
@@ -155,8 +154,8 @@ namespace Ixvino.IMR.Socket
             {
                 if (_sequenceNumber >= int.MaxValue)
                     _sequenceNumber = 0;
-                var seqments = UdpPacketSplitter.Split(Interlocked.Add(ref _sequenceNumber, 10), buffer, 65507 - 18);
-                foreach (var packet in seqments)
+                var segments = UdpPacketSplitter.Split(Interlocked.Add(ref _sequenceNumber, 10), buffer, 65507 - 18);
+                foreach (var packet in segments)
                 {
                     var datagram = packet.ToArray();
                     await _udpclient.SendAsync(datagram, datagram.Length, _serverip);
@@ -193,8 +192,7 @@ namespace Ixvino.IMR.Socket
         /// </summary>
         public Receiver<T> CreateReceiver<T>()
         {
-            var rec = new Receiver<T>(_udpclient, _serializeprovider);
-            return rec;
+            return new Receiver<T>(_udpclient, _serializeprovider);
         }
 
         /// <summary>
@@ -202,8 +200,7 @@ namespace Ixvino.IMR.Socket
         /// </summary>
         public Receiver<T> CreateReceiver<T>(ISerializeProvider serializeprovider)
         {
-            var rec = new Receiver<T>(_udpclient, serializeprovider);
-            return rec;
+            return new Receiver<T>(_udpclient, serializeprovider);
         }
 
         /// <summary>
@@ -222,8 +219,8 @@ namespace Ixvino.IMR.Socket
                 {
                     if (_sequenceNumber >= int.MaxValue)
                         _sequenceNumber = 0;
-                    var seqments = UdpPacketSplitter.Split(Interlocked.Add(ref _sequenceNumber, 10), buffer, 65507 - 18);
-                    foreach (var packet in seqments)
+                    var segments = UdpPacketSplitter.Split(Interlocked.Add(ref _sequenceNumber, 10), buffer, 65507 - 18);
+                    foreach (var packet in segments)
                     {
                         var datagram = packet.ToArray();
                         await _udpclient.SendAsync(datagram, datagram.Length, _serverip);
