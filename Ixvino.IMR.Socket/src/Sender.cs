@@ -154,7 +154,7 @@ namespace Ixvino.IMR.Socket
             {
                 if (_sequenceNumber >= int.MaxValue)
                     _sequenceNumber = 0;
-                var segments = UdpPacketSplitter.Split(Interlocked.Add(ref _sequenceNumber, 10), buffer, 65507 - 18);
+                var segments = UdpPacketSplitter.Split(Interlocked.Add(ref _sequenceNumber, 10), buffer, 65507 - UdpPacket.HEADERSIZE);
                 foreach (var packet in segments)
                 {
                     var datagram = packet.ToArray();
@@ -219,7 +219,7 @@ namespace Ixvino.IMR.Socket
                 {
                     if (_sequenceNumber >= int.MaxValue)
                         _sequenceNumber = 0;
-                    var segments = UdpPacketSplitter.Split(Interlocked.Add(ref _sequenceNumber, 10), buffer, 65507 - 18);
+                    var segments = UdpPacketSplitter.Split(Interlocked.Add(ref _sequenceNumber, 10), buffer, 65507 - UdpPacket.HEADERSIZE);
                     foreach (var packet in segments)
                     {
                         var datagram = packet.ToArray();

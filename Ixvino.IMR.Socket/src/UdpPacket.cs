@@ -7,7 +7,7 @@ namespace Ixvino.IMR.Socket
     /// </summary>
     public class UdpPacket
     {
-        private const int HEADERSIZE = 18;
+        internal const int HEADERSIZE = 18;
 
         public UdpPacket(long sequence, int total, int order, byte[] payload, int payloadSize)
         {
