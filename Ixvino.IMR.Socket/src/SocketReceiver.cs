@@ -116,25 +116,25 @@ namespace Ixvino.IMR.Socket
         /// <summary>
         /// 获取Socket
         /// </summary>
-        private System.Net.Sockets.Socket GetSocket(SocketProtocolType t)
+        private System.Net.Sockets.Socket GetSocket(SocketProtocolType protocoltype)
         {
-            System.Net.Sockets.Socket s = null;
-            switch (t)
+            System.Net.Sockets.Socket socket = null;
+            switch (protocoltype)
             {
                 case SocketProtocolType.TCP:
-                    s = new System.Net.Sockets.Socket(AddressFamily.InterNetwork, SocketType.Stream, ProtocolType.Tcp);
-                    s.ReceiveBufferSize = BUFFERSIZE_TCP;
-                    s.SendBufferSize = BUFFERSIZE_TCP;
+                    socket = new System.Net.Sockets.Socket(AddressFamily.InterNetwork, SocketType.Stream, ProtocolType.Tcp);
+                    socket.ReceiveBufferSize = BUFFERSIZE_TCP;
+                    socket.SendBufferSize = BUFFERSIZE_TCP;
                     break;
                 case SocketProtocolType.UDP:
-                    s = new System.Net.Sockets.Socket(AddressFamily.InterNetwork, SocketType.Dgram, ProtocolType.Udp);
-                    s.ReceiveBufferSize = BUFFERSIZE_UDP;
-                    s.SendBufferSize = BUFFERSIZE_UDP;
+                    socket = new System.Net.Sockets.Socket(AddressFamily.InterNetwork, SocketType.Dgram, ProtocolType.Udp);
+                    socket.ReceiveBufferSize = BUFFERSIZE_UDP;
+                    socket.SendBufferSize = BUFFERSIZE_UDP;
                     break;
                 default:
                     throw new NotImplementedException();
             }
-            return s;
+            return socket;
         }
         
         /// <summary>
@@ -386,9 +386,9 @@ namespace Ixvino.IMR.Socket
         {
             lock (_sendSocketsLock)
             {
-                var s = GetSendSocket(ip, port, message);
+                var sendsocket = GetSendSocket(ip, port, message);
                 //新建的TCP连接尚未连通时不在其上发送，消息在连接完成后发出(ConnEventArg_Completed)
-                if (_protocoltype != SocketProtocolType.TCP || s.Connected) Send(s, ip,port, message);
+                if (_protocoltype != SocketProtocolType.TCP || sendsocket.Connected) Send(sendsocket, ip,port, message);
             }
         }
         private void Send(System.Net.Sockets.Socket sendsocket, IPAddress ip, int port, T message)
@@ -525,8 +525,8 @@ namespace Ixvino.IMR.Socket
                     break;
             }
             
-            var remoteip0 = e.ConnectSocket.RemoteEndPoint as IPEndPoint;
-            var hostname0 = remoteip0.Address.ToString() + ":" + remoteip0.Port.ToString();
+            var remoteip = e.ConnectSocket.RemoteEndPoint as IPEndPoint;
+            var hostname = remoteip.Address.ToString() + ":" + remoteip.Port.ToString();
             var willraiseEvent = e.ConnectSocket.ReceiveAsync(receiveevents);
             if (!willraiseEvent)
             {
@@ -614,7 +614,7 @@ namespace Ixvino.IMR.Socket
                         if (bufferlengths.Count > 0)
                         {
                             var pendinglength = bufferlengths.Dequeue();
-                            int rl = 0;
+                            int offset = 0;
                             var receivedbytes = new byte[pendinglength];
                             while (true)
                             {
@@ -623,9 +623,9 @@ namespace Ixvino.IMR.Socket
                                     var buffer = buffers.Dequeue();
                                     if (buffer != null)
                                     {
-                                        Buffer.BlockCopy(buffer, 0, receivedbytes, rl, buffer.Length);
-                                        rl += buffer.Length;
-                                        if (rl == pendinglength)
+                                        Buffer.BlockCopy(buffer, 0, receivedbytes, offset, buffer.Length);
+                                        offset += buffer.Length;
+                                        if (offset == pendinglength)
                                         {
                                             //6、此时消息已经聚合了，可以开始针对消息进行处理
                                             var remote = m_socket.RemoteEndPoint as System.Net.IPEndPoint;

@@ -132,9 +132,9 @@ namespace Ixvino.IMR.Socket
             acceptEventArg.UserToken = token;
             acceptEventArg.SetBuffer(new byte[BUFFERSIZE_TCP], 0, BUFFERSIZE_TCP);
             //开始投递连接后台操作
-            var remoteip0 = (e.AcceptSocket.RemoteEndPoint as IPEndPoint);
-            var hostname0 = remoteip0.Address.ToString() + ":" + remoteip0.Port.ToString();
-            _acceptSockets[hostname0] = e.AcceptSocket;
+            var remoteip = (e.AcceptSocket.RemoteEndPoint as IPEndPoint);
+            var hostname = remoteip.Address.ToString() + ":" + remoteip.Port.ToString();
+            _acceptSockets[hostname] = e.AcceptSocket;
             var willRaiseEvent = e.AcceptSocket.ReceiveAsync(acceptEventArg);
             if (!willRaiseEvent)
             {
@@ -190,8 +190,7 @@ namespace Ixvino.IMR.Socket
                     token.BufferSize += e.BytesTransferred;
                     if (pendingbuffer == 0)
                     {
-                        var size = token.BufferSize;
-                        token.BufferLengths.Enqueue(size);
+                        token.BufferLengths.Enqueue(token.BufferSize);
                         token.BufferSize = 0;
                     }
 
@@ -217,17 +216,17 @@ namespace Ixvino.IMR.Socket
             {
                 //从长度队列中获取该条消息长度
                 var length = token.BufferLengths.Dequeue();
-                int rl = 0;
+                int offset = 0;
                 var receivedbytes = new byte[length];
                 while (token.Buffers.Count > 0)//从获取的消息长度开始遍历消息体，进行聚合操作是消息完整
                 {
                     //1、获取本接收缓冲区
                     var buf = token.Buffers.Dequeue();
                     //2、将获取的缓冲线复制到临时队列中
-                    Buffer.BlockCopy(buf, 0, receivedbytes, rl, buf.Length);
-                    rl += buf.Length;
+                    Buffer.BlockCopy(buf, 0, receivedbytes, offset, buf.Length);
+                    offset += buf.Length;
                     //3、判断接收的缓冲该条消息是否已经到此为止，到此为止则跳出，否则还有下条信息的话会把协议错乱
-                    if (rl == length)
+                    if (offset == length)
                     {
                         //6、此时消息已经聚合了，可以开始针对消息进行处理
                         var remote = token.Socket.RemoteEndPoint as IPEndPoint;
