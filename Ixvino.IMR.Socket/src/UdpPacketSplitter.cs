@@ -16,12 +16,12 @@ namespace Ixvino.IMR.Socket
             if (datagram == null)
                 throw new ArgumentNullException("datagram");
             List<UdpPacket> resultPackets = new List<UdpPacket>();
-            int totalCount = datagram.Length / chunkLength;
+            int fullChunkCount = datagram.Length / chunkLength;
             int leftLength = datagram.Length % chunkLength;
-            int totalPackageCount = totalCount;
+            int totalPackageCount = fullChunkCount;
             if (leftLength > 0)
                 totalPackageCount++;
-            for (int i = 1; i <= totalCount; i++)
+            for (int i = 1; i <= fullChunkCount; i++)
             {
                 byte[] buffer = new byte[chunkLength];
                 Buffer.BlockCopy(datagram, (i - 1) * chunkLength, buffer, 0, chunkLength);
@@ -29,9 +29,9 @@ namespace Ixvino.IMR.Socket
             }
             if (leftLength > 0)
             {
-                int length = datagram.Length - chunkLength * totalCount;
+                int length = datagram.Length - chunkLength * fullChunkCount;
                 byte[] buffer = new byte[length];
-                Buffer.BlockCopy(datagram, chunkLength * totalCount, buffer, 0, length);
+                Buffer.BlockCopy(datagram, chunkLength * fullChunkCount, buffer, 0, length);
                 resultPackets.Add(new UdpPacket(sequence, totalPackageCount, totalPackageCount, buffer, length));
             }
 
