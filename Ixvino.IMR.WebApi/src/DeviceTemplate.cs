@@ -526,21 +526,21 @@ namespace Ixvino.IMR.WebApi
                 //设备表保存
                 foreach (var device in devices)
                 {
-                    KR_DEVICE powerDevice = new KR_DEVICE();
-                    powerDevice.PK = Guid.NewGuid();
-                    powerDevice.PK_CHANNEL = channelPk;
-                    powerDevice.PK_UPPER_ENTITY = pk_upperEntity;
-                    powerDevice.SDEVICECODE = channel.SCHANNELCODE + "_" + device.SDEVICECODE;
-                    powerDevice.SDEVICENAME = channel.SCHANNELNAME + "_" + device.SDEVICENAME;
-                    powerDevice.SMEMO = device.SMEMO;
-                    powerDevice.SINPUTUSER = LoginUser.User.SLOGINNAME;
-                    powerDevice.SINPUTTIME = DateTime.Now;
-                    db.KR_DEVICE.Add(powerDevice);
+                    KR_DEVICE newDevice = new KR_DEVICE();
+                    newDevice.PK = Guid.NewGuid();
+                    newDevice.PK_CHANNEL = channelPk;
+                    newDevice.PK_UPPER_ENTITY = pk_upperEntity;
+                    newDevice.SDEVICECODE = channel.SCHANNELCODE + "_" + device.SDEVICECODE;
+                    newDevice.SDEVICENAME = channel.SCHANNELNAME + "_" + device.SDEVICENAME;
+                    newDevice.SMEMO = device.SMEMO;
+                    newDevice.SINPUTUSER = LoginUser.User.SLOGINNAME;
+                    newDevice.SINPUTTIME = DateTime.Now;
+                    db.KR_DEVICE.Add(newDevice);
                     
 
                     //设备协议配置保存
                     KR_PROTOCOL_CONFIG deviceProtocolConfig = new KR_PROTOCOL_CONFIG();
-                    deviceProtocolConfig.PK = powerDevice.PK;
+                    deviceProtocolConfig.PK = newDevice.PK;
                     deviceTempProtocolConfig = JsonConvert.DeserializeObject<List<ConfigModel>>(protocolConfig.SCONFIG);//每个设备从模板配置开始
                     foreach(var configModel in device.deviceProtocolConfig)
                     {
@@ -561,15 +561,15 @@ namespace Ixvino.IMR.WebApi
 
                     foreach(var variable in device.variables)
                     {
-                        KR_VARIABLE powerVariable = new KR_VARIABLE();
-                        powerVariable.PK = Guid.NewGuid();
-                        powerVariable.PK_DEVICE = powerDevice.PK;
-                        powerVariable.PK_UPPER_ENTITY = pk_upperEntity;
+                        KR_VARIABLE newVariable = new KR_VARIABLE();
+                        newVariable.PK = Guid.NewGuid();
+                        newVariable.PK_DEVICE = newDevice.PK;
+                        newVariable.PK_UPPER_ENTITY = pk_upperEntity;
 
-                        powerVariable.SVARTYPE = variable.SVARTYPE;
-                        powerVariable.SVARCODE = channel.SCHANNELCODE + "_" + device.SDEVICECODE + "_" + variable.SVARCODE;
-                        powerVariable.SVARNAME = variable.SVARNAME;
-                        powerVariable.SVARADDRESS = variable.SVARADDRESS;
+                        newVariable.SVARTYPE = variable.SVARTYPE;
+                        newVariable.SVARCODE = channel.SCHANNELCODE + "_" + device.SDEVICECODE + "_" + variable.SVARCODE;
+                        newVariable.SVARNAME = variable.SVARNAME;
+                        newVariable.SVARADDRESS = variable.SVARADDRESS;
                         if(!string.IsNullOrEmpty(variable.SFORMULA)&&variable.SFORMULA.Contains("[") && variable.SFORMULA.Contains("]"))
                         {
                             Regex re = new Regex(@"\[(.+?)]");
@@ -579,26 +579,26 @@ namespace Ixvino.IMR.WebApi
                             {
                                 formula = formula.Replace(vars.ToString(), channel.SCHANNELCODE + "_" + device.SDEVICECODE + "_" + vars.ToString());
                             }
-                            powerVariable.SFORMULA = formula.Replace("[", "").Replace("]", "");
+                            newVariable.SFORMULA = formula.Replace("[", "").Replace("]", "");
                         }
                         else
                         {
-                            powerVariable.SFORMULA = variable.SFORMULA;
+                            newVariable.SFORMULA = variable.SFORMULA;
                         }
                         
-                        powerVariable.BISARCHIVE = variable.BISARCHIVE;
-                        powerVariable.PK_DB = variable.PK_DB;
-                        powerVariable.SARCHIVEMODE = variable.SARCHIVEMODE;
-                        powerVariable.IARCHIVEPERIOD_VALUE = variable.IARCHIVEPERIOD_VALUE;
-                        powerVariable.SARCHIVEPERIOD_TYPE = variable.SARCHIVEPERIOD_TYPE;
-                        powerVariable.IUPDATEPERIOD = variable.IUPDATEPERIOD;
-                        powerVariable.SOPCUAPATH = variable.SOPCUAPATH;
-                        powerVariable.SVARCATEGORY = KR_VARIABLE_SVARCATEGORY.协议变量;
+                        newVariable.BISARCHIVE = variable.BISARCHIVE;
+                        newVariable.PK_DB = variable.PK_DB;
+                        newVariable.SARCHIVEMODE = variable.SARCHIVEMODE;
+                        newVariable.IARCHIVEPERIOD_VALUE = variable.IARCHIVEPERIOD_VALUE;
+                        newVariable.SARCHIVEPERIOD_TYPE = variable.SARCHIVEPERIOD_TYPE;
+                        newVariable.IUPDATEPERIOD = variable.IUPDATEPERIOD;
+                        newVariable.SOPCUAPATH = variable.SOPCUAPATH;
+                        newVariable.SVARCATEGORY = KR_VARIABLE_SVARCATEGORY.协议变量;
 
-                        powerVariable.SMEMO = variable.SMEMO;
-                        powerVariable.SINPUTTIME = DateTime.Now;
-                        powerVariable.SINPUTUSER = LoginUser.User.SLOGINNAME;
-                        db.KR_VARIABLE.Add(powerVariable);
+                        newVariable.SMEMO = variable.SMEMO;
+                        newVariable.SINPUTTIME = DateTime.Now;
+                        newVariable.SINPUTUSER = LoginUser.User.SLOGINNAME;
+                        db.KR_VARIABLE.Add(newVariable);
                     }
                 }
             }
