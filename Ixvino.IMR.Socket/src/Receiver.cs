@@ -21,7 +21,7 @@ namespace Ixvino.IMR.Socket
             _udpclient = new UdpClient(port);
 
             _udpclient.Client.ReceiveBufferSize = 1024 * 1024;
-            _serverip = new IPEndPoint(IPAddress.Any, 0);
+            _remoteip = new IPEndPoint(IPAddress.Any, 0);
             _serializeprovider = new JsonSerializeProvider();
         }
         /// <summary>
@@ -31,7 +31,7 @@ namespace Ixvino.IMR.Socket
         {
             _udpclient = new UdpClient(port);
             _udpclient.Client.ReceiveBufferSize = 1024 * 1024;
-            _serverip = new IPEndPoint(IPAddress.Any, 0);
+            _remoteip = new IPEndPoint(IPAddress.Any, 0);
             _serializeprovider = serializeprovider;
         }
         /// <summary>
@@ -41,7 +41,7 @@ namespace Ixvino.IMR.Socket
         {
             _udpclient = udpclient;
             _udpclient.Client.ReceiveBufferSize = 1024 * 1024;
-            _serverip = new IPEndPoint(IPAddress.Any, 0);
+            _remoteip = new IPEndPoint(IPAddress.Any, 0);
             _serializeprovider = new JsonSerializeProvider();
         }
         /// <summary>
@@ -51,13 +51,13 @@ namespace Ixvino.IMR.Socket
         {
             _udpclient = udpclient;
             _udpclient.Client.ReceiveBufferSize = 1024 * 1024;
-            _serverip = new IPEndPoint(IPAddress.Any, 0);
+            _remoteip = new IPEndPoint(IPAddress.Any, 0);
             _serializeprovider = serializeprovider;
         }
         /// <summary>
-        /// 接收端ip
+        /// 发送端ip
         /// </summary>
-        private IPEndPoint _serverip;
+        private IPEndPoint _remoteip;
         /// <summary>
         /// 接收端口
         /// </summary>
@@ -93,7 +93,7 @@ namespace Ixvino.IMR.Socket
                     LogHelper.Info("上位机 开始接收数据");
                     var receiveresult = await _udpclient.ReceiveAsync();
 
-                    _serverip = receiveresult.RemoteEndPoint;
+                    _remoteip = receiveresult.RemoteEndPoint;
 
                     /* 单字节1为探测包，直接忽略 */
                     if (receiveresult.Buffer.Length == 1 && receiveresult.Buffer[0] == 1)
@@ -131,7 +131,7 @@ namespace Ixvino.IMR.Socket
                         continue;
                     }
 
-                    var key = _serverip.ToString() + "#" + message.Sequence.ToString();
+                    var key = _remoteip.ToString() + "#" + message.Sequence.ToString();
                     LogHelper.Debug("接收上位机消息，缓存键为==>{0}", key);
                     if (IMRCache.Exists(key))
                     {
